@@ -1,0 +1,15 @@
+using ZaltaVel.Logic;
+using BepInEx.Configuration;
+
+namespace ZaltaVel.Game
+{
+    /// <summary>
+    /// Bind binds no entries, so calling it leaves the file unchanged.
+    /// </summary>
+    internal static class VgConfig22G
+    {
+        internal static void Bind(ConfigFile cfg)
+        {
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace ZaltaVel.Logic.Build
+{
+    /// <summary>
+    /// Green is the zero value, so a default CentreKind51 is Green.
+    /// </summary>
+    public enum CentreKind51
+    {
+        Green,
+        Square,
+        Market,
+        Core
+    }
+}

@@ -1,0 +1,46 @@
+namespace ZaltaVel.Logic
+{
+    /// <summary>
+    /// How long a villager hurt by a vampire's heal stays provoked against that player.
+    /// </summary>
+    public static class DarkMendAttack27H
+    {
+        public const float ProvokeSeconds = 60f;
+
+        public static bool RevealsVillage(bool villager, bool hunter)
+        {
+            return villager || hunter;
+        }
+
+        public static bool UseAttacker(bool hasAttackerId, bool attackerLoaded)
+        {
+            return hasAttackerId && attackerLoaded;
+        }
+
+        /// <summary>A duration outside 0..3600 seconds falls back to <see cref="ProvokeSeconds"/>.</summary>
+        public static double ProvokedUntil(double now, float seconds)
+        {
+            // NaN, zero, negative and over-an-hour values all use 60 seconds.
+            return now + (seconds > 0f && seconds <= 3600f ? seconds : ProvokeSeconds);
+        }
+
+        public static bool Provoked(double until, double now, bool samePlayer, bool playerDead)
+        {
+            // An until of 0 means never provoked; FromMillis returns 0 for a stored 0.
+            return until > 0d && now <= until && samePlayer && !playerDead;
+        }
+
+        /// <summary>0 for a NaN, infinite, zero or negative time.</summary>
+        public static long ToMillis(double seconds)
+        {
+            if (!(seconds > 0d) || double.IsInfinity(seconds)) return 0L;
+            // Example: 61.5 seconds is stored as 61500.
+            return (long)System.Math.Round(seconds * 1000d);
+        }
+
+        public static double FromMillis(long millis)
+        {
+            return millis <= 0L ? 0d : millis / 1000d;
+        }
+    }
+}

@@ -1,0 +1,3 @@
+namespace ZaltaVel.Logic {
+    public enum KitSide { None, Vampire, Hunter }
+}

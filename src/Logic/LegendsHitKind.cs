@@ -1,0 +1,3 @@
+namespace ZaltaVel.Logic {
+    public enum LegendsHitKind { Vanilla, WholeHoly, SpiritHoly }
+}

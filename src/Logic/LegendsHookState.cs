@@ -1,0 +1,3 @@
+namespace ZaltaVel.Logic {
+    public enum LegendsHookState { Installed, SkippedModMissing, SkippedMemberMissing, Failed }
+}

@@ -1,0 +1,3 @@
+namespace ZaltaVel.Logic {
+    public enum MarkerShape44 { Square, Diamond, Cross, Disc }
+}

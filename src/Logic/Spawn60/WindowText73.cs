@@ -1,0 +1,7 @@
+using System; using System.Collections.Generic; using System.Text.RegularExpressions;
+namespace ZaltaVel.Logic.Spawn60 { public static class WindowText73 { public const string LogPrefix = "ZENMENIA MISSING TEXT: "; static readonly Regex Raw = new Regex(@"\$((?:vg|vs)_[a-z0-9_]+)", RegexOptions.Compiled);
+    /// <summary>
+    /// Whitespace and rich-text tags are not counted. For example, 1099 visible characters keep
+    /// size 19, 1100 give 17, and 1800 or more give 15.
+    /// </summary>
+    public const int BodyNormal = 19, BodyMedium = 17, BodySmall = 15, BodyMediumFrom = 1100, BodySmallFrom = 1800, LabelMinSize = 12; public static int Visible(string s) { return string.IsNullOrEmpty(s) ? 0 : Regex.Replace(s, @"<[^>]+>|\s", "").Length; } public static int BodySize(string body) { int n = Visible(body); return n >= BodySmallFrom ? BodySmall : (n >= BodyMediumFrom ? BodyMedium : BodyNormal); } public static List<string> RawTokens(string shown) { var r = new List<string>(); if (string.IsNullOrEmpty(shown) || shown.IndexOf('$') < 0) return r; foreach (Match m in Raw.Matches(shown)) { if (!r.Contains("$" + m.Groups[1].Value)) r.Add("$" + m.Groups[1].Value); } return r; } public static string LogLine(string token, string language) { return LogPrefix + token + " has no text" + (string.IsNullOrEmpty(language) ? "" : " in " + language + " or English") + "; it shows raw. Please report this line."; } } }
