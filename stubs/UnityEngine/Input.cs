@@ -1,0 +1,39 @@
+// Stand-in for the Unity engine: Input, key and mouse state, set by the host between frames.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
+        static readonly HashSet<int> s_mouseDown = new HashSet<int>();
+
+        /// <summary>The host presses (true) or releases (false) a key; a press counts as "down" for the next frame.</summary>
+        public static void SetKey(KeyCode key, bool pressed)
+        {
+            if (pressed)
+            {
+                if (s_held.Add(key)) s_down.Add(key);
+            }
+            else
+            {
+                s_held.Remove(key);
+            }
+        }
+
+        /// <summary>The host clicks a mouse button; it counts as "down" for the next frame.</summary>
+        public static void SetMouseButtonDown(int button) => s_mouseDown.Add(button);
+
+        public static bool GetKey(KeyCode key) => s_held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
+        public static bool GetMouseButtonDown(int button) => s_mouseDown.Contains(button);
+
+        // A frame has ended: presses are no longer new.
+        internal static void EndFrame()
+        {
+            s_down.Clear();
+            s_mouseDown.Clear();
+        }
+    }
+}

@@ -1,0 +1,79 @@
+// Stand-in for the Unity engine: StandInLoop is the stand-in's frame driver for the host. Each Frame advances
+// Time, calls Start once then Update, LateUpdate and OnGUI on every active, enabled MonoBehaviour, and steps
+// the coroutines (after Update; WaitForEndOfFrame ones at the frame's end).
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class StandInLoop
+    {
+        internal static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
+        static readonly List<KeyValuePair<double, Object>> s_destroyLater = new List<KeyValuePair<double, Object>>();
+
+        /// <summary>Runs one frame of deltaTime seconds.</summary>
+        public static void Frame(float deltaTime)
+        {
+            Time.frameCount++;
+            Time.unscaledDeltaTime = deltaTime;
+            Time.deltaTime = deltaTime * Time.timeScale;
+            Time.unscaledTimeAsDouble += deltaTime;
+            Time.realtimeSinceStartupAsDouble += deltaTime;
+            Time.timeAsDouble += Time.deltaTime;
+            Time.fixedTime = Time.time;
+
+            List<MonoBehaviour> live = Running();
+            foreach (MonoBehaviour b in live)
+            {
+                if (b.m_started || !b.isActiveAndEnabled) continue;
+                b.m_started = true;
+                if (b.Call("Start") is System.Collections.IEnumerator routine) b.StartCoroutine(routine);
+            }
+            Send(live, "Update");
+            StepCoroutines(false);
+            Send(live, "LateUpdate");
+            Send(live, "OnGUI");
+            StepCoroutines(true);
+
+            for (int i = s_destroyLater.Count - 1; i >= 0; i--)
+            {
+                if (s_destroyLater[i].Key > Time.timeAsDouble) continue;
+                Object o = s_destroyLater[i].Value;
+                s_destroyLater.RemoveAt(i);
+                Object.DestroyImmediate(o);
+            }
+            Input.EndFrame();
+        }
+
+        static List<MonoBehaviour> Running()
+        {
+            var live = new List<MonoBehaviour>();
+            foreach (Object o in Object.Snapshot())
+                if (o is MonoBehaviour b && b.isActiveAndEnabled) live.Add(b);
+            return live;
+        }
+
+        static void Send(List<MonoBehaviour> live, string message)
+        {
+            foreach (MonoBehaviour b in live)
+                if (b.m_started && b.isActiveAndEnabled) b.Call(message);
+        }
+
+        static void StepCoroutines(bool endOfFrame)
+        {
+            foreach (Coroutine co in s_coroutines.ToArray())
+            {
+                if (co.m_done) continue;
+                if (co.m_owner == null || !co.m_owner.gameObject.activeInHierarchy)
+                {
+                    co.m_done = true;
+                    continue;
+                }
+                if (co.Ready(endOfFrame)) co.Step();
+            }
+            s_coroutines.RemoveAll(c => c.m_done);
+        }
+
+        internal static void DestroyLater(Object obj, float seconds) =>
+            s_destroyLater.Add(new KeyValuePair<double, Object>(Time.timeAsDouble + seconds, obj));
+    }
+}
