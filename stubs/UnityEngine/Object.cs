@@ -40,7 +40,7 @@ namespace UnityEngine
         // What exists now (tests may make objects on several threads).
         internal static Object[] Snapshot()
         {
-            lock (s_live) return Snapshot();
+            lock (s_live) return s_live.ToArray();
         }
 
         public string name
