@@ -1,0 +1,29 @@
+// Stand-in for Jotunn's network compatibility attribute: declares whether the server and each client
+// must run the plug-in, and how closely their versions must match.
+using System;
+
+namespace Jotunn.Utils
+{
+    public enum CompatibilityLevel
+    {
+        EveryoneMustHaveMod
+    }
+
+    public enum VersionStrictness
+    {
+        Patch
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class NetworkCompatibilityAttribute : Attribute
+    {
+        public CompatibilityLevel EnforceModOnClients { get; }
+        public VersionStrictness EnforceSameVersion { get; }
+
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
+        {
+            EnforceModOnClients = enforceModOnClients;
+            EnforceSameVersion = enforceSameVersion;
+        }
+    }
+}
