@@ -1,0 +1,165 @@
+// Stand-in for the game: ZNetScene (the networked prefabs by name and the live objects by their
+// ZDO), ZNetView (the link between a GameObject and its ZDO) and Utils.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+
+    public List<GameObject> m_prefabs = new List<GameObject>();
+
+    public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
+    private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        instance = this;
+        foreach (GameObject prefab in m_prefabs)
+        {
+            if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+        }
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public GameObject GetPrefab(string name)
+    {
+        return GetPrefab(name.GetStableHashCode());
+    }
+
+    public GameObject GetPrefab(int hash)
+    {
+        if (m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab != null) return prefab;
+        // Prefabs added to the list after Awake are found too.
+        foreach (GameObject p in m_prefabs)
+        {
+            if (p != null && p.name.GetStableHashCode() == hash)
+            {
+                m_namedPrefabs[hash] = p;
+                return p;
+            }
+        }
+        return null;
+    }
+
+    public GameObject FindInstance(ZDOID id)
+    {
+        ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
+        if (zdo == null) return null;
+        ZNetView view = FindInstance(zdo);
+        return view != null ? view.gameObject : null;
+    }
+
+    public ZNetView FindInstance(ZDO zdo)
+    {
+        return m_instances.TryGetValue(zdo, out ZNetView view) ? view : null;
+    }
+
+    /// <summary>Every zone is loaded in this stand-in.</summary>
+    public bool IsAreaReady(Vector3 point)
+    {
+        return true;
+    }
+
+    /// <summary>Destroys the object and, where this peer owns it, its ZDO.</summary>
+    public void Destroy(GameObject go)
+    {
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && view.GetZDO() != null)
+        {
+            ZDO zdo = view.GetZDO();
+            view.ResetZDO();
+            m_instances.Remove(zdo);
+            if (zdo.IsOwner()) ZDOMan.instance.DestroyZDO(zdo);
+        }
+        UnityEngine.Object.Destroy(go);
+    }
+}
+
+public class ZNetView : MonoBehaviour
+{
+    /// <summary>While set, a waking ZNetView makes no ZDO (used when building prefabs).</summary>
+    public static bool m_forceDisableInit;
+
+    public bool m_persistent;
+    public bool m_distant;
+    public ZDO.ObjectType m_type;
+    public bool m_syncInitialScale;
+
+    private ZDO m_zdo;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        if (m_forceDisableInit || ZDOMan.instance == null) return;
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+        m_zdo.Persistent = m_persistent;
+        m_zdo.Distant = m_distant;
+        m_zdo.Type = m_type;
+        m_zdo.SetRotation(transform.rotation);
+        if (ZNetScene.instance != null) ZNetScene.instance.m_instances[m_zdo] = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (m_zdo != null && ZNetScene.instance != null) ZNetScene.instance.m_instances.Remove(m_zdo);
+        m_zdo = null;
+    }
+
+    internal void ResetZDO() { m_zdo = null; }
+
+    public ZDO GetZDO() { return m_zdo; }
+
+    public bool IsValid() { return m_zdo != null && m_zdo.IsValid(); }
+
+    public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }
+
+    public void ClaimOwnership()
+    {
+        if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID());
+    }
+
+    public void Destroy()
+    {
+        ZNetScene.instance.Destroy(gameObject);
+    }
+}
+
+public static class Utils
+{
+    private static string s_saveDataPath = "";
+
+    /// <summary>Where the game keeps its saves (set by the host before a world is made).</summary>
+    public static void SetSaveDataPath(string path) { s_saveDataPath = path; }
+
+    public static string GetSaveDataPath(FileHelpers.FileSource fileSource) { return s_saveDataPath; }
+
+    /// <summary>An object's name without the " (Clone)" an instance carries, i.e. its prefab's.</summary>
+    public static string GetPrefabName(GameObject gameObject)
+    {
+        return GetPrefabName(gameObject.name);
+    }
+
+    public static string GetPrefabName(string name)
+    {
+        int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
+        if (clone >= 0) name = name.Substring(0, clone);
+        return name.TrimEnd();
+    }
+
+    public static float DistanceXZ(Vector3 v0, Vector3 v1)
+    {
+        float dx = v1.x - v0.x;
+        float dz = v1.z - v0.z;
+        return Mathf.Sqrt(dx * dx + dz * dz);
+    }
+}
