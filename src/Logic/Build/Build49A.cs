@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using ZaltaVel.Logic.Layouts;
 using ZaltaVel.Logic.Layouts47;
 
 namespace ZaltaVel.Logic.Build

@@ -8,6 +8,9 @@ namespace ZaltaVel.Logic.Build
         Green,
         Square,
         Market,
-        Core
+        Core,
+        Wild,
+        Empty,
+        Hall
     }
 }

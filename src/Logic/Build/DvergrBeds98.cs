@@ -46,7 +46,7 @@ namespace ZaltaVel.Logic.Build
             // With no pieces the free-floor finder is not run either.
             if (pieces == null || pieces.Count == 0) { note = "no pieces"; return result; }
             // Only structural pieces that placed Ok serve as floors.
-            List<Checks49.Placed> floors = BedFinder53_1.Place(pieces).Where(p => p.Ok && BedFinder53_1.Checks49Structural(p.Role)).ToList();
+            List<Checks49.Placed> floors = BedFinder53.Place(pieces).Where(p => p.Ok && BedFinder53.Structural(p.Role)).ToList();
             List<BlueprintPiece47> doorPieces = pieces.Where(p => p != null && IsDoor(p.Name)).ToList();
             List<Obb49> spotBoxes = new List<Obb49>();
             int propCount = 0, skipAir = 0, skipDoor = 0, skipTight = 0;
@@ -70,7 +70,7 @@ namespace ZaltaVel.Logic.Build
                     X = R(prop.PosX), Y = R(prop.PosY), Z = R(prop.PosZ),
                     Yaw = KitMath.NormYaw((float)Math.Round(RoundTrip47.YawOf(prop.Rot.Normalized()), 1))
                 };
-                Obb49 box = BedFinder53_1.BedBox(spot);
+                Obb49 box = BedFinder53.BedBox(spot);
                 // Only positive overlap depth rejects a spot, so touching boxes are allowed. A
                 // spot without a box is kept but never checked against later spots.
                 if (box != null && spotBoxes.Any(b => Obb49.Depth(box, b) > 0))
@@ -86,7 +86,7 @@ namespace ZaltaVel.Logic.Build
                 return result;
             }
             // No usable Dvergr bed prop: the free-floor finder, on the pieces without the props.
-            FloorSurvey53 s = BedFinder53_1.Survey(pieces.Where(x => x != null
+            FloorSurvey53 s = BedFinder53.Survey(pieces.Where(x => x != null
                 && Blueprint47.CleanName(x.Name) != PropBed).ToList(), 2, 40f);
             // Finder spots carry no prop, so WithBeds removes nothing for them and only adds beds.
             foreach (BedSpot53 spot in s.Beds.Take(MaxBeds)) result.Add(new KeyValuePair<BedSpot53, BlueprintPiece47>(spot, null));

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using ZaltaVel.Logic.Layouts;
 using ZaltaVel.Logic.Layouts47;
 
 namespace ZaltaVel.Logic.Build

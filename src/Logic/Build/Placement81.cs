@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZaltaVel.Logic.BuildKit48;
-using ZaltaVel.Logic.Village51;
 
 namespace ZaltaVel.Logic.Build
 {

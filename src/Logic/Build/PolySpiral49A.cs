@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZaltaVel.Logic.Lairs45;
-using ZaltaVel.Logic.Layouts;
 
 namespace ZaltaVel.Logic.Build
 {

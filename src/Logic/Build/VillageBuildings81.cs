@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZaltaVel.Logic.Layouts47;
-using ZaltaVel.Logic.Village51;
 using ZaltaVel.Logic.Village54;
 
 namespace ZaltaVel.Logic.Build

@@ -122,8 +122,8 @@ namespace ZaltaVel.Logic.Build
             float bench = fire == "bonfire" ? 4f : 3f;
             if (!swamp)
             {
-                if (maypole) k.Prop("piece_maypole", new PieceVec(cx, floor, cz));
-                else k.Prop(fire, new PieceVec(cx, floor, cz));
+                if (maypole) k.Prop("piece_maypole", new PieceVec(cx, floor, cz), 0f);
+                else k.Prop(fire, new PieceVec(cx, floor, cz), 0f);
                 k.Prop("piece_bench01", new PieceVec(cx, floor, cz - bench), 0f, "furniture");
                 k.Prop("piece_bench01", new PieceVec(cx, floor, cz + bench), 180f, "furniture");
                 if (plan.CentreKind == CentreKind51.Market)
@@ -210,7 +210,7 @@ namespace ZaltaVel.Logic.Build
             if (!string.IsNullOrEmpty(y.Crop))
                 for (float x = r.X0 + 1.5f; x <= r.X1 - 1.5f + 0.01f; x += 1.5f)
                     for (float z = r.Z0 + 1.5f; z <= r.Z1 - 1.5f + 0.01f; z += 1.5f)
-                        KitExt49D.Planted(k, y.Crop, new PieceVec(x, 0f, z));
+                        KitExt49D.Planted(k, y.Crop, new PieceVec(x, 0f, z), 0f);
             FlattenRect(plan, l, k.Part, r.CentreX, r.CentreZ, r.Width + 2f, r.Depth + 2f, 0f, y.Level, 0f, "Cultivate");
             k.Part = "";
         }
@@ -257,7 +257,7 @@ namespace ZaltaVel.Logic.Build
                     PieceVec end = start + s.Dir * len + across * 1f;
                     PieceVec towardGround = end + s.Dir * 2f;
                     // The stair rises from the ground 2 m past the deck end up to the deck at 1 m.
-                    k.Stair(new PieceVec(towardGround.X, 0f, towardGround.Z), new PieceVec(end.X, 1f, end.Z));
+                    k.Stair(new PieceVec(towardGround.X, 0f, towardGround.Z), new PieceVec(end.X, 1f, end.Z), "wood_stair");
                     PieceVec a1 = towardGround + across * 1f, a2 = towardGround - across * (w - 1f);
                     // The route rect is widened over the stair footprint and added to placed, so
                     // later walkways are shortened around the stair too.

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using ZaltaVel.Logic.Biome;
-using ZaltaVel.Logic.Buildings;
-using ZaltaVel.Logic.Wall;
 
 namespace ZaltaVel.Logic.Build
 {

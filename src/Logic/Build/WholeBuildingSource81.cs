@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using ZaltaVel.Logic.Layouts47;
-using ZaltaVel.Logic.Village51;
 
 namespace ZaltaVel.Logic.Build
 {

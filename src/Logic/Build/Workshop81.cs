@@ -1,9 +1,5 @@
 using System.Globalization;
-using ZaltaVel.Logic.BuildKit48;
 using ZaltaVel.Logic.Layouts47;
-using ZaltaVel.Logic.Site38;
-using ZaltaVel.Logic.Village51;
-using ZaltaVel.Logic.Village53;
 
 namespace ZaltaVel.Logic.Build
 {

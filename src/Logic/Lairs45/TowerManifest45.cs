@@ -5,7 +5,7 @@ using ZaltaVel.Logic.Build;
 namespace ZaltaVel.Logic.Lairs45
 {
     /// <summary>
-    /// Values run 0–12 in declaration order, so inserting a member shifts every later value.
+    /// Values run 0–14 in declaration order, so inserting a member shifts every later value.
     /// </summary>
     public enum TowerPartKind45
     {
@@ -22,6 +22,8 @@ namespace ZaltaVel.Logic.Lairs45
         Chest,
         Light,
         Guard,
+        Structure,
+        Spawner,
     }
 
     public struct TowerPart45

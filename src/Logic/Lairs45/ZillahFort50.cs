@@ -145,7 +145,7 @@ namespace ZaltaVel.Logic.Lairs45
         {
             double r = d.Yaw * Math.PI / 180.0;
             float fx = (float)Math.Sin(r), fz = (float)Math.Cos(r);
-            bool altarOnYawSide = Door45.AltarSide(false, 0, 0, d.X, d.Z, fx, fz);
+            int altarOnYawSide = Door45.AltarSide(false, 0, 0, d.X, d.Z, fx, fz);
             return Door45.IsInside(px, pz, d.X, d.Z, fx, fz, altarOnYawSide, margin);
         }
 
