@@ -229,8 +229,8 @@ namespace ZaltaVel.Logic.Settlements43
         /// <summary>One line on which look each race uses.</summary>
         public static string WayLine(RaceLookWay73 trenta, RaceLookWay73 alfar)
         {
-            // Any value other than RovByName picks the text for the race's own look.
-            return "P-VAMP-73 race villagers: Midgard and other places humans, Nidavellir Dvergar; Greenwood Trenta (" + (trenta == RaceLookWay73.RovByName ? "Races of Valheim's crown, colours and size, by name" : "Blóðætt's own green skin and branch crown") + "), Alfheim Alfar (" + (alfar == RaceLookWay73.RovByName ? "Races of Valheim's grey skin texture, colour and size, by name" : "Blóðætt's own pale grey skin") + "). " + AlfarEyesLimit;
+            // Any value other than ViaRov picks the text for the race's own look.
+            return "P-VAMP-73 race villagers: Midgard and other places humans, Nidavellir Dvergar; Greenwood Trenta (" + (trenta == RaceLookWay73.ViaRov ? "Races of Valheim's crown, colours and size, by name" : "Blóðætt's own green skin and branch crown") + "), Alfheim Alfar (" + (alfar == RaceLookWay73.ViaRov ? "Races of Valheim's grey skin texture, colour and size, by name" : "Blóðætt's own pale grey skin") + "). " + AlfarEyesLimit;
         }
 
         /// <summary>Every seer prefab.</summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ZaltaVel.Logic.Build;
-using ZaltaVel.Spawning;
 
 namespace ZaltaVel.Logic.Settlements43
 {

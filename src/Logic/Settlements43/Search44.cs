@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZaltaVel.Spawning;
 
 namespace ZaltaVel.Logic.Settlements43
 {

@@ -1,6 +1,5 @@
 using System;
 using ZaltaVel.Logic.Build;
-using ZaltaVel.Tamable;
 
 namespace ZaltaVel.Logic.Settlements43
 {

@@ -1,8 +1,4 @@
 using System;
-using ZaltaVel.Logic.Blog43.Compose;
-using ZaltaVel.Logic.StoryPlaces43;
-using ZaltaVel.Logic.Village43;
-using ZaltaVel.Logic.Villages43;
 
 namespace ZaltaVel.Logic.Settlements43
 {

@@ -256,7 +256,7 @@ namespace ZaltaVel.Logic.Village54 {
                 // asks for 3.
                 var v = Caravans54.CheckStart(s, real, w.LastTrip(p), OnRoad(w), TripOf(p.Id) != null,
                     p.Running, w.HasTrader(p), w.FreePeople(p, 1 + Math.Max(1, Math.Min(2, s.Couriers))).Count, w.Random());
-                if (v != StartVerdict54.None) {
+                if (v != StartVerdict54.Ok) {
                     // A refused start may still send goods alone, with chance s.Chance. The
                     // last-trip time is set only if goods actually went.
                     if (Caravans54.GoodsOnly(v) && GoodsWorld(w, s, p) != null && w.Random() < s.Chance

@@ -31,26 +31,26 @@ namespace ZaltaVel.Logic.Village54 {
     /// <summary>
     /// A need is met by any listed source or by the delivery. It prints as "field/pen or grain".
     /// </summary>
-    public sealed class ChainNeed54 {
+    public sealed class ChainNeed54_5 {
         public string[] Sources;
         public string Delivery;
-        public ChainNeed54(string delivery, params string[] sources) { Delivery = delivery; Sources = sources; }
+        public ChainNeed54_5(string delivery, params string[] sources) { Delivery = delivery; Sources = sources; }
         public override string ToString() { return string.Join("/", Sources) + " or " + Delivery; }
     }
 
-    public sealed class ChainDef54 {
+    public sealed class ChainDef54_5 {
         public string Kind = "";
-        public ChainNeed54[] Needs = new ChainNeed54[0];
+        public ChainNeed54_5[] Needs = new ChainNeed54_5[0];
         public string StoreKind;
         public float StorePerCycle;
         public string TraderItem;
         public float TraderPerCycle;
-        public ChainNeed54 StageNeed;
+        public ChainNeed54_5 StageNeed;
         public float StagePerCycle;
         public string[] DesignWords = new string[0];
     }
 
-    public sealed class ChainSources54 {
+    public sealed class ChainSources54_5 {
         public readonly System.Collections.Generic.HashSet<string> Have =
             new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
         public bool Has(string source) { return Have.Contains(source); }
@@ -58,9 +58,9 @@ namespace ZaltaVel.Logic.Village54 {
         public string OreMetal;
         public ZaltaVel.Logic.Build.VillageBiome51 Biome;
 
-        public static ChainSources54 From(System.Collections.Generic.IEnumerable<ZaltaVel.Logic.Build.WorkSpot53> spots,
+        public static ChainSources54_5 From(System.Collections.Generic.IEnumerable<ZaltaVel.Logic.Build.WorkSpot53> spots,
             ZaltaVel.Logic.Layouts47.LayoutFile47 layout, ZaltaVel.Logic.Build.VillageBiome51 biome) {
-            var s = new ChainSources54 { Biome = biome };
+            var s = new ChainSources54_5 { Biome = biome };
             foreach (var w in spots ?? System.Linq.Enumerable.Empty<ZaltaVel.Logic.Build.WorkSpot53>()) {
                 // Spots that were not found add nothing.
                 if (w == null || !w.Found) continue;
@@ -70,7 +70,7 @@ namespace ZaltaVel.Logic.Village54 {
                 if (w.Kind == ChainInputs54.Mine
                     && ZaltaVel.Logic.Build.WorkSpots53.IsOre(w.Source)) {
                     s.Have.Add(ChainInputs54.Ore);
-                    s.OreMetal = Chains54.MetalOf(w.Source);
+                    s.OreMetal = Chains54_5.MetalOf(w.Source);
                     if (s.OreMetal == null) s.Have.Remove(ChainInputs54.Ore);
                 }
             }
@@ -95,7 +95,7 @@ namespace ZaltaVel.Logic.Village54 {
     /// Saved chain progress: partial amounts by key, delivered units by delivery name, and an idle
     /// reason by workshop kind.
     /// </summary>
-    public sealed class ChainState54 {
+    public sealed class ChainState54_5 {
         public readonly System.Collections.Generic.Dictionary<string, float> Partial =
             new System.Collections.Generic.Dictionary<string, float>(System.StringComparer.Ordinal);
         public readonly System.Collections.Generic.Dictionary<string, int> Delivered =
@@ -139,8 +139,8 @@ namespace ZaltaVel.Logic.Village54 {
         /// <summary>
         /// Empty text gives an empty state. Malformed groups and rows are skipped, never thrown on.
         /// </summary>
-        public static ChainState54 Parse(string text) {
-            var s = new ChainState54();
+        public static ChainState54_5 Parse(string text) {
+            var s = new ChainState54_5();
             if (string.IsNullOrEmpty(text)) return s;
             foreach (var group in text.Split('|')) {
                 if (group.Length < 2 || group[1] != ':') continue;
@@ -183,7 +183,7 @@ namespace ZaltaVel.Logic.Village54 {
         static string Clean(string s) { return (s ?? "").Replace(",", " ").Replace("=", " ").Replace("|", " "); }
     }
 
-    public sealed class ChainCycle54 {
+    public sealed class ChainCycle54_5 {
         public readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, int>> Stock =
             new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, int>>();
         public bool Worked;

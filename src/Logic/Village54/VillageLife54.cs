@@ -320,7 +320,7 @@ namespace ZaltaVel.Logic.Village54
             var r = Record(site);
             var verdict = VillageNeeds54.Plan(r, held, Settings,
                 out taken, out food, out mead, out coins, out standing);
-            if (verdict != NeedsVerdict54.Delivered) return verdict;
+            if (verdict != NeedsVerdict54.Ok) return verdict;
 
             var job = r.Job;
             if (job != null)
