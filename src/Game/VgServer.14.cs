@@ -135,7 +135,7 @@ namespace ZaltaVel.Game
 
             HavenPlace43c2 r = Haven43c2.CheckPlacement(prefab, isVampire, undercroft, coffinDist,
                 Module43c2.CoffinReach.Value);
-            if (r == HavenPlace43c2.Confirmed)
+            if (r == HavenPlace43c2.Ok)
             {
                 // Ownership is taken before the writes, as before every ZDO write in this file.
                 Own43(zdo);
@@ -326,7 +326,7 @@ namespace ZaltaVel.Game
                 banner.GetBool("vg_s43_haven_inert", false),
                 settler.GetInt("vg_s43_owner_kind", 0),
                 settler.GetLong("vs_recruiter", 0L));
-            if (r == HavenAssign43c2.Allowed) return true;
+            if (r == HavenAssign43c2.Ok) return true;
             // Kind 1 marks an assignment result.
             VgNet.ToPeer(uid, "VG_HavenResult", VgNet.Pkg(1, (int)r, Haven43c2.AssignToken(r)));
             return false;
@@ -493,7 +493,7 @@ namespace ZaltaVel.Game
             if (v == HistoryVerdict53.Busy) return;                // the coalescer gets no answer
             // Every refusal still answers, with empty text and its verdict, so the reader learns
             // why.
-            string text = v == HistoryVerdict53.Allow ? SettlementHistory53_4.RenderAll(anchor.GetString("vg_l534_history", "")) : "";
+            string text = v == HistoryVerdict53.Ok ? SettlementHistory53_4.RenderAll(anchor.GetString("vg_l534_history", "")) : "";
             VgNet.ToPeer(self.Uid, "VG_L534History", VgNet.Pkg(id, (int)v, text));
         }
 

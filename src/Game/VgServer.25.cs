@@ -394,7 +394,7 @@ namespace ZaltaVel.Game
                 er != null && er.IsVampire, er?.Bloodline ?? "",
                 place != null ? place.Clan ?? "" : "",
                 vials, itemKnown);
-            if (v != TributeTakeVerdict.Taken)
+            if (v != TributeTakeVerdict.Ok)
             {
                 string refusal = Logic.Village54.Tribute54_4.RefusalToken(v);
                 // An empty token means the refusal is silent; the clan refusal alone carries the
@@ -457,7 +457,7 @@ namespace ZaltaVel.Game
             OverseerReportVerdict dv = Logic.Village54.Tribute54_4.CheckOverseerReport(
                 Village54.Module54_4.On, ghost,
                 z != null ? z.GetOwner() : 0L, sender, okil != null, dist);
-            if (dv != OverseerReportVerdict.Counted)
+            if (dv != OverseerReportVerdict.Ok)
             {
                 Plugin.Log.LogInfo(string.Format("{0}: overseer death report ignored ({1}).",
                     reporter.Name, dv));

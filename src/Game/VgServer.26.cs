@@ -319,9 +319,9 @@ namespace ZaltaVel.Game
             // that board.
             var boardId = pkg.ReadZDOID();
             if (!SettlementsModule43.Active || !Ready(sender, out var o, out var r)) { return; }
-            // A throttled sender gets an Overloaded verdict in the same packet layout as a normal
+            // A throttled sender gets a Busy verdict in the same packet layout as a normal
             // answer.
-            if (!AllowReport(sender, "work-take")) { VgNet.ToPeer(o.Uid, "VG_L553Taken", VgNet.Pkg(boardId, (int)WorkJobVerdict55_3.Overloaded, 0L, 0, "", 0f, 0f, 0f)); return; }
+            if (!AllowReport(sender, "work-take")) { VgNet.ToPeer(o.Uid, "VG_L553Taken", VgNet.Pkg(boardId, (int)WorkJobVerdict55_3.Busy, 0L, 0, "", 0f, 0f, 0f)); return; }
             var site = BoardSite55_3(boardId, o, r, out var dist, out var shunned);
             var v = WorkJobs55_3.Take(WorkWorld55_3, site, o.PlayerId, dist, shunned, ZaltaVel.Game.Village55.Config55_3.JobSettings(), out var j);
             var took = v == WorkJobVerdict55_3.Ok && j != null;
@@ -337,7 +337,7 @@ namespace ZaltaVel.Game
             // Both fields are read before the checks, keeping the read order the sender wrote.
             var boardId = pkg.ReadZDOID(); var loaded = pkg.ReadInt();
             if (!SettlementsModule43.Active || !Ready(sender, out var o, out var r)) { return; }
-            if (!AllowReport(sender, "work-handin")) { VgNet.ToPeer(o.Uid, "VG_L553Result", VgNet.Pkg(boardId, (int)WorkJobVerdict55_3.Overloaded, "", 0)); return; }
+            if (!AllowReport(sender, "work-handin")) { VgNet.ToPeer(o.Uid, "VG_L553Result", VgNet.Pkg(boardId, (int)WorkJobVerdict55_3.Busy, "", 0)); return; }
             var site = BoardSite55_3(boardId, o, r, out var dist, out _);
             var v = WorkJobs55_3.HandIn(WorkWorld55_3, site, o.PlayerId, loaded, dist, ZaltaVel.Game.Village55.Config55_3.JobSettings(), out var j);
             var ok = v == WorkJobVerdict55_3.Ok && j != null;

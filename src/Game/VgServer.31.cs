@@ -450,9 +450,9 @@ internal static partial class VgServer
         {
             // No chest reads as "keep guarding".
             ZDO z = Zdo54_2(chest);
-            // A missing chest ZDO reads as Guard. An existing chest with no verdict stored returns
+            // A missing chest ZDO reads as Guarded. An existing chest with no verdict stored returns
             // -1.
-            return z == null ? (int)ZaltaVel.Logic.Village58.ChestGuardVerdict58.Guard
+            return z == null ? (int)ZaltaVel.Logic.Village58.ChestGuardVerdict58.Guarded
                             : z.GetInt(GuardHash58Chest, -1);
         }
 

@@ -19,7 +19,7 @@ namespace ZaltaVel.Game
             Logic.Settlements43.SettlementCommand43b c = Logic.Settlements43.Takeover43b.ParseCommand(a, out amount, out name);
             // Any command that does not parse as a settlement command falls through with reply
             // still null, so later handlers can still take it.
-            if (c == Logic.Settlements43.SettlementCommand43b.NotSettlement) return;
+            if (c == Logic.Settlements43.SettlementCommand43b.None) return;
             if (!Settlements.SettlementsModule43.Active) { reply = "$vg_cmd_p43_settlement_off"; return; }
             if (c == Logic.Settlements43.SettlementCommand43b.Usage) { reply = "$vg_cmd_p43b5_usage"; return; }
             if (self == null || self.Zdo == null) { reply = "$vg_cmd_p43_settlement_no_player"; return; }
@@ -284,7 +284,7 @@ namespace ZaltaVel.Game
             }
             // A refusal that is not final writes nothing to the heart, so the same place can be
             // checked again on a later report.
-            if (check != Settlements43.StoneCheck43b.Buildable)
+            if (check != Settlements43.StoneCheck43b.Ok)
             {
                 reply = VgLang.T("$vg_cmd_p43b_stone_refused", check.ToString());
                 return check;

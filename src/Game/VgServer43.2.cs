@@ -452,7 +452,7 @@ namespace ZaltaVel.Game
                 PlaceKind43 k = Places43b.KindOf(n);
                 // Town locations are left out here, so a heart never takes the town kind by lying
                 // near one. With no fitting location, the kind comes from the biome.
-                return k != PlaceKind43.Unknown && k != PlaceKind43.VvTown;
+                return k != PlaceKind43.None && k != PlaceKind43.VvTown;
             });
             PlaceKind43 kind = name.Length > 0
                 ? Places43b.KindOf(name)

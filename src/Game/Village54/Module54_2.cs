@@ -130,7 +130,7 @@ namespace ZaltaVel.Game.Village54
                 VgClient.Show(VgText.L(tok));
             }
             // a taken contract changes the very board being read: reread it at once
-            if (verdict == EscortVerdict54.Taken && BoardWindow40.Kind == "mission")
+            if (verdict == EscortVerdict54.Ok && BoardWindow40.Kind == "mission")
             {
                 ZaltaVel.Settlements.Part43b3.MissionClient43b3.Reread(board);
             }

@@ -149,7 +149,7 @@ namespace ZaltaVel.Game.Village54
             Player player = Player.m_localPlayer;
             if (player == null) return;
             // Items are removed only on Delivered. A refusal with an empty token shows nothing.
-            if (verdict != NeedsVerdict54.Delivered)
+            if (verdict != NeedsVerdict54.Ok)
             {
                 string token = VillageNeeds54.RefusalToken(verdict);
                 if (token.Length > 0) VgClient.Show(VgText.L(token));

@@ -172,7 +172,7 @@ namespace ZaltaVel.Game.Village55
             // instead.
             float sx = pkg.ReadSingle(), sy = pkg.ReadSingle(), sz = pkg.ReadSingle();
             if (Player.m_localPlayer == null) return;
-            if (v != ZaltaVel.Logic.Village55.WorkJobVerdict55_3.Taken)
+            if (v != ZaltaVel.Logic.Village55.WorkJobVerdict55_3.Ok)
             { string msg = ZaltaVel.Logic.Village55.WorkJobs55_3.RefusalToken(v); if (msg.Length > 0) VgClient.Show(VgText.L(msg)); return; }
             Pin(jobId, sx, sz);
             VgClient.Show(VgText.L("$vg_l553_msg_taken"));
@@ -227,7 +227,7 @@ namespace ZaltaVel.Game.Village55
             int removeCount = System.Math.Max(0, System.Math.Min(pkg.ReadInt(), 9999));
             Player p = Player.m_localPlayer;
             if (p == null) return;
-            if (v != ZaltaVel.Logic.Village55.WorkJobVerdict55_3.Taken)
+            if (v != ZaltaVel.Logic.Village55.WorkJobVerdict55_3.Ok)
             { string msg = ZaltaVel.Logic.Village55.WorkJobs55_3.RefusalToken(v); if (msg.Length > 0) VgClient.Show(VgText.L(msg)); return; }
             string shared = Settlements.Npcs.SettlerWork.SharedName(itemPrefab);
             try { if (shared != null && removeCount > 0) p.GetInventory().RemoveItem(shared, System.Math.Min(removeCount, p.GetInventory().CountItems(shared))); }   // stack, not one

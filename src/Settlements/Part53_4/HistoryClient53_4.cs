@@ -34,7 +34,7 @@ namespace ZaltaVel.Settlements.Part53_4
             {
                 return;
             }
-            if (verdict != HistoryVerdict53.Granted)
+            if (verdict != HistoryVerdict53.Ok)
             {
                 string token = SettlementHistory53_4.RefusalToken(verdict);
                 // A verdict with no refusal token shows nothing.
