@@ -104,7 +104,7 @@ namespace ZaltaVel.Game
             else { rep = 0; }
             NoteMission61(player);
             // The feat carries the job kind in lower case, or "" without a job.
-            RaiseFeat67(player, ZaltaVel.Logic.Feats67.FeatKind67.MissionDone, 1, job != null ? job.Kind.ToString().ToLowerInvariant() : "", 0L);
+            RaiseFeat67(player, ZaltaVel.Logic.Feats67.FeatKind67.MissionFinished, 1, job != null ? job.Kind.ToString().ToLowerInvariant() : "", 0L);
             return rep;
         }
 

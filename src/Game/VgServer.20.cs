@@ -7,7 +7,6 @@ using HarmonyLib;
 using UnityEngine;
 using ZaltaVel.Game.Downed;
 using ZaltaVel.Logic;
-using ZaltaVel.Patches;
 
 namespace ZaltaVel.Game
 {

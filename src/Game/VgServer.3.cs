@@ -202,7 +202,7 @@ namespace ZaltaVel.Game
                 DateTime.UtcNow, name, playerId, coins, what));
             OnBountyPaid43b3(playerId, coins, what);
             // the hand that brought a vampire in, or the final credit for one
-            RaiseFeat67(playerId, what == "stake" ? FeatKind67.Staker : FeatKind67.Culler, 1, "", 0L);
+            RaiseFeat67(playerId, what == "stake" ? FeatKind67.BountyStake : FeatKind67.BountyFinalDeath, 1, "", 0L);
         }
 
         private static string RunCommand40(string sub, string[] a)

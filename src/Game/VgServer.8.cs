@@ -272,7 +272,7 @@ namespace ZaltaVel.Game
             // down.
             bool cooling = RovPicker81.Cooling(LastRevert81.TryGetValue(playerId, out double last) ? last : double.NegativeInfinity, now);
             Backstop81 verdict = RovPicker81.Backstop(storedRace, true, locks, Rov.RovModule.AssigningRace(sender), stored, cooling);
-            if (verdict == Backstop81.None) return false;
+            if (verdict == Backstop81.Keep) return false;
             // Tabs and newlines are replaced so a name cannot break the tab-separated log line.
             string who = (name ?? "").Replace('\t', ' ').Replace('\n', ' ');
             string line = string.Format(CultureInfo.InvariantCulture, "{0}\tplayer={1}({2})\trace={3}\t{4}",

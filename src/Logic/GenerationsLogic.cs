@@ -722,9 +722,6 @@ namespace ZaltaVel.Logic
         }
     }
 
-    // The state one rune row shows.
-    public enum RuneState { Hidden, Locked, Blocked, Cooldown, Active, Ready, Unknown }
-
     // What the decision reads about one rune.
     public sealed class RuneInput
     {

@@ -4,7 +4,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using ZaltaVel.Logic.HudText06;
 
 namespace ZaltaVel.Game.Hud
 {

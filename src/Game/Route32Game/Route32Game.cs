@@ -116,7 +116,7 @@ namespace ZaltaVel.Game.Route32Game
                 VgConfig32R.MaxPoints.Value, VgConfig32R.MaxLength.Value,
                 VgConfig32R.MaxFromStart.Value, CloseMeters());
             // ClosedLoop counts as a success too, so only refusals show a message.
-            if (r != RouteAdd.OK && r != RouteAdd.ClosedLoop)
+            if (r != RouteAdd.Added && r != RouteAdd.ClosedLoop)
                 Player.m_localPlayer?.Message(MessageHud.MessageType.Center, VgText.L(Why(r)), 0, null);
             Refresh();
         }

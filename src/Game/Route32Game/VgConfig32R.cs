@@ -3,7 +3,6 @@ using HarmonyLib;
 using UnityEngine;
 using ZaltaVel.Generations;
 using ZaltaVel.Logic.Route32;
-using ZaltaVel.Patches;
 
 
 namespace ZaltaVel.Game.Route32Game

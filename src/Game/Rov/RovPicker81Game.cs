@@ -152,8 +152,8 @@ namespace ZaltaVel.Game.Rov
             // A method not tied to a race is never blocked.
             if (race == null) return true;
 
-            RaceAction81 action = RovPicker81.Select(race, RovInterop.Assigning, _locks);
-            if (action == RaceAction81.Allow) return true;
+            PickVerdict81 action = RovPicker81.Select(race, RovInterop.Assigning, _locks);
+            if (action == PickVerdict81.Allow) return true;
 
             double now = Time.realtimeSinceStartupAsDouble;
             // The centre message shows at most every 3 seconds; the log line is written on every

@@ -16,16 +16,17 @@ namespace ZaltaVel.Logic.Feats67
         StakeLanded,
         BloodHunt,
         BloodHuntStarted,
-    }
-
-    public sealed class Feat67
-    {
-        public long PlayerId;
-        public string PlayerName;
-        public FeatKind67 Kind;
-        public int Count;
-        public string Detail;
-        public long OtherId;
+        SeatHour,
+        Diablerie,
+        VampireFinalDeath,
+        BountyStake,
+        BountyFinalDeath,
+        MissionFinished,
+        CaravanEscorted,
+        SettlementUpgraded,
+        CodexOpened,
+        CodexPageRead,
+        CodexPageUnlocked,
     }
 
     public static class Feats67
