@@ -105,9 +105,9 @@ namespace ZaltaVel.Logic
         public static bool MustClamp(bool lockOn, bool listed, bool known,
             Radii now, Radii vanilla, TerrainTools52.Verdict verdict)
         {
-            // Any verdict other than Pass clamps.
+            // Any verdict other than Allow clamps.
             return lockOn && listed && known && Bigger(now, vanilla)
-                && verdict != TerrainTools52.Verdict.Pass;
+                && verdict != TerrainTools52.Verdict.Allow;
         }
 
         /// <summary>True when the list names every default Groundwork brush,

@@ -386,7 +386,7 @@ namespace ZaltaVel.Game.Admin29
             _status = Label(p, "", 0f, -20f, 400f, 40f, 15, ui.ValheimBeige);
             _hint = null;
             _testAs = null;
-            foreach (PanelPart82 part in PanelTestAs82.Buttons(testingAsPlayer: true))
+            foreach (PanelPart82 part in PanelTestAs82.Buttons(backOnly: true))
             {
                 if (part == PanelPart82.BackToAdmin)
                 {

@@ -17,6 +17,7 @@ namespace ZaltaVel.Logic.Admin78
         Open,
         BackToAdmin,
         TestAsPlayer,
+        TestAsAdmin,
         Make,
         Apply,
         Cure,

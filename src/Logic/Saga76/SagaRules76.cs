@@ -374,7 +374,7 @@ namespace ZaltaVel.Logic.Saga76
             // text for 2 followed by the lost text for 1.
             if (recalled == 0 && unreachable == 0) return "$vg_l76saga_all_here";
             string text = VgLang.T("$vg_l76saga_recalled", recalled);
-            return unreachable <= 0 ? text : VgLang.Join(" ", text, VgLang.T("$vg_l76saga_lost", unreachable));
+            return unreachable <= 0 ? text : VgLang.Join(" ", new[] { text, VgLang.T("$vg_l76saga_lost", unreachable) });
         }
 
         /// <summary>
