@@ -172,6 +172,23 @@ namespace UnityEngine
             return found.ToArray();
         }
 
+        /// <summary>A GameObject with a (blank) mesh, a renderer and the collider of its shape.</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule:
+                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                default: go.AddComponent<MeshCollider>(); break;
+            }
+            return go;
+        }
+
         // ---- finding ----
 
         /// <summary>An active GameObject by name, or by a path of names from a root ("A/B/C").</summary>

@@ -1,0 +1,128 @@
+// Stand-in for the Unity engine: the immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin). Styles
+// hold the values set on them; calls draw nothing and report no clicks.
+namespace UnityEngine
+{
+    public class GUIStyleState
+    {
+        public Color textColor { get; set; } = Color.black;
+        public Texture2D background { get; set; }
+    }
+
+    public class RectOffset
+    {
+        public RectOffset() { }
+
+        public RectOffset(int left, int right, int top, int bottom)
+        {
+            this.left = left;
+            this.right = right;
+            this.top = top;
+            this.bottom = bottom;
+        }
+
+        public int left { get; set; }
+        public int right { get; set; }
+        public int top { get; set; }
+        public int bottom { get; set; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+    }
+
+    public class GUIContent
+    {
+        public GUIContent() { }
+        public GUIContent(string text) { this.text = text; }
+
+        public string text { get; set; } = "";
+    }
+
+    public class GUIStyle
+    {
+        public GUIStyle() { }
+
+        public GUIStyle(GUIStyle other)
+        {
+            normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
+            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
+            fontSize = other.fontSize;
+            fontStyle = other.fontStyle;
+            alignment = other.alignment;
+            wordWrap = other.wordWrap;
+            richText = other.richText;
+        }
+
+        public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public RectOffset padding { get; set; } = new RectOffset();
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public bool wordWrap { get; set; }
+        public bool richText { get; set; } = true;
+
+        // Nothing is laid out: the height is the padding and one line (of the font size, 13 when unset) for each
+        // line of the text as wrapped to the width at about half a font size a character.
+        public float CalcHeight(GUIContent content, float width)
+        {
+            float size = fontSize > 0 ? fontSize : 13f;
+            int lines = 0;
+            foreach (string line in (content?.text ?? "").Split('\n'))
+            {
+                int perLine = wordWrap ? System.Math.Max(1, (int)((width - padding.horizontal) / (size * 0.5f))) : int.MaxValue;
+                lines += System.Math.Max(1, (line.Length + perLine - 1) / perLine);
+            }
+            return padding.vertical + lines * size * 1.2f;
+        }
+    }
+
+    public sealed class GUISkin : ScriptableObject
+    {
+        public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
+        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true };
+        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
+    }
+
+    public sealed class GUILayoutOption
+    {
+        internal GUILayoutOption(string kind, object value)
+        {
+            Kind = kind;
+            Value = value;
+        }
+
+        internal string Kind { get; }
+        internal object Value { get; }
+    }
+
+    public static class GUI
+    {
+        public static GUISkin skin { get; set; } = ScriptableObject.CreateInstance<GUISkin>();
+        public static Color color { get; set; } = Color.white;
+        public static Color backgroundColor { get; set; } = Color.white;
+        public static bool enabled { get; set; } = true;
+
+        public static void Label(Rect position, string text) { }
+        public static void Label(Rect position, string text, GUIStyle style) { }
+        public static void Box(Rect position, string text) { }
+        public static void Box(Rect position, string text, GUIStyle style) { }
+        public static bool Button(Rect position, string text) => false;
+        public static bool Button(Rect position, string text, GUIStyle style) => false;
+        public static void DrawTexture(Rect position, Texture image) { }
+    }
+
+    public static class GUILayout
+    {
+        public static void Label(string text, params GUILayoutOption[] options) { }
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static bool Button(string text, params GUILayoutOption[] options) => false;
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
+        public static void BeginArea(Rect screenRect) { }
+        public static void EndArea() { }
+        public static void BeginHorizontal(params GUILayoutOption[] options) { }
+        public static void EndHorizontal() { }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
+        public static void EndScrollView() { }
+        public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
+        public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
+        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("expandHeight", expand);
+    }
+}
