@@ -179,7 +179,7 @@ public class Character : MonoBehaviour, Hoverable
     public virtual string GetHoverName() { return Localization.instance != null ? Localization.instance.Localize(m_name) : m_name; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected virtual void SetupMaxHealth()
+    public virtual void SetupMaxHealth()
     {
         SetMaxHealth(m_health);
     }
@@ -250,7 +250,7 @@ public class Character : MonoBehaviour, Hoverable
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected virtual void OnDeath()
+    public virtual void OnDeath()
     {
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.GetZDO().Set(ZDOVars.s_dead, true);
@@ -282,11 +282,305 @@ public class Character : MonoBehaviour, Hoverable
 
 public class Humanoid : Character
 {
+    public GameObject[] m_defaultItems = new GameObject[0];
+
+    public ItemDrop.ItemData m_rightItem;
+    public ItemDrop.ItemData m_leftItem;
+    public VisEquipment m_visEquipment;
+    protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+
+    public override void Awake()
+    {
+        base.Awake();
+        m_visEquipment = GetComponent<VisEquipment>();
+    }
+
+    public Inventory GetInventory() { return m_inventory; }
+
+    public ItemDrop.ItemData GetRightItem() { return m_rightItem; }
+
+    public ItemDrop.ItemData GetLeftItem() { return m_leftItem; }
+
+    public bool IsItemEquiped(ItemDrop.ItemData item)
+    {
+        return item != null && (item == m_rightItem || item == m_leftItem);
+    }
+
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null || !m_inventory.ContainsItem(item)) return false;
+        m_rightItem = item;
+        item.m_equipped = true;
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return;
+        if (m_rightItem == item) m_rightItem = null;
+        if (m_leftItem == item) m_leftItem = null;
+        item.m_equipped = false;
+    }
+
+    /// <summary>Uses an item: a consumable is eaten, anything else is equipped or put away.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        if (inventory == null) inventory = m_inventory;
+        if (!inventory.ContainsItem(item)) return;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
+        {
+            if (this is Player player) player.ConsumeItem(inventory, item);
+            return;
+        }
+        if (IsItemEquiped(item)) UnequipItem(item);
+        else EquipItem(item);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        return m_rightItem != null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnRagdollCreated(Ragdoll ragdoll)
+    {
+    }
 }
 
 public class Player : Humanoid
 {
+    public enum PlacementStatus
+    {
+        Valid,
+        Invalid
+    }
+
     public static Player m_localPlayer;
+
+    private static readonly List<Player> s_players = new List<Player>();
+
+    public GameObject m_placementGhost;
+    public PlacementStatus m_placementStatus;
+    public PieceTable m_buildPieces;
+    public Piece m_hoveringPiece;
+
+    private long m_playerID;
+    private string m_playerName = "";
+    private bool m_pvp;
+    private bool m_teleporting;
+    private bool m_placeMode;
+    private bool m_crouching;
+    private string m_emote = "";
+    private bool m_walk;
+    private Skills m_skills;
+    private GameObject m_hovering;
+
+    /// <summary>On-screen messages given to this player, oldest first.</summary>
+    public readonly List<string> m_messages = new List<string>();
+
+    public override void Awake()
+    {
+        base.Awake();
+        s_players.Add(this);
+        m_skills = GetComponent<Skills>();
+    }
+
+    public override void OnDestroy()
+    {
+        base.OnDestroy();
+        s_players.Remove(this);
+        if (m_localPlayer == this) m_localPlayer = null;
+    }
+
+    public static List<Player> GetAllPlayers() { return s_players; }
+
+    public override bool IsPlayer() { return true; }
+
+    public long GetPlayerID() { return m_playerID; }
+
+    public string GetPlayerName() { return m_playerName; }
+
+    /// <summary>Who this player is: the profile's id and name, as the game sets them on spawn.</summary>
+    public void SetPlayerID(long playerID, string name)
+    {
+        m_playerID = playerID;
+        m_playerName = name;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID);
+            m_nview.GetZDO().Set(ZDOVars.s_playerName, name);
+        }
+    }
+
+    public Skills GetSkills() { return m_skills; }
+
+    /// <summary>Shows a message on this player's screen (collected by MessageHud for the local one).</summary>
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        m_messages.Add(msg);
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override string GetHoverName() { return m_playerName; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSpawned(bool spawnValkyrie)
+    {
+        m_localPlayer = this;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        if (m_seman != null) m_seman.Update(Time.deltaTime);
+        if (this == m_localPlayer && m_placeMode) UpdatePlacementGhost(false);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
+    {
+        m_crouching = crouch;
+        if (attack) StartAttack(null, false);
+        else if (secondaryAttack) StartAttack(null, true);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (m_teleporting) return false;
+        transform.position = pos;
+        transform.rotation = rot;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.GetZDO().SetPosition(pos);
+            m_nview.GetZDO().SetRotation(rot);
+        }
+        return true;
+    }
+
+    public bool IsTeleporting() { return m_teleporting; }
+
+    public bool IsDebugFlying() { return false; }
+
+    public bool InPlaceMode() { return m_placeMode; }
+
+    public bool IsCrouching() { return m_crouching; }
+
+    public bool InBed() { return false; }
+
+    public bool InEmote() { return m_emote.Length > 0; }
+
+    public void StartEmote(string emote, bool oneshot = true) { m_emote = emote; }
+
+    public void StopEmote() { m_emote = ""; }
+
+    public void SetWalk(bool walk) { m_walk = walk; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool IsPVPEnabled() { return m_pvp; }
+
+    public void SetPVP(bool enabled) { m_pvp = enabled; }
+
+    public GameObject GetHoverObject() { return m_hovering; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Interact(GameObject go, bool hold, bool alt)
+    {
+        if (go == null) return;
+        Interactable interactable = go.GetComponentInParent<Interactable>();
+        interactable?.Interact(this, hold, alt);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false)
+    {
+        return item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
+    {
+        if (!CanConsumeItem(item, checkWorldLevel)) return false;
+        if (item.m_shared.m_consumeStatusEffect != null) m_seman.AddStatusEffect(item.m_shared.m_consumeStatusEffect, true);
+        inventory.RemoveOneItem(item);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    {
+        if (m_skills != null) m_skills.RaiseSkill(skill, value);
+    }
+
+    /// <summary>Whether the player carries what the recipe takes (every resource, for the amount).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
+    {
+        if (recipe == null) return false;
+        if (discover) return true;
+        foreach (Piece.Requirement req in recipe.m_resources)
+        {
+            if (req.m_resItem == null) continue;
+            if (m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount * amount) return false;
+        }
+        return true;
+    }
+
+    /// <summary>Places the piece where the ghost stands: a new copy of it, with this player as creator.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool TryPlacePiece(Piece piece)
+    {
+        if (piece == null) return false;
+        Vector3 pos = m_placementGhost != null ? m_placementGhost.transform.position : transform.position + transform.forward * 2f;
+        Quaternion rot = m_placementGhost != null ? m_placementGhost.transform.rotation : transform.rotation;
+        GameObject placed = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);
+        Piece placedPiece = placed.GetComponent<Piece>();
+        if (placedPiece != null) placedPiece.SetCreator(GetPlayerID());
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CheckCanRemovePiece(Piece piece)
+    {
+        return piece != null && piece.CanBeRemoved();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdatePlacementGhost(bool flashGuardStone)
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnDeath()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.GetZDO().Set(ZDOVars.s_dead, true);
+        CreateTombStone();
+    }
+
+    /// <summary>Leaves a tombstone holding the player's items where the player died.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CreateTombStone()
+    {
+        if (m_inventory.NrOfItems() == 0) return;
+        UnequipAllItems();
+        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Player_tombstone") : null;
+        if (prefab == null) return;
+        GameObject go = UnityEngine.Object.Instantiate(prefab, transform.position, transform.rotation);
+        Container container = go.GetComponent<Container>();
+        if (container != null) container.GetInventory().MoveAll(m_inventory);
+        TombStone tomb = go.GetComponent<TombStone>();
+        if (tomb != null) tomb.Setup(m_playerName, m_playerID);
+    }
+
+    public void UnequipAllItems()
+    {
+        UnequipItem(m_rightItem, false);
+        UnequipItem(m_leftItem, false);
+    }
 }
 
 public class SEMan
@@ -470,13 +764,191 @@ public class Skills : MonoBehaviour
         Crafting,
         Pickaxes
     }
+
+    private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
+
+    public float GetSkillLevel(SkillType skill) { return m_levels.TryGetValue(skill, out float level) ? level : 0f; }
+
+    /// <summary>Practice raises the skill a little, up to 100.</summary>
+    public void RaiseSkill(SkillType skill, float factor = 1f)
+    {
+        if (skill == SkillType.None) return;
+        m_levels[skill] = Mathf.Min(100f, GetSkillLevel(skill) + 0.1f * factor);
+    }
 }
 
 public class BaseAI : MonoBehaviour
 {
+    public float m_viewRange = 50f;
+    public float m_hearRange = 9999f;
+    public bool m_aggravatable;
+    public bool m_passiveAggresive;
+    public bool m_fleeIfLowHealth;
+    public bool m_fleeIfNotAlerted;
+    public bool m_fleeIfHurtWhenTargetCantBeReached = true;
+    public bool m_fleeInLava = true;
+    public bool m_avoidFire;
+    public bool m_afraidOfFire;
+
+    public ZNetView m_nview;
+    public Character m_character;
+
+    private bool m_alerted;
+    private Vector3 m_patrolPoint;
+    private bool m_patrol;
+    private Vector3 m_lookAt;
+    private bool m_despawnInDay;
+
+    protected virtual void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_character = GetComponent<Character>();
+    }
+
+    private void FixedUpdate()
+    {
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) UpdateAI(Time.fixedDeltaTime);
+    }
+
+    /// <summary>A frame of thinking: the base walks to its patrol point.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual bool UpdateAI(float dt)
+    {
+        if (m_patrol) MoveTo(dt, m_patrolPoint, 1f, false);
+        return true;
+    }
+
+    /// <summary>Enemies: different factions, or a player against a non-player of another faction.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool IsEnemy(Character a, Character b)
+    {
+        if (a == null || b == null || a == b) return false;
+        if (a.IsPlayer() && b.IsPlayer()) return a is Player pa && b is Player pb && pa.IsPVPEnabled() && pb.IsPVPEnabled();
+        if (a.IsPlayer() != b.IsPlayer()) return true;
+        return a.m_faction != b.m_faction;
+    }
+
+    public bool IsAlerted() { return m_alerted; }
+
+    public void SetAlerted(bool alert) { m_alerted = alert; }
+
+    public void SetPatrolPoint()
+    {
+        SetPatrolPoint(transform.position);
+    }
+
+    public void SetPatrolPoint(Vector3 point)
+    {
+        m_patrol = true;
+        m_patrolPoint = point;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_patrol, true);
+            m_nview.GetZDO().Set(ZDOVars.s_patrolPoint, point);
+        }
+    }
+
+    public void SetDespawnInDay(bool despawn) { m_despawnInDay = despawn; }
+
+    /// <summary>Steps towards the point at walking speed; true once within the distance.</summary>
+    public bool MoveTo(float dt, Vector3 point, float dist, bool run)
+    {
+        Vector3 to = point - transform.position;
+        to.y = 0f;
+        if (to.magnitude <= dist) return true;
+        float speed = m_character != null ? m_character.m_walkSpeed : 1f;
+        transform.position += to.normalized * Mathf.Min(speed * dt, to.magnitude);
+        return false;
+    }
+
+    public void StopMoving()
+    {
+    }
+
+    public bool Flee(float dt, Vector3 from)
+    {
+        Vector3 away = transform.position - from;
+        away.y = 0f;
+        return MoveTo(dt, transform.position + away.normalized * 10f, 0f, true);
+    }
+
+    public void LookAt(Vector3 point) { m_lookAt = point; }
+
+    public bool IsLookingAt(Vector3 point, float minAngle, bool inverted = false)
+    {
+        return Vector3.Distance(m_lookAt, point) < 0.01f;
+    }
+
+    public bool CanSeeTarget(Character target)
+    {
+        return target != null && Vector3.Distance(transform.position, target.transform.position) <= m_viewRange;
+    }
+
+    /// <summary>The nearest enemy within view range.</summary>
+    public Character FindEnemy()
+    {
+        Character best = null;
+        float bestDistance = float.MaxValue;
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            if (!IsEnemy(m_character, c) || c.IsDead()) continue;
+            float d = Vector3.Distance(transform.position, c.transform.position);
+            if (d < m_viewRange && d < bestDistance)
+            {
+                best = c;
+                bestDistance = d;
+            }
+        }
+        return best;
+    }
+
+    public virtual Character GetTargetCreature() { return null; }
+
+    public virtual GameObject GetFollowTarget() { return null; }
+
+    public virtual void SetFollowTarget(GameObject go) { }
 }
 
 public class MonsterAI : BaseAI
+{
+    public float m_maxChaseDistance;
+    public bool m_enableHuntPlayer;
+    public bool m_attackPlayerObjects = true;
+    public bool m_sleeping;
+
+    public Character m_targetCreature;
+    public StaticTarget m_targetStatic;
+
+    private GameObject m_follow;
+
+    /// <summary>A frame: follow the leader, else go for the nearest enemy, else patrol.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override bool UpdateAI(float dt)
+    {
+        if (m_follow != null)
+        {
+            MoveTo(dt, m_follow.transform.position, 3f, false);
+            return true;
+        }
+        if (m_targetCreature == null || m_targetCreature.IsDead()) m_targetCreature = FindEnemy();
+        if (m_targetCreature != null)
+        {
+            SetAlerted(true);
+            MoveTo(dt, m_targetCreature.transform.position, 1.5f, true);
+            return true;
+        }
+        return base.UpdateAI(dt);
+    }
+
+    public override Character GetTargetCreature() { return m_targetCreature; }
+
+    public override GameObject GetFollowTarget() { return m_follow; }
+
+    public override void SetFollowTarget(GameObject go) { m_follow = go; }
+}
+
+/// <summary>A building part a monster may attack.</summary>
+public class StaticTarget : MonoBehaviour
 {
 }
 

@@ -5,12 +5,387 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour
+public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
+    [Serializable]
+    public class ItemData
+    {
+        public enum ItemType
+        {
+            None,
+            Consumable,
+            TwoHandedWeapon,
+            Shield,
+            Helmet,
+            Chest,
+            Legs,
+            Shoulder,
+            Ammo,
+            Misc
+        }
+
+        public enum AiTarget
+        {
+            Enemy
+        }
+
+        [Serializable]
+        public class SharedData
+        {
+            public string m_name = "";
+            public ItemType m_itemType = ItemType.Misc;
+            public Sprite[] m_icons = new Sprite[0];
+            public int m_maxStackSize = 1;
+            public int m_maxQuality = 1;
+            public float m_value;
+            public bool m_teleportable = true;
+            public bool m_questItem;
+            public bool m_useDurability;
+            public int m_toolTier;
+            public Skills.SkillType m_skillType;
+            public Attack m_attack = new Attack();
+            public float m_armor;
+            public float m_armorPerLevel;
+            public HitData.DamageTypes m_damages;
+            public HitData.DamageTypes m_damagesPerLevel;
+            public StatusEffect m_consumeStatusEffect;
+        }
+
+        public int m_stack = 1;
+        public float m_durability = 100f;
+        public int m_quality = 1;
+        public int m_variant;
+        public bool m_equipped;
+        public float m_lastAttackTime;
+        public Vector2i m_gridPos;
+        public SharedData m_shared = new SharedData();
+        public GameObject m_dropPrefab;
+        public long m_crafterID;
+        public string m_crafterName = "";
+        public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+
+        public ItemData Clone()
+        {
+            ItemData clone = (ItemData)MemberwiseClone();
+            clone.m_customData = new Dictionary<string, string>(m_customData);
+            return clone;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public float GetArmor(int quality, float worldLevel)
+        {
+            return m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public HitData.DamageTypes GetDamage(int quality, float worldLevel)
+        {
+            HitData.DamageTypes damages = m_shared.m_damages;
+            if (quality > 1)
+            {
+                HitData.DamageTypes per = m_shared.m_damagesPerLevel;
+                per.Modify(quality - 1);
+                damages.m_damage += per.m_damage;
+                damages.m_blunt += per.m_blunt;
+                damages.m_slash += per.m_slash;
+                damages.m_pierce += per.m_pierce;
+                damages.m_chop += per.m_chop;
+                damages.m_pickaxe += per.m_pickaxe;
+                damages.m_fire += per.m_fire;
+                damages.m_frost += per.m_frost;
+                damages.m_lightning += per.m_lightning;
+                damages.m_poison += per.m_poison;
+                damages.m_spirit += per.m_spirit;
+            }
+            return damages;
+        }
+
+        public Sprite GetIcon()
+        {
+            return m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
+        }
+    }
+
+    private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
+
+    public ItemData m_itemData = new ItemData();
+
+    public ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_itemData.m_dropPrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject)) ?? gameObject : gameObject;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_itemData.m_stack = m_nview.GetZDO().GetInt(ZDOVars.s_stack, m_itemData.m_stack);
+        }
+        s_instances.Add(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDestroy()
+    {
+        s_instances.Remove(this);
+    }
+
+    public static void OnCreateNew(GameObject go)
+    {
+        ItemDrop drop = go.GetComponent<ItemDrop>();
+        if (drop != null) OnCreateNew(drop);
+    }
+
+    public static void OnCreateNew(ItemDrop item)
+    {
+        item.m_itemData.m_durability = 100f;
+    }
+
+    public void SetStack(int stack)
+    {
+        m_itemData.m_stack = stack;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_stack, stack);
+    }
+
+    /// <summary>Drops a stack of the item into the world.</summary>
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        ItemDrop drop = UnityEngine.Object.Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_dropPrefab = item.m_dropPrefab;
+        drop.SetStack(amount > 0 ? amount : item.m_stack);
+        return drop;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() { return m_itemData.m_shared.m_name; }
+
+    public string GetHoverName() { return m_itemData.m_shared.m_name; }
+
+    /// <summary>Picks the item up into the character's inventory.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (repeat || m_nview == null || !m_nview.IsValid()) return false;
+        if (!character.GetInventory().AddItem(m_itemData.Clone())) return false;
+        ZNetScene.instance.Destroy(gameObject);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemData item) { return false; }
+}
+
+public class Attack
+{
+    public float m_attackStamina;
 }
 
 public class Inventory
 {
+    public string m_name;
+    public Sprite m_bkg;
+    public int m_width;
+    public int m_height;
+
+    public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+
+    public Action m_onChanged;
+
+    public Inventory(string name, Sprite bkg, int w, int h)
+    {
+        m_name = name;
+        m_bkg = bkg;
+        m_width = w;
+        m_height = h;
+    }
+
+    public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
+
+    public int NrOfItems() { return m_inventory.Count; }
+
+    public List<ItemDrop.ItemData> GetEquippedItems()
+    {
+        return m_inventory.FindAll(i => i.m_equipped);
+    }
+
+    public bool ContainsItem(ItemDrop.ItemData item) { return m_inventory.Contains(item); }
+
+    public ItemDrop.ItemData GetItem(string name)
+    {
+        foreach (ItemDrop.ItemData item in m_inventory)
+        {
+            if (item.m_shared.m_name == name) return item;
+        }
+        return null;
+    }
+
+    public bool HaveItem(string name) { return GetItem(name) != null; }
+
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
+    {
+        int count = 0;
+        foreach (ItemDrop.ItemData item in m_inventory)
+        {
+            if (item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality)) count += item.m_stack;
+        }
+        return count;
+    }
+
+    private Vector2i FindEmptySlot()
+    {
+        for (int y = 0; y < m_height; y++)
+        {
+            for (int x = 0; x < m_width; x++)
+            {
+                if (GetItemAt(x, y) == null) return new Vector2i(x, y);
+            }
+        }
+        return new Vector2i(-1, -1);
+    }
+
+    public ItemDrop.ItemData GetItemAt(int x, int y)
+    {
+        foreach (ItemDrop.ItemData item in m_inventory)
+        {
+            if (item.m_gridPos.x == x && item.m_gridPos.y == y) return item;
+        }
+        return null;
+    }
+
+    /// <summary>Room for the amount: the free space of matching stacks plus empty slots.</summary>
+    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
+    {
+        if (stack <= 0) stack = item.m_stack;
+        int room = (m_width * m_height - m_inventory.Count) * item.m_shared.m_maxStackSize;
+        foreach (ItemDrop.ItemData it in m_inventory)
+        {
+            if (it.m_shared.m_name == item.m_shared.m_name && it.m_quality == item.m_quality) room += it.m_shared.m_maxStackSize - it.m_stack;
+        }
+        return room >= stack;
+    }
+
+    public bool CanAddItem(GameObject prefab, int stack = -1)
+    {
+        ItemDrop drop = prefab.GetComponent<ItemDrop>();
+        return drop != null && CanAddItem(drop.m_itemData, stack);
+    }
+
+    /// <summary>Adds the item, filling matching stacks first and then empty slots.</summary>
+    public bool AddItem(ItemDrop.ItemData item)
+    {
+        if (!CanAddItem(item, item.m_stack)) return false;
+        int left = item.m_stack;
+        foreach (ItemDrop.ItemData it in m_inventory)
+        {
+            if (left <= 0) break;
+            if (it.m_shared.m_name != item.m_shared.m_name || it.m_quality != item.m_quality) continue;
+            int move = Mathf.Min(it.m_shared.m_maxStackSize - it.m_stack, left);
+            if (move <= 0) continue;
+            it.m_stack += move;
+            left -= move;
+        }
+        while (left > 0)
+        {
+            ItemDrop.ItemData stack = item.Clone();
+            stack.m_stack = Mathf.Min(left, item.m_shared.m_maxStackSize);
+            stack.m_gridPos = FindEmptySlot();
+            stack.m_equipped = false;
+            m_inventory.Add(stack);
+            left -= stack.m_stack;
+        }
+        Changed();
+        return true;
+    }
+
+    public bool AddItem(GameObject prefab, int amount)
+    {
+        ItemDrop drop = prefab.GetComponent<ItemDrop>();
+        if (drop == null) return false;
+        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = amount;
+        return AddItem(item);
+    }
+
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, Vector2i position, bool pickedUp = false, bool something = false, bool worldLevel = false)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+        return prefab != null ? AddItem(prefab, stack, quality, variant, crafterID, crafterName, position, pickedUp) : null;
+    }
+
+    public ItemDrop.ItemData AddItem(GameObject prefab, int stack, int quality, int variant, long crafterID, string crafterName, Vector2i position, bool pickedUp = false, bool something = false, bool worldLevel = false)
+    {
+        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (drop == null) return null;
+        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = stack;
+        item.m_quality = quality;
+        item.m_variant = variant;
+        item.m_crafterID = crafterID;
+        item.m_crafterName = crafterName;
+        if (!AddItem(item)) return null;
+        return GetItem(item.m_shared.m_name);
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item)
+    {
+        if (!m_inventory.Remove(item)) return false;
+        Changed();
+        return true;
+    }
+
+    public bool RemoveOneItem(ItemDrop.ItemData item)
+    {
+        if (!m_inventory.Contains(item)) return false;
+        if (item.m_stack > 1) item.m_stack--;
+        else m_inventory.Remove(item);
+        Changed();
+        return true;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item, int amount)
+    {
+        if (!m_inventory.Contains(item)) return false;
+        item.m_stack -= Mathf.Min(amount, item.m_stack);
+        if (item.m_stack <= 0) m_inventory.Remove(item);
+        Changed();
+        return true;
+    }
+
+    /// <summary>Removes the amount of the named item, smallest stacks last.</summary>
+    public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.ToArray())
+        {
+            if (amount <= 0) break;
+            if (item.m_shared.m_name != name || (itemQuality >= 0 && item.m_quality != itemQuality)) continue;
+            int take = Mathf.Min(item.m_stack, amount);
+            item.m_stack -= take;
+            amount -= take;
+            if (item.m_stack <= 0) m_inventory.Remove(item);
+        }
+        Changed();
+    }
+
+    public void MoveAll(Inventory fromInventory)
+    {
+        foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToArray())
+        {
+            if (AddItem(item)) fromInventory.RemoveItem(item);
+        }
+    }
+
+    public void RemoveAll()
+    {
+        m_inventory.Clear();
+        Changed();
+    }
+
+    public void Changed()
+    {
+        m_onChanged?.Invoke();
+    }
 }
 
 public class ObjectDB : MonoBehaviour
@@ -76,16 +451,85 @@ public class ObjectDB : MonoBehaviour
         }
         return null;
     }
+
+    public Recipe GetRecipe(ItemDrop.ItemData item)
+    {
+        foreach (Recipe recipe in m_recipes)
+        {
+            if (recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return recipe;
+        }
+        return null;
+    }
 }
 
 public class Recipe : ScriptableObject
 {
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public bool m_enabled = true;
+    public CraftingStation m_craftingStation;
+    public int m_minStationLevel = 1;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
-public class CraftingStation : MonoBehaviour
+public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
+    private static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
+
+    public string m_name = "";
+    public Skills.SkillType m_craftingSkill;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnEnable()
+    {
+        s_allStations.Add(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDestroy()
+    {
+        s_allStations.Remove(this);
+    }
+
+    public static List<CraftingStation> GetAllStations() { return s_allStations; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() { return m_name; }
+
+    public string GetHoverName() { return m_name; }
+
+    /// <summary>Opens the crafting screen at this station.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool repeat, bool alt)
+    {
+        if (repeat) return false;
+        if (InventoryGui.instance != null) InventoryGui.instance.Show(null);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 }
 
 public class EffectList
 {
+    [Serializable]
+    public class EffectData
+    {
+        public GameObject m_prefab;
+        public bool m_enabled = true;
+    }
+
+    public EffectData[] m_effectPrefabs = new EffectData[0];
+
+    /// <summary>Makes each enabled effect's object at the place.</summary>
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    {
+        List<GameObject> made = new List<GameObject>();
+        foreach (EffectData effect in m_effectPrefabs)
+        {
+            if (effect.m_enabled && effect.m_prefab != null) made.Add(UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot));
+        }
+        return made.ToArray();
+    }
 }

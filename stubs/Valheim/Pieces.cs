@@ -8,112 +8,849 @@ using UnityEngine;
 
 public interface Hoverable
 {
+    string GetHoverText();
+
+    string GetHoverName();
 }
 
 public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
+}
+
+public interface TextReceiver
 {
 }
 
 public class Piece : MonoBehaviour
 {
+    [Serializable]
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public int m_amountPerLevel = 1;
+        public bool m_recover = true;
+    }
+
+    private static readonly List<Piece> s_allPieces = new List<Piece>();
+
+    public string m_name = "";
+    public string m_description = "";
+    public Sprite m_icon;
+    public bool m_enabled = true;
+    public bool m_canBeRemoved = true;
+    public bool m_allowedInDungeons;
+    public CraftingStation m_craftingStation;
+    public Requirement[] m_resources = new Requirement[0];
+    public EffectList m_placeEffect = new EffectList();
+
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        s_allPieces.Add(this);
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    private void OnDestroy()
+    {
+        s_allPieces.Remove(this);
+    }
+
+    public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
+    {
+        foreach (Piece piece in s_allPieces)
+        {
+            if (Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetCreator(long uid)
+    {
+        if (m_nview == null || !m_nview.IsValid() || GetCreator() != 0L) return;
+        m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
+    }
+
+    public long GetCreator()
+    {
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) : 0L;
+    }
+
+    public bool IsPlacedByPlayer() { return GetCreator() != 0L; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CanBeRemoved() { return m_canBeRemoved; }
 }
 
 public class PieceTable : ScriptableObject
 {
+    public List<GameObject> m_pieces = new List<GameObject>();
+
+    public List<List<Piece>> m_availablePieces = new List<List<Piece>>();
+
+    /// <summary>Rebuilds the list of pieces the player may build now (every enabled piece).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
+    {
+        m_availablePieces.Clear();
+        List<Piece> all = new List<Piece>();
+        foreach (GameObject go in m_pieces)
+        {
+            Piece piece = go != null ? go.GetComponent<Piece>() : null;
+            if (piece != null && piece.m_enabled) all.Add(piece);
+        }
+        m_availablePieces.Add(all);
+    }
 }
 
 public class WearNTear : MonoBehaviour
 {
+    public enum MaterialType
+    {
+        Iron
+    }
+
+    public static List<WearNTear> s_allInstances = new List<WearNTear>();
+
+    public float m_health = 100f;
+    public MaterialType m_materialType;
+    public bool m_noSupportWear = true;
+
+    public ZNetView m_nview;
+    public Piece m_piece;
+
+    public static List<WearNTear> GetAllInstances() { return s_allInstances; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_piece = GetComponent<Piece>();
+        s_allInstances.Add(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDestroy()
+    {
+        s_allInstances.Remove(this);
+    }
+
+    public float GetHealthPercentage()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return 1f;
+        return Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        RPC_Damage(ZDOMan.GetSessionID(), hit);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RPC_Damage(long sender, HitData hit)
+    {
+        if (!m_nview.IsOwner()) return;
+        ApplyDamage(hit.GetTotalDamage(), hit);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool ApplyDamage(float damage, HitData hitData = null)
+    {
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health);
+        if (health <= 0f) return false;
+        health -= damage;
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health <= 0f) Destroy(hitData, false);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Remove(bool blockDrop = false)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        RPC_Remove(ZDOMan.GetSessionID(), blockDrop);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RPC_Remove(long sender, bool blockDrop)
+    {
+        if (!m_nview.IsOwner()) return;
+        Destroy(null, blockDrop);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Destroy(HitData hitData = null, bool blockDrop = false)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.GetZDO().Set(ZDOVars.s_health, 0f);
+        ZNetScene.instance.Destroy(gameObject);
+    }
 }
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Hoverable, Interactable
 {
+    public string m_name = "Container";
+    public int m_width = 3;
+    public int m_height = 2;
+
+    public ZNetView m_nview;
+    public Inventory m_inventory;
+    public Piece m_piece;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_piece = GetComponent<Piece>();
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
+    }
+
+    public Inventory GetInventory() { return m_inventory; }
+
+    public bool IsInUse()
+    {
+        return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_inUse, false);
+    }
+
+    public string GetHoverText() { return m_name; }
+
+    public string GetHoverName() { return m_name; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) return false;
+        Player player = character as Player;
+        if (player == null || !CheckAccess(player.GetPlayerID())) return false;
+        if (InventoryGui.instance != null) InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CheckAccess(long playerID)
+    {
+        return true;
+    }
 }
 
-public class Door : MonoBehaviour
+public class Door : MonoBehaviour, Hoverable, Interactable
 {
+    public string m_name = "door";
+
+    public ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() { return m_name; }
+
+    public string GetHoverName() { return m_name; }
+
+    /// <summary>Opens a closed door and closes an open one.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || m_nview == null || !m_nview.IsValid()) return false;
+        int state = m_nview.GetZDO().GetInt(ZDOVars.s_state, 0);
+        m_nview.GetZDO().Set(ZDOVars.s_state, state == 0 ? 1 : 0);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 }
 
-public class Bed : MonoBehaviour
+public class Bed : MonoBehaviour, Hoverable, Interactable
 {
+    public ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public long GetOwner()
+    {
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
+    }
+
+    public string GetHoverText() { return "$piece_bed"; }
+
+    public string GetHoverName() { return "$piece_bed"; }
+
+    /// <summary>Claims a free bed for the player (the owner sets it in RPC_SetOwner).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid human, bool repeat, bool alt)
+    {
+        if (repeat) return false;
+        Player player = human as Player;
+        if (player == null) return false;
+        if (GetOwner() == 0L) RPC_SetOwner(ZDOMan.GetSessionID(), player.GetPlayerID(), player.GetPlayerName());
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RPC_SetOwner(long sender, long uid, string name)
+    {
+        if (!m_nview.IsOwner()) return;
+        m_nview.GetZDO().Set(ZDOVars.s_owner, uid);
+        m_nview.GetZDO().Set(ZDOVars.s_ownerName, name);
+    }
 }
 
 public class TombStone : MonoBehaviour
 {
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup(string ownerName, long ownerUID)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.GetZDO().Set(ZDOVars.s_ownerName, ownerName);
+        m_nview.GetZDO().Set(ZDOVars.s_owner, ownerUID);
+    }
+
+    public long GetOwner()
+    {
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
+    }
+
+    /// <summary>An emptied tombstone goes away.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateDespawn()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        Container container = GetComponent<Container>();
+        if (container != null && container.GetInventory().NrOfItems() == 0) ZNetScene.instance.Destroy(gameObject);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void GiveBoost()
+    {
+    }
+
+    private void Update()
+    {
+        UpdateDespawn();
+    }
 }
 
-public class Trader : MonoBehaviour
+public class Trader : MonoBehaviour, Hoverable, Interactable
 {
+    [Serializable]
+    public class TradeItem
+    {
+        public ItemDrop m_prefab;
+        public int m_stack = 1;
+        public int m_price = 100;
+        public string m_requiredGlobalKey = "";
+    }
+
+    public string m_name = "";
+    public List<TradeItem> m_items = new List<TradeItem>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start()
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() { return m_name; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverName() { return m_name; }
+
+    /// <summary>Opens the store for the player.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) return false;
+        if (StoreGui.instance != null) StoreGui.instance.Show(this);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
+
+    /// <summary>The items on sale now: those whose global key (if any) is set.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public List<TradeItem> GetAvailableItems()
+    {
+        List<TradeItem> items = new List<TradeItem>();
+        foreach (TradeItem item in m_items)
+        {
+            if (string.IsNullOrEmpty(item.m_requiredGlobalKey) || ZoneSystem.instance == null || ZoneSystem.instance.GetGlobalKey(item.m_requiredGlobalKey)) items.Add(item);
+        }
+        return items;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnBought(TradeItem item)
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RandomTalk()
+    {
+    }
 }
 
-public class OfferingBowl : MonoBehaviour
+public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
 {
+    public string m_name = "";
+    public ItemDrop m_bossItem;
+    public int m_bossItems = 1;
+    public GameObject m_bossPrefab;
+    public float m_spawnBossDelay = 5f;
+
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponentInParent<ZNetView>();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() { return m_name; }
+
+    public string GetHoverName() { return m_name; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        return false;
+    }
+
+    /// <summary>Offering the boss item: when the player has enough, they are taken and the boss is called.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (m_bossItem == null || item.m_shared.m_name != m_bossItem.m_itemData.m_shared.m_name) return false;
+        if (user.GetInventory().CountItems(m_bossItem.m_itemData.m_shared.m_name) < m_bossItems) return false;
+        Vector3 spawnPoint;
+        if (!CanSpawnBoss(transform.position, out spawnPoint)) return false;
+        user.GetInventory().RemoveItem(m_bossItem.m_itemData.m_shared.m_name, m_bossItems);
+        RPC_SpawnBoss(ZDOMan.GetSessionID(), spawnPoint);
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool CanSpawnBoss(Vector3 point, out Vector3 spawnPoint)
+    {
+        spawnPoint = point + transform.forward * 5f;
+        return m_bossPrefab != null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPC_SpawnBoss(long senderId, Vector3 point)
+    {
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
+        m_bossSpawnPoint = point;
+        DelayedSpawnBoss();
+    }
+
+    private Vector3 m_bossSpawnPoint;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DelayedSpawnBoss()
+    {
+        if (m_bossPrefab == null) return;
+        UnityEngine.Object.Instantiate(m_bossPrefab, m_bossSpawnPoint, Quaternion.identity);
+    }
 }
 
-public class ItemStand : MonoBehaviour
+public class ItemStand : MonoBehaviour, Hoverable, Interactable
 {
+    public string m_name = "";
+
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponentInParent<ZNetView>();
+    }
+
+    public string GetHoverText() { return m_name; }
+
+    public string GetHoverName() { return m_name; }
+
+    public string GetAttachedItem()
+    {
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_item, "") : "";
+    }
+
+    public bool HaveAttachment() { return GetAttachedItem().Length > 0; }
+
+    /// <summary>Takes the attached item back into the player's inventory.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !HaveAttachment()) return false;
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(GetAttachedItem());
+        if (prefab != null) user.GetInventory().AddItem(prefab, 1);
+        m_nview.GetZDO().Set(ZDOVars.s_item, "");
+        return true;
+    }
+
+    /// <summary>Hangs the item on the stand.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (HaveAttachment() || item.m_dropPrefab == null || m_nview == null || !m_nview.IsValid()) return false;
+        m_nview.GetZDO().Set(ZDOVars.s_item, item.m_dropPrefab.name);
+        user.GetInventory().RemoveOneItem(item);
+        return true;
+    }
 }
 
-public class Vegvisir : MonoBehaviour
+public class Vegvisir : MonoBehaviour, Hoverable, Interactable
 {
+    public string m_name = "$piece_vegvisir";
+
+    public string GetHoverText() { return m_name; }
+
+    public string GetHoverName() { return m_name; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        return !hold;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 }
 
-public class Teleport : MonoBehaviour
+public class Teleport : MonoBehaviour, Hoverable, Interactable
 {
+    public Teleport m_targetPoint;
+
+    public string GetHoverText() { return ""; }
+
+    public string GetHoverName() { return ""; }
+
+    /// <summary>Takes the player to the target point.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || m_targetPoint == null) return false;
+        Player player = character as Player;
+        return player != null && player.TeleportTo(m_targetPoint.transform.position, m_targetPoint.transform.rotation, false);
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 }
 
 public class TeleportWorld : MonoBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Teleport(Player player)
+    {
+    }
 }
 
 public class PrivateArea : MonoBehaviour
 {
+    public static List<PrivateArea> m_allAreas = new List<PrivateArea>();
+
+    public float m_radius = 10f;
+
+    private void Awake()
+    {
+        m_allAreas.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        m_allAreas.Remove(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool IsInside(Vector3 point, float radius)
+    {
+        return Utils.DistanceXZ(transform.position, point) < m_radius + radius;
+    }
 }
 
 public class Fermenter : MonoBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+    }
 }
 
 public class CookingStation : MonoBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+    }
 }
 
 public class Beehive : MonoBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+    }
 }
 
 public class Turret : MonoBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+    }
 }
 
 public class Destructible : MonoBehaviour
 {
+    public float m_health = 1f;
+
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        RPC_Damage(ZDOMan.GetSessionID(), hit);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        if (!m_nview.IsOwner()) return;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
+    }
 }
 
 public class MineRock : MonoBehaviour
 {
+    public float m_health = 2f;
+
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        RPC_Hit(ZDOMan.GetSessionID(), hit, 0);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RPC_Hit(long sender, HitData hit, int index)
+    {
+        if (!m_nview.IsOwner()) return;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
+    }
 }
 
 public class MineRock5 : MonoBehaviour
 {
+    public float m_health = 2f;
+
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        RPC_Damage(ZDOMan.GetSessionID(), hit, 0);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RPC_Damage(long sender, HitData hit, int hitAreaIndex)
+    {
+        if (!m_nview.IsOwner()) return;
+        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
+        m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
+    }
 }
 
 public class CreatureSpawner : MonoBehaviour
 {
+    public GameObject m_creaturePrefab;
+
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    /// <summary>Makes the creature where the spawner stands.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public ZNetView Spawn()
+    {
+        if (m_creaturePrefab == null) return null;
+        GameObject go = UnityEngine.Object.Instantiate(m_creaturePrefab, transform.position, transform.rotation);
+        return go.GetComponent<ZNetView>();
+    }
 }
 
 public class SpawnArea : MonoBehaviour
 {
+    [Serializable]
+    public class SpawnData
+    {
+        public GameObject m_prefab;
+        public float m_weight = 1f;
+        public int m_minLevel = 1;
+        public int m_maxLevel = 1;
+    }
+
+    private static readonly System.Random s_random = new System.Random();
+
+    public List<SpawnData> m_prefabs = new List<SpawnData>();
+    public float m_spawnRadius = 2f;
+
+    /// <summary>Makes one creature, chosen by weight, within the spawn radius.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool SpawnOne()
+    {
+        float total = 0f;
+        foreach (SpawnData d in m_prefabs) total += d.m_weight;
+        float pick = (float)(s_random.NextDouble() * total);
+        foreach (SpawnData d in m_prefabs)
+        {
+            pick -= d.m_weight;
+            if (pick > 0f || d.m_prefab == null) continue;
+            Vector3 at = transform.position + new Vector3((float)(s_random.NextDouble() * 2.0 - 1.0) * m_spawnRadius, 0f, (float)(s_random.NextDouble() * 2.0 - 1.0) * m_spawnRadius);
+            UnityEngine.Object.Instantiate(d.m_prefab, at, Quaternion.identity);
+            return true;
+        }
+        return false;
+    }
 }
 
 public class Projectile : MonoBehaviour
 {
+    public HitData.DamageTypes m_damage;
+
+    public Character m_owner;
+
+    private Vector3 m_vel;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
+    {
+        m_owner = owner;
+        m_vel = velocity;
+        if (hitData != null) m_damage = hitData.m_damage;
+    }
+
+    /// <summary>Something is hit: a character takes the projectile's damage, and the projectile is gone.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
+    {
+        Character target = collider != null ? collider.GetComponentInParent<Character>() : null;
+        if (target != null && target != m_owner)
+        {
+            HitData hit = new HitData();
+            hit.m_damage = m_damage;
+            hit.m_point = hitPoint;
+            hit.m_dir = m_vel.normalized;
+            hit.SetAttacker(m_owner);
+            target.Damage(hit);
+        }
+        ZNetView view = GetComponent<ZNetView>();
+        if (view != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+    }
 }
 
 public class Aoe : MonoBehaviour
 {
+    public HitData.DamageTypes m_damage;
+
+    private Character m_owner;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
+    {
+        m_owner = owner;
+        if (hitData != null) m_damage = hitData.m_damage;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool ShouldHit(Collider collider)
+    {
+        Character target = collider != null ? collider.GetComponentInParent<Character>() : null;
+        return target != null && target != m_owner;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool OnHit(Collider collider, Vector3 hitPoint)
+    {
+        if (!ShouldHit(collider)) return false;
+        HitData hit = new HitData();
+        hit.m_damage = m_damage;
+        hit.m_point = hitPoint;
+        hit.SetAttacker(m_owner);
+        collider.GetComponentInParent<Character>().Damage(hit);
+        return true;
+    }
 }
 
 public class SmokeSpawner : MonoBehaviour
+{
+    public GameObject m_smokePrefab;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Spawn(float time)
+    {
+        if (m_smokePrefab != null) UnityEngine.Object.Instantiate(m_smokePrefab, transform.position, Quaternion.identity);
+    }
+}
+
+public class Fireplace : MonoBehaviour
 {
 }

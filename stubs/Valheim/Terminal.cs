@@ -1,5 +1,5 @@
 // Stand-in for the game: Terminal (the console and chat's common part: a table of commands run
-// from a typed line), Console and Chat.
+// from a typed line), Console and Chat. Printed lines are kept for the host to show.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -7,12 +7,174 @@ using UnityEngine;
 
 public class Terminal : MonoBehaviour
 {
+    public class ConsoleEventArgs
+    {
+        public string[] Args;
+        public string FullLine;
+        public Terminal Context;
+
+        public ConsoleEventArgs(string line, Terminal context)
+        {
+            FullLine = line;
+            Context = context;
+            Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        public int Length => Args.Length;
+
+        public string this[int i] => Args[i];
+    }
+
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+
+    public delegate List<string> ConsoleOptionsFetcher();
+
+    /// <summary>A command: made once, it is kept in the command table under its name.</summary>
+    public class ConsoleCommand
+    {
+        public string Command;
+        public string Description;
+        public bool IsCheat;
+        public bool IsNetwork;
+        public bool OnlyServer;
+
+        private readonly ConsoleEvent m_action;
+        private readonly ConsoleOptionsFetcher m_tabOptionsFetcher;
+
+        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, ConsoleOptionsFetcher optionsFetcher = null)
+        {
+            Command = command.ToLower();
+            Description = description;
+            IsCheat = isCheat;
+            IsNetwork = isNetwork;
+            OnlyServer = onlyServer;
+            m_action = action;
+            m_tabOptionsFetcher = optionsFetcher;
+            commands[Command] = this;
+        }
+
+        public List<string> GetTabOptions() { return m_tabOptionsFetcher != null ? m_tabOptionsFetcher() : null; }
+
+        public bool IsValid(Terminal context)
+        {
+            return !IsCheat || m_cheat;
+        }
+
+        public void RunAction(ConsoleEventArgs args)
+        {
+            m_action?.Invoke(args);
+        }
+    }
+
+    /// <summary>Every console command by its name.</summary>
+    private static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+
+    /// <summary>Set once the game's own commands are in the table (the first terminal's Awake).</summary>
+    private static bool m_terminalInitialized;
+
+    /// <summary>Cheats (devcommands) are on.</summary>
+    public static bool m_cheat;
+
+    /// <summary>Every line this terminal showed, in order; the host prints and empties it.</summary>
+    public readonly List<string> m_lines = new List<string>();
+
+    protected virtual void Awake()
+    {
+        InitTerminal();
+    }
+
+    public static void InitTerminal()
+    {
+        if (m_terminalInitialized) return;
+        m_terminalInitialized = true;
+        new ConsoleCommand("help", "Shows the commands", args =>
+        {
+            foreach (ConsoleCommand c in commands.Values) args.Context?.AddString(c.Command + " - " + c.Description);
+        });
+        new ConsoleCommand("devcommands", "Turns cheats on and off", args =>
+        {
+            if (ZNet.instance != null && !ZNet.instance.LocalPlayerIsAdminOrHost()) return;
+            m_cheat = !m_cheat;
+            args.Context?.AddString("Dev commands: " + m_cheat);
+        });
+    }
+
+    public static IReadOnlyDictionary<string, ConsoleCommand> GetCommands() { return commands; }
+
+    public void AddString(string text)
+    {
+        m_lines.Add(text);
+    }
+
+    /// <summary>Runs a typed line: its first word names the command, the rest are its arguments.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
+    {
+        string[] words = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return;
+        if (commands.TryGetValue(words[0].ToLower(), out ConsoleCommand command))
+        {
+            if (!skipAllowedCheck && !command.IsValid(this))
+            {
+                if (!silentFail) AddString("'" + words[0] + "' is a cheat; enable devcommands first");
+                return;
+            }
+            command.RunAction(new ConsoleEventArgs(text, this));
+        }
+        else if (!silentFail)
+        {
+            AddString("Unknown command " + words[0]);
+        }
+    }
 }
 
 public class Console : Terminal
 {
+    public static Console instance;
+
+    private bool m_visible;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public static bool IsVisible() { return instance != null && instance.m_visible; }
+
+    public void Print(string text)
+    {
+        AddString(text);
+    }
 }
 
 public class Chat : Terminal
 {
+    public static Chat instance;
+
+    /// <summary>Text that characters say over their heads, as (name, text) lines.</summary>
+    public readonly List<string> m_npcTexts = new List<string>();
+
+    protected override void Awake()
+    {
+        base.Awake();
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public bool HasFocus() { return false; }
+
+    public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
+    {
+        m_npcTexts.Add((talker != null ? talker.name : "") + ": " + text);
+    }
 }

@@ -1,27 +1,159 @@
 // Stand-in for the game: the world around the players (Game, EnvMan, ZoneSystem, WorldGenerator,
-// Heightmap, terrain, locations, random events, the scene of networked objects, localization,
-// Utils and the global keys). World generation is not rebuilt: only what src/ reads.
+// Heightmap, terrain, locations, random events, localization, the global keys and the asset
+// references). World generation is not rebuilt: a flat world at height 0, only what src/ reads.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public enum GlobalKeys
 {
+    NoCraftCost
 }
 
 public class Game : MonoBehaviour
 {
-}
+    public static Game instance;
 
-public class EnvMan : MonoBehaviour
-{
+    private static bool s_paused;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public static bool IsPaused() { return s_paused; }
+
+    /// <summary>Leaves the world: the host's shutdown follows.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Logout(bool save = true, bool changeToStartScene = true)
+    {
+        if (save && ZNet.instance != null) ZNet.instance.SaveWorld(true);
+        m_loggedOut = true;
+    }
+
+    public bool m_loggedOut;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt)
+    {
+        point = Vector3.zero;
+        usedLogoutPoint = false;
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateSleeping()
+    {
+    }
+
+    private void Update()
+    {
+        UpdateSleeping();
+    }
 }
 
 public class EnvSetup
 {
+    public string m_name = "";
+}
+
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+
+    public long m_dayLengthSec = 1200L;
+    public bool m_debugTimeOfDay;
+    public float m_debugTime = 0.5f;
+    public string m_forceEnv = "";
+    public List<EnvSetup> m_environments = new List<EnvSetup>();
+
+    private EnvSetup m_currentEnv;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    private double Now() { return ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0; }
+
+    public int GetDay() { return GetDay(Now()); }
+
+    public int GetDay(double time) { return (int)(time / m_dayLengthSec); }
+
+    public int GetCurrentDay() { return GetDay(Now()); }
+
+    public float GetDayFraction()
+    {
+        if (m_debugTimeOfDay) return m_debugTime;
+        return RescaleDayFraction((float)(Now() % m_dayLengthSec / m_dayLengthSec));
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float RescaleDayFraction(float fraction)
+    {
+        return fraction;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private double GetMorningStartSec(int day)
+    {
+        return day * m_dayLengthSec + m_dayLengthSec * 0.25;
+    }
+
+    /// <summary>Moves the world clock on to the next morning (after sleeping).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void SkipToMorning()
+    {
+        double morning = GetMorningStartSec(GetDay() + 1);
+        if (ZNet.instance != null) ZNet.instance.SetNetTime(morning);
+    }
+
+    public static bool IsDay() { return instance != null && instance.GetDayFraction() >= 0.25f && instance.GetDayFraction() <= 0.75f; }
+
+    public static bool IsNight() { return !IsDay(); }
+
+    public static bool IsDaylight() { return IsDay(); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static bool CheckInteriorBuildingOverride()
+    {
+        return false;
+    }
+
+    public EnvSetup GetEnv(string name)
+    {
+        return m_environments.Find(e => e.m_name == name);
+    }
+
+    public void AppendEnvironment(EnvSetup env)
+    {
+        m_environments.Add(env);
+    }
+
+    public void SetForceEnvironment(string env)
+    {
+        m_forceEnv = env;
+    }
+
+    public EnvSetup GetCurrentEnvironment()
+    {
+        if (!string.IsNullOrEmpty(m_forceEnv)) return GetEnv(m_forceEnv) ?? m_currentEnv;
+        return m_currentEnv ?? (m_environments.Count > 0 ? m_environments[0] : null);
+    }
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -41,6 +173,53 @@ public class ZoneSystem : MonoBehaviour
         public override bool Equals(object obj) { return obj is SectorIndex o && Equals(o); }
         public override int GetHashCode() { return m_index; }
     }
+
+    [Serializable]
+    public class ZoneLocation
+    {
+        public bool m_enable = true;
+        public string m_prefabName = "";
+        public SoftReferenceableAssets.SoftReference<GameObject> m_prefab;
+        public Heightmap.Biome m_biome;
+        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
+        public int m_quantity;
+        public bool m_prioritized;
+        public bool m_unique;
+        public string m_group = "";
+        public int m_groupMax;
+        public float m_minDistanceFromSimilar;
+        public float m_maxDistanceFromSimilar;
+        public bool m_iconAlways;
+        public bool m_iconPlaced;
+        public bool m_randomRotation = true;
+        public bool m_slopeRotation;
+        public bool m_snapToWater;
+        public float m_minDistance;
+        public float m_maxDistance;
+        public float m_minAltitude = -1000f;
+        public float m_maxAltitude = 1000f;
+        public float m_minTerrainDelta;
+        public float m_maxTerrainDelta = 2f;
+        public float m_exteriorRadius = 10f;
+
+        public int Hash => m_prefabName.GetStableHashCode();
+    }
+
+    public struct LocationInstance
+    {
+        public ZoneLocation m_location;
+        public Vector3 m_position;
+        public bool m_placed;
+    }
+
+    public float m_waterLevel = 30f;
+    public GameObject m_zonePrefab;
+    public int m_solidRayMask;
+    public List<ZoneLocation> m_locations = new List<ZoneLocation>();
+    public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
+
+    private readonly HashSet<string> m_globalKeys = new HashSet<string>();
+    private bool m_locationsGenerated;
 
     public static Vector2s GetZone(Vector3 point)
     {
@@ -63,38 +242,351 @@ public class ZoneSystem : MonoBehaviour
     {
         return SectorToIndex(sector.x, sector.y);
     }
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update()
+    {
+    }
+
+    public bool LocationsGenerated => m_locationsGenerated;
+
+    /// <summary>Places the world's locations (on the server, at world start).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GenerateLocations()
+    {
+        IEnumerator run = GenerateLocationsTimeSliced(null, Stopwatch.StartNew(), new ZPackage());
+        while (run.MoveNext())
+        {
+        }
+    }
+
+    /// <summary>Places each enabled location's quantity at spread-out places of a flat world.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private IEnumerator GenerateLocationsTimeSliced(ZoneLocation location, Stopwatch timeSliceStopwatch, ZPackage iterationsPkg)
+    {
+        int n = 0;
+        foreach (ZoneLocation loc in m_locations)
+        {
+            if (!loc.m_enable || (location != null && loc != location)) continue;
+            for (int i = 0; i < loc.m_quantity; i++)
+            {
+                n++;
+                Vector2i zone = new Vector2i(n * 7 % 41 - 20, n * 13 % 37 - 18);
+                if (m_locationInstances.ContainsKey(zone)) continue;
+                Vector3 pos = new Vector3(zone.x * c_ZoneSize, 0f, zone.y * c_ZoneSize);
+                if (HaveLocationInRange(loc.m_prefab.m_assetID, pos, loc.m_minDistanceFromSimilar, false)) continue;
+                m_locationInstances[zone] = new LocationInstance { m_location = loc, m_position = pos };
+                yield return null;
+            }
+        }
+        m_locationsGenerated = true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HaveLocationInRange(SoftReferenceableAssets.AssetID assetID, Vector3 p, float radius, bool maxGroup = false)
+    {
+        foreach (LocationInstance li in m_locationInstances.Values)
+        {
+            if (li.m_location.m_prefab.m_assetID == assetID && Vector3.Distance(li.m_position, p) < radius) return true;
+        }
+        return false;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool ShouldDelayProxyLocationSpawning(int hash)
+    {
+        return false;
+    }
+
+    public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
+    {
+        float best = float.MaxValue;
+        closest = default(LocationInstance);
+        bool found = false;
+        foreach (LocationInstance li in m_locationInstances.Values)
+        {
+            float d = Vector3.Distance(li.m_position, point);
+            if (li.m_location.m_prefabName == name && d < best)
+            {
+                best = d;
+                closest = li;
+                found = true;
+            }
+        }
+        return found;
+    }
+
+    public bool IsZoneGenerated(Vector2i zoneID) { return true; }
+
+    public float GetGroundHeight(Vector3 p)
+    {
+        return WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
+    }
+
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        height = GetGroundHeight(p);
+        return true;
+    }
+
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
+    {
+        height = GetGroundHeight(p);
+        return true;
+    }
+
+    public bool FindFloor(Vector3 p, out float height)
+    {
+        height = GetGroundHeight(p);
+        return true;
+    }
+
+    public string GetLocationIcon(string name) { return ""; }
+
+    public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLower()); }
+
+    public bool GetGlobalKey(GlobalKeys key) { return GetGlobalKey(key.ToString()); }
+
+    public void SetGlobalKey(string name) { m_globalKeys.Add(name.ToLower()); }
+
+    public void SetGlobalKey(GlobalKeys key) { SetGlobalKey(key.ToString()); }
+
+    public void RemoveGlobalKey(string name) { m_globalKeys.Remove(name.ToLower()); }
+
+    public void RemoveGlobalKey(GlobalKeys key) { RemoveGlobalKey(key.ToString()); }
 }
 
+/// <summary>The world's shape: a flat world at height 0 in this stand-in; biomes by distance from the centre.</summary>
 public class WorldGenerator
 {
+    public static WorldGenerator instance;
+
+    private readonly World m_world;
+
+    public WorldGenerator(World world)
+    {
+        m_world = world;
+        instance = this;
+    }
+
+    public int GetSeed() { return m_world != null ? m_world.m_seed : 0; }
+
+    public float GetHeight(float wx, float wy) { return 0f; }
+
+    public Heightmap.Biome GetBiome(Vector3 point) { return GetBiome(point.x, point.z); }
+
+    public Heightmap.Biome GetBiome(float wx, float wy)
+    {
+        float d = Mathf.Sqrt(wx * wx + wy * wy);
+        if (d < 2000f) return Heightmap.Biome.Meadows;
+        if (d < 4000f) return Heightmap.Biome.BlackForest;
+        if (d < 6000f) return Heightmap.Biome.Plains;
+        if (d < 8000f) return Heightmap.Biome.Mistlands;
+        if (d < 10000f) return wy < 0 ? Heightmap.Biome.AshLands : Heightmap.Biome.DeepNorth;
+        return Heightmap.Biome.Ocean;
+    }
 }
 
 public class Heightmap : MonoBehaviour
 {
-}
+    [Flags]
+    public enum Biome
+    {
+        None = 0,
+        Meadows = 1,
+        Swamp = 2,
+        Mountain = 4,
+        BlackForest = 8,
+        Plains = 16,
+        AshLands = 32,
+        DeepNorth = 64,
+        Ocean = 256,
+        Mistlands = 512
+    }
 
-public class TerrainComp : MonoBehaviour
-{
+    [Flags]
+    public enum BiomeArea
+    {
+        Edge = 1,
+        Median = 2,
+        Everything = 3
+    }
 }
 
 public class TerrainOp : MonoBehaviour
 {
+    [Serializable]
+    public class Settings
+    {
+        public bool m_level;
+        public float m_levelRadius = 2f;
+        public bool m_raise;
+        public float m_raiseRadius = 2f;
+        public float m_raiseDelta;
+        public bool m_smooth;
+        public float m_smoothRadius = 2f;
+        public bool m_paintCleared = true;
+        public float m_paintRadius = 2f;
+        public TerrainModifier.PaintType m_paintType;
+    }
+
+    public Settings m_settings = new Settings();
+
+    /// <summary>Applies the operation to the terrain where it stands, then goes away.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        TerrainComp comp = TerrainComp.FindTerrainCompiler(transform.position);
+        if (comp != null) comp.DoOperation(transform.position, m_settings);
+    }
 }
 
 public class TerrainModifier : MonoBehaviour
 {
+    public enum PaintType
+    {
+        Dirt,
+        Cultivate,
+        Paved
+    }
+}
+
+/// <summary>A zone's terrain changes (levels and paint at points).</summary>
+public class TerrainComp : MonoBehaviour
+{
+    private static readonly List<TerrainComp> s_instances = new List<TerrainComp>();
+
+    public readonly List<KeyValuePair<Vector3, TerrainOp.Settings>> m_operations = new List<KeyValuePair<Vector3, TerrainOp.Settings>>();
+
+    private void Awake()
+    {
+        s_instances.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        s_instances.Remove(this);
+    }
+
+    public static TerrainComp FindTerrainCompiler(Vector3 pos)
+    {
+        Vector2s zone = ZoneSystem.GetZone(pos);
+        foreach (TerrainComp comp in s_instances)
+        {
+            if (ZoneSystem.GetZone(comp.transform.position) == zone) return comp;
+        }
+        return null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DoOperation(Vector3 pos, TerrainOp.Settings modifier)
+    {
+        ApplyOperation(pos, modifier);
+    }
+
+    public void ApplyOperation(Vector3 pos, TerrainOp.Settings modifier)
+    {
+        m_operations.Add(new KeyValuePair<Vector3, TerrainOp.Settings>(pos, modifier));
+    }
 }
 
 public class Location : MonoBehaviour
 {
-}
+    public static List<Location> s_allLocations = new List<Location>();
 
-public class RandEventSystem : MonoBehaviour
-{
+    public float m_exteriorRadius = 20f;
+    public bool m_noBuild = true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        s_allLocations.Add(this);
+    }
+
+    private void OnDestroy()
+    {
+        s_allLocations.Remove(this);
+    }
+
+    public static Location GetLocation(Vector3 point, bool checkDungeons = true)
+    {
+        foreach (Location loc in s_allLocations)
+        {
+            if (Utils.DistanceXZ(loc.transform.position, point) < loc.m_exteriorRadius) return loc;
+        }
+        return null;
+    }
+
+    public static ZoneSystem.LocationInstance? GetZoneLocation(Vector3 point)
+    {
+        if (ZoneSystem.instance == null) return null;
+        foreach (ZoneSystem.LocationInstance li in ZoneSystem.instance.m_locationInstances.Values)
+        {
+            if (Utils.DistanceXZ(li.m_position, point) < li.m_location.m_exteriorRadius) return li;
+        }
+        return null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool IsInsideNoBuildLocation(Vector3 point)
+    {
+        Location loc = GetLocation(point);
+        return loc != null && loc.m_noBuild;
+    }
 }
 
 public class RandomEvent
 {
+    public string m_name = "";
+    public float m_duration = 60f;
+    public float m_time;
+    public Vector3 m_pos;
+}
+
+public class RandEventSystem : MonoBehaviour
+{
+    public static RandEventSystem instance;
+
+    public List<RandomEvent> m_events = new List<RandomEvent>();
+
+    private RandomEvent m_randomEvent;
+    private string m_forcedEvent = "";
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public RandomEvent GetCurrentRandomEvent() { return m_randomEvent; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetRandomEvent(RandomEvent ev, Vector3 pos)
+    {
+        if (ev != null) ev.m_pos = pos;
+        m_randomEvent = ev;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private string GetForcedEvent()
+    {
+        return m_forcedEvent;
+    }
 }
 
 public class Localization
@@ -154,6 +646,42 @@ public class Localization
 
 namespace SoftReferenceableAssets
 {
+    public struct AssetID : IEquatable<AssetID>
+    {
+        public readonly int m_hash;
+
+        public AssetID(int hash) { m_hash = hash; }
+
+        public bool IsValid => m_hash != 0;
+
+        public bool Equals(AssetID other) { return m_hash == other.m_hash; }
+        public override bool Equals(object obj) { return obj is AssetID o && Equals(o); }
+        public override int GetHashCode() { return m_hash; }
+        public static bool operator ==(AssetID a, AssetID b) { return a.Equals(b); }
+        public static bool operator !=(AssetID a, AssetID b) { return !a.Equals(b); }
+        public override string ToString() { return m_hash.ToString("x8"); }
+    }
+
+    /// <summary>A reference to an asset loaded on demand: here the asset is held directly.</summary>
+    public struct SoftReference<T> where T : UnityEngine.Object
+    {
+        public AssetID m_assetID;
+        private T m_asset;
+
+        public SoftReference(T asset)
+        {
+            m_asset = asset;
+            m_assetID = new AssetID(asset != null ? asset.name.GetStableHashCode() : 0);
+        }
+
+        public bool IsValid => m_assetID.IsValid;
+
+        public T Asset => m_asset;
+
+        public void Load() { }
+
+        public void Release() { }
+    }
 }
 
 namespace Splatform

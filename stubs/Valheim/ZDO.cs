@@ -95,6 +95,8 @@ public static class ZDOVars
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_location = "location".GetStableHashCode();
     public static readonly int s_owner = "owner".GetStableHashCode();
+    public static readonly int s_ownerName = "ownerName".GetStableHashCode();
+    public static readonly int s_item = "item".GetStableHashCode();
     public static readonly int s_patrol = "patrol".GetStableHashCode();
     public static readonly int s_patrolPoint = "patrolPoint".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
