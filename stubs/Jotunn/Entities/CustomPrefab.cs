@@ -1,0 +1,18 @@
+// Stand-in for Jotunn's custom prefab: a GameObject the PrefabManager adds to the game's scene
+// (ZNetScene) so it can be spawned and found by name.
+using UnityEngine;
+
+namespace Jotunn.Entities
+{
+    public class CustomPrefab
+    {
+        public GameObject Prefab { get; }
+        public bool FixReference { get; }
+
+        public CustomPrefab(GameObject prefab, bool fixReference)
+        {
+            Prefab = prefab;
+            FixReference = fixReference;
+        }
+    }
+}

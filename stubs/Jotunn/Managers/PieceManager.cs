@@ -1,0 +1,86 @@
+// Stand-in for Jotunn's piece manager: keeps the custom pieces added and hands them back by name.
+// Host hook: RaisePiecesRegistered() after items are registered at world start gives each piece its
+// crafting station and requirements, puts it into the build table its config names (the table of
+// the tool item that carries it in ObjectDB) and raises OnPiecesRegistered.
+using System;
+using System.Collections.Generic;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace Jotunn.Managers
+{
+    public class PieceManager
+    {
+        private static PieceManager _instance;
+        public static PieceManager Instance { get { return _instance ?? (_instance = new PieceManager()); } }
+
+        public static event Action OnPiecesRegistered;
+
+        private readonly Dictionary<string, CustomPiece> _pieces = new Dictionary<string, CustomPiece>();
+
+        public bool AddPiece(CustomPiece customPiece)
+        {
+            if (customPiece?.PiecePrefab == null || customPiece.Piece == null)
+            {
+                Main.Log.LogWarning("Custom piece has no prefab or Piece, not added");
+                return false;
+            }
+            string name = customPiece.PiecePrefab.name;
+            if (_pieces.ContainsKey(name))
+            {
+                Main.Log.LogWarning("Custom piece " + name + " already added");
+                return false;
+            }
+            _pieces.Add(name, customPiece);
+            PrefabManager.Instance.AddPrefab(customPiece.PiecePrefab);
+            return true;
+        }
+
+        public CustomPiece GetPiece(string pieceName)
+        {
+            return pieceName != null && _pieces.TryGetValue(pieceName, out CustomPiece piece) ? piece : null;
+        }
+
+        /// <summary>The CraftingStation of the prefab of that name, or null (no name, no prefab, no station).</summary>
+        internal static CraftingStation FindCraftingStation(string prefabName)
+        {
+            GameObject prefab = string.IsNullOrEmpty(prefabName) ? null : PrefabManager.Instance.GetPrefab(prefabName);
+            return prefab != null ? prefab.GetComponent<CraftingStation>() : null;
+        }
+
+        /// <summary>The build table of that name among ObjectDB's tool items, or null.</summary>
+        private static PieceTable FindPieceTable(string tableName)
+        {
+            if (string.IsNullOrEmpty(tableName) || ObjectDB.instance == null) return null;
+            foreach (GameObject item in ObjectDB.instance.m_items)
+            {
+                PieceTable table = item != null ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces : null;
+                if (table != null && table.name == tableName) return table;
+            }
+            return null;
+        }
+
+        /// <summary>Host hook: completes each added piece and puts it into its build table, then raises OnPiecesRegistered.</summary>
+        public static void RaisePiecesRegistered()
+        {
+            foreach (CustomPiece custom in Instance._pieces.Values)
+            {
+                Configs.PieceConfig config = custom.Config;
+                if (config == null) continue;
+                if (!string.IsNullOrEmpty(config.CraftingStation)) custom.Piece.m_craftingStation = FindCraftingStation(config.CraftingStation);
+                if (config.Requirements != null && config.Requirements.Length > 0)
+                    custom.Piece.m_resources = Configs.RequirementConfig.GetRequirements(config.Requirements);
+                if (!string.IsNullOrEmpty(config.Category) && Enum.TryParse(config.Category, true, out Piece.PieceCategory category))
+                    custom.Piece.m_category = category;
+                PieceTable table = FindPieceTable(config.PieceTable);
+                if (table == null)
+                {
+                    if (!string.IsNullOrEmpty(config.PieceTable)) Main.Log.LogWarning("Piece table " + config.PieceTable + " of " + custom.PiecePrefab.name + " not found");
+                    continue;
+                }
+                if (!table.m_pieces.Contains(custom.PiecePrefab)) table.m_pieces.Add(custom.PiecePrefab);
+            }
+            Main.SafeInvoke(OnPiecesRegistered, nameof(OnPiecesRegistered));
+        }
+    }
+}

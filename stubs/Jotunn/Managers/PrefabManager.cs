@@ -1,0 +1,119 @@
+// Stand-in for Jotunn's prefab manager: makes prefabs (empty or cloned from a game prefab, held
+// under an inactive container so they do not wake as world objects), keeps the ones added, and finds
+// a prefab by name among them, then in the game's ZNetScene and ObjectDB.
+// Host hooks: RaiseVanillaPrefabsAvailable() once the game's ZNetScene and ObjectDB are awake, and
+// RaisePrefabsRegistered() after that, which puts the added prefabs into ZNetScene first.
+using System;
+using System.Collections.Generic;
+using Jotunn.Entities;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Jotunn.Managers
+{
+    public class PrefabManager
+    {
+        private static PrefabManager _instance;
+        public static PrefabManager Instance { get { return _instance ?? (_instance = new PrefabManager()); } }
+
+        public static event Action OnVanillaPrefabsAvailable;
+        public static event Action OnPrefabsRegistered;
+
+        private readonly Dictionary<string, CustomPrefab> _prefabs = new Dictionary<string, CustomPrefab>();
+        private GameObject _container;
+
+        /// <summary>The inactive parent of every prefab made here.</summary>
+        internal Transform Container
+        {
+            get
+            {
+                if (_container == null)
+                {
+                    _container = new GameObject("Prefabs");
+                    _container.SetActive(false);
+                    Object.DontDestroyOnLoad(_container);
+                }
+                return _container.transform;
+            }
+        }
+
+        public GameObject CreateEmptyPrefab(string name, bool addZNetView = true)
+        {
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(Container, false);
+            if (addZNetView) prefab.AddComponent<ZNetView>().m_persistent = true;
+            return prefab;
+        }
+
+        public GameObject CreateClonedPrefab(string name, string baseName)
+        {
+            GameObject source = GetPrefab(baseName);
+            if (source == null)
+            {
+                Main.Log.LogWarning("Failed to clone prefab " + baseName + ": not found");
+                return null;
+            }
+            return CreateClonedPrefab(name, source);
+        }
+
+        public GameObject CreateClonedPrefab(string name, GameObject prefab)
+        {
+            if (prefab == null) throw new ArgumentNullException(nameof(prefab));
+            GameObject clone = Object.Instantiate(prefab, Container, false);
+            clone.name = name;
+            return clone;
+        }
+
+        public void AddPrefab(GameObject prefab)
+        {
+            AddPrefab(new CustomPrefab(prefab, false));
+        }
+
+        public void AddPrefab(CustomPrefab customPrefab)
+        {
+            if (customPrefab?.Prefab == null)
+            {
+                Main.Log.LogWarning("Custom prefab has no GameObject, not added");
+                return;
+            }
+            string name = customPrefab.Prefab.name;
+            if (_prefabs.ContainsKey(name))
+            {
+                Main.Log.LogWarning("Custom prefab " + name + " already added");
+                return;
+            }
+            _prefabs.Add(name, customPrefab);
+            if (ZNetScene.instance != null) Register(ZNetScene.instance, customPrefab.Prefab);
+        }
+
+        /// <summary>An added prefab by name, else the game's (ZNetScene, then ObjectDB), else null.</summary>
+        public GameObject GetPrefab(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            if (_prefabs.TryGetValue(name, out CustomPrefab custom) && custom.Prefab != null) return custom.Prefab;
+            GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
+            if (prefab == null && ObjectDB.instance != null) prefab = ObjectDB.instance.GetItemPrefab(name);
+            return prefab;
+        }
+
+        private static void Register(ZNetScene scene, GameObject prefab)
+        {
+            if (!scene.m_prefabs.Contains(prefab)) scene.m_prefabs.Add(prefab);
+        }
+
+        /// <summary>Host hook: the game's own prefabs exist (ZNetScene and ObjectDB awake); raises OnVanillaPrefabsAvailable.</summary>
+        public static void RaiseVanillaPrefabsAvailable()
+        {
+            Main.SafeInvoke(OnVanillaPrefabsAvailable, nameof(OnVanillaPrefabsAvailable));
+        }
+
+        /// <summary>Host hook: puts every added prefab into ZNetScene, then raises OnPrefabsRegistered.</summary>
+        public static void RaisePrefabsRegistered()
+        {
+            if (ZNetScene.instance != null)
+                foreach (CustomPrefab custom in Instance._prefabs.Values)
+                    if (custom.Prefab != null) Register(ZNetScene.instance, custom.Prefab);
+            Main.SafeInvoke(OnPrefabsRegistered, nameof(OnPrefabsRegistered));
+        }
+    }
+}
