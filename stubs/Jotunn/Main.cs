@@ -15,6 +15,14 @@ namespace Jotunn
 
         internal static readonly ManualLogSource Log = new ManualLogSource(ModName);
 
+        /// <summary>The GUID of the loaded plug-in whose assembly that is, or null (Chainloader.PluginInfos as the host filled it).</summary>
+        internal static string ModGuidOf(System.Reflection.Assembly assembly)
+        {
+            foreach (PluginInfo info in BepInEx.Bootstrap.Chainloader.PluginInfos.Values)
+                if (info?.Instance != null && info.Instance.GetType().Assembly == assembly) return info.Metadata.GUID;
+            return null;
+        }
+
         /// <summary>Runs each handler of an event on its own, so that one that throws is logged and the rest still run.</summary>
         internal static void SafeInvoke(Delegate handlers, string eventName, params object[] args)
         {

@@ -1,5 +1,6 @@
 // Stand-in for Jotunn's piece config: the name, description, icon, crafting station and requirements
-// set on a custom piece, and the build table (e.g. "_HammerPieceTable") and category it is offered in.
+// set on a custom piece, and the build table (e.g. "_HammerPieceTable") and category it is offered in
+// (the category is kept; the game stand-in's pieces have none).
 using UnityEngine;
 
 namespace Jotunn.Configs

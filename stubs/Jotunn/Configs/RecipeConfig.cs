@@ -20,7 +20,7 @@ namespace Jotunn.Configs
             recipe.m_item = itemPrefab != null ? itemPrefab.GetComponent<ItemDrop>() : null;
             recipe.m_amount = Amount;
             recipe.m_enabled = true;
-            recipe.m_craftingStation = Managers.PieceManager.FindCraftingStation(CraftingStation);
+            recipe.m_craftingStation = Managers.PrefabManager.FindCraftingStation(CraftingStation);
             recipe.m_resources = RequirementConfig.GetRequirements(Requirements);
             return recipe;
         }

@@ -11,6 +11,8 @@ namespace Jotunn.Entities
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
         public CustomRecipe Recipe { get; }
+        /// <summary>The GUID of the mod that added it (set when added).</summary>
+        internal string ModGuid { get; set; }
 
         public CustomItem(string name, string basePrefabName) : this(name, basePrefabName, null) { }
 

@@ -6,6 +6,8 @@ namespace Jotunn.Entities
     {
         public StatusEffect StatusEffect { get; }
         public bool FixReference { get; }
+        /// <summary>The GUID of the mod that added it (set when added).</summary>
+        internal string ModGuid { get; set; }
 
         public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
         {

@@ -4,6 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Jotunn.Entities;
 
 namespace Jotunn.Managers
@@ -19,8 +21,10 @@ namespace Jotunn.Managers
         private readonly List<CustomRecipe> _recipes = new List<CustomRecipe>();
         private readonly List<CustomStatusEffect> _statusEffects = new List<CustomStatusEffect>();
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool AddItem(CustomItem customItem)
         {
+            string modGuid = Main.ModGuidOf(Assembly.GetCallingAssembly());
             if (customItem?.ItemPrefab == null || customItem.ItemDrop == null)
             {
                 Main.Log.LogWarning("Custom item has no prefab or ItemDrop, not added");
@@ -31,8 +35,9 @@ namespace Jotunn.Managers
                 Main.Log.LogWarning("Custom item " + customItem.ItemPrefab.name + " already added");
                 return false;
             }
+            customItem.ModGuid = modGuid;
             _items.Add(customItem);
-            PrefabManager.Instance.AddPrefab(customItem.ItemPrefab);
+            PrefabManager.Instance.AddPrefab(new CustomPrefab(customItem.ItemPrefab, false), modGuid);
             if (customItem.Recipe != null) AddRecipe(customItem.Recipe);
             return true;
         }
@@ -49,6 +54,7 @@ namespace Jotunn.Managers
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool AddStatusEffect(CustomStatusEffect customStatusEffect)
         {
             StatusEffect effect = customStatusEffect?.StatusEffect;
@@ -57,9 +63,14 @@ namespace Jotunn.Managers
                 Main.Log.LogWarning("Status effect " + (effect != null ? effect.name : "(none)") + " not added");
                 return false;
             }
+            customStatusEffect.ModGuid = Main.ModGuidOf(Assembly.GetCallingAssembly());
             _statusEffects.Add(customStatusEffect);
             return true;
         }
+
+        internal IEnumerable<CustomItem> ItemsOf(string modGuid) { return _items.Where(x => x.ModGuid == modGuid).ToList(); }
+
+        internal IEnumerable<CustomStatusEffect> StatusEffectsOf(string modGuid) { return _statusEffects.Where(x => x.ModGuid == modGuid).ToList(); }
 
         /// <summary>Host hook: puts the added items, recipes and status effects into ObjectDB.instance, then raises OnItemsRegistered.</summary>
         public static void RaiseItemsRegistered()

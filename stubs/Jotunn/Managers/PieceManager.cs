@@ -4,6 +4,8 @@
 // the tool item that carries it in ObjectDB) and raises OnPiecesRegistered.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Jotunn.Entities;
 using UnityEngine;
 
@@ -18,6 +20,7 @@ namespace Jotunn.Managers
 
         private readonly Dictionary<string, CustomPiece> _pieces = new Dictionary<string, CustomPiece>();
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool AddPiece(CustomPiece customPiece)
         {
             if (customPiece?.PiecePrefab == null || customPiece.Piece == null)
@@ -32,20 +35,13 @@ namespace Jotunn.Managers
                 return false;
             }
             _pieces.Add(name, customPiece);
-            PrefabManager.Instance.AddPrefab(customPiece.PiecePrefab);
+            PrefabManager.Instance.AddPrefab(new CustomPrefab(customPiece.PiecePrefab, false), Main.ModGuidOf(Assembly.GetCallingAssembly()));
             return true;
         }
 
         public CustomPiece GetPiece(string pieceName)
         {
             return pieceName != null && _pieces.TryGetValue(pieceName, out CustomPiece piece) ? piece : null;
-        }
-
-        /// <summary>The CraftingStation of the prefab of that name, or null (no name, no prefab, no station).</summary>
-        internal static CraftingStation FindCraftingStation(string prefabName)
-        {
-            GameObject prefab = string.IsNullOrEmpty(prefabName) ? null : PrefabManager.Instance.GetPrefab(prefabName);
-            return prefab != null ? prefab.GetComponent<CraftingStation>() : null;
         }
 
         /// <summary>The build table of that name among ObjectDB's tool items, or null.</summary>
@@ -67,11 +63,9 @@ namespace Jotunn.Managers
             {
                 Configs.PieceConfig config = custom.Config;
                 if (config == null) continue;
-                if (!string.IsNullOrEmpty(config.CraftingStation)) custom.Piece.m_craftingStation = FindCraftingStation(config.CraftingStation);
+                if (!string.IsNullOrEmpty(config.CraftingStation)) custom.Piece.m_craftingStation = PrefabManager.FindCraftingStation(config.CraftingStation);
                 if (config.Requirements != null && config.Requirements.Length > 0)
                     custom.Piece.m_resources = Configs.RequirementConfig.GetRequirements(config.Requirements);
-                if (!string.IsNullOrEmpty(config.Category) && Enum.TryParse(config.Category, true, out Piece.PieceCategory category))
-                    custom.Piece.m_category = category;
                 PieceTable table = FindPieceTable(config.PieceTable);
                 if (table == null)
                 {

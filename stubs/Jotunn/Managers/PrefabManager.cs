@@ -5,6 +5,9 @@
 // RaisePrefabsRegistered() after that, which puts the added prefabs into ZNetScene first.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Jotunn.Entities;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -64,12 +67,19 @@ namespace Jotunn.Managers
             return clone;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddPrefab(GameObject prefab)
         {
-            AddPrefab(new CustomPrefab(prefab, false));
+            AddPrefab(new CustomPrefab(prefab, false), Main.ModGuidOf(Assembly.GetCallingAssembly()));
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddPrefab(CustomPrefab customPrefab)
+        {
+            AddPrefab(customPrefab, Main.ModGuidOf(Assembly.GetCallingAssembly()));
+        }
+
+        internal void AddPrefab(CustomPrefab customPrefab, string modGuid)
         {
             if (customPrefab?.Prefab == null)
             {
@@ -82,6 +92,7 @@ namespace Jotunn.Managers
                 Main.Log.LogWarning("Custom prefab " + name + " already added");
                 return;
             }
+            customPrefab.ModGuid = modGuid;
             _prefabs.Add(name, customPrefab);
             if (ZNetScene.instance != null) Register(ZNetScene.instance, customPrefab.Prefab);
         }
@@ -94,6 +105,19 @@ namespace Jotunn.Managers
             GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
             if (prefab == null && ObjectDB.instance != null) prefab = ObjectDB.instance.GetItemPrefab(name);
             return prefab;
+        }
+
+        /// <summary>The CraftingStation of the prefab of that name, or null (no name, no prefab, no station).</summary>
+        internal static CraftingStation FindCraftingStation(string prefabName)
+        {
+            GameObject prefab = string.IsNullOrEmpty(prefabName) ? null : PrefabManager.Instance.GetPrefab(prefabName);
+            return prefab != null ? prefab.GetComponent<CraftingStation>() : null;
+        }
+
+        /// <summary>The prefabs added by that mod.</summary>
+        internal IEnumerable<CustomPrefab> PrefabsOf(string modGuid)
+        {
+            return _prefabs.Values.Where(x => x.ModGuid == modGuid).ToList();
         }
 
         private static void Register(ZNetScene scene, GameObject prefab)

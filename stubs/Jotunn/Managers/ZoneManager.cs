@@ -4,6 +4,7 @@
 // start raises OnVanillaLocationsAvailable and then puts every custom location into ZoneSystem.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Jotunn.Entities;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -56,12 +57,21 @@ namespace Jotunn.Managers
             }
             GameObject prefab = Object.Instantiate(source, PrefabManager.Instance.Container, false);
             prefab.name = name;
-            ZoneSystem.ZoneLocation zone = vanilla.Clone();
+            ZoneSystem.ZoneLocation zone = Copy(vanilla);
             zone.m_prefabName = name;
             zone.m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(prefab);
             var custom = new CustomLocation(prefab, zone);
             AddCustomLocation(custom);
             return custom;
+        }
+
+        /// <summary>A new ZoneLocation with every field of the given one.</summary>
+        private static ZoneSystem.ZoneLocation Copy(ZoneSystem.ZoneLocation source)
+        {
+            var copy = new ZoneSystem.ZoneLocation();
+            foreach (FieldInfo field in typeof(ZoneSystem.ZoneLocation).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                field.SetValue(copy, field.GetValue(source));
+            return copy;
         }
 
         public bool AddCustomLocation(CustomLocation customLocation)
