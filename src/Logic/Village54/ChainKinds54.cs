@@ -58,17 +58,17 @@ namespace ZaltaVel.Logic.Village54 {
         public string OreMetal;
         public ZaltaVel.Logic.Build.VillageBiome51 Biome;
 
-        public static ChainSources54_5 From(System.Collections.Generic.IEnumerable<ZaltaVel.Logic.Build.WorkSpot53> spots,
+        public static ChainSources54_5 From(System.Collections.Generic.IEnumerable<ZaltaVel.Logic.Build.WorkSpot53_3> spots,
             ZaltaVel.Logic.Layouts47.LayoutFile47 layout, ZaltaVel.Logic.Build.VillageBiome51 biome) {
             var s = new ChainSources54_5 { Biome = biome };
-            foreach (var w in spots ?? System.Linq.Enumerable.Empty<ZaltaVel.Logic.Build.WorkSpot53>()) {
+            foreach (var w in spots ?? System.Linq.Enumerable.Empty<ZaltaVel.Logic.Build.WorkSpot53_3>()) {
                 // Spots that were not found add nothing.
                 if (w == null || !w.Found) continue;
                 s.Have.Add(w.Kind);
                 // A mine on an ore source also yields Ore, which is kept only when MetalOf names a
                 // metal for that source.
                 if (w.Kind == ChainInputs54.Mine
-                    && ZaltaVel.Logic.Build.WorkSpots53.IsOre(w.Source)) {
+                    && ZaltaVel.Logic.Build.WorkSpots53_3.IsOre(w.Source)) {
                     s.Have.Add(ChainInputs54.Ore);
                     s.OreMetal = Chains54_5.MetalOf(w.Source);
                     if (s.OreMetal == null) s.Have.Remove(ChainInputs54.Ore);
