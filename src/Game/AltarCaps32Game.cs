@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using ZaltaVel.Game.Build;
 using ZaltaVel.Game.Shared;
 using ZaltaVel.Logic;
 using ZaltaVel.Logic.Build;

@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using ZaltaVel.Logic;
 using ZaltaVel.Logic.Lairs45;
-using ZaltaVel.Logic.Lairs45.Buyback45;
+using static ZaltaVel.Logic.Lairs45.Buyback45;
 using ZaltaVel.Logic.Layouts47;
 using ZaltaVel.Logic.Lore68;
 using ZaltaVel.Logic.Ranks67;

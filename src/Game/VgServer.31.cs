@@ -9,13 +9,13 @@ using ZaltaVel.Logic;
 using ZaltaVel.Logic.Village54;
 using ZaltaVel.Logic.Village55;
 using ZaltaVel.Logic.Village57;
-using Village54 = ZaltaVel.Logic.Village54;
-using Village55 = ZaltaVel.Logic.Village55;
 using Settlements43 = ZaltaVel.Logic.Settlements43;
-using Layouts47 = ZaltaVel.Logic.Layouts47;
 using Build = ZaltaVel.Logic.Build;
 
 namespace ZaltaVel.Game;
+using Village54 = ZaltaVel.Logic.Village54;
+using Village55 = ZaltaVel.Logic.Village55;
+using Layouts47 = ZaltaVel.Logic.Layouts47;
 
 internal static partial class VgServer
 {

@@ -17,7 +17,6 @@ namespace ZaltaVel.Game
         private const double BloodPendingSeconds26 = 30d;
         private static ZaltaVel.Logic.BloodMoon37.Override _moonOverride37;
         private static bool _wasNight37;
-        private static float _nextBounty40;
         private static ZaltaVel.Logic.Codex67.Codex67Server _codex67;
         private static string _codex67World;
         private static bool _codex67Listening;

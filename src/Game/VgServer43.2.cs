@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
-using ZaltaVel.Config;
 using ZaltaVel.Game.Layouts47;
 using ZaltaVel.Logic;
 using ZaltaVel.Logic.Layouts47;
