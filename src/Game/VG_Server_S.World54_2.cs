@@ -176,7 +176,7 @@ namespace ZaltaVel.Game
                         if (z.GetInt("vg_l534_ref_state", 0) != 0) continue;
                         if (z.GetFloat(ZDOVars.s_health, 1f) <= 0f) continue;
                         if (Settlers43b4.IsCaptiveZdo(z)) continue;
-                        found.Add(Sid54_2(z.m_uid));
+                        found.Add(Sid55_3(z.m_uid));
                     }
                 }
                 return found;
@@ -225,7 +225,7 @@ namespace ZaltaVel.Game
                 ZDO z = Create_b5("VG_PackCalf", Ground(home.X + 3f, home.Y, home.Z + 3f), Quaternion.identity);
                 if (z == null) return null;
                 z.Set("vg_l542_member", tripId);
-                return Sid54_2(z.m_uid);
+                return Sid55_3(z.m_uid);
             }
 
             public string SpawnVisitor(Logic.Village54.CaravanPlace54 dest, int homeBiome, long tripId)
@@ -248,7 +248,7 @@ namespace ZaltaVel.Game
                 // A negative stamp forces the trader cache to refresh on its next read. This lets
                 // TraderOf see the new visitor and skip it as a resident at once.
                 _tradersAt = -1000.0; // refresh the trader cache at once
-                return Sid54_2(z.m_uid);
+                return Sid55_3(z.m_uid);
             }
 
             // raiders in a ring around the point, each on the ground, facing its centre
@@ -289,7 +289,7 @@ namespace ZaltaVel.Game
                     z57.Set("vg_npc_generation", gen57);
                     z57.Set("vg_npc_base", anchor);
                     z57.Set("vg_l542_member", tripId);
-                    ids.Add(Sid54_2(z57.m_uid));
+                    ids.Add(Sid55_3(z57.m_uid));
                 }
                 return ids;
             }
@@ -304,7 +304,7 @@ namespace ZaltaVel.Game
 
             public void Despawn(string id)
             {
-                ZDO z = Zdo54_2(id);
+                ZDO z = Zdo55_3(id);
                 if (z == null) return;
                 Own43(z);
                 ZDOMan.instance.DestroyZDO(z);
@@ -312,20 +312,20 @@ namespace ZaltaVel.Game
 
             public bool Alive(string id)
             {
-                ZDO z = Zdo54_2(id);
+                ZDO z = Zdo55_3(id);
                 // A missing ZDO counts as dead. A ZDO without a health value counts as alive.
                 return z != null && z.GetFloat(ZDOVars.s_health, 1f) > 0f;
             }
 
             public bool Simulated(string id)
             {
-                ZDO z = Zdo54_2(id);
+                ZDO z = Zdo55_3(id);
                 return z != null && Simulated53_4(z);
             }
 
             public float DistanceTo(string id, float x, float z)
             {
-                ZDO z2 = Zdo54_2(id);
+                ZDO z2 = Zdo55_3(id);
                 if (z2 == null) return float.NaN;
                 Vector3 at = z2.GetPosition();
                 return SettlementServer43.Flat(at.x, at.z, x, z);
@@ -333,7 +333,7 @@ namespace ZaltaVel.Game
 
             public void MoveTo(string id, float x, float z, bool simulated)
             {
-                ZDO zdo = Zdo54_2(id);
+                ZDO zdo = Zdo55_3(id);
                 if (zdo == null) return;
                 if (!simulated)
                 {
@@ -357,7 +357,7 @@ namespace ZaltaVel.Game
             // sets the courier walk, remembering the home point once
             public void SetTravel(string id, long tripId, int courierState, float fromX, float fromZ, float toX, float toZ)
             {
-                ZDO z = Zdo54_2(id);
+                ZDO z = Zdo55_3(id);
                 if (z == null) return;
                 Own43(z);
                 // The home point is recorded only while unset (zero), so a second leg keeps the
@@ -372,7 +372,7 @@ namespace ZaltaVel.Game
             // back home: the trip, the home point and the courier state clear, and it patrols at home
             public void Release(string id)
             {
-                ZDO z = Zdo54_2(id);
+                ZDO z = Zdo55_3(id);
                 if (z == null) return;
                 Own43(z);
                 // If no home was recorded, the settler's current spot serves as home.
@@ -465,7 +465,7 @@ namespace ZaltaVel.Game
             {
                 // The outs are zeroed even when the pack is missing.
                 x = z = 0f;
-                ZDO zdo = Zdo54_2(id);
+                ZDO zdo = Zdo55_3(id);
                 if (zdo == null) return false;
                 Vector3 at = zdo.GetPosition();
                 x = at.x;
@@ -477,7 +477,7 @@ namespace ZaltaVel.Game
             // empty when there is none
             public void SetLead(string packId, string leaderId)
             {
-                ZDO z = Zdo54_2(packId);
+                ZDO z = Zdo55_3(packId);
                 // A null leader is stored and compared as empty; nothing is written when the value
                 // is unchanged.
                 if (z == null || z.GetString("vg_l556_lead", "") == (leaderId ?? "")) return;
@@ -531,7 +531,7 @@ namespace ZaltaVel.Game
             public string OriginOf(string raider, out string clan)
             {
                 clan = "";
-                ZDO z = Zdo54_2(raider);
+                ZDO z = Zdo55_3(raider);
                 if (z == null) return "";
                 clan = z.GetString("vg_npc_bloodline", ""); // the raider's own line
                 Vector3 camp = z.GetVec3("vg_l57_camp", Vector3.zero);
@@ -543,7 +543,7 @@ namespace ZaltaVel.Game
             public bool PositionOf(string id, out float x, out float z)
             {
                 x = z = 0f;
-                ZDO zdo = Zdo54_2(id);
+                ZDO zdo = Zdo55_3(id);
                 if (zdo == null) return false;
                 Vector3 at = zdo.GetPosition();
                 x = at.x;
@@ -553,7 +553,7 @@ namespace ZaltaVel.Game
 
             public void SetCarry(string raider, string share, float speed)
             {
-                ZDO z = Zdo54_2(raider);
+                ZDO z = Zdo55_3(raider);
                 if (z == null) return;
                 Own43(z);
                 z.Set("vg_l57_carry", share ?? "");
@@ -566,7 +566,7 @@ namespace ZaltaVel.Game
 
             public void ClearCarry(string raider, float campX, float campZ)
             {
-                ZDO z = Zdo54_2(raider);
+                ZDO z = Zdo55_3(raider);
                 if (z == null) return;
                 Own43(z);
                 z.Set("vg_l57_carry", "");
@@ -579,7 +579,7 @@ namespace ZaltaVel.Game
 
             public void WalkTo(string raider, float x, float z)
             {
-                ZDO zdo = Zdo54_2(raider);
+                ZDO zdo = Zdo55_3(raider);
                 if (zdo == null) return;
                 Vector3 w = zdo.GetVec3("vg_l57_walk", Vector3.zero);
                 // Raider walk targets are only renewed once they move 5 m or more.
@@ -590,7 +590,7 @@ namespace ZaltaVel.Game
 
             public void PutAt(string raider, float x, float z)
             {
-                ZDO zdo = Zdo54_2(raider);
+                ZDO zdo = Zdo55_3(raider);
                 if (zdo == null) return;
                 Vector3 at = zdo.GetPosition();
                 if (SettlementServer43.Flat(at.x, at.z, x, z) < 0.5f) return;
@@ -673,7 +673,7 @@ namespace ZaltaVel.Game
                 // calls never stack a second chest at the same spot.
                 foreach (ZDO z in ScanNear4(at, 4f, ChestHash57))
                 {
-                    if (z.GetBool(ChestKeyHash57, false)) return Sid54_2(z.m_uid);
+                    if (z.GetBool(ChestKeyHash57, false)) return Sid55_3(z.m_uid);
                 }
                 ZDO chest = Create_b5("VG_LootChest58", at, Quaternion.Euler(0f, spot.Yaw, 0f));
                 if (chest == null) return null;
@@ -683,18 +683,18 @@ namespace ZaltaVel.Game
                 chest.Set("vg_l57_freed", camp.Freed);
                 Plugin.Log.LogInfo(
                     $"Raid loot: the loot chest of the {camp.Clan} camp at ({camp.X:0},{camp.Z:0}) placed beside its war totem.");
-                return Sid54_2(chest.m_uid);
+                return Sid55_3(chest.m_uid);
             }
 
             public bool ChestExists(string chest)
             {
-                return Zdo54_2(chest) != null;
+                return Zdo55_3(chest) != null;
             }
 
             // the chest shows the packed loot, the clan and the freed flag; written only on change
             public void ShowLoot(string chest, string packed, string clan, bool freed)
             {
-                ZDO z = Zdo54_2(chest);
+                ZDO z = Zdo55_3(chest);
                 if (z == null) return;
                 // All three values are compared. If they match, nothing is owned or written.
                 if (z.GetString("vg_l57_loot", "") == (packed ?? "")
@@ -757,7 +757,7 @@ namespace ZaltaVel.Game
             private ZDO RecordedTrader99(Logic.Village54.CaravanPlace54 p)
             {
                 ZDO anchor = p != null ? Anchor(p.Id) : null;
-                ZDO stall = anchor != null ? Zdo54_2(anchor.GetString("vg_l542_stall", "")) : null;
+                ZDO stall = anchor != null ? Zdo55_3(anchor.GetString("vg_l542_stall", "")) : null;
                 // A recorded trader is rejected if it has another prefab or is a visitor, and
                 // TraderOf then searches for the nearest resident.
                 if (stall == null || stall.GetPrefab() != TraderHash || stall.GetLong("vg_l542_visit", 0L) != 0L)

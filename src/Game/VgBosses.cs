@@ -68,12 +68,12 @@ namespace ZaltaVel.Game
             // The lair settings are bound under the clone's name before the location event fires,
             // so RegisterLairs can read LairMinDistance for each clone.
             foreach (LairDef lair in Lairs)
-                VgConfig.BindLair(cfg, VampireBosses.CloneName(lair.Location), lair.Min, lair.Why);
+                VgConfig9.BindLair(cfg, VampireBosses.CloneName(lair.Location), lair.Min, lair.Why);
 
             PrefabManager.OnVanillaPrefabsAvailable += RegisterBosses;
             ZoneManager.OnVanillaLocationsAvailable += RegisterLairs;
             ItemManager.OnItemsRegistered += ApplyRecipes;
-            VgConfig.RecipesChanged += ApplyRecipes;
+            VgConfig5.RecipesChanged += ApplyRecipes;
             AddRecipes();
         }
 
@@ -115,8 +115,8 @@ namespace ZaltaVel.Game
                         mark.DefeatKey = ch.m_defeatSetGlobalKey;
                         // Replace the authored placeholder with the assigned name of this instance,
                         // then give the clone the Vampirizm founder's title.
-                        ch.m_name = OwnNames.NameToken(clone.name) ?? ch.m_name;
-                        ch.m_name = FounderTitles.CloneName(ch.m_name, clone.name);
+                        ch.m_name = OwnNames84.NameToken(clone.name) ?? ch.m_name;
+                        ch.m_name = FounderTitles38.CloneName(ch.m_name, clone.name);
                     }
 
                     PrefabManager.Instance.AddPrefab(clone);
@@ -219,7 +219,7 @@ namespace ZaltaVel.Game
 
         private static void RegisterLairs()
         {
-            bool remove = VgConfig.RemoveVanillaBosses.Value;
+            bool remove = VgConfig9.RemoveVanillaBosses.Value;
             foreach (LairDef lair in Lairs)
             {
                 try
@@ -237,7 +237,7 @@ namespace ZaltaVel.Game
                     if (!CustomLocations.Exists(cloneLoc))
                     {
                         ZoneSystem.ZoneLocation added = ZoneManager.Instance.CreateClonedLocation(cloneLoc, lair.Location).ZoneLocation;
-                        float defaultMin = VgConfig.LairMinDistance[cloneLoc].Value;
+                        float defaultMin = VgConfig9.LairMinDistance[cloneLoc].Value;
                         bool upgradedDefault;
                         // EffectiveMin may replace a configured minimum that still equals the old
                         // default with this lair's band minimum. When it does, upgradedDefault is
@@ -344,12 +344,12 @@ namespace ZaltaVel.Game
                 return;
             // The deadline is stored in the ZDO in ticks so every client reads the same torpor.
             // For example, 60 s adds 600,000,000 ticks.
-            long until = VgState.NowTicks() + (long)(VgConfig.BossTorporSeconds.Value * TimeSpan.TicksPerSecond);
+            long until = VgState.NowTicks() + (long)(VgConfig9.BossTorporSeconds.Value * TimeSpan.TicksPerSecond);
             zdo.Set("vg_boss_torpor_until", until);
             // Setting health back to 1 keeps the zero-health boss alive for the length of the
             // torpor.
             c.SetHealth(1f);
-            Plugin.Log.LogInfo(string.Format("{0} fell into torpor for {1:0} s.", m.CloneName, VgConfig.BossTorporSeconds.Value));
+            Plugin.Log.LogInfo(string.Format("{0} fell into torpor for {1:0} s.", m.CloneName, VgConfig9.BossTorporSeconds.Value));
         }
 
         internal static void OnBossKill(long sender, ZPackage pkg)
@@ -393,7 +393,7 @@ namespace ZaltaVel.Game
         {
             if (!Sls.Available)
                 return;
-            if (!VgConfig.SlsByClone().TryGetValue(clone, out string mod) || string.IsNullOrEmpty(mod))
+            if (!VgConfig9.SlsByClone().TryGetValue(clone, out string mod) || string.IsNullOrEmpty(mod))
                 return;
             bool done = Sls.AddBossModifier(c, mod);
             Plugin.Log.LogInfo("StarLevelSystem: " + clone + " " + (done ? "got" : "did not get") + " boss modifier " + mod + ".");
@@ -653,7 +653,7 @@ namespace ZaltaVel.Game
             egg.m_nview.ClaimOwnership();
             ZNetScene.instance.Destroy(egg.gameObject);
             GameObject tearPrefab = ObjectDB.instance?.GetItemPrefab("DragonTear");
-            int tears = EggRules.TearsFromBreaking(VgConfig.TearsPerEgg.Value);
+            int tears = EggRules.TearsFromBreaking(VgConfig9.TearsPerEgg.Value);
             if (tearPrefab != null)
                 for (int i = 0; i < tears; i++)
                     UnityEngine.Object.Instantiate(tearPrefab, pos + Vector3.up * 0.3f + UnityEngine.Random.insideUnitSphere * 0.3f, Quaternion.identity);
@@ -672,7 +672,7 @@ namespace ZaltaVel.Game
             {
                 return;
             }
-            foreach (KeyValuePair<string, int> item in StarredDrops.Roll(Utils.GetPrefabName(c.gameObject), c.GetLevel(), VgConfig.Drops, () => UnityEngine.Random.value))
+            foreach (KeyValuePair<string, int> item in StarredDrops.Roll(Utils.GetPrefabName(c.gameObject), c.GetLevel(), VgConfig9.Drops, () => UnityEngine.Random.value))
             {
                 // Names are looked up in ObjectDB first and then among the scene prefabs. A name
                 // found in neither is logged and skipped, and the other drops are still added.
@@ -696,10 +696,10 @@ namespace ZaltaVel.Game
 
         private static void AddRecipes()
         {
-            AddRecipe(HatefulBloodRecipe, "HatefulBlood", "piece_magetable", VgConfig.HatefulBloodRecipe.Value);
-            AddRecipe(SwampKeyRecipe, "CryptKey", "piece_workbench", VgConfig.SwampKeyRecipe.Value);
+            AddRecipe(HatefulBloodRecipe, "HatefulBlood", "piece_magetable", VgConfig9.HatefulBloodRecipe.Value);
+            AddRecipe(SwampKeyRecipe, "CryptKey", "piece_workbench", VgConfig9.SwampKeyRecipe.Value);
             // The shrine procedure, not a work table, is the crafting station.
-            AddRecipe(ShrineWaterRecipe, "VG_HolyWater", null, VgConfig.ShrineHolyWaterRecipe.Value);
+            AddRecipe(ShrineWaterRecipe, "VG_HolyWater", null, VgConfig9.ShrineHolyWaterRecipe.Value);
         }
 
         private static void AddRecipe(string name, string item, string station, string text)
@@ -727,9 +727,9 @@ namespace ZaltaVel.Game
         {
             try
             {
-                VgItems.SetRecipeByName(HatefulBloodRecipe, VgConfig.HatefulBloodRecipe.Value);
-                VgItems.SetRecipeByName(SwampKeyRecipe, VgConfig.SwampKeyRecipe.Value);
-                VgItems.SetRecipeByName(ShrineWaterRecipe, VgConfig.ShrineHolyWaterRecipe.Value);
+                VgItems.SetRecipeByName(HatefulBloodRecipe, VgConfig9.HatefulBloodRecipe.Value);
+                VgItems.SetRecipeByName(SwampKeyRecipe, VgConfig9.SwampKeyRecipe.Value);
+                VgItems.SetRecipeByName(ShrineWaterRecipe, VgConfig9.ShrineHolyWaterRecipe.Value);
             }
             catch (Exception e)
             {
@@ -742,10 +742,10 @@ namespace ZaltaVel.Game
         {
             if (p == null || !FotG.Loaded)
                 return false;
-            float dist = FotG.NearestShrineDistance(p.transform.position, VgConfig.ShrineRange.Value);
+            float dist = FotG.NearestShrineDistance(p.transform.position, VgConfig9.ShrineRange.Value);
             bool known = FotG.LocalPatron(out int god, out int army);
             // The god only counts when the patron is known and non-negative.
-            return GodRules.ShrineHolyWaterAllowed(dist, VgConfig.ShrineRange.Value, army,
+            return GodRules.ShrineHolyWaterAllowed(dist, VgConfig9.ShrineRange.Value, army,
                 3, known && god >= 0);
         }
 
@@ -773,7 +773,7 @@ namespace ZaltaVel.Game
             {
                 // The check matters only when vanilla boss locations are disabled, since only then
                 // can a world be left without bosses.
-                if (!VgConfig.RemoveVanillaBosses.Value || ZoneSystem.instance == null)
+                if (!VgConfig9.RemoveVanillaBosses.Value || ZoneSystem.instance == null)
                     return;
                 int n = 0;
                 // Lairs are counted by the VG_ prefix on each placed location instance in this

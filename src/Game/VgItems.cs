@@ -38,7 +38,7 @@ namespace ZaltaVel.Game
         {
             PrefabManager.OnVanillaPrefabsAvailable += Register;
             ItemManager.OnItemsRegistered += ApplyRecipes;
-            VgConfig.RecipesChanged += ApplyRecipes;
+            VgConfig5.RecipesChanged += ApplyRecipes;
         }
 
         /// <summary>True if this inventory item is one of the brews.</summary>
@@ -58,17 +58,17 @@ namespace ZaltaVel.Game
             // to run again.
             if (_registered) return;
             _registered = true;
-            _ = VgConfig.S;
+            _ = VgConfig5.S;
 
             // 1. Wooden stake.
-            try { AddItem(Stake, "KnifeFlint", "$vg_item_stake", "$vg_item_stake_desc", "piece_workbench", VgConfig.StakeRecipe.Value, null); }
+            try { AddItem(Stake, "KnifeFlint", "$vg_item_stake", "$vg_item_stake_desc", "piece_workbench", VgConfig5.StakeRecipe.Value, null); }
             catch (Exception e) { Fail(Stake, e); }
 
             // 2. Garlic food item (the Garlic Breath self-buff on eat).
             try
             {
                 var onion = AddItem(Garlic, "Onion", "$vg_item_garlic", "$vg_item_garlic_desc", null, null,
-                    sh => sh.m_consumeStatusEffect = VgEffects.GarlicBreathSE);
+                    sh => sh.m_consumeStatusEffect = VgEffects5.GarlicBreathSE);
                 // AddGarlicPlant in step 4 reads this, so the garlic item must be created first.
                 // If this step fails the field stays null and the plant's pickable keeps the yield
                 // it was cloned with.
@@ -93,7 +93,7 @@ namespace ZaltaVel.Game
             var effects = new[] { "MeadPoisonResist", "MeadFrostResist", "MeadStaminaMinor", "MeadHealthMinor" };
             // These values are read once for creation. ApplyRecipes later re-applies them to
             // ObjectDB when items are registered or the config changes.
-            var recipes = new[] { VgConfig.SunBrewRecipe.Value, VgConfig.GarlicBrewRecipe.Value, VgConfig.SilverBrewRecipe.Value, VgConfig.HolyBrewRecipe.Value };
+            var recipes = new[] { VgConfig5.SunBrewRecipe.Value, VgConfig5.GarlicBrewRecipe.Value, VgConfig5.SilverBrewRecipe.Value, VgConfig5.HolyBrewRecipe.Value };
             for (int i = 0; i < 4; i++)
             {
                 // Copies the index so the lambda uses this iteration's value rather than the
@@ -103,7 +103,7 @@ namespace ZaltaVel.Game
                 {
                     AddItem(Brews[k], effects[k], BrewItemNames[k], BrewDescNames[k], "piece_MeadCauldron", recipes[k], sh =>
                     {
-                        sh.m_consumeStatusEffect = VgEffects.BrewSE[k];
+                        sh.m_consumeStatusEffect = VgEffects5.BrewSE[k];
                         // Zeroing all three food values means eating it only applies the brew's
                         // status effect.
                         sh.m_food = sh.m_foodStamina = sh.m_foodEitr = 0f;            // a pure charm-brew: no hunger bar, just the buff
@@ -128,14 +128,14 @@ namespace ZaltaVel.Game
             try
             {
                 AddPiece(Wreath, new[] { "piece_xmascrown" }, "$vg_piece_item_garlicwreath", "$vg_piece_item_garlicwreath_desc",
-                    "_HammerPieceTable", "Furniture", "piece_workbench", VgConfig.GarlicWreathRecipe.Value, VgAura.AuraKind.Garlic);
+                    "_HammerPieceTable", "Furniture", "piece_workbench", VgConfig5.GarlicWreathRecipe.Value, VgAura.AuraKind.Garlic);
             }
             catch (Exception e) { Fail(Wreath, e); }
 
             try
             {
                 AddPiece(Font, new[] { "piece_pot1_red", "stone_pile" }, "$vg_piece_item_font", "$vg_piece_item_font_desc",
-                    "_HammerPieceTable", "Misc", null, VgConfig.FontRecipe.Value, VgAura.AuraKind.Holy);
+                    "_HammerPieceTable", "Misc", null, VgConfig5.FontRecipe.Value, VgAura.AuraKind.Holy);
             }
             catch (Exception e) { Fail(Font, e); }
 
@@ -329,13 +329,13 @@ namespace ZaltaVel.Game
                 // Returns quietly until ObjectDB exists. The handlers wired in Install re-apply
                 // the recipes on later calls.
                 if (db == null || db.m_recipes == null) return;
-                SetRecipe(db, Stake, VgConfig.StakeRecipe.Value);
-                SetRecipe(db, Brews[0], VgConfig.SunBrewRecipe.Value);
-                SetRecipe(db, Brews[1], VgConfig.GarlicBrewRecipe.Value);
-                SetRecipe(db, Brews[2], VgConfig.SilverBrewRecipe.Value);
-                SetRecipe(db, Brews[3], VgConfig.HolyBrewRecipe.Value);
-                SetPieceCost(Wreath, VgConfig.GarlicWreathRecipe.Value);
-                SetPieceCost(Font, VgConfig.FontRecipe.Value);
+                SetRecipe(db, Stake, VgConfig5.StakeRecipe.Value);
+                SetRecipe(db, Brews[0], VgConfig5.SunBrewRecipe.Value);
+                SetRecipe(db, Brews[1], VgConfig5.GarlicBrewRecipe.Value);
+                SetRecipe(db, Brews[2], VgConfig5.SilverBrewRecipe.Value);
+                SetRecipe(db, Brews[3], VgConfig5.HolyBrewRecipe.Value);
+                SetPieceCost(Wreath, VgConfig5.GarlicWreathRecipe.Value);
+                SetPieceCost(Font, VgConfig5.FontRecipe.Value);
             }
             catch (Exception e) { Plugin.Log.LogWarning("Could not apply [Items] recipes: " + e.Message); }
         }
@@ -388,7 +388,7 @@ namespace ZaltaVel.Game
 
         /// <summary>
         /// Order must match Brews, the effects and recipes arrays in Register, and
-        /// VgEffects.BrewSE.
+        /// VgEffects5.BrewSE.
         /// </summary>
         private static readonly string[] BrewItemNames = { "$vg_item_brew_sun", "$vg_item_brew_garlic", "$vg_item_brew_silver", "$vg_item_brew_holy" };
         private static readonly string[] BrewDescNames = { "$vg_item_brew_sun_desc", "$vg_item_brew_garlic_desc", "$vg_item_brew_silver_desc", "$vg_item_brew_holy_desc" };

@@ -496,7 +496,7 @@ namespace ZaltaVel.Game
                 // chest key is set.
                 if (prefab != SabbatHash57 && prefab != ChestHash57) return;
                 Vector3 at = z.GetPosition();
-                string sid = Sid54_2(z.m_uid);
+                string sid = Sid55_3(z.m_uid);
                 if (prefab == SabbatHash57) Carry57.Died(CaravanWorld54_2, sid, at.x, at.z);
                 else if (z.GetBool(ChestKeyHash57, false)) Carry57.ChestBroken(CaravanWorld54_2, sid, at.x, at.y, at.z);
             }

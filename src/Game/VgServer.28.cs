@@ -51,7 +51,7 @@ namespace ZaltaVel.Game
             CaravanWorld54_2.Begin();
             // A chest that is not valid is passed as an empty id. A missing record counts as no
             // vampire with an empty bloodline.
-            LootTakeVerdict57 v = Carry57.Take(CaravanWorld54_2, chestOk ? Sid54_2(chest) : "", dist, cool,
+            LootTakeVerdict57 v = Carry57.Take(CaravanWorld54_2, chestOk ? Sid55_3(chest) : "", dist, cool,
                 rec != null && rec.IsVampire, rec?.Bloodline ?? "", out List<Goods57> goods);
             if (v != LootTakeVerdict57.Ok)
             {

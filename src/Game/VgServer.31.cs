@@ -13,9 +13,6 @@ using Settlements43 = ZaltaVel.Logic.Settlements43;
 using Build = ZaltaVel.Logic.Build;
 
 namespace ZaltaVel.Game;
-using Village54 = ZaltaVel.Logic.Village54;
-using Village55 = ZaltaVel.Logic.Village55;
-using Layouts47 = ZaltaVel.Logic.Layouts47;
 
 internal static partial class VgServer
 {
@@ -58,7 +55,7 @@ internal static partial class VgServer
                 Vector3 at = z.GetPosition();
                 traders.Add(new StallTrader99
                 {
-                    Id = Sid54_2(z.m_uid), X = at.x, Z = at.z,
+                    Id = Sid55_3(z.m_uid), X = at.x, Z = at.z,
                     Away = z.GetLong("vg_l542_away", 0L), Visit = z.GetLong("vg_l542_visit", 0L),
                 });
             }
@@ -93,7 +90,7 @@ internal static partial class VgServer
             }
             foreach (string id in plan.ClearAway)
             {
-                ZDO z = Zdo54_2(id);
+                ZDO z = Zdo55_3(id);
                 if (z == null) { continue; }
                 Own43(z);
                 z.Set("vg_l542_away", 0L);
@@ -123,7 +120,7 @@ internal static partial class VgServer
     {
         public ZDOID Heart;
         public Settlements43.SettlementDef51R Def;
-        public Layouts47.LayoutFile47 Layout;
+        public Logic.Layouts47.LayoutFile47 Layout;
         public Vector3 LocPos;
         public double Next;
         public bool Skip;
@@ -132,10 +129,10 @@ internal static partial class VgServer
         public string Location = "";
     }
 
-    private sealed class World55_3 : Village55.IWorkWorld55_3
+    private sealed class World55_3 : Logic.Village55.IWorkWorld55_3
     {
-        private List<Village55.WorkSite55_3> _sites = new List<Village55.WorkSite55_3>();
-        private readonly Dictionary<long, Village55.WorkSite55_3> _byAnchor = new Dictionary<long, Village55.WorkSite55_3>();
+        private List<Logic.Village55.WorkSite55_3> _sites = new List<Logic.Village55.WorkSite55_3>();
+        private readonly Dictionary<long, Logic.Village55.WorkSite55_3> _byAnchor = new Dictionary<long, Logic.Village55.WorkSite55_3>();
         private readonly Dictionary<long, float> _radius = new Dictionary<long, float>();
         private double _sitesAt = -1000;
 
@@ -147,7 +144,7 @@ internal static partial class VgServer
             // by Clear, makes the next call always rebuild.
             if (now - _sitesAt < 10) { return; }
             _sitesAt = now;
-            List<Village55.WorkSite55_3> fresh = new List<Village55.WorkSite55_3>();
+            List<Logic.Village55.WorkSite55_3> fresh = new List<Logic.Village55.WorkSite55_3>();
             _byAnchor.Clear();
             foreach (Settlements43.PlaceRef43 place in Places_b5(false))
             {
@@ -165,7 +162,7 @@ internal static partial class VgServer
                 // entirely.
                 List<Build.WorkSpot53_3> spots = Build.WorkSpots53_3.Parse(packed).Where(x => x.Found).ToList();
                 if (spots.Count == 0) { continue; }
-                Village55.WorkSite55_3 site = new Village55.WorkSite55_3
+                Logic.Village55.WorkSite55_3 site = new Logic.Village55.WorkSite55_3
                 {
                     Site = SiteIdOfAnchor54_6(anchor, town),
                     AnchorId = place.Id,
@@ -187,9 +184,9 @@ internal static partial class VgServer
             _sites = fresh;
         }
 
-        internal Village55.WorkSite55_3 SiteOf(long anchorId) { return _byAnchor.TryGetValue(anchorId, out Village55.WorkSite55_3 s) ? s : null; }
-        internal ZDO AnchorOf(Village55.WorkSite55_3 s) { return s == null || !Anchors_b5.TryGetValue(s.AnchorId, out ZDO z) || z == null || !z.IsValid() ? null : z; }
-        internal ZDO HeartOf(Village55.WorkSite55_3 s) { ZDO anchor = AnchorOf(s); return s != null && s.Town ? TownHeartOf55_4(anchor) : anchor; }
+        internal Logic.Village55.WorkSite55_3 SiteOf(long anchorId) { return _byAnchor.TryGetValue(anchorId, out Logic.Village55.WorkSite55_3 s) ? s : null; }
+        internal ZDO AnchorOf(Logic.Village55.WorkSite55_3 s) { return s == null || !Anchors_b5.TryGetValue(s.AnchorId, out ZDO z) || z == null || !z.IsValid() ? null : z; }
+        internal ZDO HeartOf(Logic.Village55.WorkSite55_3 s) { ZDO anchor = AnchorOf(s); return s != null && s.Town ? TownHeartOf55_4(anchor) : anchor; }
 
         public double Now { get { return ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0d; } }
         /// <summary>
@@ -207,7 +204,7 @@ internal static partial class VgServer
             try { return EnvMan.instance != null ? EnvMan.instance.RescaleDayFraction(raw) : raw; } catch { return raw; }
         }
         public double Random() { return UnityEngine.Random.value; }
-        public IList<Village55.WorkSite55_3> Sites() { return _sites; }
+        public IList<Logic.Village55.WorkSite55_3> Sites() { return _sites; }
         public float NearestPlayer(float x, float z)
         {
             float best = float.MaxValue;
@@ -231,9 +228,9 @@ internal static partial class VgServer
         public string PlayerName(long player) { return FindOnlineByPlayerId(player)?.Name ?? "$vg_l534_someone"; }
 
         private static int[] _settlerHashes;
-        public IList<Village55.Worker55_3> Workers(Village55.WorkSite55_3 site)
+        public IList<Logic.Village55.Worker55_3> Workers(Logic.Village55.WorkSite55_3 site)
         {
-            List<Village55.Worker55_3> workers = new List<Village55.Worker55_3>();
+            List<Logic.Village55.Worker55_3> workers = new List<Logic.Village55.Worker55_3>();
             // City sites never report workers.
             if (CitySite100(site.Spots)) { return workers; }
             // Hashes are computed once and shared by every instance.
@@ -252,7 +249,7 @@ internal static partial class VgServer
                     if (z.GetInt("vs_cstate", 0) != 0 || z.GetBool("vg_s43_caravan", false) || z.GetLong("vg_l542_member", 0L) != 0L) { continue; }
                     if (z.GetInt("vg_l534_ref_state", 0) != 0 || Settlements.Part43b4.Settlers43b4.IsCaptiveZdo(z) || z.GetBool("vg_l543_archer", false)) { continue; }
                     Vector3 at = z.GetPosition();
-                    workers.Add(new Village55.Worker55_3
+                    workers.Add(new Logic.Village55.Worker55_3
                     {
                         Id = Sid55_3(z.m_uid), Job = z.GetInt("vs_job", 0), Hungry = z.GetBool("vs_hungry", false),
                         Morale = z.GetInt("vs_morale", 50), X = at.x, Z = at.z, Kind = z.GetString("vg_l553_kind", ""),
@@ -261,7 +258,7 @@ internal static partial class VgServer
             }
             return workers;
         }
-        private float AnchorY(Village55.WorkSite55_3 s) { ZDO anchor = AnchorOf(s); return anchor == null ? 0f : anchor.GetPosition().y; }
+        private float AnchorY(Logic.Village55.WorkSite55_3 s) { ZDO anchor = AnchorOf(s); return anchor == null ? 0f : anchor.GetPosition().y; }
         public bool WorkerAlive(string id) { ZDO z = Zdo55_3(id); return z != null && z.GetFloat(ZDOVars.s_health, 1f) > 0f; }
         public void SetKind(string id, string kind)
         {
@@ -305,22 +302,22 @@ internal static partial class VgServer
             npc.Set(ZDOVars.s_patrolPoint, target);
             npc.Set(ZDOVars.s_patrol, true);
         }
-        public void AddFood(Village55.WorkSite55_3 site, float amount) { Village54.VillageLife54.AddStore(site.Site, "food", amount, "work"); }
-        public bool DeliverChain(Village55.WorkSite55_3 site, string good, int units) { ZDO heart = HeartOf(site); return heart != null && DeliverChainGoods54_5(heart, good, units); }
-        public void AddStock(Village55.WorkSite55_3 site, string item, int count) { Village54.VillageLife54.AddTraderStock(site.Site, item, count, "work"); }
-        public string LoadLedger(Village55.WorkSite55_3 site) { return AnchorOf(site)?.GetString("vg_l553_ledger", "") ?? ""; }
-        public void SaveLedger(Village55.WorkSite55_3 site, string packed) { Save(site, "vg_l553_ledger", packed); }
-        public string LoadJob(Village55.WorkSite55_3 site) { return AnchorOf(site)?.GetString("vg_l553_job", "") ?? ""; }
-        public void SaveJob(Village55.WorkSite55_3 site, string packed) { Save(site, "vg_l553_job", packed); }
-        private void Save(Village55.WorkSite55_3 site, string key, string packed)
+        public void AddFood(Logic.Village55.WorkSite55_3 site, float amount) { Logic.Village54.VillageLife54.AddStore(site.Site, "food", amount, "work"); }
+        public bool DeliverChain(Logic.Village55.WorkSite55_3 site, string good, int units) { ZDO heart = HeartOf(site); return heart != null && DeliverChainGoods54_5(heart, good, units); }
+        public void AddStock(Logic.Village55.WorkSite55_3 site, string item, int count) { Logic.Village54.VillageLife54.AddTraderStock(site.Site, item, count, "work"); }
+        public string LoadLedger(Logic.Village55.WorkSite55_3 site) { return AnchorOf(site)?.GetString("vg_l553_ledger", "") ?? ""; }
+        public void SaveLedger(Logic.Village55.WorkSite55_3 site, string packed) { Save(site, "vg_l553_ledger", packed); }
+        public string LoadJob(Logic.Village55.WorkSite55_3 site) { return AnchorOf(site)?.GetString("vg_l553_job", "") ?? ""; }
+        public void SaveJob(Logic.Village55.WorkSite55_3 site, string packed) { Save(site, "vg_l553_job", packed); }
+        private void Save(Logic.Village55.WorkSite55_3 site, string key, string packed)
         {
             ZDO anchor = AnchorOf(site);
             // Writes only when the value changes.
             if (anchor == null || anchor.GetString(key, "") == (packed ?? "")) { return; }
             Own43(anchor); anchor.Set(key, packed ?? "");
         }
-        public void History(Village55.WorkSite55_3 site, string token, params string[] args) { SettlementHistory53.Add(site.AnchorId, -1L, token, args); }
-        public List<string> SpawnMonsters(Village55.WorkSite55_3 site, string prefab, int count, float x, float z, long jobId)
+        public void History(Logic.Village55.WorkSite55_3 site, string token, params string[] args) { SettlementHistory53.Add(site.AnchorId, -1L, token, args); }
+        public List<string> SpawnMonsters(Logic.Village55.WorkSite55_3 site, string prefab, int count, float x, float z, long jobId)
         {
             List<string> raised = new List<string>();
             Vector3 footing = Ground55_3(x, 0, z);
@@ -350,7 +347,7 @@ internal static partial class VgServer
             // Count is clamped to zero or more. Nothing is sent to an offline player.
             if (online != null) { VgNet.ToPeer(online.Uid, "VG_L553Load", VgNet.Pkg(jobId, item ?? "", Math.Max(0, count))); }
         }
-        public void End(Village55.WorkSite55_3 site, long player, long jobId, bool paid, int coins, int standing, int reason)
+        public void End(Logic.Village55.WorkSite55_3 site, long player, long jobId, bool paid, int coins, int standing, int reason)
         {
             OnlinePlayer online = FindOnlineByPlayerId(player);
             // Coins are sent as 0 unless the job was paid.
@@ -421,7 +418,7 @@ internal static partial class VgServer
         {
             List<ZaltaVel.Logic.Village58.GuardRaider58> found =
                 new List<ZaltaVel.Logic.Village58.GuardRaider58>();
-            ZDO center = Zdo54_2(chest.Id);
+            ZDO center = Zdo55_3(chest.Id);
             // When the chest ZDO is not found, its stored X/Z at height 0 is used instead.
             Vector3 at = center != null ? center.GetPosition() : new Vector3(chest.X, 0f, chest.Z);
             // The scan radius is padded by 16 beyond the requested radius.
@@ -449,7 +446,7 @@ internal static partial class VgServer
         public int GuardOf(string chest)
         {
             // No chest reads as "keep guarding".
-            ZDO z = Zdo54_2(chest);
+            ZDO z = Zdo55_3(chest);
             // A missing chest ZDO reads as Guarded. An existing chest with no verdict stored returns
             // -1.
             return z == null ? (int)ZaltaVel.Logic.Village58.ChestGuardVerdict58.Guarded
@@ -458,7 +455,7 @@ internal static partial class VgServer
 
         public void SetGuard(string chest, ZaltaVel.Logic.Village58.ChestGuardVerdict58 verdict)
         {
-            ZDO z = Zdo54_2(chest);
+            ZDO z = Zdo55_3(chest);
             // Nothing is written for a chest that no longer exists.
             if (z == null) { return; }
             Own43(z);
@@ -469,7 +466,7 @@ internal static partial class VgServer
     private sealed class LifeLayouts58
     {
         public int Generation = -1;
-        public List<Layouts47.LayoutFile47> Files = new List<Layouts47.LayoutFile47>();
+        public List<Logic.Layouts47.LayoutFile47> Files = new List<Logic.Layouts47.LayoutFile47>();
     }
 
     private sealed class LifeSite58

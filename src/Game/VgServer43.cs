@@ -6,6 +6,7 @@ using UnityEngine;
 using ZaltaVel.Logic;
 using ZaltaVel.Logic.Seasons67;
 using ZaltaVel.Logic.Settlements43;
+using Net = ZaltaVel.Game;
 
 namespace ZaltaVel.Game
 {
