@@ -55,10 +55,10 @@ namespace ZaltaVel.Game
             VgClient.ForcedDeath = false;
             bool absBlocked = VgHunt.EscapeBlocked(p) || VgMist.ReturnedRecently;
             var outcome = DeathRules.Decide(
-                VgState.IsVampire(p), absActive: true, isBond: false,
-                staked: VgHunt.Staked, regionBusy: false, absBlocked,
-                bypass: ashes, VgClient.InTorpor, downedEnabled: true,
-                localDowned: DownedModule.LocalDowned);
+                VgState.IsVampire(p), lethal: true, attackerIsVampirePlayer: false,
+                staked: VgHunt.Staked, fireOrSun: false, absBlocked,
+                forcedNormalDeath: ashes, VgClient.InTorpor, downedWindow: true,
+                alreadyDowned: DownedModule.LocalDowned);
 
             switch (outcome)
             {
@@ -71,7 +71,7 @@ namespace ZaltaVel.Game
                 case LethalOutcome.MistReturn:
                     VgMist.BeginReturn(p, Cause(p));
                     return false;
-                case LethalOutcome.AllowDeath:
+                case LethalOutcome.NormalDeath:
                 default:
                     // The default case also catches any outcome not listed. Without ashes, vanilla
                     // CheckDeath handles the death.
@@ -153,7 +153,7 @@ namespace ZaltaVel.Game
             // when nothing may get through, and true after any scaling.
             bool sun = VgHunt.InSunTick;
             bool fireCaused = sun || hit.m_damage.m_fire > 0f;
-            float allow = DeathRules.StakedDamage(p.GetHealth(), incoming, fireLethal: fireCaused);
+            float allow = DeathRules.StakedDamage(p.GetHealth(), incoming, fireOrSun: fireCaused);
             if (allow <= 0f)
                 return false;
 

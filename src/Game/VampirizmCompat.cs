@@ -46,7 +46,7 @@ namespace ZaltaVel.Game
         {
             // When the switch is off, the vanilla computation runs unchanged.
             if (!DayNight.Equal) return true;
-            __result = DayNightMath.Rescale(fraction, on: true, DayNight.Share);
+            __result = DayNightMath.Rescale(fraction, equal: true, DayNight.Share);
             return false;
         }
     }
@@ -57,7 +57,7 @@ namespace ZaltaVel.Game
         private static bool Prefix(EnvMan __instance, int day, ref double __result)
         {
             if (!DayNight.Equal) return true;
-            __result = DayNightMath.MorningStartSeconds(day, __instance.m_dayLengthSec, on: true, DayNight.Share);
+            __result = DayNightMath.MorningStartSeconds(day, __instance.m_dayLengthSec, equal: true, DayNight.Share);
             return false;
         }
     }
@@ -70,7 +70,7 @@ namespace ZaltaVel.Game
             if (!DayNight.Equal || ZNet.instance == null) return true;
             // Skip to the next morning of the rescaled day.
             double now = ZNet.instance.GetTimeSeconds();
-            float realDawn = DayNightMath.RealDayStart(on: true, DayNight.Share);
+            float realDawn = DayNightMath.RealDayStart(equal: true, DayNight.Share);
             // Shifting now back by the dawn offset counts days from the rescaled dawn. A moment
             // before dawn then belongs to the previous day, so the skip lands on the coming dawn.
             // For example, a 1800 s day with realDawn 0.25 gives a 450 s shift.
@@ -109,7 +109,7 @@ namespace ZaltaVel.Game
         {
             if (!DayNight.Equal) return true;
             // on is always true at this point, since the off case has already returned.
-            __result = DayNightMath.DuskWakeTime(now, dayLength, on: DayNight.Equal, DayNight.Share);
+            __result = DayNightMath.DuskWakeTime(now, dayLength, equal: DayNight.Equal, DayNight.Share);
             return false;
         }
     }
@@ -121,7 +121,7 @@ namespace ZaltaVel.Game
         {
             if (!DayNight.Equal) return true;
             __result = DayNightMath.IsTwilight(dayFraction, graceSeconds, dayLengthSeconds,
-                on: DayNight.Equal, DayNight.Share);
+                equal: DayNight.Equal, DayNight.Share);
             return false;
         }
     }

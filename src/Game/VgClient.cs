@@ -471,7 +471,7 @@ namespace ZaltaVel.Game
             // Already a vampire: the admin conversion is only reported, with no Convert() call.
             if (ctrl.State.IsVampire)
             {
-                VgNet.ToServer("VG_Converted", VgNet.Pkg((int)ConversionKind.Admin, ZDOID.None));
+                VgNet.ToServer("VG_Converted", VgNet.Pkg((int)ConversionKind.AdminEmbrace, ZDOID.None));
                 return;
             }
             // PendingKind is read by AfterConvert during Convert() to report an admin embrace. The

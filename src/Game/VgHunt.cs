@@ -290,15 +290,15 @@ namespace ZaltaVel.Game
             // caller.
             if (Channelling || Time.time - _requestAt < 1.5f) return true;
             ZDO zdo = VgState.Zdo(vampire);
-            StakeCheck check = StakeRules.CanStake(isVampire: false, selfToxic: false,
-                selfHuman: true, selfInHumanForm: true,
-                vampireDead: vampire.IsDead(), vampireAlreadyStaked: VgState.IsStaked(zdo),
-                vampireInMist: VgState.InMist(zdo),
+            StakeCheck check = StakeRules.CanStake(samePlayer: false, stakerIsVampire: false,
+                holdsStake: true, targetIsVampire: true,
+                targetDead: vampire.IsDead(), targetStaked: VgState.IsStaked(zdo),
+                targetInMist: VgState.InMist(zdo),
                 distance: Vector3.Distance(self.transform.position, vampire.transform.position),
                 range: VgConfig5.S.StakeRange,
-                health: vampire.GetHealth(), maxHealth: vampire.GetMaxHealth(),
-                healthFraction: VgConfig5.S.StakeHealthFraction,
-                vampireDowned: DownedModule.IsDowned(vampire));
+                targetHealth: vampire.GetHealth(), targetMaxHealth: vampire.GetMaxHealth(),
+                thresholdFraction: VgConfig5.S.StakeHealthFraction,
+                targetDowned: DownedModule.IsDowned(vampire));
             if (check != StakeCheck.Ok) { VgClient.Show(Explain(check)); return true; }
             _requestAt = Time.time;
             VgNet.ToServer("VG_ChannelStart", VgNet.Pkg((int)ChannelKind.Stake, vampire.GetZDOID()));

@@ -52,7 +52,7 @@ namespace ZaltaVel.Game
             // server still answers through OnEscapeReply.
             var why = MistRules.CanEscape(VgState.IsVampire(p), p.IsDead(), p.GetHealth(), p.GetMaxHealth(),
                 s.MistEscapeHealthFraction, VgHunt.EscapeBlocked(p), 0, 0, Active, VgHunt.HolyExposed(p), Downed.DownedModule.LocalDowned);
-            if (why != MistEscapeCheck.Allowed)
+            if (why != MistEscapeCheck.Ok)
             {
                 VgClient.Show(Explain(why));
                 return;

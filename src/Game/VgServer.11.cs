@@ -297,7 +297,7 @@ namespace ZaltaVel.Game
                 }
                 bool here = Module43b4.HoldCaptivesAtCamp.Value;
                 var f = Camps43b.Fate(false, here && body == null, day, h.TakenDay, ModConfig.AbductionDeadlineDays.Value);
-                if (f == Camps43b.CaptiveFate.Nothing) continue;
+                if (f == Camps43b.CaptiveFate.Held) continue;
                 // When captives are held, a vanished body counts as a death, and the banner's
                 // record turns lost. Otherwise the fate simply ends the hold.
                 if (here && body == null) CaptiveDied4(h.Captive);   // the body was the way back — lost
@@ -433,7 +433,7 @@ namespace ZaltaVel.Game
                 && (SettlementAt4(t.AnchorPos) != null ? HasSeer4(SettlementAt4(t.AnchorPos))
                     : HasPlaceSeer44(heart));
             var hold = Camps43b.SeerCheck(kind == "raiders", heart != null, seer, waiting);
-            if (hold == Camps43b.SeerVerdict.None) return false;
+            if (hold == Camps43b.SeerVerdict.StartNow) return false;
             if (hold == Camps43b.SeerVerdict.AlreadyWaiting) return true;
             int night = HeldRaidNight87();
             _store4.Waits.Add(new Camps43b.Waiting
@@ -443,7 +443,7 @@ namespace ZaltaVel.Game
                 RaidNight = night
             });
             _store4Dirty = true;
-            WarnSettlement4(heart, Lore68.RaidWarning85.Token(true, RaidUnderBloodMoon85(night)));
+            WarnSettlement4(heart, Logic.Lore68.RaidWarning85.Token(true, RaidUnderBloodMoon85(night)));
             Plugin.Log.LogInfo($"Seer: the Bloodreaver raid on {t.Name}'s settlement waits for tomorrow night (the night of day {night}, warned).");
             return true;
         }
@@ -543,7 +543,7 @@ namespace ZaltaVel.Game
             bool already = banner.GetString("vs_captive", "").Length > 0;
             // The chance and the pick are two separate draws from Rng4. Nothing happens while the
             // banner already holds a captive, when no camp was found, or when no one is eligible.
-            if (Camps43b.CanAbduct(ModConfig.AbductionChance.Value, Rng4.NextDouble(), already, camp.Found, eligible.Count) != Camps43b.AbductVerdict.Go) return;
+            if (Camps43b.CanAbduct(ModConfig.AbductionChance.Value, Rng4.NextDouble(), already, camp.Found, eligible.Count) != Camps43b.AbductVerdict.Ok) return;
             var victim = eligible[Camps43b.Pick(Rng4.NextDouble(), eligible.Count)];
             // Everything needed for the record and the respawn is read before Destroy4 removes the
             // victim.

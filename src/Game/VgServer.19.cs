@@ -363,7 +363,7 @@ namespace ZaltaVel.Game {
             var outcome = _register.Diablerize(s.DiableristId, s.VictimId, S, NowUtc);
 
             VampireClanMoves.OnLeftVampirism(s.VictimId);
-            if (outcome.Kind == DiablerieKind.None) {
+            if (outcome.Kind == DiablerieKind.Invalid) {
                 VgNet.ToPeer(s.DiableristUid, "VG_DiablerieStop", VgNet.Pkg("$vg_reason_server_not_possible"));
                 return;
             }
@@ -374,7 +374,7 @@ namespace ZaltaVel.Game {
             Unstake(s.VictimId, null, "diablerie");
             Save();
             WriteLog(RegisterStore.FormatLogLine(outcome, dr.Name, vr.Name, global::System.DateTime.UtcNow));
-            RaiseFeat67(s.DiableristId, Feats67.FeatKind67.Diablerie, 1, outcome.Kind.ToString(), s.VictimId);
+            RaiseFeat67(s.DiableristId, Logic.Feats67.FeatKind67.Diablerie, 1, outcome.Kind.ToString(), s.VictimId);
             Plugin.Log.LogInfo(string.Format("Diablerie complete: {0} -> {1}: {2}, gen {3} -> {4}",
                 dr.Name, vr.Name, outcome.Kind, outcome.DiableristGenerationBefore, outcome.DiableristGenerationAfter));
             // Blood loss applies only to a weaker victim; every other outcome sends 0.

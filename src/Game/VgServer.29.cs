@@ -37,7 +37,7 @@ namespace ZaltaVel.Game
             {
                 string location = LocName41(loc);
                 WorldKind44 kind = WorldCheck44.KindOf(location);
-                if (kind == WorldKind44.Not) continue;
+                if (kind == WorldKind44.None) continue;
                 Vector3 p = loc.m_position;
                 WorldPlace44 wp = new WorldPlace44 { Kind = kind, Location = location, X = p.x, Z = p.z };
                 if (wg != null)
@@ -94,7 +94,7 @@ namespace ZaltaVel.Game
                 ZoneSystem.LocationInstance instance = loc;
                 string location = LocName41(instance);
                 SpacingRole50 role = LairSpacing50.RoleOf(location);
-                if (role == SpacingRole50.Not) continue;
+                if (role == SpacingRole50.None) continue;
                 list.Add(new SpacingSpot50(instance.m_position.x, instance.m_position.z, role, location));
             }
             // Added after the loop so the sky islands come last.

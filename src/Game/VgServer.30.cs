@@ -187,7 +187,7 @@ namespace ZaltaVel.Game
         /// from one sender, about one more per second gets through.
         /// </summary>
         private static readonly SenderRateLimiter SagaLimiter77 =
-            new SenderRateLimiter(maxBurst: 3, refillPerSecond: 1.0);
+            new SenderRateLimiter(capacity: 3, refillSeconds: 1.0);
 
         private static readonly CommandNameSpec SeasonPointsSpec =
             new CommandNameSpec("season", NameTerminator.None);
@@ -441,14 +441,14 @@ namespace ZaltaVel.Game
         /// is spent.
         /// </summary>
         private static readonly ZaltaVel.Logic.SenderRateLimiter ReportLimiter =
-            new ZaltaVel.Logic.SenderRateLimiter(maxBurst: 4, refillPerSecond: 0.5);
+            new ZaltaVel.Logic.SenderRateLimiter(capacity: 4, refillSeconds: 2.0);
 
         /// <summary>
         /// Refills at 2 per second, which is one message back every half second once the burst of 5
         /// is spent.
         /// </summary>
         private static readonly ZaltaVel.Logic.SenderRateLimiter LogLimiter =
-            new ZaltaVel.Logic.SenderRateLimiter(maxBurst: 5, refillPerSecond: 2.0);
+            new ZaltaVel.Logic.SenderRateLimiter(capacity: 5, refillSeconds: 0.5);
 
         private static readonly ZaltaVel.Logic.ReviveApprovals Approvals =
             new ZaltaVel.Logic.ReviveApprovals();

@@ -85,8 +85,8 @@ namespace ZaltaVel.Game
             var ids = _online.Select(o => o.PlayerId).ToList();
             // The two builds differ only in the humanity mark; ForRecipient picks one of them, or
             // another map, for each recipient by whether that recipient is a vampire.
-            var without = NameTags67.Build(ids, id => Logic.Feats67.Titles67.PublicNameTags(id, includeHumanityMark: true));
-            var withOut = NameTags67.Build(ids, id => Logic.Feats67.Titles67.PublicNameTags(id, includeHumanityMark: false));
+            var without = NameTags67.Build(ids, id => Logic.Feats67.Titles67.PublicNameTags(id, vampireViewer: true));
+            var withOut = NameTags67.Build(ids, id => Logic.Feats67.Titles67.PublicNameTags(id, vampireViewer: false));
             string sigWithout = NameTags67.Signature(ids, without);
             string sigWithOut = NameTags67.Signature(ids, withOut);
             HashSet<long> peers = new HashSet<long>();

@@ -141,7 +141,7 @@ namespace ZaltaVel.Game
                 {
                     // actor is non-null here: a missing actor or target already set fail above.
                     ApplyStake(c.TargetId, c.ActorId, actor.Name);
-                    RaiseFeat67(c.ActorId, Feats67.FeatKind67.StakeLanded, 1, "", c.TargetId);
+                    RaiseFeat67(c.ActorId, Logic.Feats67.FeatKind67.StakeLanded, 1, "", c.TargetId);
                 }
                 else
                 {

@@ -368,8 +368,8 @@ namespace ZaltaVel.Game
                         // The town fills its own houses back up first; only a place it will
                         // not, or cannot, repopulate falls to the bloodline.
                         if (Repopulate60Towns(pr, living)) Deaths_b5.Forget(id);
-                        else if (Takeover43b.ShouldTakeOver(pr.Kind, pr.State, hasAnchor: Anchors_b5.ContainsKey(pr.Id),
-                            built: pr.Built, living: living))
+                        else if (Takeover43b.ShouldTakeOver(pr.Kind, pr.State, anchorExists: Anchors_b5.ContainsKey(pr.Id),
+                            built: pr.Built, livingPeople: living))
                         {
                             string clan = Deaths_b5.ClanFor(id, now,
                                 Config43b5.RaidMemorySeconds.Value, Rng_b5.Next());

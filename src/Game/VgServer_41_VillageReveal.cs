@@ -166,7 +166,7 @@ namespace ZaltaVel.Game {
             }
 
             VillageRules.RevealVerdict v = VillageRules.Validate(facts, out int confirmed);
-            if (v != VillageRules.RevealVerdict.Revealed) {
+            if (v != VillageRules.RevealVerdict.Ok) {
                 Plugin.Log.LogInfo(string.Format("{0}: reveal report ({1}, village {2}) ignored: {3}.", o.Name, reason, reportedKey, v));
                 return;
             }

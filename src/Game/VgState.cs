@@ -49,7 +49,7 @@ namespace ZaltaVel.Game
                 foreach (var p in __instance.m_peers)
                     if (p != null && ReferenceEquals(p.m_rpc, rpc)) { uid = p.m_uid; break; }
 
-                if (Sender22.CheckRouted(scope, ours, uid, senderId) == SenderVerdict.Allow) return true;
+                if (Sender22.CheckRouted(scope, ours, uid, senderId) == SenderVerdict.Accept) return true;
 
                 VgServer.NoteSpoof(uid, senderId, hash);
                 // Returning false makes Harmony skip the original, so the message is dropped once
