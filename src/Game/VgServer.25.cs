@@ -66,6 +66,58 @@ namespace ZaltaVel.Game
             }
         }
 
+        internal static void RegisterRpcs54_4(ZRoutedRpc rpc)
+        {
+            VgNet.Server(rpc, Logic.Village54.Tribute54_4.RpcTake, OnTributeTake54_4);
+            VgNet.Server(rpc, Logic.Village54.Tribute54_4.RpcOverseerDied, OnOverseerDied54_4);
+            VgNet.Client(rpc, Logic.Village54.Tribute54_4.RpcGive, Village54.TributeClient54_4.OnGive);
+        }
+
+        private static float NearestPlayer54_4(PlaceRef43 p)
+        {
+            return NearestPlayer54_5(new Vector3(p.X, p.Y, p.Z));
+        }
+
+        // The world's day and how far through it the sun is; without an EnvMan it is day 0 at 0.
+        private static void DayNow54_4(out long day, out float sortedAt, out float dayLength)
+        {
+            EnvMan env = EnvMan.instance;
+            day = env != null ? env.GetDay() : 0L;
+            sortedAt = env != null ? env.GetDayFraction() : 0f;
+            dayLength = env != null ? env.m_dayLengthSec : 0f;
+        }
+
+        // The village-life site of the place's anchor, so a freed place cheers its own village.
+        private static string SiteId54_4(PlaceRef43 p, ZDO anchor)
+        {
+            return SiteIdOfAnchor54_6(anchor, IsTownHeart55_4(anchor));
+        }
+
+        // The place's tribute chest, set down beside its anchor and keyed to the holding clan.
+        private static ZDO EnsureChest54_4(PlaceRef43 p, string clan)
+        {
+            if (!Anchors_b5.TryGetValue(p.Id, out ZDO anchor) || anchor == null || !anchor.IsValid())
+            {
+                return null;
+            }
+
+            Quaternion rot = anchor.GetRotation();
+            Vector3 at = anchor.GetPosition() + rot * new Vector3(Logic.Village54.Tribute54_4.ChestX, 0f,
+                Logic.Village54.Tribute54_4.ChestZ);
+            at.y = GroundY_b5(p, at.x, at.z);
+            ZDO chest = Create_b5(Logic.Village54.Tribute54_4.ChestPrefab, at,
+                rot * Quaternion.Euler(0f, Logic.Village54.Tribute54_4.ChestYaw, 0f));
+            if (chest == null)
+            {
+                return null;
+            }
+
+            chest.Set(ChestKeyHash54_4, true);
+            chest.Set("vg_s43_clan", clan ?? "");
+            chest.Set("vg_l544_vials", anchor.GetInt("vg_l544_vials", 0));
+            return chest;
+        }
+
         private static void TickPlace54_4(PlaceRef43 p)
         {
             if (!Anchors_b5.TryGetValue(p.Id, out ZDO anchor) || anchor == null ||
@@ -132,7 +184,7 @@ namespace ZaltaVel.Game
             DayNow54_4(out long day, out float sortedAt, out float dayLength);
             int vials = anchor.GetInt("vg_l544_vials", 0);
             TributeStep54 r = Logic.Village54.Tribute54_4.Pay(paid, vials, day, sortedAt, captives,
-                Village54.Module54_4.VialsPerCaptive, Village54.Module54_4.ChestMax, dayLength);
+                Village54.Module54_4.VialsPerCaptive, Village54.Module54_4.ChestMax);
             // The anchor is written only when the pay step changed something, so a steady place
             // causes no writes.
             if (r.PaidNight != paid || r.Vials != vials)
@@ -667,8 +719,8 @@ namespace ZaltaVel.Game
                 return s;
             }
 
-            string loc = PlannedLocationOf51R(heart, out Vector3 lp, out Layouts47.LayoutFile47 layout);
-            Layouts47.LayoutMarker47 anchor = Settlements51R.Anchor(layout);
+            string loc = PlannedLocationOf51R(heart, out Vector3 lp, out Logic.Layouts47.LayoutFile47 layout);
+            Logic.Layouts47.LayoutMarker47 anchor = Settlements51R.Anchor(layout);
             SettlementDef51R def = loc != null ? Settlements51R.ByLocation(loc) : null;
             Vector3 at = heart.GetPosition();
             // Only non-town, non-wild villages whose heart anchor matches the planned location get
