@@ -139,7 +139,7 @@ namespace ZaltaVel.Game
             VgEffects5.Toggle(p, VgEffects5.BloodSenseSE, VgEffects5.BloodSenseHash, true);
         }
 
-        internal static void Stop(Player p, string message)
+        internal static void Stop(Player p, string message = null)
         {
             if (!Active) return;
             Active = false;

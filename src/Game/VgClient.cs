@@ -437,10 +437,10 @@ namespace ZaltaVel.Game
             // Only a full generation or a sire that cannot embrace counts as a refusal. Every
             // other decision is left to the server.
             if (!GenerationRules.CanEmbrace(sireGeneration)) return true;
-            EmbraceDecision d = EmbraceRules.Decide(sireGeneration,
+            int d = EmbraceRules.Decide(sireGeneration,
                 g => EmbraceRules.PreviewSeatFree(g, sireClan, FreeSeat,
                        _haveClanSeats ? FreeClanSeat : null), VgConfig.Settings.FullGenerationRule);
-            return d == EmbraceDecision.RefuseFullGeneration;
+            return d == 0;
         }
 
         /// <summary>
@@ -705,7 +705,7 @@ namespace ZaltaVel.Game
             _lastDiablerieResultAt = Time.time;
             VampireController ctrl = VampireController.Local;
             // A completed generation spends no blood and keeps the current stain.
-            if (result == (int)DiablerieResult.CompleteGeneration)
+            if (result == (int)DiablerieKind.StrongerVictim)
             {
                 Show(VgLang.T("$vg_msg_diablerie_complete_gen", gen));
                 return;

@@ -39,7 +39,7 @@ internal static class RemoteBonusPatch
         if (zdo == null) return;
         __result = AltarCaps32Game.Apply(zdo, stat, __result);
         // Stats with no kind skip the vampire lookup and get no bonus.
-        if (GenBonusRules.KindOf(stat) == StatKind.None) return;
+        if (GenBonusRules.KindOf(stat) == GenBonusKind.None) return;
         if (!zdo.GetBool(VampirizmVampireHash, false)) return;
         __result += GenBonus.For(zdo, stat);
     }

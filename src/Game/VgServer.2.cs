@@ -254,7 +254,7 @@ namespace ZaltaVel.Game
             if (outcome.StateAction != PanelAction.None)
             {
                 string action = outcome.StateAction == PanelAction.Torpor
-                    ? AdminTorpor28(trecord)
+                    ? AdminTorpor28(trecord, null)
                     : outcome.StateAction == PanelAction.Wake
                         ? AdminWake28(trecord, self)
                         : AdminFrenzy28(trecord);

@@ -26,8 +26,8 @@ namespace ZaltaVel.Game
             // seal by feeding. Both values are read before this check.
             if (!record.IsVampire || record.EmbraceSealed || who.Zdo == null) return;
 
-            // Any channel value other than Boost counts as Basic.
-            var channel = channelRaw == (int)Logic.FeedChannel.Boost ? ZaltaVel.Logic.FeedChannel.Boost : ZaltaVel.Logic.FeedChannel.Basic;
+            // Any channel value other than Swarm counts as Drain.
+            var channel = channelRaw == (int)Logic.FeedChannel.Swarm ? ZaltaVel.Logic.FeedChannel.Swarm : ZaltaVel.Logic.FeedChannel.Drain;
             ZDO target = targetZdoId.IsNone() ? null : ZDOMan.instance.GetZDO(targetZdoId);
             // A missing target or the feeder's own character is ignored.
             if (target == null || targetZdoId == who.Zdo.m_uid)
@@ -327,8 +327,8 @@ namespace ZaltaVel.Game
         static bool BringTrader60Towns(ZaltaVel.Logic.Settlements43.PlaceRef43 p)
         {
             int prefab = "VS_Trader".GetStableHashCode();
-            foreach (ZDO z in ZdosNear_b5(new Vector3(p.X, p.Y, p.Z), p.Radius))
-                if (z.GetPrefab() == prefab && z.GetFloat(ZDOVars.s_health, 1f) > 0f) return false;
+            foreach (ZDO zdo in ZdosNear_b5(new Vector3(p.X, p.Y, p.Z), p.Radius))
+                if (zdo.GetPrefab() == prefab && zdo.GetFloat(ZDOVars.s_health, 1f) > 0f) return false;
 
             var def = HomeTownAt60(p.X, p.Z);
             LayoutFile47 layout = def != null ? Game.Layouts47.Layouts47Game.Get(def.Layout) : null;
