@@ -1073,8 +1073,8 @@ namespace ZaltaVel
             catch { }
 
             // The null check covers a run where the Harmony step failed before _harmony was
-            // assigned. UnpatchSelf removes only patches made under this instance's id.
-            try { _harmony?.UnpatchSelf(); } catch (Exception e) { Log.LogWarning("Unpatch at shutdown failed (harmless, the game is closing): " + e.GetBaseException().Message); }
+            // assigned. UnpatchAll with this instance's id removes only the patches made under it.
+            try { _harmony?.UnpatchAll(_harmony.Id); } catch (Exception e) { Log.LogWarning("Unpatch at shutdown failed (harmless, the game is closing): " + e.GetBaseException().Message); }
         }
     }
 }

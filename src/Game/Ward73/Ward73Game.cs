@@ -176,4 +176,78 @@ namespace ZaltaVel.Game.Ward73
             try { Ward73Game.HideInTable(__instance); } catch { }
         }
     }
+
+    // The admin-only items (P-VAMP-73): a player the lock refuses does not see their recipes, cannot
+    // craft, equip or place with them, and has them taken off his hands.
+    [HarmonyPatch(typeof(Player), "GetAvailableRecipes")]
+    internal static class AdminItemRecipesPatch73
+    {
+        private static void Postfix(Player __instance, ref List<Recipe> available)
+        {
+            try
+            {
+                if (__instance != Player.m_localPlayer || available == null || !Ward73Game.LockOn) return;
+                if (Ward73Game.MayUse(false)) return;
+                available.RemoveAll(Ward73Game.IsLocked);
+            }
+            catch { }
+        }
+    }
+
+    [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
+    internal static class AdminItemCraftPatch73
+    {
+        private static bool Prefix(InventoryGui __instance, Player player)
+        {
+            try
+            {
+                Recipe r = __instance != null ? __instance.m_craftRecipe : null;
+                if (player != Player.m_localPlayer || !Ward73Game.IsLocked(r)) return true;
+                return Ward73Game.MayUse(true);
+            }
+            catch { return true; }
+        }
+    }
+
+    [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.EquipItem))]
+    internal static class AdminItemEquipPatch73
+    {
+        private static bool Prefix(Humanoid __instance, ItemDrop.ItemData item, ref bool __result)
+        {
+            try
+            {
+                if (__instance != Player.m_localPlayer || !Ward73Game.IsLocked(item)) return true;
+                if (Ward73Game.MayUse(true)) return true;
+                __result = false;
+                return false;
+            }
+            catch { return true; }
+        }
+    }
+
+    [HarmonyPatch(typeof(Player), "Update")]
+    internal static class AdminItemWatchPatch73
+    {
+        private static void Postfix(Player __instance)
+        {
+            try { Ward73Game.Watch(__instance); } catch { }
+        }
+    }
+
+    [HarmonyPatch(typeof(Player), nameof(Player.TryPlacePiece))]
+    internal static class AdminItemPlacePatch73
+    {
+        private static bool Prefix(Player __instance, ref bool __result)
+        {
+            try
+            {
+                if (__instance != Player.m_localPlayer) return true;
+                if (!Ward73Game.IsLocked(__instance.m_rightItem) && !Ward73Game.IsLocked(__instance.m_leftItem)) return true;
+                if (Ward73Game.MayUse(true)) return true;
+                __result = false;
+                return false;
+            }
+            catch { return true; }
+        }
+    }
 }
