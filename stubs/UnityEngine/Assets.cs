@@ -1,5 +1,7 @@
 // Stand-in for the Unity engine: textures, sprites, shaders and materials are blank placeholders that hold
 // the values set on them.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public enum TextureFormat
@@ -53,10 +55,26 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) => m_pixels = (Color32[])colors.Clone();
+
+        public void SetPixels(Color[] colors)
+        {
+            for (int i = 0; i < colors.Length && i < m_pixels.Length; i++) m_pixels[i] = colors[i];
+        }
         public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
         public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
         public Color GetPixel(int x, int y) => m_pixels[y * width + x];
         public void Apply() { }
+
+        // Nothing is drawn, so what is read from the active render texture is blank.
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
+        {
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                {
+                    int px = destX + x, py = destY + y;
+                    if (px < width && py < height) m_pixels[py * width + px] = new Color32(0, 0, 0, 0);
+                }
+        }
     }
 
     public sealed class Sprite : Object
@@ -74,10 +92,16 @@ namespace UnityEngine
     public sealed class Shader : Object
     {
         public static Shader Find(string name) => new Shader { name = name };
+
+        // There is no graphics device, so no shader can run.
+        public bool isSupported => false;
     }
 
     public class Material : Object
     {
+        readonly Dictionary<string, object> m_properties = new Dictionary<string, object>();
+        readonly HashSet<string> m_keywords = new HashSet<string>();
+
         public Material(Shader shader)
         {
             this.shader = shader;
@@ -86,12 +110,37 @@ namespace UnityEngine
         public Material(Material source)
         {
             shader = source.shader;
-            color = source.color;
             name = source.name;
+            renderQueue = source.renderQueue;
+            foreach (KeyValuePair<string, object> p in source.m_properties) m_properties[p.Key] = p.Value;
+            m_keywords.UnionWith(source.m_keywords);
         }
 
         public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
         public HideFlags hideFlags { get; set; }
+        public int renderQueue { get; set; } = 2000;
+
+        public Color color
+        {
+            get => GetColor("_Color");
+            set => SetColor("_Color", value);
+        }
+
+        // A placeholder shader declares nothing: the material has the properties set on it (or its source).
+        public bool HasProperty(string name) => m_properties.ContainsKey(name);
+        public void SetColor(string name, Color value) => m_properties[name] = value;
+        public Color GetColor(string name) => m_properties.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
+        public void SetInt(string name, int value) => m_properties[name] = value;
+        public void SetTexture(string name, Texture value) => m_properties[name] = value;
+        public Texture GetTexture(string name) => m_properties.TryGetValue(name, out object v) ? v as Texture : null;
+        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
+        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
+    }
+
+    public sealed class MaterialPropertyBlock
+    {
+        internal readonly Dictionary<string, object> m_properties = new Dictionary<string, object>();
+
+        public void SetColor(string name, Color value) => m_properties[name] = value;
     }
 }

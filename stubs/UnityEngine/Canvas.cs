@@ -11,6 +11,7 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
+        public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
         public Camera worldCamera { get; set; }
 

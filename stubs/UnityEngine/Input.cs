@@ -8,6 +8,12 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
         static readonly HashSet<int> s_mouseDown = new HashSet<int>();
+        static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
+
+        /// <summary>The host moves an axis (e.g. "Mouse ScrollWheel"); it holds until set again.</summary>
+        public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
+
+        public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out float v) ? v : 0f;
 
         /// <summary>The host presses (true) or releases (false) a key; a press counts as "down" for the next frame.</summary>
         public static void SetKey(KeyCode key, bool pressed)

@@ -13,6 +13,9 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        // Nothing simulates the body, so the move is done at once.
+        public void MovePosition(Vector3 position) => transform.position = position;
+
         public Vector3 velocity { get; set; }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
@@ -23,6 +26,7 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
     }
 
     public class BoxCollider : Collider

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: what draws (renderers, meshes, cameras, lights, level-of-detail groups,
 // render textures); they hold the values set on them and draw nothing.
 using System;
+using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -25,8 +26,13 @@ namespace UnityEngine
     {
         Material[] m_materials = new Material[0];
 
+        MaterialPropertyBlock m_block;
+
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => m_block = properties;
         public Bounds bounds { get; set; }
 
         public Material material
@@ -101,7 +107,39 @@ namespace UnityEngine
         public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
-    public class Animator : Behaviour { }
+    public enum AnimatorControllerParameterType
+    {
+        Float = 1,
+        Int = 3,
+        Bool = 4,
+        Trigger = 9
+    }
+
+    public class AnimatorControllerParameter
+    {
+        public string name { get; set; }
+        public AnimatorControllerParameterType type { get; set; }
+    }
+
+    // No animation controller is loaded: the animator has the parameters set on it.
+    public class Animator : Behaviour
+    {
+        readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
+
+        public AnimatorControllerParameter[] parameters
+        {
+            get
+            {
+                var list = new List<AnimatorControllerParameter>();
+                foreach (string n in m_bools.Keys)
+                    list.Add(new AnimatorControllerParameter { name = n, type = AnimatorControllerParameterType.Bool });
+                return list.ToArray();
+            }
+        }
+
+        public void SetBool(string name, bool value) => m_bools[name] = value;
+        public bool GetBool(string name) => m_bools.TryGetValue(name, out bool v) && v;
+    }
 
     public struct LOD
     {
@@ -134,8 +172,16 @@ namespace UnityEngine
         Point = 2
     }
 
+    public enum LightShadows
+    {
+        None = 0,
+        Hard = 1,
+        Soft = 2
+    }
+
     public sealed class Light : Behaviour
     {
+        public LightShadows shadows { get; set; }
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
@@ -158,6 +204,19 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public bool allowHDR { get; set; } = true;
         public Color backgroundColor { get; set; }
+
+        /// <summary>A world point on the screen: x and y in pixels from the bottom left, z the depth in front of the camera.</summary>
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
+            float pixelWidth = Screen.width * rect.width, pixelHeight = Screen.height * rect.height;
+            float halfHeight = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float depth = local.z == 0f ? 1e-6f : local.z;
+            float nx = local.x / (depth * halfHeight * aspect);
+            float ny = local.y / (depth * halfHeight);
+            return new Vector3((nx + 1f) * 0.5f * pixelWidth + rect.x * Screen.width,
+                (ny + 1f) * 0.5f * pixelHeight + rect.y * Screen.height, local.z);
+        }
 
         public void CopyFrom(Camera other)
         {

@@ -13,4 +13,22 @@ namespace UnityEngine.Rendering
     {
         Null = 4
     }
+
+    public enum BlendMode
+    {
+        SrcAlpha = 5,
+        OneMinusSrcAlpha = 10
+    }
+
+    public enum CullMode
+    {
+        Off = 0,
+        Front = 1,
+        Back = 2
+    }
+
+    public enum CompareFunction
+    {
+        Always = 8
+    }
 }

@@ -74,6 +74,8 @@ namespace UnityEngine.UI
         public VerticalWrapMode verticalOverflow { get; set; }
         public bool supportRichText { get; set; } = true;
         public bool resizeTextForBestFit { get; set; }
+        public int resizeTextMinSize { get; set; } = 10;
+        public int resizeTextMaxSize { get; set; } = 40;
 
         // Nothing is laid out: the height the text asks for is its lines at its font size.
         public float preferredHeight => string.IsNullOrEmpty(text) ? 0f : text.Split('\n').Length * fontSize * 1.15f;
