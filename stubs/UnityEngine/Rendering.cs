@@ -121,9 +121,13 @@ namespace UnityEngine
         public AnimatorControllerParameterType type { get; set; }
     }
 
+    public class RuntimeAnimatorController : Object { }
+
     // No animation controller is loaded: the animator has the parameters set on it.
     public class Animator : Behaviour
     {
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+
         readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
 
         public AnimatorControllerParameter[] parameters
