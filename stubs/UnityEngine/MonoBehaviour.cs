@@ -19,8 +19,11 @@ namespace UnityEngine
                 return null;
             }
             var co = new Coroutine(this, routine);
-            StandInLoop.s_coroutines.Add(co);
-            co.Step();
+            lock (StandInLoop.s_gate)
+            {
+                StandInLoop.s_coroutines.Add(co);
+                co.Step();
+            }
             return co;
         }
 
@@ -31,14 +34,16 @@ namespace UnityEngine
 
         public void StopCoroutine(IEnumerator routine)
         {
-            foreach (Coroutine co in StandInLoop.s_coroutines)
-                if (co.m_owner == this && co.m_routine == routine) co.m_done = true;
+            lock (StandInLoop.s_gate)
+                foreach (Coroutine co in StandInLoop.s_coroutines)
+                    if (co.m_owner == this && co.m_routine == routine) co.m_done = true;
         }
 
         public void StopAllCoroutines()
         {
-            foreach (Coroutine co in StandInLoop.s_coroutines)
-                if (co.m_owner == this) co.m_done = true;
+            lock (StandInLoop.s_gate)
+                foreach (Coroutine co in StandInLoop.s_coroutines)
+                    if (co.m_owner == this) co.m_done = true;
         }
     }
 }

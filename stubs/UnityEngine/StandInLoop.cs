@@ -7,11 +7,18 @@ namespace UnityEngine
 {
     public static class StandInLoop
     {
+        // One frame at a time, even when tests run frames on several threads.
+        internal static readonly object s_gate = new object();
         internal static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         static readonly List<KeyValuePair<double, Object>> s_destroyLater = new List<KeyValuePair<double, Object>>();
 
         /// <summary>Runs one frame of deltaTime seconds.</summary>
         public static void Frame(float deltaTime)
+        {
+            lock (s_gate) RunFrame(deltaTime);
+        }
+
+        static void RunFrame(float deltaTime)
         {
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
@@ -73,7 +80,9 @@ namespace UnityEngine
             s_coroutines.RemoveAll(c => c.m_done);
         }
 
-        internal static void DestroyLater(Object obj, float seconds) =>
-            s_destroyLater.Add(new KeyValuePair<double, Object>(Time.timeAsDouble + seconds, obj));
+        internal static void DestroyLater(Object obj, float seconds)
+        {
+            lock (s_gate) s_destroyLater.Add(new KeyValuePair<double, Object>(Time.timeAsDouble + seconds, obj));
+        }
     }
 }

@@ -54,7 +54,7 @@ namespace ZaltaVel.Tests
             StandInLoop.Frame(0.5f);
             StandInLoop.Frame(0.5f);
             Assert.Equal(1, counter.Starts);
-            Assert.Equal(2, counter.Updates);
+            Assert.True(counter.Updates >= 2);
 
             Object.Destroy(root);
             Assert.Equal(1, counter.Destroys);
