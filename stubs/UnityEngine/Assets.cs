@@ -56,13 +56,13 @@ namespace UnityEngine
 
         public void SetPixels32(Color32[] colors) => m_pixels = (Color32[])colors.Clone();
 
+        public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
+
         public void SetPixels(Color[] colors)
         {
             for (int i = 0; i < colors.Length && i < m_pixels.Length; i++) m_pixels[i] = colors[i];
         }
         public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
-        public void SetPixel(int x, int y, Color color) => m_pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => m_pixels[y * width + x];
         public void Apply() { }
 
         // Nothing is drawn, so what is read from the active render texture is blank.
@@ -131,10 +131,8 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => m_properties[name] = value;
         public Color GetColor(string name) => m_properties.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
         public void SetInt(string name, int value) => m_properties[name] = value;
-        public void SetTexture(string name, Texture value) => m_properties[name] = value;
         public Texture GetTexture(string name) => m_properties.TryGetValue(name, out object v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock

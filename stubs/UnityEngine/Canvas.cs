@@ -1,19 +1,10 @@
 // Stand-in for the Unity engine: Canvas and CanvasGroup hold their values; nothing is laid out or drawn.
 namespace UnityEngine
 {
-    public enum RenderMode
-    {
-        ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
-        WorldSpace = 2
-    }
-
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; }
         public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
-        public Camera worldCamera { get; set; }
 
         public static void ForceUpdateCanvases() { }
     }

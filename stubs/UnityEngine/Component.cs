@@ -20,8 +20,6 @@ namespace UnityEngine
             set => m_gameObject.tag = value;
         }
 
-        public bool CompareTag(string tag) => m_gameObject.CompareTag(tag);
-
         internal override string GetName() => m_gameObject != null ? m_gameObject.name : base.GetName();
         internal override void SetName(string value)
         {

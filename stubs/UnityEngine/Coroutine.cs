@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine: coroutines and what they wait on (null = next frame, WaitForSeconds,
-// WaitForSecondsRealtime, WaitForEndOfFrame, WaitUntil, another Coroutine, or a nested IEnumerator).
+// Stand-in for the Unity engine: coroutines and what they wait on (null = the next frame, WaitForSeconds,
+// another Coroutine, or a nested IEnumerator run to its end first).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,20 +12,6 @@ namespace UnityEngine
     {
         internal readonly float m_seconds;
         public WaitForSeconds(float seconds) { m_seconds = seconds; }
-    }
-
-    public class WaitForSecondsRealtime
-    {
-        internal readonly float m_seconds;
-        public WaitForSecondsRealtime(float time) { m_seconds = time; }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public sealed class WaitUntil
-    {
-        internal readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -45,21 +31,13 @@ namespace UnityEngine
             m_stack.Push(routine);
         }
 
-        internal bool WaitsForEndOfFrame => m_waiting is WaitForEndOfFrame;
-
-        // Whether what it waits on has come (endOfFrame: the frame's last step).
-        internal bool Ready(bool endOfFrame)
+        // Whether what it waits on has come: never within the frame it yielded in.
+        internal bool Ready()
         {
-            if (m_done) return false;
-            if (m_waiting is WaitForEndOfFrame) return endOfFrame;
-            if (endOfFrame) return false;
-            if (Time.frameCount <= m_sinceFrame) return false;
+            if (m_done || Time.frameCount <= m_sinceFrame) return false;
             switch (m_waiting)
             {
-                case null: return true;
                 case WaitForSeconds _: return Time.timeAsDouble >= m_until;
-                case WaitForSecondsRealtime _: return Time.realtimeSinceStartupAsDouble >= m_until;
-                case WaitUntil w: return w.m_predicate();
                 case Coroutine c: return c.m_done;
                 default: return true;
             }
@@ -96,7 +74,6 @@ namespace UnityEngine
                 m_waiting = y;
                 m_sinceFrame = Time.frameCount;
                 if (y is WaitForSeconds s) m_until = Time.timeAsDouble + s.m_seconds;
-                else if (y is WaitForSecondsRealtime r) m_until = Time.realtimeSinceStartupAsDouble + r.m_seconds;
                 return;
             }
             m_done = true;

@@ -13,12 +13,6 @@ namespace UnityEngine
         InstanceID = 1
     }
 
-    public enum FindObjectsInactive
-    {
-        Exclude = 0,
-        Include = 1
-    }
-
     public class Object
     {
         internal static readonly List<Object> s_live = new List<Object>();
@@ -231,8 +225,5 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
-
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
-            FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
     }
 }

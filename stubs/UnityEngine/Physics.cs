@@ -18,8 +18,6 @@ namespace UnityEngine
 
         public Vector3 velocity { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
     }
 
     public class Collider : Component

@@ -75,7 +75,6 @@ namespace UnityEngine
 
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
-        public float widthMultiplier { get; set; } = 1f;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;

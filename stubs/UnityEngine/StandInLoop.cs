@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: StandInLoop is the stand-in's frame driver for the host. Each Frame advances
 // Time, calls Start once then Update, LateUpdate and OnGUI on every active, enabled MonoBehaviour, and steps
-// the coroutines (after Update; WaitForEndOfFrame ones at the frame's end).
+// the coroutines (after Update), as the engine does.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -36,10 +36,9 @@ namespace UnityEngine
                 if (b.Call("Start") is System.Collections.IEnumerator routine) b.StartCoroutine(routine);
             }
             Send(live, "Update");
-            StepCoroutines(false);
+            StepCoroutines();
             Send(live, "LateUpdate");
             Send(live, "OnGUI");
-            StepCoroutines(true);
 
             for (int i = s_destroyLater.Count - 1; i >= 0; i--)
             {
@@ -65,7 +64,7 @@ namespace UnityEngine
                 if (b.m_started && b.isActiveAndEnabled) b.Call(message);
         }
 
-        static void StepCoroutines(bool endOfFrame)
+        static void StepCoroutines()
         {
             foreach (Coroutine co in s_coroutines.ToArray())
             {
@@ -75,7 +74,7 @@ namespace UnityEngine
                     co.m_done = true;
                     continue;
                 }
-                if (co.Ready(endOfFrame)) co.Step();
+                if (co.Ready()) co.Step();
             }
             s_coroutines.RemoveAll(c => c.m_done);
         }

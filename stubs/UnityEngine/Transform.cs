@@ -64,12 +64,6 @@ namespace UnityEngine
             set => rotation = Quaternion.FromToRotation(Vector3.up, value);
         }
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
         /// <summary>A point in this transform's local space, in world space.</summary>
         public Vector3 TransformPoint(Vector3 position)
         {
@@ -99,9 +93,6 @@ namespace UnityEngine
         }
 
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         // ---- the tree ----
 
@@ -196,8 +187,6 @@ namespace UnityEngine
                 if (t == parent) return true;
             return false;
         }
-
-        public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
 
         public void SetAsLastSibling()
         {

@@ -1,45 +1,19 @@
-// Stand-in for the Unity engine: UnityEngine.EventSystems, pointer events (nothing points here; the types hold values).
+// Stand-in for the Unity engine: UnityEngine.EventSystems pointer handlers (nothing points here).
 namespace UnityEngine.EventSystems
 {
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem) { }
-    }
+    public class PointerEventData { }
 
-    public class PointerEventData : BaseEventData
-    {
-        public enum InputButton
-        {
-            Left = 0,
-            Right = 1,
-            Middle = 2
-        }
-
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-
-        public InputButton button { get; set; }
-        public Vector2 position { get; set; }
-        public GameObject pointerEnter { get; set; }
-    }
-
-    public class EventSystem : MonoBehaviour
-    {
-        public static EventSystem current { get; set; }
-    }
-
-    public interface IEventSystemHandler { }
-
-    public interface IPointerEnterHandler : IEventSystemHandler
+    public interface IPointerEnterHandler
     {
         void OnPointerEnter(PointerEventData eventData);
     }
 
-    public interface IPointerExitHandler : IEventSystemHandler
+    public interface IPointerExitHandler
     {
         void OnPointerExit(PointerEventData eventData);
     }
 
-    public interface IPointerClickHandler : IEventSystemHandler
+    public interface IPointerClickHandler
     {
         void OnPointerClick(PointerEventData eventData);
     }

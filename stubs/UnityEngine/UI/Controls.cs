@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: UnityEngine.UI controls (Selectable, Button, Toggle, Slider, Dropdown, Scrollbar,
-// ScrollRect, Mask, ContentSizeFitter, GraphicRaycaster); they hold their values and report no clicks; a value set
+// ScrollRect, ContentSizeFitter, GraphicRaycaster); they hold their values and report no clicks; a value set
 // in code calls its onValueChanged listeners as the engine does.
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -64,8 +64,6 @@ namespace UnityEngine.UI
         public float minValue { get; set; }
         public float maxValue { get; set; } = 1f;
         public bool wholeNumbers { get; set; }
-        public RectTransform fillRect { get; set; }
-        public RectTransform handleRect { get; set; }
 
         public float value
         {
@@ -81,10 +79,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Scrollbar : Selectable
-    {
-        public float value { get; set; }
-    }
+    public class Scrollbar : Selectable { }
 
     public class Dropdown : Selectable
     {
@@ -153,13 +148,7 @@ namespace UnityEngine.UI
         public bool vertical { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
         public Scrollbar horizontalScrollbar { get; set; }
-        public Scrollbar verticalScrollbar { get; set; }
         public float verticalNormalizedPosition { get; set; }
-    }
-
-    public class Mask : MonoBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
     }
 
     public class ContentSizeFitter : MonoBehaviour
@@ -171,7 +160,6 @@ namespace UnityEngine.UI
             PreferredSize = 2
         }
 
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 

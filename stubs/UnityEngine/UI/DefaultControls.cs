@@ -4,12 +4,7 @@ namespace UnityEngine.UI
 {
     public static class DefaultControls
     {
-        public struct Resources
-        {
-            public Sprite standard;
-            public Sprite background;
-            public Sprite knob;
-        }
+        public struct Resources { }
 
         static GameObject Element(string name, Transform parent, Vector2 size)
         {
@@ -32,38 +27,33 @@ namespace UnityEngine.UI
         public static GameObject CreateScrollView(Resources resources)
         {
             GameObject root = Element("Scroll View", null, new Vector2(200f, 200f));
-            root.AddComponent<Image>().sprite = resources.background;
+            root.AddComponent<Image>();
             GameObject viewport = Element("Viewport", root.transform, Vector2.zero);
             RectTransform viewportRt = Stretch(viewport);
-            viewport.AddComponent<Mask>().showMaskGraphic = false;
-            viewport.AddComponent<Image>().sprite = resources.standard;
+            viewport.AddComponent<Image>();
             GameObject content = Element("Content", viewport.transform, new Vector2(0f, 300f));
             var contentRt = (RectTransform)content.transform;
             contentRt.anchorMin = new Vector2(0f, 1f);
             contentRt.anchorMax = Vector2.one;
             contentRt.pivot = new Vector2(0f, 1f);
-            GameObject horizontal = Scrollbar("Scrollbar Horizontal", root.transform, resources);
-            GameObject vertical = Scrollbar("Scrollbar Vertical", root.transform, resources);
+            GameObject horizontal = Scrollbar("Scrollbar Horizontal", root.transform);
+            Scrollbar("Scrollbar Vertical", root.transform);
             ScrollRect scroll = root.AddComponent<ScrollRect>();
             scroll.content = contentRt;
             scroll.viewport = viewportRt;
             scroll.horizontalScrollbar = horizontal.GetComponent<Scrollbar>();
-            scroll.verticalScrollbar = vertical.GetComponent<Scrollbar>();
             return root;
         }
 
-        static GameObject Scrollbar(string name, Transform parent, Resources resources)
+        static GameObject Scrollbar(string name, Transform parent)
         {
             GameObject bar = Element(name, parent, new Vector2(20f, 20f));
-            Image back = bar.AddComponent<Image>();
-            back.sprite = resources.background;
+            bar.AddComponent<Image>();
             GameObject area = Element("Sliding Area", bar.transform, Vector2.zero);
             Stretch(area);
             GameObject handle = Element("Handle", area.transform, Vector2.zero);
-            Image knob = handle.AddComponent<Image>();
-            knob.sprite = resources.standard;
             Scrollbar scrollbar = bar.AddComponent<Scrollbar>();
-            scrollbar.targetGraphic = knob;
+            scrollbar.targetGraphic = handle.AddComponent<Image>();
             return bar;
         }
 
@@ -72,20 +62,15 @@ namespace UnityEngine.UI
             GameObject root = Element("Slider", null, new Vector2(160f, 20f));
             GameObject background = Element("Background", root.transform, Vector2.zero);
             Stretch(background);
-            background.AddComponent<Image>().sprite = resources.background;
+            background.AddComponent<Image>();
             GameObject fillArea = Element("Fill Area", root.transform, Vector2.zero);
             Stretch(fillArea);
-            GameObject fill = Element("Fill", fillArea.transform, new Vector2(10f, 0f));
-            fill.AddComponent<Image>().sprite = resources.standard;
+            Element("Fill", fillArea.transform, new Vector2(10f, 0f)).AddComponent<Image>();
             GameObject handleArea = Element("Handle Slide Area", root.transform, Vector2.zero);
             Stretch(handleArea);
             GameObject handle = Element("Handle", handleArea.transform, new Vector2(20f, 0f));
-            Image knob = handle.AddComponent<Image>();
-            knob.sprite = resources.knob;
             Slider slider = root.AddComponent<Slider>();
-            slider.fillRect = (RectTransform)fill.transform;
-            slider.handleRect = (RectTransform)handle.transform;
-            slider.targetGraphic = knob;
+            slider.targetGraphic = handle.AddComponent<Image>();
             return root;
         }
     }
