@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using BepInEx.Bootstrap;
 using HarmonyLib;
+using UnityEngine;
 using ZaltaVel.Game.Shared;
 using ZaltaVel.Logic;
 
