@@ -377,6 +377,12 @@ public class Player : Humanoid
     private Skills m_skills;
     private GameObject m_hovering;
 
+    /// <summary>Values mods keep with the player's profile.</summary>
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+
+    private bool m_sleeping;
+    private bool m_inShelter;
+
     /// <summary>On-screen messages given to this player, oldest first.</summary>
     public readonly List<string> m_messages = new List<string>();
 
@@ -469,7 +475,17 @@ public class Player : Humanoid
 
     public bool IsCrouching() { return m_crouching; }
 
-    public bool InBed() { return false; }
+    public bool InBed() { return m_sleeping; }
+
+    public bool IsSleeping() { return m_sleeping; }
+
+    /// <summary>Lies down in a bed or gets up (the game's bed and sleep screens do this).</summary>
+    public void SetSleeping(bool sleep) { m_sleeping = sleep; }
+
+    public bool InShelter() { return m_inShelter; }
+
+    /// <summary>Whether a roof is overhead (the game finds it from the covering pieces).</summary>
+    public void SetInShelter(bool inShelter) { m_inShelter = inShelter; }
 
     public bool InEmote() { return m_emote.Length > 0; }
 

@@ -49,6 +49,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public StatusEffect m_consumeStatusEffect;
+            public float m_food;
         }
 
         public int m_stack = 1;
@@ -509,6 +510,25 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
+}
+
+/// <summary>What an object drops: entries of items with amounts and a chance.</summary>
+[Serializable]
+public class DropTable
+{
+    [Serializable]
+    public struct DropData
+    {
+        public GameObject m_item;
+        public int m_stackMin;
+        public int m_stackMax;
+        public float m_weight;
+    }
+
+    public List<DropData> m_drops = new List<DropData>();
+    public int m_dropMin = 1;
+    public int m_dropMax = 1;
+    public float m_dropChance = 1f;
 }
 
 public class EffectList

@@ -11,6 +11,7 @@ public class Hud : MonoBehaviour
     public static Hud instance;
 
     public GameObject m_rootObject;
+    public RectTransform m_healthPanel;
     public bool m_userHidden;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -18,6 +19,8 @@ public class Hud : MonoBehaviour
     {
         instance = this;
         m_rootObject = new GameObject("hudroot");
+        m_healthPanel = new GameObject("healthpanel").AddComponent<RectTransform>();
+        m_healthPanel.SetParent(m_rootObject.transform, false);
     }
 
     private void OnDestroy()
@@ -251,6 +254,7 @@ public class Minimap : MonoBehaviour
         public bool m_save;
         public bool m_checked;
         public long m_ownerID;
+        public Splatform.PlatformUserID m_author;
     }
 
     [Serializable]
@@ -303,7 +307,7 @@ public class Minimap : MonoBehaviour
         m_mode = mode;
     }
 
-    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L)
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default(Splatform.PlatformUserID))
     {
         PinData pin = new PinData();
         pin.m_type = type;
@@ -312,6 +316,7 @@ public class Minimap : MonoBehaviour
         pin.m_save = save;
         pin.m_checked = isChecked;
         pin.m_ownerID = ownerID;
+        pin.m_author = author;
         m_pins.Add(pin);
         return pin;
     }
@@ -398,11 +403,12 @@ public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
 
-    // CAMERA-PENDING: m_camera (a Camera) comes in once the Unity stand-in has Camera.
+    public Camera m_camera;
 
     private void Awake()
     {
         instance = this;
+        m_camera = GetComponent<Camera>();
     }
 
     private void OnDestroy()

@@ -76,11 +76,28 @@ public class EnvMan : MonoBehaviour
     public string m_forceEnv = "";
     public List<EnvSetup> m_environments = new List<EnvSetup>();
 
+    /// <summary>While set, the world clock runs fast (m_timeSkipSpeed seconds a second) up to m_skipToTime.</summary>
+    public bool m_skipTime;
+    public double m_skipToTime;
+    public double m_timeSkipSpeed = 1.0;
+
     private EnvSetup m_currentEnv;
 
     private void Awake()
     {
         instance = this;
+    }
+
+    private void Update()
+    {
+        if (!m_skipTime || ZNet.instance == null || !ZNet.instance.IsServer()) return;
+        double time = ZNet.instance.GetTimeSeconds() + Time.deltaTime * m_timeSkipSpeed;
+        if (time >= m_skipToTime)
+        {
+            time = m_skipToTime;
+            m_skipTime = false;
+        }
+        ZNet.instance.SetNetTime(time);
     }
 
     private void OnDestroy()
@@ -686,4 +703,18 @@ namespace SoftReferenceableAssets
 
 namespace Splatform
 {
+    /// <summary>A player's id on their platform (who placed a map pin).</summary>
+    public struct PlatformUserID : IEquatable<PlatformUserID>
+    {
+        public readonly string m_id;
+
+        public PlatformUserID(string id) { m_id = id; }
+
+        public bool IsValid => !string.IsNullOrEmpty(m_id);
+
+        public bool Equals(PlatformUserID other) { return m_id == other.m_id; }
+        public override bool Equals(object obj) { return obj is PlatformUserID o && Equals(o); }
+        public override int GetHashCode() { return m_id != null ? m_id.GetHashCode() : 0; }
+        public override string ToString() { return m_id ?? ""; }
+    }
 }
