@@ -134,14 +134,22 @@ public class Character : MonoBehaviour, Hoverable
     public float m_walkSpeed = 1f;
     public HitData m_lastHit;
 
+    public EffectList m_hitEffects = new EffectList();
+    public EffectList m_deathEffects = new EffectList();
+    public EffectList m_critHitEffects = new EffectList();
+
     public ZNetView m_nview;
+    public ZSyncAnimation m_zanim;
     protected SEMan m_seman;
+
+    private bool m_flying;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Awake()
     {
         s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
+        m_zanim = GetComponent<ZSyncAnimation>();
         m_seman = new SEMan(this, m_nview);
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && GetMaxHealth() <= 0f) SetupMaxHealth();
     }
@@ -171,6 +179,38 @@ public class Character : MonoBehaviour, Hoverable
     public virtual bool IsPlayer() { return false; }
 
     public bool IsBoss() { return m_boss; }
+
+    public Vector3 GetCenterPoint() { return transform.position + Vector3.up; }
+
+    public Vector3 GetTopPoint() { return transform.position + Vector3.up * 2f; }
+
+    public bool IsFlying() { return m_flying; }
+
+    public void Land() { m_flying = false; }
+
+    /// <summary>Whether a roof is over the character (the game's interior zones; none here).</summary>
+    public bool InInterior() { return transform.position.y > 4000f; }
+
+    public bool IsTamed()
+    {
+        Tameable tame = GetComponent<Tameable>();
+        return tame != null && tame.IsTamed();
+    }
+
+    public int GetLevel()
+    {
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 1) : 1;
+    }
+
+    public void SetLevel(int level)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_level, level);
+    }
+
+    /// <summary>A message on the screen of the player this is (nobody else sees one).</summary>
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverText() { return ""; }
@@ -287,6 +327,8 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
     public VisEquipment m_visEquipment;
+    public Attack m_currentAttack;
+    public bool m_currentAttackIsSecondary;
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
 
     public override void Awake()
@@ -337,10 +379,21 @@ public class Humanoid : Character
         else EquipItem(item);
     }
 
+    public ItemDrop.ItemData GetCurrentWeapon() { return m_rightItem; }
+
+    public bool InAttack() { return m_currentAttack != null; }
+
+    public bool IsBlocking() { return false; }
+
+    /// <summary>Starts a swing with the weapon in hand (it lasts until the next frame).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
     {
-        return m_rightItem != null;
+        if (m_rightItem == null) return false;
+        m_currentAttack = m_rightItem.m_shared.m_attack;
+        m_currentAttackIsSecondary = secondaryAttack;
+        m_rightItem.m_lastAttackTime = Time.time;
+        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -362,6 +415,9 @@ public class Player : Humanoid
     private static readonly List<Player> s_players = new List<Player>();
 
     public GameObject m_placementGhost;
+    public GameObject m_tombstone;
+    public GameObject m_visual;
+    public Skills m_skills;
     public PlacementStatus m_placementStatus;
     public PieceTable m_buildPieces;
     public Piece m_hoveringPiece;
@@ -374,7 +430,6 @@ public class Player : Humanoid
     private bool m_crouching;
     private string m_emote = "";
     private bool m_walk;
-    private Skills m_skills;
     private GameObject m_hovering;
 
     /// <summary>Values mods keep with the player's profile.</summary>
@@ -423,7 +478,7 @@ public class Player : Humanoid
     public Skills GetSkills() { return m_skills; }
 
     /// <summary>Shows a message on this player's screen (collected by MessageHud for the local one).</summary>
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         m_messages.Add(msg);
         if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
@@ -441,6 +496,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
+        m_currentAttack = null;
         if (m_seman != null) m_seman.Update(Time.deltaTime);
         if (this == m_localPlayer && m_placeMode) UpdatePlacementGhost(false);
     }
@@ -470,6 +526,30 @@ public class Player : Humanoid
     public bool IsTeleporting() { return m_teleporting; }
 
     public bool IsDebugFlying() { return false; }
+
+    public bool NoCostCheat() { return m_noPlacementCost; }
+
+    private bool m_noPlacementCost;
+
+    public CraftingStation GetCurrentCraftingStation() { return m_currentStation; }
+
+    private CraftingStation m_currentStation;
+
+    /// <summary>The station the player works at (the crafting screen opens there).</summary>
+    public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
+
+    /// <summary>Rebuilds the build menu from the hammer's piece table.</summary>
+    public void UpdateAvailablePiecesList()
+    {
+        if (m_buildPieces != null) m_buildPieces.UpdateAvailable(new HashSet<string>(), this, false, m_noPlacementCost);
+    }
+
+    public void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
+    {
+        if (visEq == null) return;
+        visEq.SetRightItem(m_rightItem != null && m_rightItem.m_dropPrefab != null ? m_rightItem.m_dropPrefab.name : "");
+        visEq.SetLeftItem(m_leftItem != null && m_leftItem.m_dropPrefab != null ? m_leftItem.m_dropPrefab.name : "");
+    }
 
     public bool InPlaceMode() { return m_placeMode; }
 
@@ -579,13 +659,11 @@ public class Player : Humanoid
 
     /// <summary>Leaves a tombstone holding the player's items where the player died.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void CreateTombStone()
+    public void CreateTombStone()
     {
-        if (m_inventory.NrOfItems() == 0) return;
+        if (m_inventory.NrOfItems() == 0 || m_tombstone == null) return;
         UnequipAllItems();
-        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("Player_tombstone") : null;
-        if (prefab == null) return;
-        GameObject go = UnityEngine.Object.Instantiate(prefab, transform.position, transform.rotation);
+        GameObject go = UnityEngine.Object.Instantiate(m_tombstone, GetCenterPoint(), transform.rotation);
         Container container = go.GetComponent<Container>();
         if (container != null) container.GetInventory().MoveAll(m_inventory);
         TombStone tomb = go.GetComponent<TombStone>();
@@ -786,6 +864,12 @@ public class Skills : MonoBehaviour
     public float GetSkillLevel(SkillType skill) { return m_levels.TryGetValue(skill, out float level) ? level : 0f; }
 
     /// <summary>Practice raises the skill a little, up to 100.</summary>
+    /// <summary>Dying costs a part of every skill.</summary>
+    public void OnDeath()
+    {
+        foreach (SkillType skill in new List<SkillType>(m_levels.Keys)) m_levels[skill] *= 0.95f;
+    }
+
     public void RaiseSkill(SkillType skill, float factor = 1f)
     {
         if (skill == SkillType.None) return;
@@ -845,6 +929,8 @@ public class BaseAI : MonoBehaviour
     }
 
     public bool IsAlerted() { return m_alerted; }
+
+    public void Alert() { SetAlerted(true); }
 
     public void SetAlerted(bool alert) { m_alerted = alert; }
 
@@ -963,27 +1049,102 @@ public class MonsterAI : BaseAI
     public override void SetFollowTarget(GameObject go) { m_follow = go; }
 }
 
-/// <summary>A building part a monster may attack.</summary>
-public class StaticTarget : MonoBehaviour
-{
-}
-
 public class Tameable : MonoBehaviour
 {
+    private ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public bool IsTamed()
+    {
+        return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed, false);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Tame()
+    {
+        if (m_nview == null || !m_nview.IsValid() || IsTamed()) return;
+        m_nview.GetZDO().Set(ZDOVars.s_tamed, true);
+    }
 }
 
 public class Ragdoll : MonoBehaviour
 {
+    public EffectList m_removeEffect = new EffectList();
 }
 
 public class CharacterDrop : MonoBehaviour
 {
 }
 
+/// <summary>What a character looks like: model, hair, beard, colours and the items shown.</summary>
 public class VisEquipment : MonoBehaviour
 {
+    public SkinnedMeshRenderer m_bodyModel;
+    public Transform m_helmet;
+    public int m_currentModelIndex;
+
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    private void Set(string key, int value)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(key, value);
+    }
+
+    private void Set(string key, Vector3 value)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(key, value);
+    }
+
+    public void SetModel(int index)
+    {
+        m_currentModelIndex = index;
+        Set("ModelIndex", index);
+    }
+
+    public void SetHairItem(int hash) { Set("HairItem", hash); }
+
+    public void SetBeardItem(int hash) { Set("BeardItem", hash); }
+
+    public void SetHairColor(Vector3 color) { Set("HairColor", color); }
+
+    public void SetSkinColor(Vector3 color) { Set("SkinColor", color); }
+
+    public void SetRightItem(string name)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_rightItem, name.GetStableHashCode());
+    }
+
+    public void SetLeftItem(string name)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_leftItem, name.GetStableHashCode());
+    }
 }
 
+/// <summary>A character's animation values, kept by name hash (nothing is animated here).</summary>
 public class ZSyncAnimation : MonoBehaviour
 {
+    private readonly Dictionary<int, bool> m_bools = new Dictionary<int, bool>();
+
+    public static int GetHash(string name) { return name.GetStableHashCode(); }
+
+    public void SetBool(string name, bool value) { SetBool(GetHash(name), value); }
+
+    public void SetBool(int hash, bool value) { m_bools[hash] = value; }
+
+    /// <summary>The triggers set, by name, in order (a one-off animation each).</summary>
+    public readonly List<string> m_triggers = new List<string>();
+
+    public void SetTrigger(string name) { m_triggers.Add(name); }
+
+    public bool GetBool(int hash) { return m_bools.TryGetValue(hash, out bool v) && v; }
 }

@@ -101,6 +101,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return damages;
         }
 
+        public float GetMaxDurability() { return 100f * m_quality; }
+
         public Sprite GetIcon()
         {
             return m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
@@ -387,6 +389,73 @@ public class Inventory
     {
         m_onChanged?.Invoke();
     }
+
+    public void Changed(bool save, bool notify)
+    {
+        if (notify) m_onChanged?.Invoke();
+    }
+
+    /// <summary>Writes every item: its prefab, stack, durability, slot, and the rest it carries.</summary>
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_inventory.Count);
+        foreach (ItemDrop.ItemData item in m_inventory)
+        {
+            pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : "");
+            pkg.Write(item.m_stack);
+            pkg.Write(item.m_durability);
+            pkg.Write(item.m_gridPos);
+            pkg.Write(item.m_equipped);
+            pkg.Write(item.m_quality);
+            pkg.Write(item.m_variant);
+            pkg.Write(item.m_crafterID);
+            pkg.Write(item.m_crafterName);
+            pkg.Write(item.m_customData.Count);
+            foreach (KeyValuePair<string, string> kv in item.m_customData)
+            {
+                pkg.Write(kv.Key);
+                pkg.Write(kv.Value);
+            }
+        }
+    }
+
+    /// <summary>Reads what Save wrote; items whose prefab is unknown are dropped.</summary>
+    public void Load(ZPackage pkg)
+    {
+        m_inventory.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+        {
+            string name = pkg.ReadString();
+            int stack = pkg.ReadInt();
+            float durability = pkg.ReadSingle();
+            Vector2i pos = pkg.ReadVector2i();
+            bool equipped = pkg.ReadBool();
+            int quality = pkg.ReadInt();
+            int variant = pkg.ReadInt();
+            long crafterID = pkg.ReadLong();
+            string crafterName = pkg.ReadString();
+            Dictionary<string, string> customData = new Dictionary<string, string>();
+            int n = pkg.ReadInt();
+            for (int j = 0; j < n; j++) customData[pkg.ReadString()] = pkg.ReadString();
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop == null) continue;
+            ItemDrop.ItemData item = drop.m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            item.m_stack = stack;
+            item.m_durability = durability;
+            item.m_gridPos = pos;
+            item.m_equipped = equipped;
+            item.m_quality = quality;
+            item.m_variant = variant;
+            item.m_crafterID = crafterID;
+            item.m_crafterName = crafterName;
+            item.m_customData = customData;
+            m_inventory.Add(item);
+        }
+        Changed();
+    }
 }
 
 public class ObjectDB : MonoBehaviour
@@ -479,6 +548,8 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "";
     public Skills.SkillType m_craftingSkill;
+    public bool m_upgrader;
+    public EffectList m_craftItemDoneEffects = new EffectList();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable()

@@ -20,11 +20,20 @@ public interface Interactable
     bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
+/// <summary>Something that takes a line typed in the text box (a sign, a name).</summary>
 public interface TextReceiver
+{
+    string GetText();
+
+    void SetText(string text);
+}
+
+/// <summary>A building part a monster may attack.</summary>
+public class StaticTarget : MonoBehaviour
 {
 }
 
-public class Piece : MonoBehaviour
+public class Piece : StaticTarget
 {
     [Serializable]
     public class Requirement
@@ -33,6 +42,8 @@ public class Piece : MonoBehaviour
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
+        public int m_extraAmountOnlyOneIngredient;
+        public bool m_upgraderResource;
     }
 
     private static readonly List<Piece> s_allPieces = new List<Piece>();
@@ -90,20 +101,25 @@ public class PieceTable : ScriptableObject
 {
     public List<GameObject> m_pieces = new List<GameObject>();
 
-    public List<List<Piece>> m_availablePieces = new List<List<Piece>>();
+    public HashSet<Piece> m_availablePieces = new HashSet<Piece>();
 
-    /// <summary>Rebuilds the list of pieces the player may build now (every enabled piece).</summary>
+    public List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
+
+    /// <summary>Rebuilds the pieces the player may build now (every enabled piece).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
     {
         m_availablePieces.Clear();
+        m_availablePiecesByCategory.Clear();
         List<Piece> all = new List<Piece>();
         foreach (GameObject go in m_pieces)
         {
             Piece piece = go != null ? go.GetComponent<Piece>() : null;
-            if (piece != null && piece.m_enabled) all.Add(piece);
+            if (piece == null || !piece.m_enabled) continue;
+            all.Add(piece);
+            m_availablePieces.Add(piece);
         }
-        m_availablePieces.Add(all);
+        m_availablePiecesByCategory.Add(all);
     }
 }
 
@@ -119,6 +135,10 @@ public class WearNTear : MonoBehaviour
     public float m_health = 100f;
     public MaterialType m_materialType;
     public bool m_noSupportWear = true;
+    public bool m_noRoofWear = true;
+    public bool m_snowDamageImmune;
+    public bool m_ashDamageImmune;
+    public bool m_burnable = true;
 
     public ZNetView m_nview;
     public Piece m_piece;
@@ -209,9 +229,20 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
+        byte[] saved = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetByteArray(ZDOVars.s_items, null) : null;
+        if (saved != null) m_inventory.Load(new ZPackage(saved));
     }
 
     public Inventory GetInventory() { return m_inventory; }
+
+    /// <summary>Writes the inventory into the ZDO (as the game does when it changes).</summary>
+    public void Save()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        ZPackage pkg = new ZPackage();
+        m_inventory.Save(pkg);
+        m_nview.GetZDO().Set(ZDOVars.s_items, pkg.GetArray());
+    }
 
     public bool IsInUse()
     {
@@ -244,6 +275,11 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 public class Door : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "door";
+    public ItemDrop m_keyItem;
+    public bool m_consumeKey;
+    public bool m_canNotBeClosed;
+    public bool m_checkGuardStone = true;
+    public EffectList m_lockedEffects = new EffectList();
 
     public ZNetView m_nview;
 
@@ -264,6 +300,18 @@ public class Door : MonoBehaviour, Hoverable, Interactable
     {
         if (hold || m_nview == null || !m_nview.IsValid()) return false;
         int state = m_nview.GetZDO().GetInt(ZDOVars.s_state, 0);
+        if (state != 0 && m_canNotBeClosed) return false;
+        if (state == 0 && m_keyItem != null)
+        {
+            string key = m_keyItem.m_itemData.m_shared.m_name;
+            if (character.GetInventory().CountItems(key) == 0)
+            {
+                m_lockedEffects.Create(transform.position, transform.rotation);
+                character.Message(MessageHud.MessageType.Center, "$msg_door_needkey");
+                return true;
+            }
+            if (m_consumeKey) character.GetInventory().RemoveItem(key, 1);
+        }
         m_nview.GetZDO().Set(ZDOVars.s_state, state == 0 ? 1 : 0);
         return true;
     }
@@ -314,6 +362,8 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
 
 public class TombStone : MonoBehaviour
 {
+    public StatusEffect m_lootStatusEffect;
+
     public ZNetView m_nview;
 
     private void Awake()
@@ -529,16 +579,33 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
 
 public class Vegvisir : MonoBehaviour, Hoverable, Interactable
 {
+    [Serializable]
+    public class VegvisrLocation
+    {
+        public string m_locationName = "";
+        public string m_pinName = "";
+        public Minimap.PinType m_pinType;
+    }
+
     public string m_name = "$piece_vegvisir";
+    public List<VegvisrLocation> m_locations = new List<VegvisrLocation>();
 
     public string GetHoverText() { return m_name; }
 
     public string GetHoverName() { return m_name; }
 
+    /// <summary>Reading the rune shows each of its locations on the map.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
-        return !hold;
+        if (hold) return false;
+        foreach (VegvisrLocation loc in m_locations)
+        {
+            ZoneSystem.LocationInstance found;
+            if (ZoneSystem.instance != null && ZoneSystem.instance.FindClosestLocation(loc.m_locationName, transform.position, out found) && Minimap.instance != null)
+                Minimap.instance.DiscoverLocation(found.m_position, loc.m_pinType, loc.m_pinName, true);
+        }
+        return true;
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
@@ -714,6 +781,7 @@ public class MineRock5 : MonoBehaviour
 public class CreatureSpawner : MonoBehaviour
 {
     public GameObject m_creaturePrefab;
+    public float m_respawnTimeMinuts = 20f;
 
     public ZNetView m_nview;
 

@@ -156,6 +156,46 @@ public static class Utils
         return name.TrimEnd();
     }
 
+    public enum IterativeSearchType
+    {
+        DepthFirst,
+        BreadthFirst
+    }
+
+    /// <summary>The first child (at any depth) with the name.</summary>
+    public static Transform FindChild(Transform aParent, string aName, IterativeSearchType searchType = IterativeSearchType.DepthFirst)
+    {
+        if (searchType == IterativeSearchType.BreadthFirst)
+        {
+            Queue<Transform> queue = new Queue<Transform>();
+            queue.Enqueue(aParent);
+            while (queue.Count > 0)
+            {
+                Transform t = queue.Dequeue();
+                for (int i = 0; i < t.childCount; i++)
+                {
+                    Transform child = t.GetChild(i);
+                    if (child.name == aName) return child;
+                    queue.Enqueue(child);
+                }
+            }
+            return null;
+        }
+        for (int i = 0; i < aParent.childCount; i++)
+        {
+            Transform child = aParent.GetChild(i);
+            if (child.name == aName) return child;
+            Transform found = FindChild(child, aName, searchType);
+            if (found != null) return found;
+        }
+        return null;
+    }
+
+    public static Camera GetMainCamera()
+    {
+        return GameCamera.instance != null ? GameCamera.instance.m_camera : null;
+    }
+
     public static float DistanceXZ(Vector3 v0, Vector3 v1)
     {
         float dx = v1.x - v0.x;

@@ -12,6 +12,8 @@ public class Hud : MonoBehaviour
 
     public GameObject m_rootObject;
     public RectTransform m_healthPanel;
+    public TMPro.TMP_Text m_healthText;
+    public TMPro.TMP_Text m_hoverName;
     public bool m_userHidden;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -88,6 +90,8 @@ public class InventoryGui : MonoBehaviour
     public static InventoryGui instance;
 
     public Container m_currentContainer;
+    public Recipe m_craftRecipe;
+    public ItemDrop.ItemData m_craftUpgradeItem;
     public KeyValuePair<Recipe, ItemDrop.ItemData> m_selectedRecipe;
     public List<Recipe> m_availableRecipes = new List<Recipe>();
 
@@ -255,6 +259,9 @@ public class Minimap : MonoBehaviour
         public bool m_checked;
         public long m_ownerID;
         public Splatform.PlatformUserID m_author;
+        public bool m_doubleSize;
+        public bool m_animate;
+        public float m_worldSize;
     }
 
     [Serializable]
@@ -273,6 +280,11 @@ public class Minimap : MonoBehaviour
 
     public static Minimap instance;
 
+    public UnityEngine.UI.RawImage m_mapImageLarge;
+    public GameObject m_largeRoot;
+    public int m_textureSize = 2048;
+    public float m_pixelSize = 12f;
+
     public MapMode m_mode;
     public List<PinData> m_pins = new List<PinData>();
     public List<LocationSpriteData> m_locationIcons = new List<LocationSpriteData>();
@@ -281,6 +293,41 @@ public class Minimap : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        m_largeRoot = new GameObject("large");
+        m_largeRoot.transform.SetParent(transform, false);
+        m_mapImageLarge = new GameObject("map_large").AddComponent<UnityEngine.UI.RawImage>();
+        m_mapImageLarge.transform.SetParent(m_largeRoot.transform, false);
+    }
+
+    /// <summary>Where a world point lies on the map texture (0..1 each way).</summary>
+    public void WorldToMapPoint(Vector3 p, out float mx, out float my)
+    {
+        float size = m_textureSize * m_pixelSize;
+        mx = p.x / size + 0.5f;
+        my = p.z / size + 0.5f;
+    }
+
+    /// <summary>The world point under a screen point, the large map filling the screen.</summary>
+    public Vector3 ScreenToWorldPoint(Vector3 screenPos)
+    {
+        Rect uv = m_mapImageLarge != null ? m_mapImageLarge.uvRect : new Rect(0f, 0f, 1f, 1f);
+        float u = uv.x + screenPos.x / Mathf.Max(1, Screen.width) * uv.width;
+        float v = uv.y + screenPos.y / Mathf.Max(1, Screen.height) * uv.height;
+        float size = m_textureSize * m_pixelSize;
+        return new Vector3((u - 0.5f) * size, 0f, (v - 0.5f) * size);
+    }
+
+    /// <summary>Opens the large map centred on the point.</summary>
+    public void ShowPointOnMap(Vector3 point)
+    {
+        SetMapMode(MapMode.Large);
+        float mx, my;
+        WorldToMapPoint(point, out mx, out my);
+        if (m_mapImageLarge != null)
+        {
+            Rect uv = m_mapImageLarge.uvRect;
+            m_mapImageLarge.uvRect = new Rect(mx - uv.width / 2f, my - uv.height / 2f, uv.width, uv.height);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -404,6 +451,8 @@ public class GameCamera : MonoBehaviour
     public static GameCamera instance;
 
     public Camera m_camera;
+    public float m_fov = 65f;
+    public float m_distance = 4f;
 
     private void Awake()
     {
@@ -428,12 +477,78 @@ public class GameCamera : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateCamera(float dt)
     {
-        if (Player.m_localPlayer != null) transform.position = Player.m_localPlayer.transform.position + new Vector3(0f, 2f, -4f);
+        if (Player.m_localPlayer != null) transform.position = Player.m_localPlayer.transform.position + new Vector3(0f, 2f, -m_distance);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateMouseCapture()
     {
+    }
+}
+
+/// <summary>The game's mouse cursor: locked to the view or free.</summary>
+public static class ZCursor
+{
+    public static CursorLockMode LockState { get; set; } = CursorLockMode.Locked;
+
+    public static bool Visible { get; set; }
+
+    public static void Show() { Visible = true; }
+
+    public static void Hide() { Visible = false; }
+}
+
+/// <summary>The box that asks the player to type a line for a sign or a name.</summary>
+public class TextInput : MonoBehaviour
+{
+    public static TextInput instance;
+
+    private TextReceiver m_queuedSign;
+    private bool m_visible;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public static bool IsVisible() { return instance != null && instance.m_visible; }
+
+    public void RequestText(TextReceiver sign, string topic, int charLimit)
+    {
+        m_queuedSign = sign;
+        m_charLimit = charLimit;
+        m_visible = true;
+    }
+
+    private int m_charLimit;
+
+    /// <summary>The line the player typed goes to the receiver, cut to the limit.</summary>
+    public void OnEnter(string text)
+    {
+        if (m_queuedSign != null) m_queuedSign.SetText(text.Length > m_charLimit ? text.Substring(0, m_charLimit) : text);
+        m_queuedSign = null;
+        m_visible = false;
+    }
+}
+
+/// <summary>The start screen (only there before a world is entered).</summary>
+public class FejdStartup : MonoBehaviour
+{
+    public static FejdStartup instance;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
     }
 }
 

@@ -14,9 +14,68 @@ public enum GlobalKeys
     NoCraftCost
 }
 
+public enum PlayerStatType
+{
+    CraftsOrUpgrades
+}
+
+/// <summary>The player's character profile: name, id, spawn points and stats, saved per character.</summary>
+public class PlayerProfile
+{
+    public static Vector3 m_originalSpawnPoint = Vector3.zero;
+
+    private readonly string m_playerName;
+    private readonly long m_playerID;
+    private Vector3? m_logoutPoint;
+    private Vector3? m_customSpawnPoint;
+    private readonly Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
+
+    public PlayerProfile(string name, long playerID)
+    {
+        m_playerName = name;
+        m_playerID = playerID;
+    }
+
+    public string GetName() { return m_playerName; }
+
+    public long GetPlayerID() { return m_playerID; }
+
+    public bool HaveLogoutPoint() { return m_logoutPoint.HasValue; }
+
+    public void SetLogoutPoint(Vector3 point) { m_logoutPoint = point; }
+
+    public bool HaveCustomSpawnPoint() { return m_customSpawnPoint.HasValue; }
+
+    public Vector3 GetCustomSpawnPoint() { return m_customSpawnPoint ?? Vector3.zero; }
+
+    public void SetCustomSpawnPoint(Vector3 point) { m_customSpawnPoint = point; }
+
+    public void IncrementStat(PlayerStatType stat, float amount = 1f)
+    {
+        m_stats.TryGetValue(stat, out float value);
+        m_stats[stat] = value + amount;
+    }
+
+    public float GetStat(PlayerStatType stat) { return m_stats.TryGetValue(stat, out float value) ? value : 0f; }
+}
+
 public class Game : MonoBehaviour
 {
     public static Game instance;
+
+    public string m_StartLocation = "StartTemple";
+    public PlayerProfile m_playerProfile;
+    public bool m_respawnAfterDeath;
+    public float m_respawnWait;
+    public bool m_sleeping;
+
+    public PlayerProfile GetPlayerProfile() { return m_playerProfile; }
+
+    /// <summary>The profile is kept in memory only here; saving writes nothing.</summary>
+    public void SavePlayerProfile(bool setLogoutPoint, bool logoutPoint = false)
+    {
+        if (setLogoutPoint && Player.m_localPlayer != null && m_playerProfile != null) m_playerProfile.SetLogoutPoint(Player.m_localPlayer.transform.position);
+    }
 
     private static bool s_paused;
 
@@ -61,9 +120,34 @@ public class Game : MonoBehaviour
     }
 }
 
+/// <summary>A weather environment: its light and fog colours through the day.</summary>
 public class EnvSetup
 {
     public string m_name = "";
+    public bool m_default;
+    public bool m_alwaysDark;
+    public Color m_ambColorDay = Color.white;
+    public Color m_ambColorNight = Color.white;
+    public Color m_fogColorDay = Color.white;
+    public Color m_fogColorNight = Color.white;
+    public Color m_fogColorMorning = Color.white;
+    public Color m_fogColorEvening = Color.white;
+    public Color m_fogColorSunDay = Color.white;
+    public Color m_fogColorSunNight = Color.white;
+    public Color m_fogColorSunMorning = Color.white;
+    public Color m_fogColorSunEvening = Color.white;
+    public Color m_sunColorDay = Color.white;
+    public Color m_sunColorNight = Color.white;
+    public Color m_sunColorMorning = Color.white;
+    public Color m_sunColorEvening = Color.white;
+    public float m_lightIntensityDay = 1.2f;
+    public float m_lightIntensityNight;
+    public float m_auroraIntensityDay;
+    public float m_auroraIntensityNight;
+    public float m_auroraIntensityMorning;
+    public float m_auroraIntensityEvening;
+
+    public EnvSetup Clone() { return (EnvSetup)MemberwiseClone(); }
 }
 
 public class EnvMan : MonoBehaviour
@@ -74,6 +158,7 @@ public class EnvMan : MonoBehaviour
     public bool m_debugTimeOfDay;
     public float m_debugTime = 0.5f;
     public string m_forceEnv = "";
+    public string m_debugEnv = "";
     public List<EnvSetup> m_environments = new List<EnvSetup>();
 
     /// <summary>While set, the world clock runs fast (m_timeSkipSpeed seconds a second) up to m_skipToTime.</summary>
@@ -126,7 +211,7 @@ public class EnvMan : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private double GetMorningStartSec(int day)
+    public double GetMorningStartSec(int day)
     {
         return day * m_dayLengthSec + m_dayLengthSec * 0.25;
     }
@@ -168,6 +253,7 @@ public class EnvMan : MonoBehaviour
 
     public EnvSetup GetCurrentEnvironment()
     {
+        if (!string.IsNullOrEmpty(m_debugEnv)) return GetEnv(m_debugEnv) ?? m_currentEnv;
         if (!string.IsNullOrEmpty(m_forceEnv)) return GetEnv(m_forceEnv) ?? m_currentEnv;
         return m_currentEnv ?? (m_environments.Count > 0 ? m_environments[0] : null);
     }
@@ -233,7 +319,13 @@ public class ZoneSystem : MonoBehaviour
     public GameObject m_zonePrefab;
     public int m_solidRayMask;
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
-    public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
+    public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
+
+    /// <summary>The placed locations of each location asset.</summary>
+    public Dictionary<SoftReferenceableAssets.AssetID, List<LocationInstance>> m_locationIDCache = new Dictionary<SoftReferenceableAssets.AssetID, List<LocationInstance>>();
+
+    /// <summary>The location generation running in time slices (null when none runs).</summary>
+    public Coroutine m_generateLocationsCoroutine;
 
     private readonly HashSet<string> m_globalKeys = new HashSet<string>();
     private bool m_locationsGenerated;
@@ -298,11 +390,18 @@ public class ZoneSystem : MonoBehaviour
             for (int i = 0; i < loc.m_quantity; i++)
             {
                 n++;
-                Vector2i zone = new Vector2i(n * 7 % 41 - 20, n * 13 % 37 - 18);
+                Vector2s zone = new Vector2s(n * 7 % 41 - 20, n * 13 % 37 - 18);
                 if (m_locationInstances.ContainsKey(zone)) continue;
                 Vector3 pos = new Vector3(zone.x * c_ZoneSize, 0f, zone.y * c_ZoneSize);
                 if (HaveLocationInRange(loc.m_prefab.m_assetID, pos, loc.m_minDistanceFromSimilar, false)) continue;
-                m_locationInstances[zone] = new LocationInstance { m_location = loc, m_position = pos };
+                LocationInstance placed = new LocationInstance { m_location = loc, m_position = pos };
+                m_locationInstances[zone] = placed;
+                if (!m_locationIDCache.TryGetValue(loc.m_prefab.m_assetID, out List<LocationInstance> same))
+                {
+                    same = new List<LocationInstance>();
+                    m_locationIDCache[loc.m_prefab.m_assetID] = same;
+                }
+                same.Add(placed);
                 yield return null;
             }
         }
@@ -343,7 +442,7 @@ public class ZoneSystem : MonoBehaviour
         return found;
     }
 
-    public bool IsZoneGenerated(Vector2i zoneID) { return true; }
+    public bool IsZoneGenerated(Vector2s zoneID) { return true; }
 
     public float GetGroundHeight(Vector3 p)
     {
@@ -368,7 +467,20 @@ public class ZoneSystem : MonoBehaviour
         return true;
     }
 
-    public string GetLocationIcon(string name) { return ""; }
+    /// <summary>Where the named location is, for its map icon.</summary>
+    public bool GetLocationIcon(string name, out Vector3 pos)
+    {
+        foreach (LocationInstance li in m_locationInstances.Values)
+        {
+            if (li.m_location.m_prefabName == name)
+            {
+                pos = li.m_position;
+                return true;
+            }
+        }
+        pos = Vector3.zero;
+        return false;
+    }
 
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLower()); }
 
@@ -452,6 +564,8 @@ public class TerrainOp : MonoBehaviour
         public float m_raiseDelta;
         public bool m_smooth;
         public float m_smoothRadius = 2f;
+        public float m_levelOffset;
+        public bool m_square = true;
         public bool m_paintCleared = true;
         public float m_paintRadius = 2f;
         public TerrainModifier.PaintType m_paintType;
@@ -511,6 +625,11 @@ public class TerrainComp : MonoBehaviour
         ApplyOperation(pos, modifier);
     }
 
+    public void ApplyOperation(TerrainOp modifier)
+    {
+        ApplyOperation(modifier.transform.position, modifier.m_settings);
+    }
+
     public void ApplyOperation(Vector3 pos, TerrainOp.Settings modifier)
     {
         m_operations.Add(new KeyValuePair<Vector3, TerrainOp.Settings>(pos, modifier));
@@ -544,12 +663,13 @@ public class Location : MonoBehaviour
         return null;
     }
 
-    public static ZoneSystem.LocationInstance? GetZoneLocation(Vector3 point)
+    /// <summary>The location placed in the point's zone.</summary>
+    public static Location GetZoneLocation(Vector3 point)
     {
-        if (ZoneSystem.instance == null) return null;
-        foreach (ZoneSystem.LocationInstance li in ZoneSystem.instance.m_locationInstances.Values)
+        Vector2s zone = ZoneSystem.GetZone(point);
+        foreach (Location loc in s_allLocations)
         {
-            if (Utils.DistanceXZ(li.m_position, point) < li.m_location.m_exteriorRadius) return li;
+            if (ZoneSystem.GetZone(loc.transform.position) == zone) return loc;
         }
         return null;
     }

@@ -228,6 +228,15 @@ public class ZNet : MonoBehaviour
         return null;
     }
 
+    public ZNetPeer GetPeer(ZRpc rpc)
+    {
+        foreach (ZNetPeer peer in m_peers)
+        {
+            if (ReferenceEquals(peer.m_rpc, rpc)) return peer;
+        }
+        return null;
+    }
+
     public int GetNrOfPlayers() { return m_peers.Count + (m_dedicated ? 0 : 1); }
 
     public bool IsAdmin(string hostName) { return m_adminList.Contains(hostName); }
