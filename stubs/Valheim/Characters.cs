@@ -294,6 +294,9 @@ public class Character : MonoBehaviour, Hoverable
     {
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.GetZDO().Set(ZDOVars.s_dead, true);
+        m_deathEffects.Create(transform.position, transform.rotation);
+        CharacterDrop drop = GetComponent<CharacterDrop>();
+        if (drop != null) drop.OnDeath();
         if (m_nview.IsOwner()) ZNetScene.instance.Destroy(gameObject);
     }
 
@@ -1077,8 +1080,56 @@ public class Ragdoll : MonoBehaviour
     public EffectList m_removeEffect = new EffectList();
 }
 
+/// <summary>What a creature drops when it dies.</summary>
 public class CharacterDrop : MonoBehaviour
 {
+    [Serializable]
+    public class Drop
+    {
+        public GameObject m_prefab;
+        public int m_amountMin = 1;
+        public int m_amountMax = 1;
+        public float m_chance = 1f;
+        public bool m_levelMultiplier = true;
+    }
+
+    private static readonly System.Random s_random = new System.Random();
+
+    public List<Drop> m_drops = new List<Drop>();
+
+    private Character m_character;
+
+    private void Awake()
+    {
+        m_character = GetComponent<Character>();
+    }
+
+    /// <summary>The creature died: its drops fall where it lay.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnDeath()
+    {
+        Vector3 at = m_character != null ? m_character.GetCenterPoint() : transform.position;
+        foreach (KeyValuePair<GameObject, int> drop in GenerateDropList())
+        {
+            for (int i = 0; i < drop.Value; i++) UnityEngine.Object.Instantiate(drop.Key, at, Quaternion.identity);
+        }
+    }
+
+    /// <summary>Each drop that passes its chance, with an amount in its range (times the level if it says so).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public List<KeyValuePair<GameObject, int>> GenerateDropList()
+    {
+        List<KeyValuePair<GameObject, int>> list = new List<KeyValuePair<GameObject, int>>();
+        int level = m_character != null ? m_character.GetLevel() : 1;
+        foreach (Drop drop in m_drops)
+        {
+            if (drop.m_prefab == null || s_random.NextDouble() > drop.m_chance) continue;
+            int amount = s_random.Next(drop.m_amountMin, drop.m_amountMax + 1);
+            if (drop.m_levelMultiplier) amount *= level;
+            if (amount > 0) list.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
+        }
+        return list;
+    }
 }
 
 /// <summary>What a character looks like: model, hair, beard, colours and the items shown.</summary>
