@@ -49,6 +49,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public StatusEffect m_consumeStatusEffect;
+            public float m_food;
         }
 
         public int m_stack = 1;
@@ -99,6 +100,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             }
             return damages;
         }
+
+        public float GetMaxDurability() { return 100f * m_quality; }
 
         public Sprite GetIcon()
         {
@@ -386,6 +389,73 @@ public class Inventory
     {
         m_onChanged?.Invoke();
     }
+
+    public void Changed(bool save, bool notify)
+    {
+        if (notify) m_onChanged?.Invoke();
+    }
+
+    /// <summary>Writes every item: its prefab, stack, durability, slot, and the rest it carries.</summary>
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_inventory.Count);
+        foreach (ItemDrop.ItemData item in m_inventory)
+        {
+            pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : "");
+            pkg.Write(item.m_stack);
+            pkg.Write(item.m_durability);
+            pkg.Write(item.m_gridPos);
+            pkg.Write(item.m_equipped);
+            pkg.Write(item.m_quality);
+            pkg.Write(item.m_variant);
+            pkg.Write(item.m_crafterID);
+            pkg.Write(item.m_crafterName);
+            pkg.Write(item.m_customData.Count);
+            foreach (KeyValuePair<string, string> kv in item.m_customData)
+            {
+                pkg.Write(kv.Key);
+                pkg.Write(kv.Value);
+            }
+        }
+    }
+
+    /// <summary>Reads what Save wrote; items whose prefab is unknown are dropped.</summary>
+    public void Load(ZPackage pkg)
+    {
+        m_inventory.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+        {
+            string name = pkg.ReadString();
+            int stack = pkg.ReadInt();
+            float durability = pkg.ReadSingle();
+            Vector2i pos = pkg.ReadVector2i();
+            bool equipped = pkg.ReadBool();
+            int quality = pkg.ReadInt();
+            int variant = pkg.ReadInt();
+            long crafterID = pkg.ReadLong();
+            string crafterName = pkg.ReadString();
+            Dictionary<string, string> customData = new Dictionary<string, string>();
+            int n = pkg.ReadInt();
+            for (int j = 0; j < n; j++) customData[pkg.ReadString()] = pkg.ReadString();
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop == null) continue;
+            ItemDrop.ItemData item = drop.m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            item.m_stack = stack;
+            item.m_durability = durability;
+            item.m_gridPos = pos;
+            item.m_equipped = equipped;
+            item.m_quality = quality;
+            item.m_variant = variant;
+            item.m_crafterID = crafterID;
+            item.m_crafterName = crafterName;
+            item.m_customData = customData;
+            m_inventory.Add(item);
+        }
+        Changed();
+    }
 }
 
 public class ObjectDB : MonoBehaviour
@@ -478,6 +548,8 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "";
     public Skills.SkillType m_craftingSkill;
+    public bool m_upgrader;
+    public EffectList m_craftItemDoneEffects = new EffectList();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable()
@@ -509,6 +581,25 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
+}
+
+/// <summary>What an object drops: entries of items with amounts and a chance.</summary>
+[Serializable]
+public class DropTable
+{
+    [Serializable]
+    public struct DropData
+    {
+        public GameObject m_item;
+        public int m_stackMin;
+        public int m_stackMax;
+        public float m_weight;
+    }
+
+    public List<DropData> m_drops = new List<DropData>();
+    public int m_dropMin = 1;
+    public int m_dropMax = 1;
+    public float m_dropChance = 1f;
 }
 
 public class EffectList
