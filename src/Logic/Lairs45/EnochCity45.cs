@@ -777,7 +777,7 @@ namespace ZaltaVel.Logic.Lairs45
 
             // The altar is raised by its own BottomBelowPivot so that its base rests on the floor.
             // A yaw of 180 turns it toward the door.
-            L.Altar = new EnochPart45(EnochPartKind45.Altar, ElderDef.None,
+            L.Altar = new EnochPart45(EnochPartKind45.Altar, ElderDefs.Enoch.Altar,
                 0f, top + kit.Catalogue.Get(ElderDefs.Enoch.Altar).BottomBelowPivot, AltarZ, 180f, "throne", 0f, 0f);
 
             // Both boxes start at h rather than at the floor top.
