@@ -1,0 +1,122 @@
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+using ZaltaVel.Logic.Build;
+using ZaltaVel.Logic.Lairs45;
+using ZaltaVel.Logic.Layouts47;
+
+namespace ZaltaVel.Tests
+{
+    public class Logic7LayoutTests
+    {
+        private const string Hut =
+            "{\n" +
+            "  \"schema\": 1,\n" +
+            "  \"name\": \"hut\",\n" +
+            "  \"kind\": \"addition\",\n" +
+            "  \"biome\": \"Meadows\",\n" +
+            "  \"origin\": [0, 0, 0],\n" +
+            "  \"radius\": 8,\n" +
+            "  \"ground\": \"flat\",\n" +
+            "  \"floorLight\": [],\n" +
+            "  \"notes\": [],\n" +
+            "  \"locations\": [],\n" +
+            "  \"markers\": [\n" +
+            "    {\"type\": \"chest\", \"pos\": [1, 0.5, 2], \"rot\": [0, 90, 0], \"data\": \"piece_chest_wood\", \"floor\": 0}\n" +
+            "  ],\n" +
+            "  \"pieces\": [\n" +
+            "    {\"prefab\": \"wood_floor\", \"pos\": [0, 0, 0]},\n" +
+            "    {\"prefab\": \"woodwall\", \"pos\": [0, 1, -1], \"rot\": [0, 180, 0], \"scale\": 1.5, \"part\": \"walls\", \"floor\": 0, \"noCollapse\": true}\n" +
+            "  ]\n" +
+            "}\n";
+
+        [Fact]
+        public void LayoutFileIsReadAndWrittenBackUnchanged()
+        {
+            var problems = new List<string>();
+            LayoutFile47 l = LayoutJson47.Read(Hut, problems);
+            Assert.Empty(problems);
+            Assert.Equal(2, l.Pieces.Count);
+            Assert.Equal("piece_chest_wood", l.Markers.Single().Data);
+            Assert.Equal(Hut, LayoutJson47.Write(l));
+        }
+
+        [Fact]
+        public void TextThatIsNoLayoutReadsAsNothingWithItsProblem()
+        {
+            var problems = new List<string>();
+            Assert.Null(LayoutJson47.Read("{\"schema\": 2}", problems));
+            Assert.Contains(problems, p => p.Contains("schema 2"));
+        }
+
+        [Fact]
+        public void ExportedBlueprintImportsAsTheSameLayout()
+        {
+            LayoutFile47 l = LayoutJson47.Read(Hut, new List<string>());
+            string text = Blueprint47.Write(Blueprint47.FromLayout(l));
+            Assert.True(Blueprint47.WrittenByUs(text));
+
+            var problems = new List<string>();
+            var stats = new ImportStats47();
+            LayoutFile47 back = Blueprint47.ToLayout(Blueprint47.Read(text, BlueprintFormat47.Blueprint, problems), "hut", null, stats);
+            Assert.Empty(problems);
+            Assert.Equal(l.Pieces.Select(p => p.Prefab + " " + string.Join(",", p.Pos) + " " + string.Join(",", p.Rot) + " " + p.Scale),
+                         back.Pieces.Select(p => p.Prefab + " " + string.Join(",", p.Pos) + " " + string.Join(",", p.Rot) + " " + p.Scale));
+            LayoutMarker47 chest = back.Markers.Single();
+            Assert.Equal(new[] { "chest", "piece_chest_wood", "0" }, new[] { chest.Type, chest.Data, chest.Floor.ToString() });
+            Assert.False(Blueprint47.WrittenByUs("#Name:hut\n#Creator:someone else\n#Pieces\n"));
+        }
+
+        [Fact]
+        public void WallInASealedDoorIsAnErrorOfTheLayoutChecks()
+        {
+            var l = new LayoutFile47 { Name = "vault", Kind = "lair" };
+            l.Markers.Add(new LayoutMarker47 { Type = "sealed-door", Pos = new[] { 0f, 0f, 0f } });
+            l.Pieces.Add(new LayoutPiece47 { Prefab = "woodwall", Pos = new[] { 0f, 1f, 0f }, Rot = new[] { 0f, 90f, 0f } });
+            Finding49 f = Assert.Single(Checks49.Run(l));
+            Assert.Equal(ChecksExt50Door.DoorCollider, f.Code);
+            Assert.True(f.Error);
+            Assert.Equal("markers", f.List);
+        }
+    }
+
+    public class Logic7LairTests
+    {
+        [Fact]
+        public void TowerLairIsBuiltFromTheCatalogue()
+        {
+            Catalogue cat = KitCatalogue49A.Default;
+            TowerLayout45 t = ZillahTower45.Build(TowerSettings45.Default, cat, "VG_Altar_Zillah", "VG_LairDoor45");
+            Assert.Equal("VG_LairDoor45", t.Door.Prefab);
+            Assert.Equal("VG_Altar_Zillah", t.Altar.Prefab);
+            List<TowerPart45> structure = t.Parts.Where(p => p.Kind == TowerPartKind45.Structure).ToList();
+            Assert.NotEmpty(structure);
+            Assert.All(structure, p => Assert.True(cat.Contains(p.Prefab), p.Prefab));
+        }
+
+        [Fact]
+        public void LairDoorCommandOverridesTheBloodMoonUntilReset()
+        {
+            string elder;
+            LairCommand45 open = Lairs45P5.ParseLair(new[] { "lair", "door", "open" }, out elder);
+            DoorOverride45 held = Lairs45P5.DoorOverrideFor(open, DoorOverride45.None);
+            Assert.True(Door45.ShouldBeOpen(false, held));
+            DoorOverride45 reset = Lairs45P5.DoorOverrideFor(Lairs45P5.ParseLair(new[] { "lair", "door", "reset" }, out elder), held);
+            Assert.False(Door45.ShouldBeOpen(false, reset));
+            Assert.True(Door45.ShouldBeOpen(true, reset));
+        }
+    }
+
+    public class Logic7VillageTests
+    {
+        [Fact]
+        public void VillageKindSetsItsSizeAndWhetherItIsWalled()
+        {
+            Assert.Equal(VillageSize51.Small, VillageSizes51.SizeOf(VillageKind51.Outpost));
+            Assert.Equal(VillageSize51.Medium, VillageSizes51.SizeOf(VillageKind51.Steading));
+            Assert.Equal(VillageSize51.Large, VillageSizes51.SizeOf(VillageKind51.MarketTown));
+            Assert.False(VillageSizes51.Walled(VillageSizes51.SizeOf(VillageKind51.Outpost)));
+            Assert.True(VillageSizes51.Towers(VillageSizes51.SizeOf(VillageKind51.VvTown)));
+        }
+    }
+}
