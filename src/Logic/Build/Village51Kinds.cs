@@ -4,7 +4,7 @@ using ZaltaVel.Logic.Layouts47;
 namespace ZaltaVel.Logic.Build
 {
     /// <summary>What a planned village is.</summary>
-    public enum VillageKind51 { VsVillage, Outpost, Steading, Camp, Hamlet, SwampSettlement, MountainSettlement, MistlandsSettlement, VvTown, MarketTown }
+    public enum VillageKind51 { VsVillage, Outpost, Steading, Camp, Hamlet, SwampSettlement, MountainSettlement, MistlandsSettlement, VvTown, MarketTown, None }
 
     /// <summary>The biome a village is planned for.</summary>
     public enum VillageBiome51 { Meadows, BlackForest, Swamp, Mountain, Plains, Mistlands, Ashlands, DeepNorth }

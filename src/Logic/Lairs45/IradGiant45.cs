@@ -527,7 +527,7 @@ namespace ZaltaVel.Logic.Lairs45
         /// <summary>Whether a location is a settlement target or a guarded place.</summary>
         public static bool Guarded(string location)
         {
-            return ZaltaVel.Logic.Settlements43.WorldGen43b.TargetOf(location) != ZaltaVel.Logic.Settlements43.PollTarget43.None
+            return ZaltaVel.Logic.Settlements43.WorldGen43b.TargetOf(location) != ZaltaVel.Logic.Settlements43.GuardTarget43b.None
                 || ZaltaVel.Logic.Settlements43.WorldGen43b.IsGuardedPlace(location);
         }
 

@@ -85,4 +85,16 @@ namespace ZaltaVel.Logic.Settlements43
             return false;
         }
     }
+
+    /// <summary>A house record's state as stored: 2 while it is being upgraded.</summary>
+    public static class Rec53
+    {
+        public const int Upgrading = 2;
+    }
+
+    /// <summary>The phase of a house upgrade as stored: Move while the house moves to its target design.</summary>
+    public static class Phase53
+    {
+        public const int Move = 1;
+    }
 }

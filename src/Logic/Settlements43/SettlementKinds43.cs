@@ -109,4 +109,13 @@ namespace ZaltaVel.Logic.Settlements43
     public enum NeedKind43
     {
     }
+
+    /// <summary>A settler's assigned job as stored under vs_job; 0 is none.</summary>
+    public enum Job43
+    {
+        Lumberjack = 1,
+        Miner = 2,
+        Hunter = 3,
+        Fisher = 4,
+    }
 }

@@ -360,7 +360,7 @@ namespace ZaltaVel.Logic.Village54
         {
             List<Spot> spots = new List<Spot>();
             if (d == null || plan == null || l == null || cat == null) { return spots; }
-            if (d.Kind == KitKind51.Steading) { return spots; }
+            if (d.Kind == VillageKind51.Steading) { return spots; }
             if (!plan.Walled) { return spots; }
             int want = PlatformsFor(plan.Size);
             if (want <= 0) { return spots; }

@@ -39,7 +39,7 @@ namespace ZaltaVel.Logic.Village54 {
         /// destination, whichever is least. A player at either end counts as near.
         /// </summary>
         float Nearest(ICaravanWorld54 w, CaravanTrip54 t) {
-            var pt = t.OnRoad ? Caravans54.TripPoint(t, t.Progress)
+            var pt = t.OnRoad ? Caravans54_2.TripPoint(t, t.Progress)
                 : t.Phase == TripPhase54.Selling ? new Pt54(t.DestX, t.DestZ) : new Pt54(t.HomeX, t.HomeZ);
             return Math.Min(Math.Min(w.NearestPlayer(pt.X, pt.Z), w.NearestPlayer(t.HomeX, t.HomeZ)), w.NearestPlayer(t.DestX, t.DestZ));
         }
@@ -64,14 +64,14 @@ namespace ZaltaVel.Logic.Village54 {
             double due; if (_nextStep.TryGetValue(t.Id, out due) && now < due) return;
             _nextStep[t.Id] = now + iv; Steps++;
             // A trip with no previous step uses one interval as its dt.
-            float dt = Caravans54.StepDt(double.IsNaN(t.LastStep) ? iv : now - t.LastStep); t.LastStep = now;
+            float dt = Caravans54_2.StepDt(double.IsNaN(t.LastStep) ? iv : now - t.LastStep); t.LastStep = now;
             var ev = new List<TripEvent54>();
             // A trip that is still forming has not departed, so its leader's death is not checked.
             bool alive = t.Phase == TripPhase54.Forming || w.Alive(t.Leader);
             // The pack is stepped even when the leader is dead, but its event is used only while
             // the leader lives.
             var pack = Packs.Step(w, s, t, alive);
-            if (!alive) ev.Add(Caravans54.Lose(t));
+            if (!alive) ev.Add(Caravans54_2.Lose(t));
             else {
                 if (pack != TripEvent54.None) ev.Add(pack);
                 // The leader is never removed here; his death is handled as a loss above.
@@ -81,7 +81,7 @@ namespace ZaltaVel.Logic.Village54 {
                     // Cargo is read before the fight is resolved, and only if raiders remain after
                     // RaidUntil. It is used only when the result is Robbed.
                     var cargo = left > 0 && now >= t.RaidUntil ? ZaltaVel.Logic.Village57.RaidLoot57.CargoOf(w, s, t) : null;
-                    var f = Caravans54.ResolveFight(t, left, now);
+                    var f = Caravans54_2.ResolveFight(t, left, now);
                     if (f == TripEvent54.Robbed) ZaltaVel.Logic.Village57.RaidLoot57.ToCamp(w, t, cargo);
                     if (f != TripEvent54.None) ev.Add(f);
                 }
@@ -89,25 +89,25 @@ namespace ZaltaVel.Logic.Village54 {
                 // step.
                 if (t.Raid != RaidState54.Fighting) {
                     bool here = w.Simulated(t.Leader);
-                    var at = Caravans54.TripPoint(t, t.Progress);
+                    var at = Caravans54_2.TripPoint(t, t.Progress);
                     bool hold = false;
                     // Holding applies only while the leader is simulated on the road and has
                     // fallen behind his walk target.
                     if (t.OnRoad && here) {
-                        var target = Caravans54.WalkTarget(t, t.Progress);
-                        bool behind = Caravans54.Behind(w.DistanceTo(t.Leader, target.X, target.Z),
-                            Caravans54.Flat(at.X, at.Z, target.X, target.Z));
-                        hold = behind && Caravans54.Hold(here, w.DistanceTo(t.Leader, at.X, at.Z), t.HoldSeconds);
+                        var target = Caravans54_2.WalkTarget(t, t.Progress);
+                        bool behind = Caravans54_2.Behind(w.DistanceTo(t.Leader, target.X, target.Z),
+                            Caravans54_2.Flat(at.X, at.Z, target.X, target.Z));
+                        hold = behind && Caravans54_2.Hold(here, w.DistanceTo(t.Leader, at.X, at.Z), t.HoldSeconds);
                     }
-                    var e = Caravans54.Advance(t, now, dt, s.Speed, hold, s.StaySeconds);
+                    var e = Caravans54_2.Advance(t, now, dt, s.Speed, hold, s.StaySeconds);
                     if (e == TripEvent54.RaidReached) {
-                        var at2 = Caravans54.TripPoint(t, t.Progress);
+                        var at2 = Caravans54_2.TripPoint(t, t.Progress);
                         // With a player within 100 m and a simulated leader no cargo is taken
                         // here. Otherwise the cargo goes straight to the raiders at the raid
                         // point.
                         bool hold2 = w.NearestPlayer(at2.X, at2.Z) <= 100f && w.Simulated(t.Leader);
                         var cargo = hold2 ? null : ZaltaVel.Logic.Village57.RaidLoot57.CargoOf(w, s, t);
-                        ev.Add(Caravans54.RaidReached(t, hold2, now, s.RaidSeconds));
+                        ev.Add(Caravans54_2.RaidReached(t, hold2, now, s.RaidSeconds));
                         if (!hold2 && cargo != null) ZaltaVel.Logic.Village57.RaidLoot57.Straight(w, t, cargo, at2.X, at2.Z);
                     } else if (e != TripEvent54.None) ev.Add(e);
                 }
@@ -131,13 +131,13 @@ namespace ZaltaVel.Logic.Village54 {
             string destToken = Takeover43b.KindToken(t.DestKind);
             string homeToken = Takeover43b.KindToken(t.HomeKind);
             // Runs for every event, before the event's own handling.
-            Caravans54.ApplyContract(t, e, s);
+            Caravans54_2.ApplyContract(t, e, s);
             switch (e) {
                 case TripEvent54.Departed:
                     if (home != null) w.SetAway(home, t.Id);
                     foreach (var m in t.Members) w.SetTravel(m, t.Id, 1, t.HomeX, t.HomeZ, t.DestX, t.DestZ);
                     w.History(t.HomeId, "$vg_l534_hist_l542_left", destToken);
-                    w.Log($"caravan {t.Id}: left {t.Home} for {t.Dest} ({t.Members.Count} people, {Caravans54.Length(t.Path):0} m, raid {t.Raid})");
+                    w.Log($"caravan {t.Id}: left {t.Home} for {t.Dest} ({t.Members.Count} people, {Caravans54_2.Length(t.Path):0} m, raid {t.Raid})");
                     break;
                 case TripEvent54.Arrived: {
                     var dest = PlaceById(w, t.DestId);
@@ -146,13 +146,13 @@ namespace ZaltaVel.Logic.Village54 {
                     string gift = home != null && t.DestKind != PlaceKind43.VvTown ? Stalls99.GuestGoods(w.StockOf(home), t.Id) : "";
                     if (dest != null && gift.Length > 0)
                         VillageLife54.AddTraderStock(t.Dest, gift, Math.Max(1, s.StockCount), "caravan visit");
-                    if (dest != null) t.Bought = Caravans54.ChooseBought(w.StockOf(dest), w.Random());
+                    if (dest != null) t.Bought = Caravans54_2.ChooseBought(w.StockOf(dest), w.Random());
                     // At least one unit when something was bought, even with StockCount at 0.
                     t.BoughtCount = string.IsNullOrEmpty(t.Bought) ? 0 : Math.Max(1, s.StockCount);
                     w.History(t.DestId, "$vg_l534_hist_l542_visitor", homeToken);
                     // Escorts the distance check accepts are paid and the rest fail. Closing the
                     // contract keeps FailEscorts from failing them again later.
-                    var paid = Caravans54.EscortsToPay(t, delegate (long pid) { return w.PlayerDistance(pid, t.DestX, t.DestZ); });
+                    var paid = Caravans54_2.EscortsToPay(t, delegate (long pid) { return w.PlayerDistance(pid, t.DestX, t.DestZ); });
                     foreach (var pid in t.Escorts)
                         if (paid.Contains(pid)) w.PayEscort(pid, s.EscortCoins, s.EscortStanding, t.HomeId, t.DestKind);
                         else w.EscortFailed(pid, t.DestKind);
@@ -165,7 +165,7 @@ namespace ZaltaVel.Logic.Village54 {
                     foreach (var m in t.Members) w.SetTravel(m, t.Id, 2, t.HomeX, t.HomeZ, t.DestX, t.DestZ);
                     break;
                 case TripEvent54.RaidStarted: {
-                    var pt = Caravans54.TripPoint(t, t.Progress);
+                    var pt = Caravans54_2.TripPoint(t, t.Progress);
                     t.Raiders.Clear();
                     t.Raiders.AddRange(w.SpawnRaiders(pt.X, pt.Z, Math.Max(1, s.RaidSize), t.Id));
                     w.MessageNear(pt.X, pt.Z, 100f, "$vg_l542_msg_raid");
@@ -190,7 +190,7 @@ namespace ZaltaVel.Logic.Village54 {
                     foreach (var m in t.Members) w.SetTravel(m, t.Id, 2, t.HomeX, t.HomeZ, t.DestX, t.DestZ);
                     FailEscorts(w, t);
                     w.History(t.HomeId, "$vg_l534_hist_l556_calf");
-                    var at = Caravans54.TripPoint(t, t.Progress);
+                    var at = Caravans54_2.TripPoint(t, t.Progress);
                     w.MessageNear(at.X, at.Z, 100f, "$vg_l556_msg_calf");
                     break;
                 }
@@ -234,7 +234,7 @@ namespace ZaltaVel.Logic.Village54 {
             for (int i = 0; i < all.Count; i++) {
                 var id = all[i]; bool sim = w.Simulated(id);
                 float back = Math.Max(0f, t.Progress - 3f * i); Pt54 at;
-                if (t.OnRoad) at = sim ? Caravans54.WalkTarget(t, back) : Caravans54.TripPoint(t, back);
+                if (t.OnRoad) at = sim ? Caravans54_2.WalkTarget(t, back) : Caravans54_2.TripPoint(t, back);
                 else if (t.Phase == TripPhase54.Selling) at = new Pt54(t.DestX + 2f + 1.5f * i, t.DestZ + 3f);
                 else at = new Pt54(t.HomeX + 2f + 1.5f * i, t.HomeZ + 3f);
                 w.MoveTo(id, at.X, at.Z, sim);
@@ -254,22 +254,22 @@ namespace ZaltaVel.Logic.Village54 {
                 _nextCheck[p.Id] = now + iv; Checks++;
                 // A trip needs a leader plus 1 to 2 couriers. Couriers 0 asks for 2 people, and 5
                 // asks for 3.
-                var v = Caravans54.CheckStart(s, real, w.LastTrip(p), OnRoad(w), TripOf(p.Id) != null,
+                var v = Caravans54_2.CheckStart(s, real, w.LastTrip(p), OnRoad(w), TripOf(p.Id) != null,
                     p.Running, w.HasTrader(p), w.FreePeople(p, 1 + Math.Max(1, Math.Min(2, s.Couriers))).Count, w.Random());
                 if (v != StartVerdict54.Ok) {
                     // A refused start may still send goods alone, with chance s.Chance. The
                     // last-trip time is set only if goods actually went.
-                    if (Caravans54.GoodsOnly(v) && GoodsWorld(w, s, p) != null && w.Random() < s.Chance
+                    if (Caravans54_2.GoodsOnly(v) && GoodsWorld(w, s, p) != null && w.Random() < s.Chance
                         && SendGoods(w, s, p, null)) w.SetLastTrip(p, real);
                     continue;
                 }
                 if (headed == null) { headed = new HashSet<long>(); foreach (var t in Trips) if (t.Active) headed.Add(t.DestId); }
-                var dest = Caravans54.ChooseDest(p, places, s.Range, headed, w.Random());
+                var dest = Caravans54_2.ChooseDest(p, places, s.Range, headed, w.Random());
                 // With no destination or no land route, goods may still go alone. The last-trip
                 // time is set anyway, so the place waits before trying again.
                 if (dest == null) { SendGoods(w, s, p, null); w.SetLastTrip(p, real); Skipped++; continue; }
                 float rf, rt;
-                var path = Caravans54.Route(p, w.Streets(p), dest, w.Streets(dest), w.Height, w.WaterLevel, s.MaxSlope, out rf, out rt);
+                var path = Caravans54_2.Route(p, w.Streets(p), dest, w.Streets(dest), w.Height, w.WaterLevel, s.MaxSlope, out rf, out rt);
                 if (path == null) { SendGoods(w, s, p, null); w.SetLastTrip(p, real); Skipped++; w.Log("caravan: no way over land from " + p.Site + " to " + dest.Site + "; the trip is skipped"); continue; }
                 Start(w, s, p, dest, path, rf, rt, now);
                 w.SetLastTrip(p, real);
@@ -277,10 +277,10 @@ namespace ZaltaVel.Logic.Village54 {
                 headed.Add(dest.Id);
             }
         }
-        int OnRoad(ICaravanWorld54 w) { int people = Caravans54.ActiveCount(Trips); var g = w as IGoodsCaravanWorld54; return Caravans54.RoadCount(people, g != null ? g.GoodsOnRoad() : 0); }
+        int OnRoad(ICaravanWorld54 w) { int people = Caravans54_2.ActiveCount(Trips); var g = w as IGoodsCaravanWorld54; return Caravans54_2.RoadCount(people, g != null ? g.GoodsOnRoad() : 0); }
         static IGoodsCaravanWorld54 GoodsWorld(ICaravanWorld54 w, CaravanSettings54 s, CaravanPlace54 home) {
             var gw = w as IGoodsCaravanWorld54;
-            return gw != null && Caravans54.GoodsReady(s, home, w.NearestPlayer(home.X, home.Z)) ? gw : null;
+            return gw != null && Caravans54_2.GoodsReady(s, home, w.NearestPlayer(home.X, home.Z)) ? gw : null;
         }
         bool SendGoods(ICaravanWorld54 w, CaravanSettings54 s, CaravanPlace54 home, CaravanPlace54 dest) {
             var gw = GoodsWorld(w, s, home);
@@ -300,7 +300,7 @@ namespace ZaltaVel.Logic.Village54 {
             t.Path.AddRange(path);
             t.Members.AddRange(w.FreePeople(home, 1 + Math.Max(1, Math.Min(2, s.Couriers))));
             if (s.PackAnimal) t.Pack = w.SpawnPack(home, t.Id) ?? "";
-            Caravans54.PlanRaid(t, s.RaidChance, w.Random(), w.Random(), w.Random());
+            Caravans54_2.PlanRaid(t, s.RaidChance, w.Random(), w.Random(), w.Random());
             foreach (var id in t.Members) w.SetTravel(id, t.Id, 0, t.HomeX, t.HomeZ, t.DestX, t.DestZ);
             w.SetLastTrip(home, now);
             Trips.Add(t);
@@ -314,7 +314,7 @@ namespace ZaltaVel.Logic.Village54 {
             bool shunned, long player, CaravanSettings54 s) {
             var t = place != null ? TripOf(place.Id) : null;
             // Up to 4 escorts when no settings are given.
-            var v = Caravans54.CheckTake(boardExists, place != null, distance, shunned, t, player,
+            var v = Caravans54_2.CheckTake(boardExists, place != null, distance, shunned, t, player,
                 s != null ? s.MaxEscorts : 4);
             if (v != EscortVerdict54.Ok) return v;
             // Only an accepted escort is added and saved.

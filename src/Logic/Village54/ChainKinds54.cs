@@ -4,7 +4,7 @@ namespace ZaltaVel.Logic.Village54 {
     /// <summary>
     /// Workshop kinds. Token builds the text key for a kind.
     /// </summary>
-    public static class ChainKinds54 {
+    public static class ChainKinds54_5 {
         public const string Kiln = "kiln", Bakery = "bakery", Meadery = "meadery",
             Smokehouse = "smokehouse", Tannery = "tannery";
         public static readonly string[] All =
@@ -16,7 +16,7 @@ namespace ZaltaVel.Logic.Village54 {
         public static string Token(string k) { return "$vg_l545_ws_" + k; }
     }
 
-    public static class ChainInputs54 {
+    public static class ChainInputs54_5 {
         public const string Lumber = "lumber", Hunt = "hunt", Fish = "fish", Mine = "mine",
             Ore = "ore", Field = "field", Pen = "pen", FishOnly = "fish-only";
         /// <summary>
@@ -67,11 +67,11 @@ namespace ZaltaVel.Logic.Village54 {
                 s.Have.Add(w.Kind);
                 // A mine on an ore source also yields Ore, which is kept only when MetalOf names a
                 // metal for that source.
-                if (w.Kind == ChainInputs54.Mine
+                if (w.Kind == ChainInputs54_5.Mine
                     && ZaltaVel.Logic.Build.WorkSpots53_3.IsOre(w.Source)) {
-                    s.Have.Add(ChainInputs54.Ore);
+                    s.Have.Add(ChainInputs54_5.Ore);
                     s.OreMetal = Chains54_5.MetalOf(w.Source);
-                    if (s.OreMetal == null) s.Have.Remove(ChainInputs54.Ore);
+                    if (s.OreMetal == null) s.Have.Remove(ChainInputs54_5.Ore);
                 }
             }
             if (layout != null) {
@@ -79,12 +79,12 @@ namespace ZaltaVel.Logic.Village54 {
                     if (p.Part == null) continue;
                     // Field and pen pieces count by their part prefix. Farm house markers also
                     // count as a field.
-                    if (p.Part.StartsWith("field#", System.StringComparison.Ordinal)) s.Have.Add(ChainInputs54.Field);
-                    else if (p.Part.StartsWith("pen#", System.StringComparison.Ordinal)) s.Have.Add(ChainInputs54.Pen);
+                    if (p.Part.StartsWith("field#", System.StringComparison.Ordinal)) s.Have.Add(ChainInputs54_5.Field);
+                    else if (p.Part.StartsWith("pen#", System.StringComparison.Ordinal)) s.Have.Add(ChainInputs54_5.Pen);
                 }
                 foreach (var m in layout.Markers) {
                     if (m.Type == "bp-house" && m.Data != null && m.Data.Contains("role=farm;"))
-                        s.Have.Add(ChainInputs54.Field);
+                        s.Have.Add(ChainInputs54_5.Field);
                 }
             }
             return s;
@@ -111,7 +111,7 @@ namespace ZaltaVel.Logic.Village54 {
             // Empty names and non-positive counts are ignored.
             if (string.IsNullOrEmpty(what) || units <= 0) return;
             // Only names listed in Deliveries are kept.
-            if (System.Array.IndexOf(ChainInputs54.Deliveries, what) < 0) return;
+            if (System.Array.IndexOf(ChainInputs54_5.Deliveries, what) < 0) return;
             // Capped at 200 units: 190 plus 25 stores 200.
             Delivered[what] = System.Math.Min(200, DeliveredOf(what) + units);
         }
@@ -169,7 +169,7 @@ namespace ZaltaVel.Logic.Village54 {
                         }
                         case 'i':
                             // Idle reasons load only for known kinds.
-                            if (ChainKinds54.Known(k)) s.Idle[k] = v;
+                            if (ChainKinds54_5.Known(k)) s.Idle[k] = v;
                             break;
                     }
                 }

@@ -72,7 +72,7 @@ namespace ZaltaVel.Logic.Village56 {
     #endregion
     #region Rules
     public static bool Fills(VillagePlan51 plan)
-      => plan != null && plan.Walled && plan.Size != VillageSize51.None && plan.Request.Biome != VillageBiome51.Swamp && plan.Request.Biome != VillageBiome51.Ashlands && plan.Request.Kind != HumanKind51.None;
+      => plan != null && plan.Walled && plan.Size != VillageSize51.None && plan.Request.Biome != VillageBiome51.Swamp && plan.Request.Biome != VillageBiome51.Ashlands && plan.Request.Kind != VillageKind51.None;
 
     /// <summary>The crops a garden (or, with <paramref name="field"/>, a field) of the biome grows.</summary>
     public static string[] Crops(VillageBiome51 b, bool field) {
@@ -337,7 +337,7 @@ namespace ZaltaVel.Logic.Village56 {
 
     /// <summary>The places that receive village life: sized and peopled, neither swamp nor ashlands.</summary>
     public static bool Fills(SettlementDef51R d)
-      => d != null && d.Size != VillageSize51.None && d.Kind != HumanKind51.None && d.Biome != VillageBiome51.Swamp && d.Biome != VillageBiome51.Ashlands;
+      => d != null && d.Size != VillageSize51.None && d.Kind != VillageKind51.None && d.Biome != VillageBiome51.Swamp && d.Biome != VillageBiome51.Ashlands;
 
     /// <summary>Every life layout the game must load, one or two per place with village life.</summary>
     public static IEnumerable<string> LayoutNames() =>

@@ -9,6 +9,11 @@ namespace ZaltaVel.Logic.Village57
         CarryDirector57 Carry { get; }
         LootSettings57 LootSettings { get; }
         IList<Camp57> Camps();
+        float NearestPlayer(float x, float z);
+        bool Alive(string id);
+        /// <summary>Whether the body is near enough to a player to be simulated.</summary>
+        bool Simulated(string id);
+        void Despawn(string id);
         /// <summary>The camp a raider came from, with its clan; null when unknown.</summary>
         string OriginOf(string raider, out string clan);
         bool PositionOf(string id, out float x, out float z);
