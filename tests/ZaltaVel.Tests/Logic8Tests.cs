@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using Xunit;
+using ZaltaVel.Logic.Settlements43;
+using ZaltaVel.Logic.Village54;
+using ZaltaVel.Logic.Village55;
+using ZaltaVel.Logic.Village58;
+
+namespace ZaltaVel.Tests
+{
+    public class Logic8Tests
+    {
+        // The server's hand-in path: read, check, claim, then the board is saved and read back.
+        [Fact]
+        public void MissionBoardSharedJobIsWonOnce()
+        {
+            var st = new MissionBoardState43();
+            Assert.True(st.Roll(5));
+            st.Shared = Missions43b.Make(Missions43b.Seed(7, 5, st.Gen, 0), new MissionSettings43(), false, float.NaN, 0f, 0f, false);
+            Assert.Equal(MissionKind43.Deliver, st.Shared.Kind);
+
+            MissionVerdict43 read = Missions43b.CheckRead(true, MissionPlace43.VsPlace, 3f, PlaceState43.Peopled);
+            Assert.Equal(MissionVerdict43.Ok, read);
+            Assert.Equal(MissionVerdict43.Closed, Missions43b.CheckRead(true, MissionPlace43.VsPlace, 3f, PlaceState43.TakenOver));
+            Assert.Equal(MissionVerdict43.NotEnough, Missions43b.CheckDeliver(read, st, MissionSlot43.Shared, 1, st.Shared.Count - 1));
+            Assert.Equal(MissionVerdict43.Ok, Missions43b.CheckDeliver(read, st, MissionSlot43.Shared, 1, st.Shared.Count));
+            Assert.Equal(MissionVerdict43.Ok, st.Claim(MissionSlot43.Shared, 1, "Ann"));
+
+            MissionBoardState43 back = MissionBoardState43.Unpack(st.Pack());
+            Assert.Equal(MissionVerdict43.AlreadyDone, back.Claim(MissionSlot43.Shared, 1, "Ann"));
+            Assert.Equal(MissionVerdict43.Taken, back.Claim(MissionSlot43.Shared, 2, "Bo"));
+            Assert.Equal("$vg_msg_p43b3_job_taken", Missions43b.RefusalToken(MissionVerdict43.Taken));
+        }
+
+        [Fact]
+        public void PlaceStatesFollowTheirEventsAndStoredValues()
+        {
+            PlaceState43 s = Takeover43b.Next(PlaceState43.Peopled, PlaceEvent43.AllDead);
+            Assert.Equal(PlaceState43.TakenOver, s);
+            Assert.Equal(PlaceState43.TakenOver, Takeover43b.StateOf((int)s));
+            s = Takeover43b.Next(s, PlaceEvent43.TotemBroken);
+            Assert.Equal(PlaceState43.Freed, Takeover43b.StateOf((int)s));
+            Assert.Equal(PlaceState43.Peopled, Takeover43b.Next(s, PlaceEvent43.Repopulated));
+            // The raiders' totem carries Empty, which reads as no place state of its own.
+            Assert.Equal(PlaceState43.Peopled, Takeover43b.StateOf((int)PlaceState43.Empty));
+        }
+
+        [Fact]
+        public void SettlementWordsTheTakeoverDoesNotOwnFallThrough()
+        {
+            Assert.Equal(SettlementCommand43b.None, Takeover43b.ParseCommand(new[] { "settlement", "spawn" }, out _, out _));
+            Assert.Equal(SettlementCommand43b.Tp, Takeover43b.ParseCommand(new[] { "settlement", "tp", "2" }, out int n, out _));
+            Assert.Equal(2, n);
+        }
+
+        // A trip from forming to home, step by step as the director steps it.
+        [Fact]
+        public void CaravanTripRunsThroughItsPhases()
+        {
+            var t = new CaravanTrip54 { FormUntil = 5 };
+            t.Path.Add(new Pt54(0f, 0f));
+            t.Path.Add(new Pt54(100f, 0f));
+
+            Assert.Equal(TripEvent54.None, Caravans54_2.Advance(t, 1, 1f, 10f, false, 30f));
+            Assert.Equal(TripEvent54.Departed, Caravans54_2.Advance(t, 6, 1f, 10f, false, 30f));
+            Assert.Equal(TripEvent54.None, Caravans54_2.Advance(t, 7, 1f, 50f, false, 30f));
+            Assert.Equal(TripEvent54.Arrived, Caravans54_2.Advance(t, 8, 1f, 50f, false, 30f));
+            Assert.Equal(TripPhase54.Selling, t.Phase);
+            Assert.Equal(TripEvent54.None, Caravans54_2.Advance(t, 20, 1f, 50f, false, 30f));
+            Assert.Equal(TripEvent54.LeftDest, Caravans54_2.Advance(t, 40, 1f, 50f, false, 30f));
+
+            CaravanTrip54 saved = CaravanTrip54.Unpack(t.Pack_());
+            Assert.Equal(TripPhase54.Returning, saved.Phase);
+            Assert.Equal(TripEvent54.CameHome, Caravans54_2.Advance(saved, 41, 1f, 200f, false, 30f));
+            Assert.False(saved.Active);
+        }
+
+        [Fact]
+        public void WorkJobIsWatchedOnlyWhileOpenWithATaker()
+        {
+            var j = new WorkJob55_3 { Id = 3, Kind = WorkJobKind55_3.Bring, Item = "Wood", Count = 10, State = WorkJobState55_3.Scheduled };
+            Assert.False(WorkJob55_3.Watched(j.Pack()));
+            j.Takers.Add(42);
+            Assert.True(WorkJob55_3.Watched(j.Pack()));
+
+            WorkJob55_3 back = WorkJob55_3.Unpack(j.Pack());
+            Assert.Equal(WorkJobKind55_3.Bring, back.Kind);
+            back.State = WorkJobState55_3.Done;
+            Assert.True(back.Closed);
+            Assert.False(WorkJob55_3.Watched(back.Pack()));
+            Assert.Equal("$vg_l553_msg_other", WorkJobs55_3.EndToken(WorkJobEnd55_3.DoneByOther));
+        }
+
+        // The needs delivery the server hands on: an accepted plan fills the store.
+        [Fact]
+        public void NeedsDeliveryFillsTheVillageStore()
+        {
+            VillageLife54.ResetForTests();
+            string site = VillageLife54.HeartSite(120.4f, -33.6f);
+            Assert.True(VillageLife54.SitePosition(site, out float x, out float z));
+            Assert.Equal(120f, x);
+            Assert.Equal(-34f, z);
+
+            NeedsVerdict54 v = VillageLife54.Deliver(site, new Dictionary<string, int> { { "CookedMeat", 5 } },
+                out Dictionary<string, int> taken, out float food, out _, out _, out _);
+            Assert.Equal(NeedsVerdict54.Ok, v);
+            Assert.Equal(5, taken["CookedMeat"]);
+            Assert.Equal(food, VillageLife54.Stored(site, "food"));
+            Assert.Equal(NeedsVerdict54.Nothing, VillageLife54.Deliver(site, new Dictionary<string, int> { { "Stone", 5 } },
+                out _, out _, out _, out _, out _));
+            VillageLife54.ResetForTests();
+        }
+
+        [Fact]
+        public void UpgradeMaterialsParseAndRefuseBrokenEntries()
+        {
+            var errors = new List<string>();
+            List<UpgradeNeed53_2> needs = Houses53_2.ParseNeeds("Stone:60, Wood:30,Iron,Tar:-1", errors);
+            Assert.Equal(2, needs.Count);
+            Assert.Equal("Wood", needs[1].Item);
+            Assert.Equal(30, needs[1].Left);
+            Assert.Equal(new[] { "Iron", "Tar:-1" }, errors);
+        }
+
+        [Fact]
+        public void ChestGuardVerdictReadsBackFromItsStoredValue()
+        {
+            foreach (ChestGuardVerdict58 v in Enum.GetValues(typeof(ChestGuardVerdict58)))
+                Assert.Equal(v, ChestGuard58.FromStored((int)v));
+            Assert.False(ChestGuard58.Refuse((int)ChestGuardVerdict58.Open));
+            Assert.True(ChestGuard58.Refuse((int)ChestGuardVerdict58.Guarded));
+        }
+    }
+}
