@@ -1,7 +1,7 @@
 namespace ZaltaVel.Logic.Build
 {
-    /// <summary>What a planned village is.</summary>
-    public enum VillageKind51 { VsVillage, Outpost, Steading, Camp, Hamlet, SwampSettlement, MountainSettlement, MistlandsSettlement, VvTown, MarketTown }
+    /// <summary>What a planned village is; None, the zero value, is no village kind at all.</summary>
+    public enum VillageKind51 { None, VsVillage, Outpost, Steading, Camp, Hamlet, SwampSettlement, MountainSettlement, MistlandsSettlement, VvTown, MarketTown }
 
     /// <summary>The biome a village is planned for.</summary>
     public enum VillageBiome51 { Meadows, BlackForest, Swamp, Mountain, Plains, Mistlands, Ashlands, DeepNorth }
