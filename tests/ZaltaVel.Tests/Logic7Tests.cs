@@ -109,6 +109,27 @@ namespace ZaltaVel.Tests
 
     public class Logic7VillageTests
     {
+        private static BlueprintFile47 Shed(float beamY)
+        {
+            var bp = new BlueprintFile47 { Name = "shed" };
+            bp.Pieces.Add(new BlueprintPiece47 { Name = "wood_floor", PosX = 0f, PosY = 0f, PosZ = 0f });
+            bp.Pieces.Add(new BlueprintPiece47 { Name = "wood_pole2", PosX = 1f, PosY = 1f, PosZ = 1f });
+            bp.Pieces.Add(new BlueprintPiece47 { Name = "wood_beam", PosX = 1f, PosY = beamY, PosZ = 1f });
+            return bp;
+        }
+
+        [Fact]
+        public void BuildingThatWouldCollapseIsRefusedAndOneThatStandsIsUsed()
+        {
+            RuntimeCheck96 standing = RuntimeBuildings96.Check("rt:shed", Shed(2.2f), CollapseMaterials93.Vanilla());
+            Assert.False(standing.Collapses);
+            Assert.Equal(3, standing.Modelled);
+
+            RuntimeCheck96 floating = RuntimeBuildings96.Check("rt:shed", Shed(9f), CollapseMaterials93.Vanilla());
+            Assert.True(floating.Collapses);
+            Assert.Equal(1, floating.FallCount);
+        }
+
         [Fact]
         public void VillageKindSetsItsSizeAndWhetherItIsWalled()
         {
@@ -117,6 +138,20 @@ namespace ZaltaVel.Tests
             Assert.Equal(VillageSize51.Large, VillageSizes51.SizeOf(VillageKind51.MarketTown));
             Assert.False(VillageSizes51.Walled(VillageSizes51.SizeOf(VillageKind51.Outpost)));
             Assert.True(VillageSizes51.Towers(VillageSizes51.SizeOf(VillageKind51.VvTown)));
+        }
+
+        [Fact]
+        public void VillagePlanForAKindAndBiomeIsLaidOutWithTheCatalogue()
+        {
+            var req = new VillageRequest51 { Kind = VillageKind51.Steading, Biome = VillageBiome51.Plains, Seed = 4303, Height = (x, z) => 30f };
+            VillagePlan51 plan = VillagePlanner.Plan(req);
+            Assert.Equal(VillageSize51.Medium, plan.Size);
+            Assert.True(plan.Walled);
+            Assert.InRange(plan.Buildings, plan.Sizes.MinBuildings(plan.Size), plan.Sizes.MaxBuildings(plan.Size));
+
+            LayoutFile47 l = VillageLayout51.Build(plan, KitCatalogue49A.Default);
+            Assert.Equal(plan.Buildings, l.Markers.Count(m => m.Type == "bp-house"));
+            Assert.All(l.Pieces, p => Assert.True(KitCatalogue49A.Default.Contains(p.Prefab), p.Prefab));
         }
     }
 }

@@ -32,12 +32,6 @@ namespace ZaltaVel.Logic.Build
         public const double RedBelow = 0.25;
         public const double YellowBelow = 0.5;
 
-        /// <summary>
-        /// The prefabs the check models: the building pieces of the shape table with the material
-        /// their name shows, and what the live game adds (RuntimeRows96).
-        /// </summary>
-        public static readonly Dictionary<string, Row> Rows = BuiltIn();
-
         public static bool Known(string prefab) { return prefab != null && Rows.ContainsKey(prefab); }
 
         // Material by name: the first word found in the prefab's name wins.
@@ -48,6 +42,12 @@ namespace ZaltaVel.Logic.Build
             new[] { "dvergr", "HardWood" }, new[] { "core", "HardWood" }, new[] { "stone", "Stone" },
             new[] { "wood", "Wood" }, new[] { "log", "Wood" },
         };
+
+        /// <summary>
+        /// The prefabs the check models: the building pieces of the shape table with the material
+        /// their name shows, and what the live game adds (RuntimeRows96).
+        /// </summary>
+        public static readonly Dictionary<string, Row> Rows = BuiltIn();
 
         static Dictionary<string, Row> BuiltIn()
         {
