@@ -690,7 +690,7 @@ namespace ZaltaVel.Game
             // Only non-town, non-wild villages whose heart anchor matches the planned location get
             // a site; any other heart is skipped for good.
             if (def == null || layout == null || anchor == null || anchor.Type != "heart" ||
-                def.Town || def.Kind == SettlementKind.Wild ||
+                def.Town || def.Kind == VillageKind51.Camp ||
                 !Settlements51R.AnchorMatches(anchor.Pos[0], anchor.Pos[2],
                     Camps43b.Flat(at.x, at.z, lp.x, lp.z)))
             {

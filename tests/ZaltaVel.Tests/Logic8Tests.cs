@@ -120,6 +120,22 @@ namespace ZaltaVel.Tests
             Assert.Equal("Wood", needs[1].Item);
             Assert.Equal(30, needs[1].Left);
             Assert.Equal(new[] { "Iron", "Tar:-1" }, errors);
+
+            // A delivery takes only what is still wanted and pays the share those units earn.
+            var job = new UpgradeJob53_2 { ToTier = 1, CoinsTotal = 90, StandingTotal = 9 };
+            job.Needs.AddRange(needs);
+            Assert.Equal(UpgradeVerdict53_2.Ok, Houses53_2.CheckDeliver(true, 4f, true, job));
+            Assert.Equal(UpgradeVerdict53_2.Ok, Houses53_2.Deliver(job, new Dictionary<string, int> { { "Stone", 100 } },
+                out Dictionary<string, int> taken, out int coins, out int standing));
+            Assert.Equal(60, taken["Stone"]);
+            Assert.Equal(60, coins);
+            Assert.Equal(6, standing);
+            Assert.Equal(UpgradeVerdict53_2.Nothing, Houses53_2.Deliver(job, new Dictionary<string, int> { { "Stone", 5 } },
+                out _, out _, out _));
+            Houses53_2.Deliver(job, new Dictionary<string, int> { { "Wood", 30 } }, out _, out coins, out _);
+            Assert.Equal(30, coins);
+            Assert.True(job.Full);
+            Assert.Equal(UpgradeVerdict53_2.NoJob, Houses53_2.CheckDeliver(true, 4f, true, job));
         }
 
         [Fact]

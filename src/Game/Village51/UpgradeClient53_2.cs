@@ -143,7 +143,7 @@ internal static class UpgradeClient53_2
         UpgradeChest53_6.AskedAtChest = false;
         if (player == null) return;
 
-        if (verdict != UpgradeVerdict53_2.Delivered)
+        if (verdict != UpgradeVerdict53_2.Ok)
         {
             // An empty token means no message, except the chest's own message for a place without
             // an upgrade.
