@@ -75,6 +75,62 @@ namespace ZaltaVel.Tests
             Assert.False(saved.Active);
         }
 
+        // The director's start check: a peopled home with a trader and free people sends a caravan.
+        [Fact]
+        public void CaravanDirectorStartsATripFromAPeopledHome()
+        {
+            var w = new FlatWorld();
+            w.Places.Add(new CaravanPlace54 { Id = 1, Kind = PlaceKind43.MeadowsVillage, Site = "home" });
+            w.Places.Add(new CaravanPlace54 { Id = 2, Kind = PlaceKind43.VvTown, X = 300f, Site = "dest" });
+            var director = new CaravanDirector54();
+
+            director.Tick(w, new CaravanSettings54 { Chance = 1f, PackAnimal = false });
+
+            CaravanTrip54 t = Assert.Single(director.Trips);
+            Assert.Equal(TripPhase54.Forming, t.Phase);
+            Assert.Equal(2, t.DestId);
+            Assert.Equal(TripPhase54.Forming, CaravanTrip54.Unpack(w.Saved[1]).Phase);
+        }
+
+        private sealed class FlatWorld : ICaravanWorld54
+        {
+            public readonly List<CaravanPlace54> Places = new List<CaravanPlace54>();
+            public readonly Dictionary<long, string> Saved = new Dictionary<long, string>();
+            public double Now => 5000;
+            public float WaterLevel => 30f;
+            public double Random() => 0.0;
+            IList<CaravanPlace54> ICaravanWorld54.Places() => Places;
+            public float NearestPlayer(float x, float z) => 10f;
+            public float PlayerDistance(long player, float x, float z) => 10f;
+            public float Height(float x, float z) => 35f;
+            public IList<Street54> Streets(CaravanPlace54 p) => new List<Street54>();
+            public double LastTrip(CaravanPlace54 p) => -1e9;
+            public void SetLastTrip(CaravanPlace54 p, double now) { }
+            public void Save(long homeId, string packed) => Saved[homeId] = packed;
+            public bool HasTrader(CaravanPlace54 p) => true;
+            public void SetAway(CaravanPlace54 home, long tripId) { }
+            public List<string> FreePeople(CaravanPlace54 p, int max) => new List<string> { "a", "b", "c" }.GetRange(0, Math.Min(3, max));
+            public bool HasSeer(CaravanPlace54 p) => false;
+            public int BiomeOf(CaravanPlace54 p) => 0;
+            public TradeStock43 StockOf(CaravanPlace54 p) => null;
+            public string SpawnPack(CaravanPlace54 home, long tripId) => "";
+            public List<string> SpawnRaiders(float x, float z, int count, long tripId) => new List<string>();
+            public int RaidersAlive(IList<string> ids) => 0;
+            public void Despawn(string id) { }
+            public bool Alive(string id) => true;
+            public bool Simulated(string id) => false;
+            public float DistanceTo(string id, float x, float z) => 0f;
+            public void MoveTo(string id, float x, float z, bool simulated) { }
+            public void SetTravel(string id, long tripId, int courierState, float fromX, float fromZ, float toX, float toZ) { }
+            public void Release(string id) { }
+            public void Warn(CaravanPlace54 p, string token) { }
+            public void MessageNear(float x, float z, float radius, string token) { }
+            public void History(long placeId, string token, params string[] args) { }
+            public void PayEscort(long player, int coins, int standing, long homeId, PlaceKind43 destKind) { }
+            public void EscortFailed(long player, PlaceKind43 destKind) { }
+            public void Log(string line) { }
+        }
+
         [Fact]
         public void WorkJobIsWatchedOnlyWhileOpenWithATaker()
         {
