@@ -1,0 +1,210 @@
+// Stand-in for ClanWars' clan client: every machine's view of the clans as the server last sent them, the
+// questions asked of it (own clan, a player's clan, ground held, relations, ranks) and the commands it sends.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using ClanWars.Model;
+using ClanWars.Net;
+
+namespace ClanWars.Client
+{
+    public class ClanClient
+    {
+        public static ClanClient Instance;
+
+        internal List<SyncClan> Clans = new List<SyncClan>();
+        private ZNetView _greeted;
+
+        private static long Me => Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
+
+        // Tells the server once per character who this peer plays.
+        internal void Update()
+        {
+            Player p = Player.m_localPlayer;
+            if (p == null || ReferenceEquals(p.m_nview, _greeted)) return;
+            _greeted = p.m_nview;
+            Rpc.SendHello(p.GetPlayerID());
+        }
+
+        internal void OnSync(ZPackage pkg)
+        {
+            var clans = new List<SyncClan>();
+            int n = pkg.ReadInt();
+            for (int i = 0; i < n; i++) clans.Add(SyncClan.Read(pkg));
+            Clans = clans;
+        }
+
+        internal SyncClan FindClan(string id) => string.IsNullOrEmpty(id) ? null : Clans.Find(c => c.id == id);
+
+        private SyncClan ClanOf(long playerId) => playerId == 0L ? null : Clans.Find(c => c.members.Exists(m => m.playerId == playerId));
+
+        public SyncClan MyClan() => ClanOf(Me);
+
+        public string ClanIdOf(long playerId) => ClanOf(playerId)?.id;
+
+        public string ClanHolding(Vector3 pos)
+        {
+            string id = ClanWard.HolderAt(pos);
+            return FindClan(id) != null ? id : null;
+        }
+
+        public bool IsTradePost(long userId, uint id) => Clans.Exists(c => c.posts.Exists(p => p.userId == userId && p.id == id));
+
+        public bool IsClanWarbound(string clanId) => FindClan(clanId)?.warbound ?? false;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int MemberLimit(SyncClan clan) => clan != null ? clan.memberLimit : 0;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool MyRankAtLeast(ClanRank rank)
+        {
+            SyncMember me = MyClan()?.members.Find(m => m.playerId == Me);
+            return me != null && me.rank >= (int)rank;
+        }
+
+        public Relation RelationBetween(long a, long b)
+        {
+            if (a != 0L && a == b) return Relation.Self;
+            SyncClan ca = ClanOf(a), cb = ClanOf(b);
+            if (ca == null || cb == null) return Relation.Neutral;
+            if (ca == cb) return Relation.SameClan;
+            if (ca.allies.Contains(cb.id)) return Relation.Ally;
+            return ca.warbound || cb.warbound ? Relation.Rival : Relation.Neutral;
+        }
+
+        // A line from the server, shown to the player.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Print(string text)
+        {
+            Player p = Player.m_localPlayer;
+            if (p != null && !string.IsNullOrEmpty(text)) p.Message(MessageHud.MessageType.Center, text);
+        }
+
+        internal void Send(string verb, params string[] args)
+        {
+            Rpc.SendCommand(new CommandRequest { verb = verb, args = new List<string>(args), playerId = Me });
+        }
+    }
+
+    // The clan panel (drawing is not rebuilt: the buttons report no clicks).
+    public static class ClanUI
+    {
+        public enum Tab
+        {
+            Panel,
+            Roster,
+            Diplomacy,
+        }
+
+        public static Tab _tab = Tab.Panel;
+        internal static bool Open;
+        // The clan the panel shows; null for the viewer's own.
+        internal static SyncClan Shown;
+
+        public static bool OwnPanel
+        {
+            get
+            {
+                SyncClan mine = ClanClient.Instance?.MyClan();
+                return Shown == null || (mine != null && Shown.id == mine.id);
+            }
+        }
+
+        internal static void Draw()
+        {
+            if (ZInput.GetButtonDown("ClanWarsPanel")) Open = !Open;
+            ClanClient client = ClanClient.Instance;
+            if (!Open || client == null) return;
+            SyncClan clan = Shown ?? client.MyClan();
+            if (Btn("Panel")) _tab = Tab.Panel;
+            if (Btn("Roster")) _tab = Tab.Roster;
+            if (Btn("Diplomacy")) _tab = Tab.Diplomacy;
+            if (clan == null) return;
+            switch (_tab)
+            {
+                case Tab.Panel:
+                    GUILayout.Label("[" + clan.tag + "] " + clan.name);
+                    if (OwnPanel && Btn("Leave")) client.Send("leave");
+                    break;
+                case Tab.Roster: BuildRoster(clan); break;
+                case Tab.Diplomacy: BuildDiplomacy(clan); break;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void BuildRoster(SyncClan clan)
+        {
+            ClanClient client = ClanClient.Instance;
+            GUILayout.Label(clan.members.Count + " / " + client.MemberLimit(clan));
+            foreach (SyncMember m in clan.members)
+            {
+                GUILayout.Label(m.playerId + " " + (ClanRank)m.rank);
+                if (OwnPanel && client.MyRankAtLeast(ClanRank.Officer) && Btn("Kick")) client.Send("kick", m.playerId.ToString());
+            }
+            if (OwnPanel && Btn("Leave")) client.Send("leave");
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void BuildDiplomacy(SyncClan clan)
+        {
+            ClanClient client = ClanClient.Instance;
+            foreach (SyncClan other in client.Clans)
+            {
+                if (other == clan) continue;
+                GUILayout.Label("[" + other.tag + "] " + (clan.allies.Contains(other.id) ? "ally" : ""));
+                if (OwnPanel && client.MyRankAtLeast(ClanRank.Officer) && Btn("Ally")) client.Send("ally", other.tag);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool Btn(string label)
+        {
+            return GUILayout.Button(label);
+        }
+    }
+
+    // The spawn sanctuary: players inside it cannot hurt each other.
+    public static class Sanctuary
+    {
+        public static float Radius => ModConfig.Float(ModConfig.SanctuaryRadius, 50f);
+
+        public static bool Centre(out Vector3 centre)
+        {
+            centre = new Vector3(ModConfig.Float(ModConfig.SanctuaryX, 0f), 0f, ModConfig.Float(ModConfig.SanctuaryZ, 0f));
+            return ZNet.instance != null;
+        }
+
+        public static bool Blocks(Character victim, Character attacker)
+        {
+            if (!(victim is Player) || !(attacker is Player) || victim == attacker) return false;
+            return Inside(victim.transform.position) || Inside(attacker.transform.position);
+        }
+
+        private static bool Inside(Vector3 pos)
+        {
+            float r = Radius;
+            Vector3 c;
+            if (r <= 0f || !Centre(out c)) return false;
+            float dx = pos.x - c.x, dz = pos.z - c.z;
+            return dx * dx + dz * dz < r * r;
+        }
+    }
+
+    // Ships and carts a clan has claimed.
+    public static class ClaimLock
+    {
+        internal const string ClaimKey = "clanwars.claim";
+
+        // The claimed vehicle the object belongs to, or null.
+        public static ZNetView Vehicle(Transform t)
+        {
+            for (; t != null; t = t.parent)
+            {
+                ZNetView view = t.GetComponent<ZNetView>();
+                if (view != null && view.IsValid() && !string.IsNullOrEmpty(view.GetZDO().GetString(ClaimKey, ""))) return view;
+            }
+            return null;
+        }
+    }
+}
