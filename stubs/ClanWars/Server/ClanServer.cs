@@ -354,7 +354,9 @@ namespace ClanWars.Server
                 case "promote":
                 case "demote":
                 {
-                    ClanMember target = own != null ? own.members.Find(m => string.Equals(m.name, rest, StringComparison.OrdinalIgnoreCase)) : null;
+                    long byId;
+                    long.TryParse(rest, out byId);
+                    ClanMember target = own != null ? own.members.Find(m => string.Equals(m.name, rest, StringComparison.OrdinalIgnoreCase) || (byId != 0L && m.playerId == byId)) : null;
                     if (me == null || target == null || target == me) return "No such member.";
                     if (verb == "kick")
                     {
