@@ -3,6 +3,7 @@ using Jotunn.Configs;
 using Jotunn.Managers;
 using UnityEngine;
 using ZaltaVel.Logic;
+using Vampirizm.Core;
 
 namespace ZaltaVel.Game
 {

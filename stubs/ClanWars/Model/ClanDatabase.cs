@@ -2,7 +2,6 @@
 // to the world's clan file.
 using System;
 using System.IO;
-using System.Linq;
 using System.Text.Json;
 using ClanWars.Models;
 using ClanWars.Server;
@@ -134,7 +133,5 @@ namespace ClanWars.Model
             InactivityPersistenceBlocked = !ok;
             return ok;
         }
-
-        internal long[] AllMemberIds() => Store.clans.SelectMany(c => c.members.Select(m => m.playerId)).ToArray();
     }
 }

@@ -28,6 +28,15 @@ namespace ClanWars.Server
         private readonly Dictionary<long, long> _peerToPlayer = new Dictionary<long, long>();
         private readonly Dictionary<long, ZDO> _online = new Dictionary<long, ZDO>();
         private float _nextPass;
+        private readonly HashSet<string> _keysSeen = new HashSet<string>();
+        private bool _keysRead;
+
+        // The game's boss keys, watched so that each one newly set reaches OnGlobalKey.
+        private static readonly string[] BossKeys =
+        {
+            "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking",
+            "defeated_serpent", "defeated_queen", "defeated_fader", "defeated_hive", "defeated_frozenking",
+        };
 
         private ClanServer(string folder, string world)
         {
@@ -52,6 +61,7 @@ namespace ClanWars.Server
 
         internal void Update()
         {
+            WatchKeys();
             if (Time.time < _nextPass) return;
             _nextPass = Time.time + PassSeconds;
             WatchPlayers();
@@ -155,6 +165,16 @@ namespace ClanWars.Server
                 Db.Dirty = true;
                 Journal.Write("relic " + r.id + " dropped: " + playerId + " left.");
             }
+        }
+
+        // Keys already set when the server starts are not news.
+        private void WatchKeys()
+        {
+            ZoneSystem zones = ZoneSystem.instance;
+            if (zones == null) return;
+            foreach (string key in BossKeys)
+                if (zones.GetGlobalKey(key) && _keysSeen.Add(key) && _keysRead) OnGlobalKey(key);
+            _keysRead = true;
         }
 
         // A world key was set (a boss fell): it goes into the journal.
