@@ -13,16 +13,18 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        // Nothing simulates the body, so the move is done at once.
+        public void MovePosition(Vector3 position) => transform.position = position;
+
         public Vector3 velocity { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
     }
 
     public class BoxCollider : Collider

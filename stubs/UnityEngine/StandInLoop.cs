@@ -1,17 +1,24 @@
 // Stand-in for the Unity engine: StandInLoop is the stand-in's frame driver for the host. Each Frame advances
 // Time, calls Start once then Update, LateUpdate and OnGUI on every active, enabled MonoBehaviour, and steps
-// the coroutines (after Update; WaitForEndOfFrame ones at the frame's end).
+// the coroutines (after Update), as the engine does.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public static class StandInLoop
     {
+        // One frame at a time, even when tests run frames on several threads.
+        internal static readonly object s_gate = new object();
         internal static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         static readonly List<KeyValuePair<double, Object>> s_destroyLater = new List<KeyValuePair<double, Object>>();
 
         /// <summary>Runs one frame of deltaTime seconds.</summary>
         public static void Frame(float deltaTime)
+        {
+            lock (s_gate) RunFrame(deltaTime);
+        }
+
+        static void RunFrame(float deltaTime)
         {
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
@@ -29,10 +36,9 @@ namespace UnityEngine
                 if (b.Call("Start") is System.Collections.IEnumerator routine) b.StartCoroutine(routine);
             }
             Send(live, "Update");
-            StepCoroutines(false);
+            StepCoroutines();
             Send(live, "LateUpdate");
             Send(live, "OnGUI");
-            StepCoroutines(true);
 
             for (int i = s_destroyLater.Count - 1; i >= 0; i--)
             {
@@ -58,7 +64,7 @@ namespace UnityEngine
                 if (b.m_started && b.isActiveAndEnabled) b.Call(message);
         }
 
-        static void StepCoroutines(bool endOfFrame)
+        static void StepCoroutines()
         {
             foreach (Coroutine co in s_coroutines.ToArray())
             {
@@ -68,12 +74,14 @@ namespace UnityEngine
                     co.m_done = true;
                     continue;
                 }
-                if (co.Ready(endOfFrame)) co.Step();
+                if (co.Ready()) co.Step();
             }
             s_coroutines.RemoveAll(c => c.m_done);
         }
 
-        internal static void DestroyLater(Object obj, float seconds) =>
-            s_destroyLater.Add(new KeyValuePair<double, Object>(Time.timeAsDouble + seconds, obj));
+        internal static void DestroyLater(Object obj, float seconds)
+        {
+            lock (s_gate) s_destroyLater.Add(new KeyValuePair<double, Object>(Time.timeAsDouble + seconds, obj));
+        }
     }
 }
