@@ -49,7 +49,7 @@ namespace ZaltaVel.Game.Hud
         internal static readonly Ability Invisibility = new Ability { Name = "Invisibility", Button = "VampirizmInvisibility", LevelKey = "Invisibility level", CooldownKey = "Invisibility cooldown", DefaultLevel = 25f, DefaultCooldown = 2f };
         internal static readonly Ability BatForm = new Ability { Name = "BatForm", Button = "VampirizmBatForm", LevelKey = "Bat form level", CooldownKey = "Bat form cooldown", DefaultLevel = 50f, DefaultCooldown = 2f };
 
-        internal const string VampirizmGuid = "com.syrizo.vampirizm";
+        internal const string VampirizmGuid = "com.igentuman.vampirizm";
         internal const string OrbPrefab = "VampirizmOrb";
         internal const float BloodRageDuration = 90f;
         /// <summary>
