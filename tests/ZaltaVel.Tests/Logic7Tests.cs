@@ -4,6 +4,8 @@ using Xunit;
 using ZaltaVel.Logic.Build;
 using ZaltaVel.Logic.Lairs45;
 using ZaltaVel.Logic.Layouts47;
+using ZaltaVel.Logic.Nidavellir100;
+using ZaltaVel.Logic.Photo94;
 
 namespace ZaltaVel.Tests
 {
@@ -152,6 +154,37 @@ namespace ZaltaVel.Tests
             LayoutFile47 l = VillageLayout51.Build(plan, KitCatalogue49A.Default);
             Assert.Equal(plan.Buildings, l.Markers.Count(m => m.Type == "bp-house"));
             Assert.All(l.Pieces, p => Assert.True(KitCatalogue49A.Default.Contains(p.Prefab), p.Prefab));
+        }
+    }
+
+    public class Logic7CityAndPhotoTests
+    {
+        [Fact]
+        public void DvergrBuildOnlyInTheLivingHallsOfTheCity()
+        {
+            CityLevel100 halls = City100.LevelAt(96f, 32f, 100f, City100.LivingFloor, 30f);
+            CityLevel100 market = City100.LevelAt(96f, 32f, 100f, City100.MarketFloor, 30f);
+            Assert.Equal(CityLevel100.LivingHalls, halls);
+            Assert.Equal(Climate100.Mild, City100.ClimateOf(halls));
+            Assert.Equal(BuildVerdict100.Allowed, BuildRules100.Verdict(true, true, halls == CityLevel100.LivingHalls));
+            Assert.Equal(BuildVerdict100.NotLivingHalls, BuildRules100.Verdict(true, true, market == CityLevel100.LivingHalls));
+            Assert.Equal(BuildVerdict100.Outsider, BuildRules100.Verdict(true, false, true));
+        }
+
+        [Fact]
+        public void PhotoRunQueueSurvivesASave()
+        {
+            var designs = new[] { new PhotoDesignRow94 { Key = "pb:Long Hall", Name = "Long Hall", Own = true } };
+            var buildings = new[] { new KeyValuePair<string, string>("vv:Smithy", "Vikings Village") };
+            var layouts = new[] { new KeyValuePair<string, string>("vs-village", "") };
+            List<PhotoItem94> items = PhotoQueue94.Build(designs, null, buildings, layouts, "", new List<string>());
+            PhotoState94 state = PhotoState94.New("all", items, new System.DateTime(2026, 12, 15, 9, 0, 0, System.DateTimeKind.Utc));
+            state.MarkDone(items[0].Sheet);
+
+            PhotoState94 back = PhotoState94.Read(state.Write());
+            Assert.Equal(items.Select(i => i.Kind + " " + i.Sheet), back.Items.Select(i => i.Kind + " " + i.Sheet));
+            Assert.Equal(1, back.NextIndex());
+            Assert.Equal(3, items.Select(i => i.Sheet).Distinct().Count());
         }
     }
 }
