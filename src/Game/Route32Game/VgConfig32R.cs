@@ -1,8 +1,6 @@
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using ZaltaVel.Generations;
-using ZaltaVel.Logic.Route32;
 
 
 namespace ZaltaVel.Game.Route32Game
