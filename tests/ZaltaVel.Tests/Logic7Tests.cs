@@ -136,7 +136,7 @@ namespace ZaltaVel.Tests
         public void VillageKindSetsItsSizeAndWhetherItIsWalled()
         {
             Assert.Equal(VillageSize51.Small, VillageSizes51.SizeOf(VillageKind51.Outpost));
-            Assert.Equal(VillageSize51.Medium, VillageSizes51.SizeOf(VillageKind51.Steading));
+            Assert.Equal(VillageSize51.Small, VillageSizes51.SizeOf(VillageKind51.None));
             Assert.Equal(VillageSize51.Large, VillageSizes51.SizeOf(VillageKind51.MarketTown));
             Assert.False(VillageSizes51.Walled(VillageSizes51.SizeOf(VillageKind51.Outpost)));
             Assert.True(VillageSizes51.Towers(VillageSizes51.SizeOf(VillageKind51.VvTown)));
