@@ -997,7 +997,7 @@ namespace ZaltaVel.Game.Photo94
         private static void ApplyEnv()
         {
             var env = EnvMan.instance;
-            var hud = Hud.instance;
+            var hud = global::Hud.instance;
             // Taken only when _envBefore is null, so these are the values from before the run.
             _envBefore = new PhotoEnv94
             {
@@ -1029,7 +1029,7 @@ namespace ZaltaVel.Game.Photo94
                 env.m_debugTime = s.DebugTime;
                 env.SetForceEnvironment(s.ForceEnv ?? "");
             }
-            if (Hud.instance != null) Hud.instance.m_userHidden = s.HudHidden;
+            if (global::Hud.instance != null) global::Hud.instance.m_userHidden = s.HudHidden;
         }
 
         // -------------------------------------------------------------- the camera --

@@ -340,7 +340,7 @@ internal static class GraveBrew24
     internal static void Drunk(Player p)
     {
         bool vampire = VgState.IsVampire(p);
-        if (Paths24Rules.GraveBrew(vampire) == GraveBrewChoice.VampireHeal)
+        if (Paths24Rules.GraveBrew(vampire) == GraveBrewOutcome.Heal)
         {
             HealApi.Heal(p, p, VgConfig24B.GraveBrewVampireHeal.Value, false, true);
             VgClient.Show(VgLang.T("$vg_msg_gravebrew_vampire"));

@@ -582,7 +582,7 @@ namespace ZaltaVel.Game.RaceClans
                 }
             }
             RaceVeto veto = RaceClans24.Decide(verb, ctx);
-            if (veto == RaceVeto.None) return true;
+            if (veto == RaceVeto.Allow) return true;
             if (veto == RaceVeto.LeaveLastOfRaceClan) return !LeaveLastMember(server, peer, own, player);
             Rpc.SendText(peer, RaceClans24.RefusalText(veto));
             return false;

@@ -88,7 +88,7 @@ namespace ZaltaVel.Game.Route32Game
             if (!Editing) return;
             RouteCheck ok = Route32.Validate(_route, _start.x, _start.z, VgConfig32R.MaxPoints.Value,
                 VgConfig32R.MaxLength.Value, VgConfig32R.MaxFromStart.Value);
-            if (ok != RouteCheck.OK)
+            if (ok != RouteCheck.Ok)
             {
                 Player.m_localPlayer?.Message(MessageHud.MessageType.Center, VgText.L(Why(ok)), 0, null);
                 return;   // still editing - the player fixes it

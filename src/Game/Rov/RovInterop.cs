@@ -15,11 +15,13 @@ namespace ZaltaVel.Game.Rov
     // changed by a later RoV build degrades through once-logs, never deeper.
     internal static class RovInterop
     {
+        internal const string Guid = "com.nandor.racesofvalheim";
+
         internal static bool Installed
         {
             // Presence is checked by plugin GUID. Every type below is looked up only when RoV is
             // present, and is null otherwise.
-            get { return Chainloader.PluginInfos.ContainsKey("com.nandor.racesofvalheim"); }
+            get { return Chainloader.PluginInfos.ContainsKey(Guid); }
         }
 
         internal static Type PluginType

@@ -266,9 +266,9 @@ internal static class RuntimeBuildings96Game
         WearNTear wearNTear = prefab.GetComponent<WearNTear>();
         if ((UnityEngine.Object)wearNTear == (UnityEngine.Object)null)
         {
-            return RuntimeRows96.Add(((UnityEngine.Object)prefab).name, null, noSupportWear: false, supports: false, creature: true, zero.x, zero.y, zero.z, zero2.x, zero2.y, zero2.z);
+            return RuntimeRows96.Add(((UnityEngine.Object)prefab).name, null, needs: false, gives: false, isStatic: true, zero.x, zero.y, zero.z, zero2.x, zero2.y, zero2.z);
         }
-        return RuntimeRows96.Add(((UnityEngine.Object)prefab).name, wearNTear.m_materialType.ToString(), wearNTear.m_noSupportWear, wearNTear.m_supports, creature: false, zero.x, zero.y, zero.z, zero2.x, zero2.y, zero2.z);
+        return RuntimeRows96.Add(((UnityEngine.Object)prefab).name, wearNTear.m_materialType.ToString(), wearNTear.m_noSupportWear, wearNTear.m_supports, isStatic: false, zero.x, zero.y, zero.z, zero2.x, zero2.y, zero2.z);
     }
 
     /// <summary>

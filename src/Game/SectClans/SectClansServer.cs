@@ -767,7 +767,7 @@ namespace ZaltaVel.Game.SectClans
                 ctx.InviteeIsVampire = IsVampireId(target);
             }
             ClanVeto veto = VampireClanRules.Decide(verb, ctx);
-            if (veto == ClanVeto.None)
+            if (veto == ClanVeto.Allow)
             {
                 return true;
             }

@@ -350,7 +350,7 @@ namespace ZaltaVel.Game.Spawners32Game
             Patrol35.Decision dec = Patrol35.Decide(route,
                 ai.m_targetCreature != null || ai.m_targetStatic != null,
                 p.x, p.z, hx, hz, leash, prog, Progress.ContainsKey(c));
-            if (dec.Action == Patrol35.Action.Idle) return;
+            if (dec.Action == Patrol35.Action.KeepFighting) return;
             if (dec.DropTarget) { ai.m_targetCreature = null; ai.m_targetStatic = null; }
             if (dec.Action == Patrol35.Action.GuardHome) { ai.SetPatrolPoint(Ground(hx, hz)); return; }
             Progress[c] = dec.Next;

@@ -47,7 +47,7 @@ namespace ZaltaVel.Game.Torpor28Game
             ZDO zdo = VgState.Zdo(victim);
             if (FinalDeath28.CanBehead(heavy, WeaponIsAxe(weapon), WeaponIsTwoHanded(weapon), false,
                     VgState.IsVampire(victim), VgState.IsTorpid(zdo) || VgState.IsStaked(zdo), victim.IsDead(),
-                    Vector3.Distance(self.transform.position, victim.transform.position), VgClient.ActionsBlocked) != FinalDeath28.Verdict.Yes)
+                    Vector3.Distance(self.transform.position, victim.transform.position), VgClient.ActionsBlocked) != BeheadCheck.Ok)
             {
                 return;
             }

@@ -9,7 +9,7 @@ using UnityEngine;
 using ZaltaVel.Game.Health;
 using ZaltaVel.Game.Raids;
 using ZaltaVel.Game.Villages;
-using ZaltaVel.Game.Villages.VvInterop;
+using static ZaltaVel.Game.Villages.VvInterop;
 using ZaltaVel.Logic;
 using ZaltaVel.Logic.Settlements43;
 using ZaltaVel.Settlements.Npcs;

@@ -9,7 +9,6 @@ using Vector3 = UnityEngine.Vector3;
 using Quaternion = UnityEngine.Quaternion;
 using GameObject = UnityEngine.GameObject;
 using Transform = UnityEngine.Transform;
-using TerrainModifier = global::TerrainModifier;
 using TerrainComp = global::TerrainComp;
 using TerrainOp = global::TerrainOp;
 using ZNet = global::ZNet;
@@ -153,6 +152,7 @@ internal static class VillageRuntime51R
     {
         internal int Vv, Pb, Loc;
         internal const string LocationPath = "location:";
+        public int Count => _paths.Count;
         /// <summary>
         /// Keys are compared ordinally, so they are case-sensitive.
         /// </summary>

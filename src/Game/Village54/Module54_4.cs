@@ -225,12 +225,12 @@ namespace ZaltaVel.Game.Village54
     }
 
     /// <summary>A tribute chest's look-at hover names what it holds.</summary>
-    [HarmonyPatch(typeof(Hud), "UpdateCrosshair")]
+    [HarmonyPatch(typeof(global::Hud), "UpdateCrosshair")]
     internal static class TributeChestHoverPatch54_4
     {
         private static bool Prepare() { return SettlementsModule43.Active; }
 
-        private static void Postfix(Hud __instance, Player player)
+        private static void Postfix(global::Hud __instance, Player player)
         {
             if (player == null || player != Player.m_localPlayer || __instance.m_hoverName == null) return;
             try

@@ -40,12 +40,12 @@ namespace ZaltaVel.Game.Village57
     }
 
     /// <summary>The chest's own hover text, client side: what it holds and whose camp it is.</summary>
-    [HarmonyPatch(typeof(Hud), nameof(Hud.UpdateCrosshair))]
+    [HarmonyPatch(typeof(global::Hud), nameof(global::Hud.UpdateCrosshair))]
     internal static class LootChestHoverPatch57
     {
         private static bool Prepare() => SettlementsModule43.Active;
 
-        private static void Postfix(Hud __instance, Player player)
+        private static void Postfix(global::Hud __instance, Player player)
         {
             if (player == null || player != Player.m_localPlayer || __instance.m_hoverName == null) return;
             try

@@ -5,9 +5,7 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using ZaltaVel.Settlements;
-using ZaltaVel.Settlements.Part43;
 using ZaltaVel.Logic.Village57;
-using ZaltaVel.Game.Common;
 
 namespace ZaltaVel.Game.Village57
 {
