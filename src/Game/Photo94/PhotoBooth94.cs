@@ -536,7 +536,7 @@ namespace ZaltaVel.Game.Photo94
                 if (l == null) return "the layout is not loaded (or not valid)";
                 job.DesignPieces = l.Pieces.Count;
                 job.Source = item.Source;
-                job.Collapse = Collapse93.RunDesign(Collapse93.FromLayout(l.Pieces), CollapseMaterials93.Current).Words(0);
+                job.Collapse = Logic.Build.Collapse93.RunDesign(Logic.Build.Collapse93.FromLayout(l.Pieces), CollapseMaterials93.Current).Words(0);
                 // The placement plan; a stand-in is not built.
                 Frame47 frame;
                 var plan = RoundTrip47.Placement(l, 0f, 0f, 0f, 0f, out frame);

@@ -227,7 +227,7 @@ internal static class RuntimeBuildings96Game
     /// </summary>
     internal static bool AddRow(GameObject prefab)
     {
-        if ((UnityEngine.Object)prefab == (UnityEngine.Object)null || Collapse93.Known(((UnityEngine.Object)prefab).name))
+        if ((UnityEngine.Object)prefab == (UnityEngine.Object)null || Logic.Build.Collapse93.Known(((UnityEngine.Object)prefab).name))
         {
             return false;
         }
@@ -314,7 +314,7 @@ internal static class RuntimeBuildings96Game
         }
         foreach (string item in bp.Pieces.Select((BlueprintPiece47 p) => p.Name).Where((string n) => !string.IsNullOrEmpty(n)).Distinct())
         {
-            if (!Collapse93.Known(item))
+            if (!Logic.Build.Collapse93.Known(item))
             {
                 AddRow(ZNetScene.instance.GetPrefab(item));
             }
