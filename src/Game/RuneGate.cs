@@ -1,5 +1,6 @@
 using System;
 using HarmonyLib;
+using ZaltaVel.Logic;
 using Vampirizm.Conversion;
 
 namespace ZaltaVel.Game

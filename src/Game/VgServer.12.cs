@@ -293,7 +293,7 @@ namespace ZaltaVel.Game
         float dVictim = who.Zdo != null ? Vector3.Distance(who.Zdo.GetPosition(), spot) : float.NaN;
         float dChest = chestZdo != null ? Vector3.Distance(chestZdo.GetPosition(), spot) : float.NaN;
         PlaceRef43 chestPlace = Takeover43b.PlaceAt(Places_b5(false), spot.x, spot.z, 0f);
-        if (Takeover43b.CheckRaidReport(kind, Config43b5.On, dVictim, raiderOwn, dChest, victimValid, chestPlace) != RaidReportError43.Ok) { return; }
+        if (Takeover43b.CheckRaidReport(kind, Config43b5.On, dVictim, raiderOwn, dChest, victimValid, chestPlace) != RaidVerdict.Ok) { return; }
         // The cooldown is kept per report kind, player and place, so one raid on one town is
         // counted once within ReportCooldownSeconds.
         if (!RaidCooldowns_b5.Allow(Takeover43b.CooldownKey(kind, chestCreator, chestPlace.Id), Now_b5, Config43b5.ReportCooldownSeconds.Value)) { return; }

@@ -232,7 +232,7 @@ namespace ZaltaVel.Game
 
             // Hunters are hunter-camp builders plus golem raisers, limited to players in the
             // register.
-            var hunters = spawners.Where(z => SpawnerByHash[z.GetPrefab()].Kind == SpawnerKind.HunterCamp)
+            var hunters = spawners.Where(z => SpawnerByHash[z.GetPrefab()].Hunters)
                 .Select(BuilderOf)
                 .Concat(golems.Select(z => z.GetLong("vg_sp_rbuilder", 0L)))
                 .Where(b => b != 0)

@@ -496,7 +496,7 @@ namespace ZaltaVel.Game {
             var reg = _register;
             if (reg == null) { rest = new string[0]; return "$vg_cmd_server_not_ready"; }
             var err = Logic.CommandNames.Parse(a, spec, w => reg.FindSeat(w) != null, out var token, out rest);
-            if (err != Logic.NameParseError.Ok) return usage;
+            if (err != Logic.NameParseResult.Ok) return usage;
             IReadOnlyList<PlayerRecord> matches;
             target = reg.FindByNameOrPrefix(token, out matches);
             // If the name swallowed words that the command still needs as arguments, the target is

@@ -603,7 +603,7 @@ namespace ZaltaVel.Game
                     new Harmony("qualaren.zaltavel").Patch(methodInfo, new HarmonyMethod(method)
                     {
                         priority = 800
-                    }, null, null, null, null);
+                    }, null, null, null);
                     _guardInstalled = true;
                     Plugin.Log.LogInfo(string.Format("Sender check installed ([Server] SenderCheck = {0}).", VgConfig22A.Scope));
                 }

@@ -259,7 +259,7 @@ namespace ZaltaVel.Game
             string target; string[] _;
             // With no register loaded, the old rule never matches.
             if (reg == null || CommandNames.Parse(a, CommandNames.Seat,
-                    (string w) => reg.FindSeat(w) != null, out target, out _) != ParseResult.Ok)
+                    (string w) => reg.FindSeat(w) != null, out target, out _) != NameParseResult.Ok)
                 return false;
             IReadOnlyList<PlayerRecord> players;
             return reg.FindByNameOrPrefix(target, out players) != null;

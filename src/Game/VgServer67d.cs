@@ -243,7 +243,7 @@ namespace ZaltaVel.Game
             Vector3 at = Vector3.zero;
             // The trader counts only when it stands in a known settlement place; that place's
             // position is used.
-            if (real && PlaceOf43b3(tz.GetPosition(), out var site) != SitePlaceKind43.None && site != null)
+            if (real && PlaceOf43b3(tz.GetPosition(), out var site) != Logic.Settlements43.MissionPlace43.None && site != null)
             {
                 isTrader = true;
                 at = site.GetPosition();
