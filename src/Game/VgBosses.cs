@@ -510,7 +510,7 @@ namespace ZaltaVel.Game
             // gets AlreadyBroken.
             EggBreakDecision decision = isEgg && near
                 ? EggLedger.Request(EggBreakLedger.Key(id.UserID, id.ID), true, Time.realtimeSinceStartup)
-                : EggBreakDecision.Denied;
+                : EggBreakDecision.Gone;
             // A reply is always sent, denials included, and it carries the egg id so the client
             // can clear its pending request.
             VgNet.ToPeer(sender, RpcEggBreakReply, VgNet.Pkg((int)decision, id));
@@ -540,7 +540,7 @@ namespace ZaltaVel.Game
                 local?.Message(MessageHud.MessageType.Center, "$vg_msg_egg_already_broken");
                 return;
             }
-            // Every decision other than Approved or AlreadyBroken, Denied included, shows the "not
+            // Every decision other than Approved or AlreadyBroken, Gone included, shows the "not
             // here" message.
             if (decision != EggBreakDecision.Approved)
             {
