@@ -503,4 +503,67 @@ internal static partial class VgServer
         VgNet.Client(rpc, "VG_L542EscortTaken", ZaltaVel.Game.Village54.CaravanClient54_2.OnTaken);
         VgNet.Client(rpc, "VG_L542EscortPaid", ZaltaVel.Game.Village54.CaravanClient54_2.OnPaid);
     }
+
+    /// <summary>The server's caravan tick, at most once a second of real time: trips step, start and pay.</summary>
+    internal static void TickCaravans54_2()
+    {
+        if (!SettlementsModule43.Active || ZDOMan.instance == null || ZNet.instance == null || !ZNet.instance.IsServer()) { return; }
+        double now = Time.realtimeSinceStartupAsDouble;
+        if (now < _nextCaravanTick54_2) { return; }
+        _nextCaravanTick54_2 = now + 1d;
+        CaravanWorld54_2.Begin();
+        Caravans54_2Director.Tick(CaravanWorld54_2, Config54_2.Settings());
+    }
+
+    internal static void Reset54_2()
+    {
+        Caravans54_2Director.Reset();
+        CaravanWorld54_2.Clear();
+        _nextCaravanTick54_2 = 0d;
+    }
+
+    /// <summary>The caravan place that holds a settlement heart, or null.</summary>
+    private static CaravanPlace54 CaravanPlaceOf54_2(ZDO heart)
+    {
+        if (heart == null) { return null; }
+        Vector3 at = heart.GetPosition();
+        PlaceRef43 p = Takeover43b.PlaceAt(Places_b5(false), at.x, at.z);
+        if (p == null) { return null; }
+        CaravanWorld54_2.Begin();
+        foreach (CaravanPlace54 c in CaravanWorld54_2.Places()) { if (c.Id == p.Id) { return c; } }
+        return null;
+    }
+
+    /// <summary>The escort section of a heart's board: the notice of the caravan forming or on its way out, if any.</summary>
+    private static void SendEscortJob54_2(OnlinePlayer o, ZDOID board, ZDO heart)
+    {
+        CaravanPlace54 home = CaravanPlaceOf54_2(heart);
+        CaravanTrip54 t = home != null ? Caravans54_2Director.TripOf(home.Id) : null;
+        bool open = Caravans54_2.EscortOpen(t);
+        CaravanSettings54 s = Config54_2.Settings();
+        VgNet.ToPeer(o.Uid, Caravans54_2.RpcJob, VgNet.Pkg(board, open,
+            open ? (int)t.DestKind : 0,
+            open ? (int)Caravans54_2.Length(t.Path) : 0,
+            open ? s.EscortCoins : 0,
+            open ? s.EscortStanding : 0,
+            open && t.Escorts.Contains(o.PlayerId),
+            open ? t.Escorts.Count : 0,
+            open ? (int)t.Phase : 0));
+    }
+
+    /// <summary>A player at a heart's board takes the escort notice; the answer goes to the asker only.</summary>
+    private static void OnEscortTake54_2(long sender, ZPackage pkg)
+    {
+        ZDOID board = pkg.ReadZDOID();
+        if (!SettlementsModule43.Active || !Ready(sender, out OnlinePlayer on, out PlayerRecord rec)) { return; }
+        ZDO bz = board.IsNone() ? null : ZDOMan.instance?.GetZDO(board);
+        ZDO heart = bz == null ? null : HeartNear43b3(bz.GetPosition(), 48f);
+        CaravanPlace54 place = CaravanPlaceOf54_2(heart);
+        // NaN stands for a distance that could not be measured.
+        float dist = bz != null && on.Zdo != null ? Vector3.Distance(on.Zdo.GetPosition(), bz.GetPosition()) : float.NaN;
+        bool shunned = heart != null && Answers44.Shunned(rec != null && rec.IsVampire, RevealedHere44(on.PlayerId, heart));
+        EscortVerdict54 v = Caravans54_2Director.TakeEscort(CaravanWorld54_2, bz != null, place, dist, shunned,
+            on.PlayerId, Config54_2.Settings());
+        VgNet.ToPeer(on.Uid, Caravans54_2.RpcTaken, VgNet.Pkg(board, (int)v));
+    }
 }
