@@ -282,6 +282,89 @@ namespace ZaltaVel.Game
         }
 
         /// <summary>
+        /// A place has just been taken: where the tribute applies, its guards become overseers,
+        /// its people nearest the place (and new ones where too few are left) are held as captives,
+        /// the night is recorded so no back tribute is owed, and the chest is set down.
+        /// </summary>
+        internal static void OnPlaceTaken54_4(PlaceRef43 p, string clan)
+        {
+            if (p == null || !Village54.Module54_4.On || !TributeApplies55_4(p) ||
+                !Anchors_b5.TryGetValue(p.Id, out ZDO anchor) || anchor == null || !anchor.IsValid())
+            {
+                return;
+            }
+
+            try
+            {
+                Vector3 at = new Vector3(p.X, p.Y, p.Z);
+                var guards = new List<ZDO>();
+                var people = new List<ZDO>();
+                var distances = new List<float>();
+                var ids = new List<long>();
+                foreach (ZDO z in new List<ZDO>(ZdosNear_b5(at, p.Radius + 40f)))
+                {
+                    if (z.GetFloat(ZDOVars.s_health, 1f) <= 0f)
+                    {
+                        continue;
+                    }
+
+                    if (z.GetPrefab() == GuardHash_b5)
+                    {
+                        guards.Add(z);
+                    }
+                    else if (PersonRef_b5(z, out PersonRef43 _))
+                    {
+                        Vector3 w = z.GetPosition();
+                        people.Add(z);
+                        distances.Add(Camps43b.Flat(w.x, w.z, p.X, p.Z));
+                        ids.Add(z.m_uid.ID);
+                    }
+                }
+
+                int overseers = Logic.Village54.Tribute54_4.OverseersToMark(Village54.Module54_4.Overseers, guards.Count);
+                for (int i = 0; i < overseers; i++)
+                {
+                    Own43(guards[i]);
+                    guards[i].Set(OverseerHash54_4, true);
+                }
+
+                string mark = Logic.Village54.Tribute54_4.CaptiveMark(p.X, p.Z);
+                Logic.Village54.Tribute54_4.PlanCaptives(Village54.Module54_4.Captives, people.Count,
+                    out int fromSurvivors, out int toSpawn);
+                List<int> order = Logic.Village54.Tribute54_4.CaptiveOrder(distances, ids);
+                for (int i = 0; i < fromSurvivors; i++)
+                {
+                    ZDO z = people[order[i]];
+                    Own43(z);
+                    z.Set(CaptiveHash54_4, mark);
+                }
+
+                int spawned = 0;
+                for (int i = 0; i < toSpawn; i++)
+                {
+                    if (SpawnHeld4("VS_Settler".GetStableHashCode(), at, mark, "", 0f, 1, 0, new string[0], 0f) != null)
+                    {
+                        spawned++;
+                    }
+                }
+
+                DayNow54_4(out long day, out float sortedAt, out float _);
+                Own43(anchor);
+                anchor.Set("vg_l544_paid_night", Logic.Village54.Tribute54_4.NightIndex(day, sortedAt));
+                anchor.Set("vg_l544_vials", 0);
+                anchor.Set("vg_l544_overseers", overseers);
+                EnsureChest54_4(p, clan);
+                Plugin.Log.LogInfo(string.Format(
+                    "Blood tribute: {0} at ({1:0},{2:0}) held by the {3}: {4} overseer(s), {5} captive(s) ({6} new).",
+                    p.Kind, p.X, p.Z, clan, overseers, fromSurvivors + spawned, spawned));
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning("Blood tribute: " + e.Message);
+            }
+        }
+
+        /// <summary>
         /// Called when a taken place is freed: the tribute chest goes, the
         /// captives are settlers again and the anchor's tribute state is
         /// cleared.
