@@ -978,5 +978,184 @@ namespace ZaltaVel.Game
             // A village heart without a recorded site falls back to one made from its position.
             return SiteOfHeart54_1(anchor) ?? VillageLife54.HeartSite(p.x, p.z);
         }
+
+        // ---- village archers (L54.3) ------------------------------------------------------
+
+        internal static void Reset54_3()
+        {
+            Archers54_3State.Clear();
+            ArcherLayouts54_3.Clear();
+            Zone54_3.Clear();
+            ZoneSeen54_3.Clear();
+            _next54_3 = 0d;
+            _nextScan54_3 = 0d;
+        }
+
+        /// <summary>
+        /// At most once a second: every village or town whose layout has archer platforms keeps
+        /// its posts manned (a slot left empty is filled again after the respawn time; the first
+        /// fill comes at once), and a raid the archers shot at is written into the village's
+        /// history once the last raider is gone.
+        /// </summary>
+        private static void TickArchers54_3()
+        {
+            if (!Config54_3.On || !SettlementsModule43.Active || ZDOMan.instance == null ||
+                ZNet.instance == null || !ZNet.instance.IsServer())
+            {
+                return;
+            }
+
+            double now = Time.realtimeSinceStartupAsDouble;
+            if (now < _next54_3)
+            {
+                return;
+            }
+
+            _next54_3 = now + 1d;
+            Places43b3();
+            foreach (ZDO heart in new List<ZDO>(_hearts43b3))
+            {
+                if (heart == null || !heart.IsValid())
+                {
+                    continue;
+                }
+
+                if (!Archers54_3State.TryGetValue(heart.m_uid, out ArcherSiteState54_3 state))
+                {
+                    Archers54_3State[heart.m_uid] = state = new ArcherSiteState54_3();
+                }
+
+                if (now < state.Due)
+                {
+                    continue;
+                }
+
+                state.Due = now + Archers54_3.SiteInterval(NearestPlayer54_5(heart.GetPosition()));
+                try
+                {
+                    TickArcherSite54_3(heart, state, now);
+                }
+                catch (Exception e)
+                {
+                    Plugin.Log.LogWarning("Village archers: " + e.Message);
+                }
+            }
+        }
+
+        private static void TickArcherSite54_3(ZDO heart, ArcherSiteState54_3 state, double now)
+        {
+            bool town = IsTownHeart55_4(heart);
+            Site53_2 site = SiteOf53_2(heart, town);
+            if (site == null || site.File == null || site.Frame == null)
+            {
+                return;
+            }
+
+            if (!ArcherLayouts54_3.TryGetValue(site.Layout ?? "", out ArcherSite54_3 layout))
+            {
+                ArcherLayouts54_3[site.Layout ?? ""] = layout = Archers54_3.Read(site.File);
+            }
+
+            int wanted = Archers54_3.Wanted(Config54_3.CountFor(site.Layout ?? ""), layout.Posts.Count);
+            if (!layout.HasArea || wanted <= 0)
+            {
+                return;
+            }
+
+            Vector3 origin = new Vector3(site.Frame.X, site.Frame.Y, site.Frame.Z);
+            float yaw = site.Frame.Yaw;
+            float radius = Math.Max(20f, site.File.Radius) + 10f;
+            var live = new Dictionary<int, ZDO>();
+            int raiders = 0, newHits = 0;
+            foreach (ZDO z in new List<ZDO>(ZdosNear_b5(origin, radius)))
+            {
+                if (z.GetFloat(ZDOVars.s_health, 1f) <= 0f)
+                {
+                    continue;
+                }
+
+                int hash = z.GetPrefab();
+                if (z.GetBool(ArcherHash54_3, false) && z.GetString(SiteKeyHash54_3, "") == site.Id)
+                {
+                    live[z.GetInt(SlotHash54_3, -1)] = z;
+                    int hits = z.GetInt(HitsHash54_3, 0);
+                    state.Hits.TryGetValue(z.m_uid, out int seen);
+                    newHits += Math.Max(0, hits - seen);
+                    state.Hits[z.m_uid] = hits;
+                }
+                else if ((hash == VsRaiderHash54_3 || hash == SabbatHash54_3) &&
+                         Archers54_3.InsideArea(origin.x, origin.z, yaw, layout.Area, z.GetPosition().x, z.GetPosition().z))
+                {
+                    raiders++;
+                }
+            }
+
+            long day = EnvMan.instance != null ? EnvMan.instance.GetDay() : 0L;
+            if (state.Watch.Step(raiders, newHits, day))
+            {
+                SettlementHistory53.Add(heart, -1L, Archers54_3.TokDroveOff,
+                    state.Watch.Hits.ToString(CultureInfo.InvariantCulture));
+            }
+
+            bool seeded = heart.GetBool(Archers54_3.KeySeeded, false);
+            double respawn = Config54_3.RespawnMinutes * 60d;
+            List<int> order = Archers54_3.PostOrder(layout.Posts);
+            int spawned = 0;
+            for (int slot = 0; slot < wanted && slot < order.Count; slot++)
+            {
+                if (live.ContainsKey(slot))
+                {
+                    state.EmptySince.Remove(slot);
+                    continue;
+                }
+
+                // The wait starts when the slot is first seen empty.
+                if (!state.EmptySince.TryGetValue(slot, out double since))
+                {
+                    state.EmptySince[slot] = since = now;
+                }
+
+                if (!Archers54_3.ShouldSpawn(seeded, now - since, respawn))
+                {
+                    continue;
+                }
+
+                ArcherPost54_3 post = layout.Posts[order[slot]];
+                Vector3 at = Village51.VillageRuntime51R.World(origin, yaw, post.X, post.Y, post.Z);
+                float facing = KitMath.NormYaw(post.Yaw + yaw);
+                string prefab = Places43b.SettlerPrefabs[0];
+                ZDO man = CreateSettler52_2(prefab, at + Vector3.up * 0.05f, Quaternion.Euler(0f, facing, 0f), at);
+                if (man == null)
+                {
+                    continue;
+                }
+
+                man.Set(Settlements.Npcs.SettlerEquipment.SlotKeys[0], Archers54_3.BowSlot);
+                man.Set(ArcherHash54_3, true);
+                man.Set(SiteKeyHash54_3, site.Id);
+                man.Set(SlotHash54_3, slot);
+                man.Set(Archers54_3.KeyPost, at);
+                man.Set(Archers54_3.KeyFacing, facing);
+                man.Set(Archers54_3.KeyTown, town);
+                // The frame carries the village origin with its yaw in y, as the archer's sweep
+                // reads it; the area is in the village's own frame.
+                man.Set(Archers54_3.KeyFrame, new Vector3(origin.x, yaw, origin.z));
+                man.Set(Archers54_3.KeyAreaMin, new Vector3(layout.Area.X0, 0f, layout.Area.Z0));
+                man.Set(Archers54_3.KeyAreaMax, new Vector3(layout.Area.X1, 0f, layout.Area.Z1));
+                state.EmptySince.Remove(slot);
+                spawned++;
+            }
+
+            if (spawned > 0)
+            {
+                if (!seeded)
+                {
+                    Own43(heart);
+                    heart.Set(Archers54_3.KeySeeded, true);
+                }
+
+                Plugin.Log.LogInfo(string.Format("Village archers {0}: {1} archer(s) took their posts.", site.Id, spawned));
+            }
+        }
     }
 }
