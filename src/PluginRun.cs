@@ -1022,6 +1022,9 @@ namespace ZaltaVel
             // P-VAMP-47
             try { Layouts47Module.Update(); }
             catch (Exception e) { Log.LogError("P-VAMP-47 layout tick failed: " + e); }
+
+            try { HealthCheck.Tick(); }
+            catch (Exception e) { Log.LogError("Health check tick failed: " + e); }
         }
 
         /// <summary>

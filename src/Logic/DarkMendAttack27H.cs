@@ -42,5 +42,25 @@ namespace ZaltaVel.Logic
         {
             return millis <= 0L ? 0d : millis / 1000d;
         }
+
+        /// <summary>What a companion mod's damage guard does with one hit: left out, run as it is, or run with the attacker cleared.</summary>
+        public enum CompanionGuard { Skip, Theirs, TheirsWithoutAttacker }
+
+        /// <summary>A hit at least as large as the health left is lethal.</summary>
+        public static bool Lethal(float damage, float health)
+        {
+            return damage >= health;
+        }
+
+        /// <summary>
+        /// A dark mending on a companion passes the guard unless it would kill him, when the guard
+        /// keeps its say; any other hit that may pass the companion rules reaches the guard without
+        /// its attacker, and the rest is the guard's.
+        /// </summary>
+        public static CompanionGuard Guard(bool applying, bool companion, bool lethal, bool letThrough)
+        {
+            if (applying && companion) return lethal ? CompanionGuard.Theirs : CompanionGuard.Skip;
+            return letThrough ? CompanionGuard.TheirsWithoutAttacker : CompanionGuard.Theirs;
+        }
     }
 }

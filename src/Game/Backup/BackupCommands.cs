@@ -77,8 +77,8 @@ namespace ZaltaVel.Game.Backup
             if (!BackupRules.ParseRestore(a, out tag, out slave))
             {
                 List<string> backups = BackupRules.Backups(world, BackupService.Files.FileNames(Path.GetDirectoryName(path)));
-                return VgLang.Join("\n", RestoreUsage,
-                    backups.Count == 0 ? "$vg_cmd_backup_none_yet" : VgLang.T("$vg_cmd_backup_list", string.Join(", ", backups.GetRange(0, Math.Min(10, backups.Count)).ToArray())));
+                return VgLang.Join("\n", new[] { RestoreUsage,
+                    backups.Count == 0 ? "$vg_cmd_backup_none_yet" : VgLang.T("$vg_cmd_backup_list", string.Join(", ", backups.GetRange(0, Math.Min(10, backups.Count)).ToArray())) });
             }
 
             List<string> others = VgServer.OthersOnline22(callerPlayerId);

@@ -40,12 +40,12 @@ namespace ZaltaVel.Game.ClanPaths
         }
     }
 
-    [HarmonyPatch(typeof(Hud), "UpdateCrosshair")]
+    [HarmonyPatch(typeof(global::Hud), "UpdateCrosshair")]
     internal static class NdPathAltarHoverPatch
     {
         private static bool Prepare() { return NdInterop.Installed; }
 
-        private static void Postfix(Hud __instance, Player player)
+        private static void Postfix(global::Hud __instance, Player player)
         {
             // The hover hint is shown on the local player's own HUD only.
             if (player == null || player != Player.m_localPlayer || __instance.m_hoverName == null) return;

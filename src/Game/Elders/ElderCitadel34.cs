@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using ZaltaVel.Game.Graded.Hunt;
 using ZaltaVel.Game.Shared;
 using ZaltaVel.Logic;
 

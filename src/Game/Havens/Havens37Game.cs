@@ -8,7 +8,6 @@ using Jotunn.Managers;
 using UnityEngine;
 using ZaltaVel.Game.Hud;
 using ZaltaVel.Logic;
-using static ZaltaVel.Game.Vz.VzConstants;
 
 namespace ZaltaVel.Game.Havens
 {

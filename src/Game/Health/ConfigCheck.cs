@@ -145,7 +145,7 @@ namespace ZaltaVel.Game.Health
                         }
                         // int and long must be whole numbers. Bounds and default are compared as
                         // doubles.
-                        Report(ConfigValidation22.CheckNumber(section, key, raw, integral: t == typeof(int) || t == typeof(long), min, max, Convert.ToDouble(e.DefaultValue), out _));
+                        Report(ConfigValidation22.CheckNumber(section, key, raw, isInt: t == typeof(int) || t == typeof(long), min, max, Convert.ToDouble(e.DefaultValue), out _));
                     }
                     else if (t == typeof(bool))
                     {

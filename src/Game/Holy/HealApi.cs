@@ -71,7 +71,7 @@ namespace ZaltaVel.Game.Holy
             if (target == null || !(amount > 0f)) return HealOutcome.Nothing;
             var c = Make(caster, holy);
             var o = Decide(c, target);
-            if (o == HealOutcome.None)
+            if (o == HealOutcome.Heal)
             {
                 // A counter, not a flag, so nested plain heals pass too; finally keeps it balanced
                 // when target.Heal throws.
@@ -117,7 +117,7 @@ namespace ZaltaVel.Game.Holy
             else if (!HealSe.TryCaster(target, out c)) return true;
 
             var o = Decide(c, target);
-            if (o == HealOutcome.None) return true;
+            if (o == HealOutcome.Heal) return true;
             Deliver(c, target, hp, o);
             return false;
         }
@@ -126,7 +126,7 @@ namespace ZaltaVel.Game.Holy
 
         internal static void Deliver(Caster c, Character target, float amount, HealOutcome o)
         {
-            if (o == HealOutcome.Nothing || o == HealOutcome.None || target == null) return;
+            if (o == HealOutcome.Nothing || o == HealOutcome.Heal || target == null) return;
             try
             {
                 // Holy damage scales with HealToDamageFactor, 1 when it is not bound; dark mending

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using ZaltaVel.Logic;
 using ZaltaVel.Logic.Lairs45;
 using ZaltaVel.Game.Lairs45.Part45_1; using ZaltaVel.Game.Lairs45.Part45_2; using ZaltaVel.Game.Lairs45.Part45_3; using ZaltaVel.Game.Lairs45.Part45_4; using ZaltaVel.Game.Lairs45.Part45_5;
 

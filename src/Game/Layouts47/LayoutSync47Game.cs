@@ -4,7 +4,6 @@ using HarmonyLib;
 using UnityEngine;
 using BepInEx.Logging;
 using ZaltaVel.Logic.Layouts47; using ZaltaVel.Game.Layouts47.Part47_3;
-using ZaltaVel.Game.Layouts47.Part47_4; using ZaltaVel.Game.Layouts47.Part47_5; using ZaltaVel.Game.Layouts47.Part47_6;
 
 namespace ZaltaVel.Game.Layouts47
 {

@@ -232,7 +232,7 @@ namespace ZaltaVel.Game.Lairs45.Part45_4
             // With empty lists PreCull changes nothing on a fully lit floor.
             if (CurrentFactor >= 1f) return;
 
-            float r = Module45_4.LightRadius?.Value ?? Module45_4.DefaultLightRadius;
+            float r = Module45_4.LightRadius?.Value ?? ZillahTower45.DefaultLightRadius;
             float r2 = r * r;
             Light[] found = UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None);
             for (int i = 0; i < found.Length; i++)
