@@ -91,20 +91,20 @@ namespace ZaltaVel.Settlements.Part43b1
                 Plugin.Log.LogInfo("Location " + s.Location + " disabled via config");
                 return;
             }
-            var layout = Settlements.World.Layouts.ForLocation(s.Location);
+            var layout = World.Layouts.ForLocation(s.Location);
             if (layout == null)
             {
                 Plugin.Log.LogWarning("Location " + s.Location + ": its layout is not loaded, not registered");
                 return;
             }
             var root = Jotunn.Managers.ZoneManager.Instance.CreateLocationContainer(s.Location);
-            var placed = Settlements.World.LayoutBuilder.BuildInto(root.transform, layout);
+            var placed = World.LayoutBuilder.BuildInto(root.transform, layout);
             if (placed == 0)
             {
                 Plugin.Log.LogWarning("Location " + s.Location + " has no valid parts, not registered");
                 return;
             }
-            Settlements.World.SettlementLocations.RegisterRebuild(s.Location, root.transform);
+            World.SettlementLocations.RegisterRebuild(s.Location, root.transform);
             var lc = new Jotunn.Configs.LocationConfig
             {
                 Biome = Game.Village56.NoAshlands56Game.Strip((Heightmap.Biome)Enum.Parse(typeof(Heightmap.Biome), s.Biome)),
@@ -120,7 +120,7 @@ namespace ZaltaVel.Settlements.Part43b1
                 MaxTerrainDelta = s.MaxTerrainDelta,
                 Group = s.Group
             };
-            Settlements.World.SettlementLocations.Placed51R(s.Location, root.transform, lc);
+            World.SettlementLocations.Placed51R(s.Location, root.transform, lc);
             Jotunn.Managers.ZoneManager.Instance.AddCustomLocation(new Jotunn.Entities.CustomLocation(root, false, lc));
             Plugin.Log.LogInfo(string.Format(
                 "Registered location {0} ({1} parts, quantity {2}, layout {3})",

@@ -6,7 +6,6 @@ using UnityEngine;
 using Jotunn.Utils;
 using ZaltaVel.Game;
 using ZaltaVel.Game.Shared;
-using ZaltaVel.Logic.Layouts;
 using ZaltaVel.Settlements.World;
 using ZaltaVel.Logic.Settlements43;
 

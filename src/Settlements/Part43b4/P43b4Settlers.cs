@@ -216,7 +216,7 @@ namespace ZaltaVel.Settlements.Part43b4
         {
             Player me = Player.m_localPlayer;
             // A player with no reveal at all is never shunned, and no place lookup is done.
-            if (me == null || !Settlements.SettlementsModule43.Active
+            if (me == null || !SettlementsModule43.Active
                 || !Game.Villages.VillageClient.HasAnyReveal(me)) { return false; }
             // Positions outside any place are never shunned.
             long key = PlaceKeyAt(pos, out _);

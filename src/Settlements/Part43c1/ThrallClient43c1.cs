@@ -108,7 +108,7 @@ namespace ZaltaVel.Settlements.Part43c1
             if (dismissed.Count == 0) { return; }
             // Only dismissed thralls are dropped, and the message shows only if at least one was
             // actually taken.
-            int taken = Settlements.Party.PartySystem.DropStowedThralls(dismissed);
+            int taken = Party.PartySystem.DropStowedThralls(dismissed);
             Player me = Player.m_localPlayer;
             if (taken > 0 && me != null)
             {
