@@ -264,7 +264,7 @@ namespace ZaltaVel.Game.Vcb51
             bool watches = !waiting
                 && Vcb51V.TownWatches(seers, towers, Config51V.WatchtowersWarn?.Value ?? true);
             Camps43b.SeerVerdict v = Camps43b.SeerCheck(true, true, watches, waiting);
-            if (v == Camps43b.SeerVerdict.NotWatched) return false;
+            if (v == Camps43b.SeerVerdict.StartNow) return false;
             if (v == Camps43b.SeerVerdict.AlreadyWaiting) return true;
             Waits.Add(new Camps43b.Waiting
             {

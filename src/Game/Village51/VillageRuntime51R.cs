@@ -9,9 +9,6 @@ using Vector3 = UnityEngine.Vector3;
 using Quaternion = UnityEngine.Quaternion;
 using GameObject = UnityEngine.GameObject;
 using Transform = UnityEngine.Transform;
-using TerrainComp = global::TerrainComp;
-using TerrainOp = global::TerrainOp;
-using ZNet = global::ZNet;
 using Utils = global::Utils;
 
 namespace ZaltaVel.Game.Village51;
