@@ -41,7 +41,7 @@ namespace Jotunn.Managers
         public Color ValheimOrange { get; } = new Color(1f, 0.631f, 0.235f, 1f);
         public Color ValheimBeige { get; } = new Color(0.858f, 0.823f, 0.678f, 1f);
         public Color ValheimYellow { get; } = new Color(1f, 0.82f, 0.329f, 1f);
-        public Font AveriaSerifBold { get; } = new Font { name = "AveriaSerifLibre-Bold" };
+        public Font AveriaSerifBold { get; } = new Font("AveriaSerifLibre-Bold");
 
         private static GameObject Make(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height)
         {
@@ -70,7 +70,7 @@ namespace Jotunn.Managers
             label.font = font;
             label.fontSize = fontSize;
             label.color = color;
-            if (outline) go.AddComponent<Outline>().effectColor = outlineColor;
+            if (addContentSizeFitter) go.AddComponent<ContentSizeFitter>();
             return go;
         }
 
