@@ -33,6 +33,23 @@ public class HitData
         public DamageModifier m_modifier;
     }
 
+    /// <summary>How much of each damage type gets through.</summary>
+    public struct DamageModifiers
+    {
+        public DamageModifier m_frost;
+
+        public void Apply(List<DamageModPair> modifiers)
+        {
+            if (modifiers == null) return;
+            foreach (DamageModPair pair in modifiers)
+            {
+                if (pair.m_type == DamageType.Frost && pair.m_modifier != DamageModifier.Normal) m_frost = pair.m_modifier;
+            }
+        }
+
+        public DamageModifier GetModifier(DamageType type) { return type == DamageType.Frost ? m_frost : DamageModifier.Normal; }
+    }
+
     [Serializable]
     public struct DamageTypes
     {
@@ -112,6 +129,30 @@ public class HitData
     {
         m_damage.Modify(multiplier);
     }
+
+    /// <summary>Resisted damage is halved; the strongest modifier met is given back.</summary>
+    public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
+    {
+        significantModifier = DamageModifier.Normal;
+        if (m_damage.m_frost > 0f && modifiers.GetModifier(DamageType.Frost) == DamageModifier.Resistant)
+        {
+            m_damage.m_frost *= 0.5f;
+            significantModifier = DamageModifier.Resistant;
+        }
+    }
+
+    /// <summary>Armour takes off a share of the physical damage: the more damage, the less it helps.</summary>
+    public void ApplyArmor(float ac)
+    {
+        float physical = m_damage.m_damage + m_damage.m_blunt + m_damage.m_slash + m_damage.m_pierce;
+        if (physical <= 0f || ac <= 0f) return;
+        float left = ac < physical / 2f ? physical - ac : physical * physical / (4f * ac);
+        float factor = left / physical;
+        m_damage.m_damage *= factor;
+        m_damage.m_blunt *= factor;
+        m_damage.m_slash *= factor;
+        m_damage.m_pierce *= factor;
+    }
 }
 
 public class Character : MonoBehaviour, Hoverable
@@ -133,6 +174,10 @@ public class Character : MonoBehaviour, Hoverable
     public float m_health = 10f;
     public float m_walkSpeed = 1f;
     public HitData m_lastHit;
+    public float m_swimDepth = 2f;
+    public bool m_tamed;
+    public bool m_isDead;
+    public Rigidbody m_body;
 
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
@@ -150,6 +195,7 @@ public class Character : MonoBehaviour, Hoverable
         s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_zanim = GetComponent<ZSyncAnimation>();
+        m_body = GetComponent<Rigidbody>();
         m_seman = new SEMan(this, m_nview);
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && GetMaxHealth() <= 0f) SetupMaxHealth();
     }
@@ -326,6 +372,11 @@ public class Character : MonoBehaviour, Hoverable
 public class Humanoid : Character
 {
     public GameObject[] m_defaultItems = new GameObject[0];
+    public GameObject[] m_randomWeapon = new GameObject[0];
+    public GameObject[] m_randomArmor = new GameObject[0];
+    public GameObject[] m_randomShield = new GameObject[0];
+    public string m_defeatSetGlobalKey = "";
+    public string m_group = "";
 
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
@@ -410,7 +461,8 @@ public class Player : Humanoid
     public enum PlacementStatus
     {
         Valid,
-        Invalid
+        Invalid,
+        NoBuildZone
     }
 
     public static Player m_localPlayer;
@@ -418,6 +470,7 @@ public class Player : Humanoid
     private static readonly List<Player> s_players = new List<Player>();
 
     public GameObject m_placementGhost;
+    public bool m_deathAnimation;
     public GameObject m_tombstone;
     public GameObject m_visual;
     public Skills m_skills;
@@ -483,6 +536,12 @@ public class Player : Humanoid
     /// <summary>Shows a message on this player's screen (collected by MessageHud for the local one).</summary>
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
+        Message(type, msg, amount, icon, true);
+    }
+
+    public void Message(MessageHud.MessageType type, string msg, int amount, Sprite icon, bool localize)
+    {
+        if (localize && Localization.instance != null) msg = Localization.instance.Localize(msg);
         m_messages.Add(msg);
         if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
@@ -529,6 +588,58 @@ public class Player : Humanoid
     public bool IsTeleporting() { return m_teleporting; }
 
     public bool IsDebugFlying() { return false; }
+
+    private Character m_hoveringCreature;
+    private Vector3 m_lookDir = Vector3.forward;
+
+    public Character GetHoverCreature() { return m_hoveringCreature; }
+
+    /// <summary>What the player looks at (the game finds it by a ray from the camera).</summary>
+    public void SetHover(GameObject hovering, Character creature)
+    {
+        m_hovering = hovering;
+        m_hoveringCreature = creature;
+    }
+
+    public void SetLookDir(Vector3 dir) { m_lookDir = dir.normalized; }
+
+    public Vector3 GetLookDir() { return m_lookDir; }
+
+    /// <summary>Takes the piece table out (null leaves building).</summary>
+    public void SetPlaceMode(PieceTable buildPieces)
+    {
+        m_buildPieces = buildPieces;
+        m_placeMode = buildPieces != null;
+        if (buildPieces != null) UpdateAvailablePiecesList();
+    }
+
+    public void SetPlacementGhostValid(bool valid)
+    {
+        if (!valid && m_placementStatus == PlacementStatus.Valid) m_placementStatus = PlacementStatus.Invalid;
+    }
+
+    /// <summary>The resistances of the gear worn (the items' damage modifiers).</summary>
+    public HitData.DamageModifiers GetDamageModifiers(Skills.SkillType? skill = null)
+    {
+        HitData.DamageModifiers mods = new HitData.DamageModifiers();
+        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) mods.Apply(item.m_shared.m_damageModifiers);
+        return mods;
+    }
+
+    /// <summary>The armour of the gear worn.</summary>
+    public float GetBodyArmor()
+    {
+        float armor = 0f;
+        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) armor += item.GetArmor(item.m_quality, 0f);
+        return armor;
+    }
+
+    /// <summary>The death animation: a moment, then the death itself.</summary>
+    public System.Collections.IEnumerator OnPreDeathAnim()
+    {
+        yield return null;
+        OnDeath();
+    }
 
     public bool NoCostCheat() { return m_noPlacementCost; }
 
@@ -685,7 +796,7 @@ public class SEMan
     public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
 
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-    private readonly Character m_character;
+    public Character m_character;
     private readonly ZNetView m_nview;
 
     public SEMan(Character character, ZNetView nview)
@@ -771,6 +882,8 @@ public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
     public string m_tooltip = "";
+    public string m_startMessage = "";
+    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public Sprite m_icon;
     public float m_ttl;
 
@@ -788,6 +901,7 @@ public class StatusEffect : ScriptableObject
     public virtual void Setup(Character character)
     {
         m_character = character;
+        if (!string.IsNullOrEmpty(m_startMessage)) character.Message(m_startMessageType, m_startMessage);
     }
 
     public virtual void UpdateStatusEffect(float dt)
@@ -820,7 +934,20 @@ public class StatusEffect : ScriptableObject
 
 public class SE_Stats : StatusEffect
 {
+    public float m_healthUpFront;
+    public float m_healthOverTime;
+    public float m_healthOverTimeTickHP;
+    public float m_healthPerTick;
     public float m_healthRegenMultiplier = 1f;
+    public float m_staminaRegenMultiplier = 1f;
+    public float m_eitrRegenMultiplier = 1f;
+    public float m_damageModifier = 1f;
+    public HitData.DamageTypes m_percentigeDamageModifiers;
+    public float m_addArmor;
+    public float m_armorMultiplier;
+    public float m_speedModifier;
+    public float m_addMaxCarryWeight;
+    public Vector3 m_jumpModifier;
     public Skills.SkillType m_skillLevel;
     public float m_skillLevelModifier;
     public Skills.SkillType m_skillLevel2;
@@ -830,12 +957,16 @@ public class SE_Stats : StatusEffect
     public override void Setup(Character character)
     {
         base.Setup(character);
+        if (m_healthUpFront > 0f) character.Heal(m_healthUpFront);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UpdateStatusEffect(float dt)
     {
+        int before = (int)m_time;
         base.UpdateStatusEffect(dt);
+        // A heal over time comes once a second.
+        if ((int)m_time > before && m_healthOverTimeTickHP > 0f && m_character != null) m_character.Heal(m_healthOverTimeTickHP);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1054,6 +1185,12 @@ public class MonsterAI : BaseAI
 
 public class Tameable : MonoBehaviour
 {
+    public bool m_commandable;
+    public ItemDrop m_saddleItem;
+
+    /// <summary>The saddle the creature wears, if any.</summary>
+    public MonoBehaviour m_saddle;
+
     private ZNetView m_nview;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1072,6 +1209,8 @@ public class Tameable : MonoBehaviour
     {
         if (m_nview == null || !m_nview.IsValid() || IsTamed()) return;
         m_nview.GetZDO().Set(ZDOVars.s_tamed, true);
+        Character character = GetComponent<Character>();
+        if (character != null) character.m_tamed = true;
     }
 }
 
@@ -1136,6 +1275,8 @@ public class CharacterDrop : MonoBehaviour
 public class VisEquipment : MonoBehaviour
 {
     public SkinnedMeshRenderer m_bodyModel;
+    public Player m_playerComponent;
+    public bool m_isPlayer;
     public Transform m_helmet;
     public int m_currentModelIndex;
 

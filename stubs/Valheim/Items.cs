@@ -49,7 +49,20 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public StatusEffect m_consumeStatusEffect;
+            public StatusEffect m_equipStatusEffect;
+            public StatusEffect m_setStatusEffect;
+            public string m_setName = "";
+            public int m_setSize;
+            public string m_description = "";
+            public float m_weight = 1f;
+            public float m_maxDurability = 100f;
+            public float m_movementModifier;
+            public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
             public float m_food;
+            public float m_foodStamina;
+            public float m_foodEitr;
+            public PieceTable m_buildPieces;
+            public GameObject m_spawnOnHitTerrain;
         }
 
         public int m_stack = 1;
@@ -101,7 +114,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return damages;
         }
 
-        public float GetMaxDurability() { return 100f * m_quality; }
+        public float GetMaxDurability() { return m_shared.m_maxDurability; }
 
         public Sprite GetIcon()
         {
@@ -178,9 +191,12 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemData item) { return false; }
 }
 
+/// <summary>A weapon's attack: its animation and what it shoots.</summary>
+[Serializable]
 public class Attack
 {
-    public float m_attackStamina;
+    public string m_attackAnimation = "";
+    public GameObject m_attackProjectile;
 }
 
 public class Inventory
@@ -314,6 +330,11 @@ public class Inventory
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
         return prefab != null ? AddItem(prefab, stack, quality, variant, crafterID, crafterName, position, pickedUp) : null;
+    }
+
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp, bool worldLevel)
+    {
+        return AddItem(name, stack, quality, variant, crafterID, crafterName, new Vector2i(-1, -1), pickedUp);
     }
 
     public ItemDrop.ItemData AddItem(GameObject prefab, int stack, int quality, int variant, long crafterID, string crafterName, Vector2i position, bool pickedUp = false, bool something = false, bool worldLevel = false)
@@ -522,6 +543,25 @@ public class ObjectDB : MonoBehaviour
         return null;
     }
 
+    /// <summary>A terrain tool's operation by its piece name (from the tools' piece tables).</summary>
+    public bool TryGetTerrainOp(string name, out TerrainOp op)
+    {
+        foreach (GameObject go in m_items)
+        {
+            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+            PieceTable table = drop != null ? drop.m_itemData.m_shared.m_buildPieces : null;
+            if (table == null) continue;
+            foreach (GameObject piece in table.m_pieces)
+            {
+                if (piece == null || piece.name != name) continue;
+                op = piece.GetComponent<TerrainOp>();
+                if (op != null) return true;
+            }
+        }
+        op = null;
+        return false;
+    }
+
     public Recipe GetRecipe(ItemDrop.ItemData item)
     {
         foreach (Recipe recipe in m_recipes)
@@ -549,7 +589,15 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public string m_name = "";
     public Skills.SkillType m_craftingSkill;
     public bool m_upgrader;
+    public float m_useDistance = 2f;
+    public GameObject m_haveFireObject;
+    public GameObject m_inUseObject;
     public EffectList m_craftItemDoneEffects = new EffectList();
+
+    public bool InUseDistance(Humanoid human)
+    {
+        return Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable()

@@ -139,6 +139,7 @@ public class WearNTear : MonoBehaviour
     public bool m_snowDamageImmune;
     public bool m_ashDamageImmune;
     public bool m_burnable = true;
+    public bool m_supports = true;
 
     public ZNetView m_nview;
     public Piece m_piece;
@@ -412,6 +413,8 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
         public ItemDrop m_prefab;
         public int m_stack = 1;
         public int m_price = 100;
+        public string m_tooltip = "";
+        public EffectList m_buyPlayerEffects = new EffectList();
         public string m_requiredGlobalKey = "";
     }
 
@@ -460,6 +463,11 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnBought(TradeItem item)
+    {
+        if (item != null && Player.m_localPlayer != null) item.m_buyPlayerEffects.Create(Player.m_localPlayer.transform.position, Quaternion.identity);
+    }
+
+    public void OnSold()
     {
     }
 
@@ -536,6 +544,7 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
 public class ItemStand : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
+    public StatusEffect m_guardianPower;
 
     public ZNetView m_nview;
 
@@ -633,6 +642,13 @@ public class Teleport : MonoBehaviour, Hoverable, Interactable
 
 public class TeleportWorld : MonoBehaviour
 {
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Teleport(Player player)
     {
@@ -724,7 +740,9 @@ public class Destructible : MonoBehaviour
 
 public class MineRock : MonoBehaviour
 {
+    public string m_name = "";
     public float m_health = 2f;
+    public DropTable m_dropItems = new DropTable();
 
     public ZNetView m_nview;
 
@@ -752,7 +770,9 @@ public class MineRock : MonoBehaviour
 
 public class MineRock5 : MonoBehaviour
 {
+    public string m_name = "";
     public float m_health = 2f;
+    public DropTable m_dropItems = new DropTable();
 
     public ZNetView m_nview;
 
@@ -838,6 +858,10 @@ public class SpawnArea : MonoBehaviour
 public class Projectile : MonoBehaviour
 {
     public HitData.DamageTypes m_damage;
+    public float m_aoe;
+    public float m_gravity;
+    public GameObject m_spawnOnHit;
+    public bool m_didHit;
 
     public Character m_owner;
 
@@ -855,6 +879,8 @@ public class Projectile : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
     {
+        m_didHit = true;
+        if (m_spawnOnHit != null) UnityEngine.Object.Instantiate(m_spawnOnHit, hitPoint, Quaternion.identity);
         Character target = collider != null ? collider.GetComponentInParent<Character>() : null;
         if (target != null && target != m_owner)
         {

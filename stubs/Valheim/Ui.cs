@@ -77,6 +77,11 @@ public class MessageHud : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    public void ShowBiomeFoundMsg(string text, bool playStinger)
+    {
+        ShowMessage(MessageType.Center, text);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showText = true)
     {
@@ -108,6 +113,8 @@ public class InventoryGui : MonoBehaviour
     }
 
     public static bool IsVisible() { return instance != null && instance.m_visible; }
+
+    public bool IsContainerOpen() { return m_visible && m_currentContainer != null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)
@@ -160,6 +167,10 @@ public class StoreGui : MonoBehaviour
 
     public Trader m_trader;
     public Trader.TradeItem m_selectedItem;
+    public ItemDrop m_coinPrefab;
+
+    /// <summary>The wares on show (the trader's items on sale now).</summary>
+    public List<Trader.TradeItem> m_itemList = new List<Trader.TradeItem>();
 
     private bool m_visible;
 
@@ -179,6 +190,12 @@ public class StoreGui : MonoBehaviour
     {
         m_trader = trader;
         m_visible = true;
+        FillList();
+    }
+
+    public void FillList()
+    {
+        m_itemList = m_trader != null ? m_trader.GetAvailableItems() : new List<Trader.TradeItem>();
     }
 
     public void Hide()
@@ -193,17 +210,18 @@ public class StoreGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (m_selectedItem == null || player == null || m_trader == null) return;
-        if (player.GetInventory().CountItems("$item_coins") < m_selectedItem.m_price) return;
+        string coins = m_coinPrefab != null ? m_coinPrefab.m_itemData.m_shared.m_name : "";
+        if (player.GetInventory().CountItems(coins) < m_selectedItem.m_price) return;
         if (player.GetInventory().AddItem(m_selectedItem.m_prefab.gameObject, m_selectedItem.m_stack))
         {
-            player.GetInventory().RemoveItem("$item_coins", m_selectedItem.m_price);
+            player.GetInventory().RemoveItem(coins, m_selectedItem.m_price);
             m_trader.OnBought(m_selectedItem);
         }
     }
 
     /// <summary>The first item the player could sell (one with a value).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private ItemDrop.ItemData GetSellableItem()
+    public ItemDrop.ItemData GetSellableItem()
     {
         Player player = Player.m_localPlayer;
         if (player == null) return null;
@@ -222,8 +240,9 @@ public class StoreGui : MonoBehaviour
         if (item == null || player == null) return;
         int price = (int)(item.m_shared.m_value * item.m_stack);
         player.GetInventory().RemoveItem(item);
-        GameObject coins = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Coins") : null;
-        if (coins != null) player.GetInventory().AddItem(coins, price);
+        if (m_coinPrefab != null) player.GetInventory().AddItem(m_coinPrefab.gameObject, price);
+        if (m_trader != null) m_trader.OnSold();
+        FillList();
     }
 }
 
@@ -366,6 +385,24 @@ public class Minimap : MonoBehaviour
         pin.m_author = author;
         m_pins.Add(pin);
         return pin;
+    }
+
+    /// <summary>The map colour of a biome.</summary>
+    public Color GetPixelColor(Heightmap.Biome biome)
+    {
+        switch (biome)
+        {
+            case Heightmap.Biome.Meadows: return new Color(0.57f, 0.66f, 0.28f);
+            case Heightmap.Biome.BlackForest: return new Color(0.42f, 0.45f, 0.25f);
+            case Heightmap.Biome.Swamp: return new Color(0.64f, 0.45f, 0.31f);
+            case Heightmap.Biome.Mountain: return Color.white;
+            case Heightmap.Biome.Plains: return new Color(0.9f, 0.72f, 0.41f);
+            case Heightmap.Biome.Mistlands: return new Color(0.2f, 0.2f, 0.2f);
+            case Heightmap.Biome.AshLands: return new Color(0.69f, 0.19f, 0.19f);
+            case Heightmap.Biome.DeepNorth: return new Color(0.85f, 0.9f, 1f);
+            case Heightmap.Biome.Ocean: return new Color(0.2f, 0.3f, 0.6f);
+            default: return Color.black;
+        }
     }
 
     public void RemovePin(PinData pin)
@@ -576,8 +613,20 @@ public class ZInput
 
 namespace Valheim.SettingsGui
 {
+    /// <summary>A row of the key settings: the button it binds and its place on the screen.</summary>
+    public class KeySetting
+    {
+        public string m_keyName = "";
+        public RectTransform m_keyTransform;
+        public List<string> m_blockedButtons = new List<string>();
+    }
+
     public class KeyboardMouseSettings : MonoBehaviour
     {
+        public List<KeySetting> m_keys = new List<KeySetting>();
+        public int m_keyCols = 2;
+        public int m_keyRows;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Initialize()
         {

@@ -63,6 +63,9 @@ public class Game : MonoBehaviour
 {
     public static Game instance;
 
+    public static float m_enemyDamageRate = 1f;
+    public static float m_localDamgeTakenRate = 1f;
+
     public string m_StartLocation = "StartTemple";
     public PlayerProfile m_playerProfile;
     public bool m_respawnAfterDeath;
@@ -70,6 +73,17 @@ public class Game : MonoBehaviour
     public bool m_sleeping;
 
     public PlayerProfile GetPlayerProfile() { return m_playerProfile; }
+
+    /// <summary>How hard enemies hit players near the point (more players about, harder hits).</summary>
+    public float GetDifficultyDamageScalePlayer(Vector3 pos)
+    {
+        int near = 0;
+        foreach (Player p in Player.GetAllPlayers())
+        {
+            if (Vector3.Distance(p.transform.position, pos) < 200f) near++;
+        }
+        return 1f + Mathf.Max(0, near - 1) * 0.04f;
+    }
 
     /// <summary>The profile is kept in memory only here; saving writes nothing.</summary>
     public void SavePlayerProfile(bool setLogoutPoint, bool logoutPoint = false)
@@ -126,6 +140,10 @@ public class EnvSetup
     public string m_name = "";
     public bool m_default;
     public bool m_alwaysDark;
+    public bool m_isCold;
+    public bool m_isColdAtNight;
+    public bool m_isFreezing;
+    public bool m_isFreezingAtNight;
     public Color m_ambColorDay = Color.white;
     public Color m_ambColorNight = Color.white;
     public Color m_fogColorDay = Color.white;
@@ -265,16 +283,16 @@ public class ZoneSystem : MonoBehaviour
 
     public static ZoneSystem instance;
 
-    /// <summary>A sector's number: both coordinates in one value.</summary>
+    /// <summary>A sector's slot in the object table (ZDOMan.m_objectsBySector); past the table's end when outside it.</summary>
     public struct SectorIndex : IEquatable<SectorIndex>
     {
-        public readonly int m_index;
+        public readonly int Sector;
 
-        public SectorIndex(int index) { m_index = index; }
+        public SectorIndex(int sector) { Sector = sector; }
 
-        public bool Equals(SectorIndex other) { return m_index == other.m_index; }
+        public bool Equals(SectorIndex other) { return Sector == other.Sector; }
         public override bool Equals(object obj) { return obj is SectorIndex o && Equals(o); }
-        public override int GetHashCode() { return m_index; }
+        public override int GetHashCode() { return Sector; }
     }
 
     [Serializable]
@@ -299,6 +317,8 @@ public class ZoneSystem : MonoBehaviour
         public bool m_snapToWater;
         public float m_minDistance;
         public float m_maxDistance;
+        public float m_minDistanceFromCenter;
+        public float m_maxDistanceFromCenter;
         public float m_minAltitude = -1000f;
         public float m_maxAltitude = 1000f;
         public float m_minTerrainDelta;
@@ -344,7 +364,8 @@ public class ZoneSystem : MonoBehaviour
 
     public static SectorIndex SectorToIndex(int x, int y)
     {
-        return new SectorIndex((x & 0xFFFF) << 16 | (y & 0xFFFF));
+        int slot = ZDOMan.SectorSlot(x, y);
+        return new SectorIndex(slot == 0 ? int.MaxValue : slot);
     }
 
     public static SectorIndex SectorToIndex(Vector2s sector)
@@ -443,6 +464,11 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool IsZoneGenerated(Vector2s zoneID) { return true; }
+
+    /// <summary>Every zone is loaded in this stand-in (there is no streaming).</summary>
+    public bool IsZoneLoaded(Vector3 point) { return true; }
+
+    public bool IsZoneLoaded(Vector2s zoneID) { return true; }
 
     public float GetGroundHeight(Vector3 p)
     {
@@ -758,6 +784,14 @@ public class Localization
 
     public void AddWord(string key, string value) { m_translations[key] = value; }
 
+    /// <summary>Translates the text, then puts the words in its {0}, {1} ... places.</summary>
+    public string Localize(string text, params string[] words)
+    {
+        string result = Localize(text);
+        for (int i = 0; i < words.Length; i++) result = result.Replace("{" + i + "}", Localize(words[i]));
+        return result;
+    }
+
     /// <summary>Replaces each $token by its translation (tokens without one stay as written).</summary>
     public string Localize(string text)
     {
@@ -814,6 +848,9 @@ namespace SoftReferenceableAssets
         public bool IsValid => m_assetID.IsValid;
 
         public T Asset => m_asset;
+
+        /// <summary>The asset's name.</summary>
+        public string name => m_asset != null ? m_asset.name : "";
 
         public void Load() { }
 

@@ -109,6 +109,14 @@ public static class ZDOVars
     public static readonly int s_text = "text".GetStableHashCode();
 }
 
+public static class ZDOExtraData
+{
+    public enum ConnectionType
+    {
+        Portal
+    }
+}
+
 public class ZDO
 {
     public enum ObjectType
@@ -126,6 +134,8 @@ public class ZDO
     private int m_prefab;
     private long m_ownerID;
     internal bool m_valid = true;
+    private readonly long m_creationTime = DateTime.UtcNow.Ticks;
+    private readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
 
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
@@ -169,6 +179,16 @@ public class ZDO
     }
 
     public Vector2s GetSector() { return ZoneSystem.GetZone(m_position); }
+
+    /// <summary>When the object came to be (ticks).</summary>
+    public long GetCreationTime() { return m_creationTime; }
+
+    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) { m_connections[type] = target; }
+
+    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type)
+    {
+        return m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;
+    }
 
     public Quaternion GetRotation() { return m_rotation; }
 
@@ -233,16 +253,24 @@ public class ZDO
 
 public class ZDOMan
 {
+    /// <summary>Sectors kept in the table: this many a side, centred on the world's middle.</summary>
+    public const int c_sectorWidth = 512;
+
     public static ZDOMan instance;
 
     private static long s_sessionID;
 
     public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
 
+    /// <summary>The objects of each sector by sector index; index 0 holds those outside the table.</summary>
+    public List<ZDO>[] m_objectsBySector = new List<ZDO>[c_sectorWidth * c_sectorWidth + 1];
+
+    /// <summary>Objects kept apart from the sector table (none here: every object is in a sector).</summary>
+    public Dictionary<ZDOID, List<ZDO>> m_portalObjects = new Dictionary<ZDOID, List<ZDO>>();
+
     public Action<ZDO> m_onZDODestroyed;
 
-    private readonly Dictionary<Vector2s, List<ZDO>> m_objectsBySector = new Dictionary<Vector2s, List<ZDO>>();
-    private readonly Dictionary<ZDO, Vector2s> m_sectorOf = new Dictionary<ZDO, Vector2s>();
+    private readonly Dictionary<ZDO, int> m_sectorOf = new Dictionary<ZDO, int>();
     private uint m_nextUid = 1u;
 
     public ZDOMan(long sessionID)
@@ -252,6 +280,14 @@ public class ZDOMan
     }
 
     public static long GetSessionID() { return s_sessionID; }
+
+    /// <summary>A sector's slot in the table (0 for sectors outside it).</summary>
+    internal static int SectorSlot(int x, int y)
+    {
+        int half = c_sectorWidth / 2;
+        if (x < -half || x >= half || y < -half || y >= half) return 0;
+        return (y + half) * c_sectorWidth + (x + half) + 1;
+    }
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
@@ -280,9 +316,9 @@ public class ZDOMan
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo == null || !m_objectsByID.Remove(zdo.m_uid)) return;
-        if (m_sectorOf.TryGetValue(zdo, out Vector2s sector))
+        if (m_sectorOf.TryGetValue(zdo, out int slot))
         {
-            m_objectsBySector[sector].Remove(zdo);
+            m_objectsBySector[slot].Remove(zdo);
             m_sectorOf.Remove(zdo);
         }
         zdo.m_valid = false;
@@ -293,23 +329,31 @@ public class ZDOMan
     {
         if (!m_objectsByID.ContainsKey(zdo.m_uid)) return;
         Vector2s sector = zdo.GetSector();
-        if (m_sectorOf.TryGetValue(zdo, out Vector2s old))
+        int slot = SectorSlot(sector.x, sector.y);
+        if (m_sectorOf.TryGetValue(zdo, out int old))
         {
-            if (old == sector) return;
+            if (old == slot && slot != 0) return;
             m_objectsBySector[old].Remove(zdo);
         }
-        if (!m_objectsBySector.TryGetValue(sector, out List<ZDO> list))
-        {
-            list = new List<ZDO>();
-            m_objectsBySector[sector] = list;
-        }
-        list.Add(zdo);
-        m_sectorOf[zdo] = sector;
+        if (m_objectsBySector[slot] == null) m_objectsBySector[slot] = new List<ZDO>();
+        m_objectsBySector[slot].Add(zdo);
+        m_sectorOf[zdo] = slot;
     }
 
     public void FindObjects(Vector2s sector, List<ZDO> objects)
     {
-        if (m_objectsBySector.TryGetValue(sector, out List<ZDO> list)) objects.AddRange(list);
+        int slot = SectorSlot(sector.x, sector.y);
+        List<ZDO> list = m_objectsBySector[slot];
+        if (list == null) return;
+        if (slot != 0)
+        {
+            objects.AddRange(list);
+            return;
+        }
+        foreach (ZDO zdo in list)
+        {
+            if (zdo.GetSector() == sector) objects.Add(zdo);
+        }
     }
 
     /// <summary>Adds the sector's objects unless the sector was already visited.</summary>
@@ -320,20 +364,24 @@ public class ZDOMan
     }
 
     /// <summary>
-    /// Adds the ZDOs of the prefab from the object list, a slice at a time: index carries the place
-    /// between calls, and true is returned (with index reset) once every object has been passed.
+    /// Adds the ZDOs of the prefab a sector slot at a time: index carries the place between calls,
+    /// and true is returned (with index reset) once every slot has been passed.
     /// </summary>
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {
         int hash = prefab.GetStableHashCode();
-        List<ZDO> all = new List<ZDO>(m_objectsByID.Values);
-        const int slice = 400;
-        int end = Math.Min(all.Count, index + slice);
+        const int slotsPerCall = 4096;
+        int end = Math.Min(m_objectsBySector.Length, Math.Max(0, index) + slotsPerCall);
         for (int i = Math.Max(0, index); i < end; i++)
         {
-            if (all[i].GetPrefab() == hash) zdos.Add(all[i]);
+            List<ZDO> list = m_objectsBySector[i];
+            if (list == null) continue;
+            foreach (ZDO zdo in list)
+            {
+                if (zdo.GetPrefab() == hash) zdos.Add(zdo);
+            }
         }
-        if (end >= all.Count)
+        if (end >= m_objectsBySector.Length)
         {
             index = 0;
             return true;
