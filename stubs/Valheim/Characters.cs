@@ -175,6 +175,7 @@ public class Character : MonoBehaviour, Hoverable
     public float m_walkSpeed = 1f;
     public HitData m_lastHit;
     public float m_swimDepth = 2f;
+    public string m_defeatSetGlobalKey = "";
     public bool m_tamed;
     public bool m_isDead;
     public Rigidbody m_body;
@@ -375,7 +376,6 @@ public class Humanoid : Character
     public GameObject[] m_randomWeapon = new GameObject[0];
     public GameObject[] m_randomArmor = new GameObject[0];
     public GameObject[] m_randomShield = new GameObject[0];
-    public string m_defeatSetGlobalKey = "";
     public string m_group = "";
 
     public ItemDrop.ItemData m_rightItem;
@@ -471,6 +471,11 @@ public class Player : Humanoid
 
     public GameObject m_placementGhost;
     public bool m_deathAnimation;
+    public int m_interactMask;
+    public float m_maxInteractDistance = 5f;
+
+    private string m_guardianPower = "";
+    private bool m_attached;
     public GameObject m_tombstone;
     public GameObject m_visual;
     public Skills m_skills;
@@ -688,6 +693,19 @@ public class Player : Humanoid
     public void StopEmote() { m_emote = ""; }
 
     public void SetWalk(bool walk) { m_walk = walk; }
+
+    public bool GetWalk() { return m_walk; }
+
+    public Vector3 GetEyePoint() { return transform.position + Vector3.up * 1.7f; }
+
+    public string GetGuardianPowerName() { return m_guardianPower; }
+
+    public void SetGuardianPower(string name) { m_guardianPower = name ?? ""; }
+
+    /// <summary>Sitting in a chair, on a ship or a cart.</summary>
+    public bool IsAttached() { return m_attached; }
+
+    public void SetAttached(bool attached) { m_attached = attached; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsPVPEnabled() { return m_pvp; }

@@ -523,19 +523,34 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
         return m_bossPrefab != null;
     }
 
+    /// <summary>The boss is called: it comes after the spawn delay.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_SpawnBoss(long senderId, Vector3 point)
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
+        if (IsBossSpawnQueued()) return;
         m_bossSpawnPoint = point;
-        DelayedSpawnBoss();
+        m_spawnIn = m_spawnBossDelay;
+        m_spawnQueued = true;
     }
 
     private Vector3 m_bossSpawnPoint;
+    private bool m_spawnQueued;
+    private float m_spawnIn;
+
+    public bool IsBossSpawnQueued() { return m_spawnQueued; }
+
+    private void Update()
+    {
+        if (!m_spawnQueued) return;
+        m_spawnIn -= Time.deltaTime;
+        if (m_spawnIn <= 0f) DelayedSpawnBoss();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DelayedSpawnBoss()
     {
+        m_spawnQueued = false;
         if (m_bossPrefab == null) return;
         UnityEngine.Object.Instantiate(m_bossPrefab, m_bossSpawnPoint, Quaternion.identity);
     }
@@ -622,9 +637,11 @@ public class Vegvisir : MonoBehaviour, Hoverable, Interactable
 
 public class Teleport : MonoBehaviour, Hoverable, Interactable
 {
+    public string m_hoverText = "$location_enter";
+    public string m_enterText = "";
     public Teleport m_targetPoint;
 
-    public string GetHoverText() { return ""; }
+    public string GetHoverText() { return m_hoverText; }
 
     public string GetHoverName() { return ""; }
 

@@ -119,6 +119,8 @@ public class ZNetView : MonoBehaviour
 
     public ZDO GetZDO() { return m_zdo; }
 
+    public string GetPrefabName() { return Utils.GetPrefabName(gameObject); }
+
     public bool IsValid() { return m_zdo != null && m_zdo.IsValid(); }
 
     public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }

@@ -278,6 +278,7 @@ public class Minimap : MonoBehaviour
         public bool m_checked;
         public long m_ownerID;
         public Splatform.PlatformUserID m_author;
+        public Sprite m_icon;
         public bool m_doubleSize;
         public bool m_animate;
         public float m_worldSize;

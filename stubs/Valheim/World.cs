@@ -608,8 +608,20 @@ public class TerrainOp : MonoBehaviour
     }
 }
 
+/// <summary>A lasting change of the ground a piece brings: levelling, smoothing and paint around it.</summary>
 public class TerrainModifier : MonoBehaviour
 {
+    public bool m_level;
+    public float m_levelRadius = 2f;
+    public float m_levelOffset;
+    public bool m_square = true;
+    public bool m_smooth;
+    public float m_smoothRadius = 2f;
+    public float m_smoothPower = 3f;
+    public bool m_paintCleared = true;
+    public PaintType m_paintType;
+    public float m_paintRadius = 2f;
+
     public enum PaintType
     {
         Dirt,
@@ -711,18 +723,23 @@ public class Location : MonoBehaviour
 public class RandomEvent
 {
     public string m_name = "";
+    public bool m_enabled = true;
     public float m_duration = 60f;
     public float m_time;
     public Vector3 m_pos;
+
+    public RandomEvent Clone() { return (RandomEvent)MemberwiseClone(); }
 }
 
 public class RandEventSystem : MonoBehaviour
 {
     public static RandEventSystem instance;
 
+    private static readonly System.Random s_random = new System.Random();
+
     public List<RandomEvent> m_events = new List<RandomEvent>();
 
-    private RandomEvent m_randomEvent;
+    public RandomEvent m_randomEvent;
     private string m_forcedEvent = "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -737,6 +754,38 @@ public class RandEventSystem : MonoBehaviour
     }
 
     public RandomEvent GetCurrentRandomEvent() { return m_randomEvent; }
+
+    public bool HaveEvent(string name) { return GetEvent(name) != null; }
+
+    private RandomEvent GetEvent(string name)
+    {
+        return m_events.Find(e => e.m_name == name);
+    }
+
+    /// <summary>Starts the named event at the point (an admin's console command).</summary>
+    public void SetRandomEventByName(string name, Vector3 pos)
+    {
+        RandomEvent ev = GetEvent(name);
+        if (ev != null) SetRandomEvent(ev.Clone(), pos);
+    }
+
+    /// <summary>Starts the forced event, else one enabled event at random, near a player.</summary>
+    public void StartRandomEvent()
+    {
+        string forced = GetForcedEvent();
+        List<RandomEvent> choices = !string.IsNullOrEmpty(forced) ? m_events.FindAll(e => e.m_name == forced) : m_events.FindAll(e => e.m_enabled);
+        if (choices.Count == 0) return;
+        List<Player> players = Player.GetAllPlayers();
+        Vector3 pos = players.Count > 0 ? players[s_random.Next(players.Count)].transform.position : Vector3.zero;
+        SetRandomEvent(choices[s_random.Next(choices.Count)].Clone(), pos);
+    }
+
+    private void Update()
+    {
+        if (m_randomEvent == null) return;
+        m_randomEvent.m_time += Time.deltaTime;
+        if (m_randomEvent.m_time > m_randomEvent.m_duration) SetRandomEvent(null, Vector3.zero);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetRandomEvent(RandomEvent ev, Vector3 pos)
