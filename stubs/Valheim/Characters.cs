@@ -1206,8 +1206,7 @@ public class Tameable : MonoBehaviour
     public bool m_commandable;
     public ItemDrop m_saddleItem;
 
-    /// <summary>The saddle the creature wears, if any.</summary>
-    public MonoBehaviour m_saddle;
+    public Sadle m_saddle;
 
     private ZNetView m_nview;
 
@@ -1357,4 +1356,48 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetTrigger(string name) { m_triggers.Add(name); }
 
     public bool GetBool(int hash) { return m_bools.TryGetValue(hash, out bool v) && v; }
+}
+
+/// <summary>Turns the local player's input into the player's controls.</summary>
+public class PlayerController : MonoBehaviour
+{
+}
+
+/// <summary>Lets a character speak in the chat.</summary>
+public class Talker : MonoBehaviour
+{
+    public enum Type
+    {
+        Normal
+    }
+}
+
+/// <summary>A creature's lines said to players nearby.</summary>
+public class NpcTalk : MonoBehaviour
+{
+}
+
+/// <summary>Tame creatures breeding.</summary>
+public class Procreation : MonoBehaviour
+{
+}
+
+/// <summary>A young creature growing into its adult prefab.</summary>
+public class Growup : MonoBehaviour
+{
+}
+
+/// <summary>The saddle a creature wears.</summary>
+public class Sadle : MonoBehaviour
+{
+}
+
+/// <summary>Keeps an object's transform in step with its ZDO.</summary>
+public class ZSyncTransform : MonoBehaviour
+{
+}
+
+/// <summary>Keeps an object afloat on water.</summary>
+public class Floating : MonoBehaviour
+{
 }

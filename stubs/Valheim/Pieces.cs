@@ -558,6 +558,22 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
 
 public class ItemStand : MonoBehaviour, Hoverable, Interactable
 {
+    /// <summary>How an item hangs on the stand: its offset and turn.</summary>
+    [Serializable]
+    public class OrientationSettings
+    {
+        public Vector3 m_position;
+        public Vector3 m_rotation;
+    }
+
+    public List<OrientationSettings> m_orientations = new List<OrientationSettings>();
+
+    /// <summary>The ways the item may hang (every orientation of this stand).</summary>
+    public void GetOrientationSettings(ItemDrop.ItemData item, ref List<OrientationSettings> settings)
+    {
+        settings.AddRange(m_orientations);
+    }
+
     public string m_name = "";
     public StatusEffect m_guardianPower;
 
@@ -872,7 +888,13 @@ public class SpawnArea : MonoBehaviour
     }
 }
 
-public class Projectile : MonoBehaviour
+/// <summary>Something shot or thrown: set off by its owner with a velocity and a hit.</summary>
+public interface IProjectile
+{
+    void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
+}
+
+public class Projectile : MonoBehaviour, IProjectile
 {
     public HitData.DamageTypes m_damage;
     public float m_aoe;
@@ -963,5 +985,60 @@ public class SmokeSpawner : MonoBehaviour
 }
 
 public class Fireplace : MonoBehaviour
+{
+}
+
+/// <summary>A seat a player can sit on.</summary>
+public class Chair : MonoBehaviour
+{
+}
+
+/// <summary>A sign with a line of text.</summary>
+public class Sign : MonoBehaviour
+{
+}
+
+/// <summary>A smelter or kiln.</summary>
+public class Smelter : MonoBehaviour
+{
+}
+
+/// <summary>A piece that extends a crafting station (raising its level).</summary>
+public class StationExtension : MonoBehaviour
+{
+}
+
+/// <summary>A boss's stone in the start temple.</summary>
+public class BossStone : MonoBehaviour
+{
+}
+
+/// <summary>What an object drops when it is destroyed.</summary>
+public class DropOnDestroyed : MonoBehaviour
+{
+}
+
+/// <summary>A standing tree.</summary>
+public class TreeBase : MonoBehaviour
+{
+}
+
+/// <summary>A felled tree's log.</summary>
+public class TreeLog : MonoBehaviour
+{
+}
+
+/// <summary>Something picked by hand (berries, mushrooms, stones).</summary>
+public class Pickable : MonoBehaviour
+{
+}
+
+/// <summary>A sapling or crop growing.</summary>
+public class Plant : MonoBehaviour
+{
+}
+
+/// <summary>Loot that appears in a place (a chest's or a dungeon's).</summary>
+public class LootSpawner : MonoBehaviour
 {
 }

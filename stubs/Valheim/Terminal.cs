@@ -173,6 +173,12 @@ public class Chat : Terminal
 
     public bool HasFocus() { return false; }
 
+    /// <summary>A chat line from someone.</summary>
+    public void AddString(string user, string text, Talker.Type type, bool timestamp = false)
+    {
+        AddString(user + ": " + text);
+    }
+
     public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
     {
         m_npcTexts.Add((talker != null ? talker.name : "") + ": " + text);

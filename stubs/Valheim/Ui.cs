@@ -90,14 +90,40 @@ public class MessageHud : MonoBehaviour
     }
 }
 
+/// <summary>A hover text shown over a UI element.</summary>
+public class UITooltip : MonoBehaviour
+{
+    public string m_text = "";
+    public string m_topic = "";
+
+    public void Set(string topic, string text)
+    {
+        m_topic = topic;
+        m_text = text;
+    }
+}
+
 public class InventoryGui : MonoBehaviour
 {
+    /// <summary>A recipe in the crafting list, with the item it would upgrade (if any).</summary>
+    public struct RecipeDataPair
+    {
+        public Recipe Recipe;
+        public ItemDrop.ItemData ItemData;
+
+        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData data)
+        {
+            Recipe = recipe;
+            ItemData = data;
+        }
+    }
+
     public static InventoryGui instance;
 
     public Container m_currentContainer;
     public Recipe m_craftRecipe;
     public ItemDrop.ItemData m_craftUpgradeItem;
-    public KeyValuePair<Recipe, ItemDrop.ItemData> m_selectedRecipe;
+    public RecipeDataPair m_selectedRecipe;
     public List<Recipe> m_availableRecipes = new List<Recipe>();
 
     private bool m_visible;
@@ -151,7 +177,7 @@ public class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoCrafting(Player player)
     {
-        Recipe recipe = m_selectedRecipe.Key;
+        Recipe recipe = m_selectedRecipe.Recipe;
         if (recipe == null || recipe.m_item == null || !player.HaveRequirements(recipe, false, 1)) return;
         foreach (Piece.Requirement req in recipe.m_resources)
         {

@@ -724,6 +724,14 @@ public class RandomEvent
 {
     public string m_name = "";
     public bool m_enabled = true;
+    public bool m_random = true;
+    public bool m_nearBaseOnly = true;
+    public bool m_pauseIfNoPlayerInArea = true;
+    public Heightmap.Biome m_biome;
+    public List<SpawnSystem.SpawnData> m_spawn = new List<SpawnSystem.SpawnData>();
+    public string m_forceMusic = "";
+    public string m_startMessage = "";
+    public string m_endMessage = "";
     public float m_duration = 60f;
     public float m_time;
     public Vector3 m_pos;
@@ -923,4 +931,88 @@ namespace Splatform
         public override int GetHashCode() { return m_id != null ? m_id.GetHashCode() : 0; }
         public override string ToString() { return m_id ?? ""; }
     }
+}
+
+/// <summary>The rooms dungeons are built from, by name hash.</summary>
+public class DungeonDB : MonoBehaviour
+{
+    public class RoomData
+    {
+        public SoftReferenceableAssets.SoftReference<GameObject> m_prefab;
+    }
+
+    public static DungeonDB instance;
+
+    public List<RoomData> m_rooms = new List<RoomData>();
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public RoomData GetRoom(int hash)
+    {
+        foreach (RoomData room in m_rooms)
+        {
+            if (room.m_prefab.name.GetStableHashCode() == hash) return room;
+        }
+        return null;
+    }
+}
+
+/// <summary>Builds a dungeon from rooms inside a location.</summary>
+public class DungeonGenerator : MonoBehaviour
+{
+}
+
+/// <summary>A dungeon room: its size.</summary>
+public class Room : MonoBehaviour
+{
+    public Vector3 m_size = new Vector3(8f, 4f, 8f);
+}
+
+/// <summary>A body of water.</summary>
+public class WaterVolume : MonoBehaviour
+{
+    public float m_forceDepth = -1f;
+    public Heightmap m_heightmap;
+    public bool m_useGlobalWind = true;
+}
+
+/// <summary>An area with an effect on those inside (heat, no monsters, ...).</summary>
+public class EffectArea : MonoBehaviour
+{
+    [Flags]
+    public enum Type
+    {
+        Heat = 1
+    }
+
+    public Type m_type;
+}
+
+/// <summary>The creatures that spawn in the world.</summary>
+public class SpawnSystem : MonoBehaviour
+{
+    [Serializable]
+    public class SpawnData
+    {
+        public string m_name = "";
+        public GameObject m_prefab;
+    }
+}
+
+/// <summary>A light that flickers.</summary>
+public class LightFlicker : MonoBehaviour
+{
+}
+
+/// <summary>A light that fades with distance.</summary>
+public class LightLod : MonoBehaviour
+{
 }
