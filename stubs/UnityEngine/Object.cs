@@ -94,6 +94,8 @@ namespace UnityEngine
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject sourceGo = original as GameObject ?? (original as Component)?.gameObject;
+            if (original is Material material)
+                return new Material(material) { name = material.name + "(Clone)" };
             if (sourceGo == null)
             {
                 Object copy = (Object)original.MemberwiseClone();
