@@ -65,6 +65,7 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
+        public Transform[] bones { get; set; } = new Transform[0];
     }
 
     public class TrailRenderer : Renderer { }
