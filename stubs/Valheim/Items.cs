@@ -63,6 +63,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_foodEitr;
             public PieceTable m_buildPieces;
             public GameObject m_spawnOnHitTerrain;
+            public EffectList m_triggerEffect = new EffectList();
         }
 
         public int m_stack = 1;
@@ -592,6 +593,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public float m_useDistance = 2f;
     public GameObject m_haveFireObject;
     public GameObject m_inUseObject;
+    public EffectList m_craftItemEffects = new EffectList();
     public EffectList m_craftItemDoneEffects = new EffectList();
 
     public bool InUseDistance(Humanoid human)
@@ -662,12 +664,15 @@ public class EffectList
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
     /// <summary>Makes each enabled effect's object at the place.</summary>
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, bool attachToParent = false)
     {
         List<GameObject> made = new List<GameObject>();
         foreach (EffectData effect in m_effectPrefabs)
         {
-            if (effect.m_enabled && effect.m_prefab != null) made.Add(UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot));
+            if (!effect.m_enabled || effect.m_prefab == null) continue;
+            GameObject go = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
+            if (attachToParent && baseParent != null) go.transform.SetParent(baseParent, true);
+            made.Add(go);
         }
         return made.ToArray();
     }

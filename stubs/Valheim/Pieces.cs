@@ -54,6 +54,7 @@ public class Piece : StaticTarget
     public bool m_enabled = true;
     public bool m_canBeRemoved = true;
     public bool m_allowedInDungeons;
+    public bool m_groundPiece;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
     public EffectList m_placeEffect = new EffectList();
@@ -140,6 +141,8 @@ public class WearNTear : MonoBehaviour
     public bool m_ashDamageImmune;
     public bool m_burnable = true;
     public bool m_supports = true;
+    public EffectList m_hitEffect = new EffectList();
+    public EffectList m_destroyedEffect = new EffectList();
 
     public ZNetView m_nview;
     public Piece m_piece;
@@ -210,6 +213,7 @@ public class WearNTear : MonoBehaviour
     {
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.GetZDO().Set(ZDOVars.s_health, 0f);
+        m_destroyedEffect.Create(transform.position, transform.rotation);
         ZNetScene.instance.Destroy(gameObject);
     }
 }
@@ -564,9 +568,30 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
     {
         public Vector3 m_position;
         public Vector3 m_rotation;
+        public Vector3 m_scale = Vector3.one;
     }
 
     public List<OrientationSettings> m_orientations = new List<OrientationSettings>();
+
+    /// <summary>Where an item hangs on the stand: its "attach" child, else the stand itself.</summary>
+    public Transform GetAttach(ItemDrop.ItemData item)
+    {
+        Transform attach = Utils.FindChild(transform, "attach");
+        return attach != null ? attach : transform;
+    }
+
+    /// <summary>The part of an item prefab shown on a stand: its "attach" child.</summary>
+    public static GameObject GetAttachPrefab(GameObject item)
+    {
+        Transform attach = Utils.FindChild(item.transform, "attach");
+        return attach != null ? attach.gameObject : null;
+    }
+
+    /// <summary>The object to place for an attach prefab (the prefab itself here).</summary>
+    public static GameObject GetAttachGameObject(GameObject prefab)
+    {
+        return prefab;
+    }
 
     /// <summary>The ways the item may hang (every orientation of this stand).</summary>
     public void GetOrientationSettings(ItemDrop.ItemData item, ref List<OrientationSettings> settings)

@@ -123,6 +123,17 @@ public class InventoryGui : MonoBehaviour
     public Container m_currentContainer;
     public Recipe m_craftRecipe;
     public ItemDrop.ItemData m_craftUpgradeItem;
+    public int m_craftVariant;
+    public bool m_multiCrafting;
+    public bool m_touchMultiCrafting;
+    public float m_craftTimer = -1f;
+    public float m_craftDuration = 2f;
+    public GameObject CraftingVibration;
+    public TMPro.TMP_Text m_itemCraftType;
+    public UnityEngine.UI.Button m_craftButton;
+    public GameObject[] m_recipeRequirementList = new GameObject[0];
+    public GameObject[] m_uiGroups = new GameObject[0];
+    private int m_activeGroup;
     public RecipeDataPair m_selectedRecipe;
     public List<Recipe> m_availableRecipes = new List<Recipe>();
 
@@ -156,6 +167,42 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer = null;
     }
 
+    /// <summary>Shows one of the screen's tabs.</summary>
+    public void SetActiveGroup(GameObject group, bool playSound)
+    {
+        int index = Array.IndexOf(m_uiGroups, group);
+        if (index >= 0) m_activeGroup = index;
+    }
+
+    /// <summary>Fills a requirement row with the resource and how much of it the player has.</summary>
+    public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier = 1)
+    {
+        if (req == null || req.m_resItem == null) return false;
+        elementRoot.gameObject.SetActive(true);
+        elementRoot.name = req.m_resItem.m_itemData.m_shared.m_name + " " + req.m_amount * craftMultiplier;
+        return true;
+    }
+
+    public static void HideRequirement(Transform elementRoot)
+    {
+        elementRoot.gameObject.SetActive(false);
+    }
+
+    /// <summary>Refreshes the crafting panel for the selected recipe.</summary>
+    public void UpdateCraftingPanel(bool focusView = false)
+    {
+        if (Player.m_localPlayer != null) UpdateRecipe(Player.m_localPlayer, 0f);
+    }
+
+    private void Update()
+    {
+        if (m_craftTimer < 0f || m_craftRecipe == null) return;
+        m_craftTimer += Time.deltaTime;
+        if (m_craftTimer < m_craftDuration) return;
+        m_craftTimer = -1f;
+        if (Player.m_localPlayer != null) DoCrafting(Player.m_localPlayer);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateRecipeList(List<Recipe> recipes)
     {
@@ -167,17 +214,22 @@ public class InventoryGui : MonoBehaviour
     {
     }
 
+    /// <summary>Starts crafting the selected recipe; DoCrafting runs when the timer ends.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnCraftPressed()
     {
-        if (Player.m_localPlayer != null) DoCrafting(Player.m_localPlayer);
+        if (m_selectedRecipe.Recipe == null) return;
+        m_craftRecipe = m_selectedRecipe.Recipe;
+        m_craftUpgradeItem = m_selectedRecipe.ItemData;
+        m_craftTimer = 0f;
     }
 
-    /// <summary>Crafts the selected recipe: takes its resources and gives the item.</summary>
+    /// <summary>Crafts the recipe being made (else the selected one): takes its resources and gives the item.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoCrafting(Player player)
     {
-        Recipe recipe = m_selectedRecipe.Recipe;
+        Recipe recipe = m_craftRecipe ?? m_selectedRecipe.Recipe;
+        m_craftRecipe = null;
         if (recipe == null || recipe.m_item == null || !player.HaveRequirements(recipe, false, 1)) return;
         foreach (Piece.Requirement req in recipe.m_resources)
         {

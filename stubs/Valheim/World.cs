@@ -680,6 +680,8 @@ public class Location : MonoBehaviour
 
     public float m_exteriorRadius = 20f;
     public bool m_noBuild = true;
+    public float m_noBuildRadiusOverride;
+    public string m_interiorEnvironment = "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -696,7 +698,8 @@ public class Location : MonoBehaviour
     {
         foreach (Location loc in s_allLocations)
         {
-            if (Utils.DistanceXZ(loc.transform.position, point) < loc.m_exteriorRadius) return loc;
+            float radius = loc.m_noBuildRadiusOverride > 0f ? loc.m_noBuildRadiusOverride : loc.m_exteriorRadius;
+            if (Utils.DistanceXZ(loc.transform.position, point) < radius) return loc;
         }
         return null;
     }
