@@ -1035,7 +1035,7 @@ public class BaseAI : MonoBehaviour
     public float m_hearRange = 9999f;
     public bool m_aggravatable;
     public bool m_passiveAggresive;
-    public bool m_fleeIfLowHealth;
+    public float m_fleeIfLowHealth;
     public bool m_fleeIfNotAlerted;
     public bool m_fleeIfHurtWhenTargetCantBeReached = true;
     public bool m_fleeInLava = true;

@@ -307,7 +307,7 @@ public class ZoneSystem : MonoBehaviour
         public bool m_prioritized;
         public bool m_unique;
         public string m_group = "";
-        public int m_groupMax;
+        public string m_groupMax = "";
         public float m_minDistanceFromSimilar;
         public float m_maxDistanceFromSimilar;
         public bool m_iconAlways;
