@@ -3,6 +3,7 @@ using Jotunn.Configs;
 using Jotunn.Managers;
 using UnityEngine;
 using ZaltaVel.Logic;
+using Vampirizm.Core;
 
 namespace ZaltaVel.Game
 {
@@ -139,7 +140,7 @@ namespace ZaltaVel.Game
             VgEffects5.Toggle(p, VgEffects5.BloodSenseSE, VgEffects5.BloodSenseHash, true);
         }
 
-        internal static void Stop(Player p, string message)
+        internal static void Stop(Player p, string message = null)
         {
             if (!Active) return;
             Active = false;
