@@ -54,7 +54,7 @@ namespace ZaltaVel.Tests
             StandInLoop.Frame(0.5f);
             StandInLoop.Frame(0.5f);
             Assert.Equal(1, counter.Starts);
-            Assert.True(counter.Updates >= 2);
+            Assert.Equal(2, counter.Updates);
 
             Object.Destroy(root);
             Assert.Equal(1, counter.Destroys);
