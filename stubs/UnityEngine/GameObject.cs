@@ -135,6 +135,12 @@ namespace UnityEngine
             return found.ToArray();
         }
 
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
+        {
+            result.Clear();
+            CollectInChildren(result, includeInactive);
+        }
+
         void CollectInChildren<T>(List<T> found, bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) return;

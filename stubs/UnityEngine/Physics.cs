@@ -16,7 +16,7 @@ namespace UnityEngine
         // Nothing simulates the body, so the move is done at once.
         public void MovePosition(Vector3 position) => transform.position = position;
 
-        public Vector3 velocity { get; set; }
+        public Vector3 linearVelocity { get; set; }
         public bool isKinematic { get; set; }
     }
 

@@ -268,6 +268,9 @@ namespace UnityEngine
 
         public int antiAliasing { get; set; } = 1;
 
+        // Nothing to allocate on a graphics device; the texture is ready.
+        public bool Create() => true;
+
         public void Release() { }
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: UnityEngine.UI controls (Selectable, Button, Toggle, Slider, Dropdown, Scrollbar,
-// ScrollRect, ContentSizeFitter, GraphicRaycaster); they hold their values and report no clicks; a value set
-// in code calls its onValueChanged listeners as the engine does.
+// ScrollRect, ContentSizeFitter, AspectRatioFitter, LayoutGroup, LayoutRebuilder, GraphicRaycaster); they hold their
+// values and report no clicks; a value set in code calls its onValueChanged listeners as the engine does.
 using System.Collections.Generic;
 using UnityEngine.Events;
 
@@ -161,6 +161,41 @@ namespace UnityEngine.UI
         }
 
         public FitMode verticalFit { get; set; }
+    }
+
+    public class AspectRatioFitter : MonoBehaviour
+    {
+        public enum AspectMode
+        {
+            None = 0,
+            WidthControlsHeight = 1,
+            HeightControlsWidth = 2,
+            FitInParent = 3,
+            EnvelopeParent = 4
+        }
+
+        public AspectMode aspectMode { get; set; }
+        public float aspectRatio { get; set; } = 1f;
+    }
+
+    public abstract class LayoutGroup : MonoBehaviour { }
+
+    // Only the content size fitters lay anything out: a rebuild sets the height of each one that fits its
+    // text's preferred height.
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
+        {
+            foreach (ContentSizeFitter fitter in layoutRoot.GetComponentsInChildren<ContentSizeFitter>())
+            {
+                Text text = fitter.GetComponent<Text>();
+                var rt = fitter.transform as RectTransform;
+                if (fitter.verticalFit != ContentSizeFitter.FitMode.PreferredSize || text == null || rt == null) continue;
+                rt.sizeDelta = new Vector2(rt.sizeDelta.x, text.preferredHeight);
+            }
+        }
+
+        public static void MarkLayoutForRebuild(RectTransform rect) => ForceRebuildLayoutImmediate(rect);
     }
 
     public class GraphicRaycaster : MonoBehaviour { }
