@@ -92,19 +92,14 @@ public class HitData
     public bool m_dodgeable;
     public bool m_blockable;
     public float m_pushForce;
-    public float m_backstabBonus = 1f;
-    public float m_staggerMultiplier = 1f;
     public Vector3 m_point = Vector3.zero;
     public Vector3 m_dir = Vector3.zero;
     public int m_statusEffectHash;
     public ZDOID m_attacker = ZDOID.None;
     public Skills.SkillType m_skill;
     public float m_skillLevel;
-    public float m_skillRaiseAmount = 1f;
-    public bool m_ranged;
     public bool m_ignorePVP;
     public HitType m_hitType;
-    public Collider m_hitCollider;
     public int m_toolTier;
 
     public HitData Clone() { return (HitData)MemberwiseClone(); }
@@ -224,8 +219,6 @@ public class Character : MonoBehaviour, Hoverable
     public SEMan GetSEMan() { return m_seman; }
 
     public virtual bool IsPlayer() { return false; }
-
-    public bool IsBoss() { return m_boss; }
 
     public Vector3 GetCenterPoint() { return transform.position + Vector3.up; }
 
@@ -481,7 +474,6 @@ public class Player : Humanoid
     public Skills m_skills;
     public PlacementStatus m_placementStatus;
     public PieceTable m_buildPieces;
-    public Piece m_hoveringPiece;
 
     private long m_playerID;
     private string m_playerName = "";
@@ -535,8 +527,6 @@ public class Player : Humanoid
             m_nview.GetZDO().Set(ZDOVars.s_playerName, name);
         }
     }
-
-    public Skills GetSkills() { return m_skills; }
 
     /// <summary>Shows a message on this player's screen (collected by MessageHud for the local one).</summary>
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
@@ -607,8 +597,6 @@ public class Player : Humanoid
     }
 
     public void SetLookDir(Vector3 dir) { m_lookDir = dir.normalized; }
-
-    public Vector3 GetLookDir() { return m_lookDir; }
 
     /// <summary>Takes the piece table out (null leaves building).</summary>
     public void SetPlaceMode(PieceTable buildPieces)

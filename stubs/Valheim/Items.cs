@@ -164,16 +164,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_stack, stack);
     }
 
-    /// <summary>Drops a stack of the item into the world.</summary>
-    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
-    {
-        ItemDrop drop = UnityEngine.Object.Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
-        drop.m_itemData = item.Clone();
-        drop.m_itemData.m_dropPrefab = item.m_dropPrefab;
-        drop.SetStack(amount > 0 ? amount : item.m_stack);
-        return drop;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() { return m_itemData.m_shared.m_name; }
 
@@ -238,8 +228,6 @@ public class Inventory
         }
         return null;
     }
-
-    public bool HaveItem(string name) { return GetItem(name) != null; }
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
@@ -613,8 +601,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         s_allStations.Remove(this);
     }
 
-    public static List<CraftingStation> GetAllStations() { return s_allStations; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() { return m_name; }
 
@@ -641,15 +627,9 @@ public class DropTable
     public struct DropData
     {
         public GameObject m_item;
-        public int m_stackMin;
-        public int m_stackMax;
-        public float m_weight;
     }
 
     public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
-    public float m_dropChance = 1f;
 }
 
 public class EffectList

@@ -53,8 +53,6 @@ public class Terminal : MonoBehaviour
             commands[Command] = this;
         }
 
-        public List<string> GetTabOptions() { return m_tabOptionsFetcher != null ? m_tabOptionsFetcher() : null; }
-
         public bool IsValid(Terminal context)
         {
             return !IsCheat || m_cheat;

@@ -55,8 +55,6 @@ public class PlayerProfile
         m_stats.TryGetValue(stat, out float value);
         m_stats[stat] = value + amount;
     }
-
-    public float GetStat(PlayerStatType stat) { return m_stats.TryGetValue(stat, out float value) ? value : 0f; }
 }
 
 public class Game : MonoBehaviour
@@ -357,11 +355,6 @@ public class ZoneSystem : MonoBehaviour
         return new Vector2s(x, y);
     }
 
-    public static Vector3 GetZonePos(Vector2s id)
-    {
-        return new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
-    }
-
     public static SectorIndex SectorToIndex(int x, int y)
     {
         int slot = ZDOMan.SectorSlot(x, y);
@@ -587,7 +580,6 @@ public class TerrainOp : MonoBehaviour
         public float m_levelRadius = 2f;
         public bool m_raise;
         public float m_raiseRadius = 2f;
-        public float m_raiseDelta;
         public bool m_smooth;
         public float m_smoothRadius = 2f;
         public float m_levelOffset;
@@ -763,8 +755,6 @@ public class RandEventSystem : MonoBehaviour
     {
         if (instance == this) instance = null;
     }
-
-    public RandomEvent GetCurrentRandomEvent() { return m_randomEvent; }
 
     public bool HaveEvent(string name) { return GetEvent(name) != null; }
 

@@ -162,8 +162,6 @@ public class ZDO
 
     public void SetOwner(long uid) { m_ownerID = uid; }
 
-    public bool HasOwner() { return m_ownerID != 0L; }
-
     public bool IsOwner() { return m_ownerID == ZDOMan.GetSessionID(); }
 
     public int GetPrefab() { return m_prefab; }

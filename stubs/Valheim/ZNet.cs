@@ -72,8 +72,6 @@ public class ZRpc
 
     public ZRpc(ISocket socket) { m_socket = socket; }
 
-    public ISocket GetSocket() { return m_socket; }
-
     public void Invoke(string method, params object[] parameters)
     {
         m_sent.Add(method);
@@ -209,12 +207,6 @@ public class ZNet : MonoBehaviour
 
     public void SetNetTime(double time) { m_netTime = time; }
 
-    public Vector3 GetReferencePosition()
-    {
-        if (Player.m_localPlayer != null) return Player.m_localPlayer.transform.position;
-        return m_referencePosition;
-    }
-
     public void SetReferencePosition(Vector3 pos) { m_referencePosition = pos; }
 
     public List<ZNetPeer> GetPeers() { return new List<ZNetPeer>(m_peers); }
@@ -236,8 +228,6 @@ public class ZNet : MonoBehaviour
         }
         return null;
     }
-
-    public int GetNrOfPlayers() { return m_peers.Count + (m_dedicated ? 0 : 1); }
 
     public bool IsAdmin(string hostName) { return m_adminList.Contains(hostName); }
 

@@ -61,7 +61,6 @@ public class ZPackage
     public void Write(int data) { m_writer.Write(data); }
     public void Write(uint data) { m_writer.Write(data); }
     public void Write(short data) { m_writer.Write(data); }
-    public void Write(ushort data) { m_writer.Write(data); }
     public void Write(long data) { m_writer.Write(data); }
     public void Write(ulong data) { m_writer.Write(data); }
     public void Write(float data) { m_writer.Write(data); }
@@ -114,7 +113,6 @@ public class ZPackage
     public int ReadInt() { return m_reader.ReadInt32(); }
     public uint ReadUInt() { return m_reader.ReadUInt32(); }
     public short ReadShort() { return m_reader.ReadInt16(); }
-    public ushort ReadUShort() { return m_reader.ReadUInt16(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
     public ulong ReadULong() { return m_reader.ReadUInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
@@ -150,11 +148,6 @@ public class ZPackage
         float z = m_reader.ReadSingle();
         float w = m_reader.ReadSingle();
         return new Quaternion(x, y, z, w);
-    }
-
-    public string GetBase64()
-    {
-        return Convert.ToBase64String(GetArray());
     }
 
     public byte[] GetArray()
