@@ -584,6 +584,13 @@ public class Player : Humanoid
 
     public bool IsDebugFlying() { return false; }
 
+    /// <summary>Unseen by creatures (the ghost cheat).</summary>
+    public bool InGhostMode() { return m_ghostMode; }
+
+    public void SetGhostMode(bool ghost) { m_ghostMode = ghost; }
+
+    private bool m_ghostMode;
+
     private Character m_hoveringCreature;
     private Vector3 m_lookDir = Vector3.forward;
 
@@ -1092,6 +1099,8 @@ public class BaseAI : MonoBehaviour
 
     public void SetDespawnInDay(bool despawn) { m_despawnInDay = despawn; }
 
+    public bool DespawnInDay() { return m_despawnInDay; }
+
     /// <summary>Steps towards the point at walking speed; true once within the distance.</summary>
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
@@ -1133,7 +1142,7 @@ public class BaseAI : MonoBehaviour
         float bestDistance = float.MaxValue;
         foreach (Character c in Character.GetAllCharacters())
         {
-            if (!IsEnemy(m_character, c) || c.IsDead()) continue;
+            if (!IsEnemy(m_character, c) || c.IsDead() || (c is Player player && player.InGhostMode())) continue;
             float d = Vector3.Distance(transform.position, c.transform.position);
             if (d < m_viewRange && d < bestDistance)
             {

@@ -63,6 +63,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_foodEitr;
             public PieceTable m_buildPieces;
             public GameObject m_spawnOnHitTerrain;
+            public float m_aiAttackRange = 2f;
+            public float m_aiAttackRangeMin;
+            public float m_aiAttackInterval = 2f;
+            public AiTarget m_aiTargetType;
             public EffectList m_triggerEffect = new EffectList();
         }
 
@@ -187,6 +191,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 public class Attack
 {
     public string m_attackAnimation = "";
+    public bool m_requiresReload;
     public GameObject m_attackProjectile;
 }
 

@@ -143,6 +143,9 @@ public class WearNTear : MonoBehaviour
     public bool m_supports = true;
     public EffectList m_hitEffect = new EffectList();
     public EffectList m_destroyedEffect = new EffectList();
+    public GameObject m_new;
+    public GameObject m_worn;
+    public GameObject m_broken;
 
     public ZNetView m_nview;
     public Piece m_piece;
@@ -484,6 +487,13 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
 public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
+    public string m_useItemText = "";
+    public float m_spawnBossMinDistance = 5f;
+    public float m_spawnBossMaxDistance = 40f;
+    public float m_spawnYOffset = 1f;
+    public bool m_enableSolidHeightCheck = true;
+    public bool m_alertOnSpawn;
+    public bool m_useItemStands;
     public ItemDrop m_bossItem;
     public int m_bossItems = 1;
     public GameObject m_bossPrefab;
@@ -523,7 +533,9 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool CanSpawnBoss(Vector3 point, out Vector3 spawnPoint)
     {
-        spawnPoint = point + transform.forward * 5f;
+        float distance = (m_spawnBossMinDistance + m_spawnBossMaxDistance) / 2f;
+        spawnPoint = point + transform.forward * distance + Vector3.up * m_spawnYOffset;
+        if (m_enableSolidHeightCheck && ZoneSystem.instance != null) spawnPoint.y = ZoneSystem.instance.GetGroundHeight(spawnPoint) + m_spawnYOffset;
         return m_bossPrefab != null;
     }
 
@@ -556,7 +568,9 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
     {
         m_spawnQueued = false;
         if (m_bossPrefab == null) return;
-        UnityEngine.Object.Instantiate(m_bossPrefab, m_bossSpawnPoint, Quaternion.identity);
+        GameObject boss = UnityEngine.Object.Instantiate(m_bossPrefab, m_bossSpawnPoint, Quaternion.identity);
+        BaseAI ai = boss.GetComponent<BaseAI>();
+        if (m_alertOnSpawn && ai != null) ai.Alert();
     }
 }
 
@@ -1009,8 +1023,12 @@ public class SmokeSpawner : MonoBehaviour
     }
 }
 
+/// <summary>A fire: its lit look at each detail level.</summary>
 public class Fireplace : MonoBehaviour
 {
+    public GameObject m_enabledObject;
+    public GameObject m_enabledObjectLow;
+    public GameObject m_enabledObjectHigh;
 }
 
 /// <summary>A seat a player can sit on.</summary>

@@ -304,6 +304,10 @@ public class ZoneSystem : MonoBehaviour
         public int m_quantity;
         public bool m_prioritized;
         public bool m_unique;
+        public bool m_centerFirst;
+        public bool m_clearArea = true;
+        public bool m_inForest;
+        public bool m_surroundCheckVegetation;
         public string m_group = "";
         public string m_groupMax = "";
         public float m_minDistanceFromSimilar;
@@ -603,6 +607,7 @@ public class TerrainOp : MonoBehaviour
 /// <summary>A lasting change of the ground a piece brings: levelling, smoothing and paint around it.</summary>
 public class TerrainModifier : MonoBehaviour
 {
+    public int m_sortOrder;
     public bool m_level;
     public float m_levelRadius = 2f;
     public float m_levelOffset;
@@ -674,6 +679,10 @@ public class Location : MonoBehaviour
     public bool m_noBuild = true;
     public float m_noBuildRadiusOverride;
     public string m_interiorEnvironment = "";
+    public bool m_hasInterior;
+    public bool m_useCustomInteriorTransform;
+    public Transform m_interiorTransform;
+    public DungeonGenerator m_generator;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
