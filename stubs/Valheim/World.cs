@@ -55,8 +55,6 @@ public class PlayerProfile
         m_stats.TryGetValue(stat, out float value);
         m_stats[stat] = value + amount;
     }
-
-    public float GetStat(PlayerStatType stat) { return m_stats.TryGetValue(stat, out float value) ? value : 0f; }
 }
 
 public class Game : MonoBehaviour
@@ -306,6 +304,10 @@ public class ZoneSystem : MonoBehaviour
         public int m_quantity;
         public bool m_prioritized;
         public bool m_unique;
+        public bool m_centerFirst;
+        public bool m_clearArea = true;
+        public bool m_inForest;
+        public bool m_surroundCheckVegetation;
         public string m_group = "";
         public string m_groupMax = "";
         public float m_minDistanceFromSimilar;
@@ -355,11 +357,6 @@ public class ZoneSystem : MonoBehaviour
         int x = Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize);
         int y = Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize);
         return new Vector2s(x, y);
-    }
-
-    public static Vector3 GetZonePos(Vector2s id)
-    {
-        return new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
     }
 
     public static SectorIndex SectorToIndex(int x, int y)
@@ -587,7 +584,6 @@ public class TerrainOp : MonoBehaviour
         public float m_levelRadius = 2f;
         public bool m_raise;
         public float m_raiseRadius = 2f;
-        public float m_raiseDelta;
         public bool m_smooth;
         public float m_smoothRadius = 2f;
         public float m_levelOffset;
@@ -611,6 +607,7 @@ public class TerrainOp : MonoBehaviour
 /// <summary>A lasting change of the ground a piece brings: levelling, smoothing and paint around it.</summary>
 public class TerrainModifier : MonoBehaviour
 {
+    public int m_sortOrder;
     public bool m_level;
     public float m_levelRadius = 2f;
     public float m_levelOffset;
@@ -682,6 +679,10 @@ public class Location : MonoBehaviour
     public bool m_noBuild = true;
     public float m_noBuildRadiusOverride;
     public string m_interiorEnvironment = "";
+    public bool m_hasInterior;
+    public bool m_useCustomInteriorTransform;
+    public Transform m_interiorTransform;
+    public DungeonGenerator m_generator;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -763,8 +764,6 @@ public class RandEventSystem : MonoBehaviour
     {
         if (instance == this) instance = null;
     }
-
-    public RandomEvent GetCurrentRandomEvent() { return m_randomEvent; }
 
     public bool HaveEvent(string name) { return GetEvent(name) != null; }
 
