@@ -99,7 +99,7 @@ namespace ZaltaVel.Game.LairSpacing50Game
                 var name = LocNames101.Of(loc);
                 var role = LairSpacing50.RoleOf(name);
                 // Plain locations are never measured against.
-                if (role == SpacingRole50.Plain) continue;
+                if (role == SpacingRole50.None) continue;
                 AllSpots.Add(new SpacingSpot50(inst.m_position.x, inst.m_position.z, role, name));
             }
             AllSpots.AddRange(LairSpacing50.SkySpots(SkySpecNow()));
@@ -135,7 +135,7 @@ namespace ZaltaVel.Game.LairSpacing50Game
         {
             Refresh(zs);
             // Assets with no role, or the Plain role, are never refused.
-            if (!Roles.TryGetValue(assetID, out var role) || role == SpacingRole50.Plain) return false;
+            if (!Roles.TryGetValue(assetID, out var role) || role == SpacingRole50.None) return false;
             var settings = Settings;
             var name = Names[assetID];
             // A lair candidate is checked against every placed spot that has a role; any other
