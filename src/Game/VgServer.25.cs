@@ -282,6 +282,89 @@ namespace ZaltaVel.Game
         }
 
         /// <summary>
+        /// A place has just been taken: where the tribute applies, its guards become overseers,
+        /// its people nearest the place (and new ones where too few are left) are held as captives,
+        /// the night is recorded so no back tribute is owed, and the chest is set down.
+        /// </summary>
+        internal static void OnPlaceTaken54_4(PlaceRef43 p, string clan)
+        {
+            if (p == null || !Village54.Module54_4.On || !TributeApplies55_4(p) ||
+                !Anchors_b5.TryGetValue(p.Id, out ZDO anchor) || anchor == null || !anchor.IsValid())
+            {
+                return;
+            }
+
+            try
+            {
+                Vector3 at = new Vector3(p.X, p.Y, p.Z);
+                var guards = new List<ZDO>();
+                var people = new List<ZDO>();
+                var distances = new List<float>();
+                var ids = new List<long>();
+                foreach (ZDO z in new List<ZDO>(ZdosNear_b5(at, p.Radius + 40f)))
+                {
+                    if (z.GetFloat(ZDOVars.s_health, 1f) <= 0f)
+                    {
+                        continue;
+                    }
+
+                    if (z.GetPrefab() == GuardHash_b5)
+                    {
+                        guards.Add(z);
+                    }
+                    else if (PersonRef_b5(z, out PersonRef43 _))
+                    {
+                        Vector3 w = z.GetPosition();
+                        people.Add(z);
+                        distances.Add(Camps43b.Flat(w.x, w.z, p.X, p.Z));
+                        ids.Add(z.m_uid.ID);
+                    }
+                }
+
+                int overseers = Logic.Village54.Tribute54_4.OverseersToMark(Village54.Module54_4.Overseers, guards.Count);
+                for (int i = 0; i < overseers; i++)
+                {
+                    Own43(guards[i]);
+                    guards[i].Set(OverseerHash54_4, true);
+                }
+
+                string mark = Logic.Village54.Tribute54_4.CaptiveMark(p.X, p.Z);
+                Logic.Village54.Tribute54_4.PlanCaptives(Village54.Module54_4.Captives, people.Count,
+                    out int fromSurvivors, out int toSpawn);
+                List<int> order = Logic.Village54.Tribute54_4.CaptiveOrder(distances, ids);
+                for (int i = 0; i < fromSurvivors; i++)
+                {
+                    ZDO z = people[order[i]];
+                    Own43(z);
+                    z.Set(CaptiveHash54_4, mark);
+                }
+
+                int spawned = 0;
+                for (int i = 0; i < toSpawn; i++)
+                {
+                    if (SpawnHeld4("VS_Settler".GetStableHashCode(), at, mark, "", 0f, 1, 0, new string[0], 0f) != null)
+                    {
+                        spawned++;
+                    }
+                }
+
+                DayNow54_4(out long day, out float sortedAt, out float _);
+                Own43(anchor);
+                anchor.Set("vg_l544_paid_night", Logic.Village54.Tribute54_4.NightIndex(day, sortedAt));
+                anchor.Set("vg_l544_vials", 0);
+                anchor.Set("vg_l544_overseers", overseers);
+                EnsureChest54_4(p, clan);
+                Plugin.Log.LogInfo(string.Format(
+                    "Blood tribute: {0} at ({1:0},{2:0}) held by the {3}: {4} overseer(s), {5} captive(s) ({6} new).",
+                    p.Kind, p.X, p.Z, clan, overseers, fromSurvivors + spawned, spawned));
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning("Blood tribute: " + e.Message);
+            }
+        }
+
+        /// <summary>
         /// Called when a taken place is freed: the tribute chest goes, the
         /// captives are settlers again and the anchor's tribute state is
         /// cleared.
@@ -894,6 +977,185 @@ namespace ZaltaVel.Game
 
             // A village heart without a recorded site falls back to one made from its position.
             return SiteOfHeart54_1(anchor) ?? VillageLife54.HeartSite(p.x, p.z);
+        }
+
+        // ---- village archers (L54.3) ------------------------------------------------------
+
+        internal static void Reset54_3()
+        {
+            Archers54_3State.Clear();
+            ArcherLayouts54_3.Clear();
+            Zone54_3.Clear();
+            ZoneSeen54_3.Clear();
+            _next54_3 = 0d;
+            _nextScan54_3 = 0d;
+        }
+
+        /// <summary>
+        /// At most once a second: every village or town whose layout has archer platforms keeps
+        /// its posts manned (a slot left empty is filled again after the respawn time; the first
+        /// fill comes at once), and a raid the archers shot at is written into the village's
+        /// history once the last raider is gone.
+        /// </summary>
+        private static void TickArchers54_3()
+        {
+            if (!Config54_3.On || !SettlementsModule43.Active || ZDOMan.instance == null ||
+                ZNet.instance == null || !ZNet.instance.IsServer())
+            {
+                return;
+            }
+
+            double now = Time.realtimeSinceStartupAsDouble;
+            if (now < _next54_3)
+            {
+                return;
+            }
+
+            _next54_3 = now + 1d;
+            Places43b3();
+            foreach (ZDO heart in new List<ZDO>(_hearts43b3))
+            {
+                if (heart == null || !heart.IsValid())
+                {
+                    continue;
+                }
+
+                if (!Archers54_3State.TryGetValue(heart.m_uid, out ArcherSiteState54_3 state))
+                {
+                    Archers54_3State[heart.m_uid] = state = new ArcherSiteState54_3();
+                }
+
+                if (now < state.Due)
+                {
+                    continue;
+                }
+
+                state.Due = now + Archers54_3.SiteInterval(NearestPlayer54_5(heart.GetPosition()));
+                try
+                {
+                    TickArcherSite54_3(heart, state, now);
+                }
+                catch (Exception e)
+                {
+                    Plugin.Log.LogWarning("Village archers: " + e.Message);
+                }
+            }
+        }
+
+        private static void TickArcherSite54_3(ZDO heart, ArcherSiteState54_3 state, double now)
+        {
+            bool town = IsTownHeart55_4(heart);
+            Site53_2 site = SiteOf53_2(heart, town);
+            if (site == null || site.File == null || site.Frame == null)
+            {
+                return;
+            }
+
+            if (!ArcherLayouts54_3.TryGetValue(site.Layout ?? "", out ArcherSite54_3 layout))
+            {
+                ArcherLayouts54_3[site.Layout ?? ""] = layout = Archers54_3.Read(site.File);
+            }
+
+            int wanted = Archers54_3.Wanted(Config54_3.CountFor(site.Layout ?? ""), layout.Posts.Count);
+            if (!layout.HasArea || wanted <= 0)
+            {
+                return;
+            }
+
+            Vector3 origin = new Vector3(site.Frame.X, site.Frame.Y, site.Frame.Z);
+            float yaw = site.Frame.Yaw;
+            float radius = Math.Max(20f, site.File.Radius) + 10f;
+            var live = new Dictionary<int, ZDO>();
+            int raiders = 0, newHits = 0;
+            foreach (ZDO z in new List<ZDO>(ZdosNear_b5(origin, radius)))
+            {
+                if (z.GetFloat(ZDOVars.s_health, 1f) <= 0f)
+                {
+                    continue;
+                }
+
+                int hash = z.GetPrefab();
+                if (z.GetBool(ArcherHash54_3, false) && z.GetString(SiteKeyHash54_3, "") == site.Id)
+                {
+                    live[z.GetInt(SlotHash54_3, -1)] = z;
+                    int hits = z.GetInt(HitsHash54_3, 0);
+                    state.Hits.TryGetValue(z.m_uid, out int seen);
+                    newHits += Math.Max(0, hits - seen);
+                    state.Hits[z.m_uid] = hits;
+                }
+                else if ((hash == VsRaiderHash54_3 || hash == SabbatHash54_3) &&
+                         Archers54_3.InsideArea(origin.x, origin.z, yaw, layout.Area, z.GetPosition().x, z.GetPosition().z))
+                {
+                    raiders++;
+                }
+            }
+
+            long day = EnvMan.instance != null ? EnvMan.instance.GetDay() : 0L;
+            if (state.Watch.Step(raiders, newHits, day))
+            {
+                SettlementHistory53.Add(heart, -1L, Archers54_3.TokDroveOff,
+                    state.Watch.Hits.ToString(CultureInfo.InvariantCulture));
+            }
+
+            bool seeded = heart.GetBool(Archers54_3.KeySeeded, false);
+            double respawn = Config54_3.RespawnMinutes * 60d;
+            List<int> order = Archers54_3.PostOrder(layout.Posts);
+            int spawned = 0;
+            for (int slot = 0; slot < wanted && slot < order.Count; slot++)
+            {
+                if (live.ContainsKey(slot))
+                {
+                    state.EmptySince.Remove(slot);
+                    continue;
+                }
+
+                // The wait starts when the slot is first seen empty.
+                if (!state.EmptySince.TryGetValue(slot, out double since))
+                {
+                    state.EmptySince[slot] = since = now;
+                }
+
+                if (!Archers54_3.ShouldSpawn(seeded, now - since, respawn))
+                {
+                    continue;
+                }
+
+                ArcherPost54_3 post = layout.Posts[order[slot]];
+                Vector3 at = Village51.VillageRuntime51R.World(origin, yaw, post.X, post.Y, post.Z);
+                float facing = KitMath.NormYaw(post.Yaw + yaw);
+                string prefab = Places43b.SettlerPrefabs[0];
+                ZDO man = CreateSettler52_2(prefab, at + Vector3.up * 0.05f, Quaternion.Euler(0f, facing, 0f), at);
+                if (man == null)
+                {
+                    continue;
+                }
+
+                man.Set(Settlements.Npcs.SettlerEquipment.SlotKeys[0], Archers54_3.BowSlot);
+                man.Set(ArcherHash54_3, true);
+                man.Set(SiteKeyHash54_3, site.Id);
+                man.Set(SlotHash54_3, slot);
+                man.Set(Archers54_3.KeyPost, at);
+                man.Set(Archers54_3.KeyFacing, facing);
+                man.Set(Archers54_3.KeyTown, town);
+                // The frame carries the village origin with its yaw in y, as the archer's sweep
+                // reads it; the area is in the village's own frame.
+                man.Set(Archers54_3.KeyFrame, new Vector3(origin.x, yaw, origin.z));
+                man.Set(Archers54_3.KeyAreaMin, new Vector3(layout.Area.X0, 0f, layout.Area.Z0));
+                man.Set(Archers54_3.KeyAreaMax, new Vector3(layout.Area.X1, 0f, layout.Area.Z1));
+                state.EmptySince.Remove(slot);
+                spawned++;
+            }
+
+            if (spawned > 0)
+            {
+                if (!seeded)
+                {
+                    Own43(heart);
+                    heart.Set(Archers54_3.KeySeeded, true);
+                }
+
+                Plugin.Log.LogInfo(string.Format("Village archers {0}: {1} archer(s) took their posts.", site.Id, spawned));
+            }
         }
     }
 }

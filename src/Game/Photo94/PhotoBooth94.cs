@@ -536,7 +536,7 @@ namespace ZaltaVel.Game.Photo94
                 if (l == null) return "the layout is not loaded (or not valid)";
                 job.DesignPieces = l.Pieces.Count;
                 job.Source = item.Source;
-                job.Collapse = Collapse93.RunDesign(Collapse93.FromLayout(l.Pieces), CollapseMaterials93.Current).Words(0);
+                job.Collapse = Logic.Build.Collapse93.RunDesign(Logic.Build.Collapse93.FromLayout(l.Pieces), CollapseMaterials93.Current).Words(0);
                 // The placement plan; a stand-in is not built.
                 Frame47 frame;
                 var plan = RoundTrip47.Placement(l, 0f, 0f, 0f, 0f, out frame);
@@ -997,7 +997,7 @@ namespace ZaltaVel.Game.Photo94
         private static void ApplyEnv()
         {
             var env = EnvMan.instance;
-            var hud = Hud.instance;
+            var hud = global::Hud.instance;
             // Taken only when _envBefore is null, so these are the values from before the run.
             _envBefore = new PhotoEnv94
             {
@@ -1029,7 +1029,7 @@ namespace ZaltaVel.Game.Photo94
                 env.m_debugTime = s.DebugTime;
                 env.SetForceEnvironment(s.ForceEnv ?? "");
             }
-            if (Hud.instance != null) Hud.instance.m_userHidden = s.HudHidden;
+            if (global::Hud.instance != null) global::Hud.instance.m_userHidden = s.HudHidden;
         }
 
         // -------------------------------------------------------------- the camera --
