@@ -404,4 +404,52 @@ namespace ZaltaVel.Game.Companions
             }
         }
     }
+
+    /// <summary>
+    /// P-VAMP-24-COM: a companion that picks no target of its own turns on the player it was asked
+    /// about when it is hostile to him (a revealed vampire, not its owner) and he is within the
+    /// companion's view range. A target the mod picked is never replaced.
+    /// </summary>
+    [HarmonyPatch]
+    internal static class CompanionPickTargetPatch
+    {
+        private static MethodBase TargetMethod()
+        {
+            // Null when PickTarget was not found; Prepare then keeps this class from patching.
+            return CompanionsInterop.PickTargetMethod;
+        }
+
+        private static bool Prepare()
+        {
+            return CompanionsInterop.Installed && CompanionsInterop.PickTargetMethod != null
+                && CompanionsInterop.CanTellOwner;
+        }
+
+        private static void Postfix(UnityEngine.Component __instance, Player __0, ref Character __result)
+        {
+            if (__result != null || __instance == null || __0 == null)
+            {
+                return;
+            }
+            try
+            {
+                Character self = __instance.GetComponent<Character>();
+                UnityEngine.Component comp;
+                if (self == null || !CompanionsInterop.IsCompanion(self, out comp) || !CompanionsInterop.HostileTo(comp, __0))
+                {
+                    return;
+                }
+                BaseAI ai = __instance.GetComponent<BaseAI>();
+                float distance = UnityEngine.Vector3.Distance(self.transform.position, __0.transform.position);
+                if (CompanionRules24.InAggroRange(distance, ai != null ? ai.m_viewRange : 0f))
+                {
+                    __result = __0;
+                }
+            }
+            catch (Exception)
+            {
+                // the fail-safe: the mod's own pick stands
+            }
+        }
+    }
 }
