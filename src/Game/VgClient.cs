@@ -286,6 +286,9 @@ namespace ZaltaVel.Game
             try { ZaltaVel.Game.Legends.LegendsModule.Reset(); } catch { }
             try { ZaltaVel.Game.SeaBoss24.SeaBossModule.Reset(); } catch { }
             try { ZaltaVel.Game.Hildir24.HildirModule.Reset(); } catch { }
+            try { ZaltaVel.Game.Companions.CompanionNone28Client.Reset(); ZaltaVel.Game.Companions.CompanionsInterop.Reset(); } catch { }
+            try { ZaltaVel.Game.Lairs45.Part45_4.ZillahDark45.Reset(); } catch { }
+            try { ZaltaVel.Game.HomeTowns60Game.HomeTowns60Game.Reset(); } catch { }
             _hasState = false;
             _gen = 0;
             _bloodline = "";
@@ -874,6 +877,8 @@ namespace ZaltaVel.Game
             catch (Exception e) { ZaltaVel.Game.Legends.LegendsInterop.WarnOnce("client-update", "Valheim Legends client update failed (not reported again): " + e.Message); }
             try { ZaltaVel.Game.Hildir24.HildirModule.ClientUpdate(p); }
             catch (Exception e) { Plugin.Log.LogError("Hildir client update failed: " + e.Message); }
+            try { ZaltaVel.Game.Companions.CompanionNone28Client.ClientUpdate(p); }
+            catch (Exception e) { Plugin.Log.LogError("Companions client update failed: " + e.Message); }
             try { ZaltaVel.Game.Raids.RaidMusic.ClientUpdate(p); }
             catch (Exception e) { Plugin.Log.LogError("Raid music update failed: " + e.Message); }
             try { ZaltaVel.Game.Rov.RaceReport.ClientUpdate(p); }

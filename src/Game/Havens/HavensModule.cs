@@ -89,6 +89,7 @@ namespace ZaltaVel.Game.Havens
             _lastVampire = false;
             _nextStatusCheck = 0f;
             HavenSense.Reset();
+            Havens37Game.Reset();
         }
     }
 }
