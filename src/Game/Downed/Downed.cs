@@ -238,7 +238,7 @@ namespace ZaltaVel.Game.Downed
                 bool dying = VgClient.ForcedDeath || VgClient.AshesInProgress;
                 var outcome = DownedRules.Resolve(p.IsDead() || dying, _revivedPending, VgHunt.Staked,
                     VgClient.InTorpor, _until, VgState.NowTicks(), VgHunt.EscapeBlocked(p));
-                if (outcome != DownedOutcome.Wait)
+                if (outcome != DownedOutcome.None)
                 {
                     // Return at once: the 1 HP hold below would otherwise overwrite the health the
                     // outcome just set, such as revived health or 0.
@@ -299,7 +299,7 @@ namespace ZaltaVel.Game.Downed
             float cost = VgConfig9.ReviveBloodCost.Value;
             // Only blood and holy exposure are checked here; the other conditions are passed as
             // fixed values, and the server checks the real state again.
-            if (DownedRules.CanRevive(false, true, true, true, have, cost, VgHunt.HolyExposed(p)) != ReviveRefuseReason.Ok)
+            if (DownedRules.CanRevive(false, true, true, true, have, cost, VgHunt.HolyExposed(p)) != ReviveCheck.Ok)
             {
                 // Refusal text is limited to once per 1.5 s across repeated holds.
                 if (Time.time - _reviveRefusedAt > 1.5f)

@@ -488,7 +488,7 @@ namespace ZaltaVel.Game.Feed
                 VampirePlayerId = s.VampireId,
                 VampireZdo = o?.Zdo?.m_uid ?? ZDOID.None,
                 VampirePosition = o?.Zdo?.GetPosition() ?? Vector3.zero,
-                VictimKind = s.Villager ? (s.Settler ? FeedVictimKind.Settler : s.Townsfolk ? FeedVictimKind.Townsfolk : FeedVictimKind.NpcVillager) : FeedVictimKind.Player,
+                VictimKind = s.Villager ? (s.Settler ? FeedVictimKind.Settler : s.Townsfolk ? FeedVictimKind.Townsfolk : FeedVictimKind.Villager) : FeedVictimKind.Player,
                 VictimZdo = s.VictimZdo,
                 VictimPlayerId = s.VictimPlayerId,
                 VictimPosition = tz?.GetPosition() ?? Vector3.zero,

@@ -196,7 +196,7 @@ namespace ZaltaVel.Game.Gear
         internal static bool MayCraft(Recipe r)
         {
             var c = CraftCheck(r);
-            return c == GearCraftCheck.Pass || c == GearCraftCheck.NotGear;
+            return c == GearCraftCheck.Ok || c == GearCraftCheck.NotGear;
         }
         // ------------------------------------------------------------ incoming damage
         internal static void AdjustIncoming(Player p, HitData hit)

@@ -111,7 +111,7 @@ namespace ZaltaVel.Game.Gear
                         tooWeak = true;
                     }
                     // Recipes that are not gear, and gear that passes the check, stay in the list.
-                    return c != GearCraftCheck.Pass && c != GearCraftCheck.NotGear;
+                    return c != GearCraftCheck.Ok && c != GearCraftCheck.NotGear;
                 });
                 // The message appears at most every 30 s. For example, if shown at t=100, it can
                 // show again from t=130.
@@ -258,7 +258,7 @@ namespace ZaltaVel.Game.Gear
                 GearItems.ForgetAltarCache();
                 ForgeUse use = GearRules.MayUseForge(
                     VgState.IsVampire(fp), GearItems.AltarNearCached(__instance));
-                if (use != ForgeUse.Allowed)
+                if (use != ForgeUse.Ok)
                 {
                     fp.Message(MessageHud.MessageType.Center,
                         use == ForgeUse.NoAltar

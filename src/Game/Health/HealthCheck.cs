@@ -13,8 +13,9 @@ namespace ZaltaVel.Game.Health
 {
     // The start-up health report: Begin runs the config checks once every entry is bound, Startup
     // adds the version, partner and "changed since build" lines and logs the whole block (header to
-    // footer) once every part has reported. Tick re-checks edited config and, once a world is
-    // there, the names in it, and tells a local admin when something changed since the build.
+    // footer) once every part has reported. Tick logs the lines that came too late for the block,
+    // re-checks edited config and, once a world is there, the names in it, and tells a local
+    // admin when something changed since the build.
     static class HealthCheck
     {
         static bool _changed;
@@ -54,9 +55,10 @@ namespace ZaltaVel.Game.Health
             HealthHooks.Printed = true;
         }
 
-        /// <summary>Each frame: the batched config re-check, the names once a world is loaded, the admin note.</summary>
+        /// <summary>Each frame: the late lines, the batched config re-check, the names once a world is loaded, the admin note.</summary>
         internal static void Tick()
         {
+            foreach (string line in HealthHooks.TakeLate()) Plugin.Log.LogWarning("Health check: " + line);
             ConfigCheck.Tick(Time.unscaledTime);
             bool ready = ConfigCheck.WorldReady();
             if (ready && !_namesChecked) ConfigCheck.RunNames();

@@ -61,9 +61,9 @@ namespace ZaltaVel.Game.Health
                 HealthHooks.Report("patches", Health22.PatchSummary(installed, classes.Count, skipped, failed));
                 return new int[] { installed, classes.Count, skipped, failed };
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                Plugin.Log.LogWarning("Patch audit failed: " + e.Message);
+                // The caller logs the plain count instead.
                 return null;
             }
         }

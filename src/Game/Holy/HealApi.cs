@@ -171,7 +171,7 @@ namespace ZaltaVel.Game.Holy
                 }
                 else
                 {
-                    HolyNpc.Hit(target, source, 0f, stated);
+                    HolyNpc.Hit(target, source, 0f, stated, false);
                 }
                 Converted?.Invoke(target, o);
             }

@@ -280,7 +280,7 @@ namespace ZaltaVel.Game.HomeTowns60Game
                     var dict = __instance.m_locationInstances;
                     // Home town positions are gathered again only when the instance dictionary is
                     // a new object or its count has changed.
-                    if (!System.ReferenceEquals(dict, _homesFor) || dict.Count != _homesCount)
+                    if (!object.ReferenceEquals(dict, _homesFor) || dict.Count != _homesCount)
                     {
                         Homes.Clear();
                         foreach (var inst in dict.Values)
@@ -310,7 +310,7 @@ namespace ZaltaVel.Game.HomeTowns60Game
         {
             var zones = zs.m_locations;
             // The name map is rebuilt under the same rule: a new list object or a changed count.
-            if (!System.ReferenceEquals(zones, _namesFor) || zones.Count != _namesCount)
+            if (!object.ReferenceEquals(zones, _namesFor) || zones.Count != _namesCount)
             {
                 Names.Clear();
                 foreach (var l in zones)

@@ -101,7 +101,7 @@ namespace ZaltaVel.Game.Legends
                 LegendsModule.SpiritIsHoly, d.m_spirit, total, out _);
             // This is not a Legends holy hit, so the creature takes it unchanged and is not
             // exposed.
-            if (kind == LegendsHitKind.None) return true;
+            if (kind == LegendsHitKind.Vanilla) return true;
             // A whole holy hit is rebuilt as spirit only; every other damage type is cleared.
             if (kind == LegendsHitKind.WholeHoly)
             {

@@ -5,6 +5,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Security;
+using BepInEx;
 using BepInEx.Bootstrap;
 using ZaltaVel.Game.Shared;
 using ZaltaVel.Logic;
@@ -668,7 +669,7 @@ namespace ZaltaVel.Game.Legends
         internal static bool Hook(string label, bool memberFound)
         {
             // An installed label is added once and dropped from the skipped set.
-            if (LegendsHookRules.Decide(Present, memberFound) == LegendsHookOutcome.Installed)
+            if (LegendsHookRules.Decide(Present, memberFound) == LegendsHookState.Installed)
             {
                 if (!InstalledLabels.Contains(label))
                 {
