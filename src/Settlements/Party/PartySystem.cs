@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using UnityEngine;
 using ZaltaVel.Game;
 using ZaltaVel.Logic;
 using ZaltaVel.Logic.Saga76;
 using ZaltaVel.Logic.Settlements43;
+using ZaltaVel.Settlements.Npcs;
 
 namespace ZaltaVel.Settlements.Party
 {
@@ -70,7 +70,10 @@ namespace ZaltaVel.Settlements.Party
                 });
             }
             foreach (string record in Stowed(p))
-                rows.Add(new SagaPartyRow76 { Name = Field(record, 2), State = VampirePartyState76.Stowed });
+            {
+                Camps43b.CaptiveRecord r = Camps43b.ParseRecord(record);
+                rows.Add(new SagaPartyRow76 { Name = r != null && r.Name.Length > 0 ? r.Name : "$vs_settler", State = VampirePartyState76.Stowed });
+            }
             return rows;
         }
 
@@ -165,7 +168,7 @@ namespace ZaltaVel.Settlements.Party
 
         /// <summary>
         /// Leaving the world: the members beside the local player go with them as stowed records
-        /// (S|prefab|name|stance|health|job|home x|home y|home z|||thrall tag) and leave the world.
+        /// (a captive's record, Camps43b.Record, with the thrall tag after it) and leave the world.
         /// </summary>
         internal static void Stow(Player p)
         {
@@ -176,22 +179,13 @@ namespace ZaltaVel.Settlements.Party
             {
                 Character c = Loaded(z);
                 if (c == null || Vector3.Distance(me, c.transform.position) > AwayDistance) continue;
-                Vector3 home = z.GetVec3(SettlementServer43.HomeKey, Vector3.zero);
-                string prefab = ZNetScene.instance != null && ZNetScene.instance.GetPrefab(z.GetPrefab()) != null
-                    ? ZNetScene.instance.GetPrefab(z.GetPrefab()).name : Places43b.SettlerPrefabs[0];
-                string record = string.Join("|", new[]
-                {
-                    "S", prefab, NameOf(z, c).Replace("|", "").Replace("\n", ""),
-                    z.GetInt(SettlementServer43.StanceKey, 0).ToString(CultureInfo.InvariantCulture),
-                    c.GetHealthPercentage().ToString("0.###", CultureInfo.InvariantCulture),
-                    z.GetInt(SettlementServer43.JobKey, 0).ToString(CultureInfo.InvariantCulture),
-                    home.x.ToString("0.##", CultureInfo.InvariantCulture),
-                    home.y.ToString("0.##", CultureInfo.InvariantCulture),
-                    home.z.ToString("0.##", CultureInfo.InvariantCulture),
-                    "", "",
-                });
-                record = Thralls43c1.WithStowTag(record, z.GetLong(Thralls43c1.KeySettlerId, 0L));
-                records.Add(record);
+                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(z.GetPrefab()) : null;
+                var slots = new List<string>();
+                foreach (string key in SettlerEquipment.SlotKeys) slots.Add(z.GetString(key, ""));
+                string record = Camps43b.Record(prefab != null ? prefab.name : Places43b.SettlerPrefabs[0],
+                    z.GetString("vs_settlername", ""), c.GetHealth(), z.GetInt(ZDOVars.s_level, 1),
+                    z.GetInt("vs_xp", 0), slots);
+                records.Add(Thralls43c1.WithStowTag(record, z.GetLong(Thralls43c1.KeySettlerId, 0L)));
                 if (c.m_nview != null && c.m_nview.IsValid()) c.m_nview.ClaimOwnership();
                 if (ZNetScene.instance != null) ZNetScene.instance.Destroy(c.gameObject);
                 else ZDOMan.instance.DestroyZDO(z);
@@ -211,7 +205,7 @@ namespace ZaltaVel.Settlements.Party
         }
 
         /// <summary>Back in the world: every stowed member stands beside the player again, as a
-        /// following member of their party.</summary>
+        /// following member of their party, with its name, health, level, experience and gear.</summary>
         private static void Unstow(Player p)
         {
             List<string> records = Stowed(p);
@@ -219,7 +213,8 @@ namespace ZaltaVel.Settlements.Party
             int n = 0;
             foreach (string record in records)
             {
-                GameObject prefab = ZNetScene.instance.GetPrefab(Field(record, 1));
+                Camps43b.CaptiveRecord r = Camps43b.ParseRecord(record);
+                GameObject prefab = r != null ? ZNetScene.instance.GetPrefab(r.Prefab) : null;
                 if (prefab == null) continue;
                 GameObject go = UnityEngine.Object.Instantiate(prefab, Beside(p, n++), Quaternion.identity);
                 ZNetView nv = go.GetComponent<ZNetView>();
@@ -228,15 +223,14 @@ namespace ZaltaVel.Settlements.Party
                 z.Set(SettlementServer43.StateKey, SettlementServer43.StateFollowing);
                 z.Set(SettlementServer43.RecruiterKey, p.GetPlayerID());
                 z.Set(SettlementServer43.PartyKey, true);
-                z.Set(SettlementServer43.StanceKey, Int(Field(record, 3)));
-                z.Set(SettlementServer43.JobKey, Int(Field(record, 5)));
-                z.Set(SettlementServer43.HomeKey, new Vector3(Float(Field(record, 6)), Float(Field(record, 7)), Float(Field(record, 8))));
-                if (Field(record, 2).Length > 0) z.Set("vs_settlername", Field(record, 2));
+                if (r.Name.Length > 0) z.Set("vs_settlername", r.Name);
+                if (r.Level > 1) z.Set(ZDOVars.s_level, r.Level);
+                if (r.Hp > 0f) z.Set(ZDOVars.s_health, r.Hp);
+                z.Set("vs_xp", r.Xp);
+                for (int i = 0; i < SettlerEquipment.SlotKeys.Length && i < r.Slots.Length; i++)
+                    if (r.Slots[i].Length > 0) z.Set(SettlerEquipment.SlotKeys[i], r.Slots[i]);
                 long thrall = Thralls43c1.StowedThrallId(record);
                 if (thrall != 0L) z.Set(Thralls43c1.KeySettlerId, thrall);
-                Character c = go.GetComponent<Character>();
-                float health = Float(Field(record, 4));
-                if (c != null && health > 0f) c.SetHealth(c.GetMaxHealth() * health);
             }
             SetStowed(p, new List<string>());
         }
@@ -310,23 +304,6 @@ namespace ZaltaVel.Settlements.Party
             float angle = n * 60f * Mathf.Deg2Rad;
             return p.transform.position + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * Thralls43c1.JoinOffset;
         }
-
-        private static string Field(string record, int i)
-        {
-            string[] f = record.Split('|');
-            return i < f.Length ? f[i] : "";
-        }
-
-        private static int Int(string s)
-        {
-            int v;
-            return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : 0;
-        }
-
-        private static float Float(string s)
-        {
-            float v;
-            return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : 0f;
-        }
     }
 }
+
