@@ -22,7 +22,7 @@ namespace ZaltaVel.Game.Villages
         /// The add-on is found only by this plugin GUID. If the GUID differs, every village rule is
         /// off.
         /// </summary>
-        internal static bool Installed { get { return Chainloader.PluginInfos.ContainsKey("jalvazo.valheim.vikingsvillage"); } }
+        internal static bool Installed { get { return Chainloader.PluginInfos.ContainsKey(Ids15D.VikingsVillageGuid); } }
 
         static bool _resolved;
         static Type _villager, _village, _marker, _identity, _server, _saga, _villagerAi;

@@ -125,7 +125,7 @@ namespace ZaltaVel.Settlements.Fight87
 
     [HarmonyLib.HarmonyPatch(typeof(BaseAI), nameof(BaseAI.IsEnemy),
         new[] { typeof(Character), typeof(Character) })]
-    [HarmonyLib.HarmonyAfter("jalvazo.valheim.vikingsvillage")]
+    [HarmonyLib.HarmonyAfter(ZaltaVel.Game.Ids15D.VikingsVillageGuid)]
     [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.Low)]
     internal static class BloodreaverFoesEnemyPatch87
     {
