@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 using ZaltaVel.Game;
-using ZaltaVel.Logic;
 using ZaltaVel.Logic.Saga76;
 using ZaltaVel.Logic.Settlements43;
 using ZaltaVel.Settlements.Npcs;
@@ -77,28 +75,15 @@ namespace ZaltaVel.Settlements.Party
             return rows;
         }
 
-        /// <summary>`vg party`: one line a member, as the saga shows them; the empty party says
-        /// how many may follow.</summary>
+        /// <summary>`vg party`: one line a member, worded as the saga's party section words it
+        /// (MySaga76.AddParty); the empty party says how many may follow.</summary>
         internal static IEnumerable<string> Describe(Player p)
         {
+            var sheet = new SagaSheet76();
+            sheet.Sections.Add(new SagaSection76 { Id = "party" });
+            MySaga76.AddParty(sheet, Rows76(p), ModConfig.MaxPartySize != null ? ModConfig.MaxPartySize.Value : 0);
             var lines = new List<string>();
-            List<SagaPartyRow76> rows = Rows76(p);
-            if (rows.Count == 0)
-            {
-                lines.Add(VgText.Resolve(VgLang.T("$vg_l76saga_party_none",
-                    ModConfig.MaxPartySize != null ? ModConfig.MaxPartySize.Value : 0)));
-                return lines;
-            }
-            foreach (SagaPartyRow76 r in rows)
-            {
-                string name = LangParts.Own(r.Name ?? "");
-                if (r.State == VampirePartyState76.Stowed)
-                    lines.Add(VgText.Resolve(VgLang.T("$vg_l76saga_party_stowed", name)));
-                else if (r.State == VampirePartyState76.Away)
-                    lines.Add(VgText.Resolve(VgLang.T("$vg_l76saga_party_away", name, r.Metres)));
-                else
-                    lines.Add(VgText.Resolve(VgLang.T("$vg_l76saga_party_here", name, r.StanceToken ?? "", r.HealthPercent, r.Metres)));
-            }
+            foreach (string line in sheet.Section("party").Lines) lines.Add(VgText.Resolve(line));
             return lines;
         }
 
