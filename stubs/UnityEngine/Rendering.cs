@@ -65,6 +65,7 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
+        public Transform[] bones { get; set; } = new Transform[0];
     }
 
     public class TrailRenderer : Renderer { }
@@ -266,6 +267,9 @@ namespace UnityEngine
         }
 
         public int antiAliasing { get; set; } = 1;
+
+        // Nothing to allocate on a graphics device; the texture is ready.
+        public bool Create() => true;
 
         public void Release() { }
     }

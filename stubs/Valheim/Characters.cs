@@ -33,6 +33,23 @@ public class HitData
         public DamageModifier m_modifier;
     }
 
+    /// <summary>How much of each damage type gets through.</summary>
+    public struct DamageModifiers
+    {
+        public DamageModifier m_frost;
+
+        public void Apply(List<DamageModPair> modifiers)
+        {
+            if (modifiers == null) return;
+            foreach (DamageModPair pair in modifiers)
+            {
+                if (pair.m_type == DamageType.Frost && pair.m_modifier != DamageModifier.Normal) m_frost = pair.m_modifier;
+            }
+        }
+
+        public DamageModifier GetModifier(DamageType type) { return type == DamageType.Frost ? m_frost : DamageModifier.Normal; }
+    }
+
     [Serializable]
     public struct DamageTypes
     {
@@ -75,19 +92,14 @@ public class HitData
     public bool m_dodgeable;
     public bool m_blockable;
     public float m_pushForce;
-    public float m_backstabBonus = 1f;
-    public float m_staggerMultiplier = 1f;
     public Vector3 m_point = Vector3.zero;
     public Vector3 m_dir = Vector3.zero;
     public int m_statusEffectHash;
     public ZDOID m_attacker = ZDOID.None;
     public Skills.SkillType m_skill;
     public float m_skillLevel;
-    public float m_skillRaiseAmount = 1f;
-    public bool m_ranged;
     public bool m_ignorePVP;
     public HitType m_hitType;
-    public Collider m_hitCollider;
     public int m_toolTier;
 
     public HitData Clone() { return (HitData)MemberwiseClone(); }
@@ -112,6 +124,30 @@ public class HitData
     {
         m_damage.Modify(multiplier);
     }
+
+    /// <summary>Resisted damage is halved; the strongest modifier met is given back.</summary>
+    public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
+    {
+        significantModifier = DamageModifier.Normal;
+        if (m_damage.m_frost > 0f && modifiers.GetModifier(DamageType.Frost) == DamageModifier.Resistant)
+        {
+            m_damage.m_frost *= 0.5f;
+            significantModifier = DamageModifier.Resistant;
+        }
+    }
+
+    /// <summary>Armour takes off a share of the physical damage: the more damage, the less it helps.</summary>
+    public void ApplyArmor(float ac)
+    {
+        float physical = m_damage.m_damage + m_damage.m_blunt + m_damage.m_slash + m_damage.m_pierce;
+        if (physical <= 0f || ac <= 0f) return;
+        float left = ac < physical / 2f ? physical - ac : physical * physical / (4f * ac);
+        float factor = left / physical;
+        m_damage.m_damage *= factor;
+        m_damage.m_blunt *= factor;
+        m_damage.m_slash *= factor;
+        m_damage.m_pierce *= factor;
+    }
 }
 
 public class Character : MonoBehaviour, Hoverable
@@ -133,6 +169,11 @@ public class Character : MonoBehaviour, Hoverable
     public float m_health = 10f;
     public float m_walkSpeed = 1f;
     public HitData m_lastHit;
+    public float m_swimDepth = 2f;
+    public string m_defeatSetGlobalKey = "";
+    public bool m_tamed;
+    public bool m_isDead;
+    public Rigidbody m_body;
 
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
@@ -150,6 +191,7 @@ public class Character : MonoBehaviour, Hoverable
         s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_zanim = GetComponent<ZSyncAnimation>();
+        m_body = GetComponent<Rigidbody>();
         m_seman = new SEMan(this, m_nview);
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && GetMaxHealth() <= 0f) SetupMaxHealth();
     }
@@ -177,8 +219,6 @@ public class Character : MonoBehaviour, Hoverable
     public SEMan GetSEMan() { return m_seman; }
 
     public virtual bool IsPlayer() { return false; }
-
-    public bool IsBoss() { return m_boss; }
 
     public Vector3 GetCenterPoint() { return transform.position + Vector3.up; }
 
@@ -326,6 +366,10 @@ public class Character : MonoBehaviour, Hoverable
 public class Humanoid : Character
 {
     public GameObject[] m_defaultItems = new GameObject[0];
+    public GameObject[] m_randomWeapon = new GameObject[0];
+    public GameObject[] m_randomArmor = new GameObject[0];
+    public GameObject[] m_randomShield = new GameObject[0];
+    public string m_group = "";
 
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
@@ -410,7 +454,8 @@ public class Player : Humanoid
     public enum PlacementStatus
     {
         Valid,
-        Invalid
+        Invalid,
+        NoBuildZone
     }
 
     public static Player m_localPlayer;
@@ -418,12 +463,17 @@ public class Player : Humanoid
     private static readonly List<Player> s_players = new List<Player>();
 
     public GameObject m_placementGhost;
+    public bool m_deathAnimation;
+    public int m_interactMask;
+    public float m_maxInteractDistance = 5f;
+
+    private string m_guardianPower = "";
+    private bool m_attached;
     public GameObject m_tombstone;
     public GameObject m_visual;
     public Skills m_skills;
     public PlacementStatus m_placementStatus;
     public PieceTable m_buildPieces;
-    public Piece m_hoveringPiece;
 
     private long m_playerID;
     private string m_playerName = "";
@@ -478,11 +528,15 @@ public class Player : Humanoid
         }
     }
 
-    public Skills GetSkills() { return m_skills; }
-
     /// <summary>Shows a message on this player's screen (collected by MessageHud for the local one).</summary>
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
+        Message(type, msg, amount, icon, true);
+    }
+
+    public void Message(MessageHud.MessageType type, string msg, int amount, Sprite icon, bool localize)
+    {
+        if (localize && Localization.instance != null) msg = Localization.instance.Localize(msg);
         m_messages.Add(msg);
         if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
@@ -529,6 +583,63 @@ public class Player : Humanoid
     public bool IsTeleporting() { return m_teleporting; }
 
     public bool IsDebugFlying() { return false; }
+
+    /// <summary>Unseen by creatures (the ghost cheat).</summary>
+    public bool InGhostMode() { return m_ghostMode; }
+
+    public void SetGhostMode(bool ghost) { m_ghostMode = ghost; }
+
+    private bool m_ghostMode;
+
+    private Character m_hoveringCreature;
+    private Vector3 m_lookDir = Vector3.forward;
+
+    public Character GetHoverCreature() { return m_hoveringCreature; }
+
+    /// <summary>What the player looks at (the game finds it by a ray from the camera).</summary>
+    public void SetHover(GameObject hovering, Character creature)
+    {
+        m_hovering = hovering;
+        m_hoveringCreature = creature;
+    }
+
+    public void SetLookDir(Vector3 dir) { m_lookDir = dir.normalized; }
+
+    /// <summary>Takes the piece table out (null leaves building).</summary>
+    public void SetPlaceMode(PieceTable buildPieces)
+    {
+        m_buildPieces = buildPieces;
+        m_placeMode = buildPieces != null;
+        if (buildPieces != null) UpdateAvailablePiecesList();
+    }
+
+    public void SetPlacementGhostValid(bool valid)
+    {
+        if (!valid && m_placementStatus == PlacementStatus.Valid) m_placementStatus = PlacementStatus.Invalid;
+    }
+
+    /// <summary>The resistances of the gear worn (the items' damage modifiers).</summary>
+    public HitData.DamageModifiers GetDamageModifiers(Skills.SkillType? skill = null)
+    {
+        HitData.DamageModifiers mods = new HitData.DamageModifiers();
+        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) mods.Apply(item.m_shared.m_damageModifiers);
+        return mods;
+    }
+
+    /// <summary>The armour of the gear worn.</summary>
+    public float GetBodyArmor()
+    {
+        float armor = 0f;
+        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) armor += item.GetArmor(item.m_quality, 0f);
+        return armor;
+    }
+
+    /// <summary>The death animation: a moment, then the death itself.</summary>
+    public System.Collections.IEnumerator OnPreDeathAnim()
+    {
+        yield return null;
+        OnDeath();
+    }
 
     public bool NoCostCheat() { return m_noPlacementCost; }
 
@@ -577,6 +688,19 @@ public class Player : Humanoid
     public void StopEmote() { m_emote = ""; }
 
     public void SetWalk(bool walk) { m_walk = walk; }
+
+    public bool GetWalk() { return m_walk; }
+
+    public Vector3 GetEyePoint() { return transform.position + Vector3.up * 1.7f; }
+
+    public string GetGuardianPowerName() { return m_guardianPower; }
+
+    public void SetGuardianPower(string name) { m_guardianPower = name ?? ""; }
+
+    /// <summary>Sitting in a chair, on a ship or a cart.</summary>
+    public bool IsAttached() { return m_attached; }
+
+    public void SetAttached(bool attached) { m_attached = attached; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsPVPEnabled() { return m_pvp; }
@@ -685,7 +809,7 @@ public class SEMan
     public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
 
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-    private readonly Character m_character;
+    public Character m_character;
     private readonly ZNetView m_nview;
 
     public SEMan(Character character, ZNetView nview)
@@ -771,6 +895,8 @@ public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
     public string m_tooltip = "";
+    public string m_startMessage = "";
+    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public Sprite m_icon;
     public float m_ttl;
 
@@ -788,6 +914,7 @@ public class StatusEffect : ScriptableObject
     public virtual void Setup(Character character)
     {
         m_character = character;
+        if (!string.IsNullOrEmpty(m_startMessage)) character.Message(m_startMessageType, m_startMessage);
     }
 
     public virtual void UpdateStatusEffect(float dt)
@@ -820,7 +947,20 @@ public class StatusEffect : ScriptableObject
 
 public class SE_Stats : StatusEffect
 {
+    public float m_healthUpFront;
+    public float m_healthOverTime;
+    public float m_healthOverTimeTickHP;
+    public float m_healthPerTick;
     public float m_healthRegenMultiplier = 1f;
+    public float m_staminaRegenMultiplier = 1f;
+    public float m_eitrRegenMultiplier = 1f;
+    public float m_damageModifier = 1f;
+    public HitData.DamageTypes m_percentigeDamageModifiers;
+    public float m_addArmor;
+    public float m_armorMultiplier;
+    public float m_speedModifier;
+    public float m_addMaxCarryWeight;
+    public Vector3 m_jumpModifier;
     public Skills.SkillType m_skillLevel;
     public float m_skillLevelModifier;
     public Skills.SkillType m_skillLevel2;
@@ -830,12 +970,16 @@ public class SE_Stats : StatusEffect
     public override void Setup(Character character)
     {
         base.Setup(character);
+        if (m_healthUpFront > 0f) character.Heal(m_healthUpFront);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UpdateStatusEffect(float dt)
     {
+        int before = (int)m_time;
         base.UpdateStatusEffect(dt);
+        // A heal over time comes once a second.
+        if ((int)m_time > before && m_healthOverTimeTickHP > 0f && m_character != null) m_character.Heal(m_healthOverTimeTickHP);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -886,7 +1030,7 @@ public class BaseAI : MonoBehaviour
     public float m_hearRange = 9999f;
     public bool m_aggravatable;
     public bool m_passiveAggresive;
-    public bool m_fleeIfLowHealth;
+    public float m_fleeIfLowHealth;
     public bool m_fleeIfNotAlerted;
     public bool m_fleeIfHurtWhenTargetCantBeReached = true;
     public bool m_fleeInLava = true;
@@ -955,6 +1099,8 @@ public class BaseAI : MonoBehaviour
 
     public void SetDespawnInDay(bool despawn) { m_despawnInDay = despawn; }
 
+    public bool DespawnInDay() { return m_despawnInDay; }
+
     /// <summary>Steps towards the point at walking speed; true once within the distance.</summary>
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
@@ -996,7 +1142,7 @@ public class BaseAI : MonoBehaviour
         float bestDistance = float.MaxValue;
         foreach (Character c in Character.GetAllCharacters())
         {
-            if (!IsEnemy(m_character, c) || c.IsDead()) continue;
+            if (!IsEnemy(m_character, c) || c.IsDead() || (c is Player player && player.InGhostMode())) continue;
             float d = Vector3.Distance(transform.position, c.transform.position);
             if (d < m_viewRange && d < bestDistance)
             {
@@ -1054,6 +1200,11 @@ public class MonsterAI : BaseAI
 
 public class Tameable : MonoBehaviour
 {
+    public bool m_commandable;
+    public ItemDrop m_saddleItem;
+
+    public Sadle m_saddle;
+
     private ZNetView m_nview;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1072,6 +1223,8 @@ public class Tameable : MonoBehaviour
     {
         if (m_nview == null || !m_nview.IsValid() || IsTamed()) return;
         m_nview.GetZDO().Set(ZDOVars.s_tamed, true);
+        Character character = GetComponent<Character>();
+        if (character != null) character.m_tamed = true;
     }
 }
 
@@ -1136,6 +1289,8 @@ public class CharacterDrop : MonoBehaviour
 public class VisEquipment : MonoBehaviour
 {
     public SkinnedMeshRenderer m_bodyModel;
+    public Player m_playerComponent;
+    public bool m_isPlayer;
     public Transform m_helmet;
     public int m_currentModelIndex;
 
@@ -1198,4 +1353,48 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetTrigger(string name) { m_triggers.Add(name); }
 
     public bool GetBool(int hash) { return m_bools.TryGetValue(hash, out bool v) && v; }
+}
+
+/// <summary>Turns the local player's input into the player's controls.</summary>
+public class PlayerController : MonoBehaviour
+{
+}
+
+/// <summary>Lets a character speak in the chat.</summary>
+public class Talker : MonoBehaviour
+{
+    public enum Type
+    {
+        Normal
+    }
+}
+
+/// <summary>A creature's lines said to players nearby.</summary>
+public class NpcTalk : MonoBehaviour
+{
+}
+
+/// <summary>Tame creatures breeding.</summary>
+public class Procreation : MonoBehaviour
+{
+}
+
+/// <summary>A young creature growing into its adult prefab.</summary>
+public class Growup : MonoBehaviour
+{
+}
+
+/// <summary>The saddle a creature wears.</summary>
+public class Sadle : MonoBehaviour
+{
+}
+
+/// <summary>Keeps an object's transform in step with its ZDO.</summary>
+public class ZSyncTransform : MonoBehaviour
+{
+}
+
+/// <summary>Keeps an object afloat on water.</summary>
+public class Floating : MonoBehaviour
+{
 }

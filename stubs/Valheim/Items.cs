@@ -49,7 +49,25 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public StatusEffect m_consumeStatusEffect;
+            public StatusEffect m_equipStatusEffect;
+            public StatusEffect m_setStatusEffect;
+            public string m_setName = "";
+            public int m_setSize;
+            public string m_description = "";
+            public float m_weight = 1f;
+            public float m_maxDurability = 100f;
+            public float m_movementModifier;
+            public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
             public float m_food;
+            public float m_foodStamina;
+            public float m_foodEitr;
+            public PieceTable m_buildPieces;
+            public GameObject m_spawnOnHitTerrain;
+            public float m_aiAttackRange = 2f;
+            public float m_aiAttackRangeMin;
+            public float m_aiAttackInterval = 2f;
+            public AiTarget m_aiTargetType;
+            public EffectList m_triggerEffect = new EffectList();
         }
 
         public int m_stack = 1;
@@ -101,7 +119,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return damages;
         }
 
-        public float GetMaxDurability() { return 100f * m_quality; }
+        public float GetMaxDurability() { return m_shared.m_maxDurability; }
 
         public Sprite GetIcon()
         {
@@ -150,16 +168,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_stack, stack);
     }
 
-    /// <summary>Drops a stack of the item into the world.</summary>
-    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
-    {
-        ItemDrop drop = UnityEngine.Object.Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
-        drop.m_itemData = item.Clone();
-        drop.m_itemData.m_dropPrefab = item.m_dropPrefab;
-        drop.SetStack(amount > 0 ? amount : item.m_stack);
-        return drop;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() { return m_itemData.m_shared.m_name; }
 
@@ -178,9 +186,13 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemData item) { return false; }
 }
 
+/// <summary>A weapon's attack: its animation and what it shoots.</summary>
+[Serializable]
 public class Attack
 {
-    public float m_attackStamina;
+    public string m_attackAnimation = "";
+    public bool m_requiresReload;
+    public GameObject m_attackProjectile;
 }
 
 public class Inventory
@@ -221,8 +233,6 @@ public class Inventory
         }
         return null;
     }
-
-    public bool HaveItem(string name) { return GetItem(name) != null; }
 
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
@@ -314,6 +324,11 @@ public class Inventory
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
         return prefab != null ? AddItem(prefab, stack, quality, variant, crafterID, crafterName, position, pickedUp) : null;
+    }
+
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp, bool worldLevel)
+    {
+        return AddItem(name, stack, quality, variant, crafterID, crafterName, new Vector2i(-1, -1), pickedUp);
     }
 
     public ItemDrop.ItemData AddItem(GameObject prefab, int stack, int quality, int variant, long crafterID, string crafterName, Vector2i position, bool pickedUp = false, bool something = false, bool worldLevel = false)
@@ -522,6 +537,25 @@ public class ObjectDB : MonoBehaviour
         return null;
     }
 
+    /// <summary>A terrain tool's operation by its piece name (from the tools' piece tables).</summary>
+    public bool TryGetTerrainOp(string name, out TerrainOp op)
+    {
+        foreach (GameObject go in m_items)
+        {
+            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+            PieceTable table = drop != null ? drop.m_itemData.m_shared.m_buildPieces : null;
+            if (table == null) continue;
+            foreach (GameObject piece in table.m_pieces)
+            {
+                if (piece == null || piece.name != name) continue;
+                op = piece.GetComponent<TerrainOp>();
+                if (op != null) return true;
+            }
+        }
+        op = null;
+        return false;
+    }
+
     public Recipe GetRecipe(ItemDrop.ItemData item)
     {
         foreach (Recipe recipe in m_recipes)
@@ -549,7 +583,16 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public string m_name = "";
     public Skills.SkillType m_craftingSkill;
     public bool m_upgrader;
+    public float m_useDistance = 2f;
+    public GameObject m_haveFireObject;
+    public GameObject m_inUseObject;
+    public EffectList m_craftItemEffects = new EffectList();
     public EffectList m_craftItemDoneEffects = new EffectList();
+
+    public bool InUseDistance(Humanoid human)
+    {
+        return Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable()
@@ -562,8 +605,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     {
         s_allStations.Remove(this);
     }
-
-    public static List<CraftingStation> GetAllStations() { return s_allStations; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() { return m_name; }
@@ -591,15 +632,9 @@ public class DropTable
     public struct DropData
     {
         public GameObject m_item;
-        public int m_stackMin;
-        public int m_stackMax;
-        public float m_weight;
     }
 
     public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
-    public float m_dropChance = 1f;
 }
 
 public class EffectList
@@ -614,12 +649,15 @@ public class EffectList
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
     /// <summary>Makes each enabled effect's object at the place.</summary>
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, bool attachToParent = false)
     {
         List<GameObject> made = new List<GameObject>();
         foreach (EffectData effect in m_effectPrefabs)
         {
-            if (effect.m_enabled && effect.m_prefab != null) made.Add(UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot));
+            if (!effect.m_enabled || effect.m_prefab == null) continue;
+            GameObject go = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
+            if (attachToParent && baseParent != null) go.transform.SetParent(baseParent, true);
+            made.Add(go);
         }
         return made.ToArray();
     }

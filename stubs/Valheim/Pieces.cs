@@ -54,6 +54,7 @@ public class Piece : StaticTarget
     public bool m_enabled = true;
     public bool m_canBeRemoved = true;
     public bool m_allowedInDungeons;
+    public bool m_groundPiece;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
     public EffectList m_placeEffect = new EffectList();
@@ -139,6 +140,12 @@ public class WearNTear : MonoBehaviour
     public bool m_snowDamageImmune;
     public bool m_ashDamageImmune;
     public bool m_burnable = true;
+    public bool m_supports = true;
+    public EffectList m_hitEffect = new EffectList();
+    public EffectList m_destroyedEffect = new EffectList();
+    public GameObject m_new;
+    public GameObject m_worn;
+    public GameObject m_broken;
 
     public ZNetView m_nview;
     public Piece m_piece;
@@ -209,6 +216,7 @@ public class WearNTear : MonoBehaviour
     {
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.GetZDO().Set(ZDOVars.s_health, 0f);
+        m_destroyedEffect.Create(transform.position, transform.rotation);
         ZNetScene.instance.Destroy(gameObject);
     }
 }
@@ -412,6 +420,8 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
         public ItemDrop m_prefab;
         public int m_stack = 1;
         public int m_price = 100;
+        public string m_tooltip = "";
+        public EffectList m_buyPlayerEffects = new EffectList();
         public string m_requiredGlobalKey = "";
     }
 
@@ -461,6 +471,11 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnBought(TradeItem item)
     {
+        if (item != null && Player.m_localPlayer != null) item.m_buyPlayerEffects.Create(Player.m_localPlayer.transform.position, Quaternion.identity);
+    }
+
+    public void OnSold()
+    {
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -472,6 +487,13 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
 public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
+    public string m_useItemText = "";
+    public float m_spawnBossMinDistance = 5f;
+    public float m_spawnBossMaxDistance = 40f;
+    public float m_spawnYOffset = 1f;
+    public bool m_enableSolidHeightCheck = true;
+    public bool m_alertOnSpawn;
+    public bool m_useItemStands;
     public ItemDrop m_bossItem;
     public int m_bossItems = 1;
     public GameObject m_bossPrefab;
@@ -511,31 +533,88 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool CanSpawnBoss(Vector3 point, out Vector3 spawnPoint)
     {
-        spawnPoint = point + transform.forward * 5f;
+        float distance = (m_spawnBossMinDistance + m_spawnBossMaxDistance) / 2f;
+        spawnPoint = point + transform.forward * distance + Vector3.up * m_spawnYOffset;
+        if (m_enableSolidHeightCheck && ZoneSystem.instance != null) spawnPoint.y = ZoneSystem.instance.GetGroundHeight(spawnPoint) + m_spawnYOffset;
         return m_bossPrefab != null;
     }
 
+    /// <summary>The boss is called: it comes after the spawn delay.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_SpawnBoss(long senderId, Vector3 point)
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
+        if (IsBossSpawnQueued()) return;
         m_bossSpawnPoint = point;
-        DelayedSpawnBoss();
+        m_spawnIn = m_spawnBossDelay;
+        m_spawnQueued = true;
     }
 
     private Vector3 m_bossSpawnPoint;
+    private bool m_spawnQueued;
+    private float m_spawnIn;
+
+    public bool IsBossSpawnQueued() { return m_spawnQueued; }
+
+    private void Update()
+    {
+        if (!m_spawnQueued) return;
+        m_spawnIn -= Time.deltaTime;
+        if (m_spawnIn <= 0f) DelayedSpawnBoss();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DelayedSpawnBoss()
     {
+        m_spawnQueued = false;
         if (m_bossPrefab == null) return;
-        UnityEngine.Object.Instantiate(m_bossPrefab, m_bossSpawnPoint, Quaternion.identity);
+        GameObject boss = UnityEngine.Object.Instantiate(m_bossPrefab, m_bossSpawnPoint, Quaternion.identity);
+        BaseAI ai = boss.GetComponent<BaseAI>();
+        if (m_alertOnSpawn && ai != null) ai.Alert();
     }
 }
 
 public class ItemStand : MonoBehaviour, Hoverable, Interactable
 {
+    /// <summary>How an item hangs on the stand: its offset and turn.</summary>
+    [Serializable]
+    public class OrientationSettings
+    {
+        public Vector3 m_position;
+        public Vector3 m_rotation;
+        public Vector3 m_scale = Vector3.one;
+    }
+
+    public List<OrientationSettings> m_orientations = new List<OrientationSettings>();
+
+    /// <summary>Where an item hangs on the stand: its "attach" child, else the stand itself.</summary>
+    public Transform GetAttach(ItemDrop.ItemData item)
+    {
+        Transform attach = Utils.FindChild(transform, "attach");
+        return attach != null ? attach : transform;
+    }
+
+    /// <summary>The part of an item prefab shown on a stand: its "attach" child.</summary>
+    public static GameObject GetAttachPrefab(GameObject item)
+    {
+        Transform attach = Utils.FindChild(item.transform, "attach");
+        return attach != null ? attach.gameObject : null;
+    }
+
+    /// <summary>The object to place for an attach prefab (the prefab itself here).</summary>
+    public static GameObject GetAttachGameObject(GameObject prefab)
+    {
+        return prefab;
+    }
+
+    /// <summary>The ways the item may hang (every orientation of this stand).</summary>
+    public void GetOrientationSettings(ItemDrop.ItemData item, ref List<OrientationSettings> settings)
+    {
+        settings.AddRange(m_orientations);
+    }
+
     public string m_name = "";
+    public StatusEffect m_guardianPower;
 
     public ZNetView m_nview;
 
@@ -613,9 +692,11 @@ public class Vegvisir : MonoBehaviour, Hoverable, Interactable
 
 public class Teleport : MonoBehaviour, Hoverable, Interactable
 {
+    public string m_hoverText = "$location_enter";
+    public string m_enterText = "";
     public Teleport m_targetPoint;
 
-    public string GetHoverText() { return ""; }
+    public string GetHoverText() { return m_hoverText; }
 
     public string GetHoverName() { return ""; }
 
@@ -633,6 +714,13 @@ public class Teleport : MonoBehaviour, Hoverable, Interactable
 
 public class TeleportWorld : MonoBehaviour
 {
+    public ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Teleport(Player player)
     {
@@ -724,7 +812,9 @@ public class Destructible : MonoBehaviour
 
 public class MineRock : MonoBehaviour
 {
+    public string m_name = "";
     public float m_health = 2f;
+    public DropTable m_dropItems = new DropTable();
 
     public ZNetView m_nview;
 
@@ -752,7 +842,9 @@ public class MineRock : MonoBehaviour
 
 public class MineRock5 : MonoBehaviour
 {
+    public string m_name = "";
     public float m_health = 2f;
+    public DropTable m_dropItems = new DropTable();
 
     public ZNetView m_nview;
 
@@ -835,9 +927,19 @@ public class SpawnArea : MonoBehaviour
     }
 }
 
-public class Projectile : MonoBehaviour
+/// <summary>Something shot or thrown: set off by its owner with a velocity and a hit.</summary>
+public interface IProjectile
+{
+    void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
+}
+
+public class Projectile : MonoBehaviour, IProjectile
 {
     public HitData.DamageTypes m_damage;
+    public float m_aoe;
+    public float m_gravity;
+    public GameObject m_spawnOnHit;
+    public bool m_didHit;
 
     public Character m_owner;
 
@@ -855,6 +957,8 @@ public class Projectile : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
     {
+        m_didHit = true;
+        if (m_spawnOnHit != null) UnityEngine.Object.Instantiate(m_spawnOnHit, hitPoint, Quaternion.identity);
         Character target = collider != null ? collider.GetComponentInParent<Character>() : null;
         if (target != null && target != m_owner)
         {
@@ -919,6 +1023,65 @@ public class SmokeSpawner : MonoBehaviour
     }
 }
 
+/// <summary>A fire: its lit look at each detail level.</summary>
 public class Fireplace : MonoBehaviour
+{
+    public GameObject m_enabledObject;
+    public GameObject m_enabledObjectLow;
+    public GameObject m_enabledObjectHigh;
+}
+
+/// <summary>A seat a player can sit on.</summary>
+public class Chair : MonoBehaviour
+{
+}
+
+/// <summary>A sign with a line of text.</summary>
+public class Sign : MonoBehaviour
+{
+}
+
+/// <summary>A smelter or kiln.</summary>
+public class Smelter : MonoBehaviour
+{
+}
+
+/// <summary>A piece that extends a crafting station (raising its level).</summary>
+public class StationExtension : MonoBehaviour
+{
+}
+
+/// <summary>A boss's stone in the start temple.</summary>
+public class BossStone : MonoBehaviour
+{
+}
+
+/// <summary>What an object drops when it is destroyed.</summary>
+public class DropOnDestroyed : MonoBehaviour
+{
+}
+
+/// <summary>A standing tree.</summary>
+public class TreeBase : MonoBehaviour
+{
+}
+
+/// <summary>A felled tree's log.</summary>
+public class TreeLog : MonoBehaviour
+{
+}
+
+/// <summary>Something picked by hand (berries, mushrooms, stones).</summary>
+public class Pickable : MonoBehaviour
+{
+}
+
+/// <summary>A sapling or crop growing.</summary>
+public class Plant : MonoBehaviour
+{
+}
+
+/// <summary>Loot that appears in a place (a chest's or a dungeon's).</summary>
+public class LootSpawner : MonoBehaviour
 {
 }

@@ -53,8 +53,6 @@ public class Terminal : MonoBehaviour
             commands[Command] = this;
         }
 
-        public List<string> GetTabOptions() { return m_tabOptionsFetcher != null ? m_tabOptionsFetcher() : null; }
-
         public bool IsValid(Terminal context)
         {
             return !IsCheat || m_cheat;
@@ -172,6 +170,12 @@ public class Chat : Terminal
     }
 
     public bool HasFocus() { return false; }
+
+    /// <summary>A chat line from someone.</summary>
+    public void AddString(string user, string text, Talker.Type type, bool timestamp = false)
+    {
+        AddString(user + ": " + text);
+    }
 
     public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
     {

@@ -77,6 +77,11 @@ public class MessageHud : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    public void ShowBiomeFoundMsg(string text, bool playStinger)
+    {
+        ShowMessage(MessageType.Center, text);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showText = true)
     {
@@ -85,14 +90,51 @@ public class MessageHud : MonoBehaviour
     }
 }
 
+/// <summary>A hover text shown over a UI element.</summary>
+public class UITooltip : MonoBehaviour
+{
+    public string m_text = "";
+    public string m_topic = "";
+
+    public void Set(string topic, string text)
+    {
+        m_topic = topic;
+        m_text = text;
+    }
+}
+
 public class InventoryGui : MonoBehaviour
 {
+    /// <summary>A recipe in the crafting list, with the item it would upgrade (if any).</summary>
+    public struct RecipeDataPair
+    {
+        public Recipe Recipe;
+        public ItemDrop.ItemData ItemData;
+
+        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData data)
+        {
+            Recipe = recipe;
+            ItemData = data;
+        }
+    }
+
     public static InventoryGui instance;
 
     public Container m_currentContainer;
     public Recipe m_craftRecipe;
     public ItemDrop.ItemData m_craftUpgradeItem;
-    public KeyValuePair<Recipe, ItemDrop.ItemData> m_selectedRecipe;
+    public int m_craftVariant;
+    public bool m_multiCrafting;
+    public bool m_touchMultiCrafting;
+    public float m_craftTimer = -1f;
+    public float m_craftDuration = 2f;
+    public GameObject CraftingVibration;
+    public TMPro.TMP_Text m_itemCraftType;
+    public UnityEngine.UI.Button m_craftButton;
+    public GameObject[] m_recipeRequirementList = new GameObject[0];
+    public GameObject[] m_uiGroups = new GameObject[0];
+    private int m_activeGroup;
+    public RecipeDataPair m_selectedRecipe;
     public List<Recipe> m_availableRecipes = new List<Recipe>();
 
     private bool m_visible;
@@ -109,6 +151,8 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() { return instance != null && instance.m_visible; }
 
+    public bool IsContainerOpen() { return m_visible && m_currentContainer != null; }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)
     {
@@ -123,6 +167,42 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer = null;
     }
 
+    /// <summary>Shows one of the screen's tabs.</summary>
+    public void SetActiveGroup(GameObject group, bool playSound)
+    {
+        int index = Array.IndexOf(m_uiGroups, group);
+        if (index >= 0) m_activeGroup = index;
+    }
+
+    /// <summary>Fills a requirement row with the resource and how much of it the player has.</summary>
+    public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier = 1)
+    {
+        if (req == null || req.m_resItem == null) return false;
+        elementRoot.gameObject.SetActive(true);
+        elementRoot.name = req.m_resItem.m_itemData.m_shared.m_name + " " + req.m_amount * craftMultiplier;
+        return true;
+    }
+
+    public static void HideRequirement(Transform elementRoot)
+    {
+        elementRoot.gameObject.SetActive(false);
+    }
+
+    /// <summary>Refreshes the crafting panel for the selected recipe.</summary>
+    public void UpdateCraftingPanel(bool focusView = false)
+    {
+        if (Player.m_localPlayer != null) UpdateRecipe(Player.m_localPlayer, 0f);
+    }
+
+    private void Update()
+    {
+        if (m_craftTimer < 0f || m_craftRecipe == null) return;
+        m_craftTimer += Time.deltaTime;
+        if (m_craftTimer < m_craftDuration) return;
+        m_craftTimer = -1f;
+        if (Player.m_localPlayer != null) DoCrafting(Player.m_localPlayer);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateRecipeList(List<Recipe> recipes)
     {
@@ -134,17 +214,22 @@ public class InventoryGui : MonoBehaviour
     {
     }
 
+    /// <summary>Starts crafting the selected recipe; DoCrafting runs when the timer ends.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnCraftPressed()
     {
-        if (Player.m_localPlayer != null) DoCrafting(Player.m_localPlayer);
+        if (m_selectedRecipe.Recipe == null) return;
+        m_craftRecipe = m_selectedRecipe.Recipe;
+        m_craftUpgradeItem = m_selectedRecipe.ItemData;
+        m_craftTimer = 0f;
     }
 
-    /// <summary>Crafts the selected recipe: takes its resources and gives the item.</summary>
+    /// <summary>Crafts the recipe being made (else the selected one): takes its resources and gives the item.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoCrafting(Player player)
     {
-        Recipe recipe = m_selectedRecipe.Key;
+        Recipe recipe = m_craftRecipe ?? m_selectedRecipe.Recipe;
+        m_craftRecipe = null;
         if (recipe == null || recipe.m_item == null || !player.HaveRequirements(recipe, false, 1)) return;
         foreach (Piece.Requirement req in recipe.m_resources)
         {
@@ -160,6 +245,10 @@ public class StoreGui : MonoBehaviour
 
     public Trader m_trader;
     public Trader.TradeItem m_selectedItem;
+    public ItemDrop m_coinPrefab;
+
+    /// <summary>The wares on show (the trader's items on sale now).</summary>
+    public List<Trader.TradeItem> m_itemList = new List<Trader.TradeItem>();
 
     private bool m_visible;
 
@@ -179,6 +268,12 @@ public class StoreGui : MonoBehaviour
     {
         m_trader = trader;
         m_visible = true;
+        FillList();
+    }
+
+    public void FillList()
+    {
+        m_itemList = m_trader != null ? m_trader.GetAvailableItems() : new List<Trader.TradeItem>();
     }
 
     public void Hide()
@@ -193,17 +288,18 @@ public class StoreGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (m_selectedItem == null || player == null || m_trader == null) return;
-        if (player.GetInventory().CountItems("$item_coins") < m_selectedItem.m_price) return;
+        string coins = m_coinPrefab != null ? m_coinPrefab.m_itemData.m_shared.m_name : "";
+        if (player.GetInventory().CountItems(coins) < m_selectedItem.m_price) return;
         if (player.GetInventory().AddItem(m_selectedItem.m_prefab.gameObject, m_selectedItem.m_stack))
         {
-            player.GetInventory().RemoveItem("$item_coins", m_selectedItem.m_price);
+            player.GetInventory().RemoveItem(coins, m_selectedItem.m_price);
             m_trader.OnBought(m_selectedItem);
         }
     }
 
     /// <summary>The first item the player could sell (one with a value).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private ItemDrop.ItemData GetSellableItem()
+    public ItemDrop.ItemData GetSellableItem()
     {
         Player player = Player.m_localPlayer;
         if (player == null) return null;
@@ -222,8 +318,9 @@ public class StoreGui : MonoBehaviour
         if (item == null || player == null) return;
         int price = (int)(item.m_shared.m_value * item.m_stack);
         player.GetInventory().RemoveItem(item);
-        GameObject coins = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Coins") : null;
-        if (coins != null) player.GetInventory().AddItem(coins, price);
+        if (m_coinPrefab != null) player.GetInventory().AddItem(m_coinPrefab.gameObject, price);
+        if (m_trader != null) m_trader.OnSold();
+        FillList();
     }
 }
 
@@ -259,6 +356,7 @@ public class Minimap : MonoBehaviour
         public bool m_checked;
         public long m_ownerID;
         public Splatform.PlatformUserID m_author;
+        public Sprite m_icon;
         public bool m_doubleSize;
         public bool m_animate;
         public float m_worldSize;
@@ -366,6 +464,24 @@ public class Minimap : MonoBehaviour
         pin.m_author = author;
         m_pins.Add(pin);
         return pin;
+    }
+
+    /// <summary>The map colour of a biome.</summary>
+    public Color GetPixelColor(Heightmap.Biome biome)
+    {
+        switch (biome)
+        {
+            case Heightmap.Biome.Meadows: return new Color(0.57f, 0.66f, 0.28f);
+            case Heightmap.Biome.BlackForest: return new Color(0.42f, 0.45f, 0.25f);
+            case Heightmap.Biome.Swamp: return new Color(0.64f, 0.45f, 0.31f);
+            case Heightmap.Biome.Mountain: return Color.white;
+            case Heightmap.Biome.Plains: return new Color(0.9f, 0.72f, 0.41f);
+            case Heightmap.Biome.Mistlands: return new Color(0.2f, 0.2f, 0.2f);
+            case Heightmap.Biome.AshLands: return new Color(0.69f, 0.19f, 0.19f);
+            case Heightmap.Biome.DeepNorth: return new Color(0.85f, 0.9f, 1f);
+            case Heightmap.Biome.Ocean: return new Color(0.2f, 0.3f, 0.6f);
+            default: return Color.black;
+        }
     }
 
     public void RemovePin(PinData pin)
@@ -576,8 +692,20 @@ public class ZInput
 
 namespace Valheim.SettingsGui
 {
+    /// <summary>A row of the key settings: the button it binds and its place on the screen.</summary>
+    public class KeySetting
+    {
+        public string m_keyName = "";
+        public RectTransform m_keyTransform;
+        public List<string> m_blockedButtons = new List<string>();
+    }
+
     public class KeyboardMouseSettings : MonoBehaviour
     {
+        public List<KeySetting> m_keys = new List<KeySetting>();
+        public int m_keyCols = 2;
+        public int m_keyRows;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Initialize()
         {

@@ -55,13 +55,14 @@ public class PlayerProfile
         m_stats.TryGetValue(stat, out float value);
         m_stats[stat] = value + amount;
     }
-
-    public float GetStat(PlayerStatType stat) { return m_stats.TryGetValue(stat, out float value) ? value : 0f; }
 }
 
 public class Game : MonoBehaviour
 {
     public static Game instance;
+
+    public static float m_enemyDamageRate = 1f;
+    public static float m_localDamgeTakenRate = 1f;
 
     public string m_StartLocation = "StartTemple";
     public PlayerProfile m_playerProfile;
@@ -70,6 +71,17 @@ public class Game : MonoBehaviour
     public bool m_sleeping;
 
     public PlayerProfile GetPlayerProfile() { return m_playerProfile; }
+
+    /// <summary>How hard enemies hit players near the point (more players about, harder hits).</summary>
+    public float GetDifficultyDamageScalePlayer(Vector3 pos)
+    {
+        int near = 0;
+        foreach (Player p in Player.GetAllPlayers())
+        {
+            if (Vector3.Distance(p.transform.position, pos) < 200f) near++;
+        }
+        return 1f + Mathf.Max(0, near - 1) * 0.04f;
+    }
 
     /// <summary>The profile is kept in memory only here; saving writes nothing.</summary>
     public void SavePlayerProfile(bool setLogoutPoint, bool logoutPoint = false)
@@ -126,6 +138,10 @@ public class EnvSetup
     public string m_name = "";
     public bool m_default;
     public bool m_alwaysDark;
+    public bool m_isCold;
+    public bool m_isColdAtNight;
+    public bool m_isFreezing;
+    public bool m_isFreezingAtNight;
     public Color m_ambColorDay = Color.white;
     public Color m_ambColorNight = Color.white;
     public Color m_fogColorDay = Color.white;
@@ -265,16 +281,16 @@ public class ZoneSystem : MonoBehaviour
 
     public static ZoneSystem instance;
 
-    /// <summary>A sector's number: both coordinates in one value.</summary>
+    /// <summary>A sector's slot in the object table (ZDOMan.m_objectsBySector); past the table's end when outside it.</summary>
     public struct SectorIndex : IEquatable<SectorIndex>
     {
-        public readonly int m_index;
+        public readonly int Sector;
 
-        public SectorIndex(int index) { m_index = index; }
+        public SectorIndex(int sector) { Sector = sector; }
 
-        public bool Equals(SectorIndex other) { return m_index == other.m_index; }
+        public bool Equals(SectorIndex other) { return Sector == other.Sector; }
         public override bool Equals(object obj) { return obj is SectorIndex o && Equals(o); }
-        public override int GetHashCode() { return m_index; }
+        public override int GetHashCode() { return Sector; }
     }
 
     [Serializable]
@@ -288,8 +304,12 @@ public class ZoneSystem : MonoBehaviour
         public int m_quantity;
         public bool m_prioritized;
         public bool m_unique;
+        public bool m_centerFirst;
+        public bool m_clearArea = true;
+        public bool m_inForest;
+        public bool m_surroundCheckVegetation;
         public string m_group = "";
-        public int m_groupMax;
+        public string m_groupMax = "";
         public float m_minDistanceFromSimilar;
         public float m_maxDistanceFromSimilar;
         public bool m_iconAlways;
@@ -299,6 +319,8 @@ public class ZoneSystem : MonoBehaviour
         public bool m_snapToWater;
         public float m_minDistance;
         public float m_maxDistance;
+        public float m_minDistanceFromCenter;
+        public float m_maxDistanceFromCenter;
         public float m_minAltitude = -1000f;
         public float m_maxAltitude = 1000f;
         public float m_minTerrainDelta;
@@ -337,14 +359,10 @@ public class ZoneSystem : MonoBehaviour
         return new Vector2s(x, y);
     }
 
-    public static Vector3 GetZonePos(Vector2s id)
-    {
-        return new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
-    }
-
     public static SectorIndex SectorToIndex(int x, int y)
     {
-        return new SectorIndex((x & 0xFFFF) << 16 | (y & 0xFFFF));
+        int slot = ZDOMan.SectorSlot(x, y);
+        return new SectorIndex(slot == 0 ? int.MaxValue : slot);
     }
 
     public static SectorIndex SectorToIndex(Vector2s sector)
@@ -443,6 +461,11 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool IsZoneGenerated(Vector2s zoneID) { return true; }
+
+    /// <summary>Every zone is loaded in this stand-in (there is no streaming).</summary>
+    public bool IsZoneLoaded(Vector3 point) { return true; }
+
+    public bool IsZoneLoaded(Vector2s zoneID) { return true; }
 
     public float GetGroundHeight(Vector3 p)
     {
@@ -561,7 +584,6 @@ public class TerrainOp : MonoBehaviour
         public float m_levelRadius = 2f;
         public bool m_raise;
         public float m_raiseRadius = 2f;
-        public float m_raiseDelta;
         public bool m_smooth;
         public float m_smoothRadius = 2f;
         public float m_levelOffset;
@@ -582,8 +604,21 @@ public class TerrainOp : MonoBehaviour
     }
 }
 
+/// <summary>A lasting change of the ground a piece brings: levelling, smoothing and paint around it.</summary>
 public class TerrainModifier : MonoBehaviour
 {
+    public int m_sortOrder;
+    public bool m_level;
+    public float m_levelRadius = 2f;
+    public float m_levelOffset;
+    public bool m_square = true;
+    public bool m_smooth;
+    public float m_smoothRadius = 2f;
+    public float m_smoothPower = 3f;
+    public bool m_paintCleared = true;
+    public PaintType m_paintType;
+    public float m_paintRadius = 2f;
+
     public enum PaintType
     {
         Dirt,
@@ -642,6 +677,12 @@ public class Location : MonoBehaviour
 
     public float m_exteriorRadius = 20f;
     public bool m_noBuild = true;
+    public float m_noBuildRadiusOverride;
+    public string m_interiorEnvironment = "";
+    public bool m_hasInterior;
+    public bool m_useCustomInteriorTransform;
+    public Transform m_interiorTransform;
+    public DungeonGenerator m_generator;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -658,7 +699,8 @@ public class Location : MonoBehaviour
     {
         foreach (Location loc in s_allLocations)
         {
-            if (Utils.DistanceXZ(loc.transform.position, point) < loc.m_exteriorRadius) return loc;
+            float radius = loc.m_noBuildRadiusOverride > 0f ? loc.m_noBuildRadiusOverride : loc.m_exteriorRadius;
+            if (Utils.DistanceXZ(loc.transform.position, point) < radius) return loc;
         }
         return null;
     }
@@ -685,18 +727,31 @@ public class Location : MonoBehaviour
 public class RandomEvent
 {
     public string m_name = "";
+    public bool m_enabled = true;
+    public bool m_random = true;
+    public bool m_nearBaseOnly = true;
+    public bool m_pauseIfNoPlayerInArea = true;
+    public Heightmap.Biome m_biome;
+    public List<SpawnSystem.SpawnData> m_spawn = new List<SpawnSystem.SpawnData>();
+    public string m_forceMusic = "";
+    public string m_startMessage = "";
+    public string m_endMessage = "";
     public float m_duration = 60f;
     public float m_time;
     public Vector3 m_pos;
+
+    public RandomEvent Clone() { return (RandomEvent)MemberwiseClone(); }
 }
 
 public class RandEventSystem : MonoBehaviour
 {
     public static RandEventSystem instance;
 
+    private static readonly System.Random s_random = new System.Random();
+
     public List<RandomEvent> m_events = new List<RandomEvent>();
 
-    private RandomEvent m_randomEvent;
+    public RandomEvent m_randomEvent;
     private string m_forcedEvent = "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -710,7 +765,37 @@ public class RandEventSystem : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public RandomEvent GetCurrentRandomEvent() { return m_randomEvent; }
+    public bool HaveEvent(string name) { return GetEvent(name) != null; }
+
+    private RandomEvent GetEvent(string name)
+    {
+        return m_events.Find(e => e.m_name == name);
+    }
+
+    /// <summary>Starts the named event at the point (an admin's console command).</summary>
+    public void SetRandomEventByName(string name, Vector3 pos)
+    {
+        RandomEvent ev = GetEvent(name);
+        if (ev != null) SetRandomEvent(ev.Clone(), pos);
+    }
+
+    /// <summary>Starts the forced event, else one enabled event at random, near a player.</summary>
+    public void StartRandomEvent()
+    {
+        string forced = GetForcedEvent();
+        List<RandomEvent> choices = !string.IsNullOrEmpty(forced) ? m_events.FindAll(e => e.m_name == forced) : m_events.FindAll(e => e.m_enabled);
+        if (choices.Count == 0) return;
+        List<Player> players = Player.GetAllPlayers();
+        Vector3 pos = players.Count > 0 ? players[s_random.Next(players.Count)].transform.position : Vector3.zero;
+        SetRandomEvent(choices[s_random.Next(choices.Count)].Clone(), pos);
+    }
+
+    private void Update()
+    {
+        if (m_randomEvent == null) return;
+        m_randomEvent.m_time += Time.deltaTime;
+        if (m_randomEvent.m_time > m_randomEvent.m_duration) SetRandomEvent(null, Vector3.zero);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetRandomEvent(RandomEvent ev, Vector3 pos)
@@ -757,6 +842,14 @@ public class Localization
     }
 
     public void AddWord(string key, string value) { m_translations[key] = value; }
+
+    /// <summary>Translates the text, then puts the words in its {0}, {1} ... places.</summary>
+    public string Localize(string text, params string[] words)
+    {
+        string result = Localize(text);
+        for (int i = 0; i < words.Length; i++) result = result.Replace("{" + i + "}", Localize(words[i]));
+        return result;
+    }
 
     /// <summary>Replaces each $token by its translation (tokens without one stay as written).</summary>
     public string Localize(string text)
@@ -815,6 +908,9 @@ namespace SoftReferenceableAssets
 
         public T Asset => m_asset;
 
+        /// <summary>The asset's name.</summary>
+        public string name => m_asset != null ? m_asset.name : "";
+
         public void Load() { }
 
         public void Release() { }
@@ -837,4 +933,88 @@ namespace Splatform
         public override int GetHashCode() { return m_id != null ? m_id.GetHashCode() : 0; }
         public override string ToString() { return m_id ?? ""; }
     }
+}
+
+/// <summary>The rooms dungeons are built from, by name hash.</summary>
+public class DungeonDB : MonoBehaviour
+{
+    public class RoomData
+    {
+        public SoftReferenceableAssets.SoftReference<GameObject> m_prefab;
+    }
+
+    public static DungeonDB instance;
+
+    public List<RoomData> m_rooms = new List<RoomData>();
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public RoomData GetRoom(int hash)
+    {
+        foreach (RoomData room in m_rooms)
+        {
+            if (room.m_prefab.name.GetStableHashCode() == hash) return room;
+        }
+        return null;
+    }
+}
+
+/// <summary>Builds a dungeon from rooms inside a location.</summary>
+public class DungeonGenerator : MonoBehaviour
+{
+}
+
+/// <summary>A dungeon room: its size.</summary>
+public class Room : MonoBehaviour
+{
+    public Vector3 m_size = new Vector3(8f, 4f, 8f);
+}
+
+/// <summary>A body of water.</summary>
+public class WaterVolume : MonoBehaviour
+{
+    public float m_forceDepth = -1f;
+    public Heightmap m_heightmap;
+    public bool m_useGlobalWind = true;
+}
+
+/// <summary>An area with an effect on those inside (heat, no monsters, ...).</summary>
+public class EffectArea : MonoBehaviour
+{
+    [Flags]
+    public enum Type
+    {
+        Heat = 1
+    }
+
+    public Type m_type;
+}
+
+/// <summary>The creatures that spawn in the world.</summary>
+public class SpawnSystem : MonoBehaviour
+{
+    [Serializable]
+    public class SpawnData
+    {
+        public string m_name = "";
+        public GameObject m_prefab;
+    }
+}
+
+/// <summary>A light that flickers.</summary>
+public class LightFlicker : MonoBehaviour
+{
+}
+
+/// <summary>A light that fades with distance.</summary>
+public class LightLod : MonoBehaviour
+{
 }
