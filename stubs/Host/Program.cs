@@ -1,12 +1,267 @@
-// The start: stands in for BepInEx's loader and the game's world start (not yet written).
+// The start, standing in for BepInEx's loader and the game: it makes the game folder, loads the plug-ins
+// as BepInEx does (each on its own GameObject, its PluginInfo listed before its Awake, ZaltaVel's Plugin
+// last), starts a world as its host, hands each line of standard input to the game console and runs a
+// few frames after it, printing what the console, the on-screen messages and the log said; at the end
+// of input it leaves the world and exits 0.
+//   dotnet run --project stubs/Host -- [--dir DIR] [--players NAME[,NAME...]] [--without GUID]
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Runtime.Loader;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using Jotunn.Managers;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
 namespace Host
 {
-    internal static class Program
+    public static class Program
     {
+        /// <summary>The plug-in assemblies, in the order BepInEx's dependency sort loads them (ZaltaVel's soft dependencies put it last).</summary>
+        private static readonly string[] PluginAssemblies = { "Jotunn", "Vampirizm", "ClanWars", "ZaltaVel" };
+
+        private const int FramesPerLine = 5;
+        private const float FrameSeconds = 0.1f;
+
+        private static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
+        private static readonly List<GameObject> s_plugins = new List<GameObject>();
+        private static readonly List<Player> s_players = new List<Player>();
+        private static GameObject s_main;
+        private static TextWriter s_output;
+
         private static int Main(string[] args)
         {
-            System.Console.WriteLine("The host does not start the plug-in yet.");
-            return 0;
+            return Run(args, System.Console.In, System.Console.Out);
+        }
+
+        /// <summary>
+        /// Runs the host: the game and the plug-ins are loaded afresh into a context of their own, as a new
+        /// game process would load them, so their statics start empty on every run.
+        /// </summary>
+        public static int Run(string[] args, TextReader input, TextWriter output)
+        {
+            var process = new GameProcess(Path.GetDirectoryName(typeof(Program).Assembly.Location));
+            using (process.EnterContextualReflection())
+            {
+                Assembly host = process.LoadFromAssemblyPath(typeof(Program).Assembly.Location);
+                MethodInfo play = host.GetType(typeof(Program).FullName).GetMethod(nameof(Play), BindingFlags.NonPublic | BindingFlags.Static);
+                try { return (int)play.Invoke(null, new object[] { args, input, output }); }
+                catch (TargetInvocationException e)
+                {
+                    ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                    throw;
+                }
+            }
+        }
+
+        /// <summary>Loads the host's own folder's assemblies (the game, the engine, BepInEx, the plug-ins) anew.</summary>
+        private sealed class GameProcess : AssemblyLoadContext
+        {
+            private readonly string _folder;
+
+            public GameProcess(string folder) : base("game") { _folder = folder; }
+
+            protected override Assembly Load(AssemblyName name)
+            {
+                string path = Path.Combine(_folder, name.Name + ".dll");
+                return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
+            }
+        }
+
+        private static int Play(string[] args, TextReader input, TextWriter output)
+        {
+            string dir = "run";
+            var players = new List<string> { "Player" };
+            var without = new List<string>();
+            for (int i = 0; i < args.Length; i++)
+            {
+                string value = i + 1 < args.Length ? args[i + 1] : null;
+                if (value == null || !(args[i] == "--dir" || args[i] == "--players" || args[i] == "--without"))
+                {
+                    output.WriteLine("usage: Host [--dir DIR] [--players NAME[,NAME...]] [--without GUID]");
+                    return 2;
+                }
+                if (args[i] == "--dir") dir = value;
+                else if (args[i] == "--players") players = value.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
+                else without.Add(value);
+                i++;
+            }
+            if (players.Count == 0) players.Add("Player");
+
+            TextWriter oldOut = System.Console.Out, oldError = System.Console.Error;
+            // The log (BepInEx's to standard output, the engine's to standard error) goes to the output.
+            System.Console.SetOut(output);
+            System.Console.SetError(output);
+            s_output = output;
+            try
+            {
+                MakeGameFolder(dir);
+                LoadPlugins(without);
+                StartWorld(players);
+                Frames();
+                Show();
+                string line;
+                while ((line = input.ReadLine()) != null)
+                {
+                    output.WriteLine("> " + line);
+                    global::Console.instance.TryRunCommand(line);
+                    Frames();
+                    Show();
+                }
+                LeaveWorld();
+                return 0;
+            }
+            finally
+            {
+                output.Flush();
+                System.Console.SetOut(oldOut);
+                System.Console.SetError(oldError);
+            }
+        }
+
+        /// <summary>DIR with BepInEx/config and the game's save folder; BepInEx's paths and the game's save path point there.</summary>
+        private static void MakeGameFolder(string dir)
+        {
+            Paths.SetRoot(dir);
+            Directory.CreateDirectory(Paths.ConfigPath);
+            string saves = Path.Combine(Paths.GameRootPath, "save");
+            Directory.CreateDirectory(saves);
+            Utils.SetSaveDataPath(saves);
+        }
+
+        /// <summary>
+        /// Each plug-in class of the plug-in assemblies (by class name within one), listed in Chainloader.PluginInfos,
+        /// then woken on its own GameObject; one whose hard dependency is not loaded is left out, as BepInEx does.
+        /// </summary>
+        private static void LoadPlugins(List<string> without)
+        {
+            Chainloader.PluginInfos.Clear();
+            foreach (string name in PluginAssemblies)
+            {
+                Assembly assembly = Assembly.Load(name);
+                List<Type> types = assembly.GetTypes().Where(t => t.IsDefined(typeof(BepInPlugin), false)).OrderBy(t => t.FullName, StringComparer.Ordinal).ToList();
+                if (name == "ZaltaVel" && !types.Any(t => t.Name == "Plugin"))
+                    Log.LogWarning("ZaltaVel's Plugin is not in the build (src/Plugin.cs does not compile yet); going on without it.");
+                foreach (Type type in types)
+                {
+                    var metadata = (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin));
+                    if (without.Contains(metadata.GUID)) continue;
+                    List<string> missing = type.GetCustomAttributes<BepInDependency>()
+                        .Where(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0 && !Chainloader.PluginInfos.ContainsKey(d.DependencyGUID))
+                        .Select(d => d.DependencyGUID).ToList();
+                    if (missing.Count > 0)
+                    {
+                        Log.LogError("Could not load [" + metadata.Name + " " + metadata.Version + "] because it has missing dependencies: " + string.Join(", ", missing));
+                        continue;
+                    }
+                    Log.LogInfo("Loading [" + metadata.Name + " " + metadata.Version + "]");
+                    Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = assembly.Location };
+                    var go = new GameObject(type.FullName);
+                    Object.DontDestroyOnLoad(go);
+                    go.AddComponent(type);
+                    s_plugins.Add(go);
+                }
+            }
+            Log.LogInfo("Chainloader startup complete");
+        }
+
+        /// <summary>
+        /// The world start, in the game's order: the language, the network (this process is the server and the
+        /// first player's), the prefabs and object database with Jötunn's events, the locations, the world's
+        /// managers and screens, then the local player's spawn and the other players joining as peers.
+        /// </summary>
+        private static void StartWorld(List<string> names)
+        {
+            Localization.instance.SetupLanguage("English");
+            LocalizationManager.RaiseLanguageSetUp();
+
+            const long hostUid = 1000L;
+            ZNet.SetServer(new World("World", "HostSeed", 42L), true, names.Count > 1, false, hostUid, names[0]);
+            s_main = new GameObject("_GameMain");
+            s_main.AddComponent<ZNet>();
+            s_main.AddComponent<ZNetScene>();
+            s_main.AddComponent<ObjectDB>();
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            ItemManager.RaiseItemsRegistered();
+            PieceManager.RaisePiecesRegistered();
+            PrefabManager.RaisePrefabsRegistered();
+            s_main.AddComponent<ZoneSystem>();
+            ZoneManager.RaiseVanillaLocationsAvailable();
+            ZoneSystem.instance.GenerateLocations();
+            s_main.AddComponent<EnvMan>();
+            s_main.AddComponent<RandEventSystem>();
+            s_main.AddComponent<Game>();
+            s_main.AddComponent<Hud>();
+            s_main.AddComponent<MessageHud>();
+            s_main.AddComponent<global::Console>();
+            s_main.AddComponent<Chat>();
+            s_main.AddComponent<Minimap>();
+            s_main.AddComponent<Menu>();
+            s_main.AddComponent<GameCamera>();
+            s_main.AddComponent<InventoryGui>();
+
+            Player local = MakePlayer(names[0], 1L, Vector3.zero);
+            Game.instance.m_playerProfile = new PlayerProfile(names[0], 1L);
+            local.OnSpawned(false);
+            for (int i = 1; i < names.Count; i++)
+            {
+                long uid = hostUid + i;
+                Player other = MakePlayer(names[i], 1L + i, new Vector3(2f * i, 0f, 0f));
+                other.m_nview.GetZDO().SetOwner(uid);
+                ZNet.instance.Connect(names[i], uid, names[i], other.m_nview.GetZDO().m_uid, other.transform.position);
+            }
+        }
+
+        private static Player MakePlayer(string name, long playerID, Vector3 position)
+        {
+            var go = new GameObject("Player");
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Skills>();
+            Player player = go.AddComponent<Player>();
+            go.SetActive(true);
+            player.SetPlayerID(playerID, name);
+            s_players.Add(player);
+            return player;
+        }
+
+        private static void Frames()
+        {
+            for (int i = 0; i < FramesPerLine; i++) StandInLoop.Frame(FrameSeconds);
+        }
+
+        /// <summary>Prints, and empties, what the console, the chat and the screens showed since the last time.</summary>
+        private static void Show()
+        {
+            Print("", global::Console.instance?.m_lines);
+            Print("[chat] ", Chat.instance?.m_lines);
+            Print("[message] ", MessageHud.instance?.m_messages);
+            foreach (Player player in s_players)
+                if (player != null && player != Player.m_localPlayer) Print("[message to " + player.GetPlayerName() + "] ", player.m_messages);
+        }
+
+        private static void Print(string prefix, List<string> lines)
+        {
+            if (lines == null) return;
+            foreach (string line in lines) s_output.WriteLine(prefix + line);
+            lines.Clear();
+        }
+
+        /// <summary>Leaves the world as the game does on quitting: logs out (saving the world), unloads the world, then the plug-ins go.</summary>
+        private static void LeaveWorld()
+        {
+            Game.instance.Logout();
+            Frames();
+            Show();
+            foreach (Player player in s_players) if (player != null) Object.Destroy(player.gameObject);
+            Object.Destroy(s_main);
+            foreach (GameObject plugin in s_plugins) Object.Destroy(plugin);
         }
     }
 }
