@@ -46,6 +46,7 @@ namespace Host
         public static int Run(string[] args, TextReader input, TextWriter output)
         {
             var process = new GameProcess(Path.GetDirectoryName(typeof(Program).Assembly.Location));
+            LastGame = process;
             using (process.EnterContextualReflection())
             {
                 Assembly host = process.LoadFromAssemblyPath(typeof(Program).Assembly.Location);
@@ -59,7 +60,13 @@ namespace Host
             }
         }
 
-        /// <summary>Loads the host's own folder's assemblies (the game, the engine, BepInEx, the plug-ins) anew.</summary>
+        /// <summary>The assemblies of the last run (the tests read the plug-in's state there).</summary>
+        internal static AssemblyLoadContext LastGame { get; private set; }
+
+        /// <summary>
+        /// Loads the host's own folder's assemblies (the game, the engine, BepInEx, the plug-ins) anew; Harmony alone
+        /// is shared with the process, as its patching works only from there.
+        /// </summary>
         private sealed class GameProcess : AssemblyLoadContext
         {
             private readonly string _folder;
@@ -69,7 +76,7 @@ namespace Host
             protected override Assembly Load(AssemblyName name)
             {
                 string path = Path.Combine(_folder, name.Name + ".dll");
-                return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
+                return name.Name != "0Harmony" && File.Exists(path) ? LoadFromAssemblyPath(path) : null;
             }
         }
 
