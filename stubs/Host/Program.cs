@@ -212,13 +212,18 @@ namespace Host
             s_main.AddComponent<GameCamera>();
             s_main.AddComponent<InventoryGui>();
 
-            Player local = MakePlayer(names[0], 1L, Vector3.zero);
+            // The local player spawns where the game's search finds a point; it looks each frame until it has one.
             Game.instance.m_playerProfile = new PlayerProfile(names[0], 1L);
+            MethodInfo findSpawnPoint = typeof(Game).GetMethod("FindSpawnPoint", BindingFlags.NonPublic | BindingFlags.Instance);
+            object[] spawn = { Vector3.zero, false, FrameSeconds };
+            while (!(bool)findSpawnPoint.Invoke(Game.instance, spawn)) StandInLoop.Frame(FrameSeconds);
+            Vector3 point = (Vector3)spawn[0];
+            Player local = MakePlayer(names[0], 1L, point);
             local.OnSpawned(false);
             for (int i = 1; i < names.Count; i++)
             {
                 long uid = hostUid + i;
-                Player other = MakePlayer(names[i], 1L + i, new Vector3(2f * i, 0f, 0f));
+                Player other = MakePlayer(names[i], 1L + i, point + new Vector3(2f * i, 0f, 0f));
                 other.m_nview.GetZDO().SetOwner(uid);
                 ZNet.instance.Connect(names[i], uid, names[i], other.m_nview.GetZDO().m_uid, other.transform.position);
             }
