@@ -152,6 +152,11 @@ public class HitData
 
 public class Character : MonoBehaviour, Hoverable
 {
+    public string m_group = "";
+    public string m_bossEvent = "";
+    public int m_bossOrder;
+    public string m_dreamCinematic = "";
+    public bool m_dontHideBossHud;
     public enum Faction
     {
         AnimalsVeg,
@@ -365,11 +370,26 @@ public class Character : MonoBehaviour, Hoverable
 
 public class Humanoid : Character
 {
+    [Serializable]
+    public class ItemSet
+    {
+        public string m_name = "";
+        public GameObject[] m_items = new GameObject[0];
+    }
+
+    [Serializable]
+    public class RandomItem
+    {
+        public GameObject m_prefab;
+        public float m_chance = 0.5f;
+    }
+
+    public ItemSet[] m_randomSets = new ItemSet[0];
+    public RandomItem[] m_randomItems = new RandomItem[0];
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
     public GameObject[] m_randomArmor = new GameObject[0];
     public GameObject[] m_randomShield = new GameObject[0];
-    public string m_group = "";
 
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;

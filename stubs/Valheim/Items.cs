@@ -326,7 +326,7 @@ public class Inventory
         return prefab != null ? AddItem(prefab, stack, quality, variant, crafterID, crafterName, position, pickedUp) : null;
     }
 
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp, bool worldLevel)
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false, bool worldLevel = false)
     {
         return AddItem(name, stack, quality, variant, crafterID, crafterName, new Vector2i(-1, -1), pickedUp);
     }

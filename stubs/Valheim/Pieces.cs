@@ -490,6 +490,9 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
     public string m_useItemText = "";
     public float m_spawnBossMinDistance = 5f;
     public float m_spawnBossMaxDistance = 40f;
+    public float m_spawnBossMaxYDistance = 9999f;
+    public int m_getSolidHeightMargin = 1000;
+    public Vector3 m_spawnAreaOffset;
     public float m_spawnYOffset = 1f;
     public bool m_enableSolidHeightCheck = true;
     public bool m_alertOnSpawn;
@@ -1039,16 +1042,23 @@ public class Chair : MonoBehaviour
 /// <summary>A sign with a line of text.</summary>
 public class Sign : MonoBehaviour
 {
+    public TMPro.TMP_Text m_textWidget;
 }
 
 /// <summary>A smelter or kiln.</summary>
 public class Smelter : MonoBehaviour
 {
+    public GameObject m_enabledObject;
+    public GameObject m_disabledObject;
+    public GameObject m_haveFuelObject;
+    public GameObject m_haveOreObject;
+    public GameObject m_noOreObject;
 }
 
 /// <summary>A piece that extends a crafting station (raising its level).</summary>
 public class StationExtension : MonoBehaviour
 {
+    public CraftingStation m_craftingStation;
 }
 
 /// <summary>A boss's stone in the start temple.</summary>
@@ -1059,6 +1069,7 @@ public class BossStone : MonoBehaviour
 /// <summary>What an object drops when it is destroyed.</summary>
 public class DropOnDestroyed : MonoBehaviour
 {
+    public DropTable m_dropWhenDestroyed = new DropTable();
 }
 
 /// <summary>A standing tree.</summary>
@@ -1074,11 +1085,15 @@ public class TreeLog : MonoBehaviour
 /// <summary>Something picked by hand (berries, mushrooms, stones).</summary>
 public class Pickable : MonoBehaviour
 {
+    public GameObject m_itemPrefab;
+    public string m_overrideName = "";
 }
 
 /// <summary>A sapling or crop growing.</summary>
 public class Plant : MonoBehaviour
 {
+    public string m_name = "";
+    public GameObject[] m_grownPrefabs = new GameObject[0];
 }
 
 /// <summary>Loot that appears in a place (a chest's or a dungeon's).</summary>

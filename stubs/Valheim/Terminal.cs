@@ -124,6 +124,12 @@ public class Terminal : MonoBehaviour
             AddString("Unknown command " + words[0]);
         }
     }
+
+    /// <summary>A chat line from someone.</summary>
+    public void AddString(string user, string text, Talker.Type type, bool timestamp = false)
+    {
+        AddString(user + ": " + text);
+    }
 }
 
 public class Console : Terminal
@@ -171,11 +177,6 @@ public class Chat : Terminal
 
     public bool HasFocus() { return false; }
 
-    /// <summary>A chat line from someone.</summary>
-    public void AddString(string user, string text, Talker.Type type, bool timestamp = false)
-    {
-        AddString(user + ": " + text);
-    }
 
     public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
     {

@@ -83,7 +83,7 @@ public class MessageHud : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showText = true)
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showText = true, bool showAnimation = true)
     {
         if (Localization.instance != null) text = Localization.instance.Localize(text);
         m_messages.Add(amount > 0 ? text + " x" + amount : text);

@@ -507,6 +507,21 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLower()); }
 
+    /// <summary>A key set as "name value": true when it is set, with the text after the name.</summary>
+    public bool GetGlobalKey(string name, out string value)
+    {
+        string lower = name.ToLower();
+        foreach (string key in m_globalKeys)
+        {
+            if (key == lower) { value = ""; return true; }
+            if (key.StartsWith(lower + " ", StringComparison.Ordinal)) { value = key.Substring(lower.Length + 1); return true; }
+        }
+        value = null;
+        return false;
+    }
+
+    public List<string> GetGlobalKeys() { return new List<string>(m_globalKeys); }
+
     public bool GetGlobalKey(GlobalKeys key) { return GetGlobalKey(key.ToString()); }
 
     public void SetGlobalKey(string name) { m_globalKeys.Add(name.ToLower()); }
@@ -536,6 +551,8 @@ public class WorldGenerator
     public float GetHeight(float wx, float wy) { return 0f; }
 
     public Heightmap.Biome GetBiome(Vector3 point) { return GetBiome(point.x, point.z); }
+
+    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel, bool waterAlwaysOcean = false) { return GetBiome(wx, wy); }
 
     public Heightmap.Biome GetBiome(float wx, float wy)
     {
@@ -586,6 +603,7 @@ public class TerrainOp : MonoBehaviour
         public float m_raiseRadius = 2f;
         public bool m_smooth;
         public float m_smoothRadius = 2f;
+        public float m_smoothPower = 3f;
         public float m_levelOffset;
         public bool m_square = true;
         public bool m_paintCleared = true;
@@ -984,6 +1002,8 @@ public class WaterVolume : MonoBehaviour
     public float m_forceDepth = -1f;
     public Heightmap m_heightmap;
     public bool m_useGlobalWind = true;
+    public float m_surfaceOffset;
+    public MeshRenderer m_waterSurface;
 }
 
 /// <summary>An area with an effect on those inside (heat, no monsters, ...).</summary>

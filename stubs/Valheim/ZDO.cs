@@ -196,7 +196,7 @@ public class ZDO
     public void Set(int hash, float value) { m_floats[hash] = value; }
     public void Set(int hash, Vector3 value) { m_vec3[hash] = value; }
     public void Set(int hash, Quaternion value) { m_quats[hash] = value; }
-    public void Set(int hash, int value) { m_ints[hash] = value; }
+    public void Set(int hash, int value, bool okForNotOwner = false) { m_ints[hash] = value; }
     public void Set(int hash, long value) { m_longs[hash] = value; }
     public void Set(int hash, string value) { m_strings[hash] = value; }
     public void Set(int hash, byte[] value) { m_byteArrays[hash] = value; }
@@ -209,6 +209,7 @@ public class ZDO
     }
 
     public float GetFloat(int hash, float defaultValue = 0f) { return m_floats.TryGetValue(hash, out float v) ? v : defaultValue; }
+    public bool GetFloat(int hash, out float value) { return m_floats.TryGetValue(hash, out value); }
     public Vector3 GetVec3(int hash, Vector3 defaultValue) { return m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue; }
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) { return m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue; }
     public int GetInt(int hash, int defaultValue = 0) { return m_ints.TryGetValue(hash, out int v) ? v : defaultValue; }

@@ -114,7 +114,7 @@ public class ZNet : MonoBehaviour
 
     public static ZNet instance;
 
-    public static string m_loadError = "";
+    public static bool m_loadError;
 
     private static World m_world;
     private static bool m_startAsServer = true;
