@@ -756,6 +756,8 @@ namespace ZaltaVel
             typeof(RaisedLeashPatch31),
             typeof(SpawnerDamagePatch31),
             typeof(SpawnerRpcDamagePatch31),
+            typeof(RaisedNoDropListPatch34),
+            typeof(RaisedNoDeathDropPatch34),
             typeof(LairOrder50),
             typeof(LairSpacingGuard50),
             typeof(PlanBuildTerrainPatch52),

@@ -278,6 +278,7 @@ namespace ZaltaVel.Game
             try { VgServer.Reset40(); ZaltaVel.Game.Board40.Board40Module.Reset(); ZaltaVel.Game.Villages41.VillageSites41Module.Reset(); } catch { }
             try { ZaltaVel.Game.Vcb51.Vcb51Game.Reset(); } catch { }
             try { ZaltaVel.Game.Vcb52.Vcb52Game.Reset(); } catch { }
+            try { ZaltaVel.Game.Village54.NeedsClient54_1.Reset(); ZaltaVel.Game.Village54.CaravanClient54_2.Reset(); ZaltaVel.Game.Village51.UpgradeClient53_2.Reset(); ZaltaVel.Game.Village55.WorkClient55_3.Reset(); ZaltaVel.Game.Village55.Module55_6.Reset(); ZaltaVel.Game.Seasons67.SeasonClient67.Reset(); } catch { }
             try { ZaltaVel.Game.Admin29.AdminPanelClient29.Close(); } catch { }
             try { ZaltaVel.Game.Spawners31Game.Spawners31Client.Reset(); } catch { }
             try { ZaltaVel.Game.Torpor28Game.TorporClient28.Reset(); } catch { }
