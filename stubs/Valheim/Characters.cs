@@ -698,6 +698,15 @@ public class Player : Humanoid
 
     public bool InShelter() { return m_inShelter; }
 
+    /// <summary>The recipes this player could craft now: enabled ones whose materials are in the inventory.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GetAvailableRecipes(ref List<Recipe> available)
+    {
+        if (ObjectDB.instance == null) return;
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+            if (recipe != null && recipe.m_enabled && recipe.m_item != null && HaveRequirements(recipe, false, 1)) available.Add(recipe);
+    }
+
     /// <summary>Whether a roof is overhead (the game finds it from the covering pieces).</summary>
     public void SetInShelter(bool inShelter) { m_inShelter = inShelter; }
 

@@ -353,8 +353,18 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
         if (repeat) return false;
         Player player = human as Player;
         if (player == null) return false;
+        if (!CheckExposure(player)) return false;
         if (GetOwner() == 0L) RPC_SetOwner(ZDOMan.GetSessionID(), player.GetPlayerID(), player.GetPlayerName());
         return true;
+    }
+
+    /// <summary>A bed is used only under a roof.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool CheckExposure(Player human)
+    {
+        if (human.InShelter()) return true;
+        human.Message(MessageHud.MessageType.Center, "$msg_bedneedroof");
+        return false;
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }

@@ -113,6 +113,13 @@ public class Game : MonoBehaviour
 
     public bool m_loggedOut;
 
+    /// <summary>The game closing: the world is left and saved if that has not happened yet.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Shutdown()
+    {
+        if (!m_loggedOut) Logout();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt)
     {
