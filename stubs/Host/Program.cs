@@ -9,8 +9,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.Runtime.Loader;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -39,48 +37,8 @@ namespace Host
             return Run(args, System.Console.In, System.Console.Out);
         }
 
-        /// <summary>
-        /// Runs the host: the game and the plug-ins are loaded afresh into a context of their own, as a new
-        /// game process would load them, so their statics start empty on every run.
-        /// </summary>
+        /// <summary>Runs the host on the given input and output; the exit code.</summary>
         public static int Run(string[] args, TextReader input, TextWriter output)
-        {
-            var process = new GameProcess(Path.GetDirectoryName(typeof(Program).Assembly.Location));
-            LastGame = process;
-            using (process.EnterContextualReflection())
-            {
-                Assembly host = process.LoadFromAssemblyPath(typeof(Program).Assembly.Location);
-                MethodInfo play = host.GetType(typeof(Program).FullName).GetMethod(nameof(Play), BindingFlags.NonPublic | BindingFlags.Static);
-                try { return (int)play.Invoke(null, new object[] { args, input, output }); }
-                catch (TargetInvocationException e)
-                {
-                    ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                    throw;
-                }
-            }
-        }
-
-        /// <summary>The assemblies of the last run (the tests read the plug-in's state there).</summary>
-        internal static AssemblyLoadContext LastGame { get; private set; }
-
-        /// <summary>
-        /// Loads the host's own folder's assemblies (the game, the engine, BepInEx, the plug-ins) anew; Harmony alone
-        /// is shared with the process, as its patching works only from there.
-        /// </summary>
-        private sealed class GameProcess : AssemblyLoadContext
-        {
-            private readonly string _folder;
-
-            public GameProcess(string folder) : base("game") { _folder = folder; }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                string path = Path.Combine(_folder, name.Name + ".dll");
-                return name.Name != "0Harmony" && File.Exists(path) ? LoadFromAssemblyPath(path) : null;
-            }
-        }
-
-        private static int Play(string[] args, TextReader input, TextWriter output)
         {
             string dir = "run";
             var players = new List<string> { "Player" };

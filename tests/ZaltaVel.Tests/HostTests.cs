@@ -1,15 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Xunit;
 
 namespace ZaltaVel.Tests
 {
+    // The host runs as its own process, as the README starts it: in this one, the tests have the game's and
+    // the mods' assemblies loaded already, and the plug-in finds types by name among every loaded assembly.
     public class HostTests
     {
-        [Fact(Skip = "Plugin.cs not in the build yet")]
+        [Fact]
         public void ThePluginStartsInAHostedWorld()
         {
             string dir = TempDir();
@@ -17,17 +19,15 @@ namespace ZaltaVel.Tests
             {
                 List<string> output = RunHost(dir, "vg status", "--players", "Ana,Bo");
 
-                Assert.True(PluginRunning());
-                Assert.Contains(output, l => l.Contains(" patch classes (") && l.Contains("Installed "));
+                Assert.Contains(output, l => l.Contains("Installed ") && l.Contains(" patch classes ("));
                 Assert.Contains(output, l => l.Contains("All Vampirizm/ClanWars members found."));
                 Assert.True(File.Exists(Path.Combine(dir, "BepInEx", "config", "kim.pridalio.zaltavel.cfg")));
-                Assert.NotEmpty(ConsoleReply(output, "vg status"));
-                Assert.DoesNotContain("Unknown command vg", output);
+                Assert.Contains(ConsoleReply(output, "vg status"), l => l.EndsWith(" is running on this client.", StringComparison.Ordinal));
             }
             finally { Directory.Delete(dir, true); }
         }
 
-        [Fact(Skip = "Plugin.cs not in the build yet")]
+        [Fact]
         public void WithoutClanWarsThePluginStaysOffAndVgNamesIt()
         {
             string dir = TempDir();
@@ -35,9 +35,8 @@ namespace ZaltaVel.Tests
             {
                 List<string> output = RunHost(dir, "vg", "--without", "com.clanwars.valheim");
 
-                Assert.False(PluginRunning());
                 Assert.DoesNotContain(output, l => l.Contains(" patch classes ("));
-                Assert.Contains(ConsoleReply(output, "vg"), l => l.Contains("ClanWars"));
+                Assert.Contains(ConsoleReply(output, "vg"), l => l.Contains("ClanWars") && l.Contains("missing"));
             }
             finally { Directory.Delete(dir, true); }
         }
@@ -49,10 +48,18 @@ namespace ZaltaVel.Tests
 
         private static List<string> RunHost(string dir, string input, params string[] options)
         {
-            var output = new StringWriter();
-            int code = Host.Program.Run(new[] { "--dir", dir }.Concat(options).ToArray(), new StringReader(input + "\n"), output);
-            Assert.Equal(0, code);
-            return output.ToString().Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
+            foreach (string arg in new[] { "--dir", dir }.Concat(options)) start.ArgumentList.Add(arg);
+            using (Process host = Process.Start(start))
+            {
+                host.StandardInput.WriteLine(input);
+                host.StandardInput.Close();
+                string output = host.StandardOutput.ReadToEnd();
+                host.WaitForExit();
+                Assert.Equal(0, host.ExitCode);
+                return output.Split('\n').Select(l => l.TrimEnd('\r')).ToList();
+            }
         }
 
         /// <summary>The console's lines after the typed line (log lines, chat and messages start with '[').</summary>
@@ -60,14 +67,6 @@ namespace ZaltaVel.Tests
         {
             return output.SkipWhile(l => l != "> " + typed).Skip(1).TakeWhile(l => !l.StartsWith("> ", StringComparison.Ordinal))
                 .Where(l => l.Length > 0 && !l.StartsWith("[", StringComparison.Ordinal)).ToList();
-        }
-
-        /// <summary>Plugin.Running as the host's run left it (the host loads the plug-in into a context of its own).</summary>
-        private static bool PluginRunning()
-        {
-            Assembly plugin = Host.Program.LastGame.Assemblies.First(a => a.GetName().Name == "ZaltaVel");
-            Type type = plugin.GetType("ZaltaVel.Plugin", true);
-            return (bool)type.GetProperty("Running", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
         }
     }
 }
