@@ -487,6 +487,7 @@ public class ObjectDB : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        VanillaPrefabs.AddTo(this);
         UpdateRegisters();
     }
 

@@ -20,6 +20,7 @@ public class ZNetScene : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        VanillaPrefabs.AddTo(this);
         foreach (GameObject prefab in m_prefabs)
         {
             if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;

@@ -380,6 +380,7 @@ public class ZoneSystem : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        VanillaPrefabs.AddTo(this);
     }
 
     private void OnDestroy()

@@ -1,0 +1,138 @@
+// Stand-in for the game's vanilla prefabs: a plain, inactive placeholder for each vanilla name that the
+// plug-in and its shipped layouts use, with the components its cloning code expects of that kind. The
+// scene (ZNetScene.Awake), the object database (ObjectDB.Awake) and the location list (ZoneSystem.Awake)
+// take them from the table below, so they exist before the world start's prefab events.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+internal static class VanillaPrefabs
+{
+    // "kind: names"; an item kind is the game's item type (its stack size follows the type).
+    private static readonly string[] Table =
+    {
+        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle Silver Bronze Copper Iron BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem Onion OnionSeeds Lantern KnifeFlint",
+        "Consumable: MeadTasty MeadStaminaMinor MeadPoisonResist MeadHealthMinor MeadFrostResist BombOoze",
+        "Shoulder: CapeWolf",
+        "TwoHandedWeapon: CrossbowArbalest Eikthyr_stomp Eikthyr_charge",
+        "Piece: blackmarble_2x2x1 blackmarble_2x1x1 blackmarble_floor darkwood_beam darkwood_roof_45 wood_roof_45 woodwall wood_core_stack stone_floor_2x2 stone_stair stone_wall_1x1 stone_wall_2x1 stone_wall_4x2 piece_bench01 piece_chair piece_table piece_grausten_stonestair"
+            + " Piece_grausten_floor_4x4 Piece_grausten_pillarbase_medium Piece_grausten_pillarbase_tapered Piece_grausten_pillarbase_tapered_inverted Piece_grausten_wall_1x2 Piece_grausten_wall_2x2 Piece_grausten_wall_4x2 Piece_grausten_window_4x2"
+            + " Ashlands_Fortress_Wall_Pillar Ashlands_Fortress_Wall_PillarTop Ashlands_Fortress_Wall_PillarTopStone Ashlands_Fortress_Wall_Pillar_base Ashlands_Fortress_Wall_Spikes Ashlands_Wall_2x2 Ashlands_Wall_2x2_cornerR Ashlands_Wall_2x2_cornerR_top Ashlands_Wall_2x2_edge Ashlands_Wall_2x2_edge2 Ashlands_Wall_2x2_top"
+            + " Morkhalla_Wall Morkhalla_Wall_20 Morkhalla_Wall_20_broken3_2 Morkhalla_Wall_20_broken5 Morkhalla_Wall_20_stair Morkhalla_Wall_20_wGate WallSnow1 WallSnow2 WallSnow3 WallSnow4 Ice_floor giant_brain giant_ribs giant_skull giant_sword1",
+        "Door: wood_door wood_gate dungeon_sunkencrypt_irongate Ashlands_Fortress_Gate Ashlands_Fortress_Gate_Door Morkhalla_jotun_gate",
+        "Bed: bed",
+        "Container: piece_chest_wood TreasureChest_blackforest TreasureChest_charredfortress TreasureChest_dvergrtown TreasureChest_heath TreasureChest_meadows TreasureChest_morkhalla TreasureChest_mountaincave TreasureChest_mountains TreasureChest_swamp",
+        "TombStone: Player_tombstone",
+        "CraftingStation: piece_workbench forge UpgradeStation",
+        "Fireplace: fire_pit MountainKit_brazier piece_brazierfloor01 piece_groundtorch_blue piece_groundtorch_wood piece_dvergr_lantern_pole",
+        "Sign: sign",
+        "Destructible: mudpile stone_pile rock4_forest ice_rock1 caverock_ice_pillar_wall caverock_ice_stalagmite Spawner_Draugr Spawner_JotunWarrior Spawner_Skeleton Spawner_Ulv",
+        "TreeBase: Beech1 Pinetree_01",
+        "Creature: Hen Boar Lox_Calf Serpent JotunWarrior Charred_Melee",
+        "Boss: Eikthyr gd_king Bonemass Dragon GoblinKing SeekerQueen Fader Skeleton_Hildir Fenring_Cultist_Hildir",
+        "Player: Player",
+        "Location: Eikthyrnir GDKing Bonemass Dragonqueen GoblinKing FaderLocation Hildir_crypt Hildir_cave Mistlands_DvergrBossEntrance1 Mistlands_DvergrTownEntrance1 MorkBorg Mistlands_Giant1 CharredFortress Crypt AncientUpgradeStation"
+            + " Mistlands_Lighthouse1_new Mistlands_GuardTower1_new Mistlands_GuardTower2_new Mistlands_Excavation1 Mistlands_Excavation2 Mistlands_Excavation3",
+    };
+
+    private static readonly Dictionary<string, GameObject> s_made = new Dictionary<string, GameObject>();
+    private static Sprite s_icon;
+
+    /// <summary>Puts every placeholder but the locations into the scene's prefab list.</summary>
+    internal static void AddTo(ZNetScene scene)
+    {
+        foreach (KeyValuePair<string, string> entry in Entries())
+            if (entry.Value != "Location") scene.m_prefabs.Add(Get(entry.Key, entry.Value));
+    }
+
+    /// <summary>Puts the item placeholders into the object database.</summary>
+    internal static void AddTo(ObjectDB db)
+    {
+        foreach (KeyValuePair<string, string> entry in Entries())
+            if (Enum.TryParse(entry.Value, out ItemDrop.ItemData.ItemType _)) db.m_items.Add(Get(entry.Key, entry.Value));
+    }
+
+    /// <summary>Puts the locations, each with a placeholder prefab, into the location list.</summary>
+    internal static void AddTo(ZoneSystem zones)
+    {
+        foreach (KeyValuePair<string, string> entry in Entries())
+        {
+            if (entry.Value != "Location") continue;
+            zones.m_locations.Add(new ZoneSystem.ZoneLocation
+            {
+                m_prefabName = entry.Key,
+                m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(Get(entry.Key, entry.Value)),
+                m_quantity = 1,
+            });
+        }
+    }
+
+    private static IEnumerable<KeyValuePair<string, string>> Entries()
+    {
+        foreach (string row in Table)
+        {
+            int colon = row.IndexOf(':');
+            string kind = row.Substring(0, colon);
+            foreach (string name in row.Substring(colon + 1).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                yield return new KeyValuePair<string, string>(name, kind);
+        }
+    }
+
+    private static GameObject Get(string name, string kind)
+    {
+        string key = kind + "/" + name;
+        if (s_made.TryGetValue(key, out GameObject made) && made != null) return made;
+        var go = new GameObject(name);
+        go.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        if (Enum.TryParse(kind, out ItemDrop.ItemData.ItemType type))
+        {
+            if (s_icon == null) s_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
+            ItemDrop.ItemData.SharedData shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_name = "$item_" + name.ToLowerInvariant();
+            shared.m_itemType = type;
+            shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Misc ? 50 : type == ItemDrop.ItemData.ItemType.Consumable ? 10 : 1;
+            shared.m_icons = new[] { s_icon };
+        }
+        else if (kind == "Location")
+        {
+            go.AddComponent<Location>();
+        }
+        else
+        {
+            go.AddComponent<ZNetView>();
+            switch (kind)
+            {
+                case "Creature":
+                case "Boss":
+                    go.AddComponent<Humanoid>().m_boss = kind == "Boss";
+                    go.AddComponent<MonsterAI>();
+                    go.AddComponent<CharacterDrop>();
+                    break;
+                case "Player":
+                    go.AddComponent<Skills>();
+                    go.AddComponent<Player>();
+                    break;
+                case "Destructible":
+                    go.AddComponent<Destructible>();
+                    break;
+                case "TreeBase":
+                    go.AddComponent<TreeBase>();
+                    break;
+                default:
+                    go.AddComponent<Piece>().m_name = "$piece_" + name.ToLowerInvariant();
+                    go.AddComponent<WearNTear>();
+                    if (kind == "Door") go.AddComponent<Door>();
+                    else if (kind == "Bed") go.AddComponent<Bed>();
+                    else if (kind == "Container") go.AddComponent<Container>();
+                    else if (kind == "TombStone") { go.AddComponent<Container>(); go.AddComponent<TombStone>(); }
+                    else if (kind == "CraftingStation") go.AddComponent<CraftingStation>().m_name = "$piece_" + name.ToLowerInvariant();
+                    else if (kind == "Fireplace") go.AddComponent<Fireplace>();
+                    else if (kind == "Sign") go.AddComponent<Sign>();
+                    break;
+            }
+        }
+        s_made[key] = go;
+        return go;
+    }
+}
