@@ -11,14 +11,19 @@ internal static class VanillaPrefabs
     // "kind: names"; an item kind is the game's item type (its stack size follows the type).
     private static readonly string[] Table =
     {
-        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle Silver Bronze Copper Iron BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem Onion OnionSeeds Lantern KnifeFlint",
+        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle Silver Bronze Copper Iron BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem Onion OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem Crystal WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root FlametalNew Feathers ElderBark DragonTear AskHide Bell",
+        "Ammo: BoltBone",
+        "Helmet: HelmetTrollLeather HelmetRoot HelmetFenring HelmetDrake HelmetMage HelmetCarapace",
+        "Chest: ArmorLeatherChest ArmorTrollLeatherChest ArmorRootChest ArmorWolfChest ArmorFenringChest ArmorMageChest ArmorCarapaceChest ArmorFlametalChest",
+        "Legs: ArmorLeatherLegs ArmorTrollLeatherLegs ArmorRootLegs ArmorWolfLegs ArmorFenringLegs ArmorMageLegs ArmorCarapaceLegs ArmorFlametalLegs",
         "Consumable: MeadTasty MeadStaminaMinor MeadPoisonResist MeadHealthMinor MeadFrostResist BombOoze",
-        "Shoulder: CapeWolf",
-        "TwoHandedWeapon: CrossbowArbalest Eikthyr_stomp Eikthyr_charge",
+        "Shoulder: CapeWolf CapeDeerHide CapeTrollHide CapeFeather CapeAsh",
+        "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch Eikthyr_stomp Eikthyr_charge",
+        "Hammer: Hammer",
         "Piece: blackmarble_2x2x1 blackmarble_2x1x1 blackmarble_floor darkwood_beam darkwood_roof_45 wood_roof_45 woodwall wood_core_stack stone_floor_2x2 stone_stair stone_wall_1x1 stone_wall_2x1 stone_wall_4x2 piece_bench01 piece_chair piece_table piece_grausten_stonestair"
             + " Piece_grausten_floor_4x4 Piece_grausten_pillarbase_medium Piece_grausten_pillarbase_tapered Piece_grausten_pillarbase_tapered_inverted Piece_grausten_wall_1x2 Piece_grausten_wall_2x2 Piece_grausten_wall_4x2 Piece_grausten_window_4x2"
             + " Ashlands_Fortress_Wall_Pillar Ashlands_Fortress_Wall_PillarTop Ashlands_Fortress_Wall_PillarTopStone Ashlands_Fortress_Wall_Pillar_base Ashlands_Fortress_Wall_Spikes Ashlands_Wall_2x2 Ashlands_Wall_2x2_cornerR Ashlands_Wall_2x2_cornerR_top Ashlands_Wall_2x2_edge Ashlands_Wall_2x2_edge2 Ashlands_Wall_2x2_top"
-            + " Morkhalla_Wall Morkhalla_Wall_20 Morkhalla_Wall_20_broken3_2 Morkhalla_Wall_20_broken5 Morkhalla_Wall_20_stair Morkhalla_Wall_20_wGate WallSnow1 WallSnow2 WallSnow3 WallSnow4 Ice_floor giant_brain giant_ribs giant_skull giant_sword1",
+            + " Morkhalla_Wall Morkhalla_Wall_20 Morkhalla_Wall_20_broken3_2 Morkhalla_Wall_20_broken5 Morkhalla_Wall_20_stair Morkhalla_Wall_20_wGate WallSnow1 WallSnow2 WallSnow3 WallSnow4 Ice_floor giant_brain giant_ribs giant_skull giant_sword1 fader_bellholder",
         "Door: wood_door wood_gate dungeon_sunkencrypt_irongate Ashlands_Fortress_Gate Ashlands_Fortress_Gate_Door Morkhalla_jotun_gate",
         "Bed: bed",
         "Container: piece_chest_wood TreasureChest_blackforest TreasureChest_charredfortress TreasureChest_dvergrtown TreasureChest_heath TreasureChest_meadows TreasureChest_morkhalla TreasureChest_mountaincave TreasureChest_mountains TreasureChest_swamp",
@@ -26,9 +31,10 @@ internal static class VanillaPrefabs
         "CraftingStation: piece_workbench forge UpgradeStation",
         "Fireplace: fire_pit MountainKit_brazier piece_brazierfloor01 piece_groundtorch_blue piece_groundtorch_wood piece_dvergr_lantern_pole",
         "Sign: sign",
-        "Destructible: mudpile stone_pile rock4_forest ice_rock1 caverock_ice_pillar_wall caverock_ice_stalagmite Spawner_Draugr Spawner_JotunWarrior Spawner_Skeleton Spawner_Ulv",
+        "Destructible: mudpile stone_pile rock4_forest ice_rock1 caverock_ice_pillar_wall caverock_ice_stalagmite",
+        "CreatureSpawner: Spawner_Draugr Spawner_JotunWarrior Spawner_Skeleton Spawner_Ulv",
         "TreeBase: Beech1 Pinetree_01",
-        "Creature: Hen Boar Lox_Calf Serpent JotunWarrior Charred_Melee",
+        "Creature: Hen Boar Lox_Calf Serpent JotunWarrior Charred_Melee StoneGolem Fenring DvergerMage DvergerMageFire DvergerMageIce",
         "Boss: Eikthyr gd_king Bonemass Dragon GoblinKing SeekerQueen Fader Skeleton_Hildir Fenring_Cultist_Hildir",
         "Player: Player",
         "Location: Eikthyrnir GDKing Bonemass Dragonqueen GoblinKing FaderLocation Hildir_crypt Hildir_cave Mistlands_DvergrBossEntrance1 Mistlands_DvergrTownEntrance1 MorkBorg Mistlands_Giant1 CharredFortress Crypt AncientUpgradeStation"
@@ -49,7 +55,7 @@ internal static class VanillaPrefabs
     internal static void AddTo(ObjectDB db)
     {
         foreach (KeyValuePair<string, string> entry in Entries())
-            if (Enum.TryParse(entry.Value, out ItemDrop.ItemData.ItemType _)) db.m_items.Add(Get(entry.Key, entry.Value));
+            if (IsItem(entry.Value)) db.m_items.Add(Get(entry.Key, entry.Value));
     }
 
     /// <summary>Puts the locations, each with a placeholder prefab, into the location list.</summary>
@@ -65,6 +71,12 @@ internal static class VanillaPrefabs
                 m_quantity = 1,
             });
         }
+    }
+
+    /// <summary>An item kind is an item type, or the hammer (an item holding a piece table).</summary>
+    private static bool IsItem(string kind)
+    {
+        return kind == "Hammer" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
     }
 
     private static IEnumerable<KeyValuePair<string, string>> Entries()
@@ -85,14 +97,20 @@ internal static class VanillaPrefabs
         var go = new GameObject(name);
         go.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(go);
-        if (Enum.TryParse(kind, out ItemDrop.ItemData.ItemType type))
+        if (IsItem(kind))
         {
+            Enum.TryParse(kind, out ItemDrop.ItemData.ItemType type);
             if (s_icon == null) s_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
             ItemDrop.ItemData.SharedData shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_name = "$item_" + name.ToLowerInvariant();
             shared.m_itemType = type;
             shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Misc ? 50 : type == ItemDrop.ItemData.ItemType.Consumable ? 10 : 1;
             shared.m_icons = new[] { s_icon };
+            if (kind == "Hammer")
+            {
+                shared.m_buildPieces = ScriptableObject.CreateInstance<PieceTable>();
+                shared.m_buildPieces.name = "_HammerPieceTable";
+            }
         }
         else if (kind == "Location")
         {
@@ -115,6 +133,9 @@ internal static class VanillaPrefabs
                     break;
                 case "Destructible":
                     go.AddComponent<Destructible>();
+                    break;
+                case "CreatureSpawner":
+                    go.AddComponent<CreatureSpawner>();
                     break;
                 case "TreeBase":
                     go.AddComponent<TreeBase>();
