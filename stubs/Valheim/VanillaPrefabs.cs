@@ -8,7 +8,8 @@ using UnityEngine;
 
 internal static class VanillaPrefabs
 {
-    // "kind: names"; an item kind is the game's item type (its stack size follows the type).
+    // "kind: names"; an item kind is the game's item type (its stack size follows the type). "name>part"
+    // names the prefab a kind leads to: an item's thrown projectile, a plant's grown pickable.
     private static readonly string[] Table =
     {
         "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle Silver Bronze Copper Iron BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem Onion OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem Crystal WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root FlametalNew Feathers ElderBark DragonTear AskHide Bell",
@@ -16,14 +17,14 @@ internal static class VanillaPrefabs
         "Helmet: HelmetTrollLeather HelmetRoot HelmetFenring HelmetDrake HelmetMage HelmetCarapace",
         "Chest: ArmorLeatherChest ArmorTrollLeatherChest ArmorRootChest ArmorWolfChest ArmorFenringChest ArmorMageChest ArmorCarapaceChest ArmorFlametalChest",
         "Legs: ArmorLeatherLegs ArmorTrollLeatherLegs ArmorRootLegs ArmorWolfLegs ArmorFenringLegs ArmorMageLegs ArmorCarapaceLegs ArmorFlametalLegs",
-        "Consumable: MeadTasty MeadStaminaMinor MeadPoisonResist MeadHealthMinor MeadFrostResist BombOoze",
+        "Consumable: MeadTasty MeadStaminaMinor MeadPoisonResist MeadHealthMinor MeadFrostResist BombOoze>oozebomb_projectile",
         "Shoulder: CapeWolf CapeDeerHide CapeTrollHide CapeFeather CapeAsh",
         "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch Eikthyr_stomp Eikthyr_charge",
         "Hammer: Hammer",
         "Piece: blackmarble_2x2x1 blackmarble_2x1x1 blackmarble_floor darkwood_beam darkwood_roof_45 wood_roof_45 woodwall wood_core_stack stone_floor_2x2 stone_stair stone_wall_1x1 stone_wall_2x1 stone_wall_4x2 piece_bench01 piece_chair piece_table piece_grausten_stonestair"
             + " Piece_grausten_floor_4x4 Piece_grausten_pillarbase_medium Piece_grausten_pillarbase_tapered Piece_grausten_pillarbase_tapered_inverted Piece_grausten_wall_1x2 Piece_grausten_wall_2x2 Piece_grausten_wall_4x2 Piece_grausten_window_4x2"
             + " Ashlands_Fortress_Wall_Pillar Ashlands_Fortress_Wall_PillarTop Ashlands_Fortress_Wall_PillarTopStone Ashlands_Fortress_Wall_Pillar_base Ashlands_Fortress_Wall_Spikes Ashlands_Wall_2x2 Ashlands_Wall_2x2_cornerR Ashlands_Wall_2x2_cornerR_top Ashlands_Wall_2x2_edge Ashlands_Wall_2x2_edge2 Ashlands_Wall_2x2_top"
-            + " Morkhalla_Wall Morkhalla_Wall_20 Morkhalla_Wall_20_broken3_2 Morkhalla_Wall_20_broken5 Morkhalla_Wall_20_stair Morkhalla_Wall_20_wGate WallSnow1 WallSnow2 WallSnow3 WallSnow4 Ice_floor giant_brain giant_ribs giant_skull giant_sword1 fader_bellholder",
+            + " Morkhalla_Wall Morkhalla_Wall_20 Morkhalla_Wall_20_broken3_2 Morkhalla_Wall_20_broken5 Morkhalla_Wall_20_stair Morkhalla_Wall_20_wGate WallSnow1 WallSnow2 WallSnow3 WallSnow4 Ice_floor giant_brain giant_ribs giant_skull giant_sword1 fader_bellholder stone_pile piece_xmascrown",
         "Door: wood_door wood_gate dungeon_sunkencrypt_irongate Ashlands_Fortress_Gate Ashlands_Fortress_Gate_Door Morkhalla_jotun_gate",
         "Bed: bed",
         "Container: piece_chest_wood TreasureChest_blackforest TreasureChest_charredfortress TreasureChest_dvergrtown TreasureChest_heath TreasureChest_meadows TreasureChest_morkhalla TreasureChest_mountaincave TreasureChest_mountains TreasureChest_swamp",
@@ -31,7 +32,8 @@ internal static class VanillaPrefabs
         "CraftingStation: piece_workbench forge UpgradeStation",
         "Fireplace: fire_pit MountainKit_brazier piece_brazierfloor01 piece_groundtorch_blue piece_groundtorch_wood piece_dvergr_lantern_pole",
         "Sign: sign",
-        "Destructible: mudpile stone_pile rock4_forest ice_rock1 caverock_ice_pillar_wall caverock_ice_stalagmite",
+        "Plant: sapling_onion>Pickable_Onion",
+        "Destructible: mudpile rock4_forest ice_rock1 caverock_ice_pillar_wall caverock_ice_stalagmite",
         "CreatureSpawner: Spawner_Draugr Spawner_JotunWarrior Spawner_Skeleton Spawner_Ulv",
         "TreeBase: Beech1 Pinetree_01",
         "Creature: Hen Boar Lox_Calf Serpent JotunWarrior Charred_Melee StoneGolem Fenring DvergerMage DvergerMageFire DvergerMageIce",
@@ -44,11 +46,13 @@ internal static class VanillaPrefabs
     private static readonly Dictionary<string, GameObject> s_made = new Dictionary<string, GameObject>();
     private static Sprite s_icon;
 
-    /// <summary>Puts every placeholder but the locations into the scene's prefab list.</summary>
+    /// <summary>Puts every placeholder but the locations (with the parts they lead to) into the scene's prefab list.</summary>
     internal static void AddTo(ZNetScene scene)
     {
         foreach (KeyValuePair<string, string> entry in Entries())
-            if (entry.Value != "Location") scene.m_prefabs.Add(Get(entry.Key, entry.Value));
+            if (entry.Value != "Location") Get(entry.Key, entry.Value);
+        foreach (KeyValuePair<string, GameObject> made in s_made)
+            if (!made.Key.StartsWith("Location/", StringComparison.Ordinal) && made.Value != null) scene.m_prefabs.Add(made.Value);
     }
 
     /// <summary>Puts the item placeholders into the object database.</summary>
@@ -85,13 +89,15 @@ internal static class VanillaPrefabs
         {
             int colon = row.IndexOf(':');
             string kind = row.Substring(0, colon);
-            foreach (string name in row.Substring(colon + 1).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-                yield return new KeyValuePair<string, string>(name, kind);
+            foreach (string entry in row.Substring(colon + 1).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                yield return new KeyValuePair<string, string>(entry, kind);
         }
     }
 
-    private static GameObject Get(string name, string kind)
+    private static GameObject Get(string entry, string kind)
     {
+        string[] parts = entry.Split('>');
+        string name = parts[0];
         string key = kind + "/" + name;
         if (s_made.TryGetValue(key, out GameObject made) && made != null) return made;
         var go = new GameObject(name);
@@ -106,6 +112,7 @@ internal static class VanillaPrefabs
             shared.m_itemType = type;
             shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Misc ? 50 : type == ItemDrop.ItemData.ItemType.Consumable ? 10 : 1;
             shared.m_icons = new[] { s_icon };
+            if (parts.Length > 1) shared.m_attack.m_attackProjectile = Get(parts[1], "Projectile");
             if (kind == "Hammer")
             {
                 shared.m_buildPieces = ScriptableObject.CreateInstance<PieceTable>();
@@ -137,6 +144,12 @@ internal static class VanillaPrefabs
                 case "CreatureSpawner":
                     go.AddComponent<CreatureSpawner>();
                     break;
+                case "Pickable":
+                    go.AddComponent<Pickable>();
+                    break;
+                case "Projectile":
+                    go.AddComponent<Projectile>();
+                    break;
                 case "TreeBase":
                     go.AddComponent<TreeBase>();
                     break;
@@ -150,6 +163,7 @@ internal static class VanillaPrefabs
                     else if (kind == "CraftingStation") go.AddComponent<CraftingStation>().m_name = "$piece_" + name.ToLowerInvariant();
                     else if (kind == "Fireplace") go.AddComponent<Fireplace>();
                     else if (kind == "Sign") go.AddComponent<Sign>();
+                    else if (kind == "Plant") go.AddComponent<Plant>().m_grownPrefabs = new[] { Get(parts[1], "Pickable") };
                     break;
             }
         }
