@@ -12,15 +12,15 @@ internal static class VanillaPrefabs
     // names the prefab a kind leads to: an item's thrown projectile, a plant's grown pickable.
     private static readonly string[] Table =
     {
-        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle Silver Bronze Copper Iron BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem Onion OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem Crystal WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root FlametalNew Feathers ElderBark DragonTear AskHide Bell",
+        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle Silver Bronze Copper Iron BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem Onion OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root FlametalNew Feathers ElderBark DragonTear AskHide Bell",
         "Ammo: BoltBone",
-        "Helmet: HelmetTrollLeather HelmetRoot HelmetFenring HelmetDrake HelmetMage HelmetCarapace",
-        "Chest: ArmorLeatherChest ArmorTrollLeatherChest ArmorRootChest ArmorWolfChest ArmorFenringChest ArmorMageChest ArmorCarapaceChest ArmorFlametalChest",
-        "Legs: ArmorLeatherLegs ArmorTrollLeatherLegs ArmorRootLegs ArmorWolfLegs ArmorFenringLegs ArmorMageLegs ArmorCarapaceLegs ArmorFlametalLegs",
+        "Helmet: HelmetLeather HelmetIron HelmetPadded HelmetFlametal HelmetDNHeavy HelmetTrollLeather HelmetRoot HelmetFenring HelmetDrake HelmetMage HelmetCarapace",
+        "Chest: ArmorIronChest ArmorPaddedCuirass ArmorDeepNorthHeavyChest ArmorLeatherChest ArmorTrollLeatherChest ArmorRootChest ArmorWolfChest ArmorFenringChest ArmorMageChest ArmorCarapaceChest ArmorFlametalChest",
+        "Legs: ArmorIronLegs ArmorPaddedGreaves ArmorDeepNorthHeavylegs ArmorLeatherLegs ArmorTrollLeatherLegs ArmorRootLegs ArmorWolfLegs ArmorFenringLegs ArmorMageLegs ArmorCarapaceLegs ArmorFlametalLegs",
         "Consumable: MeadTasty MeadStaminaMinor MeadPoisonResist MeadHealthMinor MeadFrostResist BombOoze>oozebomb_projectile",
-        "Shoulder: CapeWolf CapeDeerHide CapeTrollHide CapeFeather CapeAsh",
-        "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch Eikthyr_stomp Eikthyr_charge",
-        "Hammer: Hammer",
+        "Shoulder: CapeLox CapeDeepNorth CapeWolf CapeDeerHide CapeTrollHide CapeFeather CapeAsh",
+        "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch SwordSilver AtgeirHimminAfl FistFenrirClaw BowFineWood SpearWolfFang MaceNeedle Eikthyr_stomp Eikthyr_charge",
+        "Tool: Hammer Cultivator",
         "Piece: blackmarble_2x2x1 blackmarble_2x1x1 blackmarble_floor darkwood_beam darkwood_roof_45 wood_roof_45 woodwall wood_core_stack stone_floor_2x2 stone_stair stone_wall_1x1 stone_wall_2x1 stone_wall_4x2 piece_bench01 piece_chair piece_table piece_grausten_stonestair"
             + " Piece_grausten_floor_4x4 Piece_grausten_pillarbase_medium Piece_grausten_pillarbase_tapered Piece_grausten_pillarbase_tapered_inverted Piece_grausten_wall_1x2 Piece_grausten_wall_2x2 Piece_grausten_wall_4x2 Piece_grausten_window_4x2"
             + " Ashlands_Fortress_Wall_Pillar Ashlands_Fortress_Wall_PillarTop Ashlands_Fortress_Wall_PillarTopStone Ashlands_Fortress_Wall_Pillar_base Ashlands_Fortress_Wall_Spikes Ashlands_Wall_2x2 Ashlands_Wall_2x2_cornerR Ashlands_Wall_2x2_cornerR_top Ashlands_Wall_2x2_edge Ashlands_Wall_2x2_edge2 Ashlands_Wall_2x2_top"
@@ -30,13 +30,15 @@ internal static class VanillaPrefabs
         "Container: piece_chest_wood TreasureChest_blackforest TreasureChest_charredfortress TreasureChest_dvergrtown TreasureChest_heath TreasureChest_meadows TreasureChest_morkhalla TreasureChest_mountaincave TreasureChest_mountains TreasureChest_swamp",
         "TombStone: Player_tombstone",
         "CraftingStation: piece_workbench forge UpgradeStation",
+        "StationExtension: forge_ext1 forge_ext2 forge_ext3 forge_ext4 forge_ext5 forge_ext6 piece_workbench_ext1 piece_workbench_ext2 piece_workbench_ext3 piece_workbench_ext4",
         "Fireplace: fire_pit MountainKit_brazier piece_brazierfloor01 piece_groundtorch_blue piece_groundtorch_wood piece_dvergr_lantern_pole",
         "Sign: sign",
         "Plant: sapling_onion>Pickable_Onion",
         "Destructible: mudpile rock4_forest ice_rock1 caverock_ice_pillar_wall caverock_ice_stalagmite",
+        "SpawnArea: Spawner_DraugrPile BonePileSpawner",
         "CreatureSpawner: Spawner_Draugr Spawner_JotunWarrior Spawner_Skeleton Spawner_Ulv",
         "TreeBase: Beech1 Pinetree_01",
-        "Creature: Hen Boar Lox_Calf Serpent JotunWarrior Charred_Melee StoneGolem Fenring DvergerMage DvergerMageFire DvergerMageIce",
+        "Creature: Hen Boar Lox_Calf Serpent JotunWarrior Charred_Melee StoneGolem Fenring DvergerMage DvergerMageFire DvergerMageIce Deer Draugr_Elite GoblinShaman SeekerBrute TrollFrost",
         "Boss: Eikthyr gd_king Bonemass Dragon GoblinKing SeekerQueen Fader Skeleton_Hildir Fenring_Cultist_Hildir",
         "Player: Player",
         "Location: Eikthyrnir GDKing Bonemass Dragonqueen GoblinKing FaderLocation Hildir_crypt Hildir_cave Mistlands_DvergrBossEntrance1 Mistlands_DvergrTownEntrance1 MorkBorg Mistlands_Giant1 CharredFortress Crypt AncientUpgradeStation"
@@ -77,10 +79,10 @@ internal static class VanillaPrefabs
         }
     }
 
-    /// <summary>An item kind is an item type, or the hammer (an item holding a piece table).</summary>
+    /// <summary>An item kind is an item type, or a tool (an item holding its piece table).</summary>
     private static bool IsItem(string kind)
     {
-        return kind == "Hammer" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
+        return kind == "Tool" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
     }
 
     private static IEnumerable<KeyValuePair<string, string>> Entries()
@@ -113,10 +115,10 @@ internal static class VanillaPrefabs
             shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Misc ? 50 : type == ItemDrop.ItemData.ItemType.Consumable ? 10 : 1;
             shared.m_icons = new[] { s_icon };
             if (parts.Length > 1) shared.m_attack.m_attackProjectile = Get(parts[1], "Projectile");
-            if (kind == "Hammer")
+            if (kind == "Tool")
             {
                 shared.m_buildPieces = ScriptableObject.CreateInstance<PieceTable>();
-                shared.m_buildPieces.name = "_HammerPieceTable";
+                shared.m_buildPieces.name = "_" + name + "PieceTable";
             }
         }
         else if (kind == "Location")
@@ -141,6 +143,10 @@ internal static class VanillaPrefabs
                 case "Destructible":
                     go.AddComponent<Destructible>();
                     break;
+                case "SpawnArea":
+                    go.AddComponent<Destructible>();
+                    go.AddComponent<SpawnArea>();
+                    break;
                 case "CreatureSpawner":
                     go.AddComponent<CreatureSpawner>();
                     break;
@@ -163,6 +169,7 @@ internal static class VanillaPrefabs
                     else if (kind == "CraftingStation") go.AddComponent<CraftingStation>().m_name = "$piece_" + name.ToLowerInvariant();
                     else if (kind == "Fireplace") go.AddComponent<Fireplace>();
                     else if (kind == "Sign") go.AddComponent<Sign>();
+                    else if (kind == "StationExtension") go.AddComponent<StationExtension>();
                     else if (kind == "Plant") go.AddComponent<Plant>().m_grownPrefabs = new[] { Get(parts[1], "Pickable") };
                     break;
             }
