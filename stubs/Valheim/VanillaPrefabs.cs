@@ -1,7 +1,7 @@
 // Stand-in for the game's vanilla prefabs: a plain, inactive placeholder for each vanilla name that the
 // plug-in and its shipped layouts use, with the components its cloning code expects of that kind. The
-// scene (ZNetScene.Awake), the object database (ObjectDB.Awake) and the location list (ZoneSystem.Awake)
-// take them from the table below, so they exist before the world start's prefab events.
+// scene (ZNetScene.Awake), the object database (ObjectDB.Awake), the location list (ZoneSystem.Awake) and
+// the weathers (EnvMan.Awake) take them from the table below, so they exist before the world start's events.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -12,14 +12,14 @@ internal static class VanillaPrefabs
     // names the prefab a kind leads to: an item's thrown projectile, a plant's grown pickable.
     private static readonly string[] Table =
     {
-        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle Silver Bronze Copper Iron BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem Onion OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root FlametalNew Feathers ElderBark DragonTear AskHide Bell",
+        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle Silver Bronze Copper Iron BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem Onion OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader3Weapon Upgrader4Armor Upgrader7Armor Upgrader7Weapon Dandelion Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root FlametalNew Feathers ElderBark DragonTear AskHide Bell",
         "Ammo: BoltBone",
         "Helmet: HelmetLeather HelmetIron HelmetPadded HelmetFlametal HelmetDNHeavy HelmetTrollLeather HelmetRoot HelmetFenring HelmetDrake HelmetMage HelmetCarapace",
         "Chest: ArmorIronChest ArmorPaddedCuirass ArmorDeepNorthHeavyChest ArmorLeatherChest ArmorTrollLeatherChest ArmorRootChest ArmorWolfChest ArmorFenringChest ArmorMageChest ArmorCarapaceChest ArmorFlametalChest",
         "Legs: ArmorIronLegs ArmorPaddedGreaves ArmorDeepNorthHeavylegs ArmorLeatherLegs ArmorTrollLeatherLegs ArmorRootLegs ArmorWolfLegs ArmorFenringLegs ArmorMageLegs ArmorCarapaceLegs ArmorFlametalLegs",
         "Consumable: MeadTasty MeadStaminaMinor MeadPoisonResist MeadHealthMinor MeadFrostResist BombOoze>oozebomb_projectile",
         "Shoulder: CapeLox CapeDeepNorth CapeWolf CapeDeerHide CapeTrollHide CapeFeather CapeAsh",
-        "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch SwordSilver AtgeirHimminAfl FistFenrirClaw BowFineWood SpearWolfFang MaceNeedle Eikthyr_stomp Eikthyr_charge",
+        "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch SwordSilver AtgeirHimminAfl FistFenrirClaw FistGold BowFineWood BowDraugrFang SpearWolfFang MaceNeedle MaceGold MaceSilver KnifeSilver BattleaxeCrystal Eikthyr_stomp Eikthyr_charge",
         "Tool: Hammer Cultivator",
         "Piece: blackmarble_2x2x1 blackmarble_2x1x1 blackmarble_floor darkwood_beam darkwood_roof_45 wood_roof_45 woodwall wood_core_stack stone_floor_2x2 stone_stair stone_wall_1x1 stone_wall_2x1 stone_wall_4x2 piece_bench01 piece_chair piece_table piece_grausten_stonestair"
             + " Piece_grausten_floor_4x4 Piece_grausten_pillarbase_medium Piece_grausten_pillarbase_tapered Piece_grausten_pillarbase_tapered_inverted Piece_grausten_wall_1x2 Piece_grausten_wall_2x2 Piece_grausten_wall_4x2 Piece_grausten_window_4x2"
@@ -41,6 +41,7 @@ internal static class VanillaPrefabs
         "Creature: Hen Boar Lox_Calf Serpent JotunWarrior Charred_Melee StoneGolem Fenring DvergerMage DvergerMageFire DvergerMageIce Deer Draugr_Elite GoblinShaman SeekerBrute TrollFrost",
         "Boss: Eikthyr gd_king Bonemass Dragon GoblinKing SeekerQueen Fader Skeleton_Hildir Fenring_Cultist_Hildir",
         "Player: Player",
+        "Environment: Clear Caves InfectedMine",
         "Location: Eikthyrnir GDKing Bonemass Dragonqueen GoblinKing FaderLocation Hildir_crypt Hildir_cave Mistlands_DvergrBossEntrance1 Mistlands_DvergrTownEntrance1 MorkBorg Mistlands_Giant1 CharredFortress Crypt AncientUpgradeStation"
             + " Mistlands_Lighthouse1_new Mistlands_GuardTower1_new Mistlands_GuardTower2_new Mistlands_Excavation1 Mistlands_Excavation2 Mistlands_Excavation3",
     };
@@ -52,7 +53,7 @@ internal static class VanillaPrefabs
     internal static void AddTo(ZNetScene scene)
     {
         foreach (KeyValuePair<string, string> entry in Entries())
-            if (entry.Value != "Location") Get(entry.Key, entry.Value);
+            if (entry.Value != "Location" && entry.Value != "Environment") Get(entry.Key, entry.Value);
         foreach (KeyValuePair<string, GameObject> made in s_made)
             if (!made.Key.StartsWith("Location/", StringComparison.Ordinal) && made.Value != null) scene.m_prefabs.Add(made.Value);
     }
@@ -83,6 +84,13 @@ internal static class VanillaPrefabs
     private static bool IsItem(string kind)
     {
         return kind == "Tool" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
+    }
+
+    /// <summary>Puts the named weathers into the environment list.</summary>
+    internal static void AddTo(EnvMan env)
+    {
+        foreach (KeyValuePair<string, string> entry in Entries())
+            if (entry.Value == "Environment") env.m_environments.Add(new EnvSetup { m_name = entry.Key });
     }
 
     private static IEnumerable<KeyValuePair<string, string>> Entries()

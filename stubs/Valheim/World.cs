@@ -194,6 +194,7 @@ public class EnvMan : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        VanillaPrefabs.AddTo(this);
     }
 
     private void Update()
