@@ -1,0 +1,188 @@
+// Stand-in for the game's vanilla prefabs: a plain, inactive placeholder for each vanilla name that the
+// plug-in and its shipped layouts use, with the components its cloning code expects of that kind. The
+// scene (ZNetScene.Awake), the object database (ObjectDB.Awake), the location list (ZoneSystem.Awake) and
+// the weathers (EnvMan.Awake) take them from the table below, so they exist before the world start's events.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+internal static class VanillaPrefabs
+{
+    // "kind: names"; an item kind is the game's item type (its stack size follows the type). "name>part"
+    // names the prefab a kind leads to: an item's thrown projectile, a plant's grown pickable.
+    private static readonly string[] Table =
+    {
+        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle Silver Bronze Copper Iron BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem Onion OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader3Weapon Upgrader4Armor Upgrader7Armor Upgrader7Weapon Dandelion Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root FlametalNew Feathers ElderBark DragonTear AskHide Bell",
+        "Ammo: BoltBone",
+        "Helmet: HelmetLeather HelmetIron HelmetPadded HelmetFlametal HelmetDNHeavy HelmetTrollLeather HelmetRoot HelmetFenring HelmetDrake HelmetMage HelmetCarapace",
+        "Chest: ArmorIronChest ArmorPaddedCuirass ArmorDeepNorthHeavyChest ArmorLeatherChest ArmorTrollLeatherChest ArmorRootChest ArmorWolfChest ArmorFenringChest ArmorMageChest ArmorCarapaceChest ArmorFlametalChest",
+        "Legs: ArmorIronLegs ArmorPaddedGreaves ArmorDeepNorthHeavylegs ArmorLeatherLegs ArmorTrollLeatherLegs ArmorRootLegs ArmorWolfLegs ArmorFenringLegs ArmorMageLegs ArmorCarapaceLegs ArmorFlametalLegs",
+        "Consumable: MeadTasty MeadStaminaMinor MeadPoisonResist MeadHealthMinor MeadFrostResist BombOoze>oozebomb_projectile",
+        "Shoulder: CapeLox CapeDeepNorth CapeWolf CapeDeerHide CapeTrollHide CapeFeather CapeAsh",
+        "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch SwordSilver AtgeirHimminAfl FistFenrirClaw FistGold BowFineWood BowDraugrFang SpearWolfFang MaceNeedle MaceGold MaceSilver KnifeSilver BattleaxeCrystal Eikthyr_stomp Eikthyr_charge",
+        "Tool: Hammer Cultivator",
+        "Piece: blackmarble_2x2x1 blackmarble_2x1x1 blackmarble_floor darkwood_beam darkwood_roof_45 wood_roof_45 woodwall wood_core_stack stone_floor_2x2 stone_stair stone_wall_1x1 stone_wall_2x1 stone_wall_4x2 piece_bench01 piece_chair piece_table piece_grausten_stonestair"
+            + " Piece_grausten_floor_4x4 Piece_grausten_pillarbase_medium Piece_grausten_pillarbase_tapered Piece_grausten_pillarbase_tapered_inverted Piece_grausten_wall_1x2 Piece_grausten_wall_2x2 Piece_grausten_wall_4x2 Piece_grausten_window_4x2"
+            + " Ashlands_Fortress_Wall_Pillar Ashlands_Fortress_Wall_PillarTop Ashlands_Fortress_Wall_PillarTopStone Ashlands_Fortress_Wall_Pillar_base Ashlands_Fortress_Wall_Spikes Ashlands_Wall_2x2 Ashlands_Wall_2x2_cornerR Ashlands_Wall_2x2_cornerR_top Ashlands_Wall_2x2_edge Ashlands_Wall_2x2_edge2 Ashlands_Wall_2x2_top"
+            + " Morkhalla_Wall Morkhalla_Wall_20 Morkhalla_Wall_20_broken3_2 Morkhalla_Wall_20_broken5 Morkhalla_Wall_20_stair Morkhalla_Wall_20_wGate WallSnow1 WallSnow2 WallSnow3 WallSnow4 Ice_floor giant_brain giant_ribs giant_skull giant_sword1 fader_bellholder stone_pile piece_xmascrown",
+        "Door: wood_door wood_gate dungeon_sunkencrypt_irongate Ashlands_Fortress_Gate Ashlands_Fortress_Gate_Door Morkhalla_jotun_gate",
+        "Bed: bed",
+        "Container: piece_chest_wood TreasureChest_blackforest TreasureChest_charredfortress TreasureChest_dvergrtown TreasureChest_heath TreasureChest_meadows TreasureChest_morkhalla TreasureChest_mountaincave TreasureChest_mountains TreasureChest_swamp",
+        "TombStone: Player_tombstone",
+        "CraftingStation: piece_workbench forge UpgradeStation",
+        "StationExtension: forge_ext1 forge_ext2 forge_ext3 forge_ext4 forge_ext5 forge_ext6 piece_workbench_ext1 piece_workbench_ext2 piece_workbench_ext3 piece_workbench_ext4",
+        "Fireplace: fire_pit MountainKit_brazier piece_brazierfloor01 piece_groundtorch_blue piece_groundtorch_wood piece_dvergr_lantern_pole",
+        "Sign: sign",
+        "Plant: sapling_onion>Pickable_Onion",
+        "Destructible: mudpile rock4_forest ice_rock1 caverock_ice_pillar_wall caverock_ice_stalagmite",
+        "SpawnArea: Spawner_DraugrPile BonePileSpawner",
+        "CreatureSpawner: Spawner_Draugr Spawner_JotunWarrior Spawner_Skeleton Spawner_Ulv",
+        "TreeBase: Beech1 Pinetree_01",
+        "Creature: Hen Boar Lox_Calf Serpent JotunWarrior Charred_Melee StoneGolem Fenring DvergerMage DvergerMageFire DvergerMageIce Deer Draugr_Elite GoblinShaman SeekerBrute TrollFrost",
+        "Boss: Eikthyr gd_king Bonemass Dragon GoblinKing SeekerQueen Fader Skeleton_Hildir Fenring_Cultist_Hildir",
+        "Player: Player",
+        "Environment: Clear Caves InfectedMine",
+        "Location: Eikthyrnir GDKing Bonemass Dragonqueen GoblinKing FaderLocation Hildir_crypt Hildir_cave Mistlands_DvergrBossEntrance1 Mistlands_DvergrTownEntrance1 MorkBorg Mistlands_Giant1 CharredFortress Crypt AncientUpgradeStation"
+            + " Mistlands_Lighthouse1_new Mistlands_GuardTower1_new Mistlands_GuardTower2_new Mistlands_Excavation1 Mistlands_Excavation2 Mistlands_Excavation3",
+    };
+
+    private static readonly Dictionary<string, GameObject> s_made = new Dictionary<string, GameObject>();
+    private static Sprite s_icon;
+
+    /// <summary>Puts every placeholder but the locations (with the parts they lead to) into the scene's prefab list.</summary>
+    internal static void AddTo(ZNetScene scene)
+    {
+        foreach (KeyValuePair<string, string> entry in Entries())
+            if (entry.Value != "Location" && entry.Value != "Environment") Get(entry.Key, entry.Value);
+        foreach (KeyValuePair<string, GameObject> made in s_made)
+            if (!made.Key.StartsWith("Location/", StringComparison.Ordinal) && made.Value != null) scene.m_prefabs.Add(made.Value);
+    }
+
+    /// <summary>Puts the item placeholders into the object database.</summary>
+    internal static void AddTo(ObjectDB db)
+    {
+        foreach (KeyValuePair<string, string> entry in Entries())
+            if (IsItem(entry.Value)) db.m_items.Add(Get(entry.Key, entry.Value));
+    }
+
+    /// <summary>Puts the locations, each with a placeholder prefab, into the location list.</summary>
+    internal static void AddTo(ZoneSystem zones)
+    {
+        foreach (KeyValuePair<string, string> entry in Entries())
+        {
+            if (entry.Value != "Location") continue;
+            zones.m_locations.Add(new ZoneSystem.ZoneLocation
+            {
+                m_prefabName = entry.Key,
+                m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(Get(entry.Key, entry.Value)),
+                m_quantity = 1,
+            });
+        }
+    }
+
+    /// <summary>An item kind is an item type, or a tool (an item holding its piece table).</summary>
+    private static bool IsItem(string kind)
+    {
+        return kind == "Tool" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
+    }
+
+    /// <summary>Puts the named weathers into the environment list.</summary>
+    internal static void AddTo(EnvMan env)
+    {
+        foreach (KeyValuePair<string, string> entry in Entries())
+            if (entry.Value == "Environment") env.m_environments.Add(new EnvSetup { m_name = entry.Key });
+    }
+
+    private static IEnumerable<KeyValuePair<string, string>> Entries()
+    {
+        foreach (string row in Table)
+        {
+            int colon = row.IndexOf(':');
+            string kind = row.Substring(0, colon);
+            foreach (string entry in row.Substring(colon + 1).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                yield return new KeyValuePair<string, string>(entry, kind);
+        }
+    }
+
+    private static GameObject Get(string entry, string kind)
+    {
+        string[] parts = entry.Split('>');
+        string name = parts[0];
+        string key = kind + "/" + name;
+        if (s_made.TryGetValue(key, out GameObject made) && made != null) return made;
+        var go = new GameObject(name);
+        go.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        if (IsItem(kind))
+        {
+            Enum.TryParse(kind, out ItemDrop.ItemData.ItemType type);
+            if (s_icon == null) s_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
+            ItemDrop.ItemData.SharedData shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_name = "$item_" + name.ToLowerInvariant();
+            shared.m_itemType = type;
+            shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Misc ? 50 : type == ItemDrop.ItemData.ItemType.Consumable ? 10 : 1;
+            shared.m_icons = new[] { s_icon };
+            if (parts.Length > 1) shared.m_attack.m_attackProjectile = Get(parts[1], "Projectile");
+            if (kind == "Tool")
+            {
+                shared.m_buildPieces = ScriptableObject.CreateInstance<PieceTable>();
+                shared.m_buildPieces.name = "_" + name + "PieceTable";
+            }
+        }
+        else if (kind == "Location")
+        {
+            go.AddComponent<Location>();
+        }
+        else
+        {
+            go.AddComponent<ZNetView>();
+            switch (kind)
+            {
+                case "Creature":
+                case "Boss":
+                    go.AddComponent<Humanoid>().m_boss = kind == "Boss";
+                    go.AddComponent<MonsterAI>();
+                    go.AddComponent<CharacterDrop>();
+                    break;
+                case "Player":
+                    go.AddComponent<Skills>();
+                    go.AddComponent<Player>();
+                    break;
+                case "Destructible":
+                    go.AddComponent<Destructible>();
+                    break;
+                case "SpawnArea":
+                    go.AddComponent<Destructible>();
+                    go.AddComponent<SpawnArea>();
+                    break;
+                case "CreatureSpawner":
+                    go.AddComponent<CreatureSpawner>();
+                    break;
+                case "Pickable":
+                    go.AddComponent<Pickable>();
+                    break;
+                case "Projectile":
+                    go.AddComponent<Projectile>();
+                    break;
+                case "TreeBase":
+                    go.AddComponent<TreeBase>();
+                    break;
+                default:
+                    go.AddComponent<Piece>().m_name = "$piece_" + name.ToLowerInvariant();
+                    go.AddComponent<WearNTear>();
+                    if (kind == "Door") go.AddComponent<Door>();
+                    else if (kind == "Bed") go.AddComponent<Bed>();
+                    else if (kind == "Container") go.AddComponent<Container>();
+                    else if (kind == "TombStone") { go.AddComponent<Container>(); go.AddComponent<TombStone>(); }
+                    else if (kind == "CraftingStation") go.AddComponent<CraftingStation>().m_name = "$piece_" + name.ToLowerInvariant();
+                    else if (kind == "Fireplace") go.AddComponent<Fireplace>();
+                    else if (kind == "Sign") go.AddComponent<Sign>();
+                    else if (kind == "StationExtension") go.AddComponent<StationExtension>();
+                    else if (kind == "Plant") go.AddComponent<Plant>().m_grownPrefabs = new[] { Get(parts[1], "Pickable") };
+                    break;
+            }
+        }
+        s_made[key] = go;
+        return go;
+    }
+}
