@@ -44,14 +44,14 @@ namespace Jotunn.Managers
             return pieceName != null && _pieces.TryGetValue(pieceName, out CustomPiece piece) ? piece : null;
         }
 
-        /// <summary>The build table of that name among ObjectDB's tool items, or null.</summary>
+        /// <summary>The build table of that name, or of the tool item of that name (e.g. Hammer), among ObjectDB's tool items, or null.</summary>
         private static PieceTable FindPieceTable(string tableName)
         {
             if (string.IsNullOrEmpty(tableName) || ObjectDB.instance == null) return null;
             foreach (GameObject item in ObjectDB.instance.m_items)
             {
                 PieceTable table = item != null ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces : null;
-                if (table != null && table.name == tableName) return table;
+                if (table != null && (table.name == tableName || item.name == tableName)) return table;
             }
             return null;
         }
