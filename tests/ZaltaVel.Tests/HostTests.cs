@@ -41,12 +41,12 @@ namespace ZaltaVel.Tests
             finally { Directory.Delete(dir, true); }
         }
 
-        private static string TempDir()
+        internal static string TempDir()
         {
             return Path.Combine(Path.GetTempPath(), "vg-host-" + Path.GetRandomFileName());
         }
 
-        private static List<string> RunHost(string dir, string input, params string[] options)
+        internal static List<string> RunHost(string dir, string input, params string[] options)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
@@ -63,7 +63,7 @@ namespace ZaltaVel.Tests
         }
 
         /// <summary>The console's lines after the typed line (log lines, chat and messages start with '[').</summary>
-        private static List<string> ConsoleReply(List<string> output, string typed)
+        internal static List<string> ConsoleReply(List<string> output, string typed)
         {
             return output.SkipWhile(l => l != "> " + typed).Skip(1).TakeWhile(l => !l.StartsWith("> ", StringComparison.Ordinal))
                 .Where(l => l.Length > 0 && !l.StartsWith("[", StringComparison.Ordinal)).ToList();
