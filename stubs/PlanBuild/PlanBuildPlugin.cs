@@ -1,0 +1,32 @@
+// Stand-in for the PlanBuild mod's BepInEx plug-in (marcopogo.PlanBuild 0.20.0) and its settings: the server's
+// permissions for its terrain tools and direct building, and the blueprint folders.
+using BepInEx;
+using BepInEx.Configuration;
+
+namespace PlanBuild
+{
+    [BepInPlugin("marcopogo.PlanBuild", "PlanBuild", "0.20.0")]
+    public class PlanBuildPlugin : BaseUnityPlugin
+    {
+        private void Awake()
+        {
+            PlanBuild.Config.Bind(Config);
+        }
+    }
+
+    public static class Config
+    {
+        public static ConfigEntry<bool> AllowTerrainmodConfig;
+        public static ConfigEntry<bool> AllowDirectBuildConfig;
+        public static ConfigEntry<string> SaveDirectoryConfig;
+        public static ConfigEntry<string> SearchDirectoryConfig;
+
+        internal static void Bind(ConfigFile cfg)
+        {
+            AllowTerrainmodConfig = cfg.Bind("Server Settings", "Allow terrain tools", false, "Players who are not admins may use the terrain tools.");
+            AllowDirectBuildConfig = cfg.Bind("Server Settings", "Allow direct build", false, "Players who are not admins may place a blueprint's pieces at once.");
+            SaveDirectoryConfig = cfg.Bind("Directories", "Save directory", "BepInEx/config/PlanBuild/blueprints", "Where blueprints are saved.");
+            SearchDirectoryConfig = cfg.Bind("Directories", "Search directory", ".", "Where blueprints are looked for as well.");
+        }
+    }
+}
