@@ -24,6 +24,11 @@ namespace ZaltaVel.Settlements.World
                 layout.Add(p.Prefab, new Vector3(p.Pos[0], p.Pos[1], p.Pos[2]),
                     new Vector3(p.Rot[0], p.Rot[1], p.Rot[2]), p.Scale);
             }
+            // the place's own prefabs (heart, board, trader, seer, settlers, totem) stand on its
+            // markers, each under its Data, as Settlements51R.ToLayout43 reads them.
+            foreach (LayoutMarker47 m in file.Markers)
+                if (m.Type == "heart" || m.Type == "board" || m.Type == "trader" || m.Type == "seer" || m.Type == "spawn" || m.Type == "totem")
+                    layout.Add(m.Data, m.Pos[0], m.Pos[1], m.Pos[2], m.Rot[1]);
             return layout;
         }
 
