@@ -90,9 +90,10 @@ namespace ZaltaVel.Logic.Quests67
         {
             // Saves only when something was removed, but always sends the state so an online
             // client sees the quest gone. Any undelivered reward goes with the record.
+            string name = Store.Get(playerId)?.Name ?? OnlineOf(playerId)?.Name;
             bool had = Store.Remove(playerId);
             if (had) _host.SaveStore(Store.ToText());
-            _host.Log(Line("starter_quest_reset", playerId, "",
+            _host.Log(Line("starter_quest_reset", playerId, name,
                 "by=" + Clean(adminName) + "\tvia=spawnchoice\thad_chain=" + (had ? "yes" : "no")));
             SendState(playerId);
         }
