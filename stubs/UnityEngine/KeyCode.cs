@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine: KeyCode, the keys src/ names (by name and in its key lists).
+// Stand-in for the Unity engine: KeyCode, the keys src/ names (by name and in its key lists), the letters and
+// function keys a key setting or the host's `key` line may name, and the gamepad's first button (the game's JoyUse).
 namespace UnityEngine
 {
     public enum KeyCode
@@ -17,11 +18,32 @@ namespace UnityEngine
         Alpha8 = 56,
         Alpha9 = 57,
         BackQuote = 96,
+        A = 97,
+        B = 98,
+        C = 99,
+        D = 100,
         E = 101,
+        F = 102,
+        G = 103,
         H = 104,
+        I = 105,
+        J = 106,
+        K = 107,
+        L = 108,
+        M = 109,
         N = 110,
+        O = 111,
+        P = 112,
         Q = 113,
+        R = 114,
+        S = 115,
+        T = 116,
+        U = 117,
+        V = 118,
+        W = 119,
+        X = 120,
         Y = 121,
+        Z = 122,
         KeypadEnter = 271,
         UpArrow = 273,
         DownArrow = 274,
@@ -29,9 +51,20 @@ namespace UnityEngine
         LeftArrow = 276,
         Home = 278,
         End = 279,
+        F1 = 282,
+        F2 = 283,
         F3 = 284,
+        F4 = 285,
+        F5 = 286,
+        F6 = 287,
+        F7 = 288,
+        F8 = 289,
         F9 = 290,
+        F10 = 291,
+        F11 = 292,
+        F12 = 293,
         RightShift = 303,
-        LeftShift = 304
+        LeftShift = 304,
+        JoystickButton0 = 330
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game: the screens and input (Hud, MessageHud, InventoryGui, StoreGui, Minimap,
-// Menu, GameCamera, ZInput, key settings). Nothing is drawn; messages and pins are kept so the
+// Menu, GameCamera, ZInput with its buttons bound to keys, key settings). Nothing is drawn; messages and pins are kept so the
 // host can print them.
 using System;
 using System.Collections.Generic;
@@ -668,18 +668,39 @@ public class FejdStartup : MonoBehaviour
     }
 }
 
+/// <summary>
+/// The game's input: a map of named buttons to keys (the game's own buttons the plug-in reads, and those
+/// mods add through Jötunn); a button is held or down as its key is on the engine's Input.
+/// </summary>
 public class ZInput
 {
     public static ZInput instance = new ZInput();
 
     public static bool s_IsRebindActive;
 
+    private readonly Dictionary<string, KeyCode> m_buttons = new Dictionary<string, KeyCode>();
+
+    /// <summary>The game's default keys for its own buttons.</summary>
+    public ZInput()
+    {
+        AddButton("Use", KeyCode.E);
+        AddButton("JoyUse", KeyCode.JoystickButton0);
+    }
+
     /// <summary>Where the pointer is on the screen (nothing moves it here unless the host does).</summary>
     public static Vector3 pointerPosition { get; set; }
 
-    public static bool GetButton(string name) { return false; }
+    /// <summary>Binds a button to a key (again, if it was bound).</summary>
+    public void AddButton(string name, KeyCode key) { m_buttons[name] = key; }
 
-    public static bool GetButtonDown(string name) { return false; }
+    private static KeyCode KeyOf(string name)
+    {
+        return instance != null && instance.m_buttons.TryGetValue(name, out KeyCode key) ? key : KeyCode.None;
+    }
+
+    public static bool GetButton(string name) { KeyCode key = KeyOf(name); return key != KeyCode.None && Input.GetKey(key); }
+
+    public static bool GetButtonDown(string name) { KeyCode key = KeyOf(name); return key != KeyCode.None && Input.GetKeyDown(key); }
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) { return Input.GetKeyDown(key); }
 
@@ -687,7 +708,12 @@ public class ZInput
 
     public static string KeyCodeToDisplayName(KeyCode key) { return key.ToString(); }
 
-    public string GetBoundKeyString(string name, bool emptyIfNotBound = false) { return emptyIfNotBound ? "" : name; }
+    public string GetBoundKeyString(string name, bool emptyIfNotBound = false)
+    {
+        KeyCode key = KeyOf(name);
+        if (key != KeyCode.None) return KeyCodeToDisplayName(key);
+        return emptyIfNotBound ? "" : name;
+    }
 }
 
 namespace Valheim.SettingsGui

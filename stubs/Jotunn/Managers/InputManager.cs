@@ -1,6 +1,6 @@
 // Stand-in for Jotunn's input manager: keeps the buttons mods add (name bound to a KeyCode config
-// entry) and tells whether one went down this frame through the Unity stand-in's Input (the key read
-// from its config entry at that moment, so a changed setting takes effect at once).
+// entry) and hands each to the game's ZInput under its name with the entry's key, again whenever the
+// entry changes, so a changed setting takes effect at once.
 using System.Collections.Generic;
 using Jotunn.Configs;
 using UnityEngine;
@@ -22,12 +22,9 @@ namespace Jotunn.Managers
                 return;
             }
             Buttons.Add(buttonConfig.Name, buttonConfig);
-        }
-
-        /// <summary>Whether the key of that button went down this frame (false for a button not added).</summary>
-        public static bool IsButtonDown(string name)
-        {
-            return Instance.Buttons.TryGetValue(name, out ButtonConfig button) && button.Config != null && Input.GetKeyDown(button.Config.Value);
+            if (buttonConfig.Config == null) return;
+            ZInput.instance.AddButton(buttonConfig.Name, buttonConfig.Config.Value);
+            buttonConfig.Config.SettingChanged += (sender, args) => ZInput.instance.AddButton(buttonConfig.Name, buttonConfig.Config.Value);
         }
     }
 }
