@@ -1,5 +1,8 @@
 // Stand-in for the Unity engine: the immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin). Styles
-// hold the values set on them; calls draw nothing and report no clicks.
+// hold the values set on them; calls draw nothing and report no clicks, but the text of each frame's labels, boxes
+// and buttons is recorded, so the host can tell what the last frame showed.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public class GUIStyleState
@@ -100,21 +103,36 @@ namespace UnityEngine
         public static Color backgroundColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
 
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, string text) { }
-        public static void Box(Rect position, string text, GUIStyle style) { }
-        public static bool Button(Rect position, string text) => false;
-        public static bool Button(Rect position, string text, GUIStyle style) => false;
+        static readonly List<string> s_drawing = new List<string>();
+        static List<string> s_drawn = new List<string>();
+
+        /// <summary>What the last frame's OnGUI calls showed, in order: "label: TEXT", "box: TEXT", "button: TEXT".</summary>
+        public static IReadOnlyList<string> LastFrame => s_drawn;
+
+        internal static void BeginFrame() => s_drawing.Clear();
+
+        internal static void EndFrame() => s_drawn = new List<string>(s_drawing);
+
+        internal static void Record(string kind, string text)
+        {
+            if (!string.IsNullOrEmpty(text)) s_drawing.Add(kind + ": " + text);
+        }
+
+        public static void Label(Rect position, string text) => Record("label", text);
+        public static void Label(Rect position, string text, GUIStyle style) => Record("label", text);
+        public static void Box(Rect position, string text) => Record("box", text);
+        public static void Box(Rect position, string text, GUIStyle style) => Record("box", text);
+        public static bool Button(Rect position, string text) { Record("button", text); return false; }
+        public static bool Button(Rect position, string text, GUIStyle style) { Record("button", text); return false; }
         public static void DrawTexture(Rect position, Texture image) { }
     }
 
     public static class GUILayout
     {
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.Record("label", text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record("label", text);
+        public static bool Button(string text, params GUILayoutOption[] options) { GUI.Record("button", text); return false; }
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { GUI.Record("button", text); return false; }
         public static void BeginArea(Rect screenRect) { }
         public static void EndArea() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }

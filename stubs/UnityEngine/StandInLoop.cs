@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: StandInLoop is the stand-in's frame driver for the host. Each Frame advances
-// Time, calls Start once then Update, LateUpdate and OnGUI on every active, enabled MonoBehaviour, and steps
-// the coroutines (after Update), as the engine does.
+// Time, calls Start once then Update, LateUpdate and OnGUI on every active, enabled MonoBehaviour (GUI records what
+// OnGUI shows), and steps the coroutines (after Update), as the engine does.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -38,7 +38,9 @@ namespace UnityEngine
             Send(live, "Update");
             StepCoroutines();
             Send(live, "LateUpdate");
+            GUI.BeginFrame();
             Send(live, "OnGUI");
+            GUI.EndFrame();
 
             for (int i = s_destroyLater.Count - 1; i >= 0; i--)
             {
