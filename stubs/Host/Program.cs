@@ -1,8 +1,9 @@
 // The start, standing in for BepInEx's loader and the game: it makes the game folder, loads the plug-ins
 // as BepInEx does (each on its own GameObject, its PluginInfo listed before its Awake, ZaltaVel's Plugin
 // last), starts a world as its host, hands each line of standard input to the game console and runs a
-// few frames after it, printing what the console, the on-screen messages and the log said; at the end
-// of input it leaves the world and exits 0.
+// few frames after it, printing what the console, the on-screen messages and the log said; the lines
+// key, release, click, pick, wait and screen are the player's hands and eyes (Hands.cs); at the end of
+// input it leaves the world and exits 0.
 //   dotnet run --project stubs/Host -- [--dir DIR] [--players NAME[,NAME...]] [--without GUID]
 using System;
 using System.Collections.Generic;
@@ -30,6 +31,7 @@ namespace Host
         private static readonly List<GameObject> s_plugins = new List<GameObject>();
         private static readonly List<Player> s_players = new List<Player>();
         private static GameObject s_main;
+        private static GameObject s_camera;
         private static TextWriter s_output;
 
         private static int Main(string[] args)
@@ -68,14 +70,16 @@ namespace Host
                 MakeGameFolder(dir);
                 LoadPlugins(without);
                 StartWorld(players);
-                Frames();
+                // The register takes players in at the server's tick, once a second.
+                Wait(1.5f);
                 Show();
                 string line;
                 while ((line = input.ReadLine()) != null)
                 {
                     output.WriteLine("> " + line);
-                    global::Console.instance.TryRunCommand(line);
-                    Frames();
+                    float seconds = FramesPerLine * FrameSeconds;
+                    if (!Hands.Run(line, output, ref seconds)) global::Console.instance.TryRunCommand(line);
+                    Wait(seconds);
                     Show();
                 }
                 LeaveWorld();
@@ -89,11 +93,12 @@ namespace Host
             }
         }
 
-        /// <summary>DIR with BepInEx/config and the game's save folder; BepInEx's paths and the game's save path point there.</summary>
+        /// <summary>DIR with BepInEx/config, BepInEx/plugins and the game's save folder; BepInEx's paths and the game's save path point there.</summary>
         private static void MakeGameFolder(string dir)
         {
             Paths.SetRoot(dir);
             Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(Path.Combine(Paths.BepInExRootPath, "plugins"));
             string saves = Path.Combine(Paths.GameRootPath, "save");
             Directory.CreateDirectory(saves);
             Utils.SetSaveDataPath(saves);
@@ -102,6 +107,7 @@ namespace Host
         /// <summary>
         /// Each plug-in class of the plug-in assemblies (by class name within one), listed in Chainloader.PluginInfos,
         /// then woken on its own GameObject; one whose hard dependency is not loaded is left out, as BepInEx does.
+        /// Each assembly lies in its package's folder under BepInEx/plugins, as a mod manager installs it.
         /// </summary>
         private static void LoadPlugins(List<string> without)
         {
@@ -110,8 +116,6 @@ namespace Host
             {
                 Assembly assembly = Assembly.Load(name);
                 List<Type> types = assembly.GetTypes().Where(t => t.IsDefined(typeof(BepInPlugin), false)).OrderBy(t => t.FullName, StringComparer.Ordinal).ToList();
-                if (name == "ZaltaVel" && !types.Any(t => t.Name == "Plugin"))
-                    Log.LogWarning("ZaltaVel's Plugin is not in the build (src/Plugin.cs does not compile yet); going on without it.");
                 foreach (Type type in types)
                 {
                     var metadata = (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin));
@@ -125,7 +129,7 @@ namespace Host
                         continue;
                     }
                     Log.LogInfo("Loading [" + metadata.Name + " " + metadata.Version + "]");
-                    Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = assembly.Location };
+                    Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = Install(assembly, metadata) };
                     var go = new GameObject(type.FullName);
                     Object.DontDestroyOnLoad(go);
                     go.AddComponent(type);
@@ -133,6 +137,21 @@ namespace Host
                 }
             }
             Log.LogInfo("Chainloader startup complete");
+        }
+
+        /// <summary>
+        /// The plug-in's package folder, BepInEx/plugins/&lt;package&gt; (the package the plug-in's install table names
+        /// for its GUID, else the assembly's name), with the assembly and the package's manifest; the assembly's path there.
+        /// </summary>
+        private static string Install(Assembly assembly, BepInPlugin metadata)
+        {
+            string package = ZaltaVel.Logic.Install59.InstallMods59.Rows.FirstOrDefault(m => m.Guid == metadata.GUID)?.Thunderstore ?? assembly.GetName().Name;
+            string folder = Path.Combine(Paths.BepInExRootPath, "plugins", package);
+            Directory.CreateDirectory(folder);
+            string location = Path.Combine(folder, Path.GetFileName(assembly.Location));
+            File.Copy(assembly.Location, location, true);
+            File.WriteAllText(Path.Combine(folder, "manifest.json"), "{\"name\": \"" + package.Substring(package.IndexOf('-') + 1) + "\", \"version_number\": \"" + metadata.Version + "\"}\n");
+            return location;
         }
 
         /// <summary>
@@ -167,7 +186,9 @@ namespace Host
             s_main.AddComponent<Chat>();
             s_main.AddComponent<Minimap>();
             s_main.AddComponent<Menu>();
-            s_main.AddComponent<GameCamera>();
+            s_camera = new GameObject("Main Camera");
+            s_camera.AddComponent<Camera>();
+            s_camera.AddComponent<GameCamera>();
             s_main.AddComponent<InventoryGui>();
 
             // The local player spawns where the game's search finds a point; it looks each frame until it has one.
@@ -206,6 +227,12 @@ namespace Host
             for (int i = 0; i < FramesPerLine; i++) StandInLoop.Frame(FrameSeconds);
         }
 
+        /// <summary>Runs frames for that much more game time.</summary>
+        private static void Wait(float seconds)
+        {
+            for (int i = 0; i < Mathf.CeilToInt(seconds / FrameSeconds - 0.001f); i++) StandInLoop.Frame(FrameSeconds);
+        }
+
         /// <summary>Prints, and empties, what the console, the chat and the screens showed since the last time.</summary>
         private static void Show()
         {
@@ -230,6 +257,7 @@ namespace Host
             Frames();
             Show();
             foreach (Player player in s_players) if (player != null) Object.Destroy(player.gameObject);
+            Object.Destroy(s_camera);
             Object.Destroy(s_main);
             foreach (GameObject plugin in s_plugins) Object.Destroy(plugin);
         }
