@@ -41,6 +41,34 @@ namespace ZaltaVel.Tests
             finally { Directory.Delete(dir, true); }
         }
 
+        [Fact]
+        public void TheSagaKeyShowsTheSagaWithTheGenerationSet()
+        {
+            string dir = TempDir();
+            try
+            {
+                List<string> screen = ConsoleReply(RunHost(dir, "vg embrace Ana 8 iradites\nvg set Ana 6\nkey F9\nscreen", "--players", "Ana,Bo"), "screen");
+
+                Assert.Contains("window VG_SagaWindow76:", screen);
+                Assert.Contains(screen, l => l.Trim() == "Vampire, generation 6");
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void TheBloodSenseKeySpendsBlood()
+        {
+            string dir = TempDir();
+            try
+            {
+                List<string> output = RunHost(dir, "vg embrace Ana 8 iradites\nscreen\nkey N\nscreen", "--players", "Ana,Bo");
+                Func<List<string>, int> blood = screen => int.Parse(screen.First(l => l.StartsWith("  Blood ", StringComparison.Ordinal)).Split(' ')[3]);
+
+                Assert.True(blood(ConsoleReply(output, "screen")) - blood(ConsoleReply(output.SkipWhile(l => l != "> key N").ToList(), "screen")) >= 2);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
         internal static string TempDir()
         {
             return Path.Combine(Path.GetTempPath(), "vg-host-" + Path.GetRandomFileName());
