@@ -1,6 +1,7 @@
 // Stand-in for Favor of the Gods' client half: the local player's patron and favor as the server last sent them,
 // the tiers worked out from them, the pledges and offerings the shrine makes, and the shrines themselves.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace Gods
@@ -24,12 +25,14 @@ namespace Gods
         }
 
         /// <summary>Pledges the local player to the god with the pledge's coins; the reply to show.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Pledge(int god)
         {
             return Send(god, GodsPlugin.PledgeCoins.Value, true);
         }
 
         /// <summary>Offers the offering's coins to the god; the reply to show.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Offer(int god)
         {
             return Send(god, GodsPlugin.OfferCoins.Value, false);

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace Gods
 {
@@ -59,6 +60,7 @@ namespace Gods
         }
 
         /// <summary>A pledge or an offering: god, coins offered, player id, name, and whether it is a pledge.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void RPC_Pledge(long sender, ZPackage pkg)
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return;

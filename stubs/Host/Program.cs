@@ -10,6 +10,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -22,7 +24,7 @@ namespace Host
     public static class Program
     {
         /// <summary>The plug-in assemblies, in the order BepInEx's dependency sort loads them (ZaltaVel's soft dependencies put it last).</summary>
-        private static readonly string[] PluginAssemblies = { "Jotunn", "Vampirizm", "ClanWars", "StarLevelSystem", "Gods", "ReviveAllies", "PlanBuild", "EpicLoot", "OdinUndercroft", "ValheimCityBuilder", "ZaltaVel" };
+        private static readonly string[] PluginAssemblies = { "Jotunn", "Vampirizm", "ClanWars", "StarLevelSystem", "Gods", "ReviveAllies", "PlanBuild", "EpicLoot", "OdinUndercroft", "ValheimCityBuilder", "ValheimLegends", "Companions", "ExtraSlots", "ZenRaids", "ZaltaVel" };
 
         private const int FramesPerLine = 5;
         private const float FrameSeconds = 0.1f;
@@ -114,6 +116,9 @@ namespace Host
             Chainloader.PluginInfos.Clear();
             foreach (string name in PluginAssemblies)
             {
+                // An assembly whose plug-ins are all left out is not loaded at all, as if it were not installed.
+                List<string> guids = without.Count > 0 ? PluginGuids(name) : null;
+                if (guids != null && guids.Count > 0 && guids.All(without.Contains)) continue;
                 Assembly assembly = Assembly.Load(name);
                 List<Type> types = assembly.GetTypes().Where(t => t.IsDefined(typeof(BepInPlugin), false)).OrderBy(t => t.FullName, StringComparer.Ordinal).ToList();
                 foreach (Type type in types)
@@ -137,6 +142,29 @@ namespace Host
                 }
             }
             Log.LogInfo("Chainloader startup complete");
+        }
+
+        /// <summary>The GUIDs of the assembly's plug-ins (its [BepInPlugin] attributes), read from its file without loading it.</summary>
+        private static List<string> PluginGuids(string name)
+        {
+            var guids = new List<string>();
+            using (var pe = new PEReader(File.OpenRead(Path.Combine(AppContext.BaseDirectory, name + ".dll"))))
+            {
+                MetadataReader md = pe.GetMetadataReader();
+                foreach (CustomAttributeHandle handle in md.CustomAttributes)
+                {
+                    CustomAttribute attribute = md.GetCustomAttribute(handle);
+                    if (attribute.Constructor.Kind != HandleKind.MemberReference) continue;
+                    EntityHandle parent = md.GetMemberReference((MemberReferenceHandle)attribute.Constructor).Parent;
+                    if (parent.Kind != HandleKind.TypeReference) continue;
+                    TypeReference type = md.GetTypeReference((TypeReferenceHandle)parent);
+                    if (md.GetString(type.Namespace) != "BepInEx" || md.GetString(type.Name) != nameof(BepInPlugin)) continue;
+                    BlobReader value = md.GetBlobReader(attribute.Value);
+                    value.ReadUInt16();
+                    guids.Add(value.ReadSerializedString());
+                }
+            }
+            return guids;
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for the StarLevelSystem mod's BepInEx plug-in (MidnightsFX.StarLevelSystem 1.36.0): binds its raid
+// Stand-in for the StarLevelSystem mod's BepInEx plug-in (MidnightsFX.StarLevelSystem 1.36.1): binds its raid
 // settings, patches the creatures' damage for its modifiers, registers its command relay and its sls-raid-spawn
 // console command, and runs its raid check every frame.
 using BepInEx;
@@ -10,7 +10,7 @@ using StarLevelSystem.modules.Raids;
 
 namespace StarLevelSystem
 {
-    [BepInPlugin("MidnightsFX.StarLevelSystem", "StarLevelSystem", "1.36.0")]
+    [BepInPlugin("MidnightsFX.StarLevelSystem", "StarLevelSystem", "1.36.1")]
     public class Plugin : BaseUnityPlugin
     {
         internal static ManualLogSource Log;
