@@ -61,7 +61,7 @@ namespace ValheimLegends
             DyingLightCooldown = Config.Bind("Priest", "DyingLightCooldown", 600f, "Seconds before Dying Light saves its Priest again.");
             VL_GlobalConfigs.Bind(Config);
             new Terminal.ConsoleCommand("changeclass", "<class> [branch] takes up a Valheim Legends class", args =>
-                VL_Console.CheatChangeClass(args.FullLine.Substring(args[0].Length).Trim()), true);
+                VL_Console.CheatChangeClass(string.Join(" ", args.Args, 1, args.Length - 1)), true);
             new Harmony("ValheimLegends").PatchAll(typeof(ValheimLegends).Assembly);
         }
 
