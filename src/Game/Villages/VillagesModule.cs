@@ -16,12 +16,14 @@ namespace ZaltaVel.Game.Villages
         internal static Type[] Patches => new Type[0];
 
         /// <summary>The feed ledger's two server callbacks: a feed asks the vampire's client to
-        /// look, a drained villager lowers reputation.</summary>
+        /// look, a drained villager lowers reputation. A bite takes a live villager, settler or
+        /// townsfolk.</summary>
         internal static void Install(ConfigFile cfg)
         {
             FeedHooks.OnFeedServer += VgServer.OnFeedForReveal;
             FeedHooks.OnVictimKilledServer += VgServer.OnVictimKilledForReputation;
-            FeedHooks.IsVillager = VvInterop.IsLiveVillager;
+            FeedHooks.IsVillager = c => VvInterop.IsLiveVillager(c)
+                || Settlements.Part43b4.Settlers43b4.IsLiveSettler(c) || Vcb51.Vcb51Game.IsLiveTownsfolk(c);
         }
 
         internal static void RegisterRpcs(ZRoutedRpc rpc)
