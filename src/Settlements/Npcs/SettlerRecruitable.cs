@@ -91,8 +91,7 @@ namespace ZaltaVel.Settlements.Npcs
         public string GetHoverText()
         {
             if (_nview == null || !_nview.IsValid()) return "";
-            return GetHoverName() + VgText.Resolve(VgLang.Concat("\n[<color=yellow><b>$KEY_Use</b></color>] ",
-                SettlerTalkPanel.ActionToken(Next(Player.m_localPlayer, false))));
+            return GetHoverName() + SettlerTalkPanel.Offers(this, Player.m_localPlayer, false);
         }
 
         /// <summary>The first press opens the talk; a second press while it is open asks the
@@ -106,30 +105,53 @@ namespace ZaltaVel.Settlements.Npcs
                 SettlerTalkPanel.Open(this);
                 return true;
             }
-            SettlementAction action = Next(p, alt);
-            SettlementNet43.Request(action, Id, BannerNear());
+            SettlementAction? action = Next(p, alt);
+            if (action != null) SettlementNet43.Request(action.Value, Id, BannerNear());
             SettlerTalkPanel.Close();
             return true;
         }
 
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 
-        /// <summary>What a press offers this player: a wild settler joins (alt: a gift to its
-        /// settlement); a follower of this player is dismissed (alt: assigned to the banner near
-        /// it); an assigned settler is called back from its banner.</summary>
-        internal SettlementAction Next(Player p, bool alt)
+        /// <summary>What a press offers this player, or nothing: a wild settler joins (alt: a gift
+        /// to its settlement, while standing counts and a heart is near); a follower of this
+        /// player is dismissed (alt: assigned to the banner near it); a settler this player
+        /// assigned is called back from its banner. Another player's settler offers nothing.</summary>
+        internal SettlementAction? Next(Player p, bool alt)
         {
             long me = p != null ? p.GetPlayerID() : 0L;
             switch (State)
             {
                 case RecruitState.Recruited:
                     if (Recruiter == me) return alt ? SettlementAction.Assign : SettlementAction.Dismiss;
-                    return SettlementAction.Donate;
+                    return null;
                 case RecruitState.Assigned:
-                    return SettlementAction.Unassign;
+                    if (Recruiter == me) return SettlementAction.Unassign;
+                    return null;
                 default:
-                    return alt ? SettlementAction.Donate : SettlementAction.Recruit;
+                    if (!alt) return SettlementAction.Recruit;
+                    if (ModConfig.ReputationEnabled.Value && Heart() != null) return SettlementAction.Donate;
+                    return null;
             }
+        }
+
+        /// <summary>The coins an action asks, as the server will reckon them: a recruit at the
+        /// settlement's standing with this heart, a gift at its set price.</summary>
+        internal int Cost(SettlementAction action)
+        {
+            if (action == SettlementAction.Donate) return Mathf.Max(0, ModConfig.DonationCostCoins.Value);
+            if (action != SettlementAction.Recruit) return 0;
+            VillageHeart heart = ModConfig.ReputationEnabled.Value ? Heart() : null;
+            ZNetView view = heart != null ? heart.GetComponent<ZNetView>() : null;
+            bool standing = view != null && view.IsValid();
+            return SettlementServer43.RecruitCost(ModConfig.RecruitCostCoins.Value, standing,
+                standing ? view.GetZDO().GetInt(SettlementServer43.StandingKey, 0) : 0);
+        }
+
+        /// <summary>The heart the server measures this settler's settlement from.</summary>
+        private VillageHeart Heart()
+        {
+            return VillageHeart.FindNearest(transform.position, SettlementServer43.VillageRadius);
         }
 
         /// <summary>The banner nearest the settler within the banner match distance, else
@@ -143,14 +165,15 @@ namespace ZaltaVel.Settlements.Npcs
             return Vector3.zero;
         }
 
-        /// <summary>The server accepted: a recruit follows the player, a dismissed or assigned
-        /// settler stops following.</summary>
+        /// <summary>The server accepted: a recruit follows the player, a dismissed settler stops
+        /// following, an assigned one stops and keeps to the banner it was assigned to.</summary>
         internal void OnServerAccepted(SettlementAction action, Player player, int value)
         {
             MonsterAI ai = GetComponent<MonsterAI>();
             if (ai == null || player == null) return;
             if (action == SettlementAction.Recruit) ai.SetFollowTarget(player.gameObject);
             else if (action == SettlementAction.Dismiss || action == SettlementAction.Assign) ai.SetFollowTarget(null);
+            if (action == SettlementAction.Assign) ai.SetPatrolPoint(BannerNear());
         }
     }
 }

@@ -1,12 +1,14 @@
 using UnityEngine;
 using ZaltaVel.Game;
+using ZaltaVel.Logic;
 using ZaltaVel.Logic.Settlements43;
 
 namespace ZaltaVel.Settlements.Npcs
 {
     /// <summary>
-    /// The talk with one settler: opened by the first press, it says what a second press does and
-    /// closes when the player walks out of reach or the settler is gone.
+    /// The talk with one settler: opened by the first press, it says what a second press does
+    /// (with the alternative key, the other action) and what each costs, and closes when the
+    /// player walks out of reach or the settler is gone.
     /// </summary>
     internal static class SettlerTalkPanel
     {
@@ -22,8 +24,25 @@ namespace ZaltaVel.Settlements.Npcs
             _with = settler;
             Player p = Player.m_localPlayer;
             if (p == null || settler == null) return;
-            p.Message(MessageHud.MessageType.Center, settler.GetHoverName() + ": "
-                + VgText.L(ActionToken(settler.Next(p, false))));
+            p.Message(MessageHud.MessageType.Center, settler.GetHoverName() + Offers(settler, p, true));
+        }
+
+        /// <summary>A line for each action a press offers this player (the plain press, then the
+        /// alternative one where it differs), with its coins when asked for.</summary>
+        internal static string Offers(SettlerRecruitable settler, Player p, bool costs)
+        {
+            SettlementAction? use = settler.Next(p, false), alt = settler.Next(p, true);
+            string text = "";
+            if (use != null) text += Line("$KEY_Use", settler, use.Value, costs);
+            if (alt != null && alt != use) text += Line("$KEY_AltPlace + $KEY_Use", settler, alt.Value, costs);
+            return text;
+        }
+
+        private static string Line(string keys, SettlerRecruitable settler, SettlementAction action, bool costs)
+        {
+            int coins = costs ? settler.Cost(action) : 0;
+            return VgText.Resolve(VgLang.Concat("\n[<color=yellow><b>" + keys + "</b></color>] ", ActionToken(action)))
+                + (coins > 0 ? " " + VgText.L("$vs_talk_cost", coins) : "");
         }
 
         internal static void Close()
