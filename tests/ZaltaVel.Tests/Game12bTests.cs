@@ -4,11 +4,15 @@ using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
+using ZaltaVel.Game;
+using ZaltaVel.Game.Feed;
 using ZaltaVel.Game.Villages;
 using ZaltaVel.Logic.Settlements43;
 using ZaltaVel.Settlements;
 using ZaltaVel.Settlements.Npcs;
+using ZaltaVel.Settlements.Part43c2;
 using ZaltaVel.Settlements.Party;
+using ZaltaVel.Settlements.Settlements;
 
 namespace ZaltaVel.Tests
 {
@@ -23,6 +27,7 @@ namespace ZaltaVel.Tests
         {
             public readonly GameObject Prefab;
             public readonly Player Player;
+            public ConfigFile Config;
             private readonly GameObject _scene;
             private readonly string _dir = Path.Combine(Path.GetTempPath(), "vg-12b-" + Path.GetRandomFileName());
 
@@ -42,7 +47,8 @@ namespace ZaltaVel.Tests
                 Player.SetPlayerID(Me, "Ana");
                 Player.OnSpawned(false);
                 Directory.CreateDirectory(_dir);
-                ModConfig.Init(new ConfigFile(Path.Combine(_dir, "test.cfg"), false));
+                Config = new ConfigFile(Path.Combine(_dir, "test.cfg"), false);
+                ModConfig.Init(Config);
             }
 
             public ZDO Member(string name, Vector3 at, bool loaded)
@@ -141,6 +147,62 @@ namespace ZaltaVel.Tests
 
                 z.Set(SettlementServer43.StateKey, SettlementServer43.StateWild);
                 Assert.True(PartyDamageContract.AllowDamage(asa, byPlayer));
+            }
+        }
+
+        [Fact]
+        public void ABiteTakesASettlerAndNoOtherCreature()
+        {
+            using (var w = new World())
+            {
+                Plugin.Log = Plugin.Log ?? new BepInEx.Logging.ManualLogSource("test");
+                SettlementsModule43.Install(w.Config);
+                VgConfig15C.Bind(w.Config);
+                VillagesModule.Install(w.Config);
+                ZDO z = w.Member("Asa", new Vector3(1f, 0f, 0f), true);
+                Character asa = ZNetScene.instance.FindInstance(z.m_uid).GetComponent<Character>();
+                var boar = new GameObject("Boar");
+                boar.AddComponent<ZNetView>();
+                boar.transform.position = new Vector3(1f, 0f, 1f);
+
+                w.Player.SetHover(asa.gameObject, asa);
+                Assert.Same(asa, FeedClient.FindTarget(w.Player, out bool villager, out _, out _));
+                Assert.True(villager);
+                w.Player.SetHover(boar, boar.AddComponent<Character>());
+                Assert.Null(FeedClient.FindTarget(w.Player, out villager, out _, out _));
+                Object.DestroyImmediate(boar);
+                FeedHooks.Reset();
+            }
+        }
+
+        [Fact]
+        public void AHavenRisesATierWithItsThrallsAndAWorkbench()
+        {
+            using (var w = new World())
+            {
+                Module43c2.Bind(w.Config);
+                var prefab = new GameObject("VG_HavenBanner");
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<PlayerSettlement>();
+                ZNetScene.instance.m_prefabs.Add(prefab);
+                var haven = Object.Instantiate(prefab, new Vector3(10f, 0f, 0f), Quaternion.identity).GetComponent<PlayerSettlement>();
+                for (int i = 0; i < 5; i++)
+                {
+                    ZDO z = w.Member("Thrall" + i, new Vector3(12f, 0f, i), true);
+                    z.Set(SettlementServer43.StateKey, SettlementServer43.StateAssigned);
+                    z.Set(SettlementServer43.HomeKey, haven.transform.position);
+                }
+                StandInLoop.Frame(3f);
+                Assert.Equal(1, haven.Tier);
+
+                var bench = new GameObject("piece_workbench");
+                bench.AddComponent<Piece>().transform.position = new Vector3(20f, 0f, 0f);
+                StandInLoop.Frame(3f);
+                Assert.Equal(2, haven.Tier);
+                Assert.Equal("$vg_s43c2_haven_tier2", HavenBanner43c2.TierToken(haven, haven.Tier));
+                Object.DestroyImmediate(bench);
+                Object.DestroyImmediate(haven.gameObject);
+                Object.DestroyImmediate(prefab);
             }
         }
 
