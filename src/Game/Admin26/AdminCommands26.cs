@@ -144,7 +144,7 @@ internal static class AdminClient26
         }
     }
 
-    /// <summary>Sets the badge-holder's blood to the asked value. The result (or its
+    /// <summary>Sets the badge-holder's blood to the asked percent. The result (or its
     /// reason) goes back to the server (P26).</summary>
     internal static void OnBloodSet(long sender, ZPackage pkg)
     {
@@ -153,7 +153,7 @@ internal static class AdminClient26
         string result;
         try
         {
-            result = SetBlood(who, requested);
+            result = SetBlood(who, AdminPanel29.BloodAmount(requested, VzReader.Capacity(VzReader.Controller())));
         }
         catch (Exception e)
         {

@@ -10,7 +10,7 @@ namespace ZaltaVel.Logic.Lairs45
     public enum StairOverride45 { None, Up, Down }
 
     /// <summary>What a "vg stair ..." line asks for.</summary>
-    public enum StairCommand45 { None, NotMine, Usage, Toggle, Up, Down, Reset }
+    public enum StairCommand45 { None, NotMine = None, Usage, Toggle, Up, Down, Reset }
 
     /// <summary>Where the sky stair is in its cycle.</summary>
     public enum StairPhase45 { Down, Rising, Up, Sinking }
