@@ -621,11 +621,9 @@ namespace ZaltaVel
             try { LegendsModule.InstallPatches(_harmony); }
             catch (Exception e) { Log.LogError("Valheim Legends patch list failed: " + e.Message); }
 
-            // Likewise the companion hooks and the heal direction hooks, each with its own summary.
+            // Likewise the companion hooks, with their own summary.
             try { Game.Companions.CompanionsModule.InstallPatches(_harmony); }
             catch (Exception e) { Log.LogError("Companions patch list failed: " + e.Message); }
-            try { Game.Holy.HealModule.InstallPatches(_harmony); }
-            catch (Exception e) { Log.LogError("Heal direction patch list failed: " + e.Message); }
 
             // LegendsModule patches are not in classes, so neither this audit nor the registered
             // count includes them.
