@@ -193,7 +193,7 @@ namespace ZaltaVel.Game
     }
 
     [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
-    [HarmonyBefore("com.syrizo.vampirizm")]
+    [HarmonyBefore("com.igentuman.vampirizm")]
     static class DamageTargetContextPatch
     {
         /// <summary>
@@ -494,7 +494,7 @@ namespace ZaltaVel.Game
     // ----- Main Menu → Controls: our buttons ------------------------------------
 
     [HarmonyPatch(typeof(KeyboardMouseSettings), nameof(KeyboardMouseSettings.Initialize))]
-    [HarmonyAfter("com.syrizo.vampirizm")]
+    [HarmonyAfter("com.igentuman.vampirizm")]
     static class ControlsMenuPatch
     {
         static void Prefix(KeyboardMouseSettings __instance)

@@ -14,7 +14,7 @@ namespace ZaltaVel.Game
     /// </summary>
     internal static class FotG
     {
-        internal const string FotGPluginGuid = "jalvazo.valheim.gods";
+        internal const string FotGPluginGuid = "adrian.valheim.gods";
         /// <summary>
         /// This is the index of Loki in GodNames. The order of GodNames must match the god numbers
         /// Favor of the Gods uses, since its patron and offer numbers are mapped to names through

@@ -47,7 +47,7 @@ namespace ZaltaVel.Game.Gear
 
         private static bool EpicLootLoaded
         {
-            get { return BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("jdoe.mods.epicloot"); }
+            get { return BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("randyknapp.mods.epicloot"); }
         }
 
         internal static bool HunterHelmetVisible(ZDO zdo)
