@@ -149,6 +149,7 @@ public class WearNTear : MonoBehaviour
 
     public ZNetView m_nview;
     public Piece m_piece;
+    public Action m_onDestroyed;
 
     public static List<WearNTear> GetAllInstances() { return s_allInstances; }
 
@@ -216,6 +217,7 @@ public class WearNTear : MonoBehaviour
     {
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.GetZDO().Set(ZDOVars.s_health, 0f);
+        if (m_onDestroyed != null) m_onDestroyed();
         m_destroyedEffect.Create(transform.position, transform.rotation);
         ZNetScene.instance.Destroy(gameObject);
     }

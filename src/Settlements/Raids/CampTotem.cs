@@ -24,7 +24,14 @@ namespace ZaltaVel.Settlements.Raids
         {
             _nview = GetComponent<ZNetView>();
             _wear = GetComponent<WearNTear>();
-            if (_wear != null) ByWear[_wear] = this;
+            if (_wear != null) { ByWear[_wear] = this; _wear.m_onDestroyed += Broken; }
+        }
+
+        /// <summary>The totem fell: its owner reports it, with the last striker, for the server to judge.</summary>
+        private void Broken()
+        {
+            if (_nview == null || !_nview.IsValid() || !_nview.IsOwner()) return;
+            VgNet.ToServer("VG_S43TotemBroken", VgNet.Pkg(_nview.GetZDO().m_uid, transform.position, LastAttacker));
         }
 
         private void OnDestroy()
