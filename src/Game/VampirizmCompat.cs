@@ -108,7 +108,7 @@ namespace ZaltaVel.Game
         private static bool Prefix(double now, double dayLength, ref double __result)
         {
             if (!DayNight.Equal) return true;
-            // on is always true at this point, since the off case has already returned.
+            // equal is always true at this point, since the off case has already returned.
             __result = DayNightMath.DuskWakeTime(now, dayLength, equal: DayNight.Equal, DayNight.Share);
             return false;
         }

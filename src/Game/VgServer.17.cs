@@ -103,7 +103,7 @@ static void TickTorpor28(System.Collections.Generic.HashSet<long> onlineIds, ref
                 // the clock stops while they are away: an end 300 s ahead becomes Left = 300 s,
                 // and they get 300 s again at login.
                 PausedTorpor[id] = new KeptTorpor28 { Left = e.Value - now,
-                    Source = TorporSourceOf.TryGetValue(id, out lost) ? lost : TorporSource.None,
+                    Source = TorporSourceOf.TryGetValue(id, out lost) ? lost : TorporSource.Death,
                     HaveSpot = TorporSpot.TryGetValue(id, out var sp), Spot = sp };
                 dirty = true;
                 Plugin.Log.LogInfo(string.Format("{0} left in torpor; the torpor resumes at their next login ({1} s left).", r.Name, (e.Value - now) / TimeSpan.TicksPerSecond));
@@ -148,7 +148,7 @@ static void SyncTorporToRegister28()
         long remaining = 0;
         var source = TorporSource.None;
         if (TorporUntil.TryGetValue(r.PlayerId, out var until))
-        { remaining = Torpor28.RemainingToKeep(r.IsVampire, until, now, maxTicks); source = TorporSourceOf.TryGetValue(r.PlayerId, out var s) ? s : TorporSource.None; }
+        { remaining = Torpor28.RemainingToKeep(r.IsVampire, until, now, maxTicks); source = TorporSourceOf.TryGetValue(r.PlayerId, out var s) ? s : TorporSource.Death; }
         else if (PausedTorpor.TryGetValue(r.PlayerId, out var p) && r.IsVampire)
         { remaining = Math.Min(p.Left, maxTicks); source = p.Source; }
         r.TorporRemainingTicks = remaining;

@@ -212,8 +212,8 @@ internal static partial class VgServer
         if (site.File == null || site.Town && !IsTownHeart55_4(heart)) { return false; }
         string loc = site.Town ? null : PlannedLocationOf51R(heart, out _, out _);
         var def = site.Town ? TownLifeDef55_4(site.Layout, site.Biome) : loc != null ? Settlements51R.ByLocation(loc) : null;
-        // Lairs have no village definition, so they never grow; a town definition is used only at a town.
-        if (def == null || def.Town && !site.Town) { return false; }
+        // Lairs never grow, and a town definition is used only at a town.
+        if (def == null || def.Town && !site.Town || def.Kind == VillageKind51.Camp) { return false; }
         IBlueprintSource51R designs = VillageRuntime51R.Designs();
         var houses = VillageRealise51R.Houses(site.File, null).Select(h => VillageRealise51R.Realise(h, site.Biome, designs, site.Seed, null))
             .ToList();

@@ -78,13 +78,14 @@ namespace ZaltaVel.Game
             return NearestPlayer54_5(new Vector3(p.X, p.Y, p.Z));
         }
 
-        // The world's day and how far through it the sun is; without an EnvMan it is day 0 at 0.
-        private static void DayNow54_4(out long day, out float sortedAt, out float dayLength)
+        // The world's day, how far through it the sun is and the fraction its day ends at (dusk:
+        // 0.85 in vanilla, moved by Equal Day & Night); without an EnvMan it is day 0 at 0.
+        private static void DayNow54_4(out long day, out float sortedAt, out float dayEnd)
         {
             EnvMan env = EnvMan.instance;
             day = env != null ? env.GetDay() : 0L;
             sortedAt = env != null ? env.GetDayFraction() : 0f;
-            dayLength = env != null ? env.m_dayLengthSec : 0f;
+            dayEnd = DayNightMath.RealDayEnd(DayNight.Equal, DayNight.Share);
         }
 
         // The village-life site of the place's anchor, so a freed place cheers its own village.
@@ -184,7 +185,7 @@ namespace ZaltaVel.Game
             DayNow54_4(out long day, out float sortedAt, out float dayLength);
             int vials = anchor.GetInt("vg_l544_vials", 0);
             TributeStep54 r = Logic.Village54.Tribute54_4.Pay(paid, vials, day, sortedAt, captives,
-                Village54.Module54_4.VialsPerCaptive, Village54.Module54_4.ChestMax);
+                Village54.Module54_4.VialsPerCaptive, Village54.Module54_4.ChestMax, dayLength);
             // The anchor is written only when the pay step changed something, so a steady place
             // causes no writes.
             if (r.PaidNight != paid || r.Vials != vials)

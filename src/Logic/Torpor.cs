@@ -7,6 +7,8 @@ namespace ZaltaVel.Logic
     {
         None,
         Vampire,
+        /// <summary>A torpor entered on death: the lethal blow of a vampire, as Vampire.</summary>
+        Death = Vampire,
         Stake,
         Elder,
         Hunger,

@@ -134,7 +134,7 @@ namespace ZaltaVel.Game.LairSpacing50Game
         internal static bool Refuse(ZoneSystem zs, SoftReferenceableAssets.AssetID assetID, Vector3 p)
         {
             Refresh(zs);
-            // Assets with no role, or the Plain role, are never refused.
+            // Assets with no role, or the None role, are never refused.
             if (!Roles.TryGetValue(assetID, out var role) || role == SpacingRole50.None) return false;
             var settings = Settings;
             var name = Names[assetID];

@@ -148,7 +148,7 @@ namespace ZaltaVel.Game.Village54
             int chain = pkg.GetPos() < pkg.Size() ? Math.Max(0, Math.Min(pkg.ReadInt(), 99999)) : 0;
             Player player = Player.m_localPlayer;
             if (player == null) return;
-            // Items are removed only on Delivered. A refusal with an empty token shows nothing.
+            // Items are removed only on Ok. A refusal with an empty token shows nothing.
             if (verdict != NeedsVerdict54.Ok)
             {
                 string token = VillageNeeds54.RefusalToken(verdict);
