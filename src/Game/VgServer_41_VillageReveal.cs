@@ -265,8 +265,8 @@ namespace ZaltaVel.Game {
 
                 bool bat = false, rage = false;
                 try {
-                    bat = o.Zdo.GetBool("com.syrizo.vampirizm.batform", false);
-                    rage = o.Zdo.GetBool("com.syrizo.vampirizm.bloodrage", false);
+                    bat = o.Zdo.GetBool("com.igentuman.vampirizm.batform", false);
+                    rage = o.Zdo.GetBool("com.igentuman.vampirizm.bloodrage", false);
                 } catch { }
                 bool mist = VgState.InMist(o.Zdo);
 
