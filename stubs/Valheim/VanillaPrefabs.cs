@@ -1,5 +1,6 @@
-// Stand-in for the game's vanilla prefabs: a plain, inactive placeholder for each vanilla name that the
-// plug-in and its shipped layouts use, with the components its cloning code expects of that kind. The
+// Stand-in for the game's vanilla prefabs: a plain placeholder for each vanilla name that the plug-in and
+// its shipped layouts use, with the components its cloning code expects of that kind, held under one
+// inactive holder (so the placeholders sleep while their instances come out active). The
 // scene (ZNetScene.Awake), the object database (ObjectDB.Awake), the location list (ZoneSystem.Awake) and
 // the weathers (EnvMan.Awake) take them from the table below, so they exist before the world start's events.
 using System;
@@ -9,7 +10,8 @@ using UnityEngine;
 internal static class VanillaPrefabs
 {
     // "kind: names"; an item kind is the game's item type (its stack size follows the type). "name>part"
-    // names the prefab a kind leads to: an item's thrown projectile, a plant's grown pickable.
+    // names the prefab a kind leads to: an item's thrown projectile, a plant's grown pickable; a location's
+    // "interior" is a dungeon high above it, entered through a gateway pair.
     private static readonly string[] Table =
     {
         "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle Silver Bronze Copper Iron BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem Onion OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader3Weapon Upgrader4Armor Upgrader7Armor Upgrader7Weapon Dandelion Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root FlametalNew Feathers ElderBark DragonTear AskHide Bell",
@@ -24,7 +26,7 @@ internal static class VanillaPrefabs
         "Piece: blackmarble_2x2x1 blackmarble_2x1x1 blackmarble_floor darkwood_beam darkwood_roof_45 wood_roof_45 woodwall wood_core_stack stone_floor_2x2 stone_stair stone_wall_1x1 stone_wall_2x1 stone_wall_4x2 piece_bench01 piece_chair piece_table piece_grausten_stonestair"
             + " Piece_grausten_floor_4x4 Piece_grausten_pillarbase_medium Piece_grausten_pillarbase_tapered Piece_grausten_pillarbase_tapered_inverted Piece_grausten_wall_1x2 Piece_grausten_wall_2x2 Piece_grausten_wall_4x2 Piece_grausten_window_4x2"
             + " Ashlands_Fortress_Wall_Pillar Ashlands_Fortress_Wall_PillarTop Ashlands_Fortress_Wall_PillarTopStone Ashlands_Fortress_Wall_Pillar_base Ashlands_Fortress_Wall_Spikes Ashlands_Wall_2x2 Ashlands_Wall_2x2_cornerR Ashlands_Wall_2x2_cornerR_top Ashlands_Wall_2x2_edge Ashlands_Wall_2x2_edge2 Ashlands_Wall_2x2_top"
-            + " Morkhalla_Wall Morkhalla_Wall_20 Morkhalla_Wall_20_broken3_2 Morkhalla_Wall_20_broken5 Morkhalla_Wall_20_stair Morkhalla_Wall_20_wGate WallSnow1 WallSnow2 WallSnow3 WallSnow4 Ice_floor giant_brain giant_ribs giant_skull giant_sword1 fader_bellholder stone_pile piece_xmascrown",
+            + " Morkhalla_Wall Morkhalla_Wall_20 Morkhalla_Wall_20_broken3_2 Morkhalla_Wall_20_broken5 Morkhalla_Wall_20_stair Morkhalla_Wall_20_wGate WallSnow1 WallSnow2 WallSnow3 WallSnow4 Ice_floor giant_brain giant_ribs giant_skull giant_sword1 fader_bellholder stone_pile piece_xmascrown Karve",
         "Door: wood_door wood_gate dungeon_sunkencrypt_irongate Ashlands_Fortress_Gate Ashlands_Fortress_Gate_Door Morkhalla_jotun_gate",
         "Bed: bed",
         "Container: piece_chest_wood TreasureChest_blackforest TreasureChest_charredfortress TreasureChest_dvergrtown TreasureChest_heath TreasureChest_meadows TreasureChest_morkhalla TreasureChest_mountaincave TreasureChest_mountains TreasureChest_swamp",
@@ -42,12 +44,13 @@ internal static class VanillaPrefabs
         "Boss: Eikthyr gd_king Bonemass Dragon GoblinKing SeekerQueen Fader Skeleton_Hildir Fenring_Cultist_Hildir",
         "Player: Player",
         "Environment: Clear Caves InfectedMine",
-        "Location: Eikthyrnir GDKing Bonemass Dragonqueen GoblinKing FaderLocation Hildir_crypt Hildir_cave Mistlands_DvergrBossEntrance1 Mistlands_DvergrTownEntrance1 MorkBorg Mistlands_Giant1 CharredFortress Crypt AncientUpgradeStation"
+        "Location: Eikthyrnir GDKing Bonemass Dragonqueen GoblinKing FaderLocation Hildir_crypt Hildir_cave Mistlands_DvergrBossEntrance1 Mistlands_DvergrTownEntrance1 MorkBorg>interior Mistlands_Giant1 CharredFortress Crypt AncientUpgradeStation"
             + " Mistlands_Lighthouse1_new Mistlands_GuardTower1_new Mistlands_GuardTower2_new Mistlands_Excavation1 Mistlands_Excavation2 Mistlands_Excavation3",
     };
 
     private static readonly Dictionary<string, GameObject> s_made = new Dictionary<string, GameObject>();
     private static Sprite s_icon;
+    private static GameObject s_holder;
 
     /// <summary>Puts every placeholder but the locations (with the parts they lead to) into the scene's prefab list.</summary>
     internal static void AddTo(ZNetScene scene)
@@ -73,7 +76,7 @@ internal static class VanillaPrefabs
             if (entry.Value != "Location") continue;
             zones.m_locations.Add(new ZoneSystem.ZoneLocation
             {
-                m_prefabName = entry.Key,
+                m_prefabName = entry.Key.Split('>')[0],
                 m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(Get(entry.Key, entry.Value)),
                 m_quantity = 1,
             });
@@ -110,9 +113,14 @@ internal static class VanillaPrefabs
         string name = parts[0];
         string key = kind + "/" + name;
         if (s_made.TryGetValue(key, out GameObject made) && made != null) return made;
+        if (s_holder == null)
+        {
+            s_holder = new GameObject("VanillaPrefabs");
+            s_holder.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(s_holder);
+        }
         var go = new GameObject(name);
-        go.SetActive(false);
-        UnityEngine.Object.DontDestroyOnLoad(go);
+        go.transform.SetParent(s_holder.transform, false);
         if (IsItem(kind))
         {
             Enum.TryParse(kind, out ItemDrop.ItemData.ItemType type);
@@ -131,7 +139,8 @@ internal static class VanillaPrefabs
         }
         else if (kind == "Location")
         {
-            go.AddComponent<Location>();
+            Location location = go.AddComponent<Location>();
+            if (parts.Length > 1) AddInterior(location);
         }
         else
         {
@@ -184,5 +193,27 @@ internal static class VanillaPrefabs
         }
         s_made[key] = go;
         return go;
+    }
+
+    /// <summary>The location's interior 5000 m above it, with the gateway pair: the entrance below leads to the exit inside, and back.</summary>
+    private static void AddInterior(Location location)
+    {
+        var interior = new GameObject("Interior");
+        interior.transform.SetParent(location.transform, false);
+        interior.transform.localPosition = new Vector3(0f, 5000f, 0f);
+        location.m_generator = interior.AddComponent<DungeonGenerator>();
+        location.m_hasInterior = true;
+        location.m_interiorTransform = interior.transform;
+        Teleport entrance = Gateway("Entrance", location.transform);
+        Teleport exit = Gateway("Exit", interior.transform);
+        entrance.m_targetPoint = exit;
+        exit.m_targetPoint = entrance;
+    }
+
+    private static Teleport Gateway(string name, Transform parent)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent, false);
+        return go.AddComponent<Teleport>();
     }
 }
