@@ -1,6 +1,7 @@
 // Stand-in for the game: the world around the players (Game, EnvMan, ZoneSystem, WorldGenerator,
 // Heightmap, terrain, locations, random events, localization, the global keys and the asset
-// references). World generation is not rebuilt: a flat world at height 0, only what src/ reads.
+// references). World generation is kept plain: heights and biomes from the seed by smooth noise, locations
+// placed in their distance band, biome and altitude, and built when a player comes near; only what src/ reads.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -123,7 +124,8 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt)
     {
-        point = Vector3.zero;
+        // The world's centre, on the ground.
+        point = new Vector3(0f, ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(Vector3.zero) : 0f, 0f);
         usedLogoutPoint = false;
         return true;
     }
@@ -389,51 +391,98 @@ public class ZoneSystem : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    /// <summary>
+    /// The zones about each player load: a location placed in one of them is built there once, under its
+    /// network proxy (a LocationProxy object whose record names the location).
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
-    }
-
-    public bool LocationsGenerated => m_locationsGenerated;
-
-    /// <summary>Places the world's locations (on the server, at world start).</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GenerateLocations()
-    {
-        IEnumerator run = GenerateLocationsTimeSliced(null, Stopwatch.StartNew(), new ZPackage());
-        while (run.MoveNext())
+        List<Player> players = Player.GetAllPlayers();
+        foreach (KeyValuePair<Vector2s, LocationInstance> entry in new List<KeyValuePair<Vector2s, LocationInstance>>(m_locationInstances))
         {
+            LocationInstance li = entry.Value;
+            if (li.m_placed || !players.Exists(p => InActiveArea(entry.Key, GetZone(p.transform.position)))) continue;
+            if (ShouldDelayProxyLocationSpawning(li.m_location.Hash)) continue;
+            GameObject prefab = li.m_location.m_prefab.Asset;
+            float yaw = li.m_location.m_randomRotation ? (float)new System.Random(entry.Key.GetHashCode() ^ WorldSeed()).NextDouble() * 360f : 0f;
+            var proxy = new GameObject("LocationProxy");
+            proxy.transform.position = li.m_position;
+            proxy.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+            proxy.AddComponent<ZNetView>().GetZDO()?.Set(ZDOVars.s_location, li.m_location.Hash);
+            if (prefab != null) UnityEngine.Object.Instantiate(prefab, li.m_position, proxy.transform.rotation, proxy.transform);
+            li.m_placed = true;
+            m_locationInstances[entry.Key] = li;
         }
     }
 
-    /// <summary>Places each enabled location's quantity at spread-out places of a flat world.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private IEnumerator GenerateLocationsTimeSliced(ZoneLocation location, Stopwatch timeSliceStopwatch, ZPackage iterationsPkg)
+    private static bool InActiveArea(Vector2s zone, Vector2s centre)
     {
-        int n = 0;
-        foreach (ZoneLocation loc in m_locations)
+        return Math.Abs(zone.x - centre.x) <= c_activeArea && Math.Abs(zone.y - centre.y) <= c_activeArea;
+    }
+
+    private const int c_activeArea = 2;
+
+    private static int WorldSeed() { return WorldGenerator.instance != null ? WorldGenerator.instance.GetSeed() : 0; }
+
+    public bool LocationsGenerated => m_locationsGenerated;
+
+    /// <summary>Places the world's locations (on the server, at world start): one pass for each enabled location, in list order.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GenerateLocations()
+    {
+        foreach (ZoneLocation loc in m_locations.ToArray())
         {
-            if (!loc.m_enable || (location != null && loc != location)) continue;
-            for (int i = 0; i < loc.m_quantity; i++)
+            if (!loc.m_enable || loc.m_quantity <= 0) continue;
+            IEnumerator run = GenerateLocationsTimeSliced(loc, Stopwatch.StartNew(), new ZPackage());
+            while (run.MoveNext())
             {
-                n++;
-                Vector2s zone = new Vector2s(n * 7 % 41 - 20, n * 13 % 37 - 18);
-                if (m_locationInstances.ContainsKey(zone)) continue;
-                Vector3 pos = new Vector3(zone.x * c_ZoneSize, 0f, zone.y * c_ZoneSize);
-                if (HaveLocationInRange(loc.m_prefab.m_assetID, pos, loc.m_minDistanceFromSimilar, false)) continue;
-                LocationInstance placed = new LocationInstance { m_location = loc, m_position = pos };
-                m_locationInstances[zone] = placed;
-                if (!m_locationIDCache.TryGetValue(loc.m_prefab.m_assetID, out List<LocationInstance> same))
-                {
-                    same = new List<LocationInstance>();
-                    m_locationIDCache[loc.m_prefab.m_assetID] = same;
-                }
-                same.Add(placed);
-                yield return null;
             }
         }
         m_locationsGenerated = true;
     }
+
+    /// <summary>
+    /// Places the location's quantity at spots drawn (from the seed) in zones inside its distance band: a spot
+    /// is kept where its zone is free, the biome (none: any) and altitude fit and no similar location is in
+    /// range; otherwise further spots are tried, up to a number of tries for the location. The count of tries
+    /// is written to the package.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private IEnumerator GenerateLocationsTimeSliced(ZoneLocation location, Stopwatch timeSliceStopwatch, ZPackage iterationsPkg)
+    {
+        WorldGenerator wg = WorldGenerator.instance;
+        var random = new System.Random(WorldSeed() ^ location.m_prefabName.GetStableHashCode());
+        float min = location.m_minDistance, max = location.m_maxDistance > 0f ? location.m_maxDistance : 10000f;
+        int placed = 0, tries = 0;
+        while (wg != null && placed < location.m_quantity && tries < c_triesPerLocation)
+        {
+            tries++;
+            float r = Mathf.Sqrt(Mathf.Lerp(min * min, max * max, (float)random.NextDouble()));
+            float angle = (float)(random.NextDouble() * Math.PI * 2.0);
+            Vector3 pos = new Vector3(r * Mathf.Cos(angle), 0f, r * Mathf.Sin(angle));
+            Vector2s zone = GetZone(pos);
+            if (m_locationInstances.ContainsKey(zone)) continue;
+            if (location.m_biome != Heightmap.Biome.None && (location.m_biome & wg.GetBiome(pos.x, pos.z)) == 0) continue;
+            pos.y = wg.GetHeight(pos.x, pos.z);
+            if (pos.y - m_waterLevel < location.m_minAltitude || pos.y - m_waterLevel > location.m_maxAltitude) continue;
+            if (HaveLocationInRange(location.m_prefab.m_assetID, pos, location.m_minDistanceFromSimilar, false)) continue;
+            LocationInstance instance = new LocationInstance { m_location = location, m_position = pos };
+            m_locationInstances[zone] = instance;
+            if (!m_locationIDCache.TryGetValue(location.m_prefab.m_assetID, out List<LocationInstance> same))
+            {
+                same = new List<LocationInstance>();
+                m_locationIDCache[location.m_prefab.m_assetID] = same;
+            }
+            same.Add(instance);
+            placed++;
+            yield return null;
+        }
+        iterationsPkg.Write(tries);
+        iterationsPkg.SetPos(0);
+    }
+
+    private const int c_triesPerLocation = 100000;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveLocationInRange(SoftReferenceableAssets.AssetID assetID, Vector3 p, float radius, bool maxGroup = false)
@@ -542,10 +591,17 @@ public class ZoneSystem : MonoBehaviour
     public void RemoveGlobalKey(GlobalKeys key) { RemoveGlobalKey(key.ToString()); }
 }
 
-/// <summary>The world's shape: a flat world at height 0 in this stand-in; biomes by distance from the centre.</summary>
+/// <summary>
+/// The world's shape from its seed: smooth noise gives the land's height (water where it is low, the sea
+/// past 10000 m from the centre); the biome follows the distance from the centre, the height and a
+/// second noise, with the Ashlands far south and the Deep North far north.
+/// </summary>
 public class WorldGenerator
 {
     public static WorldGenerator instance;
+
+    private const float c_waterLevel = 30f;
+    private const float c_worldRadius = 10000f;
 
     private readonly World m_world;
 
@@ -557,7 +613,16 @@ public class WorldGenerator
 
     public int GetSeed() { return m_world != null ? m_world.m_seed : 0; }
 
-    public float GetHeight(float wx, float wy) { return 0f; }
+    public float GetHeight(float wx, float wy)
+    {
+        // The broad swell is gentler near the centre, so the land about the spawn stays mostly dry and low.
+        float d = Mathf.Sqrt(wx * wx + wy * wy);
+        float swell = 80f * Mathf.Clamp(d / 2500f, 0.35f, 1f);
+        float h = c_waterLevel + 12f + swell * (Noise(wx, wy, 1500f, 0) - 0.5f) + 30f * (Noise(wx, wy, 400f, 1) - 0.5f) + 8f * (Noise(wx, wy, 100f, 2) - 0.5f);
+        // The high ground rises steeply into mountains.
+        h += Mathf.Max(0f, h - (c_waterLevel + 30f)) * 2f;
+        return h - Mathf.Max(0f, d - c_worldRadius) * 0.2f;
+    }
 
     public Heightmap.Biome GetBiome(Vector3 point) { return GetBiome(point.x, point.z); }
 
@@ -566,12 +631,41 @@ public class WorldGenerator
     public Heightmap.Biome GetBiome(float wx, float wy)
     {
         float d = Mathf.Sqrt(wx * wx + wy * wy);
-        if (d < 2000f) return Heightmap.Biome.Meadows;
-        if (d < 4000f) return Heightmap.Biome.BlackForest;
-        if (d < 6000f) return Heightmap.Biome.Plains;
-        if (d < 8000f) return Heightmap.Biome.Mistlands;
-        if (d < 10000f) return wy < 0 ? Heightmap.Biome.AshLands : Heightmap.Biome.DeepNorth;
-        return Heightmap.Biome.Ocean;
+        float h = GetHeight(wx, wy);
+        if (d > c_worldRadius || h < c_waterLevel - 2f) return Heightmap.Biome.Ocean;
+        if (Mathf.Sqrt(wx * wx + (wy - 4000f) * (wy - 4000f)) > 12000f) return Heightmap.Biome.AshLands;
+        if (Mathf.Sqrt(wx * wx + (wy + 4000f) * (wy + 4000f)) > 12000f) return Heightmap.Biome.DeepNorth;
+        if (h > c_waterLevel + 45f) return Heightmap.Biome.Mountain;
+        float ring = d + 1600f * (Noise(wx, wy, 800f, 3) - 0.5f);
+        if (ring > 1500f && h < c_waterLevel + 4f) return Heightmap.Biome.Swamp;
+        if (ring < 1500f) return Heightmap.Biome.Meadows;
+        if (ring < 3500f) return Heightmap.Biome.BlackForest;
+        if (ring < 6000f) return Heightmap.Biome.Plains;
+        return Heightmap.Biome.Mistlands;
+    }
+
+    /// <summary>Value noise in [0, 1]: the seed's random values at the corners of a grid of that cell size, smoothly blended.</summary>
+    private float Noise(float wx, float wy, float cell, int layer)
+    {
+        float x = wx / cell, y = wy / cell;
+        int ix = Mathf.FloorToInt(x), iy = Mathf.FloorToInt(y);
+        float fx = x - ix, fy = y - iy;
+        fx = fx * fx * (3f - 2f * fx);
+        fy = fy * fy * (3f - 2f * fy);
+        float low = Mathf.Lerp(Corner(ix, iy, layer), Corner(ix + 1, iy, layer), fx);
+        float high = Mathf.Lerp(Corner(ix, iy + 1, layer), Corner(ix + 1, iy + 1, layer), fx);
+        return Mathf.Lerp(low, high, fy);
+    }
+
+    private float Corner(int ix, int iy, int layer)
+    {
+        uint h = (uint)GetSeed() * 0x9E3779B1u ^ (uint)ix * 0x85EBCA77u ^ (uint)iy * 0xC2B2AE3Du ^ (uint)layer * 0x27D4EB2Fu;
+        h ^= h >> 15;
+        h *= 0x2C1B3C6Du;
+        h ^= h >> 12;
+        h *= 0x297A2D39u;
+        h ^= h >> 15;
+        return (h & 0xFFFFFF) / 16777215f;
     }
 }
 

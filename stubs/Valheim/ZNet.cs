@@ -175,6 +175,8 @@ public class ZNet : MonoBehaviour
         m_routedRpc.SetUID(s_uid);
         // The host is an admin of its own world.
         if (m_isServer && !string.IsNullOrEmpty(m_hostName)) m_adminList.Add(m_hostName);
+        // The server makes the world's generator from the world's seed.
+        if (m_isServer && m_world != null) new WorldGenerator(m_world);
         m_connectionStatus = m_isServer ? ConnectionStatus.Connected : ConnectionStatus.Connecting;
     }
 
