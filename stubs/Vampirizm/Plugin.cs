@@ -1,9 +1,13 @@
 // Stand-in for the Vampirizm mod's BepInEx plug-in (com.igentuman.vampirizm 1.0.0): binds its settings,
-// gives the local player a vampire controller, registers its RPCs and puts its HUD parts on the game's HUD.
+// adds its pieces and the rune once the game's prefabs exist, gives the local player a vampire controller,
+// registers its RPCs and puts its HUD parts on the game's HUD.
 using BepInEx;
+using Jotunn.Managers;
 using UnityEngine;
+using Vampirizm.Building;
 using Vampirizm.Configuration;
 using Vampirizm.Core;
+using Vampirizm.Items;
 using Vampirizm.Networking;
 using Vampirizm.UI;
 
@@ -22,6 +26,8 @@ namespace Vampirizm
         {
             Instance = this;
             Settings = new VampireConfig(Config);
+            PrefabManager.OnVanillaPrefabsAvailable += VampirePieces.Add;
+            PrefabManager.OnVanillaPrefabsAvailable += VampireRune.Add;
         }
 
         private void Update()

@@ -1,5 +1,9 @@
-// Stand-in for Vampirizm's items: the Vampire Rune and the blood essence jars, known by their prefab names.
+// Stand-in for Vampirizm's items: the Vampire Rune (added with its recipe through Jötunn) and the blood essence
+// jars, known by their prefab names.
 using System;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
 using Vampirizm.Core;
 
 namespace Vampirizm.Items
@@ -11,6 +15,12 @@ namespace Vampirizm.Items
         public static bool IsRune(ItemDrop.ItemData item)
         {
             return item != null && item.m_dropPrefab != null && item.m_dropPrefab.name == Prefab;
+        }
+
+        internal static void Add()
+        {
+            ItemManager.Instance.AddItem(new CustomItem(Prefab, "Obsidian",
+                new ItemConfig { Requirements = new[] { new RequirementConfig("Bloodbag", 5) } }));
         }
     }
 
