@@ -1,5 +1,6 @@
 // Stand-in for the ClanWars mod's BepInEx plug-in (com.clanwars.valheim 1.2.3): binds its settings, starts the
-// clan server on the machine that hosts the world and the clan client on every machine, and registers the RPCs.
+// clan server on the machine that hosts the world and the clan client on every machine, registers the RPCs and
+// the console's clan command.
 using BepInEx;
 using BepInEx.Configuration;
 using ClanWars.Client;
@@ -16,6 +17,7 @@ namespace ClanWars
         private void Awake()
         {
             ModConfig.Bind(Config);
+            new Terminal.ConsoleCommand("clan", "ClanWars: clan <verb> [args], the clan panel's commands", ClanUI.Command);
         }
 
         private void Update()

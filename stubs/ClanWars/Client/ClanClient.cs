@@ -2,6 +2,7 @@
 // questions asked of it (own clan, a player's clan, ground held, relations, ranks) and the commands it sends.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using ClanWars.Model;
@@ -87,7 +88,8 @@ namespace ClanWars.Client
         }
     }
 
-    // The clan panel (drawing is not rebuilt: the buttons report no clicks).
+    // The clan panel (drawing is not rebuilt: the buttons report no clicks; the console's clan <verb> [args]
+    // sends what they would).
     public static class ClanUI
     {
         public enum Tab
@@ -155,6 +157,18 @@ namespace ClanWars.Client
                 GUILayout.Label("[" + other.tag + "] " + (clan.allies.Contains(other.id) ? "ally" : ""));
                 if (OwnPanel && client.MyRankAtLeast(ClanRank.Officer) && Btn("Ally")) client.Send("ally", other.tag);
             }
+        }
+
+        // The console's clan <verb> [args]: the command the panel's button sends, sent as it sends it.
+        internal static void Command(Terminal.ConsoleEventArgs args)
+        {
+            ClanClient client = ClanClient.Instance;
+            if (args.Length < 2 || client == null)
+            {
+                args.Context?.AddString("clan <verb> [args]");
+                return;
+            }
+            client.Send(args[1], args.Args.Skip(2).ToArray());
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
