@@ -5,21 +5,19 @@ using Xunit;
 
 namespace ZaltaVel.Tests
 {
-    // The clan panel's commands typed as `clan <verb> [args]` reach ClanWars' server, where the plug-in's vetoes run.
+    // The clan panel's buttons, pressed through the start, reach ClanWars' server, where the plug-in's vetoes run.
     public class ClanHostTests
     {
         [Fact]
-        public void AVampireIsRefusedAClanAHumanFoundsOne()
+        public void AHumanClanIsRefusedAVampireAllyAndLeaves()
         {
             string dir = HostTests.TempDir();
             try
             {
-                List<string> output = HostTests.RunHost(dir, "devcommands\nclan create HU Humans\nvg embrace Ana 10 enochians\nclan create VV Night", "--players", "Ana,Bo");
+                List<string> output = HostTests.RunHost(dir, "devcommands\nclan create HU Humans\nkey K\nrelease K\nclick Diplomacy\nclick Ally\nclick Panel\nclick Leave", "--players", "Ana,Bo");
 
-                Assert.Contains("[message] Clan [HU] founded.", After(output, "clan create HU Humans"));
-                List<string> refused = After(output, "clan create VV Night");
-                Assert.Contains("[message] Vampires cannot found a clan; they belong to their blood.", refused);
-                Assert.DoesNotContain(refused, l => l.Contains("[VV]"));
+                Assert.Contains("[message] Vampire clans make no alliances.", After(output, "click Ally"));
+                Assert.Contains("[message] You left [HU].", After(output, "click Leave"));
             }
             finally { Directory.Delete(dir, true); }
         }

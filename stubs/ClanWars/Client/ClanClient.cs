@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
 using ClanWars.Model;
 using ClanWars.Net;
 
@@ -88,8 +90,9 @@ namespace ClanWars.Client
         }
     }
 
-    // The clan panel (drawing is not rebuilt: the buttons report no clicks; the console's clan <verb> [args]
-    // sends what they would).
+    // The clan panel, opened and closed by the ClanWarsPanel button: a uGUI window holding each frame's labels and
+    // buttons in order, a button answering true on the frame after it was clicked. The console's clan <verb> [args]
+    // sends the commands whose arguments are typed.
     public static class ClanUI
     {
         public enum Tab
@@ -113,7 +116,21 @@ namespace ClanWars.Client
             }
         }
 
+        // This frame's labels and buttons ("label: TEXT", "button: TEXT"), the last window's, the window, and
+        // the entry whose button was clicked since (-1 for none).
+        private static readonly List<string> _drawing = new List<string>();
+        private static List<string> _shown = new List<string>();
+        private static GameObject _window;
+        private static int _clicked = -1;
+
         internal static void Draw()
+        {
+            _drawing.Clear();
+            DrawPanel();
+            Build();
+        }
+
+        private static void DrawPanel()
         {
             if (ZInput.GetButtonDown("ClanWarsPanel")) Open = !Open;
             ClanClient client = ClanClient.Instance;
@@ -126,7 +143,7 @@ namespace ClanWars.Client
             switch (_tab)
             {
                 case Tab.Panel:
-                    GUILayout.Label("[" + clan.tag + "] " + clan.name);
+                    Label("[" + clan.tag + "] " + clan.name);
                     if (OwnPanel && Btn("Leave")) client.Send("leave");
                     break;
                 case Tab.Roster: BuildRoster(clan); break;
@@ -138,10 +155,10 @@ namespace ClanWars.Client
         public static void BuildRoster(SyncClan clan)
         {
             ClanClient client = ClanClient.Instance;
-            GUILayout.Label(clan.members.Count + " / " + client.MemberLimit(clan));
+            Label(clan.members.Count + " / " + client.MemberLimit(clan));
             foreach (SyncMember m in clan.members)
             {
-                GUILayout.Label(m.playerId + " " + (ClanRank)m.rank);
+                Label(m.playerId + " " + (ClanRank)m.rank);
                 if (OwnPanel && client.MyRankAtLeast(ClanRank.Officer) && Btn("Kick")) client.Send("kick", m.playerId.ToString());
             }
             if (OwnPanel && Btn("Leave")) client.Send("leave");
@@ -154,12 +171,12 @@ namespace ClanWars.Client
             foreach (SyncClan other in client.Clans)
             {
                 if (other == clan) continue;
-                GUILayout.Label("[" + other.tag + "] " + (clan.allies.Contains(other.id) ? "ally" : ""));
+                Label("[" + other.tag + "] " + (clan.allies.Contains(other.id) ? "ally" : ""));
                 if (OwnPanel && client.MyRankAtLeast(ClanRank.Officer) && Btn("Ally")) client.Send("ally", other.tag);
             }
         }
 
-        // The console's clan <verb> [args]: the command the panel's button sends, sent as it sends it.
+        // The console's clan <verb> [args]: the command as the panel's buttons send it.
         internal static void Command(Terminal.ConsoleEventArgs args)
         {
             ClanClient client = ClanClient.Instance;
@@ -174,7 +191,39 @@ namespace ClanWars.Client
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool Btn(string label)
         {
-            return GUILayout.Button(label);
+            int at = _drawing.Count;
+            _drawing.Add("button: " + label);
+            if (_clicked != at || at >= _shown.Count || _shown[at] != _drawing[at]) return false;
+            _clicked = -1;
+            return true;
+        }
+
+        private static void Label(string text)
+        {
+            _drawing.Add("label: " + text);
+        }
+
+        // The window anew when this frame drew other labels or buttons than the last; none when nothing was drawn.
+        private static void Build()
+        {
+            if (_drawing.SequenceEqual(_shown)) return;
+            _shown = new List<string>(_drawing);
+            _clicked = -1;
+            if (_window != null) Object.Destroy(_window);
+            _window = _shown.Count > 0 ? new GameObject("ClanWarsPanel") : null;
+            for (int i = 0; i < _shown.Count; i++)
+            {
+                var item = new GameObject(_shown[i].StartsWith("button: ") ? "Button" : "Label");
+                item.transform.SetParent(_window.transform, false);
+                if (item.name == "Button")
+                {
+                    int at = i;
+                    item.AddComponent<Button>().onClick.AddListener(() => _clicked = at);
+                    item = new GameObject("Text");
+                    item.transform.SetParent(_window.transform.GetChild(i), false);
+                }
+                item.AddComponent<Text>().text = _shown[i].Substring(_shown[i].IndexOf(": ") + 2);
+            }
         }
     }
 
