@@ -316,13 +316,34 @@ namespace UnityEngine
                     if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                     if (!own && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                     if (own && type == typeof(Transform)) continue;
-                    object v = f.GetValue(from);
-                    if (v is Array arr) v = arr.Clone();
-                    else if (v is IList && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>))
-                        v = Activator.CreateInstance(v.GetType(), v);
-                    f.SetValue(to, v);
+                    f.SetValue(to, CopyValue(f.GetValue(from), 0));
                 }
             }
+        }
+
+        // Arrays and lists are new; a [Serializable] class is copied by value, field by field, as the engine's
+        // serializer does (so a cloned item gets its own item data); engine objects stay shared references.
+        static object CopyValue(object v, int depth)
+        {
+            if (v is Array arr)
+            {
+                Array copy = (Array)arr.Clone();
+                for (int i = 0; i < copy.Length; i++) copy.SetValue(CopyValue(copy.GetValue(i), depth + 1), i);
+                return copy;
+            }
+            if (v is IList list && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>))
+            {
+                IList copy = (IList)Activator.CreateInstance(v.GetType());
+                foreach (object item in list) copy.Add(CopyValue(item, depth + 1));
+                return copy;
+            }
+            if (v == null || v is Object || v is Delegate || depth > 10 || !v.GetType().IsClass || !v.GetType().IsSerializable
+                || v.GetType().Assembly == typeof(object).Assembly) return v;
+            object value = Activator.CreateInstance(v.GetType(), true);
+            for (Type type = v.GetType(); type != null; type = type.BaseType)
+                foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsDefined(typeof(NonSerializedAttribute), false)) f.SetValue(value, CopyValue(f.GetValue(v), depth + 1));
+            return value;
         }
     }
 
