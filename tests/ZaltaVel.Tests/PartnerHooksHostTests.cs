@@ -6,12 +6,12 @@ using Xunit;
 
 namespace ZaltaVel.Tests
 {
-    // The partner mods' stand-ins through the start: with them all loaded, the patch audit skips none of
-    // their classes and their hook summaries count every hook in.
+    // The partner mods' stand-ins through the start: with them all loaded, the patch audit installs every class
+    // but the two that thin out the graphics (the start draws nothing), and the hook summaries count every hook in.
     public class PartnerHooksHostTests
     {
         [Fact]
-        public void WithThePartnerModsLoadedTheAuditSkipsNoneOfTheirClasses()
+        public void WithEveryPartnerModLoadedTheAuditSkipsOnlyTheGraphicsClasses()
         {
             string dir = HostTests.TempDir();
             try
@@ -20,14 +20,9 @@ namespace ZaltaVel.Tests
                 List<string> skipped = output.Where(l => l.StartsWith("  - skipped ", StringComparison.Ordinal))
                     .Select(l => l.Substring(12, l.IndexOf(':') - 12)).ToList();
 
-                Assert.Empty(skipped.Intersect(new[]
-                {
-                    "FotGOfferPatch", "FotGPledgePatch", "FotGServerPledgePatch", "ReviveInteractPatch", "ReviveDonePatch",
-                    "PlanBuildTerrainPatch52", "PlanBuildDeleteObjectsPatch52", "PlanBuildDeletePlansPatch52",
-                    "SlsRaidCheckPatch", "SlsForcedRaidPatch", "SlsRelayedCommandScopePatch",
-                }));
+                Assert.Equal(new[] { "SmallPiecePatch92", "SmokeAmountPatch92" }, skipped);
                 Assert.Contains(output, l => l.EndsWith("Valheim Legends hooks: 16/16 installed.", StringComparison.Ordinal));
-                Assert.Contains(output, l => l.Contains("Companions of Northarun 1.0.0: 5/5 hooks installed"));
+                Assert.Contains(output, l => l.EndsWith("Companions of Northarun 1.0.0: 5/5 hooks installed.", StringComparison.Ordinal));
             }
             finally { Directory.Delete(dir, true); }
         }

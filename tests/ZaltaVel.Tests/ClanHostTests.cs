@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace ZaltaVel.Tests
+{
+    // The clan panel's buttons, pressed through the start, reach ClanWars' server, where the plug-in's vetoes run.
+    public class ClanHostTests
+    {
+        [Fact]
+        public void AHumanClanIsRefusedAVampireAllyAndLeaves()
+        {
+            string dir = HostTests.TempDir();
+            try
+            {
+                List<string> output = HostTests.RunHost(dir, "devcommands\nclan create HU Humans\nkey K\nrelease K\nclick Diplomacy\nclick Ally\nclick Panel\nclick Leave", "--players", "Ana,Bo");
+
+                Assert.Contains("[message] Vampire clans make no alliances.", After(output, "click Ally"));
+                Assert.Contains("[message] You left [HU].", After(output, "click Leave"));
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        private static List<string> After(List<string> output, string typed)
+        {
+            return output.SkipWhile(l => l != "> " + typed).Skip(1).TakeWhile(l => !l.StartsWith("> ")).ToList();
+        }
+    }
+}
