@@ -95,6 +95,20 @@ public class Terminal : MonoBehaviour
             m_cheat = !m_cheat;
             args.Context?.AddString("Dev commands: " + m_cheat);
         });
+        new ConsoleCommand("event", "[name] - start event", args =>
+        {
+            if (args.Length < 2 || RandEventSystem.instance == null) return;
+            if (!RandEventSystem.instance.HaveEvent(args[1]))
+            {
+                args.Context?.AddString("Random event not found: " + args[1]);
+                return;
+            }
+            RandEventSystem.instance.SetRandomEventByName(args[1], Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero);
+        }, isCheat: true);
+        new ConsoleCommand("randomevent", "start a random event", args =>
+        {
+            if (RandEventSystem.instance != null) RandEventSystem.instance.StartRandomEvent();
+        }, isCheat: true);
     }
 
     public static IReadOnlyDictionary<string, ConsoleCommand> GetCommands() { return commands; }

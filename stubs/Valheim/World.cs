@@ -781,10 +781,22 @@ public class RandEventSystem : MonoBehaviour
     public RandomEvent m_randomEvent;
     private string m_forcedEvent = "";
 
+    /// <summary>A few of the game's own events, as placeholders: name and biome; they spawn nothing here.</summary>
+    private static readonly KeyValuePair<string, Heightmap.Biome>[] s_vanillaEvents =
+    {
+        new KeyValuePair<string, Heightmap.Biome>("army_eikthyr", Heightmap.Biome.Meadows),
+        new KeyValuePair<string, Heightmap.Biome>("army_theelder", Heightmap.Biome.BlackForest),
+        new KeyValuePair<string, Heightmap.Biome>("foresttrolls", Heightmap.Biome.BlackForest),
+        new KeyValuePair<string, Heightmap.Biome>("army_bonemass", Heightmap.Biome.Swamp),
+        new KeyValuePair<string, Heightmap.Biome>("army_moder", Heightmap.Biome.Mountain),
+        new KeyValuePair<string, Heightmap.Biome>("army_goblin", Heightmap.Biome.Plains)
+    };
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         instance = this;
+        foreach (KeyValuePair<string, Heightmap.Biome> e in s_vanillaEvents) m_events.Add(new RandomEvent { m_name = e.Key, m_biome = e.Value });
     }
 
     private void OnDestroy()
@@ -806,11 +818,11 @@ public class RandEventSystem : MonoBehaviour
         if (ev != null) SetRandomEvent(ev.Clone(), pos);
     }
 
-    /// <summary>Starts the forced event, else one enabled event at random, near a player.</summary>
+    /// <summary>Starts the forced event, else one enabled random event at random, near a player.</summary>
     public void StartRandomEvent()
     {
         string forced = GetForcedEvent();
-        List<RandomEvent> choices = !string.IsNullOrEmpty(forced) ? m_events.FindAll(e => e.m_name == forced) : m_events.FindAll(e => e.m_enabled);
+        List<RandomEvent> choices = !string.IsNullOrEmpty(forced) ? m_events.FindAll(e => e.m_name == forced) : m_events.FindAll(e => e.m_enabled && e.m_random);
         if (choices.Count == 0) return;
         List<Player> players = Player.GetAllPlayers();
         Vector3 pos = players.Count > 0 ? players[s_random.Next(players.Count)].transform.position : Vector3.zero;
