@@ -175,6 +175,7 @@ public class ZNet : MonoBehaviour
         m_routedRpc.SetUID(s_uid);
         // The host is an admin of its own world.
         if (m_isServer && !string.IsNullOrEmpty(m_hostName)) m_adminList.Add(m_hostName);
+        if (m_isServer) LoadWorld();
         m_connectionStatus = m_isServer ? ConnectionStatus.Connected : ConnectionStatus.Connecting;
     }
 
@@ -269,12 +270,22 @@ public class ZNet : MonoBehaviour
         m_routedRpc.RemovePeer(peer);
     }
 
-    /// <summary>Saves the world: writes its meta file (name, seed, uid) into its save folder.</summary>
+    /// <summary>Saves the world: writes its meta file (name, seed, uid) and its db file (the world's time) into its save folder.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveWorld(bool sync)
     {
         if (!m_isServer || m_world == null) return;
         Directory.CreateDirectory(m_world.m_saveFolder);
         File.WriteAllLines(m_world.GetMetaPath(), new[] { m_world.m_name, m_world.m_seedName, m_world.m_uid.ToString() });
+        ZPackage pkg = new ZPackage();
+        pkg.Write(m_netTime);
+        File.WriteAllBytes(m_world.GetDBPath(), pkg.GetArray());
+    }
+
+    /// <summary>Reads the saved world's time back from its db file; a new world keeps its starting time.</summary>
+    private void LoadWorld()
+    {
+        if (m_world == null || !File.Exists(m_world.GetDBPath())) return;
+        m_netTime = new ZPackage(File.ReadAllBytes(m_world.GetDBPath())).ReadDouble();
     }
 }
