@@ -29,6 +29,7 @@ namespace Host
         private static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
         private static readonly List<GameObject> s_plugins = new List<GameObject>();
         private static readonly List<Player> s_players = new List<Player>();
+        private static readonly List<PlayerProfile> s_profiles = new List<PlayerProfile>();
         private static GameObject s_main;
         private static TextWriter s_output;
 
@@ -172,22 +173,26 @@ namespace Host
 
             // The local player spawns where the game's search finds a point; it looks each frame until it has one.
             Game.instance.m_playerProfile = new PlayerProfile(names[0], 1L);
+            Game.instance.m_playerProfile.Load();
             MethodInfo findSpawnPoint = typeof(Game).GetMethod("FindSpawnPoint", BindingFlags.NonPublic | BindingFlags.Instance);
             object[] spawn = { Vector3.zero, false, FrameSeconds };
             while (!(bool)findSpawnPoint.Invoke(Game.instance, spawn)) StandInLoop.Frame(FrameSeconds);
             Vector3 point = (Vector3)spawn[0];
-            Player local = MakePlayer(names[0], 1L, point);
+            Player local = MakePlayer(Game.instance.m_playerProfile, point);
             local.OnSpawned(false);
             for (int i = 1; i < names.Count; i++)
             {
                 long uid = hostUid + i;
-                Player other = MakePlayer(names[i], 1L + i, point + new Vector3(2f * i, 0f, 0f));
+                var profile = new PlayerProfile(names[i], 1L + i);
+                profile.Load();
+                Player other = MakePlayer(profile, point + new Vector3(2f * i, 0f, 0f));
                 other.m_nview.GetZDO().SetOwner(uid);
                 ZNet.instance.Connect(names[i], uid, names[i], other.m_nview.GetZDO().m_uid, other.transform.position);
             }
         }
 
-        private static Player MakePlayer(string name, long playerID, Vector3 position)
+        /// <summary>A player spawned from its character's profile (the profile's id, name and kept data).</summary>
+        private static Player MakePlayer(PlayerProfile profile, Vector3 position)
         {
             var go = new GameObject("Player");
             go.SetActive(false);
@@ -196,8 +201,9 @@ namespace Host
             go.AddComponent<Skills>();
             Player player = go.AddComponent<Player>();
             go.SetActive(true);
-            player.SetPlayerID(playerID, name);
+            profile.LoadPlayerData(player);
             s_players.Add(player);
+            s_profiles.Add(profile);
             return player;
         }
 
@@ -223,10 +229,19 @@ namespace Host
             lines.Clear();
         }
 
-        /// <summary>Leaves the world as the game does on quitting: logs out (saving the world), unloads the world, then the plug-ins go.</summary>
+        /// <summary>
+        /// Leaves the world as the game does on quitting: logs out (saving the local character and the world), each
+        /// other player's character is saved as its own game would, then the world is unloaded and the plug-ins go.
+        /// </summary>
         private static void LeaveWorld()
         {
             Game.instance.Logout();
+            for (int i = 1; i < s_players.Count; i++)
+            {
+                if (s_players[i] == null) continue;
+                s_profiles[i].SavePlayerData(s_players[i]);
+                s_profiles[i].Save();
+            }
             Frames();
             Show();
             foreach (Player player in s_players) if (player != null) Object.Destroy(player.gameObject);

@@ -548,6 +548,28 @@ public class Player : Humanoid
         }
     }
 
+    /// <summary>Writes what the profile keeps of the character: the mods' custom data and the inventory.</summary>
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_customData.Count);
+        foreach (KeyValuePair<string, string> kv in m_customData)
+        {
+            pkg.Write(kv.Key);
+            pkg.Write(kv.Value);
+        }
+        m_inventory.Save(pkg);
+    }
+
+    /// <summary>Reads what Save wrote; the items kept as equipped are equipped again.</summary>
+    public void Load(ZPackage pkg)
+    {
+        m_customData.Clear();
+        int n = pkg.ReadInt();
+        for (int i = 0; i < n; i++) m_customData[pkg.ReadString()] = pkg.ReadString();
+        m_inventory.Load(pkg);
+        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) EquipItem(item);
+    }
+
     /// <summary>Shows a message on this player's screen (collected by MessageHud for the local one).</summary>
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {

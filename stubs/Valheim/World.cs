@@ -19,13 +19,14 @@ public enum PlayerStatType
     CraftsOrUpgrades
 }
 
-/// <summary>The player's character profile: name, id, spawn points and stats, saved per character.</summary>
+/// <summary>The player's character profile: name, id, spawn points, stats and the character's own data, saved per character.</summary>
 public class PlayerProfile
 {
     public static Vector3 m_originalSpawnPoint = Vector3.zero;
 
     private readonly string m_playerName;
     private readonly long m_playerID;
+    private byte[] m_playerData;
     private Vector3? m_logoutPoint;
     private Vector3? m_customSpawnPoint;
     private readonly Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
@@ -55,6 +56,46 @@ public class PlayerProfile
         m_stats.TryGetValue(stat, out float value);
         m_stats[stat] = value + amount;
     }
+
+    /// <summary>The character's file: characters_local under the save folder.</summary>
+    private string GetPath()
+    {
+        return Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "characters_local", m_playerName + ".fch");
+    }
+
+    /// <summary>Reads the character's data from its file, if it was saved before.</summary>
+    public bool Load()
+    {
+        if (!File.Exists(GetPath())) return false;
+        m_playerData = new ZPackage(File.ReadAllBytes(GetPath())).ReadByteArray();
+        return true;
+    }
+
+    /// <summary>Writes the character's data to its file.</summary>
+    public bool Save()
+    {
+        if (m_playerData == null) return false;
+        Directory.CreateDirectory(Path.GetDirectoryName(GetPath()));
+        ZPackage pkg = new ZPackage();
+        pkg.Write(m_playerData);
+        File.WriteAllBytes(GetPath(), pkg.GetArray());
+        return true;
+    }
+
+    /// <summary>Keeps what the player carries (custom data, inventory) in the profile.</summary>
+    public void SavePlayerData(Player player)
+    {
+        ZPackage pkg = new ZPackage();
+        player.Save(pkg);
+        m_playerData = pkg.GetArray();
+    }
+
+    /// <summary>Gives a spawned player the profile's id, name and kept data.</summary>
+    public void LoadPlayerData(Player player)
+    {
+        player.SetPlayerID(m_playerID, m_playerName);
+        if (m_playerData != null) player.Load(new ZPackage(m_playerData));
+    }
 }
 
 public class Game : MonoBehaviour
@@ -83,10 +124,13 @@ public class Game : MonoBehaviour
         return 1f + Mathf.Max(0, near - 1) * 0.04f;
     }
 
-    /// <summary>The profile is kept in memory only here; saving writes nothing.</summary>
+    /// <summary>Keeps the local player's data in the profile and writes the profile to its file.</summary>
     public void SavePlayerProfile(bool setLogoutPoint, bool logoutPoint = false)
     {
-        if (setLogoutPoint && Player.m_localPlayer != null && m_playerProfile != null) m_playerProfile.SetLogoutPoint(Player.m_localPlayer.transform.position);
+        if (Player.m_localPlayer == null || m_playerProfile == null) return;
+        m_playerProfile.SavePlayerData(Player.m_localPlayer);
+        if (setLogoutPoint) m_playerProfile.SetLogoutPoint(Player.m_localPlayer.transform.position);
+        m_playerProfile.Save();
     }
 
     private static bool s_paused;
@@ -107,6 +151,7 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Logout(bool save = true, bool changeToStartScene = true)
     {
+        if (save) SavePlayerProfile(true);
         if (save && ZNet.instance != null) ZNet.instance.SaveWorld(true);
         m_loggedOut = true;
     }
