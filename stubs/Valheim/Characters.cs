@@ -634,7 +634,8 @@ public class Player : Humanoid
     private bool m_ghostMode;
 
     private Character m_hoveringCreature;
-    private Vector3 m_lookDir = Vector3.forward;
+    // Ahead and a little down, as a player stands at spawn.
+    private Vector3 m_lookDir = new Vector3(0f, -0.2f, 1f).normalized;
 
     public Character GetHoverCreature() { return m_hoveringCreature; }
 
@@ -646,6 +647,8 @@ public class Player : Humanoid
     }
 
     public void SetLookDir(Vector3 dir) { m_lookDir = dir.normalized; }
+
+    public Vector3 GetLookDir() { return m_lookDir; }
 
     /// <summary>Takes the piece table out (null leaves building).</summary>
     public void SetPlaceMode(PieceTable buildPieces)

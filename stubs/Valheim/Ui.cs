@@ -589,11 +589,14 @@ public class GameCamera : MonoBehaviour
 
     public static bool InFreeFly() { return false; }
 
-    /// <summary>Follows the local player.</summary>
+    /// <summary>Follows the local player: behind their eyes, looking where they look.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateCamera(float dt)
     {
-        if (Player.m_localPlayer != null) transform.position = Player.m_localPlayer.transform.position + new Vector3(0f, 2f, -m_distance);
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        transform.position = player.GetEyePoint() - player.GetLookDir() * m_distance;
+        transform.rotation = Quaternion.LookRotation(player.GetLookDir());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

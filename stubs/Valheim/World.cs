@@ -427,6 +427,8 @@ public class ZoneSystem : MonoBehaviour
     {
         instance = this;
         VanillaPrefabs.AddTo(this);
+        m_solidRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
+        Heightmap.MakeGround(transform);
     }
 
     private void OnDestroy()
@@ -644,6 +646,50 @@ public class Heightmap : MonoBehaviour
         Median = 2,
         Everything = 3
     }
+
+    /// <summary>The ground under the whole world (one heightmap here, not one per zone): on the terrain layer, with its collider.</summary>
+    public static Heightmap MakeGround(Transform parent)
+    {
+        GameObject go = new GameObject("Terrain");
+        go.layer = LayerMask.NameToLayer("terrain");
+        go.transform.SetParent(parent);
+        go.AddComponent<HeightmapCollider>();
+        return go.AddComponent<Heightmap>();
+    }
+}
+
+/// <summary>The ground's collider: a ray from above meets it where it first passes below the ground height.</summary>
+public class HeightmapCollider : MeshCollider
+{
+    private const float c_step = 0.5f;
+    private const float c_slopeStep = 0.1f;
+
+    protected override bool Intersect(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
+    {
+        hit = default(RaycastHit);
+        if (ZoneSystem.instance == null || origin.y < Ground(origin)) return false;
+        for (float before = 0f, t = c_step; before < maxDistance; before = t, t += c_step)
+        {
+            t = Mathf.Min(t, maxDistance);
+            if ((origin + direction * t).y >= Ground(origin + direction * t)) continue;
+            // Halves the last step until the crossing is found.
+            for (int i = 0; i < 16; i++)
+            {
+                float mid = (before + t) * 0.5f;
+                if ((origin + direction * mid).y < Ground(origin + direction * mid)) t = mid;
+                else before = mid;
+            }
+            Vector3 p = origin + direction * t;
+            Vector3 dx = Vector3.right * c_slopeStep, dz = Vector3.forward * c_slopeStep;
+            Vector3 normal = new Vector3(Ground(p - dx) - Ground(p + dx), 2f * c_slopeStep, Ground(p - dz) - Ground(p + dz));
+            p.y = Ground(p);
+            hit = new RaycastHit { point = p, normal = normal.normalized, distance = t, collider = this };
+            return true;
+        }
+        return false;
+    }
+
+    private static float Ground(Vector3 p) { return ZoneSystem.instance.GetGroundHeight(p); }
 }
 
 public class TerrainOp : MonoBehaviour
