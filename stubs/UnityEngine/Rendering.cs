@@ -287,7 +287,8 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        // There is no graphics device here.
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        // The start runs a local player, whose view is drawn (to nothing here): it has the platform's graphics device.
+        public static GraphicsDeviceType graphicsDeviceType =>
+            OperatingSystem.IsWindows() ? GraphicsDeviceType.Direct3D11 : OperatingSystem.IsMacOS() ? GraphicsDeviceType.Metal : GraphicsDeviceType.Vulkan;
     }
 }

@@ -11,7 +11,10 @@ namespace UnityEngine.Rendering
 
     public enum GraphicsDeviceType
     {
-        Null = 4
+        Direct3D11 = 2,
+        Null = 4,
+        Metal = 16,
+        Vulkan = 21
     }
 
     public enum BlendMode
