@@ -20,13 +20,14 @@ public enum PlayerStatType
     CraftsOrUpgrades
 }
 
-/// <summary>The player's character profile: name, id, spawn points and stats, saved per character.</summary>
+/// <summary>The player's character profile: name, id, spawn points, stats and the character's own data, saved per character.</summary>
 public class PlayerProfile
 {
     public static Vector3 m_originalSpawnPoint = Vector3.zero;
 
     private readonly string m_playerName;
     private readonly long m_playerID;
+    private byte[] m_playerData;
     private Vector3? m_logoutPoint;
     private Vector3? m_customSpawnPoint;
     private readonly Dictionary<PlayerStatType, float> m_stats = new Dictionary<PlayerStatType, float>();
@@ -56,6 +57,46 @@ public class PlayerProfile
         m_stats.TryGetValue(stat, out float value);
         m_stats[stat] = value + amount;
     }
+
+    /// <summary>The character's file: characters_local under the save folder.</summary>
+    private string GetPath()
+    {
+        return Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "characters_local", m_playerName + ".fch");
+    }
+
+    /// <summary>Reads the character's data from its file, if it was saved before.</summary>
+    public bool Load()
+    {
+        if (!File.Exists(GetPath())) return false;
+        m_playerData = new ZPackage(File.ReadAllBytes(GetPath())).ReadByteArray();
+        return true;
+    }
+
+    /// <summary>Writes the character's data to its file.</summary>
+    public bool Save()
+    {
+        if (m_playerData == null) return false;
+        Directory.CreateDirectory(Path.GetDirectoryName(GetPath()));
+        ZPackage pkg = new ZPackage();
+        pkg.Write(m_playerData);
+        File.WriteAllBytes(GetPath(), pkg.GetArray());
+        return true;
+    }
+
+    /// <summary>Keeps what the player carries (custom data, inventory) in the profile.</summary>
+    public void SavePlayerData(Player player)
+    {
+        ZPackage pkg = new ZPackage();
+        player.Save(pkg);
+        m_playerData = pkg.GetArray();
+    }
+
+    /// <summary>Gives a spawned player the profile's id, name and kept data.</summary>
+    public void LoadPlayerData(Player player)
+    {
+        player.SetPlayerID(m_playerID, m_playerName);
+        if (m_playerData != null) player.Load(new ZPackage(m_playerData));
+    }
 }
 
 public class Game : MonoBehaviour
@@ -84,10 +125,13 @@ public class Game : MonoBehaviour
         return 1f + Mathf.Max(0, near - 1) * 0.04f;
     }
 
-    /// <summary>The profile is kept in memory only here; saving writes nothing.</summary>
+    /// <summary>Keeps the local player's data in the profile and writes the profile to its file.</summary>
     public void SavePlayerProfile(bool setLogoutPoint, bool logoutPoint = false)
     {
-        if (setLogoutPoint && Player.m_localPlayer != null && m_playerProfile != null) m_playerProfile.SetLogoutPoint(Player.m_localPlayer.transform.position);
+        if (Player.m_localPlayer == null || m_playerProfile == null) return;
+        m_playerProfile.SavePlayerData(Player.m_localPlayer);
+        if (setLogoutPoint) m_playerProfile.SetLogoutPoint(Player.m_localPlayer.transform.position);
+        m_playerProfile.Save();
     }
 
     private static bool s_paused;
@@ -108,6 +152,7 @@ public class Game : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Logout(bool save = true, bool changeToStartScene = true)
     {
+        if (save) SavePlayerProfile(true);
         if (save && ZNet.instance != null) ZNet.instance.SaveWorld(true);
         m_loggedOut = true;
     }
@@ -384,6 +429,8 @@ public class ZoneSystem : MonoBehaviour
     {
         instance = this;
         VanillaPrefabs.AddTo(this);
+        m_solidRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
+        Heightmap.MakeGround(transform);
     }
 
     private void OnDestroy()
@@ -693,6 +740,50 @@ public class Heightmap : MonoBehaviour
         Median = 2,
         Everything = 3
     }
+
+    /// <summary>The ground under the whole world (one heightmap here, not one per zone): on the terrain layer, with its collider.</summary>
+    public static Heightmap MakeGround(Transform parent)
+    {
+        GameObject go = new GameObject("Terrain");
+        go.layer = LayerMask.NameToLayer("terrain");
+        go.transform.SetParent(parent);
+        go.AddComponent<HeightmapCollider>();
+        return go.AddComponent<Heightmap>();
+    }
+}
+
+/// <summary>The ground's collider: a ray from above meets it where it first passes below the ground height.</summary>
+public class HeightmapCollider : MeshCollider
+{
+    private const float c_step = 0.5f;
+    private const float c_slopeStep = 0.1f;
+
+    protected override bool Intersect(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
+    {
+        hit = default(RaycastHit);
+        if (ZoneSystem.instance == null || origin.y < Ground(origin)) return false;
+        for (float before = 0f, t = c_step; before < maxDistance; before = t, t += c_step)
+        {
+            t = Mathf.Min(t, maxDistance);
+            if ((origin + direction * t).y >= Ground(origin + direction * t)) continue;
+            // Halves the last step until the crossing is found.
+            for (int i = 0; i < 16; i++)
+            {
+                float mid = (before + t) * 0.5f;
+                if ((origin + direction * mid).y < Ground(origin + direction * mid)) t = mid;
+                else before = mid;
+            }
+            Vector3 p = origin + direction * t;
+            Vector3 dx = Vector3.right * c_slopeStep, dz = Vector3.forward * c_slopeStep;
+            Vector3 normal = new Vector3(Ground(p - dx) - Ground(p + dx), 2f * c_slopeStep, Ground(p - dz) - Ground(p + dz));
+            p.y = Ground(p);
+            hit = new RaycastHit { point = p, normal = normal.normalized, distance = t, collider = this };
+            return true;
+        }
+        return false;
+    }
+
+    private static float Ground(Vector3 p) { return ZoneSystem.instance.GetGroundHeight(p); }
 }
 
 public class TerrainOp : MonoBehaviour
@@ -875,10 +966,22 @@ public class RandEventSystem : MonoBehaviour
     public RandomEvent m_randomEvent;
     private string m_forcedEvent = "";
 
+    /// <summary>A few of the game's own events, as placeholders: name and biome; they spawn nothing here.</summary>
+    private static readonly KeyValuePair<string, Heightmap.Biome>[] s_vanillaEvents =
+    {
+        new KeyValuePair<string, Heightmap.Biome>("army_eikthyr", Heightmap.Biome.Meadows),
+        new KeyValuePair<string, Heightmap.Biome>("army_theelder", Heightmap.Biome.BlackForest),
+        new KeyValuePair<string, Heightmap.Biome>("foresttrolls", Heightmap.Biome.BlackForest),
+        new KeyValuePair<string, Heightmap.Biome>("army_bonemass", Heightmap.Biome.Swamp),
+        new KeyValuePair<string, Heightmap.Biome>("army_moder", Heightmap.Biome.Mountain),
+        new KeyValuePair<string, Heightmap.Biome>("army_goblin", Heightmap.Biome.Plains)
+    };
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         instance = this;
+        foreach (KeyValuePair<string, Heightmap.Biome> e in s_vanillaEvents) m_events.Add(new RandomEvent { m_name = e.Key, m_biome = e.Value });
     }
 
     private void OnDestroy()
@@ -900,11 +1003,11 @@ public class RandEventSystem : MonoBehaviour
         if (ev != null) SetRandomEvent(ev.Clone(), pos);
     }
 
-    /// <summary>Starts the forced event, else one enabled event at random, near a player.</summary>
+    /// <summary>Starts the forced event, else one enabled random event at random, near a player.</summary>
     public void StartRandomEvent()
     {
         string forced = GetForcedEvent();
-        List<RandomEvent> choices = !string.IsNullOrEmpty(forced) ? m_events.FindAll(e => e.m_name == forced) : m_events.FindAll(e => e.m_enabled);
+        List<RandomEvent> choices = !string.IsNullOrEmpty(forced) ? m_events.FindAll(e => e.m_name == forced) : m_events.FindAll(e => e.m_enabled && e.m_random);
         if (choices.Count == 0) return;
         List<Player> players = Player.GetAllPlayers();
         Vector3 pos = players.Count > 0 ? players[s_random.Next(players.Count)].transform.position : Vector3.zero;
