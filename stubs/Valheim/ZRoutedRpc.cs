@@ -16,9 +16,6 @@ public class ZRoutedRpc
 
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
-    /// <summary>Every call that left this process for a remote peer, one line each.</summary>
-    public readonly List<string> m_sentToRemote = new List<string>();
-
     private readonly bool m_server;
     private readonly Dictionary<int, RoutedMethodBase> m_functions = new Dictionary<int, RoutedMethodBase>();
     private readonly Dictionary<int, string> m_names = new Dictionary<int, string>();
@@ -188,7 +185,6 @@ public class ZRoutedRpc
             if (!wanted) continue;
             string name = m_names.TryGetValue(data.m_methodHash, out string n) ? n : data.m_methodHash.ToString();
             string line = "RPC " + name + " to peer " + peer.m_uid + " (" + peer.m_playerName + "), " + data.m_parameters.Size() + " bytes";
-            m_sentToRemote.Add(line);
             peer.m_rpc?.Invoke("RoutedRPC", data.m_parameters);
             Debug.Log(line);
         }
