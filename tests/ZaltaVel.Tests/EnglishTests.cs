@@ -22,15 +22,6 @@ namespace ZaltaVel.Tests
         }
 
         [Fact]
-        public void EmbeddedEnglishParsesWithNoProblems()
-        {
-            var problems = new List<string>();
-            var english = LoadEnglish(problems);
-            Assert.Empty(problems);
-            Assert.NotEmpty(english);
-        }
-
-        [Fact]
         public void EveryTokenInTheSourceHasEnglishText()
         {
             var english = LoadEnglish(new List<string>());

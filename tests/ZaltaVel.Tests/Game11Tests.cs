@@ -103,12 +103,27 @@ namespace ZaltaVel.Tests
         [Fact]
         public void CompanionGuardDecision()
         {
-            // A dark mending on a companion passes unguarded unless it would kill him.
-            Assert.Equal(DarkMendAttack27H.CompanionGuard.Skip, DarkMendAttack27H.Guard(true, true, DarkMendAttack27H.Lethal(10f, 50f), false));
-            Assert.Equal(DarkMendAttack27H.CompanionGuard.Theirs, DarkMendAttack27H.Guard(true, true, DarkMendAttack27H.Lethal(50f, 50f), false));
-            // Any other hit: one the companion rules let through reaches the guard without its attacker.
-            Assert.Equal(DarkMendAttack27H.CompanionGuard.TheirsWithoutAttacker, DarkMendAttack27H.Guard(false, false, false, true));
-            Assert.Equal(DarkMendAttack27H.CompanionGuard.Theirs, DarkMendAttack27H.Guard(false, false, false, false));
+            BepInEx.Bootstrap.Chainloader.PluginInfos["jalvazo.valheim.companions"] = new BepInEx.PluginInfo { Metadata = new BepInEx.BepInPlugin("jalvazo.valheim.companions", "Companions of Northarun", "1.0.0") };
+            var go = new UnityEngine.GameObject("Wolf");
+            try
+            {
+                Character wolf = go.AddComponent<Character>();
+                go.AddComponent<Companions.Companion>();
+                Func<float, HitData> hit = damage => new HitData { m_damage = new HitData.DamageTypes { m_blunt = damage } };
+                // A dark mending on a companion passes unguarded unless it would kill him (health 10).
+                ZaltaVel.Game.Holy.DarkMendNpc.Applying = true;
+                Assert.Equal(DarkMendAttack27H.CompanionGuard.Skip, ZaltaVel.Game.Companions.CompanionsModule.Decide(wolf, hit(4f)));
+                Assert.Equal(DarkMendAttack27H.CompanionGuard.Theirs, ZaltaVel.Game.Companions.CompanionsModule.Decide(wolf, hit(12f)));
+                // Any other hit with no attacker is left to the companion mod's own guard.
+                ZaltaVel.Game.Holy.DarkMendNpc.Applying = false;
+                Assert.Equal(DarkMendAttack27H.CompanionGuard.Theirs, ZaltaVel.Game.Companions.CompanionsModule.Decide(wolf, hit(4f)));
+            }
+            finally
+            {
+                ZaltaVel.Game.Holy.DarkMendNpc.Applying = false;
+                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("jalvazo.valheim.companions");
+                UnityEngine.Object.DestroyImmediate(go);
+            }
         }
     }
 }

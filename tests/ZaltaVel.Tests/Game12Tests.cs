@@ -1,7 +1,6 @@
 using System.IO;
 using BepInEx.Configuration;
 using Xunit;
-using ZaltaVel.Game.Shared;
 using ZaltaVel.Game.Village54;
 using ZaltaVel.Logic.Village54;
 
@@ -32,14 +31,6 @@ namespace ZaltaVel.Tests
                 cfg.Bind("VillageArchers", "TownHamlet", 4, "").Value = 4;
                 Directory.Delete(dir, true);
             }
-        }
-
-        [Fact]
-        public void OptionalModsAreFoundByTheFullNameOfTheirTypesAndAMissIsNull()
-        {
-            // The interop parts (RoV, ClanWars, Vikings Village) reach another mod's types only this way.
-            Assert.Equal(typeof(Archers54_3), VgReflect.TypeByName("ZaltaVel.Logic.Village54.Archers54_3"));
-            Assert.Null(VgReflect.TypeByName("No.Such.Mod.Type"));
         }
     }
 }

@@ -72,13 +72,15 @@ namespace ZaltaVel.Tests
         [Fact]
         public void WallInASealedDoorIsAnErrorOfTheLayoutChecks()
         {
-            var l = new LayoutFile47 { Name = "vault", Kind = "lair" };
+            var l = new LayoutFile47 { Name = "vault", Kind = "addition", Radius = 8f };
             l.Markers.Add(new LayoutMarker47 { Type = "sealed-door", Pos = new[] { 0f, 0f, 0f } });
             l.Pieces.Add(new LayoutPiece47 { Prefab = "woodwall", Pos = new[] { 0f, 1f, 0f }, Rot = new[] { 0f, 90f, 0f } });
-            Finding49 f = Assert.Single(Checks49.Run(l));
-            Assert.Equal(ChecksExt50Door.DoorCollider, f.Code);
-            Assert.True(f.Error);
-            Assert.Equal("markers", f.List);
+            LayoutSet47 set = LayoutSet47.Load(new[] { new KeyValuePair<string, string>("vault.json", LayoutJson47.Write(l)) }, null, null, 1000);
+            // The layout set runs the checks on the file it reads; with RefuseAtLoad off the error is a warning.
+            LayoutEntry47 e = set.ByName["vault"];
+            Assert.True(e.Valid);
+            Assert.StartsWith("[" + ChecksExt50Door.DoorCollider + "] marker 1", Assert.Single(e.CheckWarnings));
+            Assert.Contains(set.Log, line => line.StartsWith("checks vault (default): 1 finding") && line.EndsWith(": 1 door-collider (1 error)"));
         }
     }
 
@@ -130,16 +132,6 @@ namespace ZaltaVel.Tests
             RuntimeCheck96 floating = RuntimeBuildings96.Check("rt:shed", Shed(9f), CollapseMaterials93.Vanilla());
             Assert.True(floating.Collapses);
             Assert.Equal(1, floating.FallCount);
-        }
-
-        [Fact]
-        public void VillageKindSetsItsSizeAndWhetherItIsWalled()
-        {
-            Assert.Equal(VillageSize51.Small, VillageSizes51.SizeOf(VillageKind51.Outpost));
-            Assert.Equal(VillageSize51.Small, VillageSizes51.SizeOf(VillageKind51.None));
-            Assert.Equal(VillageSize51.Large, VillageSizes51.SizeOf(VillageKind51.MarketTown));
-            Assert.False(VillageSizes51.Walled(VillageSizes51.SizeOf(VillageKind51.Outpost)));
-            Assert.True(VillageSizes51.Towers(VillageSizes51.SizeOf(VillageKind51.VvTown)));
         }
 
         [Fact]

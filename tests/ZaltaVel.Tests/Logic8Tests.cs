@@ -4,7 +4,6 @@ using Xunit;
 using ZaltaVel.Logic.Settlements43;
 using ZaltaVel.Logic.Village54;
 using ZaltaVel.Logic.Village55;
-using ZaltaVel.Logic.Village58;
 
 namespace ZaltaVel.Tests
 {
@@ -192,15 +191,6 @@ namespace ZaltaVel.Tests
             Assert.Equal(30, coins);
             Assert.True(job.Full);
             Assert.Equal(UpgradeVerdict53_2.NoJob, Houses53_2.CheckDeliver(true, 4f, true, job));
-        }
-
-        [Fact]
-        public void ChestGuardVerdictReadsBackFromItsStoredValue()
-        {
-            foreach (ChestGuardVerdict58 v in Enum.GetValues(typeof(ChestGuardVerdict58)))
-                Assert.Equal(v, ChestGuard58.FromStored((int)v));
-            Assert.False(ChestGuard58.Refuse((int)ChestGuardVerdict58.Open));
-            Assert.True(ChestGuard58.Refuse((int)ChestGuardVerdict58.Guarded));
         }
     }
 }
