@@ -214,9 +214,8 @@ namespace ZaltaVel.Game
             string usage = Vgl.T("$vg_cmd_p40_bounty_usage", NameUsage);
             string op = a.Length > 1 ? a[1].ToLowerInvariant() : "";
             // The target arguments are rebuilt as "bounty" followed by whatever comes after the
-            // operation word, which is the shape Target reads. The words are copied first: on .NET 10
-            // Concat over a Skip past the end of the array throws when a bare "bounty" is typed.
-            string[] args = new[] { "bounty" }.Concat(a.Skip(2).ToArray()).ToArray();
+            // operation word, which is the shape Target reads.
+            string[] args = new[] { "bounty" }.Concat(a.Skip(2)).ToArray();
             var s = VgConfig40.Bounty();
             switch (op)
             {
