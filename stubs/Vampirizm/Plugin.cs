@@ -1,6 +1,6 @@
-// Stand-in for the Vampirizm mod's BepInEx plug-in (com.igentuman.vampirizm 1.0.0): binds its settings,
-// adds its pieces and the rune once the game's prefabs exist, gives the local player a vampire controller,
-// registers its RPCs and puts its HUD parts on the game's HUD.
+// Stand-in for the Vampirizm mod's BepInEx plug-in (com.igentuman.vampirizm 1.0.0): binds its settings and its
+// ability buttons to their keys, adds its pieces and the rune once the game's prefabs exist, gives the local player
+// a vampire controller, registers its RPCs and puts its HUD parts on the game's HUD.
 using BepInEx;
 using Jotunn.Managers;
 using UnityEngine;
@@ -26,6 +26,12 @@ namespace Vampirizm
         {
             Instance = this;
             Settings = new VampireConfig(Config);
+            ZInput.instance.AddButton("VampirizmDash", KeyCode.G);
+            ZInput.instance.AddButton("VampirizmBloodRage", KeyCode.B);
+            ZInput.instance.AddButton("VampirizmInvisibility", KeyCode.U);
+            ZInput.instance.AddButton("VampirizmBatForm", KeyCode.L);
+            ZInput.instance.AddButton("VampirizmDrain", KeyCode.T);
+            ZInput.instance.AddButton("VampirizmOrb", KeyCode.P);
             PrefabManager.OnVanillaPrefabsAvailable += VampirePieces.Add;
             PrefabManager.OnVanillaPrefabsAvailable += VampireRune.Add;
         }
