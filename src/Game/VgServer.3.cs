@@ -215,7 +215,7 @@ namespace ZaltaVel.Game
             string op = a.Length > 1 ? a[1].ToLowerInvariant() : "";
             // The target arguments are rebuilt as "bounty" followed by whatever comes after the
             // operation word, which is the shape Target reads.
-            string[] args = new[] { "bounty" }.Concat(a.Skip(2)).ToArray();
+            string[] args = new[] { "bounty" }.Concat(a.Skip(Math.Min(2, a.Length))).ToArray();
             var s = VgConfig40.Bounty();
             switch (op)
             {

@@ -36,7 +36,7 @@ namespace ZaltaVel.Game
             Logic.Settlements43.Thralls43c1.Command act = Logic.Settlements43.Thralls43c1.ParseCommand(a);
             // The first two entries of a are dropped and replaced by "thrall" before the target is
             // parsed.
-            string[] rest = new[] { "thrall" }.Concat(a.Skip(2)).ToArray();
+            string[] rest = new[] { "thrall" }.Concat(a.Skip(Math.Min(2, a.Length))).ToArray();
             PlayerRecord who = null;
             // A target player is needed for free and bond, and for list only when more arguments
             // follow. A bare list passes a null player.
