@@ -126,7 +126,7 @@ namespace ZaltaVel.Tests
             Assert.Equal(FeedCheck.Ok, Bite());
             Assert.Equal(FeedCheck.TargetArmed, Bite(armed: true));
             Assert.Equal(FeedCheck.Ok, Bite(armed: true, fainted: true));
-            Assert.Equal(FeedCheck.OutOfReach, Bite(distance: 2.4f));
+            Assert.Equal((FeedCheck.Ok, FeedCheck.OutOfReach), (Bite(distance: 2.3f), Bite(distance: 2.4f)));
             Assert.Equal(FeedCheck.TargetVampire, Bite(vampire: true));
             Assert.Equal(FeedCheck.NotCrouching, BiteRules.CanEmbraceBite(true, false, true, false, false, false, false, false, 1f, 2f, 0.35f, true, false));
 
