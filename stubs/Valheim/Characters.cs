@@ -206,6 +206,12 @@ public class Character : MonoBehaviour, Hoverable
         s_characters.Remove(this);
     }
 
+    /// <summary>A frame: the owner's character whose health is gone dies.</summary>
+    protected virtual void Update()
+    {
+        if (m_nview != null && m_nview.IsOwner()) CheckDeath();
+    }
+
     public static List<Character> GetAllCharacters() { return s_characters; }
 
     public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
@@ -415,11 +421,14 @@ public class Humanoid : Character
         return item != null && (item == m_rightItem || item == m_leftItem);
     }
 
+    /// <summary>Takes the item in hand; a player holding a tool with a build table is building with it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || !m_inventory.ContainsItem(item)) return false;
         m_rightItem = item;
         item.m_equipped = true;
+        if (this is Player player) player.SetPlaceMode(item.m_shared.m_buildPieces);
         return true;
     }
 
@@ -429,14 +438,21 @@ public class Humanoid : Character
         if (m_rightItem == item) m_rightItem = null;
         if (m_leftItem == item) m_leftItem = null;
         item.m_equipped = false;
+        if (this is Player player && player.m_buildPieces != null && player.m_buildPieces == item.m_shared.m_buildPieces) player.SetPlaceMode(null);
     }
 
-    /// <summary>Uses an item: a consumable is eaten, anything else is equipped or put away.</summary>
+    /// <summary>
+    /// Uses an item: on the object looked at (an altar, a stand) if that takes it, else a consumable is eaten and
+    /// anything else is equipped or put away.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (inventory == null) inventory = m_inventory;
         if (!inventory.ContainsItem(item)) return;
+        GameObject hover = this is Player self && !fromInventoryGui ? self.GetHoverObject() : null;
+        Interactable interactable = hover != null ? hover.GetComponentInParent<Interactable>() : null;
+        if (interactable != null && interactable.UseItem(this, item)) return;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
             if (this is Player player) player.ConsumeItem(inventory, item);
@@ -452,7 +468,7 @@ public class Humanoid : Character
 
     public bool IsBlocking() { return false; }
 
-    /// <summary>Starts a swing with the weapon in hand (it lasts until the next frame).</summary>
+    /// <summary>Starts a swing with the weapon in hand (it lasts until the next frame); it hits what is in front.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
     {
@@ -460,6 +476,7 @@ public class Humanoid : Character
         m_currentAttack = m_rightItem.m_shared.m_attack;
         m_currentAttackIsSecondary = secondaryAttack;
         m_rightItem.m_lastAttackTime = Time.time;
+        m_currentAttack.DoMeleeAttack(this, m_rightItem);
         return true;
     }
 
@@ -486,6 +503,7 @@ public class Player : Humanoid
     public bool m_deathAnimation;
     public int m_interactMask;
     public float m_maxInteractDistance = 5f;
+    public float m_maxPlaceDistance = 5f;
 
     private string m_guardianPower = "";
     private bool m_attached;
@@ -504,6 +522,8 @@ public class Player : Humanoid
     private string m_emote = "";
     private bool m_walk;
     private GameObject m_hovering;
+    private float m_lastHoverInteractTime;
+    private int m_placeRayMask;
 
     /// <summary>Values mods keep with the player's profile.</summary>
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
@@ -519,6 +539,8 @@ public class Player : Humanoid
         base.Awake();
         s_players.Add(this);
         m_skills = GetComponent<Skills>();
+        m_interactMask = LayerMask.GetMask("item", "piece", "piece_nonsolid", "Default", "static_solid", "Default_small", "character", "character_net", "terrain", "vehicle");
+        m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
     }
 
     public override void OnDestroy()
@@ -592,18 +614,75 @@ public class Player : Humanoid
         m_localPlayer = this;
     }
 
+    /// <summary>
+    /// A frame: the local player finds what they look at and, as the keys say, uses it (Use, with the alternative
+    /// key held), uses a hotbar item, and builds; then the character's own frame.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update()
+    protected override void Update()
     {
         m_currentAttack = null;
         if (m_seman != null) m_seman.Update(Time.deltaTime);
-        if (this == m_localPlayer && m_placeMode) UpdatePlacementGhost(false);
+        if (this == m_localPlayer)
+        {
+            UpdateHover();
+            if (TakeInput())
+            {
+                bool alt = ZInput.GetButton("AltPlace");
+                if (ZInput.GetButtonDown("Use") || ZInput.GetButtonDown("JoyUse")) Interact(m_hovering, false, alt);
+                else if (ZInput.GetButton("Use") || ZInput.GetButton("JoyUse")) Interact(m_hovering, true, alt);
+                for (int i = 1; i <= 8; i++)
+                    if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
+            }
+            if (m_placeMode) UpdatePlacement();
+        }
+        base.Update();
     }
 
+    private static bool TakeInput()
+    {
+        return !global::Console.IsVisible() && !TextInput.IsVisible() && !StoreGui.IsVisible() && !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen();
+    }
+
+    /// <summary>What the crosshair is on: the nearest thing the camera's ray meets (not the player's own body), within reach for using it.</summary>
+    private void UpdateHover()
+    {
+        m_hovering = null;
+        m_hoveringCreature = null;
+        if (GameCamera.instance == null) return;
+        Transform cam = GameCamera.instance.transform;
+        RaycastHit[] hits = Physics.RaycastAll(cam.position, cam.forward, 50f, m_interactMask, QueryTriggerInteraction.UseGlobal);
+        Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+        foreach (RaycastHit hit in hits)
+        {
+            if (hit.collider.GetComponentInParent<Player>() == this) continue;
+            m_hoveringCreature = hit.collider.GetComponentInParent<Character>();
+            if (Vector3.Distance(GetEyePoint(), hit.point) < m_maxInteractDistance) m_hovering = hit.collider.gameObject;
+            break;
+        }
+    }
+
+    /// <summary>Uses the item in the hotbar's slot (the inventory's first row).</summary>
+    public void UseHotbarItem(int index)
+    {
+        ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
+        if (item != null) UseItem(null, item, false);
+    }
+
+    /// <summary>Building: the ghost follows where the player looks, and Attack places the chosen piece there.</summary>
+    private void UpdatePlacement()
+    {
+        UpdatePlacementGhost(false);
+        Piece piece = m_buildPieces.GetSelectedPiece();
+        if (piece != null && TakeInput() && ZInput.GetButtonDown("Attack")) TryPlacePiece(piece);
+    }
+
+    /// <summary>The controls of a frame; while building, Attack places a piece instead of swinging.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
         m_crouching = crouch;
+        if (m_placeMode) return;
         if (attack) StartAttack(null, false);
         else if (secondaryAttack) StartAttack(null, true);
     }
@@ -612,6 +691,8 @@ public class Player : Humanoid
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (m_teleporting) return false;
+        // Nothing simulates the fall after it, so the player lands at once on the ground or floor below.
+        if (ZoneSystem.instance != null && Physics.Raycast(pos, Vector3.down, out RaycastHit below, 50f, ZoneSystem.instance.m_solidRayMask)) pos = below.point;
         transform.position = pos;
         transform.rotation = rot;
         if (m_nview != null && m_nview.IsValid())
@@ -634,8 +715,8 @@ public class Player : Humanoid
     private bool m_ghostMode;
 
     private Character m_hoveringCreature;
-    // Ahead and a little down, as a player stands at spawn.
-    private Vector3 m_lookDir = new Vector3(0f, -0.2f, 1f).normalized;
+    // Ahead and down at the ground some 3.5 m off, within reach to build on, as a player stands at spawn.
+    private Vector3 m_lookDir = new Vector3(0f, -0.5f, 1f).normalized;
 
     public Character GetHoverCreature() { return m_hoveringCreature; }
 
@@ -656,6 +737,24 @@ public class Player : Humanoid
         m_buildPieces = buildPieces;
         m_placeMode = buildPieces != null;
         if (buildPieces != null) UpdateAvailablePiecesList();
+        SetupPlacementGhost();
+    }
+
+    /// <summary>Chooses the piece to build from the table in hand (as the build menu does).</summary>
+    public void SetSelectedPiece(Piece piece)
+    {
+        if (m_buildPieces == null) return;
+        m_buildPieces.SetSelected(piece);
+        SetupPlacementGhost();
+    }
+
+    /// <summary>The ghost of the chosen piece, which marks where it would stand (none without one).</summary>
+    private void SetupPlacementGhost()
+    {
+        if (m_placementGhost != null) UnityEngine.Object.Destroy(m_placementGhost);
+        m_placementGhost = null;
+        Piece piece = m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
+        if (piece != null) m_placementGhost = new GameObject(piece.gameObject.name);
     }
 
     public void SetPlacementGhostValid(bool valid)
@@ -763,12 +862,16 @@ public class Player : Humanoid
 
     public GameObject GetHoverObject() { return m_hovering; }
 
+    /// <summary>Uses the object: a held key repeats it at most five times a second; not in the middle of a swing.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact(GameObject go, bool hold, bool alt)
     {
-        if (go == null) return;
+        if (go == null || InAttack()) return;
+        if (hold && Time.time - m_lastHoverInteractTime < 0.2f) return;
         Interactable interactable = go.GetComponentInParent<Interactable>();
-        interactable?.Interact(this, hold, alt);
+        if (interactable == null) return;
+        m_lastHoverInteractTime = Time.time;
+        interactable.Interact(this, hold, alt);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -811,6 +914,11 @@ public class Player : Humanoid
     public bool TryPlacePiece(Piece piece)
     {
         if (piece == null) return false;
+        if (m_placementGhost != null && m_placementStatus != PlacementStatus.Valid)
+        {
+            Message(MessageHud.MessageType.Center, "$msg_invalidplacement");
+            return false;
+        }
         Vector3 pos = m_placementGhost != null ? m_placementGhost.transform.position : transform.position + transform.forward * 2f;
         Quaternion rot = m_placementGhost != null ? m_placementGhost.transform.rotation : transform.rotation;
         GameObject placed = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);
@@ -825,9 +933,18 @@ public class Player : Humanoid
         return piece != null && piece.CanBeRemoved();
     }
 
+    /// <summary>The ghost stands where the camera's ray meets solid ground or a piece, within reach of the eyes.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdatePlacementGhost(bool flashGuardStone)
     {
+        if (m_placementGhost == null) return;
+        Transform cam = GameCamera.instance != null ? GameCamera.instance.transform : null;
+        if (cam != null && Physics.Raycast(cam.position, cam.forward, out RaycastHit hit, 50f, m_placeRayMask) && Vector3.Distance(GetEyePoint(), hit.point) < m_maxPlaceDistance)
+        {
+            m_placementGhost.transform.position = hit.point;
+            m_placementStatus = PlacementStatus.Valid;
+        }
+        else m_placementStatus = PlacementStatus.Invalid;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1409,9 +1526,22 @@ public class ZSyncAnimation : MonoBehaviour
     public bool GetBool(int hash) { return m_bools.TryGetValue(hash, out bool v) && v; }
 }
 
-/// <summary>Turns the local player's input into the player's controls.</summary>
+/// <summary>Turns the local player's input into the player's controls (each frame; the stand-in has no fixed step).</summary>
 public class PlayerController : MonoBehaviour
 {
+    private Player m_character;
+
+    private void Awake()
+    {
+        m_character = GetComponent<Player>();
+    }
+
+    private void Update()
+    {
+        if (m_character == null || m_character != Player.m_localPlayer) return;
+        m_character.SetControls(Vector3.zero, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"), ZInput.GetButton("SecondaryAttack"),
+            false, false, false, false, false, false);
+    }
 }
 
 /// <summary>Lets a character speak in the chat.</summary>

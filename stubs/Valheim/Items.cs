@@ -186,13 +186,35 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemData item) { return false; }
 }
 
-/// <summary>A weapon's attack: its animation and what it shoots.</summary>
+/// <summary>A weapon's attack: its animation, what it shoots and how far and wide a swing reaches.</summary>
 [Serializable]
 public class Attack
 {
     public string m_attackAnimation = "";
     public bool m_requiresReload;
     public GameObject m_attackProjectile;
+    public float m_attackRange = 1.5f;
+    public float m_attackAngle = 90f;
+
+    /// <summary>The swing lands: each other living character whose body is within reach, in the arc in front of the attacker, takes the weapon's damage.</summary>
+    public void DoMeleeAttack(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        foreach (Character target in Character.GetAllCharacters().ToArray())
+        {
+            Vector3 to = target.transform.position - character.transform.position;
+            to.y = 0f;
+            CapsuleCollider body = target.GetComponent<CapsuleCollider>();
+            if (target == character || target.IsDead() || to.magnitude > m_attackRange + (body != null ? body.radius : 0f) || Vector3.Angle(character.transform.forward, to) > m_attackAngle / 2f) continue;
+            HitData hit = new HitData();
+            hit.m_damage = weapon.GetDamage(weapon.m_quality, 0f);
+            hit.m_point = target.GetCenterPoint();
+            hit.m_dir = to.normalized;
+            hit.m_skill = weapon.m_shared.m_skillType;
+            hit.m_hitType = character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.Undefined;
+            hit.SetAttacker(character);
+            target.Damage(hit);
+        }
+    }
 }
 
 public class Inventory

@@ -106,6 +106,13 @@ public class PieceTable : ScriptableObject
 
     public List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
 
+    private Piece m_selectedPiece;
+
+    /// <summary>The piece chosen to build, while the table offers it.</summary>
+    public Piece GetSelectedPiece() { return m_selectedPiece != null && m_availablePieces.Contains(m_selectedPiece) ? m_selectedPiece : null; }
+
+    public void SetSelected(Piece piece) { m_selectedPiece = piece; }
+
     /// <summary>Rebuilds the pieces the player may build now (every enabled piece).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)

@@ -109,6 +109,26 @@ public class Terminal : MonoBehaviour
         {
             if (RandEventSystem.instance != null) RandEventSystem.instance.StartRandomEvent();
         }, isCheat: true);
+        new ConsoleCommand("spawn", "[name] [amount] [level] - spawn something in front of you", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (args.Length < 2 || player == null || ZNetScene.instance == null) return;
+            GameObject prefab = ZNetScene.instance.GetPrefab(args[1]);
+            if (prefab == null)
+            {
+                args.Context?.AddString("Missing object " + args[1]);
+                return;
+            }
+            int amount = args.Length > 2 && int.TryParse(args[2], out int n) ? n : 1;
+            int level = args.Length > 3 && int.TryParse(args[3], out int l) ? l : 1;
+            for (int i = 0; i < amount; i++)
+            {
+                GameObject go = UnityEngine.Object.Instantiate(prefab, player.transform.position + player.transform.forward * 2f, Quaternion.identity);
+                Character character = go.GetComponent<Character>();
+                if (character != null && level > 1) character.SetLevel(level);
+            }
+            args.Context?.AddString("Spawning object " + args[1]);
+        }, isCheat: true);
     }
 
     public static IReadOnlyDictionary<string, ConsoleCommand> GetCommands() { return commands; }

@@ -1,6 +1,6 @@
-// Stand-in for the game: the screens and input (Hud, MessageHud, InventoryGui, StoreGui, Minimap,
-// Menu, GameCamera, ZInput with its buttons bound to keys, key settings). Nothing is drawn; messages and pins are kept so the
-// host can print them.
+// Stand-in for the game: the screens and input (Hud with the hover text and status effects, MessageHud, InventoryGui,
+// StoreGui as a window of wares, Minimap, Menu, GameCamera, ZInput with its buttons bound to keys, key settings).
+// Nothing is drawn; messages and pins are kept so the host can print them.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -16,6 +16,8 @@ public class Hud : MonoBehaviour
     public TMPro.TMP_Text m_hoverName;
     public bool m_userHidden;
 
+    private TMPro.TMP_Text m_statusEffects;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
@@ -23,6 +25,10 @@ public class Hud : MonoBehaviour
         m_rootObject = new GameObject("hudroot");
         m_healthPanel = new GameObject("healthpanel").AddComponent<RectTransform>();
         m_healthPanel.SetParent(m_rootObject.transform, false);
+        m_hoverName = new GameObject("hovername").AddComponent<TMPro.TextMeshProUGUI>();
+        m_hoverName.transform.SetParent(m_rootObject.transform, false);
+        // The status effects are a panel of their own, shown on the screen while the player has any.
+        m_statusEffects = new GameObject("statuseffects").AddComponent<TMPro.TextMeshProUGUI>();
     }
 
     private void OnDestroy()
@@ -32,12 +38,27 @@ public class Hud : MonoBehaviour
 
     private void Update()
     {
-        if (Player.m_localPlayer != null) UpdateCrosshair(Player.m_localPlayer, 0f);
+        if (Player.m_localPlayer == null) return;
+        UpdateCrosshair(Player.m_localPlayer, 0f);
+        UpdateStatusEffects(Player.m_localPlayer.GetSEMan().GetStatusEffects());
     }
 
+    /// <summary>The player's status effects, each by its name, with the seconds left of one that runs out.</summary>
+    private void UpdateStatusEffects(List<StatusEffect> statusEffects)
+    {
+        var lines = new List<string>();
+        foreach (StatusEffect se in statusEffects)
+            if (!string.IsNullOrEmpty(se.m_name)) lines.Add(Localization.instance.Localize(se.m_name) + (se.m_ttl > 0f ? " " + Mathf.CeilToInt(se.GetRemaningTime()) + "s" : ""));
+        m_statusEffects.text = string.Join("\n", lines);
+    }
+
+    /// <summary>Under the crosshair: the hover text of what the player looks at, if it has one.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCrosshair(Player player, float bowDrawPercentage)
     {
+        GameObject hover = player.GetHoverObject();
+        Hoverable hoverable = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
+        m_hoverName.text = hoverable != null ? Localization.instance.Localize(hoverable.GetHoverText()) : "";
     }
 
     public static bool IsPieceSelectionVisible() { return false; }
@@ -251,10 +272,19 @@ public class StoreGui : MonoBehaviour
     public List<Trader.TradeItem> m_itemList = new List<Trader.TradeItem>();
 
     private bool m_visible;
+    private GameObject m_window;
 
     private void Awake()
     {
         instance = this;
+        GameObject coins = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Coins") : null;
+        if (coins != null) m_coinPrefab = coins.GetComponent<ItemDrop>();
+    }
+
+    /// <summary>Escape closes the store.</summary>
+    private void Update()
+    {
+        if (m_visible && Input.GetKeyDown(KeyCode.Escape)) Hide();
     }
 
     private void OnDestroy()
@@ -274,12 +304,49 @@ public class StoreGui : MonoBehaviour
     public void FillList()
     {
         m_itemList = m_trader != null ? m_trader.GetAvailableItems() : new List<Trader.TradeItem>();
+        if (m_selectedItem != null && !m_itemList.Contains(m_selectedItem)) m_selectedItem = null;
+        ShowWindow();
     }
 
     public void Hide()
     {
         m_trader = null;
         m_visible = false;
+        if (m_window != null) UnityEngine.Object.Destroy(m_window);
+        m_window = null;
+    }
+
+    /// <summary>The store's window: the trader, the player's coins, a button per ware (choosing it), the chosen one, Buy and Sell.</summary>
+    private void ShowWindow()
+    {
+        if (m_window != null) UnityEngine.Object.Destroy(m_window);
+        m_window = new GameObject("Store");
+        string coins = m_coinPrefab != null ? m_coinPrefab.m_itemData.m_shared.m_name : "";
+        Add(m_trader != null ? m_trader.GetHoverName() : "", null);
+        Add("Coins: " + (Player.m_localPlayer != null ? Player.m_localPlayer.GetInventory().CountItems(coins) : 0), null);
+        foreach (Trader.TradeItem item in m_itemList)
+        {
+            Trader.TradeItem ware = item;
+            Add(Localization.instance.Localize(item.m_prefab.m_itemData.m_shared.m_name) + " x" + item.m_stack + ": " + item.m_price, () => { m_selectedItem = ware; ShowWindow(); });
+        }
+        if (m_selectedItem != null) Add("Chosen: " + Localization.instance.Localize(m_selectedItem.m_prefab.m_itemData.m_shared.m_name), null);
+        Add("Buy", () => { BuySelectedItem(); FillList(); });
+        Add("Sell", SellItem);
+    }
+
+    /// <summary>A text of the window, or a button labelled so when it does something.</summary>
+    private void Add(string text, UnityEngine.Events.UnityAction onClick)
+    {
+        GameObject go = new GameObject(onClick != null ? "Button" : "Text");
+        go.transform.SetParent(m_window.transform, false);
+        if (onClick != null)
+        {
+            go.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(onClick);
+            GameObject label = new GameObject("Text");
+            label.transform.SetParent(go.transform, false);
+            go = label;
+        }
+        go.AddComponent<UnityEngine.UI.Text>().text = text;
     }
 
     /// <summary>Buys the selected item with the player's coins.</summary>
@@ -683,11 +750,15 @@ public class ZInput
 
     private readonly Dictionary<string, KeyCode> m_buttons = new Dictionary<string, KeyCode>();
 
-    /// <summary>The game's default keys for its own buttons.</summary>
+    /// <summary>The game's default keys for its own buttons: use, the alternative key, the two attacks and the hotbar.</summary>
     public ZInput()
     {
         AddButton("Use", KeyCode.E);
         AddButton("JoyUse", KeyCode.JoystickButton0);
+        AddButton("AltPlace", KeyCode.LeftShift);
+        AddButton("Attack", KeyCode.Mouse0);
+        AddButton("SecondaryAttack", KeyCode.Mouse1);
+        for (int i = 1; i <= 8; i++) AddButton("Hotbar" + i, KeyCode.Alpha1 + (i - 1));
     }
 
     /// <summary>Where the pointer is on the screen (nothing moves it here unless the host does).</summary>

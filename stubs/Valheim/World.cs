@@ -1075,7 +1075,7 @@ public class Localization
         return result;
     }
 
-    /// <summary>Replaces each $token by its translation (tokens without one stay as written).</summary>
+    /// <summary>Replaces each $token by its translation, $KEY_ and a button by the key bound to it (tokens without one stay as written).</summary>
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text;
@@ -1089,6 +1089,7 @@ public class Localization
                 while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
                 string key = text.Substring(i + 1, end - i - 1);
                 if (key.Length > 0 && m_translations.TryGetValue(key, out string word)) sb.Append(word);
+                else if (key.StartsWith("KEY_", StringComparison.Ordinal) && ZInput.instance != null) sb.Append(ZInput.instance.GetBoundKeyString(key.Substring(4)));
                 else sb.Append(text, i, end - i);
                 i = end;
             }
