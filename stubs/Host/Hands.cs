@@ -1,7 +1,9 @@
-// The start's hands and eyes, standing in for the player at the keyboard and the screen: the input lines
-// `key NAME`, `release NAME`, `click TEXT`, `pick N TEXT`, `wait SECONDS` and `screen`. Keys go to the
-// engine's Input, clicks and picks to the active uGUI buttons and dropdowns; `screen` prints the active uGUI
-// windows (texts, buttons, dropdowns), what the last frame's IMGUI calls showed, and the map pins.
+// The start's hands and eyes, standing in for the player at the keyboard, the mouse and the screen: the input
+// lines `key NAME`, `release NAME`, `click TEXT`, `pick N TEXT`, `wait SECONDS`, `screen`, `look NAME` and
+// `build NAME`. Keys go to the engine's Input, clicks and picks to the active uGUI buttons and dropdowns; `look`
+// turns the local player (and so the camera) toward an object, `build` chooses a piece from the build table in
+// hand; `screen` prints the active uGUI windows (texts, buttons, dropdowns), what the last frame's IMGUI calls
+// showed, and the map pins.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -50,9 +52,54 @@ namespace Host
                     Screen(output);
                     seconds = 0f;
                     return true;
+                case "look":
+                    Look(rest, output);
+                    return true;
+                case "build":
+                    Build(rest, output);
+                    return true;
                 default:
                     return false;
             }
+        }
+
+        /// <summary>Turns the local player and their look toward the nearest live object of that prefab name (a character's middle, else its foot).</summary>
+        private static void Look(string name, TextWriter output)
+        {
+            Player me = Player.m_localPlayer;
+            ZNetView nearest = null;
+            if (me != null && ZNetScene.instance != null)
+                foreach (ZNetView view in ZNetScene.instance.m_instances.Values)
+                    if (view != null && view.gameObject != me.gameObject && Utils.GetPrefabName(view.gameObject) == name
+                        && (nearest == null || Vector3.Distance(me.transform.position, view.transform.position) < Vector3.Distance(me.transform.position, nearest.transform.position))) nearest = view;
+            if (nearest == null)
+            {
+                output.WriteLine("Nothing named \"" + name + "\" in the world to look at (a prefab name, e.g. VG_LineageBoard).");
+                return;
+            }
+            Character character = nearest.GetComponent<Character>();
+            Vector3 dir = (character != null ? character.GetCenterPoint() : nearest.transform.position) - me.GetEyePoint();
+            me.SetLookDir(dir);
+            if (new Vector3(dir.x, 0f, dir.z).sqrMagnitude > 0f) me.transform.rotation = Quaternion.LookRotation(new Vector3(dir.x, 0f, dir.z));
+            Hoverable hoverable = nearest.GetComponentInChildren<Hoverable>();
+            string what = hoverable != null ? Localization.instance.Localize(hoverable.GetHoverName()) : "";
+            output.WriteLine("Looking at " + name + (what.Length > 0 && what != name ? " (" + what + ")" : "") + ", "
+                + Vector3.Distance(me.transform.position, nearest.transform.position).ToString("0.0", CultureInfo.InvariantCulture) + " m away.");
+        }
+
+        /// <summary>Chooses the piece of that prefab name from the build table of the tool in hand, as the build menu does.</summary>
+        private static void Build(string name, TextWriter output)
+        {
+            Player me = Player.m_localPlayer;
+            if (me == null || !me.InPlaceMode())
+            {
+                output.WriteLine("Nothing to build with: take a hammer (or another tool with a build table) in hand first.");
+                return;
+            }
+            Piece piece = me.m_buildPieces.m_availablePieces.FirstOrDefault(p => p.gameObject.name == name);
+            if (piece == null) output.WriteLine("The build table has no piece \"" + name + "\" (" + me.m_buildPieces.m_availablePieces.Count + " pieces, e.g. "
+                + string.Join(", ", me.m_buildPieces.m_availablePieces.Select(p => p.gameObject.name).OrderBy(n => n, StringComparer.Ordinal).Take(5)) + ").");
+            else me.SetSelectedPiece(piece);
         }
 
         private static bool KeyNamed(string name, out KeyCode key)

@@ -2,8 +2,8 @@
 // as BepInEx does (each on its own GameObject, its PluginInfo listed before its Awake, ZaltaVel's Plugin
 // last), starts a world as its host, hands each line of standard input to the game console and runs a
 // few frames after it, printing what the console, the on-screen messages and the log said; the lines
-// key, release, click, pick, wait and screen are the player's hands and eyes (Hands.cs); at the end of
-// input it leaves the world and exits 0.
+// key, release, click, pick, wait, screen, look and build are the player's hands and eyes (Hands.cs); at
+// the end of input it leaves the world and exits 0.
 //   dotnet run --project stubs/Host -- [--dir DIR] [--players NAME[,NAME...]] [--without GUID]
 using System;
 using System.Collections.Generic;
@@ -219,6 +219,7 @@ namespace Host
             s_camera.AddComponent<Camera>();
             s_camera.AddComponent<GameCamera>();
             s_main.AddComponent<InventoryGui>();
+            s_main.AddComponent<StoreGui>();
 
             // The local player spawns where the game's search finds a point; it looks each frame until it has one.
             Game.instance.m_playerProfile = new PlayerProfile(names[0], 1L);
@@ -240,15 +241,18 @@ namespace Host
             }
         }
 
-        /// <summary>A player spawned from its character's profile (the profile's id, name and kept data).</summary>
+        /// <summary>A player spawned from its character's profile (the profile's id, name and kept data), with a body rays meet and the controls.</summary>
         private static Player MakePlayer(PlayerProfile profile, Vector3 position)
         {
             var go = new GameObject("Player");
             go.SetActive(false);
             go.transform.position = position;
+            go.layer = LayerMask.NameToLayer("character");
             go.AddComponent<ZNetView>();
             go.AddComponent<Skills>();
+            go.AddComponent<CapsuleCollider>().center = Vector3.up;
             Player player = go.AddComponent<Player>();
+            go.AddComponent<PlayerController>();
             go.SetActive(true);
             profile.LoadPlayerData(player);
             s_players.Add(player);
