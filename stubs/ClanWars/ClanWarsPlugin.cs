@@ -1,6 +1,6 @@
 // Stand-in for the ClanWars mod's BepInEx plug-in (com.clanwars.valheim 1.2.3): binds its settings, starts the
 // clan server on the machine that hosts the world and the clan client on every machine, registers the RPCs,
-// the clan panel's key (K) and the console's clan command.
+// the clan panel's key (K), the console's clan command and the ward piece.
 using BepInEx;
 using BepInEx.Configuration;
 using ClanWars.Client;
@@ -19,6 +19,7 @@ namespace ClanWars
             ModConfig.Bind(Config);
             ZInput.instance.AddButton("ClanWarsPanel", UnityEngine.KeyCode.K);
             new Terminal.ConsoleCommand("clan", "ClanWars: clan <verb> [args], the clan panel's commands", ClanUI.Command);
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += ClanWard.AddPiece;
         }
 
         private void Update()
