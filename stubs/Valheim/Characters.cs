@@ -468,7 +468,7 @@ public class Humanoid : Character
 
     public bool IsBlocking() { return false; }
 
-    /// <summary>Starts a swing with the weapon in hand (it lasts until the next frame); it hits what is in front.</summary>
+    /// <summary>Starts a swing with the weapon in hand (it lasts until the next frame); it hits what is in front, or throws what the weapon throws.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
     {
@@ -476,7 +476,8 @@ public class Humanoid : Character
         m_currentAttack = m_rightItem.m_shared.m_attack;
         m_currentAttackIsSecondary = secondaryAttack;
         m_rightItem.m_lastAttackTime = Time.time;
-        m_currentAttack.DoMeleeAttack(this, m_rightItem);
+        if (m_currentAttack.m_attackProjectile != null) m_currentAttack.DoProjectileAttack(this, m_rightItem);
+        else m_currentAttack.DoMeleeAttack(this, m_rightItem);
         return true;
     }
 

@@ -14,6 +14,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             None,
             Consumable,
+            OneHandedWeapon,
             TwoHandedWeapon,
             Shield,
             Helmet,
@@ -186,13 +187,15 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemData item) { return false; }
 }
 
-/// <summary>A weapon's attack: its animation, what it shoots and how far and wide a swing reaches.</summary>
+/// <summary>A weapon's attack: its animation, what it shoots (how fast, whether the item itself goes with it) and how far and wide a swing reaches.</summary>
 [Serializable]
 public class Attack
 {
     public string m_attackAnimation = "";
     public bool m_requiresReload;
     public GameObject m_attackProjectile;
+    public float m_projectileVel = 10f;
+    public bool m_consumeItem;
     public float m_attackRange = 1.5f;
     public float m_attackAngle = 90f;
 
@@ -214,6 +217,23 @@ public class Attack
             hit.SetAttacker(character);
             target.Damage(hit);
         }
+    }
+
+    /// <summary>The throw: the projectile leaves the attacker's eyes the way they look, carrying the weapon's damage; a thrown item is one fewer.</summary>
+    public void DoProjectileAttack(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        Player player = character as Player;
+        Vector3 dir = player != null ? player.GetLookDir() : character.transform.forward;
+        Vector3 from = player != null ? player.GetEyePoint() : character.GetCenterPoint();
+        GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, from, Quaternion.LookRotation(dir));
+        HitData hit = new HitData();
+        hit.m_damage = weapon.GetDamage(weapon.m_quality, 0f);
+        hit.m_skill = weapon.m_shared.m_skillType;
+        hit.SetAttacker(character);
+        go.GetComponent<IProjectile>()?.Setup(character, dir * m_projectileVel, 0f, hit, weapon, null);
+        if (!m_consumeItem) return;
+        character.GetInventory().RemoveOneItem(weapon);
+        if (!character.GetInventory().ContainsItem(weapon)) character.UnequipItem(weapon);
     }
 }
 

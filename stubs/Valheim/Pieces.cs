@@ -975,6 +975,23 @@ public class Projectile : MonoBehaviour, IProjectile
         if (hitData != null) m_damage = hitData.m_damage;
     }
 
+    /// <summary>A frame of flight: gravity pulls it down, and the first thing on its way (not its thrower) is hit.</summary>
+    private void Update()
+    {
+        if (m_didHit) return;
+        m_vel += Vector3.down * (m_gravity * Time.deltaTime);
+        Vector3 step = m_vel * Time.deltaTime;
+        RaycastHit[] hits = Physics.RaycastAll(transform.position, step, step.magnitude, -1, QueryTriggerInteraction.Ignore);
+        Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+        foreach (RaycastHit hit in hits)
+        {
+            if (m_owner != null && hit.collider.GetComponentInParent<Character>() == m_owner) continue;
+            OnHit(hit.collider, hit.point, false, hit.normal);
+            return;
+        }
+        transform.position += step;
+    }
+
     /// <summary>Something is hit: a character takes the projectile's damage, and the projectile is gone.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)

@@ -10,9 +10,10 @@ using UnityEngine;
 
 internal static class VanillaPrefabs
 {
-    // "kind: names"; an item kind is the game's item type (its stack size follows the type). "name>part"
-    // names the prefab a kind leads to: an item's thrown projectile, a plant's grown pickable; a location's
-    // "interior" is a dungeon high above it, entered through a gateway pair.
+    // "kind: names"; an item kind is the game's item type (its stack size follows the type; a weapon hits for one
+    // plain damage). "name>part" names the prefab a kind leads to: an item's thrown projectile (each throw uses one
+    // up, so it stacks), a plant's grown pickable; a location's "interior" is a dungeon high above it, entered
+    // through a gateway pair.
     private static readonly string[] Table =
     {
         "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle Silver Bronze Copper Iron BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader3Weapon Upgrader4Armor Upgrader7Armor Upgrader7Weapon Dandelion Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root FlametalNew Feathers ElderBark DragonTear AskHide Bell",
@@ -20,7 +21,8 @@ internal static class VanillaPrefabs
         "Helmet: HelmetLeather HelmetIron HelmetPadded HelmetFlametal HelmetDNHeavy HelmetTrollLeather HelmetRoot HelmetFenring HelmetDrake HelmetMage HelmetCarapace",
         "Chest: ArmorIronChest ArmorPaddedCuirass ArmorDeepNorthHeavyChest ArmorLeatherChest ArmorTrollLeatherChest ArmorRootChest ArmorWolfChest ArmorFenringChest ArmorMageChest ArmorCarapaceChest ArmorFlametalChest",
         "Legs: ArmorIronLegs ArmorPaddedGreaves ArmorDeepNorthHeavylegs ArmorLeatherLegs ArmorTrollLeatherLegs ArmorRootLegs ArmorWolfLegs ArmorFenringLegs ArmorMageLegs ArmorCarapaceLegs ArmorFlametalLegs",
-        "Consumable: MeadTasty MeadStaminaMinor MeadPoisonResist MeadHealthMinor MeadFrostResist BombOoze>oozebomb_projectile Onion",
+        "Consumable: MeadTasty MeadStaminaMinor MeadPoisonResist MeadHealthMinor MeadFrostResist Onion",
+        "OneHandedWeapon: BombOoze>oozebomb_projectile",
         "Shoulder: CapeLox CapeDeepNorth CapeWolf CapeDeerHide CapeTrollHide CapeFeather CapeAsh",
         "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch SwordSilver AtgeirHimminAfl FistFenrirClaw FistGold BowFineWood BowDraugrFang SpearWolfFang MaceNeedle MaceGold MaceSilver KnifeSilver BattleaxeCrystal Eikthyr_stomp Eikthyr_charge",
         "Tool: Hammer Cultivator",
@@ -49,6 +51,8 @@ internal static class VanillaPrefabs
         "Location: Eikthyrnir GDKing Bonemass Dragonqueen GoblinKing FaderLocation Hildir_crypt Hildir_cave Mistlands_DvergrBossEntrance1 Mistlands_DvergrTownEntrance1 MorkBorg>interior Mistlands_Giant1 CharredFortress Crypt AncientUpgradeStation"
             + " Mistlands_Lighthouse1_new Mistlands_GuardTower1_new Mistlands_GuardTower2_new Mistlands_Excavation1 Mistlands_Excavation2 Mistlands_Excavation3",
     };
+
+    private const float WeaponDamage = 6f;
 
     private static readonly Dictionary<string, GameObject> s_made = new Dictionary<string, GameObject>();
     private static Sprite s_icon;
@@ -130,9 +134,14 @@ internal static class VanillaPrefabs
             ItemDrop.ItemData.SharedData shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_name = "$item_" + name.ToLowerInvariant();
             shared.m_itemType = type;
-            shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Misc ? 50 : type == ItemDrop.ItemData.ItemType.Consumable ? 10 : 1;
+            shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Misc ? 50 : type == ItemDrop.ItemData.ItemType.Consumable || parts.Length > 1 ? 10 : 1;
             shared.m_icons = new[] { s_icon };
-            if (parts.Length > 1) shared.m_attack.m_attackProjectile = Get(parts[1], "Projectile");
+            if (type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon) shared.m_damages.m_damage = WeaponDamage;
+            if (parts.Length > 1)
+            {
+                shared.m_attack.m_attackProjectile = Get(parts[1], "Projectile");
+                shared.m_attack.m_consumeItem = true;
+            }
             if (kind == "Tool")
             {
                 shared.m_buildPieces = ScriptableObject.CreateInstance<PieceTable>();
@@ -175,7 +184,8 @@ internal static class VanillaPrefabs
                     go.AddComponent<Pickable>();
                     break;
                 case "Projectile":
-                    go.AddComponent<Projectile>();
+                    // It falls as anything thrown does.
+                    go.AddComponent<Projectile>().m_gravity = 9.81f;
                     break;
                 case "TreeBase":
                     go.AddComponent<TreeBase>();
