@@ -14,6 +14,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             None,
             Consumable,
+            OneHandedWeapon,
             TwoHandedWeapon,
             Shield,
             Helmet,
@@ -186,13 +187,54 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemData item) { return false; }
 }
 
-/// <summary>A weapon's attack: its animation and what it shoots.</summary>
+/// <summary>A weapon's attack: its animation, what it shoots (how fast, whether the item itself goes with it) and how far and wide a swing reaches.</summary>
 [Serializable]
 public class Attack
 {
     public string m_attackAnimation = "";
     public bool m_requiresReload;
     public GameObject m_attackProjectile;
+    public float m_projectileVel = 10f;
+    public bool m_consumeItem;
+    public float m_attackRange = 1.5f;
+    public float m_attackAngle = 90f;
+
+    /// <summary>The swing lands: each other living character whose body is within reach, in the arc in front of the attacker, takes the weapon's damage.</summary>
+    public void DoMeleeAttack(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        foreach (Character target in Character.GetAllCharacters().ToArray())
+        {
+            Vector3 to = target.transform.position - character.transform.position;
+            to.y = 0f;
+            CapsuleCollider body = target.GetComponent<CapsuleCollider>();
+            if (target == character || target.IsDead() || to.magnitude > m_attackRange + (body != null ? body.radius : 0f) || Vector3.Angle(character.transform.forward, to) > m_attackAngle / 2f) continue;
+            HitData hit = new HitData();
+            hit.m_damage = weapon.GetDamage(weapon.m_quality, 0f);
+            hit.m_point = target.GetCenterPoint();
+            hit.m_dir = to.normalized;
+            hit.m_skill = weapon.m_shared.m_skillType;
+            hit.m_hitType = character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.Undefined;
+            hit.SetAttacker(character);
+            target.Damage(hit);
+        }
+    }
+
+    /// <summary>The throw: the projectile leaves the attacker's eyes the way they look, carrying the weapon's damage; a thrown item is one fewer.</summary>
+    public void DoProjectileAttack(Humanoid character, ItemDrop.ItemData weapon)
+    {
+        Player player = character as Player;
+        Vector3 dir = player != null ? player.GetLookDir() : character.transform.forward;
+        Vector3 from = player != null ? player.GetEyePoint() : character.GetCenterPoint();
+        GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, from, Quaternion.LookRotation(dir));
+        HitData hit = new HitData();
+        hit.m_damage = weapon.GetDamage(weapon.m_quality, 0f);
+        hit.m_skill = weapon.m_shared.m_skillType;
+        hit.SetAttacker(character);
+        go.GetComponent<IProjectile>()?.Setup(character, dir * m_projectileVel, 0f, hit, weapon, null);
+        if (!m_consumeItem) return;
+        character.GetInventory().RemoveOneItem(weapon);
+        if (!character.GetInventory().ContainsItem(weapon)) character.UnequipItem(weapon);
+    }
 }
 
 public class Inventory

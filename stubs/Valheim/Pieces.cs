@@ -106,6 +106,13 @@ public class PieceTable : ScriptableObject
 
     public List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
 
+    private Piece m_selectedPiece;
+
+    /// <summary>The piece chosen to build, while the table offers it.</summary>
+    public Piece GetSelectedPiece() { return m_selectedPiece != null && m_availablePieces.Contains(m_selectedPiece) ? m_selectedPiece : null; }
+
+    public void SetSelected(Piece piece) { m_selectedPiece = piece; }
+
     /// <summary>Rebuilds the pieces the player may build now (every enabled piece).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateAvailable(HashSet<string> knownRecipies, Player player, bool hideUnavailable, bool noPlacementCost)
@@ -966,6 +973,23 @@ public class Projectile : MonoBehaviour, IProjectile
         m_owner = owner;
         m_vel = velocity;
         if (hitData != null) m_damage = hitData.m_damage;
+    }
+
+    /// <summary>A frame of flight: gravity pulls it down, and the first thing on its way (not its thrower) is hit.</summary>
+    private void Update()
+    {
+        if (m_didHit) return;
+        m_vel += Vector3.down * (m_gravity * Time.deltaTime);
+        Vector3 step = m_vel * Time.deltaTime;
+        RaycastHit[] hits = Physics.RaycastAll(transform.position, step, step.magnitude, -1, QueryTriggerInteraction.Ignore);
+        Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+        foreach (RaycastHit hit in hits)
+        {
+            if (m_owner != null && hit.collider.GetComponentInParent<Character>() == m_owner) continue;
+            OnHit(hit.collider, hit.point, false, hit.normal);
+            return;
+        }
+        transform.position += step;
     }
 
     /// <summary>Something is hit: a character takes the projectile's damage, and the projectile is gone.</summary>
