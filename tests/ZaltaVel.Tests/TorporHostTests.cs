@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace ZaltaVel.Tests
@@ -54,7 +55,7 @@ namespace ZaltaVel.Tests
         {
             string holy = HostTests.ConsoleReply(_output, "vg resist").First(l => l.StartsWith("Holy: ", StringComparison.Ordinal));
             int reduces = int.Parse(holy.Substring(holy.LastIndexOf(' ') + 1).TrimEnd('%'), CultureInfo.InvariantCulture);
-            int shown = int.Parse(HostTests.ConsoleReply(_output, "screen").Single(l => l.StartsWith("  Holy ", StringComparison.Ordinal)).Substring(7), CultureInfo.InvariantCulture);
+            int shown = int.Parse(HostTests.ConsoleReply(_output, "screen").Select(l => Regex.Match(l, @"^  Holy (\d+)$")).Single(m => m.Success).Groups[1].Value, CultureInfo.InvariantCulture);
             Assert.Contains("Ana is exposed to holy for 45 seconds.", HostTests.ConsoleReply(_output, "vg expose Ana holy 45"));
             Assert.InRange(shown, (int)Math.Ceiling(45f * (100 - reduces) / 100f) - 2, (int)Math.Ceiling(45f * (100 - reduces) / 100f));
         }
