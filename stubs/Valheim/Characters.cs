@@ -198,7 +198,7 @@ public class Character : MonoBehaviour, Hoverable
         m_zanim = GetComponent<ZSyncAnimation>();
         m_body = GetComponent<Rigidbody>();
         m_seman = new SEMan(this, m_nview);
-        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && GetMaxHealth() <= 0f) SetupMaxHealth();
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, 0f) <= 0f) SetupMaxHealth();
     }
 
     public virtual void OnDestroy()
