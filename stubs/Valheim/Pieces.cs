@@ -174,12 +174,6 @@ public class WearNTear : MonoBehaviour
         s_allInstances.Remove(this);
     }
 
-    public float GetHealthPercentage()
-    {
-        if (m_nview == null || !m_nview.IsValid()) return 1f;
-        return Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
@@ -404,11 +398,6 @@ public class TombStone : MonoBehaviour
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.GetZDO().Set(ZDOVars.s_ownerName, ownerName);
         m_nview.GetZDO().Set(ZDOVars.s_owner, ownerUID);
-    }
-
-    public long GetOwner()
-    {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
     }
 
     /// <summary>An emptied tombstone goes away.</summary>
@@ -804,6 +793,18 @@ public class Turret : MonoBehaviour
     }
 }
 
+/// <summary>The health of an object that keeps it in its ZDO (a destructible, a rock): its owner takes a hit off it; with none left the object goes.</summary>
+internal static class ObjectHealth
+{
+    internal static void TakeHit(ZNetView nview, float fullHealth, HitData hit)
+    {
+        if (!nview.IsOwner()) return;
+        float health = nview.GetZDO().GetFloat(ZDOVars.s_health, fullHealth) - hit.GetTotalDamage();
+        nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health <= 0f) ZNetScene.instance.Destroy(nview.gameObject);
+    }
+}
+
 public class Destructible : MonoBehaviour
 {
     public float m_health = 1f;
@@ -825,10 +826,7 @@ public class Destructible : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
-        if (!m_nview.IsOwner()) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
+        ObjectHealth.TakeHit(m_nview, m_health, hit);
     }
 }
 
@@ -855,10 +853,7 @@ public class MineRock : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Hit(long sender, HitData hit, int index)
     {
-        if (!m_nview.IsOwner()) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
+        ObjectHealth.TakeHit(m_nview, m_health, hit);
     }
 }
 
@@ -885,10 +880,7 @@ public class MineRock5 : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Damage(long sender, HitData hit, int hitAreaIndex)
     {
-        if (!m_nview.IsOwner()) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
+        ObjectHealth.TakeHit(m_nview, m_health, hit);
     }
 }
 
