@@ -1,6 +1,5 @@
 // Stand-in for Jotunn's location config: where the world generator may place a custom location
-// (biomes, count, distances, altitudes, terrain, group ...), copied onto its ZoneSystem.ZoneLocation
-// (ClearArea is kept only: the game stand-in's ZoneLocation has no m_clearArea yet).
+// (biomes, count, distances, altitudes, terrain, group ...), copied onto its ZoneSystem.ZoneLocation.
 namespace Jotunn.Configs
 {
     public class LocationConfig
@@ -27,6 +26,7 @@ namespace Jotunn.Configs
             zone.m_quantity = Quantity;
             zone.m_prioritized = Priotized;
             zone.m_exteriorRadius = ExteriorRadius;
+            zone.m_clearArea = ClearArea;
             zone.m_minAltitude = MinAltitude;
             zone.m_maxAltitude = MaxAltitude;
             zone.m_minTerrainDelta = MinTerrainDelta;
