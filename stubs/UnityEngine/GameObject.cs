@@ -91,12 +91,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var found = new List<T>();
@@ -163,20 +157,6 @@ namespace UnityEngine
             return default(T);
         }
 
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var found = new List<T>();
-            for (Transform t = m_transform; t != null; t = t.m_parent)
-            {
-                if (!includeInactive && !t.m_gameObject.activeInHierarchy) continue;
-                foreach (Component c in t.m_gameObject.m_components)
-                    if (c is T x && !c.m_destroyed) found.Add(x);
-            }
-            return found.ToArray();
-        }
-
         /// <summary>A GameObject with a (blank) mesh, a renderer and the collider of its shape.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -192,30 +172,6 @@ namespace UnityEngine
                 default: go.AddComponent<MeshCollider>(); break;
             }
             return go;
-        }
-
-        // ---- finding ----
-
-        /// <summary>An active GameObject by name, or by a path of names from a root ("A/B/C").</summary>
-        public static GameObject Find(string name)
-        {
-            if (name == null) return null;
-            if (name.Contains("/"))
-            {
-                string path = name.TrimStart('/');
-                int cut = path.IndexOf('/');
-                string rootName = cut < 0 ? path : path.Substring(0, cut);
-                foreach (Object o in Snapshot())
-                {
-                    if (!(o is GameObject go) || go.m_destroyed || go.m_transform.m_parent != null || go.name != rootName) continue;
-                    Transform t = cut < 0 ? go.m_transform : go.m_transform.Find(path.Substring(cut + 1));
-                    if (t != null && t.m_gameObject.activeInHierarchy) return t.m_gameObject;
-                }
-                return null;
-            }
-            foreach (Object o in Snapshot())
-                if (o is GameObject go && go.name == name && go.activeInHierarchy) return go;
-            return null;
         }
 
         // ---- the engine's part ----

@@ -209,13 +209,6 @@ namespace UnityEngine
             return true;
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (Object o in Snapshot())
-                if (o is T t && IsLiveAndActive(o)) return t;
-            return null;
-        }
-
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object

@@ -18,8 +18,6 @@ namespace UnityEngine
         public float xMax => x + width;
         public float yMax => y + height;
 
-        public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-
         public override string ToString() => "(x:" + x + ", y:" + y + ", width:" + width + ", height:" + height + ")";
     }
 }

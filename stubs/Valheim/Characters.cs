@@ -84,8 +84,6 @@ public class HitData
         {
             return m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         }
-
-        public DamageTypes Clone() { return (DamageTypes)MemberwiseClone(); }
     }
 
     public DamageTypes m_damage;
@@ -97,10 +95,8 @@ public class HitData
     public int m_statusEffectHash;
     public ZDOID m_attacker = ZDOID.None;
     public Skills.SkillType m_skill;
-    public float m_skillLevel;
     public bool m_ignorePVP;
     public HitType m_hitType;
-    public int m_toolTier;
 
     public HitData Clone() { return (HitData)MemberwiseClone(); }
 
@@ -711,8 +707,6 @@ public class Player : Humanoid
     /// <summary>Unseen by creatures (the ghost cheat).</summary>
     public bool InGhostMode() { return m_ghostMode; }
 
-    public void SetGhostMode(bool ghost) { m_ghostMode = ghost; }
-
     private bool m_ghostMode;
 
     private Character m_hoveringCreature;
@@ -794,9 +788,6 @@ public class Player : Humanoid
 
     private CraftingStation m_currentStation;
 
-    /// <summary>The station the player works at (the crafting screen opens there).</summary>
-    public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
-
     /// <summary>Rebuilds the build menu from the hammer's piece table.</summary>
     public void UpdateAvailablePiecesList()
     {
@@ -818,9 +809,6 @@ public class Player : Humanoid
 
     public bool IsSleeping() { return m_sleeping; }
 
-    /// <summary>Lies down in a bed or gets up (the game's bed and sleep screens do this).</summary>
-    public void SetSleeping(bool sleep) { m_sleeping = sleep; }
-
     public bool InShelter() { return m_inShelter; }
 
     /// <summary>The recipes this player could craft now: enabled ones whose materials are in the inventory.</summary>
@@ -831,9 +819,6 @@ public class Player : Humanoid
         foreach (Recipe recipe in ObjectDB.instance.m_recipes)
             if (recipe != null && recipe.m_enabled && recipe.m_item != null && HaveRequirements(recipe, false, 1)) available.Add(recipe);
     }
-
-    /// <summary>Whether a roof is overhead (the game finds it from the covering pieces).</summary>
-    public void SetInShelter(bool inShelter) { m_inShelter = inShelter; }
 
     public bool InEmote() { return m_emote.Length > 0; }
 
@@ -854,12 +839,8 @@ public class Player : Humanoid
     /// <summary>Sitting in a chair, on a ship or a cart.</summary>
     public bool IsAttached() { return m_attached; }
 
-    public void SetAttached(bool attached) { m_attached = attached; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsPVPEnabled() { return m_pvp; }
-
-    public void SetPVP(bool enabled) { m_pvp = enabled; }
 
     public GameObject GetHoverObject() { return m_hovering; }
 

@@ -436,12 +436,6 @@ public class Inventory
         }
     }
 
-    public void RemoveAll()
-    {
-        m_inventory.Clear();
-        Changed();
-    }
-
     public void Changed()
     {
         m_onChanged?.Invoke();
@@ -597,15 +591,6 @@ public class ObjectDB : MonoBehaviour
         }
         op = null;
         return false;
-    }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe recipe in m_recipes)
-        {
-            if (recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return recipe;
-        }
-        return null;
     }
 }
 

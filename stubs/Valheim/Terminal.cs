@@ -131,8 +131,6 @@ public class Terminal : MonoBehaviour
         }, isCheat: true);
     }
 
-    public static IReadOnlyDictionary<string, ConsoleCommand> GetCommands() { return commands; }
-
     public void AddString(string text)
     {
         m_lines.Add(text);

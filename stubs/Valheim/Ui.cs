@@ -68,11 +68,6 @@ public class Hud : MonoBehaviour
     public void DamageFlash()
     {
     }
-
-    public void ShowBiomeFoundMsg(string text, bool playStinger)
-    {
-        if (MessageHud.instance != null) MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text);
-    }
 }
 
 public class MessageHud : MonoBehaviour
@@ -116,12 +111,6 @@ public class UITooltip : MonoBehaviour
 {
     public string m_text = "";
     public string m_topic = "";
-
-    public void Set(string topic, string text)
-    {
-        m_topic = topic;
-        m_text = text;
-    }
 }
 
 public class InventoryGui : MonoBehaviour
@@ -180,12 +169,6 @@ public class InventoryGui : MonoBehaviour
         m_visible = true;
         m_currentContainer = container;
         if (Player.m_localPlayer != null) UpdateRecipe(Player.m_localPlayer, 0f);
-    }
-
-    public void Hide()
-    {
-        m_visible = false;
-        m_currentContainer = null;
     }
 
     /// <summary>Shows one of the screen's tabs.</summary>
@@ -680,16 +663,13 @@ public static class ZCursor
     public static bool Visible { get; set; }
 
     public static void Show() { Visible = true; }
-
-    public static void Hide() { Visible = false; }
 }
 
-/// <summary>The box that asks the player to type a line for a sign or a name.</summary>
+/// <summary>The box that asks the player to type a line for a sign or a name (the start types none into it, so once asked it stays open).</summary>
 public class TextInput : MonoBehaviour
 {
     public static TextInput instance;
 
-    private TextReceiver m_queuedSign;
     private bool m_visible;
 
     private void Awake()
@@ -706,19 +686,7 @@ public class TextInput : MonoBehaviour
 
     public void RequestText(TextReceiver sign, string topic, int charLimit)
     {
-        m_queuedSign = sign;
-        m_charLimit = charLimit;
         m_visible = true;
-    }
-
-    private int m_charLimit;
-
-    /// <summary>The line the player typed goes to the receiver, cut to the limit.</summary>
-    public void OnEnter(string text)
-    {
-        if (m_queuedSign != null) m_queuedSign.SetText(text.Length > m_charLimit ? text.Substring(0, m_charLimit) : text);
-        m_queuedSign = null;
-        m_visible = false;
     }
 }
 

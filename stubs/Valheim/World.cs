@@ -50,8 +50,6 @@ public class PlayerProfile
 
     public Vector3 GetCustomSpawnPoint() { return m_customSpawnPoint ?? Vector3.zero; }
 
-    public void SetCustomSpawnPoint(Vector3 point) { m_customSpawnPoint = point; }
-
     public void IncrementStat(PlayerStatType stat, float amount = 1f)
     {
         m_stats.TryGetValue(stat, out float value);
@@ -1232,7 +1230,6 @@ public class SpawnSystem : MonoBehaviour
     public class SpawnData
     {
         public string m_name = "";
-        public GameObject m_prefab;
     }
 }
 

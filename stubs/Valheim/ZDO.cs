@@ -181,8 +181,6 @@ public class ZDO
     /// <summary>When the object came to be (ticks).</summary>
     public long GetCreationTime() { return m_creationTime; }
 
-    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) { m_connections[type] = target; }
-
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type)
     {
         return m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;
@@ -211,7 +209,6 @@ public class ZDO
     public float GetFloat(int hash, float defaultValue = 0f) { return m_floats.TryGetValue(hash, out float v) ? v : defaultValue; }
     public bool GetFloat(int hash, out float value) { return m_floats.TryGetValue(hash, out value); }
     public Vector3 GetVec3(int hash, Vector3 defaultValue) { return m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue; }
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) { return m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue; }
     public int GetInt(int hash, int defaultValue = 0) { return m_ints.TryGetValue(hash, out int v) ? v : defaultValue; }
     public long GetLong(int hash, long defaultValue = 0L) { return m_longs.TryGetValue(hash, out long v) ? v : defaultValue; }
     public string GetString(int hash, string defaultValue = "") { return m_strings.TryGetValue(hash, out string v) ? v : defaultValue; }
@@ -239,7 +236,6 @@ public class ZDO
 
     public float GetFloat(string name, float defaultValue = 0f) { return GetFloat(name.GetStableHashCode(), defaultValue); }
     public Vector3 GetVec3(string name, Vector3 defaultValue) { return GetVec3(name.GetStableHashCode(), defaultValue); }
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) { return GetQuaternion(name.GetStableHashCode(), defaultValue); }
     public int GetInt(string name, int defaultValue = 0) { return GetInt(name.GetStableHashCode(), defaultValue); }
     public long GetLong(string name, long defaultValue = 0L) { return GetLong(name.GetStableHashCode(), defaultValue); }
     public string GetString(string name, string defaultValue = "") { return GetString(name.GetStableHashCode(), defaultValue); }

@@ -63,18 +63,15 @@ public class ZSocketStandIn : ISocket
     public string GetHostName() { return m_hostName; }
 }
 
-/// <summary>A peer's connection. Calls made on it go to a remote machine, so they are logged.</summary>
+/// <summary>A peer's connection. Calls made on it would go to a remote machine; ZRoutedRpc logs what it sends on it.</summary>
 public class ZRpc
 {
     private readonly ISocket m_socket;
-
-    public readonly List<string> m_sent = new List<string>();
 
     public ZRpc(ISocket socket) { m_socket = socket; }
 
     public void Invoke(string method, params object[] parameters)
     {
-        m_sent.Add(method);
     }
 }
 
@@ -264,12 +261,6 @@ public class ZNet : MonoBehaviour
         peer.m_characterID = pkg.ReadZDOID();
         peer.m_refPos = pkg.ReadVector3();
         m_routedRpc.AddPeer(peer);
-    }
-
-    public void Disconnect(ZNetPeer peer)
-    {
-        m_peers.Remove(peer);
-        m_routedRpc.RemovePeer(peer);
     }
 
     /// <summary>Saves the world: writes its meta file (name, seed, uid) and its db file (the world's time) into its save folder.</summary>

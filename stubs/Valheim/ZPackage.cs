@@ -107,8 +107,6 @@ public class ZPackage
     }
 
     public byte ReadByte() { return m_reader.ReadByte(); }
-    public sbyte ReadSByte() { return m_reader.ReadSByte(); }
-    public char ReadChar() { return m_reader.ReadChar(); }
     public bool ReadBool() { return m_reader.ReadBoolean(); }
     public int ReadInt() { return m_reader.ReadInt32(); }
     public uint ReadUInt() { return m_reader.ReadUInt32(); }

@@ -100,8 +100,6 @@ public class ZRoutedRpc
         if (!m_peers.Contains(peer)) m_peers.Add(peer);
     }
 
-    public void RemovePeer(ZNetPeer peer) { m_peers.Remove(peer); }
-
     public long GetServerPeerID()
     {
         if (m_server) return m_id;

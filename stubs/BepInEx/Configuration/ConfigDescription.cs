@@ -1,5 +1,6 @@
-// Stand-in for BepInEx's ConfigDescription: a setting's description text, the values it accepts
-// (range or list, or null for any) and free tags for other mods (e.g. config-manager attributes).
+// Stand-in for BepInEx's ConfigDescription: a setting's description text and the values it accepts
+// (range or list, or null for any); the free tags for other mods (e.g. config-manager attributes) are
+// taken and not kept, as nothing here reads them.
 namespace BepInEx.Configuration
 {
     public class ConfigDescription
@@ -8,13 +9,11 @@ namespace BepInEx.Configuration
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 }

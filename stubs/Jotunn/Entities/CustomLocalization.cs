@@ -19,12 +19,6 @@ namespace Jotunn.Entities
             if (language == selected || (language == "English" && !Has(selected, token))) game.AddWord(token, translation);
         }
 
-        public bool TryTranslate(string token, string language, out string translation)
-        {
-            translation = null;
-            return _translations.TryGetValue(language, out Dictionary<string, string> words) && words.TryGetValue(token, out translation);
-        }
-
         private bool Has(string language, string token)
         {
             return _translations.TryGetValue(language, out Dictionary<string, string> words) && words.ContainsKey(token);

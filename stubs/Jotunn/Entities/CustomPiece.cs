@@ -12,12 +12,10 @@ namespace Jotunn.Entities
         public GameObject PiecePrefab { get; }
         public Piece Piece { get; }
         public PieceConfig Config { get; }
-        public bool FixReference { get; }
 
         public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
         {
             PiecePrefab = piecePrefab;
-            FixReference = fixReference;
             Config = pieceConfig;
             Piece = piecePrefab != null ? piecePrefab.GetComponent<Piece>() : null;
             if (Piece != null) pieceConfig?.Apply(piecePrefab);

@@ -7,14 +7,12 @@ namespace Jotunn.Entities
     public class CustomPrefab
     {
         public GameObject Prefab { get; }
-        public bool FixReference { get; }
         /// <summary>The GUID of the mod that added it (set when added).</summary>
         internal string ModGuid { get; set; }
 
         public CustomPrefab(GameObject prefab, bool fixReference)
         {
             Prefab = prefab;
-            FixReference = fixReference;
         }
     }
 }

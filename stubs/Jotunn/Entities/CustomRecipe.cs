@@ -7,14 +7,10 @@ namespace Jotunn.Entities
         private readonly Configs.RecipeConfig _config;
 
         public Recipe Recipe { get; private set; }
-        public bool FixReference { get; }
-        public bool FixRequirementReferences { get; }
 
         public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
         {
             Recipe = recipe;
-            FixReference = fixReference;
-            FixRequirementReferences = fixRequirementReferences;
         }
 
         public CustomRecipe(Configs.RecipeConfig recipeConfig)

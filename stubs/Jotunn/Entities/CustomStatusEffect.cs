@@ -5,14 +5,12 @@ namespace Jotunn.Entities
     public class CustomStatusEffect
     {
         public StatusEffect StatusEffect { get; }
-        public bool FixReference { get; }
         /// <summary>The GUID of the mod that added it (set when added).</summary>
         internal string ModGuid { get; set; }
 
         public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
         {
             StatusEffect = statusEffect;
-            FixReference = fixReference;
         }
     }
 }

@@ -29,9 +29,6 @@ namespace Jotunn.Managers
             }
         }
 
-        /// <summary>Whether some mod blocks the player's input (each BlockInput(true) needs its BlockInput(false)).</summary>
-        public static bool IsInputBlocked { get { return _inputBlocks > 0; } }
-
         public static void BlockInput(bool block)
         {
             if (block) _inputBlocks++;

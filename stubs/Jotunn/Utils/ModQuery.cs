@@ -1,10 +1,7 @@
-// Stand-in for Jotunn's mod query: once enabled, lists the prefabs a mod brought into the game, each
-// with the mod it came from. Here that is what the mod added through Jotunn (no other mod loader
-// runs in this process).
+// Stand-in for Jotunn's mod query: once enabled, lists the prefabs a mod brought into the game. Here
+// that is what the mod added through Jotunn (no other mod loader runs in this process).
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
-using BepInEx.Bootstrap;
 using Jotunn.Managers;
 using UnityEngine;
 
@@ -13,7 +10,6 @@ namespace Jotunn.Utils
     public interface IModPrefab
     {
         GameObject Prefab { get; }
-        BepInPlugin SourceMod { get; }
     }
 
     public static class ModQuery
@@ -23,7 +19,6 @@ namespace Jotunn.Utils
         private sealed class ModPrefab : IModPrefab
         {
             public GameObject Prefab { get; set; }
-            public BepInPlugin SourceMod { get; set; }
         }
 
         public static void Enable() { _enabled = true; }
@@ -31,8 +26,7 @@ namespace Jotunn.Utils
         public static IEnumerable<IModPrefab> GetPrefabs(string modGuid)
         {
             if (!_enabled) return new IModPrefab[0];
-            BepInPlugin mod = Chainloader.PluginInfos.TryGetValue(modGuid, out PluginInfo info) ? info.Metadata : null;
-            return PrefabManager.Instance.PrefabsOf(modGuid).Select(x => (IModPrefab)new ModPrefab { Prefab = x.Prefab, SourceMod = mod }).ToList();
+            return PrefabManager.Instance.PrefabsOf(modGuid).Select(x => (IModPrefab)new ModPrefab { Prefab = x.Prefab }).ToList();
         }
     }
 }

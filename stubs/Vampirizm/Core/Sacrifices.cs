@@ -20,7 +20,6 @@ namespace Vampirizm.Core
 
     public class SacrificeRitual
     {
-        internal string Stat;
     }
 
     public static class SacrificeBonusRules
