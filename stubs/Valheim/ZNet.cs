@@ -63,16 +63,12 @@ public class ZSocketStandIn : ISocket
     public string GetHostName() { return m_hostName; }
 }
 
-/// <summary>A peer's connection. Calls made on it would go to a remote machine; ZRoutedRpc logs what it sends on it.</summary>
+/// <summary>A peer's connection, to a remote machine: ZRoutedRpc logs what it would send on it.</summary>
 public class ZRpc
 {
     private readonly ISocket m_socket;
 
     public ZRpc(ISocket socket) { m_socket = socket; }
-
-    public void Invoke(string method, params object[] parameters)
-    {
-    }
 }
 
 public class ZNetPeer

@@ -183,7 +183,6 @@ public class ZRoutedRpc
             if (!wanted) continue;
             string name = m_names.TryGetValue(data.m_methodHash, out string n) ? n : data.m_methodHash.ToString();
             string line = "RPC " + name + " to peer " + peer.m_uid + " (" + peer.m_playerName + "), " + data.m_parameters.Size() + " bytes";
-            peer.m_rpc?.Invoke("RoutedRPC", data.m_parameters);
             Debug.Log(line);
         }
         if (data.m_targetPeerID == m_id || data.m_targetPeerID == Everybody)
