@@ -97,8 +97,6 @@ public class ZRoutedRpc
         if (!m_peers.Contains(peer)) m_peers.Add(peer);
     }
 
-    public void RemovePeer(ZNetPeer peer) { m_peers.Remove(peer); }
-
     public long GetServerPeerID()
     {
         if (m_server) return m_id;
@@ -185,7 +183,6 @@ public class ZRoutedRpc
             if (!wanted) continue;
             string name = m_names.TryGetValue(data.m_methodHash, out string n) ? n : data.m_methodHash.ToString();
             string line = "RPC " + name + " to peer " + peer.m_uid + " (" + peer.m_playerName + "), " + data.m_parameters.Size() + " bytes";
-            peer.m_rpc?.Invoke("RoutedRPC", data.m_parameters);
             Debug.Log(line);
         }
         if (data.m_targetPeerID == m_id || data.m_targetPeerID == Everybody)
