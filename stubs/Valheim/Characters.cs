@@ -325,8 +325,8 @@ public class Character : MonoBehaviour, Hoverable
         if (IsDead()) return;
         float total = hit.GetTotalDamage();
         if (total <= 0f) return;
+        // Death follows from the character's own update (Update checks it each frame).
         SetHealth(GetHealth() - total);
-        CheckDeath();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -15,6 +15,10 @@ public class ZNetScene : MonoBehaviour
     public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    private int m_indexedPrefabs;
+
+    /// <summary>How many zones about a player (each way) have their objects made.</summary>
+    private const int c_activeArea = 2;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -30,6 +34,38 @@ public class ZNetScene : MonoBehaviour
     private void OnDestroy()
     {
         if (instance == this) instance = null;
+    }
+
+    /// <summary>
+    /// A frame: an object whose ZDO is gone is removed, and each ZDO in the zones about a player that has no
+    /// object yet gets one made from its prefab (its values kept, as the server wrote them).
+    /// </summary>
+    private void Update()
+    {
+        foreach (KeyValuePair<ZDO, ZNetView> made in new List<KeyValuePair<ZDO, ZNetView>>(m_instances))
+            if (!made.Key.IsValid() && made.Value != null) UnityEngine.Object.Destroy(made.Value.gameObject);
+        if (ZDOMan.instance == null) return;
+        if (m_indexedPrefabs != m_prefabs.Count)
+        {
+            foreach (GameObject p in m_prefabs) if (p != null) m_namedPrefabs[p.name.GetStableHashCode()] = p;
+            m_indexedPrefabs = m_prefabs.Count;
+        }
+        var zdos = new List<ZDO>();
+        var visited = new HashSet<ZoneSystem.SectorIndex>();
+        foreach (Player player in Player.GetAllPlayers())
+        {
+            Vector2s zone = ZoneSystem.GetZone(player.transform.position);
+            for (int y = -c_activeArea; y <= c_activeArea; y++)
+                for (int x = -c_activeArea; x <= c_activeArea; x++)
+                    ZDOMan.instance.FindObjects(new Vector2s(zone.x + x, zone.y + y), zdos, visited);
+        }
+        foreach (ZDO zdo in zdos)
+        {
+            if (!zdo.IsValid() || m_instances.ContainsKey(zdo) || !m_namedPrefabs.TryGetValue(zdo.GetPrefab(), out GameObject prefab) || prefab == null) continue;
+            ZNetView.s_initZDO = zdo;
+            try { UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); }
+            finally { ZNetView.s_initZDO = null; }
+        }
     }
 
     public GameObject GetPrefab(string name)
@@ -91,6 +127,9 @@ public class ZNetView : MonoBehaviour
     /// <summary>While set, a waking ZNetView makes no ZDO (used when building prefabs).</summary>
     public static bool m_forceDisableInit;
 
+    /// <summary>The ZDO the next waking ZNetView takes instead of making one (ZNetScene making its object).</summary>
+    internal static ZDO s_initZDO;
+
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
@@ -102,6 +141,13 @@ public class ZNetView : MonoBehaviour
     private void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
+        if (s_initZDO != null)
+        {
+            m_zdo = s_initZDO;
+            s_initZDO = null;
+            ZNetScene.instance.m_instances[m_zdo] = this;
+            return;
+        }
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         m_zdo.Persistent = m_persistent;
         m_zdo.Distant = m_distant;

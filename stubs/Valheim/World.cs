@@ -962,7 +962,8 @@ public class RandEventSystem : MonoBehaviour
     public List<RandomEvent> m_events = new List<RandomEvent>();
 
     public RandomEvent m_randomEvent;
-    private string m_forcedEvent = "";
+    private string m_forcedEvent;
+    private string m_music;
 
     /// <summary>A few of the game's own events, as placeholders: name and biome; they spawn nothing here.</summary>
     private static readonly KeyValuePair<string, Heightmap.Biome>[] s_vanillaEvents =
@@ -1012,8 +1013,14 @@ public class RandEventSystem : MonoBehaviour
         SetRandomEvent(choices[s_random.Next(choices.Count)].Clone(), pos);
     }
 
+    /// <summary>A frame: the forced event's music plays (the stand-in logs it as it starts and stops); the running event ages.</summary>
     private void Update()
     {
+        string forced = GetForcedEvent();
+        string music = forced != null ? GetEvent(forced)?.m_forceMusic : null;
+        if (string.IsNullOrEmpty(music)) music = null;
+        if (music != m_music) UnityEngine.Debug.Log(music == null ? "Music: " + m_music + " stops" : "Music: " + music + " plays (forced event " + forced + ")");
+        m_music = music;
         if (m_randomEvent == null) return;
         m_randomEvent.m_time += Time.deltaTime;
         if (m_randomEvent.m_time > m_randomEvent.m_duration) SetRandomEvent(null, Vector3.zero);
