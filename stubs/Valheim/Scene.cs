@@ -1,5 +1,5 @@
-// Stand-in for the game: ZNetScene (the networked prefabs by name and the live objects by their
-// ZDO), ZNetView (the link between a GameObject and its ZDO) and Utils.
+// Stand-in for the game: ZNetScene (the networked prefabs by name, and the live objects by their ZDO, made each frame
+// for the ZDOs about the players), ZNetView (the link between a GameObject and its ZDO) and Utils.
 using System;
 using System.Collections.Generic;
 using System.IO;
