@@ -1,5 +1,6 @@
 // Stand-in for Favor of the Gods' client half: the local player's patron and favor as the server last sent them,
-// the tiers worked out from them, the pledges and offerings the shrine makes, and the shrines themselves.
+// the tiers worked out from them, the pledges and offerings the shrine makes, and the shrines themselves (a hammer
+// piece per god: Use pledges to its god, the alternative Use offers).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -70,9 +71,40 @@ namespace Gods
     }
 
     /// <summary>A god's shrine where it stands in the world.</summary>
-    public class GodShrine : MonoBehaviour
+    public class GodShrine : MonoBehaviour, Hoverable, Interactable
     {
         private static readonly List<GodShrine> s_all = new List<GodShrine>();
+
+        public int m_god;
+
+        // A shrine of each god on the Hammer's build table, once the game's prefabs exist.
+        internal static void AddPieces()
+        {
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable -= AddPieces;
+            for (int g = 0; g < GodsClient.Gods; g++)
+            {
+                GameObject shrine = Jotunn.Managers.PrefabManager.Instance.CreateEmptyPrefab("Gods_Shrine_" + GodsClient.Names[g]);
+                shrine.layer = LayerMask.NameToLayer("piece");
+                shrine.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
+                shrine.AddComponent<Piece>().m_name = "Shrine of " + GodsClient.Names[g];
+                shrine.AddComponent<GodShrine>().m_god = g;
+                Jotunn.Managers.PieceManager.Instance.AddPiece(new Jotunn.Entities.CustomPiece(shrine, false, new Jotunn.Configs.PieceConfig { PieceTable = "Hammer" }));
+            }
+        }
+
+        public string GetHoverName() { return "Shrine of " + GodsClient.Names[m_god]; }
+
+        public string GetHoverText() { return GetHoverName() + "\n[E] Pledge\n[Shift+E] Offer"; }
+
+        // Use pledges the local player to the shrine's god, the alternative Use offers to it.
+        public bool Interact(Humanoid user, bool hold, bool alt)
+        {
+            if (hold || user != Player.m_localPlayer) return false;
+            user.Message(MessageHud.MessageType.Center, alt ? GodsClient.Offer(m_god) : GodsClient.Pledge(m_god));
+            return true;
+        }
+
+        public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 
         private void Awake() { s_all.Add(this); }
 

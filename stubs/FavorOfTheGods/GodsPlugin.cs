@@ -1,5 +1,5 @@
 // Stand-in for the Favor of the Gods mod's BepInEx plug-in (adrian.valheim.gods 1.1.1): binds its settings and
-// registers its RPCs (pledges and offerings to the server, the player's state and refunds back).
+// registers its RPCs and shrines (pledges and offerings to the server, the player's state and refunds back).
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -24,6 +24,7 @@ namespace Gods
             FavorPerTier = Config.Bind("Favor", "FavorPerTier", 100f, "Favor of each patron tier.");
             SeveranceCoins = Config.Bind("Rites", "SeveranceCoins", 100, "Coins the rite of severance costs at no favor.");
             SeveranceCoinsPerFavor = Config.Bind("Rites", "SeveranceCoinsPerFavor", 0.5f, "Coins the rite costs more per favor held; wrath doubles the cost.");
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += GodShrine.AddPieces;
         }
 
         private void Update()
