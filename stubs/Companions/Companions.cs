@@ -1,6 +1,7 @@
 // Stand-in for the Companions of Northarun mod (jalvazo.valheim.companions 1.0.0): a player's herd of adopted
 // companions (kept with his profile) and the active one, which walks beside him and fights what threatens the
-// players around it; its guards keep companions and players from hurting each other.
+// players around it; a tamed creature is adopted with the alternative Use; its guards keep companions and players
+// from hurting each other.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,6 +25,13 @@ namespace Companions
         private void Update()
         {
             Manager.Update();
+            // The alternative Use on a tamed creature adopts it: its species joins the herd and it comes out as the companion.
+            Player p = Player.m_localPlayer;
+            Character tamed = p != null ? p.GetHoverCreature() : null;
+            if (tamed == null || !tamed.IsTamed() || tamed.GetComponent<Companion>() != null || !ZInput.GetButton("AltPlace") || !ZInput.GetButtonDown("Use")) return;
+            string species = Utils.GetPrefabName(tamed.gameObject);
+            p.Message(MessageHud.MessageType.Center, Manager.Adopt(species));
+            if (Manager.Roster.Active == species) ZNetScene.instance.Destroy(tamed.gameObject);
         }
     }
 

@@ -129,6 +129,13 @@ public class Terminal : MonoBehaviour
             }
             args.Context?.AddString("Spawning object " + args[1]);
         }, isCheat: true);
+        new ConsoleCommand("tame", "tame all nearby creatures", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null) return;
+            foreach (Character c in Character.GetAllCharacters())
+                if (Vector3.Distance(c.transform.position, player.transform.position) <= 20f) c.GetComponent<Tameable>()?.Tame();
+        }, isCheat: true);
     }
 
     public void AddString(string text)

@@ -1,5 +1,6 @@
 // Stand-in for the game's vanilla prefabs: a plain placeholder for each vanilla name that the plug-in and
-// its shipped layouts use, with the components its cloning code expects of that kind (pieces, creatures and
+// its shipped layouts use, with the components its cloning code expects of that kind (pieces, creatures (Boar,
+// Hen and Lox_Calf tameable) and
 // traders with a collider the player's rays meet), held under one inactive holder (so the placeholders
 // sleep while their instances come out active). The
 // scene (ZNetScene.Awake), the object database (ObjectDB.Awake), the location list (ZoneSystem.Awake) and
@@ -165,6 +166,7 @@ internal static class VanillaPrefabs
                     go.AddComponent<Humanoid>().m_boss = kind == "Boss";
                     go.AddComponent<MonsterAI>();
                     go.AddComponent<CharacterDrop>();
+                    if (name == "Boar" || name == "Hen" || name == "Lox_Calf") go.AddComponent<Tameable>();
                     break;
                 case "Player":
                     go.AddComponent<Skills>();
