@@ -1,5 +1,5 @@
 // Stand-in for the PlanBuild mod's BepInEx plug-in (marcopogo.PlanBuild 0.20.0) and its settings: the server's
-// permissions for its terrain tools and direct building, and the blueprint folders.
+// permissions for its terrain tools and direct building, and the blueprint folders; it adds its tool.
 using BepInEx;
 using BepInEx.Configuration;
 
@@ -11,6 +11,7 @@ namespace PlanBuild
         private void Awake()
         {
             PlanBuild.Config.Bind(Config);
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += Blueprints.ToolPiece.AddTool;
         }
     }
 
