@@ -1,6 +1,6 @@
 // Stand-in for the OdinsUndercroft mod (gravebear.odinsundercroft 1.3.9): its two croft pieces on the hammer,
-// each an entrance whose interior (a box high above it) is its Basement, and the test whether a point is inside
-// the interior of a loaded basement.
+// each an entrance whose interior (a box high above it, with a floor) is its Basement, the entrance's and the
+// exit's Use taking the player in and out, and the test whether a point is inside the interior of a loaded basement.
 using System.Collections.Generic;
 using BepInEx;
 using Jotunn.Configs;
@@ -29,8 +29,30 @@ namespace OdinUndercroft
         {
             GameObject prefab = PrefabManager.Instance.CreateEmptyPrefab(name);
             prefab.AddComponent<Piece>().m_name = token;
-            prefab.AddComponent<Basement>().m_halfSize = halfSize;
+            Basement basement = prefab.AddComponent<Basement>();
+            basement.m_halfSize = halfSize;
+            // The entrance's Use takes the player in, before the exit inside (on the interior's floor); the exit's Use out.
+            GameObject interior = Part("Interior", prefab.transform, new Vector3(0f, basement.m_interiorHeight, 0f), new Vector3(2f * halfSize, 1f, 2f * halfSize), -0.5f);
+            Teleport entrance = Part("Entrance", prefab.transform, Vector3.zero, Vector3.one, 0.5f).AddComponent<Teleport>();
+            Teleport exit = Part("Exit", interior.transform, new Vector3(0f, 0f, 2f), new Vector3(2f, 2f, 0.5f), 1f).AddComponent<Teleport>();
+            exit.m_hoverText = "$location_exit";
+            entrance.m_targetPoint = Part("In", interior.transform, new Vector3(0f, 0.5f, 0f), Vector3.zero, 0f).AddComponent<Teleport>();
+            exit.m_targetPoint = Part("Out", prefab.transform, new Vector3(0f, 0.5f, -2.5f), Vector3.zero, 0f).AddComponent<Teleport>();
             PieceManager.Instance.AddPiece(new CustomPiece(prefab, false, new PieceConfig { PieceTable = "Hammer" }));
+        }
+
+        // A part of the croft at that place, solid where it has a size.
+        private static GameObject Part(string name, Transform parent, Vector3 at, Vector3 size, float centerY)
+        {
+            var part = new GameObject(name);
+            part.transform.SetParent(parent, false);
+            part.transform.localPosition = at;
+            if (size == Vector3.zero) return part;
+            part.layer = LayerMask.NameToLayer("piece");
+            BoxCollider box = part.AddComponent<BoxCollider>();
+            box.center = new Vector3(0f, centerY, 0f);
+            box.size = size;
+            return part;
         }
     }
 
