@@ -1,6 +1,5 @@
 // Stand-in for the game's vanilla prefabs: a plain placeholder for each vanilla name that the plug-in and
-// its shipped layouts use, with the components its cloning code expects of that kind (pieces, creatures (Boar,
-// Hen and Lox_Calf tameable) and
+// its shipped layouts use, with the components its cloning code expects of that kind (pieces, creatures and
 // traders with a collider the player's rays meet), held under one inactive holder (so the placeholders
 // sleep while their instances come out active). The
 // scene (ZNetScene.Awake), the object database (ObjectDB.Awake), the location list (ZoneSystem.Awake) and

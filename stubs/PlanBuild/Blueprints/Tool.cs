@@ -20,7 +20,7 @@ namespace PlanBuild.Blueprints
         internal static void AddTool()
         {
             PrefabManager.OnVanillaPrefabsAvailable -= AddTool;
-            var tool = new CustomItem(ToolName, "Hammer");
+            var tool = new CustomItem(ToolName, "Hammer", new ItemConfig { Name = "PlanBuild tool" });
             if (tool.ItemDrop == null) return;
             tool.ItemDrop.m_itemData.m_shared.m_buildPieces = ScriptableObject.CreateInstance<PieceTable>();
             tool.ItemDrop.m_itemData.m_shared.m_buildPieces.name = "_PlanBuildPieceTable";
