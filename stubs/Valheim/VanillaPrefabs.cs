@@ -165,6 +165,7 @@ internal static class VanillaPrefabs
                     go.AddComponent<Humanoid>().m_boss = kind == "Boss";
                     go.AddComponent<MonsterAI>();
                     go.AddComponent<CharacterDrop>();
+                    if (name == "Boar" || name == "Hen" || name == "Lox_Calf") go.AddComponent<Tameable>();
                     break;
                 case "Player":
                     go.AddComponent<Skills>();
