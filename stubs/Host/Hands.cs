@@ -1,14 +1,16 @@
 // The start's hands and eyes, standing in for the player at the keyboard, the mouse and the screen: the input
-// lines `key NAME`, `release NAME`, `click TEXT`, `pick N TEXT`, `wait SECONDS`, `screen`, `look NAME` and
-// `build NAME`. Keys go to the engine's Input, clicks and picks to the active uGUI buttons and dropdowns; `look`
+// lines `key NAME`, `release NAME`, `click TEXT`, `pick N TEXT`, `wait SECONDS`, `screen`, `look NAME`,
+// `build NAME` and `map X Z [left|right|double]`. Keys go to the engine's Input, clicks and picks to the active uGUI
+// buttons and dropdowns (a click else to the IMGUI button so labelled), map clicks to the open large map; `look`
 // turns the local player (and so the camera) toward an object, `build` chooses a piece from the build table in
 // hand; `screen` prints the active uGUI windows (texts, buttons, dropdowns), what the last frame's IMGUI calls
-// showed, and the map pins.
+// showed, the large map's centre when it is open, and the map pins.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Jotunn.Managers;
 using UnityEngine;
@@ -58,6 +60,9 @@ namespace Host
                 case "build":
                     Build(rest, output);
                     return true;
+                case "map":
+                    Map(rest.Split(' ', StringSplitOptions.RemoveEmptyEntries), output);
+                    return true;
                 default:
                     return false;
             }
@@ -100,6 +105,23 @@ namespace Host
             if (piece == null) output.WriteLine("The build table has no piece \"" + name + "\" (" + me.m_buildPieces.m_availablePieces.Count + " pieces, e.g. "
                 + string.Join(", ", me.m_buildPieces.m_availablePieces.Select(p => p.gameObject.name).OrderBy(n => n, StringComparer.Ordinal).Take(5)) + ").");
             else me.SetSelectedPiece(piece);
+        }
+
+        /// <summary>Clicks the open large map at world X Z, as the mouse does: `left` (the default), `right` or `double`.</summary>
+        private static void Map(string[] args, TextWriter output)
+        {
+            int click = args.Length == 2 ? 0 : args.Length == 3 ? Array.IndexOf(new[] { "left", "right", "double" }, args[2]) : -1;
+            if (click < 0 || !float.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) || !float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float z))
+                output.WriteLine("Usage: map X Z [left|right|double] (world coordinates).");
+            else if (!Minimap.IsOpen()) output.WriteLine("The large map is not open (key M opens it).");
+            else
+            {
+                Minimap map = Minimap.instance;
+                map.WorldToMapPoint(new Vector3(x, 0f, z), out float mx, out float my);
+                Rect uv = map.m_mapImageLarge.uvRect;
+                ZInput.pointerPosition = new Vector3((mx - uv.x) / uv.width * UnityEngine.Screen.width, (my - uv.y) / uv.height * UnityEngine.Screen.height, 0f);
+                typeof(Minimap).GetMethod(new[] { "OnMapLeftClick", "RemovePinUnderPointer", "OnMapDblClick" }[click], BindingFlags.NonPublic | BindingFlags.Instance).Invoke(map, null);
+            }
         }
 
         private static bool KeyNamed(string name, out KeyCode key)
@@ -159,8 +181,11 @@ namespace Host
         private static void Click(string label, TextWriter output)
         {
             Button button = Controls().OfType<Button>().FirstOrDefault(b => Label(b) == label);
-            if (button == null) output.WriteLine("No button \"" + label + "\" on the screen.");
-            else if (!button.interactable) output.WriteLine("The button \"" + label + "\" can't be pressed now.");
+            // Else the IMGUI button of the last frame so labelled (as `screen` shows it).
+            string drawn = GUI.LastFrame.FirstOrDefault(d => RichTextTag.Replace(d, "") == "button: " + label);
+            if (button == null && drawn != null) GUI.Press(drawn.Substring("button: ".Length));
+            else if (button == null && !GUI.LastFrame.Any(d => RichTextTag.Replace(d, "") == "button: " + label + " (can't be pressed)")) output.WriteLine("No button \"" + label + "\" on the screen.");
+            else if (button == null || !button.interactable) output.WriteLine("The button \"" + label + "\" can't be pressed now.");
             else button.onClick.Invoke();
         }
 
@@ -179,7 +204,7 @@ namespace Host
             else dropdowns[n].value = index;
         }
 
-        /// <summary>Prints the screen: the windows with their texts, buttons and dropdowns; the IMGUI calls of the last frame; the map pins.</summary>
+        /// <summary>Prints the screen: the windows with their texts, buttons and dropdowns; the IMGUI calls of the last frame; the open large map; the map pins.</summary>
         private static void Screen(TextWriter output)
         {
             int dropdown = 0;
@@ -203,6 +228,9 @@ namespace Host
                     foreach (string line in RichTextTag.Replace(drawn, "").Split('\n')) output.WriteLine("  " + line.TrimEnd());
             }
             if (Minimap.instance == null) return;
+            Vector3 centre = Minimap.instance.ScreenToWorldPoint(new Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f));
+            if (Minimap.IsOpen()) output.WriteLine("map (large), centred on " + centre.x.ToString("0", CultureInfo.InvariantCulture) + ", " + centre.z.ToString("0", CultureInfo.InvariantCulture)
+                + ": " + (Minimap.instance.m_mapImageLarge.GetComponentsInChildren<Graphic>().Length - 1) + " marks drawn on it");
             foreach (Minimap.PinData pin in Minimap.instance.m_pins)
                 output.WriteLine("pin: " + (string.IsNullOrEmpty(pin.m_name) ? "(no name)" : Localization.instance.Localize(pin.m_name)) + " (" + pin.m_type + ") at "
                     + pin.m_pos.x.ToString("0", CultureInfo.InvariantCulture) + ", " + pin.m_pos.z.ToString("0", CultureInfo.InvariantCulture));

@@ -1,7 +1,10 @@
 // Stand-in for the Unity engine: the immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin). Styles
-// hold the values set on them; calls draw nothing and report no clicks, but the text of each frame's labels, boxes
-// and buttons is recorded, so the host can tell what the last frame showed.
+// hold the values set on them; calls draw nothing, but the text of each frame's labels, boxes and buttons (and each
+// texture's place and colour) is recorded, so the host can tell what the last frame showed; a button the host
+// presses returns true once, in the next frame.
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -106,12 +109,30 @@ namespace UnityEngine
         static readonly List<string> s_drawing = new List<string>();
         static List<string> s_drawn = new List<string>();
 
-        /// <summary>What the last frame's OnGUI calls showed, in order: "label: TEXT", "box: TEXT", "button: TEXT".</summary>
+        /// <summary>What the last frame's OnGUI calls showed, in order: "label: TEXT", "box: TEXT", "button: TEXT", "texture: ...".</summary>
         public static IReadOnlyList<string> LastFrame => s_drawn;
+
+        static string s_pressed;
 
         internal static void BeginFrame() => s_drawing.Clear();
 
-        internal static void EndFrame() => s_drawn = new List<string>(s_drawing);
+        internal static void EndFrame()
+        {
+            s_drawn = new List<string>(s_drawing);
+            s_pressed = null;
+        }
+
+        /// <summary>The host clicks the button drawn with this text: in the next frame's OnGUI it returns true, once.</summary>
+        public static void Press(string text) => s_pressed = text;
+
+        // A button is recorded as greyed while GUI.enabled is off, and then can't be pressed.
+        internal static bool Pressed(string text)
+        {
+            if (!string.IsNullOrEmpty(text)) s_drawing.Add("button: " + text + (enabled ? "" : " (can't be pressed)"));
+            if (!enabled || text != s_pressed) return false;
+            s_pressed = null;
+            return true;
+        }
 
         internal static void Record(string kind, string text)
         {
@@ -122,17 +143,25 @@ namespace UnityEngine
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", text);
         public static void Box(Rect position, string text) => Record("box", text);
         public static void Box(Rect position, string text, GUIStyle style) => Record("box", text);
-        public static bool Button(Rect position, string text) { Record("button", text); return false; }
-        public static bool Button(Rect position, string text, GUIStyle style) { Record("button", text); return false; }
-        public static void DrawTexture(Rect position, Texture image) { }
+        public static bool Button(Rect position, string text) => Pressed(text);
+        public static bool Button(Rect position, string text, GUIStyle style) => Pressed(text);
+
+        // Recorded as where it covers the screen and the mean colour of its pixels.
+        public static void DrawTexture(Rect position, Texture image)
+        {
+            Color32[] px = (image as Texture2D)?.GetPixels32() ?? new Color32[0];
+            System.Func<System.Func<Color32, byte>, float> mean = part => px.Length == 0 ? 0f : (float)px.Average(p => part(p)) / 255f;
+            Record("texture", string.Format(CultureInfo.InvariantCulture, "{0}x{1} at {2},{3}, {4}", position.width, position.height, position.x, position.y,
+                new Color(mean(p => p.r), mean(p => p.g), mean(p => p.b), mean(p => p.a))));
+        }
     }
 
     public static class GUILayout
     {
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Record("label", text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record("label", text);
-        public static bool Button(string text, params GUILayoutOption[] options) { GUI.Record("button", text); return false; }
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { GUI.Record("button", text); return false; }
+        public static bool Button(string text, params GUILayoutOption[] options) => GUI.Pressed(text);
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Pressed(text);
         public static void BeginArea(Rect screenRect) { }
         public static void EndArea() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }

@@ -443,8 +443,10 @@ public class Minimap : MonoBehaviour
         instance = this;
         m_largeRoot = new GameObject("large");
         m_largeRoot.transform.SetParent(transform, false);
-        m_mapImageLarge = new GameObject("map_large").AddComponent<UnityEngine.UI.RawImage>();
+        // A UI image has a RectTransform; the large map fills the screen.
+        m_mapImageLarge = new GameObject("map_large", typeof(RectTransform)).AddComponent<UnityEngine.UI.RawImage>();
         m_mapImageLarge.transform.SetParent(m_largeRoot.transform, false);
+        m_mapImageLarge.rectTransform.sizeDelta = new Vector2(Screen.width, Screen.height);
     }
 
     /// <summary>Where a world point lies on the map texture (0..1 each way).</summary>
@@ -489,9 +491,11 @@ public class Minimap : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    /// <summary>The Map button opens the large map and closes it again.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
+        if (ZInput.GetButtonDown("Map")) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
     }
 
     public static bool IsOpen() { return instance != null && instance.m_mode == MapMode.Large; }
@@ -548,9 +552,12 @@ public class Minimap : MonoBehaviour
         AddPin(pos, type, name, true, false);
     }
 
+    // The large map's clicks, where ZInput.pointerPosition is: a double click puts a pin there, a right click takes
+    // away the pin under the pointer (within 1 % of the map shown), a left click picks nothing here.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnMapDblClick()
     {
+        AddPin(ScreenToWorldPoint(ZInput.pointerPosition), PinType.Icon0, "", true, false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -561,6 +568,9 @@ public class Minimap : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RemovePinUnderPointer()
     {
+        Vector3 at = ScreenToWorldPoint(ZInput.pointerPosition);
+        float reach = m_mapImageLarge.uvRect.width * m_textureSize * m_pixelSize * 0.01f;
+        m_pins.Remove(m_pins.Find(p => new Vector2(p.m_pos.x - at.x, p.m_pos.z - at.z).magnitude <= reach));
     }
 }
 
@@ -718,11 +728,12 @@ public class ZInput
 
     private readonly Dictionary<string, KeyCode> m_buttons = new Dictionary<string, KeyCode>();
 
-    /// <summary>The game's default keys for its own buttons: use, the alternative key, the two attacks and the hotbar.</summary>
+    /// <summary>The game's default keys for its own buttons: use, the map, the alternative key, the two attacks and the hotbar.</summary>
     public ZInput()
     {
         AddButton("Use", KeyCode.E);
         AddButton("JoyUse", KeyCode.JoystickButton0);
+        AddButton("Map", KeyCode.M);
         AddButton("AltPlace", KeyCode.LeftShift);
         AddButton("Attack", KeyCode.Mouse0);
         AddButton("SecondaryAttack", KeyCode.Mouse1);
