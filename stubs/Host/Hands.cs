@@ -4,7 +4,7 @@
 // buttons and dropdowns (a click else to the IMGUI button so labelled), map clicks to the open large map; `look`
 // turns the local player (and so the camera) toward an object, `build` chooses a piece from the build table in
 // hand; `screen` prints the active uGUI windows (texts, buttons, dropdowns), what the last frame's IMGUI calls
-// showed, the large map's centre when it is open, and the map pins.
+// showed, the large map when it is open (its centre and the marks drawn on it), and the map pins.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -228,9 +228,12 @@ namespace Host
                     foreach (string line in RichTextTag.Replace(drawn, "").Split('\n')) output.WriteLine("  " + line.TrimEnd());
             }
             if (Minimap.instance == null) return;
-            Vector3 centre = Minimap.instance.ScreenToWorldPoint(new Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f));
-            if (Minimap.IsOpen()) output.WriteLine("map (large), centred on " + centre.x.ToString("0", CultureInfo.InvariantCulture) + ", " + centre.z.ToString("0", CultureInfo.InvariantCulture)
-                + ": " + (Minimap.instance.m_mapImageLarge.GetComponentsInChildren<Graphic>().Length - 1) + " marks drawn on it");
+            if (Minimap.IsOpen())
+            {
+                Vector3 centre = Minimap.instance.ScreenToWorldPoint(new Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f));
+                output.WriteLine("map (large), centred on " + centre.x.ToString("0", CultureInfo.InvariantCulture) + ", " + centre.z.ToString("0", CultureInfo.InvariantCulture)
+                    + ": " + (Minimap.instance.m_mapImageLarge.GetComponentsInChildren<Graphic>().Length - 1) + " marks drawn on it");
+            }
             foreach (Minimap.PinData pin in Minimap.instance.m_pins)
                 output.WriteLine("pin: " + (string.IsNullOrEmpty(pin.m_name) ? "(no name)" : Localization.instance.Localize(pin.m_name)) + " (" + pin.m_type + ") at "
                     + pin.m_pos.x.ToString("0", CultureInfo.InvariantCulture) + ", " + pin.m_pos.z.ToString("0", CultureInfo.InvariantCulture));
