@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: KeyCode, the keys src/ names (by name and in its key lists), the letters and
 // function keys a key setting or the host's `key` line may name, the mouse's two buttons (the game's Attack and
-// SecondaryAttack) and the gamepad's first button (the game's JoyUse).
+// SecondaryAttack), the gamepad's first button (the game's JoyUse) and LeftControl (the game's Crouch).
 namespace UnityEngine
 {
     public enum KeyCode
@@ -66,6 +66,7 @@ namespace UnityEngine
         F12 = 293,
         RightShift = 303,
         LeftShift = 304,
+        LeftControl = 306,
         Mouse0 = 323,
         Mouse1 = 324,
         JoystickButton0 = 330

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: StandInLoop is the stand-in's frame driver for the host. Each Frame advances
-// Time, calls Start once then Update, LateUpdate and OnGUI on every active, enabled MonoBehaviour (GUI records what
-// OnGUI shows), and steps the coroutines (after Update), as the engine does.
+// Time, calls Start once, FixedUpdate at each fixed step the frame passes, then Update, LateUpdate and OnGUI on
+// every active, enabled MonoBehaviour (GUI records what OnGUI shows), and steps the coroutines (after Update), as
+// the engine does.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -10,6 +11,7 @@ namespace UnityEngine
         // One frame at a time, even when tests run frames on several threads.
         internal static readonly object s_gate = new object();
         internal static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
+        static double s_fixedTime;
         static readonly List<KeyValuePair<double, Object>> s_destroyLater = new List<KeyValuePair<double, Object>>();
 
         /// <summary>Runs one frame of deltaTime seconds.</summary>
@@ -26,7 +28,6 @@ namespace UnityEngine
             Time.unscaledTimeAsDouble += deltaTime;
             Time.realtimeSinceStartupAsDouble += deltaTime;
             Time.timeAsDouble += Time.deltaTime;
-            Time.fixedTime = Time.time;
 
             List<MonoBehaviour> live = Running();
             foreach (MonoBehaviour b in live)
@@ -35,6 +36,14 @@ namespace UnityEngine
                 b.m_started = true;
                 if (b.Call("Start") is System.Collections.IEnumerator routine) b.StartCoroutine(routine);
             }
+            // The fixed clock catches up in steps of fixedDeltaTime (deltaTime is the step meanwhile).
+            while (s_fixedTime + Time.fixedDeltaTime <= Time.timeAsDouble + 1e-6)
+            {
+                Time.fixedTime = (float)(s_fixedTime += Time.fixedDeltaTime);
+                Time.deltaTime = Time.fixedDeltaTime;
+                Send(live, "FixedUpdate");
+            }
+            Time.deltaTime = deltaTime * Time.timeScale;
             Send(live, "Update");
             StepCoroutines();
             Send(live, "LateUpdate");

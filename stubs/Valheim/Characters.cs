@@ -406,6 +406,14 @@ public class Humanoid : Character
         m_visEquipment = GetComponent<VisEquipment>();
     }
 
+    /// <summary>The owner's creature starts with its default items.</summary>
+    protected virtual void Start()
+    {
+        if (IsPlayer() || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        foreach (GameObject item in m_defaultItems)
+            if (item != null) m_inventory.AddItem(item, 1);
+    }
+
     public Inventory GetInventory() { return m_inventory; }
 
     public ItemDrop.ItemData GetRightItem() { return m_rightItem; }
@@ -674,11 +682,16 @@ public class Player : Humanoid
         if (piece != null && TakeInput() && ZInput.GetButtonDown("Attack")) TryPlacePiece(piece);
     }
 
-    /// <summary>The controls of a frame; while building, Attack places a piece instead of swinging.</summary>
+    /// <summary>The controls of a frame: the player walks the way it faces turned by movedir; while building, Attack places a piece instead of swinging.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
         m_crouching = crouch;
+        if (movedir != Vector3.zero)
+        {
+            transform.position += transform.rotation * movedir * (m_walkSpeed * Time.deltaTime);
+            if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().SetPosition(transform.position);
+        }
         if (m_placeMode) return;
         if (attack) StartAttack(null, false);
         else if (secondaryAttack) StartAttack(null, true);
@@ -1210,11 +1223,11 @@ public class BaseAI : MonoBehaviour
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) UpdateAI(Time.fixedDeltaTime);
     }
 
-    /// <summary>A frame of thinking: the base walks to its patrol point.</summary>
+    /// <summary>A frame of thinking: with no target and no leader the base walks to its patrol point.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool UpdateAI(float dt)
     {
-        if (m_patrol) MoveTo(dt, m_patrolPoint, 1f, false);
+        if (m_patrol && GetTargetCreature() == null && GetFollowTarget() == null) MoveTo(dt, m_patrolPoint, 1f, false);
         return true;
     }
 
@@ -1254,14 +1267,16 @@ public class BaseAI : MonoBehaviour
 
     public bool DespawnInDay() { return m_despawnInDay; }
 
-    /// <summary>Steps towards the point at walking speed; true once within the distance.</summary>
+    /// <summary>Steps towards the point at walking speed, facing it; true once within the distance.</summary>
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         Vector3 to = point - transform.position;
         to.y = 0f;
         if (to.magnitude <= dist) return true;
         float speed = m_character != null ? m_character.m_walkSpeed : 1f;
+        transform.rotation = Quaternion.LookRotation(to);
         transform.position += to.normalized * Mathf.Min(speed * dt, to.magnitude);
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().SetPosition(transform.position);
         return false;
     }
 
@@ -1325,23 +1340,51 @@ public class MonsterAI : BaseAI
 
     private GameObject m_follow;
 
-    /// <summary>A frame: follow the leader, else go for the nearest enemy, else patrol.</summary>
+    /// <summary>
+    /// A frame: the base's first (false stops the frame); then follow the leader, else go for the nearest enemy
+    /// and, once within the reach of a weapon it carries, face it and strike (again after the weapon's interval).
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool UpdateAI(float dt)
     {
+        if (!base.UpdateAI(dt)) return false;
         if (m_follow != null)
         {
             MoveTo(dt, m_follow.transform.position, 3f, false);
             return true;
         }
         if (m_targetCreature == null || m_targetCreature.IsDead()) m_targetCreature = FindEnemy();
-        if (m_targetCreature != null)
+        if (m_targetCreature == null) return true;
+        SetAlerted(true);
+        Vector3 to = m_targetCreature.transform.position - transform.position;
+        to.y = 0f;
+        Humanoid self = m_character as Humanoid;
+        ItemDrop.ItemData weapon = self != null ? SelectWeapon(self, to.magnitude) : null;
+        if (!MoveTo(dt, m_targetCreature.transform.position, weapon != null ? Reach(weapon) : 1.5f, true) || weapon == null) return true;
+        if (Time.time - weapon.m_lastAttackTime < weapon.m_shared.m_aiAttackInterval) return true;
+        if (to.sqrMagnitude > 0f) transform.rotation = Quaternion.LookRotation(to);
+        if (self.GetCurrentWeapon() != weapon) self.EquipItem(weapon);
+        self.StartAttack(m_targetCreature, false);
+        return true;
+    }
+
+    /// <summary>The first weapon it carries that is not held back (a last attack time ahead) and that the target is not nearer than the least range of.</summary>
+    private static ItemDrop.ItemData SelectWeapon(Humanoid self, float distance)
+    {
+        foreach (ItemDrop.ItemData item in self.GetInventory().GetAllItems())
         {
-            SetAlerted(true);
-            MoveTo(dt, m_targetCreature.transform.position, 1.5f, true);
-            return true;
+            ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+            if ((type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon)
+                && item.m_lastAttackTime <= Time.time && distance >= item.m_shared.m_aiAttackRangeMin) return item;
         }
-        return base.UpdateAI(dt);
+        return null;
+    }
+
+    /// <summary>How near it goes to strike: the weapon's AI range, no farther than a swing reaches.</summary>
+    private static float Reach(ItemDrop.ItemData weapon)
+    {
+        Attack attack = weapon.m_shared.m_attack;
+        return attack.m_attackProjectile != null ? weapon.m_shared.m_aiAttackRange : Mathf.Min(weapon.m_shared.m_aiAttackRange, attack.m_attackRange);
     }
 
     public override Character GetTargetCreature() { return m_targetCreature; }
@@ -1508,7 +1551,7 @@ public class ZSyncAnimation : MonoBehaviour
     public bool GetBool(int hash) { return m_bools.TryGetValue(hash, out bool v) && v; }
 }
 
-/// <summary>Turns the local player's input into the player's controls (each frame; the stand-in has no fixed step).</summary>
+/// <summary>Turns the local player's input into the player's controls: the movement buttons, Crouch and the attacks (each frame, so a key pressed counts once).</summary>
 public class PlayerController : MonoBehaviour
 {
     private Player m_character;
@@ -1521,8 +1564,14 @@ public class PlayerController : MonoBehaviour
     private void Update()
     {
         if (m_character == null || m_character != Player.m_localPlayer) return;
-        m_character.SetControls(Vector3.zero, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"), ZInput.GetButton("SecondaryAttack"),
-            false, false, false, false, false, false);
+        Vector3 move = new Vector3(Axis("Right", "Left"), 0f, Axis("Forward", "Backward"));
+        m_character.SetControls(move.normalized, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"), ZInput.GetButton("SecondaryAttack"),
+            false, false, false, ZInput.GetButton("Crouch"), false, false);
+    }
+
+    private static float Axis(string plus, string minus)
+    {
+        return (ZInput.GetButton(plus) ? 1f : 0f) - (ZInput.GetButton(minus) ? 1f : 0f);
     }
 }
 

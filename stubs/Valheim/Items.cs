@@ -199,7 +199,7 @@ public class Attack
     public float m_attackRange = 1.5f;
     public float m_attackAngle = 90f;
 
-    /// <summary>The swing lands: each other living character whose body is within reach, in the arc in front of the attacker, takes the weapon's damage.</summary>
+    /// <summary>The swing lands: each other living character whose body is within reach, in the arc in front of the attacker, takes the weapon's damage (a creature's swing, only its enemies).</summary>
     public void DoMeleeAttack(Humanoid character, ItemDrop.ItemData weapon)
     {
         foreach (Character target in Character.GetAllCharacters().ToArray())
@@ -207,7 +207,7 @@ public class Attack
             Vector3 to = target.transform.position - character.transform.position;
             to.y = 0f;
             CapsuleCollider body = target.GetComponent<CapsuleCollider>();
-            if (target == character || target.IsDead() || to.magnitude > m_attackRange + (body != null ? body.radius : 0f) || Vector3.Angle(character.transform.forward, to) > m_attackAngle / 2f) continue;
+            if (target == character || target.IsDead() || (!character.IsPlayer() && !BaseAI.IsEnemy(character, target)) || to.magnitude > m_attackRange + (body != null ? body.radius : 0f) || Vector3.Angle(character.transform.forward, to) > m_attackAngle / 2f) continue;
             HitData hit = new HitData();
             hit.m_damage = weapon.GetDamage(weapon.m_quality, 0f);
             hit.m_point = target.GetCenterPoint();

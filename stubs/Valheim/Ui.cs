@@ -718,7 +718,7 @@ public class ZInput
 
     private readonly Dictionary<string, KeyCode> m_buttons = new Dictionary<string, KeyCode>();
 
-    /// <summary>The game's default keys for its own buttons: use, the alternative key, the two attacks and the hotbar.</summary>
+    /// <summary>The game's default keys for its own buttons: use, the alternative key, the two attacks, the hotbar, walking and crouching.</summary>
     public ZInput()
     {
         AddButton("Use", KeyCode.E);
@@ -727,6 +727,11 @@ public class ZInput
         AddButton("Attack", KeyCode.Mouse0);
         AddButton("SecondaryAttack", KeyCode.Mouse1);
         for (int i = 1; i <= 8; i++) AddButton("Hotbar" + i, KeyCode.Alpha1 + (i - 1));
+        AddButton("Forward", KeyCode.W);
+        AddButton("Backward", KeyCode.S);
+        AddButton("Left", KeyCode.A);
+        AddButton("Right", KeyCode.D);
+        AddButton("Crouch", KeyCode.LeftControl);
     }
 
     /// <summary>Where the pointer is on the screen (nothing moves it here unless the host does).</summary>
