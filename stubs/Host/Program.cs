@@ -241,7 +241,7 @@ namespace Host
             }
         }
 
-        /// <summary>A player spawned from its character's profile (the profile's id, name and kept data), with a body rays meet and the controls.</summary>
+        /// <summary>A player spawned from its character's profile (the profile's id, name and kept data), with a body rays meet, its animation values and the controls.</summary>
         private static Player MakePlayer(PlayerProfile profile, Vector3 position)
         {
             var go = new GameObject("Player");
@@ -251,6 +251,7 @@ namespace Host
             go.AddComponent<ZNetView>();
             go.AddComponent<Skills>();
             go.AddComponent<CapsuleCollider>().center = Vector3.up;
+            go.AddComponent<ZSyncAnimation>();
             Player player = go.AddComponent<Player>();
             go.AddComponent<PlayerController>();
             go.SetActive(true);

@@ -687,6 +687,7 @@ public class Player : Humanoid
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
         m_crouching = crouch;
+        if (m_zanim != null) m_zanim.SetBool("crouching", crouch);
         if (movedir != Vector3.zero)
         {
             transform.position += transform.rotation * movedir * (m_walkSpeed * Time.deltaTime);
@@ -1532,16 +1533,27 @@ public class VisEquipment : MonoBehaviour
     }
 }
 
-/// <summary>A character's animation values, kept by name hash (nothing is animated here).</summary>
+/// <summary>A character's animation values, kept by name hash (nothing is animated here); the owner's bools go on its ZDO under the hash plus a salt.</summary>
 public class ZSyncAnimation : MonoBehaviour
 {
     private readonly Dictionary<int, bool> m_bools = new Dictionary<int, bool>();
+
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
 
     public static int GetHash(string name) { return name.GetStableHashCode(); }
 
     public void SetBool(string name, bool value) { SetBool(GetHash(name), value); }
 
-    public void SetBool(int hash, bool value) { m_bools[hash] = value; }
+    public void SetBool(int hash, bool value)
+    {
+        m_bools[hash] = value;
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(438569 + hash, value);
+    }
 
     /// <summary>The triggers set, by name, in order (a one-off animation each).</summary>
     public readonly List<string> m_triggers = new List<string>();
