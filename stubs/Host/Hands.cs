@@ -179,7 +179,7 @@ namespace Host
             else dropdowns[n].value = index;
         }
 
-        /// <summary>Prints the screen: the windows with their texts, buttons and dropdowns; the IMGUI calls of the last frame; the map pins.</summary>
+        /// <summary>Prints the screen: the windows with their texts, buttons and dropdowns; the IMGUI calls of the last frame; the smoke; the map pins.</summary>
         private static void Screen(TextWriter output)
         {
             int dropdown = 0;
@@ -202,6 +202,7 @@ namespace Host
                 foreach (string drawn in GUI.LastFrame)
                     foreach (string line in RichTextTag.Replace(drawn, "").Split('\n')) output.WriteLine("  " + line.TrimEnd());
             }
+            if (Smoke.Instances.Count > 0) output.WriteLine("smoke: " + Smoke.Instances.Count + " puffs");
             if (Minimap.instance == null) return;
             foreach (Minimap.PinData pin in Minimap.instance.m_pins)
                 output.WriteLine("pin: " + (string.IsNullOrEmpty(pin.m_name) ? "(no name)" : Localization.instance.Localize(pin.m_name)) + " (" + pin.m_type + ") at "

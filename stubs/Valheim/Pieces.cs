@@ -1043,14 +1043,24 @@ public class Aoe : MonoBehaviour
     }
 }
 
+/// <summary>A lit fire's smoke: a puff each second, each lasting 10 s (the stand-in's fires burn without fuel).</summary>
 public class SmokeSpawner : MonoBehaviour
 {
     public GameObject m_smokePrefab;
+    private float m_time;
+
+    private void Update()
+    {
+        m_time += Time.deltaTime;
+        if (m_time < 1f) return;
+        m_time -= 1f;
+        Spawn(Time.time);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Spawn(float time)
     {
-        if (m_smokePrefab != null) UnityEngine.Object.Instantiate(m_smokePrefab, transform.position, Quaternion.identity);
+        if (m_smokePrefab != null) UnityEngine.Object.Destroy(UnityEngine.Object.Instantiate(m_smokePrefab, transform.position, Quaternion.identity), 10f);
     }
 }
 

@@ -131,6 +131,7 @@ internal static class VanillaPrefabs
         {
             Enum.TryParse(kind, out ItemDrop.ItemData.ItemType type);
             if (s_icon == null) s_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
+            go.AddComponent<ZNetView>();
             ItemDrop.ItemData.SharedData shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_name = "$item_" + name.ToLowerInvariant();
             shared.m_itemType = type;
@@ -153,6 +154,7 @@ internal static class VanillaPrefabs
             Location location = go.AddComponent<Location>();
             if (parts.Length > 1) AddInterior(location);
         }
+        else if (kind == "Smoke") go.AddComponent<Smoke>();
         else
         {
             go.AddComponent<ZNetView>();
@@ -204,7 +206,7 @@ internal static class VanillaPrefabs
                     else if (kind == "Container") go.AddComponent<Container>();
                     else if (kind == "TombStone") { go.AddComponent<Container>(); go.AddComponent<TombStone>(); }
                     else if (kind == "CraftingStation") go.AddComponent<CraftingStation>().m_name = "$piece_" + name.ToLowerInvariant();
-                    else if (kind == "Fireplace") go.AddComponent<Fireplace>();
+                    else if (kind == "Fireplace") { go.AddComponent<Fireplace>(); go.AddComponent<SmokeSpawner>().m_smokePrefab = Get("smoke", "Smoke"); }
                     else if (kind == "Sign") go.AddComponent<Sign>();
                     else if (kind == "StationExtension") go.AddComponent<StationExtension>();
                     else if (kind == "Plant") go.AddComponent<Plant>().m_grownPrefabs = new[] { Get(parts[1], "Pickable") };

@@ -1,12 +1,14 @@
 // Stand-in for the Vampirizm mod's BepInEx plug-in (com.igentuman.vampirizm 1.0.0): binds its settings and its
-// ability buttons to their keys, adds its pieces and the rune once the game's prefabs exist, gives the local player
-// a vampire controller, registers its RPCs and puts its HUD parts on the game's HUD.
+// ability and hunt menu buttons to their keys, patches the game's item use, adds its pieces, the rune and the
+// essence jars once the game's prefabs exist, gives the local player a vampire controller, registers its RPCs and
+// puts its HUD parts on the game's HUD.
 using BepInEx;
 using Jotunn.Managers;
 using UnityEngine;
 using Vampirizm.Building;
 using Vampirizm.Configuration;
 using Vampirizm.Core;
+using Vampirizm.Hunts;
 using Vampirizm.Items;
 using Vampirizm.Networking;
 using Vampirizm.UI;
@@ -32,8 +34,13 @@ namespace Vampirizm
             ZInput.instance.AddButton("VampirizmBatForm", KeyCode.L);
             ZInput.instance.AddButton("VampirizmDrain", KeyCode.T);
             ZInput.instance.AddButton("VampirizmOrb", KeyCode.P);
+            ZInput.instance.AddButton("VampirizmHunts", KeyCode.J);
             PrefabManager.OnVanillaPrefabsAvailable += VampirePieces.Add;
             PrefabManager.OnVanillaPrefabsAvailable += VampireRune.Add;
+            PrefabManager.OnVanillaPrefabsAvailable += BloodEssences.Add;
+            var harmony = new HarmonyLib.Harmony(Info.Metadata.GUID);
+            ItemUse.Patch(harmony);
+            BloodHuntServer.Patch(harmony);
         }
 
         private void Update()
@@ -42,6 +49,8 @@ namespace Vampirizm
             {
                 _registeredOn = ZRoutedRpc.instance;
                 DrainNetwork.Register(ZRoutedRpc.instance);
+                ZRoutedRpc.instance.Register<ZPackage>(BloodHuntServer.StartRpc, BloodHuntServer.OnStart);
+                ZRoutedRpc.instance.Register<string>(BloodHuntMenu.ReplyRpc, BloodHuntMenu.OnReply);
             }
             Player p = Player.m_localPlayer;
             if (p != null) VampireController.Ensure(p);

@@ -102,19 +102,14 @@ namespace ClanWars.Client
             Diplomacy,
         }
 
+        // The tab shown: Panel the viewer's own clan (its roster and Leave), Roster the other clans' rosters,
+        // Diplomacy the own clan's relations.
         public static Tab _tab = Tab.Panel;
         internal static bool Open;
-        // The clan the panel shows; null for the viewer's own.
-        internal static SyncClan Shown;
 
-        public static bool OwnPanel
-        {
-            get
-            {
-                SyncClan mine = ClanClient.Instance?.MyClan();
-                return Shown == null || (mine != null && Shown.id == mine.id);
-            }
-        }
+        // The Panel tab holds the founding of one's own clan (the console's clan create) instead of a roster: the
+        // viewer is in no clan.
+        public static bool OwnPanel => ClanClient.Instance?.MyClan() == null;
 
         // This frame's labels and buttons ("label: TEXT", "button: TEXT"), the last window's, the window, and
         // the entry whose button was clicked since (-1 for none).
@@ -135,33 +130,32 @@ namespace ClanWars.Client
             if (ZInput.GetButtonDown("ClanWarsPanel")) Open = !Open;
             ClanClient client = ClanClient.Instance;
             if (!Open || client == null) return;
-            SyncClan clan = Shown ?? client.MyClan();
+            SyncClan mine = client.MyClan();
             if (Btn("Panel")) _tab = Tab.Panel;
             if (Btn("Roster")) _tab = Tab.Roster;
             if (Btn("Diplomacy")) _tab = Tab.Diplomacy;
-            if (clan == null) return;
             switch (_tab)
             {
-                case Tab.Panel:
-                    Label("[" + clan.tag + "] " + clan.name);
-                    if (OwnPanel && Btn("Leave")) client.Send("leave");
-                    break;
-                case Tab.Roster: BuildRoster(clan); break;
-                case Tab.Diplomacy: BuildDiplomacy(clan); break;
+                case Tab.Panel: if (!OwnPanel) BuildRoster(mine); break;
+                case Tab.Roster: foreach (SyncClan other in client.Clans) if (other != mine) BuildRoster(other); break;
+                case Tab.Diplomacy: if (mine != null) BuildDiplomacy(mine); break;
             }
         }
 
+        // A clan's name, its members by name and rank (a limit of 0 is none), and for the viewer's own Kick and Leave.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void BuildRoster(SyncClan clan)
         {
             ClanClient client = ClanClient.Instance;
-            Label(clan.members.Count + " / " + client.MemberLimit(clan));
+            bool own = clan == client.MyClan();
+            int limit = client.MemberLimit(clan);
+            Label("[" + clan.tag + "] " + clan.name + ": " + clan.members.Count + (limit > 0 ? " / " + limit : "") + " members");
             foreach (SyncMember m in clan.members)
             {
-                Label(m.playerId + " " + (ClanRank)m.rank);
-                if (OwnPanel && client.MyRankAtLeast(ClanRank.Officer) && Btn("Kick")) client.Send("kick", m.playerId.ToString());
+                Label(m.name + " " + (ClanRank)m.rank);
+                if (own && client.MyRankAtLeast(ClanRank.Officer) && Btn("Kick")) client.Send("kick", m.playerId.ToString());
             }
-            if (OwnPanel && Btn("Leave")) client.Send("leave");
+            if (own && Btn("Leave")) client.Send("leave");
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -172,7 +166,7 @@ namespace ClanWars.Client
             {
                 if (other == clan) continue;
                 Label("[" + other.tag + "] " + (clan.allies.Contains(other.id) ? "ally" : ""));
-                if (OwnPanel && client.MyRankAtLeast(ClanRank.Officer) && Btn("Ally")) client.Send("ally", other.tag);
+                if (client.MyRankAtLeast(ClanRank.Officer) && Btn("Ally")) client.Send("ally", other.tag);
             }
         }
 

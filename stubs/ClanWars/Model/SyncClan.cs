@@ -7,6 +7,7 @@ namespace ClanWars.Model
     public class SyncMember
     {
         public long playerId;
+        public string name = "";
         public int rank;
     }
 
@@ -31,7 +32,7 @@ namespace ClanWars.Model
             pkg.Write(raided);
             pkg.Write(memberLimit);
             pkg.Write(members.Count);
-            foreach (SyncMember m in members) { pkg.Write(m.playerId); pkg.Write(m.rank); }
+            foreach (SyncMember m in members) { pkg.Write(m.playerId); pkg.Write(m.name); pkg.Write(m.rank); }
             pkg.Write(allies.Count);
             foreach (string a in allies) pkg.Write(a);
             pkg.Write(posts.Count);
@@ -50,7 +51,7 @@ namespace ClanWars.Model
                 memberLimit = pkg.ReadInt(),
             };
             int n = pkg.ReadInt();
-            for (int i = 0; i < n; i++) c.members.Add(new SyncMember { playerId = pkg.ReadLong(), rank = pkg.ReadInt() });
+            for (int i = 0; i < n; i++) c.members.Add(new SyncMember { playerId = pkg.ReadLong(), name = pkg.ReadString(), rank = pkg.ReadInt() });
             n = pkg.ReadInt();
             for (int i = 0; i < n; i++) c.allies.Add(pkg.ReadString());
             n = pkg.ReadInt();

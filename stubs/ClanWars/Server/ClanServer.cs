@@ -449,7 +449,7 @@ namespace ClanWars.Server
                 {
                     id = c.id, tag = c.tag, name = c.name, warbound = c.warbound, raided = RaidLocking(c) != null,
                     memberLimit = MemberLimit(c),
-                    members = c.members.Select(m => new SyncMember { playerId = m.playerId, rank = m.rank }).ToList(),
+                    members = c.members.Select(m => new SyncMember { playerId = m.playerId, name = m.name, rank = m.rank }).ToList(),
                     allies = new List<string>(c.allies),
                     posts = new List<TradePost>(c.posts),
                 }.Write(pkg);

@@ -1,6 +1,6 @@
 // Stand-in for Vampirizm's vampire controller: the component on a player that holds their vampire state, saves
 // it with the character and publishes it on the player's ZDO, converts and cures, keeps the blood, runs the
-// abilities, the orb and the sunlight and silver ticks.
+// abilities, the orb, the hunt menu's key and the sunlight and silver ticks; counts the essence jars drunk.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -8,6 +8,7 @@ using Vampirizm.Abilities;
 using Vampirizm.Abilities.Orb;
 using Vampirizm.Configuration;
 using Vampirizm.Effects;
+using Vampirizm.Hunts;
 using Vampirizm.Networking;
 
 namespace Vampirizm.Core
@@ -127,6 +128,15 @@ namespace Vampirizm.Core
             return true;
         }
 
+        // A blood essence jar drunk: one more of its kind, for a vampire.
+        internal void DrinkEssence(BloodEssenceKind kind)
+        {
+            if (!State.IsVampire) return;
+            State.Essences._counts[(int)kind]++;
+            SaveState();
+            Publish();
+        }
+
         // Death empties the blood and ends every ability.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnDeath()
@@ -156,6 +166,7 @@ namespace Vampirizm.Core
             if (ZInput.GetButtonDown("VampirizmBatForm")) BatForm.Toggle();
             if (ZInput.GetButtonDown("VampirizmDrain")) Drain.TryStart();
             if (ZInput.GetButtonDown("VampirizmOrb")) Orb.TryCast();
+            if (ZInput.GetButtonDown("VampirizmHunts")) BloodHuntMenu.Toggle();
         }
 
         internal void Publish()
