@@ -149,7 +149,7 @@ namespace ClanWars.Client
             ClanClient client = ClanClient.Instance;
             bool own = clan == client.MyClan();
             int limit = client.MemberLimit(clan);
-            Label("[" + clan.tag + "] " + clan.name + ": " + clan.members.Count + (limit > 0 ? " / " + limit : "") + " members");
+            Label("[" + clan.tag + "] " + clan.name + ", members: " + clan.members.Count + (limit > 0 ? " / " + limit : ""));
             foreach (SyncMember m in clan.members)
             {
                 Label(m.name + " " + (ClanRank)m.rank);
