@@ -3,7 +3,7 @@
 // `build NAME`. Keys go to the engine's Input, clicks and picks to the active uGUI buttons and dropdowns; `look`
 // turns the local player (and so the camera) toward an object, `build` chooses a piece from the build table in
 // hand; `screen` prints the active uGUI windows (texts, buttons, dropdowns), what the last frame's IMGUI calls
-// showed, and the map pins.
+// showed, the smoke and the map pins.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
