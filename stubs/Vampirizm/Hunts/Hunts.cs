@@ -80,13 +80,18 @@ namespace Vampirizm.Hunts
                     if (target == null || target.Killed || target.Id != id) continue;
                     target.Killed = true;
                     round.State.Kills++;
-                    ZDO at = ZDOMan.instance.GetZDO(id);
-                    GameObject jar = ZNetScene.instance.GetPrefab(BloodEssences.Prefix + (BloodEssenceKind)round.State.Type);
-                    if (jar != null && round.Targets.TrueForAll(t => t.Killed))
-                        foreach (HuntTarget t in round.Targets) Object.Instantiate(jar, (at != null ? at.GetPosition() : round.State.Center) + Vector3.up, Quaternion.identity);
+                    if (round.Targets.TrueForAll(t => t.Killed)) DropJars(round, ZDOMan.instance.GetZDO(id));
                     return;
                 }
             }
+        }
+
+        // The round is done: a jar of its kind for each target, where the last one fell.
+        private static void DropJars(HuntRound round, ZDO last)
+        {
+            GameObject jar = ZNetScene.instance.GetPrefab(BloodEssences.Prefix + (BloodEssenceKind)round.State.Type);
+            Vector3 at = (last != null ? last.GetPosition() : round.State.Center) + Vector3.up;
+            if (jar != null) foreach (HuntTarget t in round.Targets) Object.Instantiate(jar, at, Quaternion.identity);
         }
     }
 
