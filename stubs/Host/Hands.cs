@@ -4,7 +4,7 @@
 // buttons and dropdowns (a click else to the IMGUI button so labelled), map clicks to the open large map; `look`
 // turns the local player (and so the camera) toward an object, `build` chooses a piece from the build table in
 // hand; `screen` prints the active uGUI windows (texts, buttons, dropdowns), what the last frame's IMGUI calls
-// showed, the large map when it is open (its centre and the marks drawn on it), and the map pins.
+// showed, the smoke, the large map when it is open (its centre and the marks drawn on it), and the map pins.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -204,7 +204,7 @@ namespace Host
             else dropdowns[n].value = index;
         }
 
-        /// <summary>Prints the screen: the windows with their texts, buttons and dropdowns; the IMGUI calls of the last frame; the open large map; the map pins.</summary>
+        /// <summary>Prints the screen: the windows with their texts, buttons and dropdowns; the IMGUI calls of the last frame; the smoke; the open large map; the map pins.</summary>
         private static void Screen(TextWriter output)
         {
             int dropdown = 0;
@@ -227,6 +227,7 @@ namespace Host
                 foreach (string drawn in GUI.LastFrame)
                     foreach (string line in RichTextTag.Replace(drawn, "").Split('\n')) output.WriteLine("  " + line.TrimEnd());
             }
+            if (Smoke.Instances.Count > 0) output.WriteLine("smoke: " + Smoke.Instances.Count + " puffs");
             if (Minimap.instance == null) return;
             if (Minimap.IsOpen())
             {
