@@ -587,6 +587,11 @@ namespace ZaltaVel.Game
                     if (name == "VS_ClanlessCamp") { camps.Add(instance.m_position); }
                 }
             }
+            // A camp an admin spawned has no location: its totem, in a fresh camp's state, stands for it.
+            foreach (TotemInfo4 t in Totems4.Values)
+            {
+                if (ZDOMan.instance?.GetZDO(t.Id)?.GetInt("vg_s43_place_state", 0) == 0 && !camps.Exists(c => Camps43b.Flat(c.x, c.z, t.Pos.x, t.Pos.z) <= 40f)) { camps.Add(t.Pos); }
+            }
             _camps4 = camps;
             _campsAt4 = Now4;
             return camps;

@@ -167,6 +167,8 @@ internal static class VanillaPrefabs
                     go.AddComponent<CharacterDrop>();
                     break;
                 case "Player":
+                    go.layer = LayerMask.NameToLayer("character");
+                    go.AddComponent<CapsuleCollider>().center = Vector3.up;
                     go.AddComponent<Skills>();
                     go.AddComponent<Player>();
                     break;

@@ -34,6 +34,11 @@ namespace ZaltaVel.Settlements.Npcs
             Create(Answers44.SeerPrefab, "$vs_settler", Character.Faction.Dverger, true);
             Create(SettlerRules43b.TraderPrefab, "$vs_settler", Character.Faction.Dverger, false);
             Create("VS_Raider", "$vs_clan0", Character.Faction.ForestMonsters, false);
+            foreach (string race in new[] { SettlerLooks72.RaceDvergar, SettlerLooks72.RaceTrenta, SettlerLooks72.RaceAlfar })
+            {
+                CloneRace(RaceLooks73.SettlerOf(race), "VS_Settler");
+                CloneRace(RaceLooks73.SeerOf(race), Answers44.SeerPrefab);
+            }
             RegisterFlattenOps();
         }
 
@@ -58,12 +63,22 @@ namespace ZaltaVel.Settlements.Npcs
                 else
                 {
                     go.AddComponent<SettlerHome>();
+                    go.AddComponent<Trader>().m_name = token; // the store the trader patches work through
                 }
             }
             catch (Exception e)
             {
                 Plugin.Log.LogError("Settlement NPC " + name + " not created: " + e.Message);
             }
+        }
+
+        /// <summary>A race settler or seer: a clone of the human one that RaceLook73Game dresses as the race its name gives.</summary>
+        private static void CloneRace(string name, string source)
+        {
+            GameObject go = PrefabManager.Instance.CreateClonedPrefab(name, source);
+            if (go == null) return;
+            go.AddComponent<RaceLook73Game>();
+            PrefabManager.Instance.AddPrefab(go);
         }
 
         /// <summary>

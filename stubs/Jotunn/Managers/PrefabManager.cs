@@ -1,4 +1,4 @@
-// Stand-in for Jotunn's prefab manager: makes prefabs (empty or cloned from a game prefab, held
+// Stand-in for Jotunn's prefab manager: makes prefabs (an empty cube or cloned from a game prefab, held
 // under an inactive container so they do not wake as world objects), keeps the ones added, and finds
 // a prefab by name among them, then in the game's ZNetScene and ObjectDB.
 // Host hooks: RaiseVanillaPrefabsAvailable() once the game's ZNetScene and ObjectDB are awake, and
@@ -42,7 +42,9 @@ namespace Jotunn.Managers
 
         public GameObject CreateEmptyPrefab(string name, bool addZNetView = true)
         {
-            var prefab = new GameObject(name);
+            // A cube (its mesh, renderer and box collider), so what is built from it can be aimed at and used.
+            GameObject prefab = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            prefab.name = name;
             prefab.transform.SetParent(Container, false);
             if (addZNetView) prefab.AddComponent<ZNetView>().m_persistent = true;
             return prefab;
