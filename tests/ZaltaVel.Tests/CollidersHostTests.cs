@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ZaltaVel.Tests
 {
-    // What the crosshair can hit through the start: a village's mission board, a settlement banner and a settler to feed on.
+    // What the crosshair can hit through the start: a mission board by a village, a settlement banner and a settler to feed on.
     public class CollidersHostTests
     {
         [Fact]
@@ -14,8 +14,9 @@ namespace ZaltaVel.Tests
             string dir = HostTests.TempDir();
             try
             {
-                List<string> output = HostTests.RunHost(dir, "devcommands\nvg settlement tp 95\nwait 31\nlook VS_BountyBoard\nkey E\nrelease E\nwait 1\nscreen\nclick Close\n"
-                    + "spawn VS_SettlementBanner\nlook VS_SettlementBanner\nkey E\nrelease E\nscreen\nclick Close\n"
+                // A board beside a spawned village; the banner goes up off to one side (toward the village's settler), so the two don't stand in one spot.
+                List<string> output = HostTests.RunHost(dir, "devcommands\nvg settlement spawn village\nspawn VS_BountyBoard\nwait 31\nlook VS_BountyBoard\nkey E\nrelease E\nwait 1\nscreen\nclick Close\n"
+                    + "look VS_Settler\nspawn VS_SettlementBanner\nlook VS_SettlementBanner\nkey E\nrelease E\nscreen\nclick Close\n"
                     + "vg embrace Ana 8 iradites\nspawn VS_Settler\nlook VS_Settler\nkey Mouse1\nwait 3\nrelease Mouse1", "--players", "Ana,Bo");
 
                 List<string> board = HostTests.ConsoleReply(output, "screen");
