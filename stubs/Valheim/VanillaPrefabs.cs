@@ -170,6 +170,8 @@ internal static class VanillaPrefabs
                     if (name == "Boar" || name == "Hen" || name == "Lox_Calf") go.AddComponent<Tameable>();
                     break;
                 case "Player":
+                    go.layer = LayerMask.NameToLayer("character");
+                    go.AddComponent<CapsuleCollider>().center = Vector3.up;
                     go.AddComponent<Skills>();
                     go.AddComponent<Player>();
                     break;
