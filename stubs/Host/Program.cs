@@ -252,6 +252,7 @@ namespace Host
             go.AddComponent<Skills>();
             go.AddComponent<CapsuleCollider>().center = Vector3.up;
             Player player = go.AddComponent<Player>();
+            player.m_tombstone = ZNetScene.instance.GetPrefab("Player_tombstone");
             go.AddComponent<PlayerController>();
             go.SetActive(true);
             profile.LoadPlayerData(player);

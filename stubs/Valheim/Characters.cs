@@ -526,7 +526,7 @@ public class Player : Humanoid
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
     private bool m_sleeping;
-    private bool m_inShelter;
+    private bool m_inBed;
 
     /// <summary>On-screen messages given to this player, oldest first.</summary>
     public readonly List<string> m_messages = new List<string>();
@@ -805,11 +805,38 @@ public class Player : Humanoid
 
     public bool IsCrouching() { return m_crouching; }
 
-    public bool InBed() { return m_sleeping; }
+    public bool InBed() { return m_inBed; }
 
     public bool IsSleeping() { return m_sleeping; }
 
-    public bool InShelter() { return m_inShelter; }
+    /// <summary>Under a roof: a piece above the player.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool InShelter() { return UnderRoof(transform.position); }
+
+    /// <summary>Whether a piece stands above the point (a ray straight up meets one, the one the point is in aside).</summary>
+    internal static bool UnderRoof(Vector3 point)
+    {
+        return Physics.Raycast(point + Vector3.up * 0.5f, Vector3.up, out RaycastHit _, 50f, LayerMask.GetMask("piece"));
+    }
+
+    /// <summary>Lies down on the bed (the player lies where it stands).</summary>
+    public void AttachStart(Transform attachPoint, bool isBed)
+    {
+        transform.position = attachPoint.position;
+        m_attached = true;
+        m_inBed = isBed;
+    }
+
+    /// <summary>Falls asleep, or wakes: a sleeper wakes Rested and gets up.</summary>
+    public void SetSleeping(bool sleep)
+    {
+        if (m_sleeping && !sleep)
+        {
+            m_seman.AddStatusEffect(SEMan.s_statusEffectRested, true);
+            m_attached = m_inBed = false;
+        }
+        m_sleeping = sleep;
+    }
 
     /// <summary>The recipes this player could craft now: enabled ones whose materials are in the inventory.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -349,7 +349,10 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverName() { return "$piece_bed"; }
 
-    /// <summary>Claims a free bed for the player (the owner sets it in RPC_SetOwner).</summary>
+    /// <summary>
+    /// Claims a free bed for the player (the owner sets it in RPC_SetOwner); the owner's bed becomes the spawn
+    /// point, and once it is, the owner lies down in it.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool repeat, bool alt)
     {
@@ -358,6 +361,14 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
         if (player == null) return false;
         if (!CheckExposure(player)) return false;
         if (GetOwner() == 0L) RPC_SetOwner(ZDOMan.GetSessionID(), player.GetPlayerID(), player.GetPlayerName());
+        PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
+        if (GetOwner() != player.GetPlayerID() || profile == null) return true;
+        if (profile.HaveCustomSpawnPoint() && profile.GetCustomSpawnPoint() == transform.position) player.AttachStart(transform, true);
+        else
+        {
+            profile.SetCustomSpawnPoint(transform.position);
+            player.Message(MessageHud.MessageType.Center, "$msg_spawnpointset");
+        }
         return true;
     }
 
@@ -365,7 +376,7 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool CheckExposure(Player human)
     {
-        if (human.InShelter()) return true;
+        if (Player.UnderRoof(transform.position)) return true;
         human.Message(MessageHud.MessageType.Center, "$msg_bedneedroof");
         return false;
     }

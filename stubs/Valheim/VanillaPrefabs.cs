@@ -11,12 +11,13 @@ using UnityEngine;
 internal static class VanillaPrefabs
 {
     // "kind: names"; an item kind is the game's item type (its stack size follows the type; a weapon hits for one
-    // plain damage). "name>part" names the prefab a kind leads to: an item's thrown projectile (each throw uses one
+    // plain damage), or Ore: ores and metals, plain items that portals don't carry. "name>part" names the prefab a kind leads to: an item's thrown projectile (each throw uses one
     // up, so it stacks), a plant's grown pickable; a location's "interior" is a dungeon high above it, entered
     // through a gateway pair.
     private static readonly string[] Table =
     {
-        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle Silver Bronze Copper Iron BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader3Weapon Upgrader4Armor Upgrader7Armor Upgrader7Weapon Dandelion Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root FlametalNew Feathers ElderBark DragonTear AskHide Bell",
+        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader3Weapon Upgrader4Armor Upgrader7Armor Upgrader7Weapon Dandelion Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root Feathers ElderBark DragonTear AskHide Bell",
+        "Ore: Silver Bronze Copper Iron FlametalNew CopperOre",
         "Ammo: BoltBone",
         "Helmet: HelmetLeather HelmetIron HelmetPadded HelmetFlametal HelmetDNHeavy HelmetTrollLeather HelmetRoot HelmetFenring HelmetDrake HelmetMage HelmetCarapace",
         "Chest: ArmorIronChest ArmorPaddedCuirass ArmorDeepNorthHeavyChest ArmorLeatherChest ArmorTrollLeatherChest ArmorRootChest ArmorWolfChest ArmorFenringChest ArmorMageChest ArmorCarapaceChest ArmorFlametalChest",
@@ -26,10 +27,11 @@ internal static class VanillaPrefabs
         "Shoulder: CapeLox CapeDeepNorth CapeWolf CapeDeerHide CapeTrollHide CapeFeather CapeAsh",
         "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch SwordSilver AtgeirHimminAfl FistFenrirClaw FistGold BowFineWood BowDraugrFang SpearWolfFang MaceNeedle MaceGold MaceSilver KnifeSilver BattleaxeCrystal Eikthyr_stomp Eikthyr_charge",
         "Tool: Hammer Cultivator",
-        "Piece: blackmarble_2x2x1 blackmarble_2x1x1 blackmarble_floor darkwood_beam darkwood_roof_45 wood_roof_45 woodwall wood_core_stack stone_floor_2x2 stone_stair stone_wall_1x1 stone_wall_2x1 stone_wall_4x2 piece_bench01 piece_chair piece_table piece_grausten_stonestair"
+        "Piece: blackmarble_2x2x1 blackmarble_2x1x1 blackmarble_floor darkwood_beam woodwall wood_core_stack stone_floor_2x2 stone_stair stone_wall_1x1 stone_wall_2x1 stone_wall_4x2 piece_bench01 piece_chair piece_table piece_grausten_stonestair"
             + " Piece_grausten_floor_4x4 Piece_grausten_pillarbase_medium Piece_grausten_pillarbase_tapered Piece_grausten_pillarbase_tapered_inverted Piece_grausten_wall_1x2 Piece_grausten_wall_2x2 Piece_grausten_wall_4x2 Piece_grausten_window_4x2"
             + " Ashlands_Fortress_Wall_Pillar Ashlands_Fortress_Wall_PillarTop Ashlands_Fortress_Wall_PillarTopStone Ashlands_Fortress_Wall_Pillar_base Ashlands_Fortress_Wall_Spikes Ashlands_Wall_2x2 Ashlands_Wall_2x2_cornerR Ashlands_Wall_2x2_cornerR_top Ashlands_Wall_2x2_edge Ashlands_Wall_2x2_edge2 Ashlands_Wall_2x2_top"
             + " Morkhalla_Wall Morkhalla_Wall_20 Morkhalla_Wall_20_broken3_2 Morkhalla_Wall_20_broken5 Morkhalla_Wall_20_stair Morkhalla_Wall_20_wGate WallSnow1 WallSnow2 WallSnow3 WallSnow4 Ice_floor giant_brain giant_ribs giant_skull giant_sword1 fader_bellholder stone_pile piece_xmascrown Karve",
+        "Roof: darkwood_roof_45 wood_roof_45",
         "Door: wood_door wood_gate dungeon_sunkencrypt_irongate Ashlands_Fortress_Gate Ashlands_Fortress_Gate_Door Morkhalla_jotun_gate",
         "Bed: bed",
         "Container: piece_chest_wood TreasureChest_blackforest TreasureChest_charredfortress TreasureChest_dvergrtown TreasureChest_heath TreasureChest_meadows TreasureChest_morkhalla TreasureChest_mountaincave TreasureChest_mountains TreasureChest_swamp",
@@ -48,6 +50,7 @@ internal static class VanillaPrefabs
         "Player: Player",
         "Trader: Haldor",
         "Environment: Clear Caves InfectedMine",
+        "StatusEffect: Rested",
         "Location: Eikthyrnir GDKing Bonemass Dragonqueen GoblinKing FaderLocation Hildir_crypt Hildir_cave Mistlands_DvergrBossEntrance1 Mistlands_DvergrTownEntrance1 MorkBorg>interior Mistlands_Giant1 CharredFortress Crypt AncientUpgradeStation"
             + " Mistlands_Lighthouse1_new Mistlands_GuardTower1_new Mistlands_GuardTower2_new Mistlands_Excavation1 Mistlands_Excavation2 Mistlands_Excavation3",
     };
@@ -62,16 +65,24 @@ internal static class VanillaPrefabs
     internal static void AddTo(ZNetScene scene)
     {
         foreach (KeyValuePair<string, string> entry in Entries())
-            if (entry.Value != "Location" && entry.Value != "Environment") Get(entry.Key, entry.Value);
+            if (entry.Value != "Location" && entry.Value != "Environment" && entry.Value != "StatusEffect") Get(entry.Key, entry.Value);
         foreach (KeyValuePair<string, GameObject> made in s_made)
             if (!made.Key.StartsWith("Location/", StringComparison.Ordinal) && made.Value != null) scene.m_prefabs.Add(made.Value);
     }
 
-    /// <summary>Puts the item placeholders into the object database.</summary>
+    /// <summary>Puts the item placeholders and the status effects (eight minutes long) into the object database.</summary>
     internal static void AddTo(ObjectDB db)
     {
         foreach (KeyValuePair<string, string> entry in Entries())
+        {
             if (IsItem(entry.Value)) db.m_items.Add(Get(entry.Key, entry.Value));
+            if (entry.Value != "StatusEffect") continue;
+            StatusEffect se = ScriptableObject.CreateInstance<StatusEffect>();
+            se.name = entry.Key;
+            se.m_name = "$se_" + entry.Key.ToLowerInvariant() + "_name";
+            se.m_ttl = 480f;
+            db.m_StatusEffects.Add(se);
+        }
     }
 
     /// <summary>Puts the locations, each with a placeholder prefab, into the location list.</summary>
@@ -92,7 +103,7 @@ internal static class VanillaPrefabs
     /// <summary>An item kind is an item type, or a tool (an item holding its piece table).</summary>
     private static bool IsItem(string kind)
     {
-        return kind == "Tool" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
+        return kind == "Tool" || kind == "Ore" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
     }
 
     /// <summary>Puts the named weathers into the environment list.</summary>
@@ -129,13 +140,14 @@ internal static class VanillaPrefabs
         go.transform.SetParent(s_holder.transform, false);
         if (IsItem(kind))
         {
-            Enum.TryParse(kind, out ItemDrop.ItemData.ItemType type);
+            Enum.TryParse(kind == "Ore" ? "Misc" : kind, out ItemDrop.ItemData.ItemType type);
             if (s_icon == null) s_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
             ItemDrop.ItemData.SharedData shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_name = "$item_" + name.ToLowerInvariant();
             shared.m_itemType = type;
             shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Misc ? 50 : type == ItemDrop.ItemData.ItemType.Consumable || parts.Length > 1 ? 10 : 1;
             shared.m_icons = new[] { s_icon };
+            shared.m_teleportable = kind != "Ore";
             if (type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon) shared.m_damages.m_damage = WeaponDamage;
             if (parts.Length > 1)
             {
@@ -196,7 +208,10 @@ internal static class VanillaPrefabs
                     break;
                 default:
                     go.layer = LayerMask.NameToLayer("piece");
-                    go.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
+                    BoxCollider box = go.AddComponent<BoxCollider>();
+                    box.center = new Vector3(0f, 0.5f, 0f);
+                    // A roof: a 2 m square 2 m above its foot, as on its posts, so what stands at its foot is under it.
+                    if (kind == "Roof") { box.center = new Vector3(0f, 2f, 0f); box.size = new Vector3(2f, 0.2f, 2f); }
                     go.AddComponent<Piece>().m_name = "$piece_" + name.ToLowerInvariant();
                     go.AddComponent<WearNTear>();
                     if (kind == "Door") go.AddComponent<Door>();

@@ -50,6 +50,8 @@ public class PlayerProfile
 
     public Vector3 GetCustomSpawnPoint() { return m_customSpawnPoint ?? Vector3.zero; }
 
+    public void SetCustomSpawnPoint(Vector3 point) { m_customSpawnPoint = point; }
+
     public void IncrementStat(PlayerStatType stat, float amount = 1f)
     {
         m_stats.TryGetValue(stat, out float value);
@@ -173,9 +175,24 @@ public class Game : MonoBehaviour
         return true;
     }
 
+    /// <summary>On the server: when every player lies in bed at night, they fall asleep and the night is skipped; when it is over they wake.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateSleeping()
     {
+        if (ZNet.instance == null || !ZNet.instance.IsServer() || EnvMan.instance == null) return;
+        List<Player> players = Player.GetAllPlayers();
+        if (m_sleeping)
+        {
+            if (EnvMan.instance.m_skipTime) return;
+            m_sleeping = false;
+            foreach (Player p in players) p.SetSleeping(false);
+        }
+        else if (players.Count > 0 && EnvMan.IsNight() && players.TrueForAll(p => p.InBed()))
+        {
+            m_sleeping = true;
+            foreach (Player p in players) p.SetSleeping(true);
+            EnvMan.instance.SkipToMorning();
+        }
     }
 
     private void Update()
@@ -287,7 +304,7 @@ public class EnvMan : MonoBehaviour
 
     /// <summary>Moves the world clock on to the next morning (after sleeping).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SkipToMorning()
+    internal void SkipToMorning()
     {
         double morning = GetMorningStartSec(GetDay() + 1);
         if (ZNet.instance != null) ZNet.instance.SetNetTime(morning);

@@ -189,11 +189,16 @@ namespace Vampirizm.Core
             SleepUntilDusk();
         }
 
-        // A vampire asleep by day sleeps on until dusk, on the machine that runs the world's time.
+        private bool _daySleep;
+
+        // A vampire in bed by day sleeps until dusk, on the machine that runs the world's time; then he wakes.
         private void SleepUntilDusk()
         {
             EnvMan env = EnvMan.instance;
-            if (env == null || ZNet.instance == null || !ZNet.instance.IsServer() || !_player.IsSleeping() || env.m_skipTime || EnvMan.IsNight()) return;
+            if (env == null || ZNet.instance == null || !ZNet.instance.IsServer() || env.m_skipTime) return;
+            if (_daySleep) _player.SetSleeping(_daySleep = false);
+            if (!_player.InBed() || _player.IsSleeping() || EnvMan.IsNight() || Game.instance == null || Game.instance.m_sleeping) return;
+            _player.SetSleeping(_daySleep = true);
             double now = ZNet.instance.GetTimeSeconds();
             double dusk = SleepRules.DuskTime(now, env.m_dayLengthSec);
             env.m_skipTime = true;
