@@ -11,14 +11,16 @@ using UnityEngine;
 internal static class VanillaPrefabs
 {
     // "kind: names"; an item kind is the game's item type (its stack size follows the type; a weapon hits for one
-    // plain damage), or Ore: ores and metals, plain items that portals don't carry. "name>part" names the prefab a kind leads to: an item's thrown projectile (each throw uses one
-    // up, so it stacks), a plant's grown pickable; a location's "interior" is a dungeon high above it, entered
-    // through a gateway pair.
+    // plain damage), or Ore (ores and metals: no portal carries them), Egg (an ore that lies in the world), Tool or
+    // Pickaxe. "name>part" names the prefab a kind leads to: an item's thrown projectile (each throw uses one up, so it
+    // stacks), a tool's pieces (a brush by default), a pickaxe's dig, a plant's grown pickable, a vegvisir's location,
+    // an altar's boss; a location's "interior" is a dungeon high above it, entered through a gateway pair.
     private static readonly string[] Table =
     {
-        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader3Weapon Upgrader4Armor Upgrader7Armor Upgrader7Weapon Dandelion Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root Feathers ElderBark DragonTear AskHide Bell",
+        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader3Weapon Upgrader4Armor Upgrader7Armor Upgrader7Weapon Dandelion Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root Feathers ElderBark DragonTear AskHide Bell DvergrKey",
         "Ore: Silver Bronze Copper Iron FlametalNew CopperOre",
-        "Ammo: BoltBone",
+        "Egg: DragonEgg",
+        "Ammo: BoltBone ArrowSilver",
         "Helmet: HelmetLeather HelmetIron HelmetPadded HelmetFlametal HelmetDNHeavy HelmetTrollLeather HelmetRoot HelmetFenring HelmetDrake HelmetMage HelmetCarapace",
         "Chest: ArmorIronChest ArmorPaddedCuirass ArmorDeepNorthHeavyChest ArmorLeatherChest ArmorTrollLeatherChest ArmorRootChest ArmorWolfChest ArmorFenringChest ArmorMageChest ArmorCarapaceChest ArmorFlametalChest",
         "Legs: ArmorIronLegs ArmorPaddedGreaves ArmorDeepNorthHeavylegs ArmorLeatherLegs ArmorTrollLeatherLegs ArmorRootLegs ArmorWolfLegs ArmorFenringLegs ArmorMageLegs ArmorCarapaceLegs ArmorFlametalLegs",
@@ -26,7 +28,12 @@ internal static class VanillaPrefabs
         "OneHandedWeapon: BombOoze>oozebomb_projectile",
         "Shoulder: CapeLox CapeDeepNorth CapeWolf CapeDeerHide CapeTrollHide CapeFeather CapeAsh",
         "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch SwordSilver AtgeirHimminAfl FistFenrirClaw FistGold BowFineWood BowDraugrFang SpearWolfFang MaceNeedle MaceGold MaceSilver KnifeSilver BattleaxeCrystal Eikthyr_stomp Eikthyr_charge",
-        "Tool: Hammer Cultivator",
+        "Tool: Hammer>portal_wood Cultivator>cultivate_v2>replant_v2 Hoe>mud_road_v2>raise_v2>path_v2>paved_road_v2",
+        "Pickaxe: PickaxeIron>terrainDig",
+        "Portal: portal_wood",
+        "Vegvisir: Vegvisir>Eikthyrnir",
+        "BossStone: BossStone_Eikthyr",
+        "Altar: offeraltar_eikthyr>Eikthyr",
         "Piece: blackmarble_2x2x1 blackmarble_2x1x1 blackmarble_floor darkwood_beam woodwall wood_core_stack stone_floor_2x2 stone_stair stone_wall_1x1 stone_wall_2x1 stone_wall_4x2 piece_bench01 piece_chair piece_table piece_grausten_stonestair"
             + " Piece_grausten_floor_4x4 Piece_grausten_pillarbase_medium Piece_grausten_pillarbase_tapered Piece_grausten_pillarbase_tapered_inverted Piece_grausten_wall_1x2 Piece_grausten_wall_2x2 Piece_grausten_wall_4x2 Piece_grausten_window_4x2"
             + " Ashlands_Fortress_Wall_Pillar Ashlands_Fortress_Wall_PillarTop Ashlands_Fortress_Wall_PillarTopStone Ashlands_Fortress_Wall_Pillar_base Ashlands_Fortress_Wall_Spikes Ashlands_Wall_2x2 Ashlands_Wall_2x2_cornerR Ashlands_Wall_2x2_cornerR_top Ashlands_Wall_2x2_edge Ashlands_Wall_2x2_edge2 Ashlands_Wall_2x2_top"
@@ -45,10 +52,11 @@ internal static class VanillaPrefabs
         "SpawnArea: Spawner_DraugrPile BonePileSpawner",
         "CreatureSpawner: Spawner_Draugr Spawner_JotunWarrior Spawner_Skeleton Spawner_Ulv",
         "TreeBase: Beech1 Pinetree_01",
-        "Creature: Hen Boar Lox_Calf Serpent JotunWarrior Charred_Melee StoneGolem Fenring DvergerMage DvergerMageFire DvergerMageIce Deer Draugr_Elite GoblinShaman SeekerBrute TrollFrost",
+        "Creature: Hen Boar Lox_Calf Serpent JotunWarrior Charred_Melee StoneGolem Fenring DvergerMage DvergerMageFire DvergerMageIce Deer Draugr_Elite GoblinShaman SeekerBrute TrollFrost"
+            + " Skeleton Draugr Ulv Wolf Bat Volture Ghost Wraith Abomination Asksvin Blob Leech Neck Surtling Tick Charred_Archer Charred_Twitcher Fenring_Cultist Seeker SeekerBrood Gjall Deathsquito",
         "Boss: Eikthyr gd_king Bonemass Dragon GoblinKing SeekerQueen Fader Skeleton_Hildir Fenring_Cultist_Hildir",
         "Player: Player",
-        "Trader: Haldor",
+        "Trader: Haldor Hildir",
         "Environment: Clear Caves InfectedMine",
         "StatusEffect: Rested",
         "Location: Eikthyrnir GDKing Bonemass Dragonqueen GoblinKing FaderLocation Hildir_crypt Hildir_cave Mistlands_DvergrBossEntrance1 Mistlands_DvergrTownEntrance1 MorkBorg>interior Mistlands_Giant1 CharredFortress Crypt AncientUpgradeStation"
@@ -103,7 +111,7 @@ internal static class VanillaPrefabs
     /// <summary>An item kind is an item type, or a tool (an item holding its piece table).</summary>
     private static bool IsItem(string kind)
     {
-        return kind == "Tool" || kind == "Ore" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
+        return kind == "Tool" || kind == "Ore" || kind == "Egg" || kind == "Pickaxe" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
     }
 
     /// <summary>Puts the named weathers into the environment list.</summary>
@@ -140,24 +148,35 @@ internal static class VanillaPrefabs
         go.transform.SetParent(s_holder.transform, false);
         if (IsItem(kind))
         {
-            Enum.TryParse(kind == "Ore" ? "Misc" : kind, out ItemDrop.ItemData.ItemType type);
+            Enum.TryParse(kind == "Pickaxe" ? "TwoHandedWeapon" : kind == "Ore" || kind == "Egg" ? "Misc" : kind, out ItemDrop.ItemData.ItemType type);
             if (s_icon == null) s_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
             ItemDrop.ItemData.SharedData shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
             shared.m_name = "$item_" + name.ToLowerInvariant();
             shared.m_itemType = type;
             shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Misc ? 50 : type == ItemDrop.ItemData.ItemType.Consumable || parts.Length > 1 ? 10 : 1;
             shared.m_icons = new[] { s_icon };
-            shared.m_teleportable = kind != "Ore";
+            shared.m_teleportable = kind != "Ore" && kind != "Egg";
             if (type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon) shared.m_damages.m_damage = WeaponDamage;
-            if (parts.Length > 1)
+            if (kind == "Egg")
             {
-                shared.m_attack.m_attackProjectile = Get(parts[1], "Projectile");
-                shared.m_attack.m_consumeItem = true;
+                go.AddComponent<ZNetView>();
+                go.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
             }
-            if (kind == "Tool")
+            if (kind == "Pickaxe")
+            {
+                shared.m_skillType = Skills.SkillType.Pickaxes;
+                shared.m_spawnOnHitTerrain = Get(parts[1], "Brush");
+            }
+            else if (kind == "Tool")
             {
                 shared.m_buildPieces = ScriptableObject.CreateInstance<PieceTable>();
                 shared.m_buildPieces.name = "_" + name + "PieceTable";
+                for (int i = 1; i < parts.Length; i++) shared.m_buildPieces.m_pieces.Add(Get(parts[i], KindOf(parts[i]) ?? "Brush"));
+            }
+            else if (parts.Length > 1)
+            {
+                shared.m_attack.m_attackProjectile = Get(parts[1], "Projectile");
+                shared.m_attack.m_consumeItem = true;
             }
         }
         else if (kind == "Location")
@@ -202,6 +221,10 @@ internal static class VanillaPrefabs
                 case "TreeBase":
                     go.AddComponent<TreeBase>();
                     break;
+                case "Brush":
+                    go.AddComponent<Piece>().m_name = "$piece_" + name.ToLowerInvariant();
+                    go.AddComponent<TerrainOp>();
+                    break;
                 case "Trader":
                     go.AddComponent<CapsuleCollider>().center = Vector3.up;
                     go.AddComponent<Trader>().m_name = name;
@@ -222,12 +245,36 @@ internal static class VanillaPrefabs
                     else if (kind == "Fireplace") go.AddComponent<Fireplace>();
                     else if (kind == "Sign") go.AddComponent<Sign>();
                     else if (kind == "StationExtension") go.AddComponent<StationExtension>();
+                    else if (kind == "Portal") go.AddComponent<TeleportWorld>();
+                    else if (kind == "Vegvisir") go.AddComponent<Vegvisir>().m_locations.Add(new Vegvisir.VegvisrLocation { m_locationName = parts[1], m_pinName = parts[1], m_pinType = Minimap.PinType.Boss });
+                    else if (kind == "Altar") { OfferingBowl bowl = go.AddComponent<OfferingBowl>(); bowl.m_name = "$piece_offerbowl"; bowl.m_bossPrefab = Get(parts[1], "Boss"); }
+                    else if (kind == "BossStone") AddStand(go.AddComponent<BossStone>());
                     else if (kind == "Plant") go.AddComponent<Plant>().m_grownPrefabs = new[] { Get(parts[1], "Pickable") };
                     break;
             }
         }
         s_made[key] = go;
         return go;
+    }
+
+    /// <summary>The kind the table gives a name, if any.</summary>
+    private static string KindOf(string name)
+    {
+        foreach (KeyValuePair<string, string> entry in Entries())
+            if (entry.Key.Split('>')[0] == name) return entry.Value;
+        return null;
+    }
+
+    /// <summary>A boss stone's item stand, where the boss's trophy is offered: a child around the stone, which the player's rays meet first.</summary>
+    private static void AddStand(BossStone stone)
+    {
+        var stand = new GameObject("itemstand");
+        stand.layer = LayerMask.NameToLayer("piece");
+        stand.transform.SetParent(stone.transform, false);
+        BoxCollider box = stand.AddComponent<BoxCollider>();
+        box.center = new Vector3(0f, 0.6f, 0f);
+        box.size = new Vector3(1.2f, 1.2f, 1.2f);
+        stand.AddComponent<ItemStand>().m_name = "$piece_itemstand";
     }
 
     /// <summary>The location's interior 5000 m above it, with the gateway pair: the entrance below leads to the exit inside, and back.</summary>
