@@ -270,7 +270,19 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (hold) return false;
         Player player = character as Player;
         if (player == null || !CheckAccess(player.GetPlayerID())) return false;
+        // A tombstone is emptied at once, as its window's Take all does.
+        if (GetComponent<TombStone>() != null) return TakeAll(player);
         if (InventoryGui.instance != null) InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    /// <summary>Takes every item into the character's inventory; the tombstone's owner who empties it gets its boost.</summary>
+    public bool TakeAll(Humanoid character)
+    {
+        character.GetInventory().MoveAll(m_inventory);
+        Save();
+        TombStone tomb = GetComponent<TombStone>();
+        if (tomb != null && character is Player player && tomb.m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) == player.GetPlayerID()) tomb.GiveBoost();
         return true;
     }
 
@@ -420,9 +432,11 @@ public class TombStone : MonoBehaviour
         if (container != null && container.GetInventory().NrOfItems() == 0) ZNetScene.instance.Destroy(gameObject);
     }
 
+    /// <summary>The owner who takes back everything gets the loot effect.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void GiveBoost()
+    internal void GiveBoost()
     {
+        if (m_lootStatusEffect != null && Player.m_localPlayer != null) Player.m_localPlayer.GetSEMan().AddStatusEffect(m_lootStatusEffect, true);
     }
 
     private void Update()

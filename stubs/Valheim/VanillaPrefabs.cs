@@ -58,7 +58,7 @@ internal static class VanillaPrefabs
         "Player: Player",
         "Trader: Haldor Hildir",
         "Environment: Clear Caves InfectedMine",
-        "StatusEffect: Rested",
+        "StatusEffect: Rested CorpseRun",
         "Location: Eikthyrnir GDKing Bonemass Dragonqueen GoblinKing FaderLocation Hildir_crypt Hildir_cave Mistlands_DvergrBossEntrance1 Mistlands_DvergrTownEntrance1 MorkBorg>interior Mistlands_Giant1 CharredFortress Crypt AncientUpgradeStation"
             + " Mistlands_Lighthouse1_new Mistlands_GuardTower1_new Mistlands_GuardTower2_new Mistlands_Excavation1 Mistlands_Excavation2 Mistlands_Excavation3",
     };
@@ -66,6 +66,7 @@ internal static class VanillaPrefabs
     private const float WeaponDamage = 6f;
 
     private static readonly Dictionary<string, GameObject> s_made = new Dictionary<string, GameObject>();
+    private static readonly Dictionary<string, StatusEffect> s_effects = new Dictionary<string, StatusEffect>();
     private static Sprite s_icon;
     private static GameObject s_holder;
 
@@ -84,13 +85,18 @@ internal static class VanillaPrefabs
         foreach (KeyValuePair<string, string> entry in Entries())
         {
             if (IsItem(entry.Value)) db.m_items.Add(Get(entry.Key, entry.Value));
-            if (entry.Value != "StatusEffect") continue;
-            StatusEffect se = ScriptableObject.CreateInstance<StatusEffect>();
-            se.name = entry.Key;
-            se.m_name = "$se_" + entry.Key.ToLowerInvariant() + "_name";
-            se.m_ttl = 480f;
-            db.m_StatusEffects.Add(se);
+            if (entry.Value == "StatusEffect") db.m_StatusEffects.Add(Effect(entry.Key));
         }
+    }
+
+    private static StatusEffect Effect(string name)
+    {
+        if (s_effects.TryGetValue(name, out StatusEffect se) && se != null) return se;
+        se = ScriptableObject.CreateInstance<StatusEffect>();
+        se.name = name;
+        se.m_name = "$se_" + name.ToLowerInvariant() + "_name";
+        se.m_ttl = 480f;
+        return s_effects[name] = se;
     }
 
     /// <summary>Puts the locations, each with a placeholder prefab, into the location list.</summary>
@@ -240,7 +246,7 @@ internal static class VanillaPrefabs
                     if (kind == "Door") go.AddComponent<Door>();
                     else if (kind == "Bed") go.AddComponent<Bed>();
                     else if (kind == "Container") go.AddComponent<Container>();
-                    else if (kind == "TombStone") { go.AddComponent<Container>(); go.AddComponent<TombStone>(); }
+                    else if (kind == "TombStone") { go.AddComponent<Container>(); go.AddComponent<TombStone>().m_lootStatusEffect = Effect("CorpseRun"); }
                     else if (kind == "CraftingStation") go.AddComponent<CraftingStation>().m_name = "$piece_" + name.ToLowerInvariant();
                     else if (kind == "Fireplace") go.AddComponent<Fireplace>();
                     else if (kind == "Sign") go.AddComponent<Sign>();
