@@ -60,9 +60,10 @@ namespace ZaltaVel.Tests
             string dir = HostTests.TempDir();
             try
             {
-                List<string> vampire = Run(dir, "[AdminTools]\nTestkitVampire = PickaxeIron:1\n",
+                List<string> vampire = Run(dir, "[AdminTools]\nTestkitVampire = PickaxeIron:1,Hammer:1\n",
                     "vg embrace Ana 6 zillahites\nvg testkit vampire\nspawn DragonEgg\nkey Alpha1\nrelease Alpha1\nlook DragonEgg\nkey E\nrelease E\n"
-                    + "spawn Vegvisir\nlook Vegvisir\nkey E\nrelease E\nwait 1\nscreen\nspawn Skeleton\nlook Skeleton");
+                    + "spawn Vegvisir\nlook Vegvisir\nkey E\nrelease E\nwait 1\nscreen\nkey Alpha2\nrelease Alpha2\nbuild VG_BloodForgeOfPotential\nkey Mouse0\nrelease Mouse0\n"
+                    + "build VG_Spawner_BonePile\nkey Mouse0\nrelease Mouse0\nwait 65\nlook Skeleton");
                 Assert.Contains(vampire, l => l.Contains("Egg break approved for Ana"));
                 Assert.Contains(HostTests.ConsoleReply(vampire, "screen"), l => l.StartsWith("pin: Lair of ", StringComparison.Ordinal) && l.Contains("(Boss)"));
                 Assert.Contains(HostTests.ConsoleReply(vampire, "look Skeleton"), l => l.StartsWith("Looking at Skeleton", StringComparison.Ordinal));
