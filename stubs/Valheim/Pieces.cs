@@ -282,7 +282,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         character.GetInventory().MoveAll(m_inventory);
         Save();
         TombStone tomb = GetComponent<TombStone>();
-        if (tomb != null && character is Player player && tomb.m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) == player.GetPlayerID()) tomb.GiveBoost();
+        if (tomb != null && tomb.m_nview != null && tomb.m_nview.IsValid() && character is Player player && tomb.m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) == player.GetPlayerID()) tomb.GiveBoost();
         return true;
     }
 

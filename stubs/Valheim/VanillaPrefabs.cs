@@ -114,7 +114,7 @@ internal static class VanillaPrefabs
         }
     }
 
-    /// <summary>An item kind is an item type, or a tool (an item holding its piece table).</summary>
+    /// <summary>An item kind is an item type, a tool (an item holding its piece table), a pickaxe, an ore or an egg.</summary>
     private static bool IsItem(string kind)
     {
         return kind == "Tool" || kind == "Ore" || kind == "Egg" || kind == "Pickaxe" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
