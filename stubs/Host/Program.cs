@@ -253,6 +253,7 @@ namespace Host
             go.AddComponent<CapsuleCollider>().center = Vector3.up;
             go.AddComponent<ZSyncAnimation>();
             Player player = go.AddComponent<Player>();
+            player.m_tombstone = ZNetScene.instance.GetPrefab("Player_tombstone");
             go.AddComponent<PlayerController>();
             go.SetActive(true);
             profile.LoadPlayerData(player);

@@ -270,7 +270,19 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (hold) return false;
         Player player = character as Player;
         if (player == null || !CheckAccess(player.GetPlayerID())) return false;
+        // A tombstone is emptied at once, as its window's Take all does.
+        if (GetComponent<TombStone>() != null) return TakeAll(player);
         if (InventoryGui.instance != null) InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    /// <summary>Takes every item into the character's inventory; the tombstone's owner who empties it gets its boost.</summary>
+    public bool TakeAll(Humanoid character)
+    {
+        character.GetInventory().MoveAll(m_inventory);
+        Save();
+        TombStone tomb = GetComponent<TombStone>();
+        if (tomb != null && tomb.m_nview != null && tomb.m_nview.IsValid() && character is Player player && tomb.m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) == player.GetPlayerID()) tomb.GiveBoost();
         return true;
     }
 
@@ -349,7 +361,10 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverName() { return "$piece_bed"; }
 
-    /// <summary>Claims a free bed for the player (the owner sets it in RPC_SetOwner).</summary>
+    /// <summary>
+    /// Claims a free bed for the player (the owner sets it in RPC_SetOwner); the owner's bed becomes the spawn
+    /// point, and once it is, the owner lies down in it.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool repeat, bool alt)
     {
@@ -358,6 +373,14 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
         if (player == null) return false;
         if (!CheckExposure(player)) return false;
         if (GetOwner() == 0L) RPC_SetOwner(ZDOMan.GetSessionID(), player.GetPlayerID(), player.GetPlayerName());
+        PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
+        if (GetOwner() != player.GetPlayerID() || profile == null) return true;
+        if (profile.HaveCustomSpawnPoint() && profile.GetCustomSpawnPoint() == transform.position) player.AttachStart(transform, true);
+        else
+        {
+            profile.SetCustomSpawnPoint(transform.position);
+            player.Message(MessageHud.MessageType.Center, "$msg_spawnpointset");
+        }
         return true;
     }
 
@@ -365,7 +388,7 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool CheckExposure(Player human)
     {
-        if (human.InShelter()) return true;
+        if (Player.UnderRoof(transform.position)) return true;
         human.Message(MessageHud.MessageType.Center, "$msg_bedneedroof");
         return false;
     }
@@ -409,9 +432,11 @@ public class TombStone : MonoBehaviour
         if (container != null && container.GetInventory().NrOfItems() == 0) ZNetScene.instance.Destroy(gameObject);
     }
 
+    /// <summary>The owner who takes back everything gets the loot effect.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void GiveBoost()
+    internal void GiveBoost()
     {
+        if (m_lootStatusEffect != null && Player.m_localPlayer != null) Player.m_localPlayer.GetSEMan().AddStatusEffect(m_lootStatusEffect, true);
     }
 
     private void Update()

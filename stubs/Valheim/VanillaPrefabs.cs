@@ -11,13 +11,16 @@ using UnityEngine;
 internal static class VanillaPrefabs
 {
     // "kind: names"; an item kind is the game's item type (its stack size follows the type; a weapon hits for one
-    // plain damage). "name>part" names the prefab a kind leads to: an item's thrown projectile (each throw uses one
-    // up, so it stacks), a plant's grown pickable; a location's "interior" is a dungeon high above it, entered
-    // through a gateway pair.
+    // plain damage), or Ore (ores and metals: no portal carries them), Egg (an ore that lies in the world), Tool or
+    // Pickaxe. "name>part" names the prefab a kind leads to: an item's thrown projectile (each throw uses one up, so it
+    // stacks), a tool's pieces (a brush by default), a pickaxe's dig, a plant's grown pickable, a vegvisir's location,
+    // an altar's boss; a location's "interior" is a dungeon high above it, entered through a gateway pair.
     private static readonly string[] Table =
     {
-        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle Silver Bronze Copper Iron BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader3Weapon Upgrader4Armor Upgrader7Armor Upgrader7Weapon Dandelion Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root FlametalNew Feathers ElderBark DragonTear AskHide Bell",
-        "Ammo: BoltBone",
+        "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader3Weapon Upgrader4Armor Upgrader7Armor Upgrader7Weapon Dandelion Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root Feathers ElderBark DragonTear AskHide Bell DvergrKey",
+        "Ore: Silver Bronze Copper Iron FlametalNew CopperOre",
+        "Egg: DragonEgg",
+        "Ammo: BoltBone ArrowSilver",
         "Helmet: HelmetLeather HelmetIron HelmetPadded HelmetFlametal HelmetDNHeavy HelmetTrollLeather HelmetRoot HelmetFenring HelmetDrake HelmetMage HelmetCarapace",
         "Chest: ArmorIronChest ArmorPaddedCuirass ArmorDeepNorthHeavyChest ArmorLeatherChest ArmorTrollLeatherChest ArmorRootChest ArmorWolfChest ArmorFenringChest ArmorMageChest ArmorCarapaceChest ArmorFlametalChest",
         "Legs: ArmorIronLegs ArmorPaddedGreaves ArmorDeepNorthHeavylegs ArmorLeatherLegs ArmorTrollLeatherLegs ArmorRootLegs ArmorWolfLegs ArmorFenringLegs ArmorMageLegs ArmorCarapaceLegs ArmorFlametalLegs",
@@ -25,11 +28,17 @@ internal static class VanillaPrefabs
         "OneHandedWeapon: BombOoze>oozebomb_projectile",
         "Shoulder: CapeLox CapeDeepNorth CapeWolf CapeDeerHide CapeTrollHide CapeFeather CapeAsh",
         "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch SwordSilver AtgeirHimminAfl FistFenrirClaw FistGold BowFineWood BowDraugrFang SpearWolfFang MaceNeedle MaceGold MaceSilver KnifeSilver BattleaxeCrystal Eikthyr_stomp Eikthyr_charge",
-        "Tool: Hammer Cultivator",
-        "Piece: blackmarble_2x2x1 blackmarble_2x1x1 blackmarble_floor darkwood_beam darkwood_roof_45 wood_roof_45 woodwall wood_core_stack stone_floor_2x2 stone_stair stone_wall_1x1 stone_wall_2x1 stone_wall_4x2 piece_bench01 piece_chair piece_table piece_grausten_stonestair"
+        "Tool: Hammer>portal_wood Cultivator>cultivate_v2>replant_v2 Hoe>mud_road_v2>raise_v2>path_v2>paved_road_v2",
+        "Pickaxe: PickaxeIron>terrainDig",
+        "Portal: portal_wood",
+        "Vegvisir: Vegvisir>Eikthyrnir",
+        "BossStone: BossStone_Eikthyr",
+        "Altar: offeraltar_eikthyr>Eikthyr",
+        "Piece: blackmarble_2x2x1 blackmarble_2x1x1 blackmarble_floor darkwood_beam woodwall wood_core_stack stone_floor_2x2 stone_stair stone_wall_1x1 stone_wall_2x1 stone_wall_4x2 piece_bench01 piece_chair piece_table piece_grausten_stonestair"
             + " Piece_grausten_floor_4x4 Piece_grausten_pillarbase_medium Piece_grausten_pillarbase_tapered Piece_grausten_pillarbase_tapered_inverted Piece_grausten_wall_1x2 Piece_grausten_wall_2x2 Piece_grausten_wall_4x2 Piece_grausten_window_4x2"
             + " Ashlands_Fortress_Wall_Pillar Ashlands_Fortress_Wall_PillarTop Ashlands_Fortress_Wall_PillarTopStone Ashlands_Fortress_Wall_Pillar_base Ashlands_Fortress_Wall_Spikes Ashlands_Wall_2x2 Ashlands_Wall_2x2_cornerR Ashlands_Wall_2x2_cornerR_top Ashlands_Wall_2x2_edge Ashlands_Wall_2x2_edge2 Ashlands_Wall_2x2_top"
             + " Morkhalla_Wall Morkhalla_Wall_20 Morkhalla_Wall_20_broken3_2 Morkhalla_Wall_20_broken5 Morkhalla_Wall_20_stair Morkhalla_Wall_20_wGate WallSnow1 WallSnow2 WallSnow3 WallSnow4 Ice_floor giant_brain giant_ribs giant_skull giant_sword1 fader_bellholder stone_pile piece_xmascrown Karve",
+        "Roof: darkwood_roof_45 wood_roof_45",
         "Door: wood_door wood_gate dungeon_sunkencrypt_irongate Ashlands_Fortress_Gate Ashlands_Fortress_Gate_Door Morkhalla_jotun_gate",
         "Bed: bed",
         "Container: piece_chest_wood TreasureChest_blackforest TreasureChest_charredfortress TreasureChest_dvergrtown TreasureChest_heath TreasureChest_meadows TreasureChest_morkhalla TreasureChest_mountaincave TreasureChest_mountains TreasureChest_swamp",
@@ -43,11 +52,13 @@ internal static class VanillaPrefabs
         "SpawnArea: Spawner_DraugrPile BonePileSpawner",
         "CreatureSpawner: Spawner_Draugr Spawner_JotunWarrior Spawner_Skeleton Spawner_Ulv",
         "TreeBase: Beech1 Pinetree_01",
-        "Creature: Hen Boar Lox_Calf Serpent JotunWarrior Charred_Melee StoneGolem Fenring DvergerMage DvergerMageFire DvergerMageIce Deer Draugr_Elite GoblinShaman SeekerBrute TrollFrost",
+        "Creature: Hen Boar Lox_Calf Serpent JotunWarrior Charred_Melee StoneGolem Fenring DvergerMage DvergerMageFire DvergerMageIce Deer Draugr_Elite GoblinShaman SeekerBrute TrollFrost"
+            + " Skeleton Draugr Ulv Wolf Bat Volture Ghost Wraith Abomination Asksvin Blob Leech Neck Surtling Tick Charred_Archer Charred_Twitcher Fenring_Cultist Seeker SeekerBrood Gjall Deathsquito",
         "Boss: Eikthyr gd_king Bonemass Dragon GoblinKing SeekerQueen Fader Skeleton_Hildir Fenring_Cultist_Hildir",
         "Player: Player",
-        "Trader: Haldor",
+        "Trader: Haldor Hildir",
         "Environment: Clear Caves InfectedMine",
+        "StatusEffect: Rested CorpseRun",
         "Location: Eikthyrnir GDKing Bonemass Dragonqueen GoblinKing FaderLocation Hildir_crypt Hildir_cave Mistlands_DvergrBossEntrance1 Mistlands_DvergrTownEntrance1 MorkBorg>interior Mistlands_Giant1 CharredFortress Crypt AncientUpgradeStation"
             + " Mistlands_Lighthouse1_new Mistlands_GuardTower1_new Mistlands_GuardTower2_new Mistlands_Excavation1 Mistlands_Excavation2 Mistlands_Excavation3",
     };
@@ -55,6 +66,7 @@ internal static class VanillaPrefabs
     private const float WeaponDamage = 6f;
 
     private static readonly Dictionary<string, GameObject> s_made = new Dictionary<string, GameObject>();
+    private static readonly Dictionary<string, StatusEffect> s_effects = new Dictionary<string, StatusEffect>();
     private static Sprite s_icon;
     private static GameObject s_holder;
 
@@ -62,16 +74,29 @@ internal static class VanillaPrefabs
     internal static void AddTo(ZNetScene scene)
     {
         foreach (KeyValuePair<string, string> entry in Entries())
-            if (entry.Value != "Location" && entry.Value != "Environment") Get(entry.Key, entry.Value);
+            if (entry.Value != "Location" && entry.Value != "Environment" && entry.Value != "StatusEffect") Get(entry.Key, entry.Value);
         foreach (KeyValuePair<string, GameObject> made in s_made)
             if (!made.Key.StartsWith("Location/", StringComparison.Ordinal) && made.Value != null) scene.m_prefabs.Add(made.Value);
     }
 
-    /// <summary>Puts the item placeholders into the object database.</summary>
+    /// <summary>Puts the item placeholders and the status effects (eight minutes long) into the object database.</summary>
     internal static void AddTo(ObjectDB db)
     {
         foreach (KeyValuePair<string, string> entry in Entries())
+        {
             if (IsItem(entry.Value)) db.m_items.Add(Get(entry.Key, entry.Value));
+            if (entry.Value == "StatusEffect") db.m_StatusEffects.Add(Effect(entry.Key));
+        }
+    }
+
+    private static StatusEffect Effect(string name)
+    {
+        if (s_effects.TryGetValue(name, out StatusEffect se) && se != null) return se;
+        se = ScriptableObject.CreateInstance<StatusEffect>();
+        se.name = name;
+        se.m_name = "$se_" + name.ToLowerInvariant() + "_name";
+        se.m_ttl = 480f;
+        return s_effects[name] = se;
     }
 
     /// <summary>Puts the locations, each with a placeholder prefab, into the location list.</summary>
@@ -89,10 +114,10 @@ internal static class VanillaPrefabs
         }
     }
 
-    /// <summary>An item kind is an item type, or a tool (an item holding its piece table).</summary>
+    /// <summary>An item kind is an item type, a tool (an item holding its piece table), a pickaxe, an ore or an egg.</summary>
     private static bool IsItem(string kind)
     {
-        return kind == "Tool" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
+        return kind == "Tool" || kind == "Ore" || kind == "Egg" || kind == "Pickaxe" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
     }
 
     /// <summary>Puts the named weathers into the environment list.</summary>
@@ -129,7 +154,7 @@ internal static class VanillaPrefabs
         go.transform.SetParent(s_holder.transform, false);
         if (IsItem(kind))
         {
-            Enum.TryParse(kind, out ItemDrop.ItemData.ItemType type);
+            Enum.TryParse(kind == "Pickaxe" ? "TwoHandedWeapon" : kind == "Ore" || kind == "Egg" ? "Misc" : kind, out ItemDrop.ItemData.ItemType type);
             if (s_icon == null) s_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
             go.AddComponent<ZNetView>();
             ItemDrop.ItemData.SharedData shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
@@ -137,16 +162,28 @@ internal static class VanillaPrefabs
             shared.m_itemType = type;
             shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Misc ? 50 : type == ItemDrop.ItemData.ItemType.Consumable || parts.Length > 1 ? 10 : 1;
             shared.m_icons = new[] { s_icon };
+            shared.m_teleportable = kind != "Ore" && kind != "Egg";
             if (type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon) shared.m_damages.m_damage = WeaponDamage;
-            if (parts.Length > 1)
+            if (kind == "Egg")
             {
-                shared.m_attack.m_attackProjectile = Get(parts[1], "Projectile");
-                shared.m_attack.m_consumeItem = true;
+                go.AddComponent<ZNetView>();
+                go.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
             }
-            if (kind == "Tool")
+            if (kind == "Pickaxe")
+            {
+                shared.m_skillType = Skills.SkillType.Pickaxes;
+                shared.m_spawnOnHitTerrain = Get(parts[1], "Brush");
+            }
+            else if (kind == "Tool")
             {
                 shared.m_buildPieces = ScriptableObject.CreateInstance<PieceTable>();
                 shared.m_buildPieces.name = "_" + name + "PieceTable";
+                for (int i = 1; i < parts.Length; i++) shared.m_buildPieces.m_pieces.Add(Get(parts[i], KindOf(parts[i]) ?? "Brush"));
+            }
+            else if (parts.Length > 1)
+            {
+                shared.m_attack.m_attackProjectile = Get(parts[1], "Projectile");
+                shared.m_attack.m_consumeItem = true;
             }
         }
         else if (kind == "Location")
@@ -195,29 +232,60 @@ internal static class VanillaPrefabs
                 case "TreeBase":
                     go.AddComponent<TreeBase>();
                     break;
+                case "Brush":
+                    go.AddComponent<Piece>().m_name = "$piece_" + name.ToLowerInvariant();
+                    go.AddComponent<TerrainOp>();
+                    break;
                 case "Trader":
                     go.AddComponent<CapsuleCollider>().center = Vector3.up;
                     go.AddComponent<Trader>().m_name = name;
                     break;
                 default:
                     go.layer = LayerMask.NameToLayer("piece");
-                    go.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
+                    BoxCollider box = go.AddComponent<BoxCollider>();
+                    box.center = new Vector3(0f, 0.5f, 0f);
+                    // A roof: a 2 m square 2 m above its foot, as on its posts, so what stands at its foot is under it.
+                    if (kind == "Roof") { box.center = new Vector3(0f, 2f, 0f); box.size = new Vector3(2f, 0.2f, 2f); }
                     go.AddComponent<Piece>().m_name = "$piece_" + name.ToLowerInvariant();
                     go.AddComponent<WearNTear>();
                     if (kind == "Door") go.AddComponent<Door>();
                     else if (kind == "Bed") go.AddComponent<Bed>();
                     else if (kind == "Container") go.AddComponent<Container>();
-                    else if (kind == "TombStone") { go.AddComponent<Container>(); go.AddComponent<TombStone>(); }
+                    else if (kind == "TombStone") { go.AddComponent<Container>(); go.AddComponent<TombStone>().m_lootStatusEffect = Effect("CorpseRun"); }
                     else if (kind == "CraftingStation") go.AddComponent<CraftingStation>().m_name = "$piece_" + name.ToLowerInvariant();
                     else if (kind == "Fireplace") { go.AddComponent<Fireplace>(); go.AddComponent<SmokeSpawner>().m_smokePrefab = Get("smoke", "Smoke"); }
                     else if (kind == "Sign") go.AddComponent<Sign>();
                     else if (kind == "StationExtension") go.AddComponent<StationExtension>();
+                    else if (kind == "Portal") go.AddComponent<TeleportWorld>();
+                    else if (kind == "Vegvisir") go.AddComponent<Vegvisir>().m_locations.Add(new Vegvisir.VegvisrLocation { m_locationName = parts[1], m_pinName = parts[1], m_pinType = Minimap.PinType.Boss });
+                    else if (kind == "Altar") { OfferingBowl bowl = go.AddComponent<OfferingBowl>(); bowl.m_name = "$piece_offerbowl"; bowl.m_bossPrefab = Get(parts[1], "Boss"); }
+                    else if (kind == "BossStone") AddStand(go.AddComponent<BossStone>());
                     else if (kind == "Plant") go.AddComponent<Plant>().m_grownPrefabs = new[] { Get(parts[1], "Pickable") };
                     break;
             }
         }
         s_made[key] = go;
         return go;
+    }
+
+    /// <summary>The kind the table gives a name, if any.</summary>
+    private static string KindOf(string name)
+    {
+        foreach (KeyValuePair<string, string> entry in Entries())
+            if (entry.Key.Split('>')[0] == name) return entry.Value;
+        return null;
+    }
+
+    /// <summary>A boss stone's item stand, where the boss's trophy is offered: a child around the stone, which the player's rays meet first.</summary>
+    private static void AddStand(BossStone stone)
+    {
+        var stand = new GameObject("itemstand");
+        stand.layer = LayerMask.NameToLayer("piece");
+        stand.transform.SetParent(stone.transform, false);
+        BoxCollider box = stand.AddComponent<BoxCollider>();
+        box.center = new Vector3(0f, 0.6f, 0f);
+        box.size = new Vector3(1.2f, 1.2f, 1.2f);
+        stand.AddComponent<ItemStand>().m_name = "$piece_itemstand";
     }
 
     /// <summary>The location's interior 5000 m above it, with the gateway pair: the entrance below leads to the exit inside, and back.</summary>
