@@ -666,12 +666,23 @@ public class Player : Humanoid
         if (item != null) UseItem(null, item, false);
     }
 
-    /// <summary>Building: the ghost follows where the player looks, and Attack places the chosen piece there.</summary>
+    /// <summary>Building: the ghost follows where the player looks, Attack places the chosen piece there, SecondaryAttack removes one.</summary>
     private void UpdatePlacement()
     {
         UpdatePlacementGhost(false);
         Piece piece = m_buildPieces.GetSelectedPiece();
         if (piece != null && TakeInput() && ZInput.GetButtonDown("Attack")) TryPlacePiece(piece);
+        else if (TakeInput() && ZInput.GetButtonDown("SecondaryAttack")) RemovePiece();
+    }
+
+    /// <summary>The hammer's secondary attack: takes down the piece looked at, if it may be removed.</summary>
+    private void RemovePiece()
+    {
+        Piece piece = m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
+        if (piece == null || !CheckCanRemovePiece(piece)) return;
+        WearNTear wnt = piece.GetComponent<WearNTear>();
+        if (wnt != null) wnt.Remove();
+        else ZNetScene.instance.Destroy(piece.gameObject);
     }
 
     /// <summary>The controls of a frame; while building, Attack places a piece instead of swinging.</summary>
@@ -786,6 +797,8 @@ public class Player : Humanoid
 
     public CraftingStation GetCurrentCraftingStation() { return m_currentStation; }
 
+    public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
+
     private CraftingStation m_currentStation;
 
     /// <summary>Rebuilds the build menu from the hammer's piece table.</summary>
@@ -811,13 +824,14 @@ public class Player : Humanoid
 
     public bool InShelter() { return m_inShelter; }
 
-    /// <summary>The recipes this player could craft now: enabled ones whose materials are in the inventory.</summary>
+    /// <summary>The recipes this player may craft where they stand: enabled ones of no station or of the current one (every one at an upgrader, for its upgrades).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetAvailableRecipes(ref List<Recipe> available)
     {
         if (ObjectDB.instance == null) return;
         foreach (Recipe recipe in ObjectDB.instance.m_recipes)
-            if (recipe != null && recipe.m_enabled && recipe.m_item != null && HaveRequirements(recipe, false, 1)) available.Add(recipe);
+            if (recipe != null && recipe.m_enabled && recipe.m_item != null
+                && (recipe.m_craftingStation == null || m_currentStation != null && (m_currentStation.m_upgrader || recipe.m_craftingStation.m_name == m_currentStation.m_name))) available.Add(recipe);
     }
 
     public bool InEmote() { return m_emote.Length > 0; }
@@ -877,7 +891,7 @@ public class Player : Humanoid
         if (m_skills != null) m_skills.RaiseSkill(skill, value);
     }
 
-    /// <summary>Whether the player carries what the recipe takes (every resource, for the amount).</summary>
+    /// <summary>Whether the player carries what the recipe takes at that quality (every resource, for the amount).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
     {
@@ -886,7 +900,7 @@ public class Player : Humanoid
         foreach (Piece.Requirement req in recipe.m_resources)
         {
             if (req.m_resItem == null) continue;
-            if (m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount * amount) return false;
+            if (m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(qualityLevel) * amount) return false;
         }
         return true;
     }

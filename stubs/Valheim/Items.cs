@@ -199,7 +199,7 @@ public class Attack
     public float m_attackRange = 1.5f;
     public float m_attackAngle = 90f;
 
-    /// <summary>The swing lands: each other living character whose body is within reach, in the arc in front of the attacker, takes the weapon's damage.</summary>
+    /// <summary>The swing lands: each other living character whose body is within reach, in the arc in front of the attacker, takes the weapon's damage; so does a piece or destructible there.</summary>
     public void DoMeleeAttack(Humanoid character, ItemDrop.ItemData weapon)
     {
         foreach (Character target in Character.GetAllCharacters().ToArray())
@@ -217,6 +217,29 @@ public class Attack
             hit.SetAttacker(character);
             target.Damage(hit);
         }
+        // It lands on the nearest piece or destructible in that arc too, within reach of its footprint (a box collider's half diagonal).
+        var things = new List<MonoBehaviour>(UnityEngine.Object.FindObjectsOfType<WearNTear>());
+        things.AddRange(UnityEngine.Object.FindObjectsOfType<Destructible>());
+        MonoBehaviour thing = null;
+        float nearest = float.MaxValue;
+        foreach (MonoBehaviour c in things)
+        {
+            Vector3 to = c.transform.position - character.transform.position;
+            to.y = 0f;
+            BoxCollider box = c.GetComponent<BoxCollider>();
+            float reach = m_attackRange + (box != null ? 0.5f * new Vector2(box.size.x * c.transform.lossyScale.x, box.size.z * c.transform.lossyScale.z).magnitude : 0f);
+            if (to.magnitude > reach || to.magnitude >= nearest || Vector3.Angle(character.transform.forward, to) > m_attackAngle / 2f) continue;
+            thing = c;
+            nearest = to.magnitude;
+        }
+        if (thing == null) return;
+        HitData pieceHit = new HitData();
+        pieceHit.m_damage = weapon.GetDamage(weapon.m_quality, 0f);
+        pieceHit.m_point = thing.transform.position;
+        pieceHit.m_skill = weapon.m_shared.m_skillType;
+        pieceHit.SetAttacker(character);
+        if (thing is WearNTear wnt) wnt.Damage(pieceHit);
+        else ((Destructible)thing).Damage(pieceHit);
     }
 
     /// <summary>The throw: the projectile leaves the attacker's eyes the way they look, carrying the weapon's damage; a thrown item is one fewer.</summary>
@@ -639,11 +662,13 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverName() { return m_name; }
 
-    /// <summary>Opens the crafting screen at this station.</summary>
+    /// <summary>The local player crafts here: it becomes their station and the crafting window opens.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool repeat, bool alt)
     {
-        if (repeat) return false;
+        Player player = user as Player;
+        if (repeat || player == null || player != Player.m_localPlayer) return false;
+        player.SetCraftingStation(this);
         if (InventoryGui.instance != null) InventoryGui.instance.Show(null);
         return true;
     }

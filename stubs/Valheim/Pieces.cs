@@ -44,6 +44,9 @@ public class Piece : StaticTarget
         public bool m_recover = true;
         public int m_extraAmountOnlyOneIngredient;
         public bool m_upgraderResource;
+
+        /// <summary>What it takes for that quality: the amount for a new item, the amount per level for each level above.</summary>
+        public int GetAmount(int qualityLevel) { return qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel; }
     }
 
     private static readonly List<Piece> s_allPieces = new List<Piece>();
@@ -159,6 +162,8 @@ public class WearNTear : MonoBehaviour
     public Action m_onDestroyed;
 
     public static List<WearNTear> GetAllInstances() { return s_allInstances; }
+
+    public float GetHealthPercentage() { return m_nview != null && m_nview.IsValid() ? Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health) : 1f; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()

@@ -1,5 +1,5 @@
-// Stand-in for the game: the screens and input (Hud with the hover text and status effects, MessageHud, InventoryGui,
-// StoreGui as a window of wares, Minimap, Menu, GameCamera, ZInput with its buttons bound to keys, key settings).
+// Stand-in for the game: the screens and input (Hud with the hover text, piece health and status effects, MessageHud,
+// InventoryGui as a crafting window, StoreGui as a window of wares, Minimap, Menu, GameCamera, ZInput with its buttons bound to keys, key settings).
 // Nothing is drawn; messages and pins are kept so the host can print them.
 using System;
 using System.Collections.Generic;
@@ -17,6 +17,7 @@ public class Hud : MonoBehaviour
     public bool m_userHidden;
 
     private TMPro.TMP_Text m_statusEffects;
+    private TMPro.TMP_Text m_pieceHealth;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -27,6 +28,8 @@ public class Hud : MonoBehaviour
         m_healthPanel.SetParent(m_rootObject.transform, false);
         m_hoverName = new GameObject("hovername").AddComponent<TMPro.TextMeshProUGUI>();
         m_hoverName.transform.SetParent(m_rootObject.transform, false);
+        m_pieceHealth = new GameObject("piecehealth").AddComponent<TMPro.TextMeshProUGUI>();
+        m_pieceHealth.transform.SetParent(m_rootObject.transform, false);
         // The status effects are a panel of their own, shown on the screen while the player has any.
         m_statusEffects = new GameObject("statuseffects").AddComponent<TMPro.TextMeshProUGUI>();
     }
@@ -52,13 +55,15 @@ public class Hud : MonoBehaviour
         m_statusEffects.text = string.Join("\n", lines);
     }
 
-    /// <summary>Under the crosshair: the hover text of what the player looks at, if it has one.</summary>
+    /// <summary>Under the crosshair: the hover text of what the player looks at, if it has one; building, the health of the piece looked at.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCrosshair(Player player, float bowDrawPercentage)
     {
         GameObject hover = player.GetHoverObject();
         Hoverable hoverable = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
         m_hoverName.text = hoverable != null ? Localization.instance.Localize(hoverable.GetHoverText()) : "";
+        WearNTear piece = player.InPlaceMode() && hover != null ? hover.GetComponentInParent<WearNTear>() : null;
+        m_pieceHealth.text = piece != null ? "Piece health " + Mathf.RoundToInt(piece.GetHealthPercentage() * 100f) + "%" : "";
     }
 
     public static bool IsPieceSelectionVisible() { return false; }
@@ -148,6 +153,8 @@ public class InventoryGui : MonoBehaviour
     public List<Recipe> m_availableRecipes = new List<Recipe>();
 
     private bool m_visible;
+    private GameObject m_window;
+    private readonly List<RecipeDataPair> m_entries = new List<RecipeDataPair>();
 
     private void Awake()
     {
@@ -168,7 +175,18 @@ public class InventoryGui : MonoBehaviour
     {
         m_visible = true;
         m_currentContainer = container;
-        if (Player.m_localPlayer != null) UpdateRecipe(Player.m_localPlayer, 0f);
+        UpdateCraftingPanel();
+    }
+
+    /// <summary>Closes the window, stopping a craft; the player leaves the station.</summary>
+    public void Hide()
+    {
+        m_visible = false;
+        m_craftTimer = -1f;
+        m_currentContainer = null;
+        if (Player.m_localPlayer != null) Player.m_localPlayer.SetCraftingStation(null);
+        if (m_window != null) UnityEngine.Object.Destroy(m_window);
+        m_window = null;
     }
 
     /// <summary>Shows one of the screen's tabs.</summary>
@@ -178,12 +196,13 @@ public class InventoryGui : MonoBehaviour
         if (index >= 0) m_activeGroup = index;
     }
 
-    /// <summary>Fills a requirement row with the resource and how much of it the player has.</summary>
+    /// <summary>Fills a requirement row with the resource, the amount it takes and how much of it the player has.</summary>
     public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier = 1)
     {
-        if (req == null || req.m_resItem == null) return false;
+        if (req == null || req.m_resItem == null || req.GetAmount(quality) <= 0) return false;
         elementRoot.gameObject.SetActive(true);
-        elementRoot.name = req.m_resItem.m_itemData.m_shared.m_name + " " + req.m_amount * craftMultiplier;
+        string name = req.m_resItem.m_itemData.m_shared.m_name;
+        elementRoot.GetComponentInChildren<UnityEngine.UI.Text>().text = Localization.instance.Localize(name) + " x" + req.GetAmount(quality) * craftMultiplier + " (have " + player.GetInventory().CountItems(name) + ")";
         return true;
     }
 
@@ -192,14 +211,22 @@ public class InventoryGui : MonoBehaviour
         elementRoot.gameObject.SetActive(false);
     }
 
-    /// <summary>Refreshes the crafting panel for the selected recipe.</summary>
+    /// <summary>Refreshes the crafting panel: the recipes the player may craft here, and the selected one.</summary>
     public void UpdateCraftingPanel(bool focusView = false)
     {
-        if (Player.m_localPlayer != null) UpdateRecipe(Player.m_localPlayer, 0f);
+        Player player = Player.m_localPlayer;
+        if (player == null || !m_visible) return;
+        List<Recipe> recipes = new List<Recipe>();
+        player.GetAvailableRecipes(ref recipes);
+        UpdateRecipeList(recipes);
+        UpdateRecipe(player, 0f);
     }
 
+    /// <summary>Escape closes the window; while open, the selected recipe's panel follows the inventory.</summary>
     private void Update()
     {
+        if (m_visible && Input.GetKeyDown(KeyCode.Escape)) Hide();
+        else if (m_visible && Player.m_localPlayer != null) UpdateRecipe(Player.m_localPlayer, Time.deltaTime);
         if (m_craftTimer < 0f || m_craftRecipe == null) return;
         m_craftTimer += Time.deltaTime;
         if (m_craftTimer < m_craftDuration) return;
@@ -207,15 +234,61 @@ public class InventoryGui : MonoBehaviour
         if (Player.m_localPlayer != null) DoCrafting(Player.m_localPlayer);
     }
 
+    /// <summary>The window's list: each recipe to craft (not at an upgrader), and at a station each item of the inventory a recipe makes, to upgrade (below its top quality, but for an upgrader).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateRecipeList(List<Recipe> recipes)
     {
         m_availableRecipes = new List<Recipe>(recipes);
+        Player player = Player.m_localPlayer;
+        CraftingStation station = player.GetCurrentCraftingStation();
+        m_entries.Clear();
+        foreach (Recipe recipe in recipes)
+        {
+            if (station == null || !station.m_upgrader) m_entries.Add(new RecipeDataPair(recipe, null));
+            foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+                if (station != null && item.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && (station.m_upgrader || item.m_quality < item.m_shared.m_maxQuality))
+                    m_entries.Add(new RecipeDataPair(recipe, item));
+        }
+        if (!m_entries.Contains(m_selectedRecipe)) m_selectedRecipe = default(RecipeDataPair);
+        // The window: the station, the inventory, a button per entry (choosing it), the chosen one with its type line and what it takes, Craft.
+        if (m_window != null) UnityEngine.Object.Destroy(m_window);
+        m_window = new GameObject("Crafting");
+        StoreGui.Add(m_window, station != null ? Localization.instance.Localize(station.m_name) : "Inventory", null);
+        var carried = new List<string>();
+        foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems()) carried.Add(Localization.instance.Localize(item.m_shared.m_name) + " x" + item.m_stack);
+        StoreGui.Add(m_window, "Carrying: " + string.Join(", ", carried), null);
+        foreach (RecipeDataPair entry in m_entries)
+        {
+            RecipeDataPair chosen = entry;
+            StoreGui.Add(m_window, Label(entry), () => { m_selectedRecipe = chosen; UpdateCraftingPanel(); });
+        }
+        if (m_selectedRecipe.Recipe == null) return;
+        StoreGui.Add(m_window, "Chosen: " + Label(m_selectedRecipe), null);
+        m_itemCraftType = new GameObject("type").AddComponent<TMPro.TextMeshProUGUI>();
+        m_itemCraftType.transform.SetParent(m_window.transform, false);
+        m_recipeRequirementList = new GameObject[4];
+        for (int i = 0; i < m_recipeRequirementList.Length; i++) m_recipeRequirementList[i] = StoreGui.Add(m_window, "", null);
+        m_craftButton = StoreGui.Add(m_window, "Craft", OnCraftPressed).GetComponent<UnityEngine.UI.Button>();
+        m_craftButton.gameObject.AddComponent<UITooltip>();
     }
 
+    private static string Label(RecipeDataPair entry)
+    {
+        string name = Localization.instance.Localize(entry.Recipe.m_item.m_itemData.m_shared.m_name);
+        return entry.ItemData != null ? "Upgrade " + name + " (quality " + entry.ItemData.m_quality + ")" : name + (entry.Recipe.m_amount > 1 ? " x" + entry.Recipe.m_amount : "");
+    }
+
+    /// <summary>The chosen recipe's panel: what it takes, and Craft pressable while the player has it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateRecipe(Player player, float dt)
     {
+        Recipe recipe = m_selectedRecipe.Recipe;
+        if (recipe == null || m_craftButton == null) return;
+        int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1, row = 0;
+        foreach (Piece.Requirement req in recipe.m_resources)
+            if (row < m_recipeRequirementList.Length && SetupRequirement(m_recipeRequirementList[row].transform, req, player, true, quality)) row++;
+        for (; row < m_recipeRequirementList.Length; row++) HideRequirement(m_recipeRequirementList[row].transform);
+        m_craftButton.interactable = player.HaveRequirements(recipe, false, quality);
     }
 
     /// <summary>Starts crafting the selected recipe; DoCrafting runs when the timer ends.</summary>
@@ -228,18 +301,22 @@ public class InventoryGui : MonoBehaviour
         m_craftTimer = 0f;
     }
 
-    /// <summary>Crafts the recipe being made (else the selected one): takes its resources and gives the item.</summary>
+    /// <summary>Crafts the recipe being made (else the selected one): takes its resources (for the next quality of an item upgraded) and gives the item, or raises its quality.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoCrafting(Player player)
     {
         Recipe recipe = m_craftRecipe ?? m_selectedRecipe.Recipe;
+        ItemDrop.ItemData upgrade = m_craftRecipe != null ? m_craftUpgradeItem : m_selectedRecipe.ItemData;
+        int quality = upgrade != null ? upgrade.m_quality + 1 : 1;
         m_craftRecipe = null;
-        if (recipe == null || recipe.m_item == null || !player.HaveRequirements(recipe, false, 1)) return;
+        if (recipe == null || recipe.m_item == null || !player.HaveRequirements(recipe, false, quality)) return;
         foreach (Piece.Requirement req in recipe.m_resources)
         {
-            if (req.m_resItem != null) player.GetInventory().RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
+            if (req.m_resItem != null) player.GetInventory().RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.GetAmount(quality));
         }
-        player.GetInventory().AddItem(recipe.m_item.gameObject, recipe.m_amount);
+        if (upgrade != null) upgrade.m_quality = quality;
+        else player.GetInventory().AddItem(recipe.m_item.gameObject, recipe.m_amount);
+        UpdateCraftingPanel();
     }
 }
 
@@ -317,19 +394,21 @@ public class StoreGui : MonoBehaviour
         Add("Sell", SellItem);
     }
 
-    /// <summary>A text of the window, or a button labelled so when it does something.</summary>
-    private void Add(string text, UnityEngine.Events.UnityAction onClick)
+    private void Add(string text, UnityEngine.Events.UnityAction onClick) { Add(m_window, text, onClick); }
+
+    /// <summary>A text of a window (the crafting window's too), or a button labelled so when it does something; gives the text's or the button's object.</summary>
+    internal static GameObject Add(GameObject window, string text, UnityEngine.Events.UnityAction onClick)
     {
-        GameObject go = new GameObject(onClick != null ? "Button" : "Text");
-        go.transform.SetParent(m_window.transform, false);
+        GameObject go = new GameObject(onClick != null ? "Button" : "Text"), label = go;
+        go.transform.SetParent(window.transform, false);
         if (onClick != null)
         {
             go.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(onClick);
-            GameObject label = new GameObject("Text");
+            label = new GameObject("Text");
             label.transform.SetParent(go.transform, false);
-            go = label;
         }
-        go.AddComponent<UnityEngine.UI.Text>().text = text;
+        label.AddComponent<UnityEngine.UI.Text>().text = text;
+        return go;
     }
 
     /// <summary>Buys the selected item with the player's coins.</summary>
