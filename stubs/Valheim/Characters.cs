@@ -1273,13 +1273,13 @@ public class BaseAI : MonoBehaviour
         return true;
     }
 
-    /// <summary>Enemies: different factions, or a player against a non-player of another faction.</summary>
+    /// <summary>Enemies: different factions, or a player against a non-player that is no Dverger (those leave players be).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
     {
         if (a == null || b == null || a == b) return false;
         if (a.IsPlayer() && b.IsPlayer()) return a is Player pa && b is Player pb && pa.IsPVPEnabled() && pb.IsPVPEnabled();
-        if (a.IsPlayer() != b.IsPlayer()) return true;
+        if (a.IsPlayer() != b.IsPlayer()) return (a.IsPlayer() ? b : a).m_faction != Character.Faction.Dverger;
         return a.m_faction != b.m_faction;
     }
 
