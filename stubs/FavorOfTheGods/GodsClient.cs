@@ -85,7 +85,6 @@ namespace Gods
             {
                 GameObject shrine = Jotunn.Managers.PrefabManager.Instance.CreateEmptyPrefab("Gods_Shrine_" + GodsClient.Names[g]);
                 shrine.layer = LayerMask.NameToLayer("piece");
-                shrine.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
                 shrine.AddComponent<Piece>().m_name = "Shrine of " + GodsClient.Names[g];
                 shrine.AddComponent<GodShrine>().m_god = g;
                 Jotunn.Managers.PieceManager.Instance.AddPiece(new Jotunn.Entities.CustomPiece(shrine, false, new Jotunn.Configs.PieceConfig { PieceTable = "Hammer" }));

@@ -31,9 +31,9 @@ namespace OdinUndercroft
             prefab.AddComponent<Piece>().m_name = token;
             Basement basement = prefab.AddComponent<Basement>();
             basement.m_halfSize = halfSize;
-            // The entrance's Use takes the player in, before the exit inside (on the interior's floor); the exit's Use out.
+            // The entrance (the piece's own box) takes the player in, before the exit inside (on the interior's floor); the exit's Use out.
             GameObject interior = Part("Interior", prefab.transform, new Vector3(0f, basement.m_interiorHeight, 0f), new Vector3(2f * halfSize, 1f, 2f * halfSize), -0.5f);
-            Teleport entrance = Part("Entrance", prefab.transform, Vector3.zero, Vector3.one, 0.5f).AddComponent<Teleport>();
+            Teleport entrance = prefab.AddComponent<Teleport>();
             Teleport exit = Part("Exit", interior.transform, new Vector3(0f, 0f, 2f), new Vector3(2f, 2f, 0.5f), 1f).AddComponent<Teleport>();
             exit.m_hoverText = "$location_exit";
             entrance.m_targetPoint = Part("In", interior.transform, new Vector3(0f, 0.5f, 0f), Vector3.zero, 0f).AddComponent<Teleport>();

@@ -164,11 +164,7 @@ internal static class VanillaPrefabs
             shared.m_icons = new[] { s_icon };
             shared.m_teleportable = kind != "Ore" && kind != "Egg";
             if (type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon) shared.m_damages.m_damage = WeaponDamage;
-            if (kind == "Egg")
-            {
-                go.AddComponent<ZNetView>();
-                go.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
-            }
+            if (kind == "Egg") go.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
             if (kind == "Pickaxe")
             {
                 shared.m_skillType = Skills.SkillType.Pickaxes;
