@@ -447,7 +447,7 @@ namespace ZaltaVel.Logic
                     int gate = d != null && gates != null && (int)d.Tier < gates.Length ? gates[(int)d.Tier] : 0;
                     return VgLang.T(TextGenerationTooWeak, gate.ToString(CultureInfo.InvariantCulture));
                 case ForgeUpgradeCheck.BelowQuality:
-                    return VgLang.T(TextBelowQuality, currentQuality.ToString(CultureInfo.InvariantCulture));
+                    return VgLang.T(TextBelowQuality, MinQuality.ToString(CultureInfo.InvariantCulture));
                 case ForgeUpgradeCheck.Sealed:
                     return TextSealed;
                 default:

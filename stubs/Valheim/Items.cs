@@ -634,7 +634,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public string m_name = "";
     public Skills.SkillType m_craftingSkill;
     public bool m_upgrader;
-    public float m_useDistance = 2f;
+    public float m_useDistance = 5f; // the player's reach (Player.m_maxInteractDistance)
     public GameObject m_haveFireObject;
     public GameObject m_inUseObject;
     public EffectList m_craftItemEffects = new EffectList();
