@@ -753,18 +753,43 @@ public class Teleport : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 }
 
+/// <summary>A portal: linked to a free one of the same tag, it takes the local player who steps within 1 m of it there.</summary>
 public class TeleportWorld : MonoBehaviour
 {
     public ZNetView m_nview;
+    private bool m_near;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
     }
 
+    private void Update()
+    {
+        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        if (zdo == null) return;
+        if (Linked(zdo) == null)
+            foreach (ZDO other in ZDOMan.instance.m_objectsByID.Values)
+                if (other != zdo && other.GetPrefab() == zdo.GetPrefab() && other.GetString("tag") == zdo.GetString("tag") && Linked(other) == null)
+                {
+                    zdo.SetConnection(ZDOExtraData.ConnectionType.Portal, other.m_uid);
+                    other.SetConnection(ZDOExtraData.ConnectionType.Portal, zdo.m_uid);
+                    break;
+                }
+        Player p = Player.m_localPlayer;
+        bool near = p != null && Vector3.Distance(p.transform.position, transform.position) < 1f;
+        if (near && !m_near) Teleport(p);
+        m_near = near;
+    }
+
+    private static ZDO Linked(ZDO zdo) { return ZDOMan.instance.GetZDO(zdo.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal)); }
+
+    /// <summary>Puts the player 1.5 m in front of the linked portal.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Teleport(Player player)
     {
+        ZDO target = Linked(m_nview.GetZDO());
+        if (target != null) player.TeleportTo(target.GetPosition() + target.GetRotation() * Vector3.forward * 1.5f, target.GetRotation(), true);
     }
 }
 

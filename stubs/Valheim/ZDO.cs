@@ -186,6 +186,8 @@ public class ZDO
         return m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;
     }
 
+    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID id) { m_connections[type] = id; }
+
     public Quaternion GetRotation() { return m_rotation; }
 
     public void SetRotation(Quaternion rot) { m_rotation = rot; }
