@@ -28,7 +28,7 @@ internal static class VanillaPrefabs
         "OneHandedWeapon: BombOoze>oozebomb_projectile",
         "Shoulder: CapeLox CapeDeepNorth CapeWolf CapeDeerHide CapeTrollHide CapeFeather CapeAsh",
         "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch SwordSilver AtgeirHimminAfl FistFenrirClaw FistGold BowFineWood BowDraugrFang SpearWolfFang MaceNeedle MaceGold MaceSilver KnifeSilver BattleaxeCrystal Eikthyr_stomp Eikthyr_charge",
-        "Tool: Hammer>portal_wood Cultivator>cultivate_v2>replant_v2 Hoe>mud_road_v2>raise_v2>path_v2>paved_road_v2",
+        "Tool: Hammer>portal_wood>bed Cultivator>cultivate_v2>replant_v2 Hoe>mud_road_v2>raise_v2>path_v2>paved_road_v2",
         "Pickaxe: PickaxeIron>terrainDig",
         "Portal: portal_wood",
         "Vegvisir: Vegvisir>Eikthyrnir",
