@@ -222,10 +222,12 @@ public class InventoryGui : MonoBehaviour
         UpdateRecipe(player, 0f);
     }
 
-    /// <summary>Escape closes the window; while open, the selected recipe's panel follows the inventory.</summary>
+    /// <summary>Escape closes the window, the Inventory button opens it (crafting what needs no station) and closes it; while open, the selected recipe's panel follows the inventory.</summary>
     private void Update()
     {
-        if (m_visible && Input.GetKeyDown(KeyCode.Escape)) Hide();
+        bool inventory = ZInput.GetButtonDown("Inventory");
+        if (m_visible && (Input.GetKeyDown(KeyCode.Escape) || inventory)) Hide();
+        else if (inventory && Player.m_localPlayer != null) Show(null);
         else if (m_visible && Player.m_localPlayer != null) UpdateRecipe(Player.m_localPlayer, Time.deltaTime);
         if (m_craftTimer < 0f || m_craftRecipe == null) return;
         m_craftTimer += Time.deltaTime;
@@ -807,12 +809,13 @@ public class ZInput
 
     private readonly Dictionary<string, KeyCode> m_buttons = new Dictionary<string, KeyCode>();
 
-    /// <summary>The game's default keys for its own buttons: use, the map, the alternative key, the two attacks, the hotbar, walking and crouching.</summary>
+    /// <summary>The game's default keys for its own buttons: use, the map, the inventory, the alternative key, the two attacks, the hotbar, walking and crouching.</summary>
     public ZInput()
     {
         AddButton("Use", KeyCode.E);
         AddButton("JoyUse", KeyCode.JoystickButton0);
         AddButton("Map", KeyCode.M);
+        AddButton("Inventory", KeyCode.Tab);
         AddButton("AltPlace", KeyCode.LeftShift);
         AddButton("Attack", KeyCode.Mouse0);
         AddButton("SecondaryAttack", KeyCode.Mouse1);
