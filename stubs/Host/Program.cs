@@ -2,7 +2,7 @@
 // as BepInEx does (each on its own GameObject, its PluginInfo listed before its Awake, ZaltaVel's Plugin
 // last), starts a world as its host, hands each line of standard input to the game console and runs a
 // few frames after it, printing what the console, the on-screen messages and the log said; the lines
-// key, release, click, pick, wait, screen, look and build are the player's hands and eyes (Hands.cs); at
+// key, release, click, pick, wait, screen, look, build and map are the player's hands and eyes (Hands.cs); at
 // the end of input it leaves the world and exits 0.
 //   dotnet run --project stubs/Host -- [--dir DIR] [--players NAME[,NAME...]] [--without GUID]
 using System;
