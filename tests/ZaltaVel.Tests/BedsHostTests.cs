@@ -12,8 +12,7 @@ namespace ZaltaVel.Tests
     {
         private static List<string> Run(string dir, string cfg, string lines)
         {
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "kim.pridalio.zaltavel.cfg"), cfg);
+            HostTests.Config(dir, "kim.pridalio.zaltavel.cfg", cfg);
             return HostTests.RunHost(dir, "devcommands\n" + lines, "--players", "Ana");
         }
 

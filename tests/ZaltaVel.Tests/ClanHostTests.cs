@@ -16,15 +16,10 @@ namespace ZaltaVel.Tests
             {
                 List<string> output = HostTests.RunHost(dir, "devcommands\nclan create HU Humans\nkey K\nrelease K\nclick Diplomacy\nclick Ally\nclick Panel\nclick Leave", "--players", "Ana,Bo");
 
-                Assert.Contains("[message] Vampire clans make no alliances.", After(output, "click Ally"));
-                Assert.Contains("[message] You left [HU].", After(output, "click Leave"));
+                Assert.Contains("[message] Vampire clans make no alliances.", HostTests.After(output, "click Ally"));
+                Assert.Contains("[message] You left [HU].", HostTests.After(output, "click Leave"));
             }
             finally { Directory.Delete(dir, true); }
-        }
-
-        private static List<string> After(List<string> output, string typed)
-        {
-            return output.SkipWhile(l => l != "> " + typed).Skip(1).TakeWhile(l => !l.StartsWith("> ")).ToList();
         }
     }
 }

@@ -19,8 +19,7 @@ namespace ZaltaVel.Tests
 
             public Run()
             {
-                Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
-                File.WriteAllText(Path.Combine(Dir, "BepInEx", "config", "kim.pridalio.zaltavel.cfg"),
+                HostTests.Config(Dir, "kim.pridalio.zaltavel.cfg",
                     "[AdminTools]\nTestkitHunter = Hammer:1, YggdrasilWood:5, Eitr:15, Silver:10, VG_Garlic:4, KnifeCopper:1\n");
                 // Hotbar: 1 the codex, 2 the hammer, 7 the knife.
                 string swing = "spawn woodwall\nkey Alpha7\nrelease Alpha7\nlook woodwall\nkey Mouse0\nrelease Mouse0\nkey Alpha2\nrelease Alpha2\nscreen\nkey Mouse1\nrelease Mouse1\n";

@@ -28,8 +28,7 @@ namespace ZaltaVel.Tests
 
             private static void Config(string dir, string kit, string raids)
             {
-                Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-                File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "kim.pridalio.zaltavel.cfg"), "[AdminTools]\n" + kit + "\n[Raids]\nSpawnRadius = 10\n" + raids);
+                HostTests.Config(dir, "kim.pridalio.zaltavel.cfg", "[AdminTools]\n" + kit + "\n[Raids]\nSpawnRadius = 10\n" + raids);
             }
 
             public void Dispose()

@@ -16,8 +16,7 @@ namespace ZaltaVel.Tests
             string dir = HostTests.TempDir();
             try
             {
-                Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-                File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "kim.pridalio.zaltavel.cfg"),
+                HostTests.Config(dir, "kim.pridalio.zaltavel.cfg",
                     "[AdminTools]\nTestkitHunter = Hammer:1, DvergrKey:1, VG_HuntSilverSword_Mistlands:1, Upgrader5Weapon:3, YggdrasilWood:40, Eitr:99, Silver:60, VG_Garlic:40\n");
                 string bench = string.Concat(new[] { 1, 2, 3 }.Select(q => "click Upgrade Silvered sword (quality " + q + ")\nclick Craft\nwait 2\n"));
                 List<string> output = HostTests.RunHost(dir, "wait 2\nclick Start\nwait 2\nvg testkit hunter\nkey Alpha2\nrelease Alpha2\n"

@@ -90,6 +90,21 @@ namespace ZaltaVel.Tests
             }
         }
 
+        /// <summary>Writes a plug-in's settings file (DIR/BepInEx/config/FILE) before a run; gives the folder.</summary>
+        internal static string Config(string dir, string file, string text)
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", file), text);
+            return dir;
+        }
+
+        /// <summary>Every line after the n-th time the line was typed, up to the next typed line (log lines and messages too).</summary>
+        internal static List<string> After(List<string> output, string typed, int n = 1)
+        {
+            int at = Enumerable.Range(0, output.Count).Where(i => output[i] == "> " + typed).ElementAt(n - 1);
+            return output.Skip(at + 1).TakeWhile(l => !l.StartsWith("> ", StringComparison.Ordinal)).ToList();
+        }
+
         /// <summary>The console's lines after the typed line (log lines, chat and messages start with '[').</summary>
         internal static List<string> ConsoleReply(List<string> output, string typed)
         {

@@ -17,8 +17,7 @@ namespace ZaltaVel.Tests
 
             public Run()
             {
-                Directory.CreateDirectory(Path.Combine(_dir, "BepInEx", "config"));
-                File.WriteAllText(Path.Combine(_dir, "BepInEx", "config", "kim.pridalio.zaltavel.cfg"), "[AdminTools]\nTestkitVampire = Hammer:1\n");
+                HostTests.Config(_dir, "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitVampire = Hammer:1\n");
                 Output = HostTests.RunHost(_dir, "vg embrace Ana 6 zillahites\nvg testkit vampire\nkey Alpha1\nbuild blood_altar\nkey Mouse0\nrelease Mouse0\n"
                     + "vg path\nclick Graveblood (75%)\nvg frenzy Ana\nscreen", "--players", "Ana,Bo");
             }
@@ -48,8 +47,7 @@ namespace ZaltaVel.Tests
             string dir = HostTests.TempDir();
             try
             {
-                Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-                File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "kim.pridalio.zaltavel.cfg"), "[AdminTools]\nTestkitHunter = Hammer:1\n");
+                HostTests.Config(dir, "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitHunter = Hammer:1\n");
                 List<string> output = HostTests.RunHost(dir, "wait 2\nclick Start\nwait 2\nvg testkit hunter\nkey Alpha2\nbuild ClanWars_Ward\nkey Mouse0\nrelease Mouse0\n"
                     + "build VG_Spawner_GolemCairn\nkey Mouse0\nrelease Mouse0\nlook VG_Spawner_GolemCairn\nkey E\nrelease E\n"
                     + "map 180 -980\nmap 190 -1000\nmap 150 -1010\nkey Return\nrelease Return\nwait 12\nkey M\nrelease M\nscreen", "--players", "Ana,Bo");

@@ -14,7 +14,7 @@ namespace ZaltaVel.Tests
             string dir = HostTests.TempDir();
             try
             {
-                Config(dir, "[AdminTools]\nTestkitVampire = VampirizmEssenceBear:6,KnifeCopper:1\n");
+                HostTests.Config(dir, "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitVampire = VampirizmEssenceBear:6,KnifeCopper:1\n");
                 string drink = "key Alpha1\nrelease Alpha1\n";
                 List<string> output = HostTests.RunHost(dir, "vg embrace Ana 11 iradites\nvg testkit vampire\nwait 4\n" + drink + drink + drink + drink
                     + "key Alpha1\nvg set Ana 13\nrelease Alpha1\nwait 4\n" + drink + "devcommands\nspawn Hen 2\nkey J\nrelease J\nclick Bear hunt\n"
@@ -39,7 +39,7 @@ namespace ZaltaVel.Tests
             string dir = HostTests.TempDir();
             try
             {
-                Config(dir, "[AdminTools]\nTestkitVampire = VampirizmRune:1\n[HouseCatalogue]\nSmokeAmount = 0.5\n");
+                HostTests.Config(dir, "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitVampire = VampirizmRune:1\n[HouseCatalogue]\nSmokeAmount = 0.5\n");
                 List<string> output = HostTests.RunHost(dir, "vg testkit vampire\nkey Alpha1\nrelease Alpha1\ndevcommands\nspawn fire_pit\nwait 12\nscreen", "--players", "Ana,Bo");
 
                 Assert.Contains("[message] The rune has no power.", output.SkipWhile(l => l != "> key Alpha1"));
@@ -48,10 +48,5 @@ namespace ZaltaVel.Tests
             finally { Directory.Delete(dir, true); }
         }
 
-        private static void Config(string dir, string text)
-        {
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "kim.pridalio.zaltavel.cfg"), text);
-        }
     }
 }

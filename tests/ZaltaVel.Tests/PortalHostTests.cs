@@ -14,8 +14,7 @@ namespace ZaltaVel.Tests
             string dir = HostTests.TempDir();
             try
             {
-                Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-                File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "kim.pridalio.zaltavel.cfg"), "[AdminTools]\nTestkitHunter = Hammer:1\n");
+                HostTests.Config(dir, "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitHunter = Hammer:1\n");
                 List<string> output = HostTests.RunHost(dir, "wait 2\nclick Start\nwait 2\ndevcommands\nvg testkit hunter\nkey Alpha2\nvg hometown tp nidavellir\nwait 3\n"
                     + "build portal_wood\nkey Mouse0\nrelease Mouse0\nspawn portal_wood\nvg hometown tp midgard\nwait 2\nbuild portal_wood\nkey Mouse0\nrelease Mouse0\n"
                     + "key W\nwait 3\nrelease W\nvg hometown tp greenwood\nspawn fire_pit\nspawn portal_wood\nvg hometown tp alfheim\nspawn portal_wood\nkey W\nwait 1.5\nrelease W\nlook fire_pit", "--players", "Ana");

@@ -17,8 +17,7 @@ namespace ZaltaVel.Tests
 
             public Run()
             {
-                Directory.CreateDirectory(Path.Combine(_dir, "BepInEx", "config"));
-                File.WriteAllText(Path.Combine(_dir, "BepInEx", "config", "kim.pridalio.zaltavel.cfg"),
+                HostTests.Config(_dir, "kim.pridalio.zaltavel.cfg",
                     "[AdminTools]\nTestkitVampire = KnifeCopper:1\n[PvP]\nSpawnZoneProtectsVampires = false\n");
                 string hits = string.Concat(Enumerable.Repeat("look VG_Eikthyr\nkey Mouse0\nrelease Mouse0\n", 14));
                 Output = HostTests.RunHost(_dir, "vg embrace Ana 6 enochians\nvg testkit vampire\ndevcommands\nspawn VG_Eikthyr\nkey Alpha1\nrelease Alpha1\n" + hits

@@ -9,33 +9,19 @@ namespace ZaltaVel.Tests
     // a vampire sleeping in a bed built inside a croft, where no roof stands over it.
     public class ShrineBedHostTests
     {
-        private static string Config(string dir, string file, string text)
-        {
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", file), text);
-            return dir;
-        }
-
-        // Every line after the n-th time the line was typed, up to the next typed line.
-        private static List<string> After(List<string> output, string typed, int n = 1)
-        {
-            int at = Enumerable.Range(0, output.Count).Where(i => output[i] == "> " + typed).ElementAt(n - 1);
-            return output.Skip(at + 1).TakeWhile(l => !l.StartsWith("> ")).ToList();
-        }
-
         [Fact]
         public void HolyWaterAtAShrineIsRefusedAtTier2AndMadeAtTier3()
         {
-            string dir = Config(HostTests.TempDir(), "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitHunter = Hammer:1,Coins:300,Honey:2,Resin:2\n");
-            Config(dir, "adrian.valheim.gods.cfg", "[Offerings]\nPledgeCoins = 280\n");
+            string dir = HostTests.Config(HostTests.TempDir(), "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitHunter = Hammer:1,Coins:300,Honey:2,Resin:2\n");
+            HostTests.Config(dir, "adrian.valheim.gods.cfg", "[Offerings]\nPledgeCoins = 280\n");
             try
             {
                 string craft = "key Tab\nrelease Tab\nclick Holy water\nclick Craft\n";
                 List<string> output = HostTests.RunHost(dir, "vg testkit hunter\nkey Alpha1\nbuild Gods_Shrine_Thor\nkey Mouse0\nrelease Mouse0\nlook Gods_Shrine_Thor\nkey E\nrelease E\n"
                     + craft + "key Tab\nrelease Tab\nkey LeftShift\nkey E\nrelease E\nrelease LeftShift\n" + craft + "wait 2\nscreen", "--players", "Ana,Bo");
 
-                Assert.Contains("The button \"Craft\" can't be pressed now.", After(output, "click Craft"));
-                Assert.Contains("[Info   :Favor of the Gods] Ana made an offering to Thor (favor 300).", After(output, "key E", 2));
+                Assert.Contains("The button \"Craft\" can't be pressed now.", HostTests.After(output, "click Craft"));
+                Assert.Contains("[Info   :Favor of the Gods] Ana made an offering to Thor (favor 300).", HostTests.After(output, "key E", 2));
                 Assert.Contains("  Carrying: $item_hammer x1, $item_honey x1, $item_resin x1, Holy water x1", HostTests.ConsoleReply(output, "screen"));
             }
             finally { Directory.Delete(dir, true); }
@@ -44,15 +30,15 @@ namespace ZaltaVel.Tests
         [Fact]
         public void AVampireSleepsInABedBuiltInsideACroft()
         {
-            string dir = Config(HostTests.TempDir(), "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitVampire = Hammer:1\n");
+            string dir = HostTests.Config(HostTests.TempDir(), "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitVampire = Hammer:1\n");
             try
             {
                 List<string> output = HostTests.RunHost(dir, "devcommands\nvg embrace Ana 8 iradites\nvg testkit vampire\nkey Alpha1\nbuild bed\nkey Mouse0\nrelease Mouse0\nlook bed\nkey E\nrelease E\n"
                     + "build OdinsUndercroft\nkey Mouse0\nrelease Mouse0\nlook OdinsUndercroft\nkey E\nrelease E\nbuild bed\nkey Mouse0\nrelease Mouse0\nlook bed\nkey E\nrelease E\n"
                     + "wait 11\nkey E\nrelease E\nwait 15\nscreen", "--players", "Ana");
 
-                Assert.Contains("[message] $msg_bedneedroof", After(output, "key E"));
-                Assert.Contains("[message] $msg_spawnpointset", After(output, "key E", 3));
+                Assert.Contains("[message] $msg_bedneedroof", HostTests.After(output, "key E"));
+                Assert.Contains("[message] $msg_spawnpointset", HostTests.After(output, "key E", 3));
                 Assert.Contains(HostTests.ConsoleReply(output, "screen"), l => l.Trim().StartsWith("$se_rested_name "));
             }
             finally { Directory.Delete(dir, true); }
