@@ -24,7 +24,7 @@ namespace Host
     public static class Program
     {
         /// <summary>The plug-in assemblies, in the order BepInEx's dependency sort loads them (ZaltaVel's soft dependencies put it last).</summary>
-        private static readonly string[] PluginAssemblies = { "Jotunn", "Vampirizm", "ClanWars", "VikingsVillage", "RacesOfValheim", "NorseDemigods", "StarLevelSystem", "Gods", "ReviveAllies", "PlanBuild", "EpicLoot", "OdinUndercroft", "ValheimCityBuilder", "ValheimLegends", "Companions", "ExtraSlots", "ZenRaids", "ZaltaVel" };
+        private static readonly string[] PluginAssemblies = { "Jotunn", "Vampirizm", "ClanWars", "VikingsVillage", "RacesOfValheim", "NorseDemigods", "StarLevelSystem", "Gods", "ReviveAllies", "PlanBuild", "EpicLoot", "OdinUndercroft", "ValheimCityBuilder", "ValheimLegends", "Companions", "ExtraSlots", "ZenRaids", "Groundwork", "ZaltaVel" };
 
         private const int FramesPerLine = 5;
         private const float FrameSeconds = 0.1f;

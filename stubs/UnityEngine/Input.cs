@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        static readonly HashSet<int> s_mouseDown = new HashSet<int>();
         static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
 
         /// <summary>The host moves an axis (e.g. "Mouse ScrollWheel"); it holds until set again.</summary>
@@ -28,18 +27,15 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The host clicks a mouse button; it counts as "down" for the next frame.</summary>
-        public static void SetMouseButtonDown(int button) => s_mouseDown.Add(button);
-
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetMouseButtonDown(int button) => s_mouseDown.Contains(button);
+        // A mouse button is its key (Mouse0 the left, Mouse1 the right ...), as the engine reads it.
+        public static bool GetMouseButtonDown(int button) => s_down.Contains(KeyCode.Mouse0 + button);
 
         // A frame has ended: presses are no longer new.
         internal static void EndFrame()
         {
             s_down.Clear();
-            s_mouseDown.Clear();
         }
     }
 }
