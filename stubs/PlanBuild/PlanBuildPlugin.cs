@@ -1,5 +1,6 @@
 // Stand-in for the PlanBuild mod's BepInEx plug-in (marcopogo.PlanBuild 0.20.0) and its settings: the server's
-// permissions for its terrain tools and direct building, and the blueprint folders; it adds its tool.
+// permissions for its terrain tools and direct building, and the blueprint folders; it adds its tool and a plan prefab
+// for each piece.
 using BepInEx;
 using BepInEx.Configuration;
 
@@ -12,6 +13,20 @@ namespace PlanBuild
         {
             PlanBuild.Config.Bind(Config);
             Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += Blueprints.ToolPiece.AddTool;
+            Jotunn.Managers.PieceManager.OnPiecesRegistered += AddPlans;
+        }
+
+        // A plan prefab "<piece>_planned" for every piece the game knows: a copy of the piece marked as planned.
+        private static void AddPlans()
+        {
+            Jotunn.Managers.PieceManager.OnPiecesRegistered -= AddPlans;
+            foreach (UnityEngine.GameObject piece in ZNetScene.instance.m_prefabs.ToArray())
+            {
+                if (piece == null || piece.GetComponent<Piece>() == null || piece.name.StartsWith("PlanBuild_")) continue;
+                UnityEngine.GameObject plan = Jotunn.Managers.PrefabManager.Instance.CreateClonedPrefab(piece.name + "_planned", piece);
+                plan.AddComponent<Blueprints.Components.PlanPiece>();
+                Jotunn.Managers.PrefabManager.Instance.AddPrefab(plan);
+            }
         }
     }
 

@@ -20,7 +20,7 @@ namespace ZaltaVel.Tests
                 string choose = "key BackQuote\nclick Mossy Hut (2 pieces, 2 x 3)\nclick Place\n";
                 List<string> output = HostTests.RunHost(dir, "wait 2\nclick Start\n" + choose + "key Mouse0\nrelease Mouse0\nrelease BackQuote\n" + choose + "screen\nkey Mouse1\nscreen", "--players", "Ana,Bo");
 
-                Assert.Contains(HostTests.After(output, "key Mouse0"), l => l.StartsWith("[message] Placed Mossy Hut: "));
+                Assert.Contains("[message] Placed Mossy Hut: 2 pieces.", HostTests.After(output, "key Mouse0"));
                 Assert.Contains(HostTests.After(output, "screen"), l => l.StartsWith("  box: Placing Mossy Hut: "));
                 Assert.DoesNotContain(HostTests.After(output, "screen", 2), l => l.StartsWith("  box: Placing Mossy Hut: "));
             }
