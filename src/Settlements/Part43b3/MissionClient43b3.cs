@@ -155,10 +155,10 @@ namespace ZaltaVel.Settlements.Part43b3 {
                 sb.Append(VgText.Resolve(VgLang.T("$vg_ui_p43b3_job_totem", Mathf.RoundToInt(d)))).Append('\n');
                 sb.Append(VgText.L("$vg_ui_p43b3_totem_hint")).Append('\n');
             }
-            Missions43b.Reward(job, place, standingOn, out int xp, out int coins);
-            // With no coin reward only the experience figure is shown.
-            sb.Append(VgText.Resolve(coins > 0
-                ? VgLang.T("$vg_ui_p43b3_reward_both", xp, coins) : VgLang.T("$vg_ui_p43b3_reward_coins", xp))).Append('\n');
+            Missions43b.Reward(job, place, standingOn, out int coins, out int standing);
+            // With no standing only the coins are shown.
+            sb.Append(VgText.Resolve(standing > 0
+                ? VgLang.T("$vg_ui_p43b3_reward_both", coins, standing) : VgLang.T("$vg_ui_p43b3_reward_coins", coins))).Append('\n');
         }
 
         private static void HandIn(MissionSlot43 slot) {
