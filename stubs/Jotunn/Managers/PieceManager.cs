@@ -1,7 +1,8 @@
 // Stand-in for Jotunn's piece manager: keeps the custom pieces added and hands them back by name.
 // Host hook: RaisePiecesRegistered() after items are registered at world start gives each piece its
 // crafting station and requirements, puts it into the build table its config names (the table of
-// the tool item that carries it in ObjectDB) and raises OnPiecesRegistered.
+// the tool item that carries it in ObjectDB) and raises OnPiecesRegistered; a piece added after
+// that is completed and put into its table as it is added.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -19,6 +20,7 @@ namespace Jotunn.Managers
         public static event Action OnPiecesRegistered;
 
         private readonly Dictionary<string, CustomPiece> _pieces = new Dictionary<string, CustomPiece>();
+        private static bool _registered;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool AddPiece(CustomPiece customPiece)
@@ -36,6 +38,7 @@ namespace Jotunn.Managers
             }
             _pieces.Add(name, customPiece);
             PrefabManager.Instance.AddPrefab(new CustomPrefab(customPiece.PiecePrefab, false), Main.ModGuidOf(Assembly.GetCallingAssembly()));
+            if (_registered) Complete(customPiece);
             return true;
         }
 
@@ -59,22 +62,26 @@ namespace Jotunn.Managers
         /// <summary>Host hook: completes each added piece and puts it into its build table, then raises OnPiecesRegistered.</summary>
         public static void RaisePiecesRegistered()
         {
-            foreach (CustomPiece custom in Instance._pieces.Values)
-            {
-                Configs.PieceConfig config = custom.Config;
-                if (config == null) continue;
-                if (!string.IsNullOrEmpty(config.CraftingStation)) custom.Piece.m_craftingStation = PrefabManager.FindCraftingStation(config.CraftingStation);
-                if (config.Requirements != null && config.Requirements.Length > 0)
-                    custom.Piece.m_resources = Configs.RequirementConfig.GetRequirements(config.Requirements);
-                PieceTable table = FindPieceTable(config.PieceTable);
-                if (table == null)
-                {
-                    if (!string.IsNullOrEmpty(config.PieceTable)) Main.Log.LogWarning("Piece table " + config.PieceTable + " of " + custom.PiecePrefab.name + " not found");
-                    continue;
-                }
-                if (!table.m_pieces.Contains(custom.PiecePrefab)) table.m_pieces.Add(custom.PiecePrefab);
-            }
+            _registered = true;
+            foreach (CustomPiece custom in Instance._pieces.Values) Complete(custom);
             Main.SafeInvoke(OnPiecesRegistered, nameof(OnPiecesRegistered));
+        }
+
+        /// <summary>Gives the piece its crafting station and requirements and puts it into the build table its config names.</summary>
+        private static void Complete(CustomPiece custom)
+        {
+            Configs.PieceConfig config = custom.Config;
+            if (config == null) return;
+            if (!string.IsNullOrEmpty(config.CraftingStation)) custom.Piece.m_craftingStation = PrefabManager.FindCraftingStation(config.CraftingStation);
+            if (config.Requirements != null && config.Requirements.Length > 0)
+                custom.Piece.m_resources = Configs.RequirementConfig.GetRequirements(config.Requirements);
+            PieceTable table = FindPieceTable(config.PieceTable);
+            if (table == null)
+            {
+                if (!string.IsNullOrEmpty(config.PieceTable)) Main.Log.LogWarning("Piece table " + config.PieceTable + " of " + custom.PiecePrefab.name + " not found");
+                return;
+            }
+            if (!table.m_pieces.Contains(custom.PiecePrefab)) table.m_pieces.Add(custom.PiecePrefab);
         }
     }
 }
