@@ -640,8 +640,22 @@ public class Player : Humanoid
                     if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
             }
             if (m_placeMode) UpdatePlacement();
+            UpdateWeatherCold();
         }
         base.Update();
+    }
+
+    /// <summary>The weather's cold on the player: Freezing in a freezing weather, else Cold in a cold one (their night flags at night); gone in a mild one.</summary>
+    private void UpdateWeatherCold()
+    {
+        EnvSetup env = EnvMan.instance != null ? EnvMan.instance.GetCurrentEnvironment() : null;
+        bool night = EnvMan.IsNight();
+        bool freezing = env != null && (env.m_isFreezing || night && env.m_isFreezingAtNight);
+        bool cold = env != null && !freezing && (env.m_isCold || night && env.m_isColdAtNight);
+        if (freezing) m_seman.AddStatusEffect(SEMan.s_statusEffectFreezing);
+        else m_seman.RemoveStatusEffect(SEMan.s_statusEffectFreezing, true);
+        if (cold) m_seman.AddStatusEffect(SEMan.s_statusEffectCold);
+        else m_seman.RemoveStatusEffect(SEMan.s_statusEffectCold, true);
     }
 
     private static bool TakeInput()
@@ -1015,6 +1029,8 @@ public class Player : Humanoid
 public class SEMan
 {
     public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
+    public static readonly int s_statusEffectCold = "Cold".GetStableHashCode();
+    public static readonly int s_statusEffectFreezing = "Freezing".GetStableHashCode();
 
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     public Character m_character;

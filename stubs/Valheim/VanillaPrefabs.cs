@@ -14,7 +14,8 @@ internal static class VanillaPrefabs
     // plain damage), or Ore (ores and metals: no portal carries them), Egg (an ore that lies in the world), Tool or
     // Pickaxe. "name>part" names the prefab a kind leads to: an item's thrown projectile (each throw uses one up, so it
     // stacks), a tool's pieces (a brush by default), a pickaxe's dig, a plant's grown pickable, a vegvisir's location,
-    // an altar's boss; a location's "interior" is a dungeon high above it, entered through a gateway pair.
+    // an altar's boss; a location's "interior" is a dungeon high above it, entered through a gateway pair, another part
+    // the weather inside it; an environment's "freezing" makes it freezing weather.
     private static readonly string[] Table =
     {
         "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader3Weapon Upgrader4Armor Upgrader7Armor Upgrader7Weapon Dandelion Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root Feathers ElderBark DragonTear AskHide Bell DvergrKey",
@@ -61,6 +62,9 @@ internal static class VanillaPrefabs
         "StatusEffect: Rested CorpseRun",
         "Location: Eikthyrnir GDKing Bonemass Dragonqueen GoblinKing FaderLocation Hildir_crypt Hildir_cave Mistlands_DvergrBossEntrance1 Mistlands_DvergrTownEntrance1 MorkBorg>interior Mistlands_Giant1 CharredFortress Crypt AncientUpgradeStation"
             + " Mistlands_Lighthouse1_new Mistlands_GuardTower1_new Mistlands_GuardTower2_new Mistlands_Excavation1 Mistlands_Excavation2 Mistlands_Excavation3",
+        "Location: MountainCave02>FrostCave",
+        "Environment: FrostCave>freezing",
+        "StatusEffect: Cold Freezing",
     };
 
     private const float WeaponDamage = 6f;
@@ -79,7 +83,7 @@ internal static class VanillaPrefabs
             if (!made.Key.StartsWith("Location/", StringComparison.Ordinal) && made.Value != null) scene.m_prefabs.Add(made.Value);
     }
 
-    /// <summary>Puts the item placeholders and the status effects (eight minutes long) into the object database.</summary>
+    /// <summary>Puts the item placeholders and the status effects (eight minutes long; the weather's Cold and Freezing last while it holds) into the object database.</summary>
     internal static void AddTo(ObjectDB db)
     {
         foreach (KeyValuePair<string, string> entry in Entries())
@@ -95,7 +99,7 @@ internal static class VanillaPrefabs
         se = ScriptableObject.CreateInstance<StatusEffect>();
         se.name = name;
         se.m_name = "$se_" + name.ToLowerInvariant() + "_name";
-        se.m_ttl = 480f;
+        se.m_ttl = name == "Cold" || name == "Freezing" ? 0f : 480f;
         return s_effects[name] = se;
     }
 
@@ -124,7 +128,7 @@ internal static class VanillaPrefabs
     internal static void AddTo(EnvMan env)
     {
         foreach (KeyValuePair<string, string> entry in Entries())
-            if (entry.Value == "Environment") env.m_environments.Add(new EnvSetup { m_name = entry.Key });
+            if (entry.Value == "Environment") env.m_environments.Add(new EnvSetup { m_name = entry.Key.Split('>')[0], m_isFreezing = entry.Key.EndsWith(">freezing", StringComparison.Ordinal) });
     }
 
     private static IEnumerable<KeyValuePair<string, string>> Entries()
@@ -185,7 +189,8 @@ internal static class VanillaPrefabs
         else if (kind == "Location")
         {
             Location location = go.AddComponent<Location>();
-            if (parts.Length > 1) AddInterior(location);
+            if (parts.Length > 1 && parts[1] == "interior") AddInterior(location);
+            else if (parts.Length > 1) location.m_interiorEnvironment = parts[1];
         }
         else if (kind == "Smoke") go.AddComponent<Smoke>();
         else

@@ -7,7 +7,7 @@ using Xunit;
 namespace ZaltaVel.Tests
 {
     // Through the start: the black-marble coffin, added to Jötunn after the pieces were registered, built with the hammer
-    // and slept in under a roof.
+    // and slept in under a roof; Nidavellir's gate hall in the frost cave's freezing weather, mild again outside.
     public class LatePieceFrostHostTests
     {
         [Fact]
@@ -23,6 +23,25 @@ namespace ZaltaVel.Tests
                 string rested = HostTests.ConsoleReply(output, "screen").Single(l => l.Trim().StartsWith("$se_rested_name ", StringComparison.Ordinal));
                 // Eight minutes of Rested and the black-marble coffin's fifteen, more than the vampire coffin's ten would give.
                 Assert.True(int.Parse(rested.Trim().Split(' ')[1].TrimEnd('s')) > 1080, rested);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void TheGateHallHasTheFrostCavesWeatherAndFreezesThePlayerTillTheyLeave()
+        {
+            string dir = HostTests.TempDir();
+            try
+            {
+                // From the gate landing (the door a metre behind) the player turns round and steps up to the door.
+                List<string> output = HostTests.RunHost(dir, "wait 2\nclick Start\nwait 2\ndevcommands\nvg hometown tp nidavellir gate\nwait 1\nspawn Wood\nkey W\nwait 3\nrelease W\nlook Wood\n"
+                    + "key W\nwait 2.7\nrelease W\nkey E\nrelease E\nwait 1\nscreen\nkey E\nrelease E\nwait 1\nscreen", "--players", "Ana");
+
+                Assert.DoesNotContain(output, l => l.Contains("weather is not cold"));
+                Assert.Contains(output, l => l.Contains("P-VAMP-100: city weather: cold levels 'FrostCave' (cold False, cold at night False, freezing True"));
+                Assert.Contains("[message] The gate hall", HostTests.After(output, "key E"));
+                Assert.Contains("  $se_freezing_name", HostTests.ConsoleReply(output, "screen"));
+                Assert.DoesNotContain("  $se_freezing_name", HostTests.ConsoleReply(output.Skip(output.IndexOf("> screen") + 1).ToList(), "screen"));
             }
             finally { Directory.Delete(dir, true); }
         }
