@@ -1,8 +1,10 @@
 // Stand-in for NorseDemigods' demigods: the demigods a character can follow (DemigodDefaults), the Demigod a character
 // holds (a component on its Player, set up and revoked, saved in the character's data), its abilities (each bound to
-// a key and worked each frame for the local character), the cached demigod of the local character, and the rune stone
-// menu (CustomUI) where a character picks and confirms its demigod.
+// a key and worked each frame for the local character; one may strike what is in front of its user and leave a status
+// effect on the user), the cached demigod of the local character, and the rune stone menu (CustomUI) where a character
+// picks and confirms its demigod.
 using System.Collections.Generic;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -16,6 +18,10 @@ namespace NorseDemigods
         /// <summary>Health the ability gives back to its user.</summary>
         public float AbilityHeal { get; set; }
         public float AbilityCooldown { get; set; }
+        /// <summary>Damage the ability deals to what is in front of its user (0: it strikes nothing).</summary>
+        public float AbilityDamage { get; set; }
+        /// <summary>The status effect the ability leaves on its user after it (null: none).</summary>
+        public string AbilityEffect { get; set; }
     }
 
     /// <summary>The local character's demigod, kept while it holds one.</summary>
@@ -27,11 +33,17 @@ namespace NorseDemigods
     /// <summary>One ability of a held demigod: its key pressed by the local character uses it, once per cooldown.</summary>
     public class DemigodAbility
     {
+        /// <summary>How far in front of its user, and how wide either side of where the user faces, a strike reaches.</summary>
+        public const float Reach = 4f;
+        public const float HalfAngle = 45f;
+
         public Player Owner;
         public string Name;
         public KeyCode Key;
         public float Heal;
         public float Cooldown;
+        public float Damage;
+        public string Effect;
         private float _readyAt;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -50,8 +62,34 @@ namespace NorseDemigods
         public void Execute()
         {
             _readyAt = Time.time + Cooldown;
+            if (Damage > 0f) Strike();
             Owner.Heal(Heal);
+            if (!string.IsNullOrEmpty(Effect)) Owner.GetSEMan().AddStatusEffect(Effect.GetStableHashCode(), true);
             Owner.Message(MessageHud.MessageType.TopLeft, Name, 0, null, false);
+        }
+
+        /// <summary>The nearest other living character within reach in front of the user takes the ability's damage, dealt by the user.</summary>
+        private void Strike()
+        {
+            Character target = null;
+            float nearest = Reach;
+            foreach (Character c in Character.GetAllCharacters())
+            {
+                Vector3 to = c.transform.position - Owner.transform.position;
+                to.y = 0f;
+                if (c == Owner || c.IsDead() || to.magnitude > nearest || Vector3.Angle(Owner.transform.forward, to) > HalfAngle) continue;
+                target = c;
+                nearest = to.magnitude;
+            }
+            if (target == null) return;
+            var hit = new HitData();
+            hit.m_damage.m_damage = Damage;
+            hit.m_point = target.GetCenterPoint();
+            hit.m_dir = (target.transform.position - Owner.transform.position).normalized;
+            hit.SetAttacker(Owner);
+            float health = target.GetHealth();
+            target.Damage(hit);
+            Debug.Log(string.Format(CultureInfo.InvariantCulture, "NorseDemigods: {0} strikes {1} for {2:0.##}.", Name, Utils.GetPrefabName(target.gameObject), health - target.GetHealth()));
         }
     }
 
@@ -68,11 +106,11 @@ namespace NorseDemigods
             new DemigodDefaults { Name = "Eir", AbilityName = "Healing Light", AbilityHeal = 40f, AbilityCooldown = 30f },
             new DemigodDefaults { Name = "Fenrir", AbilityName = "Wolf's Hunger", AbilityHeal = 15f, AbilityCooldown = 45f },
             new DemigodDefaults { Name = "Freyja", AbilityName = "Falcon Cloak", AbilityHeal = 20f, AbilityCooldown = 45f },
-            new DemigodDefaults { Name = "Hel", AbilityName = "Grave Chill", AbilityHeal = 15f, AbilityCooldown = 45f },
+            new DemigodDefaults { Name = "Hel", AbilityName = "Grave Chill", AbilityHeal = 15f, AbilityCooldown = 45f, AbilityDamage = 4f },
             new DemigodDefaults { Name = "Hraesvelgr", AbilityName = "Corpse Wind", AbilityHeal = 10f, AbilityCooldown = 45f },
             new DemigodDefaults { Name = "Kvasir", AbilityName = "Mead of Wisdom", AbilityHeal = 25f, AbilityCooldown = 40f },
             new DemigodDefaults { Name = "Njord", AbilityName = "Calm Waters", AbilityHeal = 20f, AbilityCooldown = 45f },
-            new DemigodDefaults { Name = "Surtr", AbilityName = "Ember Heart", AbilityHeal = 10f, AbilityCooldown = 60f },
+            new DemigodDefaults { Name = "Surtr", AbilityName = "Ember Heart", AbilityHeal = 10f, AbilityCooldown = 60f, AbilityDamage = 4f, AbilityEffect = NorseDemigodsPlugin.DrainBloodEffect },
             new DemigodDefaults { Name = "Thor", AbilityName = "Thunder Call", AbilityHeal = 10f, AbilityCooldown = 60f },
             new DemigodDefaults { Name = "Ullr", AbilityName = "Hunter's Mark", AbilityHeal = 15f, AbilityCooldown = 45f },
         };
@@ -102,7 +140,7 @@ namespace NorseDemigods
             if (held != null) DestroyImmediate(held);
             Demigod d = player.gameObject.AddComponent<Demigod>();
             d.DemigodName = defaults.Name;
-            d.Abilities.Add(new DemigodAbility { Owner = player, Name = defaults.AbilityName, Key = NorseDemigodsPlugin.AbilityKey.Value, Heal = defaults.AbilityHeal, Cooldown = defaults.AbilityCooldown });
+            d.Abilities.Add(new DemigodAbility { Owner = player, Name = defaults.AbilityName, Key = NorseDemigodsPlugin.AbilityKey.Value, Heal = defaults.AbilityHeal, Cooldown = defaults.AbilityCooldown, Damage = defaults.AbilityDamage, Effect = defaults.AbilityEffect });
             player.m_customData[SaveKey] = defaults.Name;
             if (noSaveData) player.m_customData[LevelKey] = "1";
             if (player == Player.m_localPlayer) Cache.MyDemigod = d;

@@ -1,6 +1,6 @@
 // Stand-in for the NorseDemigods mod's BepInEx plug-in (NorseDemigods 1.9.4): registers the demigod runestone (an item
-// whose use opens the rune stone menu) with its recipe, and gives a newly spawned local character back the demigod it
-// had saved in its character data.
+// whose use opens the rune stone menu) with its recipe and Surtr's Drain Blood status effect, and gives a newly spawned
+// local character back the demigod it had saved in its character data.
 using BepInEx;
 using BepInEx.Configuration;
 using Jotunn.Configs;
@@ -15,6 +15,7 @@ namespace NorseDemigods
     public class NorseDemigodsPlugin : BaseUnityPlugin
     {
         public const string RunestonePrefab = "DemigodRunestone";
+        public const string DrainBloodEffect = "SE_DrainBlood";
 
         internal static ConfigEntry<KeyCode> AbilityKey;
 
@@ -42,6 +43,11 @@ namespace NorseDemigods
             item.ItemDrop.m_itemData.m_shared.m_consumeStatusEffect = opens;
             ItemManager.Instance.AddItem(item);
             ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(opens, false));
+            var drain = ScriptableObject.CreateInstance<SE_DrainBlood>();
+            drain.name = DrainBloodEffect;
+            drain.m_name = "Drain Blood";
+            drain.m_ttl = 90f;
+            ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(drain, false));
         }
 
         private void Update()
@@ -66,5 +72,10 @@ namespace NorseDemigods
             base.Setup(character);
             if (character != null && character == Player.m_localPlayer) CustomUI.RunestoneMenuOpen();
         }
+    }
+
+    /// <summary>Surtr's Drain Blood, on its user for a while after Surtr's ability.</summary>
+    public class SE_DrainBlood : StatusEffect
+    {
     }
 }
