@@ -11,10 +11,11 @@ using UnityEngine;
 internal static class VanillaPrefabs
 {
     // "kind: names"; an item kind is the game's item type (its stack size follows the type; a weapon hits for one
-    // plain damage), or Ore (ores and metals: no portal carries them), Egg (an ore that lies in the world), Tool or
-    // Pickaxe. "name>part" names the prefab a kind leads to: an item's thrown projectile (each throw uses one up, so it
-    // stacks), a tool's pieces (a brush by default), a pickaxe's dig, a plant's grown pickable, a vegvisir's location,
-    // an altar's boss; a location's "interior" is a dungeon high above it, entered through a gateway pair.
+    // plain damage), or Ore (ores and metals: no portal carries them), Egg (an ore that lies in the world), Food (a
+    // consumable that fills for one plain food value), Tool or Pickaxe. "name>part" names the prefab a kind leads to: an
+    // item's thrown projectile (each throw uses one up, so it stacks), a tool's pieces (a brush by default), a pickaxe's
+    // dig, a plant's grown pickable, a vegvisir's location, an altar's boss; a location's "interior" is a dungeon high
+    // above it, entered through a gateway pair.
     private static readonly string[] Table =
     {
         "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader3Weapon Upgrader4Armor Upgrader7Armor Upgrader7Weapon Dandelion Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root Feathers ElderBark DragonTear AskHide Bell DvergrKey",
@@ -25,6 +26,12 @@ internal static class VanillaPrefabs
         "Chest: ArmorIronChest ArmorPaddedCuirass ArmorDeepNorthHeavyChest ArmorLeatherChest ArmorTrollLeatherChest ArmorRootChest ArmorWolfChest ArmorFenringChest ArmorMageChest ArmorCarapaceChest ArmorFlametalChest",
         "Legs: ArmorIronLegs ArmorPaddedGreaves ArmorDeepNorthHeavylegs ArmorLeatherLegs ArmorTrollLeatherLegs ArmorRootLegs ArmorWolfLegs ArmorFenringLegs ArmorMageLegs ArmorCarapaceLegs ArmorFlametalLegs",
         "Consumable: MeadTasty MeadStaminaMinor MeadPoisonResist MeadHealthMinor MeadFrostResist Onion",
+        "Misc: FishRaw RawMeat WolfMeat BugMeat Carrot Turnip Barley BarleyFlour Flax CarrotSeeds TurnipSeeds Coal GreydwarfEye Tar Ooze Guck Entrails WitheredBone FreezeGland Sap Softtissue Mandible Upgrader6Weapon",
+        "Ore: TinOre IronScrap IronOre SilverOre Tin BlackMetal BlackMetalScrap",
+        "Ammo: ArrowFlint ArrowBronze ArrowNeedle ArrowIron ArrowObsidian ArrowCarapace",
+        "Consumable: MeadHealthMedium MeadStaminaMedium MeadEitrMinor",
+        "Food: Raspberry Blueberries Cloudberry Mushroom MushroomYellow MushroomJotunPuffs MushroomMagecap RoyalJelly CookedMeat CookedDeerMeat CookedWolfMeat CookedLoxMeat FishCooked Bread QueensJam"
+            + " CarrotSoup TurnipStew SerpentStew OnionSoup Sausages LoxPie FishWraps WolfMeatSkewer MeatPlatter",
         "OneHandedWeapon: BombOoze>oozebomb_projectile",
         "Shoulder: CapeLox CapeDeepNorth CapeWolf CapeDeerHide CapeTrollHide CapeFeather CapeAsh",
         "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch SwordSilver AtgeirHimminAfl FistFenrirClaw FistGold BowFineWood BowDraugrFang SpearWolfFang MaceNeedle MaceGold MaceSilver KnifeSilver BattleaxeCrystal Eikthyr_stomp Eikthyr_charge",
@@ -37,7 +44,7 @@ internal static class VanillaPrefabs
         "Piece: blackmarble_2x2x1 blackmarble_2x1x1 blackmarble_floor darkwood_beam woodwall wood_core_stack stone_floor_2x2 stone_stair stone_wall_1x1 stone_wall_2x1 stone_wall_4x2 piece_bench01 piece_chair piece_table piece_grausten_stonestair"
             + " Piece_grausten_floor_4x4 Piece_grausten_pillarbase_medium Piece_grausten_pillarbase_tapered Piece_grausten_pillarbase_tapered_inverted Piece_grausten_wall_1x2 Piece_grausten_wall_2x2 Piece_grausten_wall_4x2 Piece_grausten_window_4x2"
             + " Ashlands_Fortress_Wall_Pillar Ashlands_Fortress_Wall_PillarTop Ashlands_Fortress_Wall_PillarTopStone Ashlands_Fortress_Wall_Pillar_base Ashlands_Fortress_Wall_Spikes Ashlands_Wall_2x2 Ashlands_Wall_2x2_cornerR Ashlands_Wall_2x2_cornerR_top Ashlands_Wall_2x2_edge Ashlands_Wall_2x2_edge2 Ashlands_Wall_2x2_top"
-            + " Morkhalla_Wall Morkhalla_Wall_20 Morkhalla_Wall_20_broken3_2 Morkhalla_Wall_20_broken5 Morkhalla_Wall_20_stair Morkhalla_Wall_20_wGate WallSnow1 WallSnow2 WallSnow3 WallSnow4 Ice_floor giant_brain giant_ribs giant_skull giant_sword1 fader_bellholder stone_pile piece_xmascrown Karve",
+            + " Morkhalla_Wall Morkhalla_Wall_20 Morkhalla_Wall_20_broken3_2 Morkhalla_Wall_20_broken5 Morkhalla_Wall_20_stair Morkhalla_Wall_20_wGate Morkhalla_StonePillar WallSnow1 WallSnow2 WallSnow3 WallSnow4 Ice_floor giant_brain giant_ribs giant_skull giant_sword1 fader_bellholder stone_pile piece_xmascrown Karve",
         "Roof: darkwood_roof_45 wood_roof_45",
         "Door: wood_door wood_gate dungeon_sunkencrypt_irongate Ashlands_Fortress_Gate Ashlands_Fortress_Gate_Door Morkhalla_jotun_gate",
         "Bed: bed",
@@ -64,6 +71,7 @@ internal static class VanillaPrefabs
     };
 
     private const float WeaponDamage = 6f;
+    private const float FoodValue = 20f;
 
     private static readonly Dictionary<string, GameObject> s_made = new Dictionary<string, GameObject>();
     private static readonly Dictionary<string, StatusEffect> s_effects = new Dictionary<string, StatusEffect>();
@@ -114,10 +122,10 @@ internal static class VanillaPrefabs
         }
     }
 
-    /// <summary>An item kind is an item type, a tool (an item holding its piece table), a pickaxe, an ore or an egg.</summary>
+    /// <summary>An item kind is an item type, a tool (an item holding its piece table), a pickaxe, an ore, an egg or a food.</summary>
     private static bool IsItem(string kind)
     {
-        return kind == "Tool" || kind == "Ore" || kind == "Egg" || kind == "Pickaxe" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
+        return kind == "Tool" || kind == "Ore" || kind == "Egg" || kind == "Food" || kind == "Pickaxe" || Enum.TryParse(kind, out ItemDrop.ItemData.ItemType _);
     }
 
     /// <summary>Puts the named weathers into the environment list.</summary>
@@ -154,7 +162,7 @@ internal static class VanillaPrefabs
         go.transform.SetParent(s_holder.transform, false);
         if (IsItem(kind))
         {
-            Enum.TryParse(kind == "Pickaxe" ? "TwoHandedWeapon" : kind == "Ore" || kind == "Egg" ? "Misc" : kind, out ItemDrop.ItemData.ItemType type);
+            Enum.TryParse(kind == "Pickaxe" ? "TwoHandedWeapon" : kind == "Ore" || kind == "Egg" ? "Misc" : kind == "Food" ? "Consumable" : kind, out ItemDrop.ItemData.ItemType type);
             if (s_icon == null) s_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
             go.AddComponent<ZNetView>();
             ItemDrop.ItemData.SharedData shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
@@ -164,6 +172,7 @@ internal static class VanillaPrefabs
             shared.m_icons = new[] { s_icon };
             shared.m_teleportable = kind != "Ore" && kind != "Egg";
             if (type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon) shared.m_damages.m_damage = WeaponDamage;
+            if (kind == "Food") shared.m_food = shared.m_foodStamina = FoodValue;
             if (kind == "Egg") go.AddComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
             if (kind == "Pickaxe")
             {
@@ -186,6 +195,7 @@ internal static class VanillaPrefabs
         {
             Location location = go.AddComponent<Location>();
             if (parts.Length > 1) AddInterior(location);
+            if (name == "MorkBorg") AddFort(location);
         }
         else if (kind == "Smoke") go.AddComponent<Smoke>();
         else
@@ -297,6 +307,24 @@ internal static class VanillaPrefabs
         Teleport exit = Gateway("Exit", interior.transform);
         entrance.m_targetPoint = exit;
         exit.m_targetPoint = entrance;
+    }
+
+    /// <summary>MorkBorg's fort: its key gate across the way in, with the gateway's entrance behind it, and the walls and the
+    /// pillar of the gate's alcove.</summary>
+    private static void AddFort(Location location)
+    {
+        FortPart("Morkhalla_jotun_gate", "Door", location, new Vector3(0f, 0f, 4f));
+        FortPart("Morkhalla_Wall_20", "Piece", location, new Vector3(0f, -2.5f, 10f));
+        FortPart("Morkhalla_Wall_20", "Piece", location, new Vector3(10f, -2.5f, 0f));
+        FortPart("Morkhalla_StonePillar", "Piece", location, new Vector3(10f, -2.25f, 10f));
+        location.transform.Find("Entrance").localPosition = new Vector3(0f, 0f, 8f);
+    }
+
+    private static void FortPart(string name, string kind, Location location, Vector3 at)
+    {
+        GameObject part = UnityEngine.Object.Instantiate(Get(name, kind), location.transform);
+        part.name = name;
+        part.transform.localPosition = at;
     }
 
     private static Teleport Gateway(string name, Transform parent)
