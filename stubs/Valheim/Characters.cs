@@ -472,7 +472,7 @@ public class Humanoid : Character
 
     public bool IsBlocking() { return false; }
 
-    /// <summary>Starts a swing with the weapon in hand (it lasts until the next frame); it hits what is in front, or throws what the weapon throws.</summary>
+    /// <summary>Starts a swing with the weapon in hand (it lasts until the next frame): its trigger effect plays where it strikes, and it hits what is in front, or throws what the weapon throws.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
     {
@@ -480,6 +480,7 @@ public class Humanoid : Character
         m_currentAttack = m_rightItem.m_shared.m_attack;
         m_currentAttackIsSecondary = secondaryAttack;
         m_rightItem.m_lastAttackTime = Time.time;
+        m_rightItem.m_shared.m_triggerEffect.Create(transform.position, transform.rotation);
         if (m_currentAttack.m_attackProjectile != null) m_currentAttack.DoProjectileAttack(this, m_rightItem);
         else m_currentAttack.DoMeleeAttack(this, m_rightItem);
         return true;

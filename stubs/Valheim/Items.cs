@@ -690,6 +690,7 @@ public class DropTable
     public List<DropData> m_drops = new List<DropData>();
 }
 
+[Serializable]
 public class EffectList
 {
     [Serializable]

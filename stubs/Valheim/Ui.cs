@@ -26,6 +26,8 @@ public class Hud : MonoBehaviour
         m_rootObject = new GameObject("hudroot");
         m_healthPanel = new GameObject("healthpanel").AddComponent<RectTransform>();
         m_healthPanel.SetParent(m_rootObject.transform, false);
+        m_healthText = new GameObject("healthtext").AddComponent<TMPro.TextMeshProUGUI>();
+        m_healthText.transform.SetParent(m_healthPanel, false);
         m_hoverName = new GameObject("hovername").AddComponent<TMPro.TextMeshProUGUI>();
         m_hoverName.transform.SetParent(m_rootObject.transform, false);
         m_pieceHealth = new GameObject("piecehealth").AddComponent<TMPro.TextMeshProUGUI>();
@@ -43,6 +45,8 @@ public class Hud : MonoBehaviour
     {
         if (Player.m_localPlayer == null) return;
         UpdateCrosshair(Player.m_localPlayer, 0f);
+        // The health panel's number: the player's health, rounded up.
+        m_healthText.text = "Health " + Mathf.CeilToInt(Player.m_localPlayer.GetHealth());
         UpdateStatusEffects(Player.m_localPlayer.GetSEMan().GetStatusEffects());
     }
 

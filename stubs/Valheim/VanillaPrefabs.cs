@@ -13,8 +13,10 @@ internal static class VanillaPrefabs
     // "kind: names"; an item kind is the game's item type (its stack size follows the type; a weapon hits for one
     // plain damage), or Ore (ores and metals: no portal carries them), Egg (an ore that lies in the world), Tool or
     // Pickaxe. "name>part" names the prefab a kind leads to: an item's thrown projectile (each throw uses one up, so it
-    // stacks), a tool's pieces (a brush by default), a pickaxe's dig, a plant's grown pickable, a vegvisir's location,
-    // an altar's boss; a location's "interior" is a dungeon high above it, entered through a gateway pair.
+    // stacks), a weapon's trigger effect (an Effect: a blank placeholder its attack makes), a tool's pieces (a brush by
+    // default), a pickaxe's dig, a plant's grown pickable, a vegvisir's location, an altar's boss, a creature's or boss's
+    // attacks (its default items; by default one weapon of its own, "<name>_attack"; an Animal carries none); a location's
+    // "interior" is a dungeon high above it, entered through a gateway pair.
     private static readonly string[] Table =
     {
         "Misc: Wood Stone Flint Resin Honey Bloodbag BlackCore Thistle BoneFragments AncientSeed SharpeningStone Obsidian LeatherScraps FineWood DeerHide Chain YggdrasilWood GiantBloodSack Eitr Carapace BlackMarble GoblinTotem OnionSeeds Lantern KnifeFlint Coins AmberPearl SurtlingCore TrophySGolem TrophySerpent Crystal RoundLog DeerMeat Needle LoxMeat Grausten CharredBone NeckTail BjornHide LinenThread LoxPelt Gold MooseHide Leatherstraps MooseSinew Frostwood HardAntler Wishbone YagluthDrop QueenDrop FaderDrop FrozenKingDrop CrownJewel Upgrader0Armor Upgrader3Weapon Upgrader4Armor Upgrader7Armor Upgrader7Weapon Dandelion Upgrader1Armor Upgrader1Weapon Upgrader2Armor Upgrader3Armor Upgrader5Armor Upgrader5Weapon Upgrader6Armor WolfPelt WolfFang TrophyWolf TrollHide ScaleHide Root Feathers ElderBark DragonTear AskHide Bell DvergrKey",
@@ -27,7 +29,7 @@ internal static class VanillaPrefabs
         "Consumable: MeadTasty MeadStaminaMinor MeadPoisonResist MeadHealthMinor MeadFrostResist Onion",
         "OneHandedWeapon: BombOoze>oozebomb_projectile",
         "Shoulder: CapeLox CapeDeepNorth CapeWolf CapeDeerHide CapeTrollHide CapeFeather CapeAsh",
-        "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch SwordSilver AtgeirHimminAfl FistFenrirClaw FistGold BowFineWood BowDraugrFang SpearWolfFang MaceNeedle MaceGold MaceSilver KnifeSilver BattleaxeCrystal Eikthyr_stomp Eikthyr_charge",
+        "TwoHandedWeapon: CrossbowArbalest KnifeCopper KnifeSkollAndHati SwordMistwalker THSwordKrom StaffFireball Torch SwordSilver AtgeirHimminAfl FistFenrirClaw FistGold BowFineWood BowDraugrFang SpearWolfFang MaceNeedle MaceGold MaceSilver KnifeSilver BattleaxeCrystal Eikthyr_stomp>fx_eikthyr_stomp Eikthyr_charge>fx_eikthyr_forwardshockwave",
         "Tool: Hammer>portal_wood>bed Cultivator>cultivate_v2>replant_v2 Hoe>mud_road_v2>raise_v2>path_v2>paved_road_v2",
         "Pickaxe: PickaxeIron>terrainDig",
         "Portal: portal_wood",
@@ -52,9 +54,11 @@ internal static class VanillaPrefabs
         "SpawnArea: Spawner_DraugrPile BonePileSpawner",
         "CreatureSpawner: Spawner_Draugr Spawner_JotunWarrior Spawner_Skeleton Spawner_Ulv",
         "TreeBase: Beech1 Pinetree_01",
-        "Creature: Hen Boar Lox_Calf Serpent JotunWarrior Charred_Melee StoneGolem Fenring DvergerMage DvergerMageFire DvergerMageIce Deer Draugr_Elite GoblinShaman SeekerBrute TrollFrost"
+        "Animal: Hen Lox_Calf Deer",
+        "Creature: Boar Serpent JotunWarrior Charred_Melee StoneGolem Fenring DvergerMage DvergerMageFire DvergerMageIce Draugr_Elite GoblinShaman SeekerBrute TrollFrost"
             + " Skeleton Draugr Ulv Wolf Bat Volture Ghost Wraith Abomination Asksvin Blob Leech Neck Surtling Tick Charred_Archer Charred_Twitcher Fenring_Cultist Seeker SeekerBrood Gjall Deathsquito",
-        "Boss: Eikthyr gd_king Bonemass Dragon GoblinKing SeekerQueen Fader Skeleton_Hildir Fenring_Cultist_Hildir",
+        "Boss: Eikthyr>Eikthyr_stomp>Eikthyr_charge gd_king Bonemass Dragon GoblinKing SeekerQueen Fader Skeleton_Hildir Fenring_Cultist_Hildir",
+        "Effect: fx_eikthyr_forwardshockwave fx_eikthyr_stomp fx_redlightning_launch fx_Lightning_red",
         "Player: Player",
         "Trader: Haldor Hildir",
         "Environment: Clear Caves InfectedMine",
@@ -158,9 +162,10 @@ internal static class VanillaPrefabs
             if (s_icon == null) s_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
             go.AddComponent<ZNetView>();
             ItemDrop.ItemData.SharedData shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
+            bool thrown = parts.Length > 1 && KindOf(parts[1]) != "Effect";
             shared.m_name = "$item_" + name.ToLowerInvariant();
             shared.m_itemType = type;
-            shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Misc ? 50 : type == ItemDrop.ItemData.ItemType.Consumable || parts.Length > 1 ? 10 : 1;
+            shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Misc ? 50 : type == ItemDrop.ItemData.ItemType.Consumable || thrown ? 10 : 1;
             shared.m_icons = new[] { s_icon };
             shared.m_teleportable = kind != "Ore" && kind != "Egg";
             if (type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon) shared.m_damages.m_damage = WeaponDamage;
@@ -176,11 +181,12 @@ internal static class VanillaPrefabs
                 shared.m_buildPieces.name = "_" + name + "PieceTable";
                 for (int i = 1; i < parts.Length; i++) shared.m_buildPieces.m_pieces.Add(Get(parts[i], KindOf(parts[i]) ?? "Brush"));
             }
-            else if (parts.Length > 1)
+            else if (thrown)
             {
                 shared.m_attack.m_attackProjectile = Get(parts[1], "Projectile");
                 shared.m_attack.m_consumeItem = true;
             }
+            else if (parts.Length > 1) shared.m_triggerEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Get(parts[1], "Effect") } };
         }
         else if (kind == "Location")
         {
@@ -193,11 +199,21 @@ internal static class VanillaPrefabs
             go.AddComponent<ZNetView>();
             switch (kind)
             {
+                case "Animal":
                 case "Creature":
                 case "Boss":
                     go.layer = LayerMask.NameToLayer("character");
                     go.AddComponent<CapsuleCollider>().center = Vector3.up;
-                    go.AddComponent<Humanoid>().m_boss = kind == "Boss";
+                    Humanoid humanoid = go.AddComponent<Humanoid>();
+                    humanoid.m_boss = kind == "Boss";
+                    if (kind != "Animal")
+                    {
+                        // Its attacks are the table's entries, also when another entry leads to it (an altar's boss).
+                        string[] own = (EntryOf(name).Key ?? name).Split('>');
+                        var attacks = new List<GameObject>();
+                        for (int i = 1; i < own.Length; i++) attacks.Add(Get(EntryOf(own[i]).Key, EntryOf(own[i]).Value));
+                        humanoid.m_defaultItems = attacks.Count > 0 ? attacks.ToArray() : new[] { Get(name + "_attack", "OneHandedWeapon") };
+                    }
                     go.AddComponent<MonsterAI>();
                     go.AddComponent<CharacterDrop>();
                     if (name == "Boar" || name == "Hen" || name == "Lox_Calf") go.AddComponent<Tameable>();
@@ -231,6 +247,8 @@ internal static class VanillaPrefabs
                 case "Brush":
                     go.AddComponent<Piece>().m_name = "$piece_" + name.ToLowerInvariant();
                     go.AddComponent<TerrainOp>();
+                    break;
+                case "Effect":
                     break;
                 case "Trader":
                     go.AddComponent<CapsuleCollider>().center = Vector3.up;
@@ -267,9 +285,15 @@ internal static class VanillaPrefabs
     /// <summary>The kind the table gives a name, if any.</summary>
     private static string KindOf(string name)
     {
+        return EntryOf(name).Value;
+    }
+
+    /// <summary>The table's entry for a name (with the parts it leads to) and its kind, if any.</summary>
+    private static KeyValuePair<string, string> EntryOf(string name)
+    {
         foreach (KeyValuePair<string, string> entry in Entries())
-            if (entry.Key.Split('>')[0] == name) return entry.Value;
-        return null;
+            if (entry.Key.Split('>')[0] == name) return entry;
+        return default;
     }
 
     /// <summary>A boss stone's item stand, where the boss's trophy is offered: a child around the stone, which the player's rays meet first.</summary>

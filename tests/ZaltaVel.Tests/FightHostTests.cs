@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ZaltaVel.Tests
 {
-    // Creatures that think and fight, and a player who walks, through the start: a mortal walks to a boar and kills
+    // Creatures that think and fight, and a player who walks, through the start: a mortal walks to a deer and kills
     // it, then raiders come at night and the mortal they kill is offered the embrace; by day hunters come to a
     // vampire's coffin, down the vampire and stake it. Raiders and hunters come 10 m from the base.
     public class FightHostTests : IClassFixture<FightHostTests.Runs>
@@ -19,8 +19,8 @@ namespace ZaltaVel.Tests
             public Runs()
             {
                 Config(_mortal, "TestkitHunter = KnifeCopper:1", "");
-                Mortal = HostTests.RunHost(_mortal, "wait 2\nclick Start\nwait 2\ndevcommands\nvg testkit hunter\nkey Alpha2\nspawn Boar\nlook Boar\nkey W\nrelease W\n"
-                    + "look Boar\nkey Mouse0\nrelease Mouse0\nkey Mouse0\nrelease Mouse0\nlook Boar\nwait 55\nvg raid start enochians\nwait 20\nscreen", "--players", "Ana,Bo");
+                Mortal = HostTests.RunHost(_mortal, "wait 2\nclick Start\nwait 2\ndevcommands\nvg testkit hunter\nkey Alpha2\nspawn Deer\nlook Deer\nkey W\nrelease W\n"
+                    + "look Deer\nkey Mouse0\nrelease Mouse0\nkey Mouse0\nrelease Mouse0\nlook Deer\nwait 55\nvg raid start enochians\nwait 20\nscreen", "--players", "Ana,Bo");
                 Config(_vampire, "TestkitVampire = Hammer:1", "HunterChance = 1\nCheckIntervalMinutes = 0.5\n");
                 Vampire = HostTests.RunHost(_vampire, "wait 2\nclick Start\nvg embrace Ana 6 zillahites\nvg testkit vampire\nkey Alpha1\nbuild VampirizmVampireCoffin\n"
                     + "key Mouse0\nrelease Mouse0\nkey Alpha1\nwait 45", "--players", "Ana,Bo");
@@ -43,13 +43,13 @@ namespace ZaltaVel.Tests
         public FightHostTests(Runs runs) { _runs = runs; }
 
         [Fact]
-        public void KeyWWalksTheMortalToTheBoarAndTwoSwingsKillIt()
+        public void KeyWWalksTheMortalToTheDeerAndTwoSwingsKillIt()
         {
-            List<string> looks = _runs.Mortal.Where(l => l.StartsWith("Looking at Boar", StringComparison.Ordinal) || l.StartsWith("Nothing named \"Boar\"", StringComparison.Ordinal)).ToList();
+            List<string> looks = _runs.Mortal.Where(l => l.StartsWith("Looking at Deer", StringComparison.Ordinal) || l.StartsWith("Nothing named \"Deer\"", StringComparison.Ordinal)).ToList();
             Assert.Equal(3, looks.Count);
-            Assert.Equal("Looking at Boar, 1.5 m away.", looks[0]);
-            Assert.Equal("Looking at Boar, 1.0 m away.", looks[1]);
-            Assert.StartsWith("Nothing named \"Boar\" in the world", looks[2]);
+            Assert.Equal("Looking at Deer, 1.5 m away.", looks[0]);
+            Assert.Equal("Looking at Deer, 1.0 m away.", looks[1]);
+            Assert.StartsWith("Nothing named \"Deer\" in the world", looks[2]);
         }
 
         [Fact]

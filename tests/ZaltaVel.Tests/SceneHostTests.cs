@@ -18,7 +18,7 @@ namespace ZaltaVel.Tests
             public Run()
             {
                 HostTests.Config(_dir, "kim.pridalio.zaltavel.cfg",
-                    "[AdminTools]\nTestkitVampire = KnifeCopper:1\n[PvP]\nSpawnZoneProtectsVampires = false\n");
+                    "[AdminTools]\nTestkitVampire = KnifeCopper:1\n[PvP]\nSpawnZoneProtectsVampires = false\n[Bosses]\nDamageMultiplier = 0.1\n");
                 string hits = string.Concat(Enumerable.Repeat("look VG_Eikthyr\nkey Mouse0\nrelease Mouse0\n", 14));
                 Output = HostTests.RunHost(_dir, "vg embrace Ana 6 enochians\nvg testkit vampire\ndevcommands\nspawn VG_Eikthyr\nkey Alpha1\nrelease Alpha1\n" + hits
                     + "key Alpha1\nrelease Alpha1\nkey T\nrelease T\nwait 10\n"
