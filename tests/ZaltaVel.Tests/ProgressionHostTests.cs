@@ -85,7 +85,8 @@ namespace ZaltaVel.Tests
             Match first = Places(Reply("vg settlement list")).Single(m => m.Groups[1].Value == "1");
             string at = first.Groups[3].Value + ", " + first.Groups[4].Value;
             Assert.Contains("Teleported to place 1 at " + at + ".", Reply("vg settlement tp 1"));
-            Assert.Equal("0", Places(ReplyAfter("vg settlement tp 1", "vg settlement list")).Single(m => m.Groups[1].Value == "1").Groups[5].Value);
+            // once there, the place is read from its heart, which stands 2.5 m from the location's centre
+            Assert.InRange(int.Parse(Places(ReplyAfter("vg settlement tp 1", "vg settlement list")).Single(m => m.Groups[1].Value == "1").Groups[5].Value), 0, 3);
         }
 
         [Fact]

@@ -139,10 +139,10 @@ namespace ZaltaVel.Game.Village54
             for (int i = 0; i < given; i++)
                 taken.Add(new KeyValuePair<string, int>(pkg.ReadString(), Math.Max(0, Math.Min(pkg.ReadInt(), 9999))));
             int coins = Math.Max(0, Math.Min(pkg.ReadInt(), 1000000));
-            // This value is unused but must be read to keep the later fields aligned.
-            pkg.ReadInt();
-            float standing = Mathf.Max(0f, pkg.ReadSingle());
-            float reputation = Mathf.Max(0f, pkg.ReadSingle());
+            int standing = Math.Max(0, pkg.ReadInt());
+            // The food and mead taken are unused but must be read to keep the chain aligned.
+            pkg.ReadSingle();
+            pkg.ReadSingle();
             // P-VAMP-54.6: the delivery's coin chain tokens (absent from
             // older servers: the packet then reads as no chain).
             int chain = pkg.GetPos() < pkg.Size() ? Math.Max(0, Math.Min(pkg.ReadInt(), 99999)) : 0;
@@ -168,11 +168,11 @@ namespace ZaltaVel.Game.Village54
                 MissionClient43b3.GiveCoins(player, coins);
             }
             catch (Exception e) { Plugin.Log.LogWarning("Village needs delivery: reward not given: " + e.Message); }
-            // The delivered message shows when standing or reputation was gained, or when no chain
+            // The delivered message shows when standing was gained, or when no chain
             // message follows, so a delivery always shows at least one message.
-            if (standing + reputation > 0f || chain == 0)
+            if (standing > 0 || chain == 0)
                 VgClient.Show(VgText.Resolve(VgLang.T("$vg_l541_msg_delivered",
-                    Mathf.RoundToInt(standing), Mathf.RoundToInt(reputation), coins)));
+                    standing, coins)));
             if (chain > 0)
                 VgClient.Show(VgText.Resolve(VgLang.T("$vg_l546_msg_chain", chain)));
             if (BoardWindow40.Kind == "mission" && !_board.IsNone())
