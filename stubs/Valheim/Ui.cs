@@ -61,7 +61,9 @@ public class Hud : MonoBehaviour
     {
         GameObject hover = player.GetHoverObject();
         Hoverable hoverable = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
-        m_hoverName.text = hoverable != null ? Localization.instance.Localize(hoverable.GetHoverText()) : "";
+        // Of the hoverables on that object, the first with a text shows (a settler's own, not its Humanoid's empty one).
+        string text = hoverable != null ? Array.Find(Array.ConvertAll(((Component)hoverable).GetComponents<Hoverable>(), h => h.GetHoverText()), t => !string.IsNullOrEmpty(t)) : null;
+        m_hoverName.text = text != null ? Localization.instance.Localize(text) : "";
         WearNTear piece = player.InPlaceMode() && hover != null ? hover.GetComponentInParent<WearNTear>() : null;
         m_pieceHealth.text = piece != null ? "Piece health " + Mathf.RoundToInt(piece.GetHealthPercentage() * 100f) + "%" : "";
     }

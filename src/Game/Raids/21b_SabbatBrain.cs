@@ -177,7 +177,8 @@ namespace ZaltaVel.Game.Raids
             // With no garlic nearby, AwayFrom keeps its last value.
             if (garlicing) AwayFrom = garlicAt;
 
-            Action = RaiderRules.Decide(indoors, age, VgConfig12.FleeSeconds.Value, garlicing);
+            // A guard (no fleeNow by day) decides as by night: it keeps its post.
+            Action = RaiderRules.Decide(indoors || !fleeNow, age, VgConfig12.FleeSeconds.Value, garlicing);
             switch (Action)
             {
                 case RaiderBrainAction.Despawn:

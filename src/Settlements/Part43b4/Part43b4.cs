@@ -214,12 +214,13 @@ namespace ZaltaVel.Settlements.Part43b4
         internal static void Reset() => Captives.Clear();
     }
 
-    // P-VAMP-43b-4b: a captured settler stands still; its AI update is skipped
+    // P-VAMP-43b-4b: a captured settler or trader stands still; its AI update is skipped
     // and the character joins the captive set.
     [HarmonyPatch(typeof(BaseAI), nameof(BaseAI.UpdateAI))]
     static class CaptiveAIPatch
     {
         static readonly int CaptiveHash = "vg_s43_captive".GetStableHashCode();
+        static readonly int TraderHash = Takeover43b.TraderPrefab.GetStableHashCode();
 
         static bool Prefix(BaseAI __instance, ref bool __result)
         {
@@ -228,9 +229,9 @@ namespace ZaltaVel.Settlements.Part43b4
             {
                 var nv = __instance.m_nview;
                 var z = nv != null && nv.IsValid() ? nv.GetZDO() : null;
-                // Non-settler prefabs, and settlers without the captive flag, run their AI as
-                // normal.
-                if (z == null || !Settlers43b4.IsPersonHash(z.GetPrefab())) return true;
+                // Prefabs that are no settler or trader, and those without the captive flag, run
+                // their AI as normal.
+                if (z == null || !Settlers43b4.IsPersonHash(z.GetPrefab()) && z.GetPrefab() != TraderHash) return true;
                 if (z.GetString(CaptiveHash, "").Length == 0) return true;
                 var ch = __instance.m_character;
                 // Called on every AI update while captive; the set ignores repeats.
