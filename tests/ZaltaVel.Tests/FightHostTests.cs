@@ -8,7 +8,8 @@ namespace ZaltaVel.Tests
 {
     // Creatures that think and fight, and a player who walks, through the start: a mortal walks to a deer and kills
     // it, then raiders come at night and the mortal they kill is offered the embrace; by day hunters come to a
-    // vampire's coffin, down the vampire and stake it. Raiders and hunters come 10 m from the base.
+    // vampire's coffin, down the vampire and stake it. Raiders and hunters come 10 m from the base. Vikings Village is left out:
+    // with it Midgard's stone stands, and no raid begins inside a village.
     public class FightHostTests : IClassFixture<FightHostTests.Runs>
     {
         public sealed class Runs : IDisposable
@@ -20,10 +21,10 @@ namespace ZaltaVel.Tests
             {
                 Config(_mortal, "TestkitHunter = KnifeCopper:1", "");
                 Mortal = HostTests.RunHost(_mortal, "wait 2\nclick Start\nwait 2\ndevcommands\nvg testkit hunter\nkey Alpha2\nspawn Deer\nlook Deer\nkey W\nrelease W\n"
-                    + "look Deer\nkey Mouse0\nrelease Mouse0\nkey Mouse0\nrelease Mouse0\nlook Deer\nwait 55\nvg raid start enochians\nwait 20\nscreen", "--players", "Ana,Bo");
+                    + "look Deer\nkey Mouse0\nrelease Mouse0\nkey Mouse0\nrelease Mouse0\nlook Deer\nwait 55\nvg raid start enochians\nwait 20\nscreen", "--players", "Ana,Bo", "--without", "adrian.valheim.vikingsvillage");
                 Config(_vampire, "TestkitVampire = Hammer:1", "HunterChance = 1\nCheckIntervalMinutes = 0.5\n");
                 Vampire = HostTests.RunHost(_vampire, "wait 2\nclick Start\nvg embrace Ana 6 zillahites\nvg testkit vampire\nkey Alpha1\nbuild VampirizmVampireCoffin\n"
-                    + "key Mouse0\nrelease Mouse0\nkey Alpha1\nwait 45", "--players", "Ana,Bo");
+                    + "key Mouse0\nrelease Mouse0\nkey Alpha1\nwait 45", "--players", "Ana,Bo", "--without", "adrian.valheim.vikingsvillage");
             }
 
             private static void Config(string dir, string kit, string raids)
