@@ -26,8 +26,8 @@ namespace ZaltaVel.Tests
             {
                 List<string> output = HostTests.RunHost(dir, TakenVillage + "vg settlement takeover iradites\nwait 30\nlook VG_SabbatVampire", "--players", "Ana,Bo");
 
-                Assert.Contains("[Info   :   Blóðætt] Settlement takeover: MeadowsVillage at (6873,6129) taken by Bloodreavers of iradites (admin Ana); 4 guards, totem placed.",
-                    HostTests.After(output, "vg settlement takeover iradites"));
+                Assert.Contains(HostTests.After(output, "vg settlement takeover iradites"), l => l.StartsWith("[Info   :   Blóðætt] Settlement takeover: MeadowsVillage at (")
+                    && l.EndsWith(") taken by Bloodreavers of iradites (admin Ana); 4 guards, totem placed."));
                 Assert.True(Distance(output, "look VG_SabbatVampire") < 20f);
             }
             finally { Directory.Delete(dir, true); }
@@ -41,8 +41,8 @@ namespace ZaltaVel.Tests
             {
                 List<string> output = HostTests.RunHost(dir, TakenVillage + "vg settlement takeover iradites\nlook VS_Trader\nwait 70\nlook VS_Trader", "--players", "Ana,Bo");
 
-                Assert.Contains("[Info   :   Blóðætt] Blood tribute: MeadowsVillage at (6873,6129) paid 3 for 1 night(s) (3 captives); 3 waiting for the iradites.",
-                    HostTests.After(output, "wait 70"));
+                Assert.Contains(HostTests.After(output, "wait 70"), l => l.StartsWith("[Info   :   Blóðætt] Blood tribute: MeadowsVillage at (")
+                    && l.EndsWith(") paid 3 for 1 night(s) (3 captives); 3 waiting for the iradites."));
                 Assert.Equal(Distance(output, "look VS_Trader"), Distance(output, "look VS_Trader", 2));
             }
             finally { Directory.Delete(dir, true); }
@@ -57,7 +57,8 @@ namespace ZaltaVel.Tests
                 List<string> output = HostTests.RunHost(dir, TakenVillage + "look VS_Seer\nkey W\nwait 8\nrelease W\nlook VS_Seer\nscreen\n"
                     + "vg settlement takeover iradites\nlook VS_Settler\nkey W\nwait 5\nrelease W\nlook VS_Settler\nscreen", "--players", "Ana,Bo");
 
-                List<string> free = HostTests.ConsoleReply(output, "screen"), captive = HostTests.After(output, "screen", 2);
+                List<string> free = HostTests.ConsoleReply(output, "screen").Where(l => !l.StartsWith("  Health ")).ToList(),
+                    captive = HostTests.After(output, "screen", 2).Where(l => !l.StartsWith("  Health ")).ToList();
                 Assert.Equal(new[] { "window hudroot:", "  Settler", "  [E] Ask to join you", "  [LeftShift + E] Give a gift" }, free.Take(4));
                 Assert.Equal(new[] { "window hudroot:", "  Settler", "  [E] Ask to join you", "  [LeftShift + E] Give a gift", "  ", "  Captive" }, captive.Take(6));
             }

@@ -44,6 +44,9 @@ namespace ZaltaVel.Game.Health
                     found && info.Metadata != null ? info.Metadata.Version.ToString() : "",
                     found ? Manifest(info) : "", m.IsRequired, m.OffWithout));
             }
+            Brush76.Brush76Game.ReportHealth();
+            Vcb51.Vcb51Game.ReportHealth();
+            Terrain52.TerrainLock52Game.ReportHealth();
             try
             {
                 List<string> changes = Health22.DescribeChanges(BuildInfoTested.Valheim, Install59Game.RunningValheim, Facts());
