@@ -961,7 +961,8 @@ public class Player : Humanoid
         return true;
     }
 
-    /// <summary>Places the piece where the ghost stands: a new copy of it, with this player as creator.</summary>
+    /// <summary>Places the piece where the ghost stands: a new copy of it, with this player as creator,
+    /// paid with its requirements from the inventory unless the no-cost cheat is on.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece)
     {
@@ -970,6 +971,17 @@ public class Player : Humanoid
         {
             Message(MessageHud.MessageType.Center, "$msg_invalidplacement");
             return false;
+        }
+        foreach (Piece.Requirement req in piece.m_resources)
+        {
+            if (m_noPlacementCost || req.m_resItem == null || m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) >= req.m_amount) continue;
+            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return false;
+        }
+        if (!m_noPlacementCost)
+        {
+            foreach (Piece.Requirement req in piece.m_resources)
+                if (req.m_resItem != null) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
         }
         Vector3 pos = m_placementGhost != null ? m_placementGhost.transform.position : transform.position + transform.forward * 2f;
         Quaternion rot = m_placementGhost != null ? m_placementGhost.transform.rotation : transform.rotation;

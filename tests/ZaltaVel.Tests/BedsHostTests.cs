@@ -59,7 +59,7 @@ namespace ZaltaVel.Tests
             string dir = HostTests.TempDir();
             try
             {
-                List<string> vampire = Run(dir, "[AdminTools]\nTestkitVampire = PickaxeIron:1,Hammer:1\n",
+                List<string> vampire = Run(dir, "[AdminTools]\nTestkitVampire = PickaxeIron:1,Hammer:1,Eitr:10,BlackMarble:20,YggdrasilWood:20,Carapace:10,GiantBloodSack:10,RoundLog:10,Stone:15,Resin:10,DeerMeat:5\n",
                     "vg embrace Ana 6 zillahites\nvg testkit vampire\nspawn DragonEgg\nkey Alpha1\nrelease Alpha1\nlook DragonEgg\nkey E\nrelease E\n"
                     + "spawn Vegvisir\nlook Vegvisir\nkey E\nrelease E\nwait 1\nscreen\nkey Alpha2\nrelease Alpha2\nbuild VG_BloodForgeOfPotential\nkey Mouse0\nrelease Mouse0\n"
                     + "build VG_Spawner_BonePile\nkey Mouse0\nrelease Mouse0\nwait 65\nlook Skeleton");

@@ -20,7 +20,7 @@ namespace ZaltaVel.Tests
             public Run()
             {
                 HostTests.Config(Dir, "kim.pridalio.zaltavel.cfg",
-                    "[AdminTools]\nTestkitHunter = Hammer:1, YggdrasilWood:5, Eitr:15, Silver:10, VG_Garlic:4, KnifeCopper:1\n");
+                    "[AdminTools]\nTestkitHunter = Hammer:1, YggdrasilWood:5, Eitr:15, Silver:10, VG_Garlic:4, KnifeCopper:1, Wood:10, Flint:4\n");
                 // Hotbar: 1 the codex, 2 the hammer, 7 the knife.
                 string swing = "spawn woodwall\nkey Alpha7\nrelease Alpha7\nlook woodwall\nkey Mouse0\nrelease Mouse0\nkey Alpha2\nrelease Alpha2\nscreen\nkey Mouse1\nrelease Mouse1\n";
                 Output = HostTests.RunHost(Dir, "wait 2\nclick Start\nwait 2\nvg testkit hunter\ndevcommands\nvg lair tp Irad\nwait 5\n" + swing

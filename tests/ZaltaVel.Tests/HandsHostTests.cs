@@ -14,7 +14,7 @@ namespace ZaltaVel.Tests
             string dir = HostTests.TempDir();
             try
             {
-                HostTests.Config(dir, "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitVampire = Hammer:1\n");
+                HostTests.Config(dir, "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitVampire = Hammer:1,FineWood:10,Bloodbag:5\n");
                 List<string> output = HostTests.RunHost(dir, "vg embrace Ana 6 zillahites\nvg testkit vampire\nkey Alpha1\nbuild blood_altar\nkey Mouse0\nrelease Mouse0\n"
                     + "build VG_LineageBoard\nkey Mouse0\nlook VG_LineageBoard\nkey E\nscreen", "--players", "Ana,Bo");
 

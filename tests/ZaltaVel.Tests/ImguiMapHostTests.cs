@@ -47,7 +47,7 @@ namespace ZaltaVel.Tests
             string dir = HostTests.TempDir();
             try
             {
-                HostTests.Config(dir, "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitHunter = Hammer:1\n");
+                HostTests.Config(dir, "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitHunter = Hammer:1,Stone:40,Crystal:8,TrophySGolem:1\n");
                 List<string> output = HostTests.RunHost(dir, "wait 2\nclick Start\nwait 2\nvg testkit hunter\nkey Alpha2\nbuild ClanWars_Ward\nkey Mouse0\nrelease Mouse0\n"
                     + "build VG_Spawner_GolemCairn\nkey Mouse0\nrelease Mouse0\nlook VG_Spawner_GolemCairn\nkey E\nrelease E\n"
                     + "map 180 -980\nmap 190 -1000\nmap 150 -1010\nkey Return\nrelease Return\nwait 12\nkey M\nrelease M\nscreen", "--players", "Ana,Bo");

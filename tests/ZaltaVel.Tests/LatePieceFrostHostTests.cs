@@ -6,20 +6,27 @@ using Xunit;
 
 namespace ZaltaVel.Tests
 {
-    // Through the start: the black-marble coffin, added to Jötunn after the pieces were registered, built with the hammer
-    // and slept in under a roof; Nidavellir's gate hall in the frost cave's freezing weather, mild again outside.
+    // Through the start: the black-marble coffin, added to Jötunn after the pieces were registered, refused without its recipe's
+    // materials, then built with the hammer (the materials taken) and slept in under a roof; Nidavellir's gate hall in the frost
+    // cave's freezing weather, mild again outside.
     public class LatePieceFrostHostTests
     {
         [Fact]
         public void AVampireBuildsTheBlackMarbleCoffinAndWakesRestedWithItsMinutes()
         {
-            string dir = HostTests.Config(HostTests.TempDir(), "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitVampire = Hammer:1\n");
+            // The hammer from the hunter kit, the coffin's recipe (its default) from the vampire kit.
+            string dir = HostTests.Config(HostTests.TempDir(), "kim.pridalio.zaltavel.cfg", "[AdminTools]\nTestkitHunter = Hammer:1\nTestkitVampire = BlackMarble:20,Bloodbag:10,GiantBloodSack:2\n");
             try
             {
-                List<string> output = HostTests.RunHost(dir, "devcommands\nvg embrace Ana 6 zillahites\nvg testkit vampire\nkey Alpha1\nbuild VG_Coffin_BlackMarble\nkey Mouse0\nrelease Mouse0\n"
-                    + "key W\nwait 1.5\nrelease W\nspawn wood_roof_45\nlook VG_Coffin_BlackMarble\nkey E\nrelease E\nwait 11\nkey E\nrelease E\nwait 15\nscreen", "--players", "Ana");
+                List<string> output = HostTests.RunHost(dir, "devcommands\nvg embrace Ana 6 zillahites\nvg testkit hunter\nkey Alpha1\nbuild VG_Coffin_BlackMarble\nkey Mouse0\nrelease Mouse0\n"
+                    + "vg testkit vampire\nkey Mouse0\nrelease Mouse0\n"
+                    + "key W\nwait 1.5\nrelease W\nspawn wood_roof_45\nlook VG_Coffin_BlackMarble\nkey E\nrelease E\nwait 11\nkey E\nrelease E\nwait 15\nkey Tab\nrelease Tab\nscreen", "--players", "Ana");
 
+                Assert.Contains("[message] $msg_missingrequirement", HostTests.After(output, "key Mouse0"));
+                Assert.DoesNotContain("[message] $msg_missingrequirement", HostTests.After(output, "key Mouse0", 2));
                 Assert.Contains("[message] $msg_spawnpointset", HostTests.After(output, "key E"));
+                // The materials went into the coffin: the hammer and the codex are all that is carried.
+                Assert.Contains("  Carrying: $item_hammer x1, Codex of the blood x1", HostTests.ConsoleReply(output, "screen"));
                 string rested = HostTests.ConsoleReply(output, "screen").Single(l => l.Trim().StartsWith("$se_rested_name ", StringComparison.Ordinal));
                 // Eight minutes of Rested and the black-marble coffin's fifteen, more than the vampire coffin's ten would give.
                 Assert.True(int.Parse(rested.Trim().Split(' ')[1].TrimEnd('s')) > 1080, rested);
