@@ -17,7 +17,7 @@ namespace ZaltaVel.Tests
             try
             {
                 HostTests.Config(dir, "kim.pridalio.zaltavel.cfg",
-                    "[AdminTools]\nTestkitHunter = Hammer:1, DvergrKey:1, VG_HuntSilverSword_Mistlands:1, Upgrader5Weapon:3, YggdrasilWood:40, Eitr:99, Silver:60, VG_Garlic:40\n");
+                    "[AdminTools]\nTestkitHunter = Hammer:1, DvergrKey:1, VG_HuntSilverSword_Mistlands:1, Upgrader5Weapon:3, YggdrasilWood:60, Eitr:99, Silver:60, VG_Garlic:60, Wood:10, Flint:4, BlackMarble:20, Carapace:10\n");
                 string bench = string.Concat(new[] { 1, 2, 3 }.Select(q => "click Upgrade Silvered sword (quality " + q + ")\nclick Craft\nwait 2\n"));
                 List<string> output = HostTests.RunHost(dir, "wait 2\nclick Start\nwait 2\nvg testkit hunter\nkey Alpha2\nrelease Alpha2\n"
                     + "build VG_HunterBench\nkey Mouse0\nrelease Mouse0\nlook VG_HunterBench\nkey E\nrelease E\n" + bench + "key Escape\nrelease Escape\n"
