@@ -2,6 +2,7 @@
 // effects (SEMan, StatusEffect, SE_Stats), skills and the creature AI and parts src/ reads.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -972,17 +973,13 @@ public class Player : Humanoid
             Message(MessageHud.MessageType.Center, "$msg_invalidplacement");
             return false;
         }
-        foreach (Piece.Requirement req in piece.m_resources)
+        Piece.Requirement[] cost = m_noPlacementCost ? new Piece.Requirement[0] : piece.m_resources.Where(req => req.m_resItem != null).ToArray();
+        if (cost.Any(req => m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount))
         {
-            if (m_noPlacementCost || req.m_resItem == null || m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) >= req.m_amount) continue;
             Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
             return false;
         }
-        if (!m_noPlacementCost)
-        {
-            foreach (Piece.Requirement req in piece.m_resources)
-                if (req.m_resItem != null) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
-        }
+        foreach (Piece.Requirement req in cost) m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
         Vector3 pos = m_placementGhost != null ? m_placementGhost.transform.position : transform.position + transform.forward * 2f;
         Quaternion rot = m_placementGhost != null ? m_placementGhost.transform.rotation : transform.rotation;
         GameObject placed = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);

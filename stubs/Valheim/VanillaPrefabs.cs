@@ -6,6 +6,7 @@
 // the weathers (EnvMan.Awake) take them from the table below, so they exist before the world start's events.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 internal static class VanillaPrefabs
@@ -225,7 +226,7 @@ internal static class VanillaPrefabs
                         // Its attacks are the table's entries, also when another entry leads to it (an altar's boss).
                         string[] own = (EntryOf(name).Key ?? name).Split('>');
                         var attacks = new List<GameObject>();
-                        for (int i = 1; i < own.Length; i++) attacks.Add(Get(EntryOf(own[i]).Key, EntryOf(own[i]).Value));
+                        foreach (string attack in own.Skip(1)) { KeyValuePair<string, string> item = EntryOf(attack); attacks.Add(Get(item.Key, item.Value)); }
                         humanoid.m_defaultItems = attacks.Count > 0 ? attacks.ToArray() : new[] { Get(name + "_attack", "OneHandedWeapon") };
                     }
                     go.AddComponent<MonsterAI>();
