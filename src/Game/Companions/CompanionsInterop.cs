@@ -478,10 +478,14 @@ namespace ZaltaVel.Game.Companions
             {
                 if (_ownerPlayer != null)
                 {
-                    answered = true;
-                    if (_ownerPlayer.GetValue(companion, null) == p)
+                    Player owner = _ownerPlayer.GetValue(companion, null) as Player;
+                    if (owner != null)
                     {
-                        return true;
+                        answered = true;
+                        if (owner == p)
+                        {
+                            return true;
+                        }
                     }
                 }
             }
