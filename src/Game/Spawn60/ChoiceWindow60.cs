@@ -669,7 +669,7 @@ namespace ZaltaVel.Game.Spawn60
             {
                 if (!string.IsNullOrEmpty(c.Rov.About))
                 {
-                    s.Append(Head(TokHeadRov)).Append(c.Rov.About).Append('\n');
+                    s.Append(Head(TokHeadRov)).Append(VgText.Resolve(c.Rov.About)).Append('\n');
                 }
 
                 s.Append(Head(TokHeadPowers));
@@ -689,7 +689,7 @@ namespace ZaltaVel.Game.Spawn60
                 }
                 foreach (var line in c.Rov.Weaknesses)
                 {
-                    s.Append("• ").Append(line).Append('\n');
+                    s.Append("• ").Append(VgText.Resolve(line)).Append('\n');
                 }
             }
 
