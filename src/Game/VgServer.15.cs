@@ -107,11 +107,14 @@ namespace ZaltaVel.Game
                         }
                     }
 
-                    // The index given is Living + Incoming - 1, so with 4 living and 2 incoming
-                    // the newcomer gets home index 5. The bed lists are gathered fresh for each
-                    // settler from what stands in the taking place now.
+                    // Assign already counts every settler of this fall sent to the same place in
+                    // Incoming, so the index given is Living + Incoming minus those settlers plus
+                    // the ones already sent: with 4 living and 2 incoming from this fall the first
+                    // newcomer gets home index 4 and the next 5. The bed lists are gathered fresh
+                    // for each settler from what stands in the taking place now.
+                    int earlier = byPlace.TryGetValue(assigned[i], out int sent) ? sent : 0;
                     ZaltaVel.Logic.Settlements43.Takeover43b.HomeSpot(
-                        taker.Living + taker.Incoming - 1, bedsX, bedsZ, target.X, target.Z, out float hx, out float hz);
+                        taker.Living + taker.Incoming - assigned.Count(a => a == assigned[i]) + earlier, bedsX, bedsZ, target.X, target.Z, out float hx, out float hz);
                     dest = Ground53_4(new Vector3(hx, target.Y, hz));
                     // State 1 means heading to a taking place and state 2 means scattering.
                     // Arrive53_4 and the rescan both read these values.
