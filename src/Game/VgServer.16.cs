@@ -55,6 +55,7 @@ namespace ZaltaVel.Game
                     // The definition is read before the destroy because the message and the log
                     // line need it.
                     var def = SpawnerByHash[z.GetPrefab()];
+                    z.SetOwner(ZDOMan.GetSessionID());
                     ZDOMan.instance.DestroyZDO(z);
                     // Only an online builder gets a message. The log line is written either way.
                     var o = FindOnlineByPlayerId(group.Key.Builder);
@@ -117,6 +118,7 @@ namespace ZaltaVel.Game
                 var removed = 0;
                 foreach (var z in all.Where(z => BuilderOf(z) == target.PlayerId))
                 {
+                    z.SetOwner(ZDOMan.GetSessionID());
                     ZDOMan.instance.DestroyZDO(z);
                     removed++;
                 }
