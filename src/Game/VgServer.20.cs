@@ -980,9 +980,14 @@ namespace ZaltaVel.Game
             }
             float num = pkg.ReadSingle();
             float num2 = pkg.ReadSingle();
+            if (onlinePlayer.Zdo != null)
+            {
+                num2 = onlinePlayer.Zdo.GetFloat(ZDOVars.s_maxHealth, num2);
+            }
             float num3 = ZdoHealth(onlinePlayer.Zdo);
-            // The client reports its own health and max health. When the server has a health value
-            // and the two differ by more than the larger of 5 points or 10% of the reported max,
+            // The client reports its own health and max health, and the server's stored max health
+            // replaces the reported one when present. When the server has a health value and the
+            // two differ by more than the larger of 5 points or 10% of the max,
             // the server value is used instead. Example: max 200 gives a tolerance of 20, so a
             // client claim of 50 against a server value of 80 (off by 30) is replaced by 80.
             if (num3 > 0f && System.Math.Abs(num3 - num) > System.Math.Max(5f, num2 * 0.1f))
