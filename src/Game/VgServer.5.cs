@@ -21,6 +21,7 @@ namespace ZaltaVel.Game
             // zero or negative count reads no ids, and any ids past the cap are left unread in the
             // package.
             var n = Math.Min(pkg.ReadInt(), max);
+            var taken = new HashSet<long>();
             for (var i = 0; i < n; i++)
             {
                 var z = ZDOMan.instance.GetZDO(pkg.ReadZDOID());
@@ -28,7 +29,7 @@ namespace ZaltaVel.Game
                 // because only players found online can be sent the exposure.
                 var pid = z?.GetLong(ZDOVars.s_playerID, 0L) ?? 0L;
                 var op = pid != 0L ? FindOnlineByPlayerId(pid) : null;
-                if (op == null || !VgState.IsVampire(z)) continue;
+                if (op == null || !VgState.IsVampire(z) || !taken.Add(pid)) continue;
                 var dif = z.GetPosition() - at;
                 if (HunterTools37.InReach(dif.x, dif.y, dif.z, radius, 2f)) yield return op;
             }
