@@ -1913,7 +1913,7 @@ namespace ZaltaVel.Logic.Build
 
         public static List<PlacedPiece> SmokeVent(RoofResult roof, PlacedPiece fire, float reach = 1f)
         {
-            List<PlacedPiece> vent = SmokeHole(roof, fire, reach);
+            List<PlacedPiece> vent = roof == null ? new List<PlacedPiece>() : SmokeHole(roof, fire, reach);
             // The fallback runs only when no ridge piece is near the fire and the roof has slopes.
             if (vent.Count > 0 || roof == null || roof.Slopes.Count == 0)
                 return vent;
@@ -2442,6 +2442,7 @@ namespace ZaltaVel.Logic.Build
             // The old pieces stay in Result; the caller skips them through this list.
             skip.AddRange(wall.Walls);
             skip.AddRange(wall.Doors);
+            skip.AddRange(wall.Windows);
 
             PieceVec from = wall.From, dir = wall.Dir;
             PieceVec At(float t) { return new PieceVec(from.X + dir.X * t, wall.BaseY, from.Z + dir.Z * t); }
