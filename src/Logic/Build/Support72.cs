@@ -189,6 +189,7 @@ public static class Support72
         return System.Linq.Enumerable.ToList(
             System.Linq.Enumerable.Select(pieces, p => {
         // Shifted copies are returned, so the caller's pieces are never moved.
+        if (p == null) { return null; }
         RealPiece51R rp = new RealPiece51R{Prefab=p.Prefab,X=p.X,Y=p.Y + drop,Z=p.Z,Rot=p.Rot,Scale=p.Scale};
                 return rp;
             } ));
