@@ -147,6 +147,21 @@ namespace ZaltaVel.Tests
             Assert.Equal(plan.Buildings, l.Markers.Count(m => m.Type == "bp-house"));
             Assert.All(l.Pieces, p => Assert.True(KitCatalogue49A.Default.Contains(p.Prefab), p.Prefab));
         }
+
+        [Fact]
+        public void YardGateStandsOnTheFenceEdgeOfItsGateSide()
+        {
+            var req = new VillageRequest51 { Kind = VillageKind51.Steading, Biome = VillageBiome51.Plains, Seed = 4303, Height = (x, z) => 30f };
+            VillagePlan51 plan = VillagePlanner.Plan(req);
+            LayoutFile47 l = VillageLayout51.Build(plan, KitCatalogue49A.Default);
+            Assert.Contains(plan.Yards, y => y.GateSide == Side.MinusZ);
+            Assert.All(plan.Yards, y =>
+            {
+                LayoutPiece47 gate = Assert.Single(l.Pieces, p => p.Part == y.Kind + "#" + y.Index && p.Prefab == "wood_gate");
+                float edge = y.GateSide == Side.MinusZ ? y.Rect.Z0 : y.GateSide == Side.PlusZ ? y.Rect.Z1 : y.GateSide == Side.MinusX ? y.Rect.X0 : y.Rect.X1;
+                Assert.Equal(edge, y.GateSide == Side.MinusZ || y.GateSide == Side.PlusZ ? gate.Pos[2] : gate.Pos[0], 2);
+            });
+        }
     }
 
     public class Logic7CityAndPhotoTests

@@ -200,9 +200,9 @@ namespace ZaltaVel.Logic.Build
             k.Part = y.Kind + "#" + y.Index.ToString(CultureInfo.InvariantCulture);
             KitRect r = y.Rect;
             PieceVec[] c = { new PieceVec(r.X0, 0f, r.Z0), new PieceVec(r.X1, 0f, r.Z0), new PieceVec(r.X1, 0f, r.Z1), new PieceVec(r.X0, 0f, r.Z1) };
-            int gateEdge = y.GateSide == Side.MinusX ? 0 : y.GateSide == Side.PlusX ? 1 : y.GateSide == Side.PlusZ ? 2 : 3;
-            // Edges 0 and 2 run along X and the others along Z. MinusX maps to 0, PlusX to 1,
-            // PlusZ to 2, and any other side to 3.
+            int gateEdge = y.GateSide == Side.MinusX ? 3 : y.GateSide == Side.PlusX ? 1 : y.GateSide == Side.PlusZ ? 2 : 0;
+            // Edges 0 and 2 run along X and the others along Z. MinusX maps to 3, PlusX to 1,
+            // PlusZ to 2, and any other side to 0.
             float span = gateEdge == 0 || gateEdge == 2 ? r.Width : r.Depth;   // the gate runs along this edge
             // The gate length is always odd. Example: a 10 m edge gives 2*floor(2.5) + 1 = 5.
             float len = 2f * (float)Math.Floor(span / 4f) + 1f;
