@@ -1230,6 +1230,12 @@ namespace ZaltaVel.Logic.Build
             }
             else
             {
+                // Unwalled villages keep yard centres outside half the village's diameter.
+                if (KitMath.Flat(new PieceVec(r.CentreX, 0f, r.CentreZ)).Length < limit)
+                {
+                    return false;
+                }
+
                 // Unwalled villages keep yards 2 m clear of every plot and of the square.
                 foreach (var p in plan.Plots)
                 {
