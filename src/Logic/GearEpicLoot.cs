@@ -82,7 +82,7 @@ namespace ZaltaVel.Logic
                 }
                 // The search starts at index 1 so a leading minus stays a sign: "-5" is one value,
                 // and "-5-3" reads as -5 to 3.
-                int dash = range.IndexOf('-', 1);
+                int dash = range.Length > 1 ? range.IndexOf('-', 1) : -1;
                 float min, max;
                 // A single number is both ends: "Rare=5" gives 5-5/1.
                 if (dash < 0) { if (!F(range, out min)) { errors?.Add($"'{part}' is not min-max"); continue; } max = min; }

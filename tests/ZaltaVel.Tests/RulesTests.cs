@@ -344,6 +344,15 @@ namespace ZaltaVel.Tests
             Assert.Null(ConfigValidation22.CheckMinMax("Raids", "RaiderPackMin", 3, "RaiderPackMax", 3, "raised"));
         }
 
+        [Fact]
+        public void AnEmptyEpicLootValueIsReportedAndKeepsItsDefault()
+        {
+            var errors = new List<string>();
+            EffectRange[] values = GearEpicLoot.ParseValues("Magic=2-4, Rare=", GearEpicLoot.ParseValues("Rare=3-6", null, null), errors);
+            Assert.Contains("'Rare=' is not min-max", Assert.Single(errors));
+            Assert.Equal(3f, values[System.Array.IndexOf(GearIds.EpicLootRarities, "Rare")].Min);
+        }
+
         // ---------- villages and lairs ----------
 
         [Fact]
