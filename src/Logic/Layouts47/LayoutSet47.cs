@@ -200,9 +200,12 @@ namespace ZaltaVel.Logic.Layouts47
                 entry.Problems.AddRange(problems);
                 if (source == LayoutEntry47.SourceDefault)
                 {
-                    // This stores the entry directly, over any entry of that name, so it lists as
+                    // This stores the entry directly, unless an earlier file has that name, so it lists as
                     // invalid. Returning null skips Load's duplicate check and log.
-                    set.ByName[entry.Name] = entry;
+                    if (!set.ByName.ContainsKey(entry.Name))
+                    {
+                        set.ByName[entry.Name] = entry;
+                    }
                     set.Log.Add("invalid default " + path + ": " + string.Join("; ", problems.ToArray()) + ". It is not built.");
                     return null;
                 }
