@@ -5,6 +5,7 @@ using ZaltaVel.Logic.Build;
 using ZaltaVel.Logic.Lairs45;
 using ZaltaVel.Logic.Layouts47;
 using ZaltaVel.Logic.Nidavellir100;
+using ZaltaVel.Logic.Perf101;
 using ZaltaVel.Logic.Photo94;
 
 namespace ZaltaVel.Tests
@@ -192,6 +193,22 @@ namespace ZaltaVel.Tests
             Assert.Equal(items.Select(i => i.Kind + " " + i.Sheet), back.Items.Select(i => i.Kind + " " + i.Sheet));
             Assert.Equal(1, back.NextIndex());
             Assert.Equal(3, items.Select(i => i.Sheet).Distinct().Count());
+        }
+
+        private struct IntAccess : IPrefabAccess101<int>
+        {
+            public int Prefab(int o) { return o; }
+            public bool Valid(int o) { return true; }
+        }
+
+        // More filled sectors than one call's budget, the first one filled too: each object once.
+        [Fact]
+        public void PrefabScanFindsEachObjectOnce()
+        {
+            var sectors = new List<int>[PrefabScan101.SectorsPerCall + 2];
+            for (int i = 0; i < sectors.Length; i++) { sectors[i] = new List<int> { 7, 8 }; }
+            List<int>[] found = PrefabScan101.All(new IntAccess(), sectors, null, new[] { 7 });
+            Assert.Equal(sectors.Length, found[0].Count);
         }
     }
 }

@@ -17,8 +17,7 @@ namespace ZaltaVel.Logic.Perf101
             // One list per hash, in the order of hashes.
             List<T>[] lists = new List<T>[hashes.Length];
             for (int i = 0; i < lists.Length; i++) { lists[i] = new List<T>(); }
-            // Step reads sectors[0] once the sectors are done, so an empty array must not reach
-            // it.
+            // An empty array has no sectors to scan, so it returns the empty lists at once.
             if (sectors == null || sectors.Length == 0) { return lists; }
             int i0 = 0;
             // Runs every step back to back, so this call keeps no frame budget.
@@ -35,7 +34,6 @@ namespace ZaltaVel.Logic.Perf101
         {
             if (index >= sectors.Length)
             {
-                if (sectors[0] != null) { AddMatches(access, sectors[0], hashes, lists); }
                 if (portals != null)
                 {
                     foreach (List<T> p in portals)
@@ -54,7 +52,7 @@ namespace ZaltaVel.Logic.Perf101
                 if (list != null)
                 {
                     AddMatches(access, list, hashes, lists);
-                    if (++done > SectorsPerCall) { break; }
+                    if (++done > SectorsPerCall) { index++; break; }
                 }
                 index++;
             }
@@ -110,10 +108,6 @@ namespace ZaltaVel.Logic.Perf101
         {
             if (index >= sectors.Length)
             {
-                if (sectors[0] != null)
-                {
-                    foreach (T o in sectors[0]) { if (access.Prefab(o) == hash) { zdos.Add(o); } }
-                }
                 if (portals != null)
                 {
                     foreach (List<T> p in portals)
@@ -132,7 +126,7 @@ namespace ZaltaVel.Logic.Perf101
                 if (list != null)
                 {
                     foreach (T o in list) { if (access.Prefab(o) == hash) { zdos.Add(o); } }
-                    if (++done > SectorsPerCall) { break; }
+                    if (++done > SectorsPerCall) { index++; break; }
                 }
                 index++;
             }
