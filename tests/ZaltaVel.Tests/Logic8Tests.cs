@@ -192,5 +192,17 @@ namespace ZaltaVel.Tests
             Assert.True(job.Full);
             Assert.Equal(UpgradeVerdict53_2.NoJob, Houses53_2.CheckDeliver(true, 4f, true, job));
         }
+
+        // A stationary piece re-added as a mover at the same spot is held to the mover reach at once.
+        [Fact]
+        public void CachedSearchSeesAPieceTurnedMover()
+        {
+            var index = new SearchIndex44<Piece44>(32f);
+            var chest = new Piece44 { Id = 1, Kind = SearchKind44.Container, X = 10f };
+            index.Add(chest, SearchKind44.Container, 10f, 0f, 0f);
+            Assert.Empty(index.Cached(SearchKind44.Container, 0f, 0f, 0f, 5f, 20f));
+            index.Add(chest, SearchKind44.Container, 10f, 0f, 0f, true);
+            Assert.Equal(new[] { chest }, index.Cached(SearchKind44.Container, 0f, 0f, 0f, 5f, 20f));
+        }
     }
 }

@@ -161,7 +161,13 @@ namespace ZaltaVel.Logic.Settlements43
             {
                 // Re-adding an existing item only moves it. Kind and Seq stay as they were, and
                 // the mover flag can be turned on here but never off.
-                if (mover && !existing.Mover) { existing.Mover = true; _movers.Add(item); }
+                if (mover && !existing.Mover)
+                {
+                    existing.Mover = true;
+                    _movers.Add(item);
+                    Bucket mb = BucketFor(existing.Kind, existing.Cell, false);
+                    if (mb != null) mb.Stamp = ++_stamp;
+                }
                 Move(item, x, y, z);
                 return;
             }
