@@ -26,7 +26,8 @@ namespace ZaltaVel.Tests
             public List<string> Unlocks = new List<string>();
             public int Saves;
             public IList<Unlocks61Online> Online() { return On; }
-            public string PlatformOf(long playerId) { return ""; }
+            public string Known = "";
+            public string PlatformOf(long playerId) { return Known; }
             public void Message(long uid, string packed) { }
             public void SaveRegister() { Saves++; }
             public void Log(string line) { }
@@ -50,6 +51,19 @@ namespace ZaltaVel.Tests
             Assert.False(svc.IsUnlocked("Steam_1", 7, "Trenta"));     // "never" stays locked
             Assert.Equal(new[] { "Steam_1/Dvergar" }, host.Unlocks);
             Assert.True(host.Saves > 0);
+        }
+
+        [Fact]
+        public void PlaytimeOfAPlayerWithAnEmptyLauncherPlatformGoesToTheKnownPlatform()
+        {
+            var host = new UnlockHost { Rules = UnlockRules61.Build(true, "biome=Meadows", "never", ""), Known = "Steam_1" };
+            host.On.Add(new Unlocks61Online { Uid = 9, PlayerId = 7, Platform = "", Biome = "Meadows", Name = "Ana" });
+            var svc = new Unlocks61Server(host);
+
+            svc.Tick(1);
+            svc.OnMission(7);
+            Assert.Equal(new[] { "Steam_1" }, host.Store.Keys.ToArray());
+            Assert.Equal(new[] { "Steam_1/Dvergar" }, host.Unlocks);
         }
 
         [Fact]

@@ -160,7 +160,7 @@ namespace ZaltaVel.Logic.Unlocks61
             foreach (Unlocks61Online o in _host.Online() ?? new List<Unlocks61Online>())
             {
                 if (o == null || o.PlayerId == 0) continue;
-                string key = UnlockRules61.KeyOf(o.Platform, o.PlayerId);
+                string key = string.IsNullOrEmpty(o.Platform) ? KeyOfPlayer(o.PlayerId) : UnlockRules61.KeyOf(o.Platform, o.PlayerId);
                 if (key == null || !credited.Add(key)) continue; // one account is credited once per tick
                 UnlockProgress61 p = Get(key, true);
                 p.NoteCharacter(o.PlayerId, o.Name);
@@ -214,7 +214,7 @@ namespace ZaltaVel.Logic.Unlocks61
                     if (c != null && c.PlayerId == pid) { o = c; break; }
                 }
                 // A participant missing from the online list is keyed with no platform.
-                string key = UnlockRules61.KeyOf(o == null ? null : o.Platform, pid);
+                string key = o != null && string.IsNullOrEmpty(o.Platform) ? KeyOfPlayer(pid) : UnlockRules61.KeyOf(o == null ? null : o.Platform, pid);
                 UnlockProgress61 p = Get(key, true);
                 if (p == null) continue;
                 p.NoteCharacter(pid, o == null ? null : o.Name);
