@@ -167,6 +167,20 @@ namespace ZaltaVel.Tests
         }
 
         [Fact]
+        public void NeedsStorePackedAndSavedIsNotAddedAgainOnLoad()
+        {
+            VillageLife54.ResetForTests();
+            string site = VillageLife54.HeartSite(120f, -34f);
+            string saved = null;
+            VillageLife54.Loader = s => saved;
+            VillageLife54.Deliver(site, new Dictionary<string, int> { { "CookedMeat", 5 } },
+                out _, out float food, out _, out _, out _);
+            saved = VillageLife54.Pack(site);
+            Assert.Equal(food, VillageLife54.Stored(site, "food"));
+            VillageLife54.ResetForTests();
+        }
+
+        [Fact]
         public void UpgradeMaterialsParseAndRefuseBrokenEntries()
         {
             var errors = new List<string>();

@@ -344,7 +344,11 @@ namespace ZaltaVel.Logic.Village54
         /// </summary>
         public static string Pack(string site)
         {
-            return Record(site).Pack();
+            var r = Record(site);
+            var text = r.Pack();
+            // Once packed, the record holds what a later load would read back, so it is not merged again.
+            r.Loaded = true;
+            return text;
         }
 
         /// Wipes every village record, loaded and ready to save.
