@@ -83,6 +83,16 @@ namespace ZaltaVel.Tests
             Assert.StartsWith("[" + ChecksExt50Door.DoorCollider + "] marker 1", Assert.Single(e.CheckWarnings));
             Assert.Contains(set.Log, line => line.StartsWith("checks vault (default): 1 finding") && line.EndsWith(": 1 door-collider (1 error)"));
         }
+
+        [Fact]
+        public void VillageLifeKeepsItemsOnlyUpToTheFillShare()
+        {
+            var l = new LayoutFile47 { Name = "life-t" };
+            for (int i = 1; i <= 3; i++)
+                l.Markers.Add(new LayoutMarker47 { Type = "flatten", Pos = new[] { i * 10f, 0f, 0f }, Data = "part=life56#" + i + " garden;life=garden;share=0.08" });
+            // With the default share of 0.2, two items of 0.08 fit and a third would pass it.
+            Assert.Equal(2, ZaltaVel.Logic.Village56.VillageLife56_2.Selection(l, new ZaltaVel.Logic.Village56.LifeSettings56_2()).Count);
+        }
     }
 
     public class Logic7LairTests

@@ -730,7 +730,7 @@ namespace ZaltaVel.Logic.Village56 {
               // selection, so a smaller later item never fills the gap. Switched-off or disallowed
               // kinds are skipped without ending it, so what is kept is always a run from the head
               // of the allowed items, in item order.
-              if (used + e.Share * PlanShare > s.FillShare + 1e-6f) break;     // at or under the share, from the head
+              if (used + e.Share > s.FillShare + 1e-6f) break;     // at or under the share, from the head
               set.Add(e.Part);
               used += e.Share;
             }
