@@ -429,7 +429,7 @@ namespace ZaltaVel.Logic.Village58
                 // skipped.
                 missing.RemoveAt(i--);
             }
-            if (build.Count == 0) b.Repair = 0;
+            if (build.Count == 0 && whole > 0) b.Repair = 0;
             else b.Repair -= build.Count;
             return build;
         }
