@@ -41,6 +41,8 @@ namespace ZaltaVel.Settlements.Index44
             // ask again at once.
             if (NextAsk.Count > 256) NextAsk.Clear();
 
+            if (AskedDest.Count > 256) AskedDest.Clear();
+            AskedDest[zdo.m_uid] = destination;
             VgNet.ToServer("VG_S44_CourierPlace", VgNet.Pkg(zdo.m_uid));
         }
 
@@ -61,6 +63,10 @@ namespace ZaltaVel.Settlements.Index44
             // A reply about a crate whose ZDO is not known here is dropped.
             if (zdo == null) return;
 
+            // The answer is stamped with the destination that was asked about, not the current one.
+            Vector3 asked;
+            if (!AskedDest.TryGetValue(id, out asked)) return;
+
             if (Answers.Count > 256) Answers.Clear();
             Answers[id] = new Answer
             {
@@ -68,7 +74,7 @@ namespace ZaltaVel.Settlements.Index44
                 Kind = kind,
                 Center = center,
                 Reach = reach,
-                Dest = zdo.GetVec3("vs_cdest", Vector3.zero),
+                Dest = asked,
                 At = Time.time,
             };
         }
@@ -157,6 +163,7 @@ namespace ZaltaVel.Settlements.Index44
             Answers.Remove(id);
             NextAsk.Remove(id);
             WaitingSince.Remove(id);
+            AskedDest.Remove(id);
         }
 
         internal static void Reset()
@@ -164,6 +171,7 @@ namespace ZaltaVel.Settlements.Index44
             Answers.Clear();
             NextAsk.Clear();
             WaitingSince.Clear();
+            AskedDest.Clear();
         }
 
         private sealed class Answer
@@ -179,6 +187,7 @@ namespace ZaltaVel.Settlements.Index44
         private static readonly Dictionary<ZDOID, Answer> Answers = new Dictionary<ZDOID, Answer>();
         private static readonly Dictionary<ZDOID, float> NextAsk = new Dictionary<ZDOID, float>();
         private static readonly Dictionary<ZDOID, float> WaitingSince = new Dictionary<ZDOID, float>();
+        private static readonly Dictionary<ZDOID, Vector3> AskedDest = new Dictionary<ZDOID, Vector3>();
     }
 
     /// <summary>
