@@ -5,6 +5,7 @@ using ZaltaVel.Logic.Build;
 using ZaltaVel.Logic.Lairs45;
 using ZaltaVel.Logic.Layouts47;
 using ZaltaVel.Logic.Nidavellir100;
+using ZaltaVel.Logic.Perf101;
 using ZaltaVel.Logic.Photo94;
 
 namespace ZaltaVel.Tests
@@ -82,6 +83,16 @@ namespace ZaltaVel.Tests
             Assert.StartsWith("[" + ChecksExt50Door.DoorCollider + "] marker 1", Assert.Single(e.CheckWarnings));
             Assert.Contains(set.Log, line => line.StartsWith("checks vault (default): 1 finding") && line.EndsWith(": 1 door-collider (1 error)"));
         }
+
+        [Fact]
+        public void VillageLifeKeepsItemsOnlyUpToTheFillShare()
+        {
+            var l = new LayoutFile47 { Name = "life-t" };
+            for (int i = 1; i <= 3; i++)
+                l.Markers.Add(new LayoutMarker47 { Type = "flatten", Pos = new[] { i * 10f, 0f, 0f }, Data = "part=life56#" + i + " garden;life=garden;share=0.08" });
+            // With the default share of 0.2, two items of 0.08 fit and a third would pass it.
+            Assert.Equal(2, ZaltaVel.Logic.Village56.VillageLife56_2.Selection(l, new ZaltaVel.Logic.Village56.LifeSettings56_2()).Count);
+        }
     }
 
     public class Logic7LairTests
@@ -147,6 +158,21 @@ namespace ZaltaVel.Tests
             Assert.Equal(plan.Buildings, l.Markers.Count(m => m.Type == "bp-house"));
             Assert.All(l.Pieces, p => Assert.True(KitCatalogue49A.Default.Contains(p.Prefab), p.Prefab));
         }
+
+        [Fact]
+        public void YardGateStandsOnTheFenceEdgeOfItsGateSide()
+        {
+            var req = new VillageRequest51 { Kind = VillageKind51.Steading, Biome = VillageBiome51.Plains, Seed = 4303, Height = (x, z) => 30f };
+            VillagePlan51 plan = VillagePlanner.Plan(req);
+            LayoutFile47 l = VillageLayout51.Build(plan, KitCatalogue49A.Default);
+            Assert.Contains(plan.Yards, y => y.GateSide == Side.MinusZ);
+            Assert.All(plan.Yards, y =>
+            {
+                LayoutPiece47 gate = Assert.Single(l.Pieces, p => p.Part == y.Kind + "#" + y.Index && p.Prefab == "wood_gate");
+                float edge = y.GateSide == Side.MinusZ ? y.Rect.Z0 : y.GateSide == Side.PlusZ ? y.Rect.Z1 : y.GateSide == Side.MinusX ? y.Rect.X0 : y.Rect.X1;
+                Assert.Equal(edge, y.GateSide == Side.MinusZ || y.GateSide == Side.PlusZ ? gate.Pos[2] : gate.Pos[0], 2);
+            });
+        }
     }
 
     public class Logic7CityAndPhotoTests
@@ -177,6 +203,22 @@ namespace ZaltaVel.Tests
             Assert.Equal(items.Select(i => i.Kind + " " + i.Sheet), back.Items.Select(i => i.Kind + " " + i.Sheet));
             Assert.Equal(1, back.NextIndex());
             Assert.Equal(3, items.Select(i => i.Sheet).Distinct().Count());
+        }
+
+        private struct IntAccess : IPrefabAccess101<int>
+        {
+            public int Prefab(int o) { return o; }
+            public bool Valid(int o) { return true; }
+        }
+
+        // More filled sectors than one call's budget, the first one filled too: each object once.
+        [Fact]
+        public void PrefabScanFindsEachObjectOnce()
+        {
+            var sectors = new List<int>[PrefabScan101.SectorsPerCall + 2];
+            for (int i = 0; i < sectors.Length; i++) { sectors[i] = new List<int> { 7, 8 }; }
+            List<int>[] found = PrefabScan101.All(new IntAccess(), sectors, null, new[] { 7 });
+            Assert.Equal(sectors.Length, found[0].Count);
         }
     }
 }

@@ -167,6 +167,20 @@ namespace ZaltaVel.Tests
         }
 
         [Fact]
+        public void NeedsStorePackedAndSavedIsNotAddedAgainOnLoad()
+        {
+            VillageLife54.ResetForTests();
+            string site = VillageLife54.HeartSite(120f, -34f);
+            string saved = null;
+            VillageLife54.Loader = s => saved;
+            VillageLife54.Deliver(site, new Dictionary<string, int> { { "CookedMeat", 5 } },
+                out _, out float food, out _, out _, out _);
+            saved = VillageLife54.Pack(site);
+            Assert.Equal(food, VillageLife54.Stored(site, "food"));
+            VillageLife54.ResetForTests();
+        }
+
+        [Fact]
         public void UpgradeMaterialsParseAndRefuseBrokenEntries()
         {
             var errors = new List<string>();
@@ -191,6 +205,18 @@ namespace ZaltaVel.Tests
             Assert.Equal(30, coins);
             Assert.True(job.Full);
             Assert.Equal(UpgradeVerdict53_2.NoJob, Houses53_2.CheckDeliver(true, 4f, true, job));
+        }
+
+        // A stationary piece re-added as a mover at the same spot is held to the mover reach at once.
+        [Fact]
+        public void CachedSearchSeesAPieceTurnedMover()
+        {
+            var index = new SearchIndex44<Piece44>(32f);
+            var chest = new Piece44 { Id = 1, Kind = SearchKind44.Container, X = 10f };
+            index.Add(chest, SearchKind44.Container, 10f, 0f, 0f);
+            Assert.Empty(index.Cached(SearchKind44.Container, 0f, 0f, 0f, 5f, 20f));
+            index.Add(chest, SearchKind44.Container, 10f, 0f, 0f, true);
+            Assert.Equal(new[] { chest }, index.Cached(SearchKind44.Container, 0f, 0f, 0f, 5f, 20f));
         }
     }
 }
