@@ -26,85 +26,85 @@ namespace ZaltaVel.Game
             {
                 return Panel29(self);
             }
-            string text = RunCommand28(self, me, b, a);
-            if (text != null)
+            string reply = RunCommand28(self, me, b, a);
+            if (reply != null)
             {
-                return text;
+                return reply;
             }
-            string text2 = RunCommand31(b, a);
-            if (text2 != null)
+            reply = RunCommand31(b, a);
+            if (reply != null)
             {
-                return text2;
+                return reply;
             }
-            string text3 = RunCommand40(b, a);
-            if (text3 != null)
+            reply = RunCommand40(b, a);
+            if (reply != null)
             {
-                return text3;
+                return reply;
             }
-            string text4 = RunCommand41(self, b, a);
-            if (text4 != null)
+            reply = RunCommand41(self, b, a);
+            if (reply != null)
             {
-                return text4;
+                return reply;
             }
-            string text5 = RunCommand47(self, b, a);
-            if (text5 != null)
+            reply = RunCommand47(self, b, a);
+            if (reply != null)
             {
-                return text5;
+                return reply;
             }
-            string text6 = RunCommand45(self, b, a);
-            if (text6 != null)
+            reply = RunCommand45(self, b, a);
+            if (reply != null)
             {
-                return text6;
+                return reply;
             }
-            string text7 = RunCommand43b(self, b, a);
-            if (text7 != null)
+            reply = RunCommand43b(self, b, a);
+            if (reply != null)
             {
-                return text7;
+                return reply;
             }
-            string text8 = RunCommand43(self, b, a);
-            if (text8 != null)
+            reply = RunCommand43(self, b, a);
+            if (reply != null)
             {
-                return text8;
+                return reply;
             }
-            string text9 = RunCommand44World(self, b, a);
-            if (text9 != null)
+            reply = RunCommand44World(self, b, a);
+            if (reply != null)
             {
-                return text9;
+                return reply;
             }
-            string text10 = RunCommand60(self, b, a);
-            if (text10 != null)
+            reply = RunCommand60(self, b, a);
+            if (reply != null)
             {
-                return text10;
+                return reply;
             }
-            string text11 = RunCommand61(self, b, a);
-            if (text11 != null)
+            reply = RunCommand61(self, b, a);
+            if (reply != null)
             {
-                return text11;
+                return reply;
             }
-            string text12 = RunCommand67Seasons(self, b, a);
-            if (text12 != null)
+            reply = RunCommand67Seasons(self, b, a);
+            if (reply != null)
             {
-                return text12;
+                return reply;
             }
-            string text13 = RunCommand67Quests(self, b, a);
-            if (text13 != null)
+            reply = RunCommand67Quests(self, b, a);
+            if (reply != null)
             {
-                return text13;
+                return reply;
             }
-            string text14 = RunCommand67Ranks(self, b, a);
-            if (text14 != null)
+            reply = RunCommand67Ranks(self, b, a);
+            if (reply != null)
             {
-                return text14;
+                return reply;
             }
-            string text15 = RunCommand60Towns(self, b, a);
-            if (text15 != null)
+            reply = RunCommand60Towns(self, b, a);
+            if (reply != null)
             {
-                return text15;
+                return reply;
             }
-            string text16 = RunCommand67Codex(self, b, a);
-            if (text16 != null)
+            reply = RunCommand67Codex(self, b, a);
+            if (reply != null)
             {
-                return text16;
+                return reply;
             }
             if (b == "catalogue")
             {
@@ -114,15 +114,15 @@ namespace ZaltaVel.Game
             {
                 return ZaltaVel.Game.Photo94.PhotoBooth94.Command(self.Uid, a);
             }
-            string text17 = RunCommand26S5(self, me, b, a);
-            if (text17 != null)
+            reply = RunCommand26S5(self, me, b, a);
+            if (reply != null)
             {
-                return text17;
+                return reply;
             }
-            string text18 = RunCommandP5(self, me, b, a);
-            if (text18 != null)
+            reply = RunCommandP5(self, me, b, a);
+            if (reply != null)
             {
-                return text18;
+                return reply;
             }
             switch (b)
             {
@@ -149,8 +149,8 @@ namespace ZaltaVel.Game
                                 sireText
                             });
                         }
-                        string[] array5 = new string[7];
-                        array5[0] = ZaltaVel.Logic.VgLang.T("$vg_cmd_server_status", new object[]
+                        string[] parts = new string[7];
+                        parts[0] = ZaltaVel.Logic.VgLang.T("$vg_cmd_server_status", new object[]
                         {
                             "$vg_modname",
                             "0.57.27",
@@ -160,18 +160,18 @@ namespace ZaltaVel.Game
                             ZaltaVel.Logic.VampireClans24.Show(me.Bloodline),
                             Show(me.SeatId)
                         });
-                        array5[1] = ZaltaVel.Game.ClanPaths.ClanPathsServer.StatusText(_register, me);
-                        array5[2] = embracedText;
+                        parts[1] = ZaltaVel.Game.ClanPaths.ClanPathsServer.StatusText(_register, me);
+                        parts[2] = embracedText;
                         // Remaining stain time in truncated minutes, shown only while the stain
                         // still runs.
-                        array5[3] = ((me.StainUntilUtc > NowUtc) ? ZaltaVel.Logic.VgLang.T("$vg_cmd_server_status_stained", new object[]
+                        parts[3] = ((me.StainUntilUtc > NowUtc) ? ZaltaVel.Logic.VgLang.T("$vg_cmd_server_status_stained", new object[]
                         {
                             (me.StainUntilUtc - NowUtc) / 60L
                         }) : "");
-                        array5[4] = StatusP5(self, me);
-                        array5[5] = ZaltaVel.Game.SectClans.VampireClanAdmin.StatusText(me);
-                        array5[6] = StatusTitles67(me);
-                        return ZaltaVel.Logic.LangParts.Concat(array5);
+                        parts[4] = StatusP5(self, me);
+                        parts[5] = ZaltaVel.Game.SectClans.VampireClanAdmin.StatusText(me);
+                        parts[6] = StatusTitles67(me);
+                        return ZaltaVel.Logic.LangParts.Concat(parts);
                     }
                 case "clan":
                     return ZaltaVel.Game.SectClans.VampireClanAdmin.AdminCommand(a);
@@ -183,42 +183,42 @@ namespace ZaltaVel.Game
                     return ZaltaVel.Game.Rov.RovModule.AdminCommand(self.Uid, a);
                 case "list":
                     {
-                        List<string> list = new List<string> { "$vg_cmd_server_list_head" };
+                        List<string> lines = new List<string> { "$vg_cmd_server_list_head" };
                         // Sorted by generation, then ordinal seat id, so the order is the same on
                         // every server locale.
                         foreach (ZaltaVel.Logic.Seat seat in _register.Data.Seats.OrderBy((ZaltaVel.Logic.Seat x) => x.Generation).ThenBy((ZaltaVel.Logic.Seat x) => x.Id, StringComparer.Ordinal))
                         {
                             // Elder-held seats skip the player lookup. Seats with an elder or an
                             // unknown holder use the register's holder text.
-                            ZaltaVel.Logic.PlayerRecord playerRecord7 = seat.HeldByElder ? null : _register.Get(seat.HolderPlayerId);
-                            string text23;
-                            if (playerRecord7 != null)
+                            ZaltaVel.Logic.PlayerRecord holder = seat.HeldByElder ? null : _register.Get(seat.HolderPlayerId);
+                            string holderText;
+                            if (holder != null)
                             {
-                                text23 = ZaltaVel.Logic.LangParts.Concat(new string[]
+                                holderText = ZaltaVel.Logic.LangParts.Concat(new string[]
                                 {
                                     ZaltaVel.Logic.VgLang.T("$vg_cmd_reg_holder_player", new object[]
                                     {
-                                        playerRecord7.Name
+                                        holder.Name
                                     }),
-                                    (playerRecord7.InactiveSeconds > 0.0) ? ZaltaVel.Logic.VgLang.T("$vg_cmd_server_list_offline", new object[]
+                                    (holder.InactiveSeconds > 0.0) ? ZaltaVel.Logic.VgLang.T("$vg_cmd_server_list_offline", new object[]
                                     {
-                                        (playerRecord7.InactiveSeconds / 3600.0).ToString("0.0")
+                                        (holder.InactiveSeconds / 3600.0).ToString("0.0")
                                     }) : ""
                                 });
                             }
                             else
                             {
-                                text23 = _register.HolderText(seat);
+                                holderText = _register.HolderText(seat);
                             }
-                            string text24 = text23;
-                            list.Add(ZaltaVel.Logic.VgLang.T("$vg_cmd_server_list_line", new object[]
+                            string holderLine = holderText;
+                            lines.Add(ZaltaVel.Logic.VgLang.T("$vg_cmd_server_list_line", new object[]
                             {
                                 seat.Generation,
                                 seat.Id,
-                                text24
+                                holderLine
                             }));
                         }
-                        return ZaltaVel.Logic.LangParts.Concat(list.ToArray());
+                        return ZaltaVel.Logic.LangParts.Concat(lines.ToArray());
                     }
                 case "set":
                     {
@@ -226,35 +226,35 @@ namespace ZaltaVel.Game
                         {
                             NameUsage
                         });
-                        ZaltaVel.Logic.PlayerRecord playerRecord;
+                        ZaltaVel.Logic.PlayerRecord target;
                         string[] setArgs;
-                        string setError = Target(a, ZaltaVel.Logic.CommandNames.Set, setUsage, out playerRecord, out setArgs);
+                        string setError = Target(a, ZaltaVel.Logic.CommandNames.Set, setUsage, out target, out setArgs);
                         if (setError != null)
                         {
                             return setError;
                         }
-                        int num;
+                        int generation;
                         // Parsed with the invariant culture so the number reads the same on any
                         // server locale.
-                        if (!int.TryParse(setArgs[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out num))
+                        if (!int.TryParse(setArgs[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out generation))
                         {
                             return setUsage;
                         }
-                        ZaltaVel.Logic.SetGenerationResult setGenerationResult = _register.SetGeneration(playerRecord.PlayerId, num);
+                        ZaltaVel.Logic.SetGenerationResult setGenerationResult = _register.SetGeneration(target.PlayerId, generation);
                         if (setGenerationResult == SetGenerationResult.NotVampire)
                         {
                             return ZaltaVel.Logic.VgLang.T("$vg_cmd_p27_set_not_vampire", new object[]
                             {
-                                playerRecord.Name
+                                target.Name
                             });
                         }
                         if (setGenerationResult == SetGenerationResult.WrongClan)
                         {
                             return ZaltaVel.Logic.VgLang.T("$vg_cmd_server_set_wrong_clan", new object[]
                             {
-                                playerRecord.Name,
-                                ZaltaVel.Logic.VampireClans24.Show(playerRecord.Bloodline),
-                                num
+                                target.Name,
+                                ZaltaVel.Logic.VampireClans24.Show(target.Bloodline),
+                                generation
                             });
                         }
                         if (setGenerationResult != SetGenerationResult.Ok)
@@ -267,53 +267,53 @@ namespace ZaltaVel.Game
                         // Only an Ok result saves and refreshes the player. Refusals change
                         // nothing on disk.
                         Save();
-                        PushById(playerRecord.PlayerId);
+                        PushById(target.PlayerId);
                         return ZaltaVel.Logic.LangParts.Concat(new string[]
                         {
                             ZaltaVel.Logic.VgLang.T("$vg_cmd_server_set_done", new object[]
                             {
-                                playerRecord.Name,
-                                playerRecord.Generation,
-                                (playerRecord.SeatId != null) ? ZaltaVel.Logic.VgLang.T("$vg_cmd_server_set_holding", new object[]
+                                target.Name,
+                                target.Generation,
+                                (target.SeatId != null) ? ZaltaVel.Logic.VgLang.T("$vg_cmd_server_set_holding", new object[]
                                 {
-                                    playerRecord.SeatId
+                                    target.SeatId
                                 }) : ""
                             }),
-                            (num > 0 && !VgState.VampirizmVampire(FindOnlineByPlayerId(playerRecord.PlayerId)?.Zdo)) ? "$vg_cmd_server_set_note" : ""
+                            (generation > 0 && !VgState.VampirizmVampire(FindOnlineByPlayerId(target.PlayerId)?.Zdo)) ? "$vg_cmd_server_set_note" : ""
                         });
                     }
                 case "seat":
                     {
-                        ZaltaVel.Logic.PlayerRecord playerRecord2;
-                        string[] array;
-                        string text4b = Target(a, ZaltaVel.Logic.CommandNames.Seat, ZaltaVel.Logic.VgLang.T("$vg_cmd_server_seat_usage", new object[]
+                        ZaltaVel.Logic.PlayerRecord target;
+                        string[] seatArgs;
+                        string seatError = Target(a, ZaltaVel.Logic.CommandNames.Seat, ZaltaVel.Logic.VgLang.T("$vg_cmd_server_seat_usage", new object[]
                         {
                             NameUsage
-                        }), out playerRecord2, out array);
-                        if (text4b != null)
+                        }), out target, out seatArgs);
+                        if (seatError != null)
                         {
-                            return text4b;
+                            return seatError;
                         }
-                        string seatId = array[0];
+                        string seatId = seatArgs[0];
                         // Read before GiveSeat changes the seat. It chooses between the "was
                         // vacant" and "elder displaced" messages when no player was displaced. An
                         // unknown seat reads as not vacant.
-                        bool flag = _register.FindSeat(seatId)?.Vacant ?? false;
-                        long num2;
-                        ZaltaVel.Logic.GiveSeatResult giveSeatResult = _register.GiveSeat(playerRecord2.PlayerId, seatId, out num2);
+                        bool wasVacant = _register.FindSeat(seatId)?.Vacant ?? false;
+                        long displacedId;
+                        ZaltaVel.Logic.GiveSeatResult giveSeatResult = _register.GiveSeat(target.PlayerId, seatId, out displacedId);
                         if (giveSeatResult == GiveSeatResult.NotVampire)
                         {
                             return ZaltaVel.Logic.VgLang.T("$vg_cmd_p27_seat_not_vampire", new object[]
                             {
-                                playerRecord2.Name
+                                target.Name
                             });
                         }
                         if (giveSeatResult == GiveSeatResult.WrongClan)
                         {
                             return ZaltaVel.Logic.VgLang.T("$vg_cmd_server_seat_wrong_clan", new object[]
                             {
-                                playerRecord2.Name,
-                                ZaltaVel.Logic.VampireClans24.Show(playerRecord2.Bloodline),
+                                target.Name,
+                                ZaltaVel.Logic.VampireClans24.Show(target.Bloodline),
                                 seatId,
                                 ZaltaVel.Logic.VampireClans24.Show(ZaltaVel.Logic.GenerationRegister.SeatClan(_register.FindSeat(seatId)))
                             });
@@ -326,48 +326,48 @@ namespace ZaltaVel.Game
                             });
                         }
                         Save();
-                        PushById(playerRecord2.PlayerId);
+                        PushById(target.PlayerId);
                         // The displaced holder's id is 0 when the seat was vacant or held by an
                         // elder. Otherwise both players get fresh state.
-                        if (num2 != 0L)
+                        if (displacedId != 0L)
                         {
-                            PushById(num2);
+                            PushById(displacedId);
                         }
-                        ZaltaVel.Logic.PlayerRecord playerRecord3 = (num2 != 0L) ? _register.Get(num2) : null;
+                        ZaltaVel.Logic.PlayerRecord displaced = (displacedId != 0L) ? _register.Get(displacedId) : null;
                         return ZaltaVel.Logic.LangParts.Concat(new string[]
                         {
                             ZaltaVel.Logic.VgLang.T("$vg_cmd_server_seat_done", new object[]
                             {
-                                playerRecord2.Name,
-                                playerRecord2.SeatId,
-                                playerRecord2.Generation
+                                target.Name,
+                                target.SeatId,
+                                target.Generation
                             }),
-                            (playerRecord3 != null) ? ZaltaVel.Logic.VgLang.T("$vg_cmd_server_seat_displaced", new object[]
+                            (displaced != null) ? ZaltaVel.Logic.VgLang.T("$vg_cmd_server_seat_displaced", new object[]
                             {
-                                playerRecord3.Name,
-                                playerRecord3.Generation
-                            }) : (flag ? "$vg_cmd_server_seat_was_vacant" : "$vg_cmd_server_seat_elder_displaced")
+                                displaced.Name,
+                                displaced.Generation
+                            }) : (wasVacant ? "$vg_cmd_server_seat_was_vacant" : "$vg_cmd_server_seat_elder_displaced")
                         });
                     }
                 case "lineage":
                     {
-                        ZaltaVel.Logic.PlayerRecord playerRecord4;
-                        string[] array2;
+                        ZaltaVel.Logic.PlayerRecord target;
+                        string[] lineageArgs;
                         // The lineage is built only when Target returns no error, which is when
                         // the out record is set.
                         return Target(a, ZaltaVel.Logic.CommandNames.Lineage, ZaltaVel.Logic.VgLang.T("$vg_cmd_server_lineage_usage", new object[]
                         {
                             NameUsage
-                        }), out playerRecord4, out array2) ?? _register.LineageText(playerRecord4.PlayerId, SagaMax4);
+                        }), out target, out lineageArgs) ?? _register.LineageText(target.PlayerId, SagaMax4);
                     }
                 case "bonds":
                     {
-                        ZaltaVel.Logic.PlayerRecord playerRecord5;
-                        string[] array3;
+                        ZaltaVel.Logic.PlayerRecord target;
+                        string[] bondsArgs;
                         return Target(a, ZaltaVel.Logic.CommandNames.Bonds, ZaltaVel.Logic.VgLang.T("$vg_cmd_server_bonds_usage", new object[]
                         {
                             NameUsage
-                        }), out playerRecord5, out array3) ?? BondsText(playerRecord5);
+                        }), out target, out bondsArgs) ?? BondsText(target);
                     }
                 case "history":
                     return _register.HistoryText(20);
@@ -377,15 +377,15 @@ namespace ZaltaVel.Game
                         {
                             NameUsage
                         });
-                        ZaltaVel.Logic.PlayerRecord playerRecord5;
+                        ZaltaVel.Logic.PlayerRecord target;
                         string[] embraceArgs;
-                        string embraceError = Target(a, ZaltaVel.Logic.CommandNames.Embrace, embraceUsage, out playerRecord5, out embraceArgs);
+                        string embraceError = Target(a, ZaltaVel.Logic.CommandNames.Embrace, embraceUsage, out target, out embraceArgs);
                         if (embraceError != null)
                         {
                             return embraceError;
                         }
-                        int num7;
-                        if (!int.TryParse(embraceArgs[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out num7) || !ZaltaVel.Logic.EmbraceRules.AdminSireGenerationValid(num7))
+                        int sireGeneration;
+                        if (!int.TryParse(embraceArgs[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out sireGeneration) || !ZaltaVel.Logic.EmbraceRules.AdminSireGenerationValid(sireGeneration))
                         {
                             return embraceUsage;
                         }
@@ -406,14 +406,14 @@ namespace ZaltaVel.Game
                                 ZaltaVel.Logic.VampireClans24.ValidList()
                             });
                         }
-                        VgServer.OnlinePlayer onlinePlayer = FindOnlineByPlayerId(playerRecord5.PlayerId);
+                        VgServer.OnlinePlayer onlinePlayer = FindOnlineByPlayerId(target.PlayerId);
                         // The target must be online because the conversion is sent to the live
                         // client.
                         if (onlinePlayer == null)
                         {
                             return ZaltaVel.Logic.VgLang.T("$vg_cmd_server_must_be_online", new object[]
                             {
-                                playerRecord5.Name
+                                target.Name
                             });
                         }
                         // Checked against the live character state, not the register.
@@ -421,12 +421,12 @@ namespace ZaltaVel.Game
                         {
                             return ZaltaVel.Logic.VgLang.T("$vg_cmd_server_already_vampire", new object[]
                             {
-                                playerRecord5.Name
+                                target.Name
                             });
                         }
                         // Sire id 0 records the embrace as by a non-player sire, which the status
                         // command shows as the NPC sire text.
-                        ZaltaVel.Logic.EmbraceResult embraceResult = _register.Embrace(playerRecord5.PlayerId, num7, clan, 0L, S.FullGenerationRule, NowUtc);
+                        ZaltaVel.Logic.EmbraceResult embraceResult = _register.Embrace(target.PlayerId, sireGeneration, clan, 0L, S.FullGenerationRule, NowUtc);
                         if (!embraceResult.Ok)
                         {
                             return ZaltaVel.Logic.LangParts.Concat(new string[]
@@ -447,14 +447,14 @@ namespace ZaltaVel.Game
                         // Save comes first so the converted state is on disk before the client is
                         // told to convert and seats are broadcast.
                         Save();
-                        Push(onlinePlayer, playerRecord5);
+                        Push(onlinePlayer, target);
                         VgNet.ToPeer(onlinePlayer.Uid, "VG_ConvertNow", VgNet.Pkg(Array.Empty<object>()));
-                        AfterEmbraced(onlinePlayer, playerRecord5);
+                        AfterEmbraced(onlinePlayer, target);
                         BroadcastSeats(true);
                         Plugin.Log.LogInfo(string.Format("Admin Embrace: {0} by a simulated generation-{1} {2} sire -> generation {3}", new object[]
                         {
-                            playerRecord5.Name,
-                            num7,
+                            target.Name,
+                            sireGeneration,
                             clan,
                             embraceResult.Generation
                         }) + ((embraceResult.SeatId != null) ? (", seat " + embraceResult.SeatId) : ""));
@@ -462,16 +462,16 @@ namespace ZaltaVel.Game
                         {
                             return ZaltaVel.Logic.VgLang.T("$vg_cmd_server_embrace_done", new object[]
                             {
-                                playerRecord5.Name,
-                                num7,
+                                target.Name,
+                                sireGeneration,
                                 embraceResult.Generation,
                                 ZaltaVel.Logic.VampireClans24.Show(embraceResult.Bloodline)
                             });
                         }
                         return ZaltaVel.Logic.VgLang.T("$vg_cmd_server_embrace_done_seat", new object[]
                         {
-                            playerRecord5.Name,
-                            num7,
+                            target.Name,
+                            sireGeneration,
                             embraceResult.Generation,
                             ZaltaVel.Logic.VampireClans24.Show(embraceResult.Bloodline),
                             embraceResult.SeatId
@@ -479,41 +479,41 @@ namespace ZaltaVel.Game
                     }
                 case "inactive":
                     {
-                        string text25 = ZaltaVel.Logic.VgLang.T("$vg_cmd_server_inactive_usage", new object[]
+                        string inactiveUsage = ZaltaVel.Logic.VgLang.T("$vg_cmd_server_inactive_usage", new object[]
                         {
                             NameUsage
                         });
-                        ZaltaVel.Logic.PlayerRecord playerRecord6;
-                        string[] array4;
-                        string text26 = Target(a, ZaltaVel.Logic.CommandNames.Inactive, text25, out playerRecord6, out array4);
-                        if (text26 != null)
+                        ZaltaVel.Logic.PlayerRecord target;
+                        string[] inactiveArgs;
+                        string inactiveError = Target(a, ZaltaVel.Logic.CommandNames.Inactive, inactiveUsage, out target, out inactiveArgs);
+                        if (inactiveError != null)
                         {
-                            return text26;
+                            return inactiveError;
                         }
-                        double num3;
+                        double hours;
                         // Invariant parsing, so "1.5" means one and a half hours whatever the
                         // server locale.
-                        if (!double.TryParse(array4[0], NumberStyles.Float, CultureInfo.InvariantCulture, out num3))
+                        if (!double.TryParse(inactiveArgs[0], NumberStyles.Float, CultureInfo.InvariantCulture, out hours))
                         {
-                            return text25;
+                            return inactiveUsage;
                         }
                         // Only seat holders accumulate inactivity.
-                        if (playerRecord6.SeatId == null)
+                        if (target.SeatId == null)
                         {
                             return ZaltaVel.Logic.VgLang.T("$vg_cmd_server_inactive_no_seat", new object[]
                             {
-                                playerRecord6.Name
+                                target.Name
                             });
                         }
-                        bool flag2 = FindOnlineByPlayerId(playerRecord6.PlayerId) != null;
-                        ZaltaVel.Logic.InactivityDemotion inactivityDemotion = _register.AddInactiveHours(playerRecord6.PlayerId, num3, flag2, S);
+                        bool online = FindOnlineByPlayerId(target.PlayerId) != null;
+                        ZaltaVel.Logic.InactivityDemotion inactivityDemotion = _register.AddInactiveHours(target.PlayerId, hours, online, S);
                         // Saved even without a demotion, because the added hours are kept.
                         Save();
                         if (inactivityDemotion != null)
                         {
                             return ZaltaVel.Logic.VgLang.T("$vg_cmd_server_inactive_lost", new object[]
                             {
-                                playerRecord6.Name,
+                                target.Name,
                                 inactivityDemotion.SeatId,
                                 inactivityDemotion.FromGeneration,
                                 inactivityDemotion.ToGeneration
@@ -523,11 +523,11 @@ namespace ZaltaVel.Game
                         {
                             ZaltaVel.Logic.VgLang.T("$vg_cmd_server_inactive_counted", new object[]
                             {
-                                playerRecord6.Name,
-                                (playerRecord6.InactiveSeconds / 3600.0).ToString("0.##"),
+                                target.Name,
+                                (target.InactiveSeconds / 3600.0).ToString("0.##"),
                                 S.InactiveHoursOnline.ToString("0.##")
                             }),
-                            flag2 ? "$vg_cmd_server_inactive_online" : ""
+                            online ? "$vg_cmd_server_inactive_online" : ""
                         });
                     }
                 // These three words share one handler, which receives the word itself to tell them
@@ -630,7 +630,7 @@ namespace ZaltaVel.Game
             {
                 return;
             }
-            string text = transportUid.ToString(CultureInfo.InvariantCulture);
+            string who = transportUid.ToString(CultureInfo.InvariantCulture);
             // Resolving the peer name and host is best effort. On any failure the warning shows
             // only the numeric connection id.
             try
@@ -638,8 +638,8 @@ namespace ZaltaVel.Game
                 ZNetPeer zNetPeer = (ZNet.instance != null) ? ZNet.instance.GetPeer(transportUid) : null;
                 if (zNetPeer != null)
                 {
-                    string text2 = zNetPeer.m_socket?.GetHostName();
-                    text = string.Format("{0} ({1}, {2})", zNetPeer.m_playerName, transportUid, text2);
+                    string host = zNetPeer.m_socket?.GetHostName();
+                    who = string.Format("{0} ({1}, {2})", zNetPeer.m_playerName, transportUid, host);
                 }
             }
             catch
@@ -647,7 +647,7 @@ namespace ZaltaVel.Game
             }
             Plugin.Log.LogWarning(string.Format("Sender check: dropped a routed message from {0} that claimed to come from peer {1} (method hash {2}{3}). Further forged messages from this connection are dropped silently.", new object[]
             {
-                text,
+                who,
                 claimed,
                 hash,
                 OurRpcHashes.Contains(hash) ? ", a Blóðætt RPC" : ""
@@ -664,8 +664,8 @@ namespace ZaltaVel.Game
         {
             // The testing-as-player view is consulted only for real admins, so it can hide admin
             // rights but never grant them.
-            bool flag = IsRealAdminSender(sender);
-            return ZaltaVel.Logic.Admin78.AdminView78.IsEffectiveAdmin(flag, flag && TestingAsPlayer78(sender));
+            bool realAdmin = IsRealAdminSender(sender);
+            return ZaltaVel.Logic.Admin78.AdminView78.IsEffectiveAdmin(realAdmin, realAdmin && TestingAsPlayer78(sender));
         }
 
         internal static bool IsRealAdminSender(long sender)
@@ -677,25 +677,25 @@ namespace ZaltaVel.Game
             }
             // A message carrying the server's own routed id counts as local, and the adminlist
             // lookup is skipped.
-            bool flag = sender == ZRoutedRpc.instance.m_id;
-            bool flag2 = false;
-            if (!flag)
+            bool isLocal = sender == ZRoutedRpc.instance.m_id;
+            bool onAdminList = false;
+            if (!isLocal)
             {
                 // The peer's host name is checked against the admin list. A missing peer, empty
                 // host name or any exception counts as not an admin.
                 try
                 {
-                    string text = ZNet.instance.GetPeer(sender)?.m_socket?.GetHostName();
-                    flag2 = (!string.IsNullOrEmpty(text) && ZNet.instance.IsAdmin(text));
+                    string hostName = ZNet.instance.GetPeer(sender)?.m_socket?.GetHostName();
+                    onAdminList = (!string.IsNullOrEmpty(hostName) && ZNet.instance.IsAdmin(hostName));
                 }
                 catch
                 {
-                    flag2 = false;
+                    onAdminList = false;
                 }
             }
             // The final decision also weighs dedicated versus listen server, sender verification,
             // single player and the cheat flag.
-            return Sender22.IsAdminCaller(flag, ZNet.instance.IsDedicated(), SenderVerified, ZNet.IsSinglePlayer, Terminal.m_cheat, flag2);
+            return Sender22.IsAdminCaller(isLocal, ZNet.instance.IsDedicated(), SenderVerified, ZNet.IsSinglePlayer, Terminal.m_cheat, onAdminList);
         }
 
         internal static bool AllowReport(long sender, string what)
@@ -749,11 +749,11 @@ namespace ZaltaVel.Game
             try
             {
                 bool isDedicated = ZNet.instance != null && ZNet.instance.IsDedicated();
-                string text = "Generation register " + (created ? "created" : "loaded") + " at " + _path + " (diablerie log " + _logPath + "); " + DedicatedRules.HostKind(isDedicated, ZNet.IsSinglePlayer) + ".";
-                ZaltaVel.Game.Health.HealthHooks.Report("world", text);
+                string message = "Generation register " + (created ? "created" : "loaded") + " at " + _path + " (diablerie log " + _logPath + "); " + DedicatedRules.HostKind(isDedicated, ZNet.IsSinglePlayer) + ".";
+                ZaltaVel.Game.Health.HealthHooks.Report("world", message);
                 if (isDedicated)
                 {
-                    Plugin.Log.LogInfo("Dedicated server: " + text + " Admin commands come from clients on adminlist.txt; this server has no local player.");
+                    Plugin.Log.LogInfo("Dedicated server: " + message + " Admin commands come from clients on adminlist.txt; this server has no local player.");
                 }
             }
             catch
@@ -782,10 +782,10 @@ namespace ZaltaVel.Game
 
         internal static bool IsServerStaked(long playerId)
         {
-            long num;
+            long end;
             // A stake counts only while an end tick is recorded and the rules still consider it
             // running at the current tick.
-            return StakedUntil.TryGetValue(playerId, out num) && StakeRules.IsStaked(num, VgState.NowTicks());
+            return StakedUntil.TryGetValue(playerId, out end) && StakeRules.IsStaked(end, VgState.NowTicks());
         }
 
         private static bool Helpless(long playerId)
@@ -804,7 +804,7 @@ namespace ZaltaVel.Game
 
         private static void TickP5()
         {
-            long num = VgState.NowTicks();
+            long now = VgState.NowTicks();
             HashSet<long> online = new HashSet<long>(_online.Select((OnlinePlayer x) => x.PlayerId));
             // Drag entries for players who are no longer online are dropped, so a drag never
             // outlives its target's session.
@@ -818,16 +818,16 @@ namespace ZaltaVel.Game
             // the player is away.
             foreach (KeyValuePair<long, long> kv in StakedUntil.ToList())
             {
-                if (!online.Contains(kv.Key) && kv.Value > num)
+                if (!online.Contains(kv.Key) && kv.Value > now)
                 {
-                    PausedStake[kv.Key] = kv.Value - num;
+                    PausedStake[kv.Key] = kv.Value - now;
                     StakedUntil.Remove(kv.Key);
                     Plugin.Log.LogInfo(_register.Get(kv.Key)?.Name + " left while staked; the stake resumes at next login.");
                     continue;
                 }
                 // An expired stake wakes its victim even if the victim is offline, because the
                 // pause branch above only takes stakes that still have time left.
-                if (kv.Value <= num)
+                if (kv.Value <= now)
                 {
                     Wake28(kv.Key, WakeKind.Timer, 0L, "");
                     Plugin.Log.LogInfo(_register.Get(kv.Key)?.Name + " is no longer staked (time ran out).");
@@ -848,17 +848,17 @@ namespace ZaltaVel.Game
             {
                 ZaltaVel.Game.Villages.VillagesModule.ServerTick();
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Plugin.Log.LogError("Villages server tick failed: " + ex2.Message);
+                Plugin.Log.LogError("Villages server tick failed: " + ex.Message);
             }
             try
             {
                 ZaltaVel.Game.Vcb51.Vcb51Game.ServerTick();
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                Plugin.Log.LogError("ValheimCityBuilder server tick failed: " + ex3.Message);
+                Plugin.Log.LogError("ValheimCityBuilder server tick failed: " + ex.Message);
             }
         }
 
@@ -902,16 +902,16 @@ namespace ZaltaVel.Game
                 return;
             }
             long nowTicks = VgState.NowTicks();
-            long num = MaxStakeTicks;
+            long maxWake = MaxStakeTicks;
             foreach (PlayerRecord playerRecord in _register.Data.Players.Values)
             {
                 if (playerRecord != null)
                 {
                     long end;
-                    bool flag = StakedUntil.TryGetValue(playerRecord.PlayerId, out end);
-                    long paused;
-                    bool flag2 = PausedStake.TryGetValue(playerRecord.PlayerId, out paused);
-                    playerRecord.StakeRemainingTicks = StakeRules.RemainingToSave(playerRecord.IsVampire, flag, end, nowTicks, flag2, paused, playerRecord.StakeRemainingTicks, num);
+                    bool active = StakedUntil.TryGetValue(playerRecord.PlayerId, out end);
+                    long pausedTicks;
+                    bool paused = PausedStake.TryGetValue(playerRecord.PlayerId, out pausedTicks);
+                    playerRecord.StakeRemainingTicks = StakeRules.RemainingToSave(playerRecord.IsVampire, active, end, nowTicks, paused, pausedTicks, playerRecord.StakeRemainingTicks, maxWake);
                 }
             }
         }
@@ -927,22 +927,22 @@ namespace ZaltaVel.Game
                 return;
             }
             long maxWake = MaxStakeTicks;
-            int num = 0;
+            int resumed = 0;
             foreach (PlayerRecord playerRecord in _register.Data.Players.Values)
             {
                 if (playerRecord != null)
                 {
-                    long num2 = StakeRules.ResumeAfterRestart(playerRecord.IsVampire, playerRecord.StakeRemainingTicks, maxWake);
-                    if (num2 > 0L)
+                    long remaining = StakeRules.ResumeAfterRestart(playerRecord.IsVampire, playerRecord.StakeRemainingTicks, maxWake);
+                    if (remaining > 0L)
                     {
-                        PausedStake[playerRecord.PlayerId] = num2;
-                        num++;
+                        PausedStake[playerRecord.PlayerId] = remaining;
+                        resumed++;
                     }
                 }
             }
-            if (num > 0)
+            if (resumed > 0)
             {
-                Plugin.Log.LogInfo(string.Format("{0} stake(s) from before the restart resume at the staked vampire's next login.", num));
+                Plugin.Log.LogInfo(string.Format("{0} stake(s) from before the restart resume at the staked vampire's next login.", resumed));
             }
         }
 
@@ -956,8 +956,8 @@ namespace ZaltaVel.Game
             {
                 return 0f;
             }
-            float num;
-            return StakeRules.HealthOrFull(zdo.GetFloat(ZDOVars.s_health, out num), num, ZdoMaxHealth(zdo));
+            float health;
+            return StakeRules.HealthOrFull(zdo.GetFloat(ZDOVars.s_health, out health), health, ZdoMaxHealth(zdo));
         }
 
         private static float ZdoMaxHealth(ZDO zdo)

@@ -398,8 +398,8 @@ namespace ZaltaVel.Logic
                 float flatness2 = P(nx * 0.002 * 0.25 + 0.321, ny * 0.002 * 0.25 + 0.231);
                 // Flattening is full where the two flatness noises differ by 0.02 or less and gone
                 // past 0.12. SmoothStep keeps it at 0 within 744 m of the centre.
-                float num10 = (1f - LerpStep(0.02f, 0.12f, Math.Abs(flatness - flatness2))) * SmoothStep(744f, 1000f, dist);
-                vh *= (1f - num10);
+                float flatten = (1f - LerpStep(0.02f, 0.12f, Math.Abs(flatness - flatness2))) * SmoothStep(744f, 1000f, dist);
+                vh *= (1f - flatten);
                 if (dist > Land)
                     vh += (-0.2f - vh) * LerpStep(Land, World, dist);
                 return vh;
@@ -410,7 +410,7 @@ namespace ZaltaVel.Logic
             {
                 float dist = (float)Math.Sqrt(wx * wx + wy * wy);
                 float hm = BaseHeight(wx, wy);
-                float num = WorldAngle(wx, wy) * Cell;
+                float edgeWobble = WorldAngle(wx, wy) * Cell;
 
                 // The order is the rule. Ashlands wins even over sea-level ground, while Deep
                 // North only applies above sea level.
@@ -418,17 +418,17 @@ namespace ZaltaVel.Logic
                 if (hm <= 0.02f) return BiomeOcean;
                 if (IsDeepNorth(wx, wy)) return BiomeDeepNorth;
                 if (hm > 0.4f) return BiomeMountain;
-                float meadows3 = P((_o0 + wx) * 0.001, (_o0 + wy) * 0.001);
-                if (meadows3 > 0.6f && dist > 2000f && dist < 6000f && hm > 0.05f && hm < 0.25f) return BiomeSwamp;
-                float num2 = P((_o4 + wx) * 0.001, (_o4 + wy) * 0.001);
-                if (num2 > 0.4f && dist > 6000f + num && dist < Land) return BiomeMistlands;
-                float num3 = P((_o1 + wx) * 0.001, (_o1 + wy) * 0.001);
-                if (num3 > 0.4f && dist > 3000f + num && dist < 8000f) return BiomePlains;
-                float num4 = P((_o2 + wx) * 0.001, (_o2 + wy) * 0.001);
-                if (num4 > 0.4f && dist > 600f + num && dist < 6000f) return BiomeBlackForest;
+                float swampNoise = P((_o0 + wx) * 0.001, (_o0 + wy) * 0.001);
+                if (swampNoise > 0.6f && dist > 2000f && dist < 6000f && hm > 0.05f && hm < 0.25f) return BiomeSwamp;
+                float mistlandsNoise = P((_o4 + wx) * 0.001, (_o4 + wy) * 0.001);
+                if (mistlandsNoise > 0.4f && dist > 6000f + edgeWobble && dist < Land) return BiomeMistlands;
+                float plainsNoise = P((_o1 + wx) * 0.001, (_o1 + wy) * 0.001);
+                if (plainsNoise > 0.4f && dist > 3000f + edgeWobble && dist < 8000f) return BiomePlains;
+                float blackForestNoise = P((_o2 + wx) * 0.001, (_o2 + wy) * 0.001);
+                if (blackForestNoise > 0.4f && dist > 600f + edgeWobble && dist < 6000f) return BiomeBlackForest;
                 // Land not claimed by any noise test beyond about 5000 m falls back to Black
                 // Forest.
-                if (dist > 5000f + num) return BiomeBlackForest;
+                if (dist > 5000f + edgeWobble) return BiomeBlackForest;
                 return BiomeMeadows;
             }
         }

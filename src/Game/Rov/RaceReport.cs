@@ -39,11 +39,11 @@ internal static class RaceReport
     internal static void OnLocalSpawned()
     {
         Due.Clear();
-        double realtimeSinceStartupAsDouble = Time.realtimeSinceStartupAsDouble;
+        double now = Time.realtimeSinceStartupAsDouble;
         double[] reportDelays = ReportDelays;
-        foreach (double item in reportDelays)
+        foreach (double delay in reportDelays)
         {
-            Due.Add(realtimeSinceStartupAsDouble + item);
+            Due.Add(now + delay);
         }
     }
 
@@ -93,7 +93,7 @@ internal static class RaceReport
     /// </summary>
     private static void OnReport(long sender, ZPackage pkg)
     {
-        string text = pkg.ReadString();
+        string reportedRace = pkg.ReadString();
         bool found = pkg.ReadBool();
         GenerationRegister registerForModules = VgServer.RegisterForModules;
         if (registerForModules == null)
@@ -101,31 +101,31 @@ internal static class RaceReport
             return;
         }
         VgServer.ModuleOnline moduleOnline = VgServer.OnlineForModules().FirstOrDefault((VgServer.ModuleOnline x) => x.Uid == sender);
-        if (moduleOnline == null || moduleOnline.PlayerId == 0L || VgServer.Spawn60IgnoreReport(moduleOnline.PlayerId, text))
+        if (moduleOnline == null || moduleOnline.PlayerId == 0L || VgServer.Spawn60IgnoreReport(moduleOnline.PlayerId, reportedRace))
         {
             return;
         }
-        double realtimeSinceStartupAsDouble = Time.realtimeSinceStartupAsDouble;
-        if (LastBySender.TryGetValue(sender, out var value) && realtimeSinceStartupAsDouble - value < MinInterval)
+        double now = Time.realtimeSinceStartupAsDouble;
+        if (LastBySender.TryGetValue(sender, out var lastReport) && now - lastReport < MinInterval)
         {
             return;
         }
         // The time is stored before the record lookup, so a report with no record still starts the
         // 0.25 s gap.
-        LastBySender[sender] = realtimeSinceStartupAsDouble;
+        LastBySender[sender] = now;
         PlayerRecord playerRecord = registerForModules.Get(moduleOnline.PlayerId);
         if (playerRecord != null)
         {
             // Record returns null when the race does not change. The race is saved and clans
             // reconciled only on a change that RaceBackstop81 does not block.
-            string text2 = RaceClans24.Record(playerRecord.Race, text, found);
-            if (text2 != null && !VgServer.RaceBackstop81(sender, playerRecord.PlayerId, playerRecord.Name, text2))
+            string newRace = RaceClans24.Record(playerRecord.Race, reportedRace, found);
+            if (newRace != null && !VgServer.RaceBackstop81(sender, playerRecord.PlayerId, playerRecord.Name, newRace))
             {
-                string race = playerRecord.Race;
-                playerRecord.Race = text2;
+                string oldRace = playerRecord.Race;
+                playerRecord.Race = newRace;
                 VgServer.SaveForModules();
                 // Example: "Ann (42): race not reported -> Dwarf".
-                string message = string.Format("{0} ({1}): race {2} -> {3}", playerRecord.Name, playerRecord.PlayerId, RaceClans24.IsKnown(race) ? race : "not reported", text2) + (playerRecord.IsVampire ? " (a vampire: keeps the race, no race clan)" : "");
+                string message = string.Format("{0} ({1}): race {2} -> {3}", playerRecord.Name, playerRecord.PlayerId, RaceClans24.IsKnown(oldRace) ? oldRace : "not reported", newRace) + (playerRecord.IsVampire ? " (a vampire: keeps the race, no race clan)" : "");
                 Plugin.Log.LogInfo("Races of Valheim: " + message + ".");
                 try
                 {

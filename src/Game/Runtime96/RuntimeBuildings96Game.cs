@@ -94,9 +94,9 @@ internal static class RuntimeBuildings96Game
         {
             return null;
         }
-        if (Locations.TryGetValue(name, out var value))
+        if (Locations.TryGetValue(name, out var cached))
         {
-            return value;
+            return cached;
         }
         BlueprintFile47 blueprintFile = null;
         ZoneSystem instance = ZoneSystem.instance;
@@ -125,17 +125,17 @@ internal static class RuntimeBuildings96Game
                     // pieces with 6 left out gives DvergrLoot 6, Kept 34.
                     if (DvergrBuildings96.Find(name) != null)
                     {
-                        int num = blueprintFile.Pieces.Count;
+                        int before = blueprintFile.Pieces.Count;
                         blueprintFile.Pieces.RemoveAll((BlueprintPiece47 p) => DvergrBuildings96.LeftOut(p.Name));
-                        locationStrip.DvergrLoot = num - blueprintFile.Pieces.Count;
+                        locationStrip.DvergrLoot = before - blueprintFile.Pieces.Count;
                         locationStrip.Kept = blueprintFile.Pieces.Count;
                     }
                     LocationNotes[name] = locationStrip.Text();
                     // Learns the size of each distinct piece prefab so the collapse model can use
                     // it.
-                    foreach (string item in blueprintFile.Pieces.Select((BlueprintPiece47 p) => p.Name).Distinct())
+                    foreach (string pieceName in blueprintFile.Pieces.Select((BlueprintPiece47 p) => p.Name).Distinct())
                     {
-                        AddRow(ZNetScene.instance.GetPrefab(item));
+                        AddRow(ZNetScene.instance.GetPrefab(pieceName));
                     }
                 }
             }
@@ -171,23 +171,23 @@ internal static class RuntimeBuildings96Game
     private static IEnumerable<LocationObject96> Objects(GameObject root)
     {
         Transform transform = root.transform;
-        Quaternion quaternion = Quaternion.Inverse(transform.rotation);
-        float num = ((Mathf.Abs(transform.lossyScale.x) > 1E-05f) ? transform.lossyScale.x : 1f);
-        List<LocationObject96> list = new List<LocationObject96>();
+        Quaternion toRootRot = Quaternion.Inverse(transform.rotation);
+        float rootScale = ((Mathf.Abs(transform.lossyScale.x) > 1E-05f) ? transform.lossyScale.x : 1f);
+        List<LocationObject96> objects = new List<LocationObject96>();
         ZNetView[] componentsInChildren = root.GetComponentsInChildren<ZNetView>(includeInactive: true);
-        foreach (ZNetView val in componentsInChildren)
+        foreach (ZNetView view in componentsInChildren)
         {
-            if ((UnityEngine.Object)val == (UnityEngine.Object)null || (UnityEngine.Object)((Component)val).gameObject == (UnityEngine.Object)root)
+            if ((UnityEngine.Object)view == (UnityEngine.Object)null || (UnityEngine.Object)((Component)view).gameObject == (UnityEngine.Object)root)
             {
                 continue;
             }
-            GameObject gameObject = ((Component)val).gameObject;
-            Transform transform2 = gameObject.transform;
+            GameObject gameObject = ((Component)view).gameObject;
+            Transform childTransform = gameObject.transform;
             bool nested = false;
             bool active = gameObject.activeSelf;
             // Walks up to the root: any inactive ancestor makes the object inactive, and any
             // networked ancestor marks it nested.
-            for (Transform parent = transform2.parent; ((UnityEngine.Object)parent != (UnityEngine.Object)null) && ((UnityEngine.Object)parent != (UnityEngine.Object)transform); parent = parent.parent)
+            for (Transform parent = childTransform.parent; ((UnityEngine.Object)parent != (UnityEngine.Object)null) && ((UnityEngine.Object)parent != (UnityEngine.Object)transform); parent = parent.parent)
             {
                 if (!((Component)parent).gameObject.activeSelf)
                 {
@@ -198,17 +198,17 @@ internal static class RuntimeBuildings96Game
                     nested = true;
                 }
             }
-            Vector3 vector = transform.InverseTransformPoint(transform2.position);
-            Quaternion quaternion2 = quaternion * transform2.rotation;
+            Vector3 localPos = transform.InverseTransformPoint(childTransform.position);
+            Quaternion localRot = toRootRot * childTransform.rotation;
             string prefabName = Utils.GetPrefabName(gameObject);
-            list.Add(new LocationObject96
+            objects.Add(new LocationObject96
             {
                 Name = ((UnityEngine.Object)gameObject).name,
-                X = vector.x,
-                Y = vector.y,
-                Z = vector.z,
-                Rot = new Q47(quaternion2.x, quaternion2.y, quaternion2.z, quaternion2.w),
-                Scale = transform2.lossyScale.x / num,
+                X = localPos.x,
+                Y = localPos.y,
+                Z = localPos.z,
+                Rot = new Q47(localRot.x, localRot.y, localRot.z, localRot.w),
+                Scale = childTransform.lossyScale.x / rootScale,
                 Networked = true,
                 Nested = nested,
                 Active = active,
@@ -218,7 +218,7 @@ internal static class RuntimeBuildings96Game
                 Known = ((UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null) && (UnityEngine.Object)ZNetScene.instance.GetPrefab(prefabName) != (UnityEngine.Object)null
             });
         }
-        return list;
+        return objects;
     }
 
     /// <summary>
@@ -232,33 +232,33 @@ internal static class RuntimeBuildings96Game
             return false;
         }
         Transform transform = prefab.transform;
-        bool flag = false;
-        Vector3 zero = Vector3.zero;
-        Vector3 zero2 = Vector3.zero;
+        bool found = false;
+        Vector3 min = Vector3.zero;
+        Vector3 max = Vector3.zero;
         Collider[] componentsInChildren = prefab.GetComponentsInChildren<Collider>(includeInactive: true);
-        foreach (Collider val in componentsInChildren)
+        foreach (Collider collider in componentsInChildren)
         {
-            if ((UnityEngine.Object)val != (UnityEngine.Object)null && !val.isTrigger && !((UnityEngine.Object)((Component)val).GetComponentInParent<Rigidbody>() != (UnityEngine.Object)null) && LocalBounds(val, out var b))
+            if ((UnityEngine.Object)collider != (UnityEngine.Object)null && !collider.isTrigger && !((UnityEngine.Object)((Component)collider).GetComponentInParent<Rigidbody>() != (UnityEngine.Object)null) && LocalBounds(collider, out var b))
             {
                 // The eight box corners: bit 0 picks x, bit 1 y, bit 2 z, e.g. j = 5 gives (max.x,
                 // min.y, max.z). Moving them into prefab space makes rotated colliders still fit
                 // in one axis-aligned box.
                 for (int j = 0; j < 8; j++)
                 {
-                    Vector3 vector = new Vector3(((j & 1) == 0) ? b.min.x : b.max.x, ((j & 2) == 0) ? b.min.y : b.max.y, ((j & 4) == 0) ? b.min.z : b.max.z);
-                    Vector3 vector2 = transform.InverseTransformPoint(((Component)val).transform.TransformPoint(vector));
-                    if (!flag)
+                    Vector3 localCorner = new Vector3(((j & 1) == 0) ? b.min.x : b.max.x, ((j & 2) == 0) ? b.min.y : b.max.y, ((j & 4) == 0) ? b.min.z : b.max.z);
+                    Vector3 corner = transform.InverseTransformPoint(((Component)collider).transform.TransformPoint(localCorner));
+                    if (!found)
                     {
-                        zero = (zero2 = vector2);
-                        flag = true;
+                        min = (max = corner);
+                        found = true;
                         continue;
                     }
-                    zero = Vector3.Min(zero, vector2);
-                    zero2 = Vector3.Max(zero2, vector2);
+                    min = Vector3.Min(min, corner);
+                    max = Vector3.Max(max, corner);
                 }
             }
         }
-        if (!flag)
+        if (!found)
         {
             return false;
         }
@@ -266,9 +266,9 @@ internal static class RuntimeBuildings96Game
         WearNTear wearNTear = prefab.GetComponent<WearNTear>();
         if ((UnityEngine.Object)wearNTear == (UnityEngine.Object)null)
         {
-            return RuntimeRows96.Add(((UnityEngine.Object)prefab).name, null, needs: false, gives: false, isStatic: true, zero.x, zero.y, zero.z, zero2.x, zero2.y, zero2.z);
+            return RuntimeRows96.Add(((UnityEngine.Object)prefab).name, null, needs: false, gives: false, isStatic: true, min.x, min.y, min.z, max.x, max.y, max.z);
         }
-        return RuntimeRows96.Add(((UnityEngine.Object)prefab).name, wearNTear.m_materialType.ToString(), wearNTear.m_noSupportWear, wearNTear.m_supports, isStatic: false, zero.x, zero.y, zero.z, zero2.x, zero2.y, zero2.z);
+        return RuntimeRows96.Add(((UnityEngine.Object)prefab).name, wearNTear.m_materialType.ToString(), wearNTear.m_noSupportWear, wearNTear.m_supports, isStatic: false, min.x, min.y, min.z, max.x, max.y, max.z);
     }
 
     /// <summary>
@@ -278,7 +278,7 @@ internal static class RuntimeBuildings96Game
     /// </summary>
     private static bool LocalBounds(Collider c, out Bounds b)
     {
-        Vector3 item;
+        Vector3 size;
         switch (c)
         {
         default:
@@ -291,9 +291,9 @@ internal static class RuntimeBuildings96Game
             b = new Bounds(sphereCollider.center, Vector3.one * sphereCollider.radius * 2f);
             return true;
         case CapsuleCollider capsuleCollider:
-            item = Vector3.one * capsuleCollider.radius * 2f;
-            item[Mathf.Clamp(capsuleCollider.direction, 0, 2)] = Mathf.Max(capsuleCollider.height, capsuleCollider.radius * 2f);
-            b = new Bounds(capsuleCollider.center, item);
+            size = Vector3.one * capsuleCollider.radius * 2f;
+            size[Mathf.Clamp(capsuleCollider.direction, 0, 2)] = Mathf.Max(capsuleCollider.height, capsuleCollider.radius * 2f);
+            b = new Bounds(capsuleCollider.center, size);
             return true;
         case MeshCollider meshCollider:
             if ((UnityEngine.Object)meshCollider.sharedMesh != (UnityEngine.Object)null)
@@ -312,11 +312,11 @@ internal static class RuntimeBuildings96Game
         {
             return;
         }
-        foreach (string item in bp.Pieces.Select((BlueprintPiece47 p) => p.Name).Where((string n) => !string.IsNullOrEmpty(n)).Distinct())
+        foreach (string pieceName in bp.Pieces.Select((BlueprintPiece47 p) => p.Name).Where((string n) => !string.IsNullOrEmpty(n)).Distinct())
         {
-            if (!Logic.Build.Collapse93.Known(item))
+            if (!Logic.Build.Collapse93.Known(pieceName))
             {
-                AddRow(ZNetScene.instance.GetPrefab(item));
+                AddRow(ZNetScene.instance.GetPrefab(pieceName));
             }
         }
     }
@@ -364,39 +364,39 @@ internal static class RuntimeBuildings96Game
         RuntimeChecks96 checks = RuntimeChecks96.Current;
         int done = 0;
         float started = Time.realtimeSinceStartup;
-        foreach (string item in keys)
+        foreach (string key in keys)
         {
             if (!Ready())
             {
                 _running = false;
                 yield break;
             }
-            if (onlyNew && checks.Get(item) != null)
+            if (onlyNew && checks.Get(key) != null)
             {
                 continue;
             }
-            RuntimeCheck96 val;
+            RuntimeCheck96 check;
             try
             {
-                val = Check(item);
+                check = Check(key);
             }
             catch (Exception ex)
             {
-                val = new RuntimeCheck96
+                check = new RuntimeCheck96
                 {
-                    Key = item,
+                    Key = key,
                     Found = false
                 };
-                Plugin.Log.LogWarning("Runtime buildings: " + item + " was not checked: " + ex.Message);
+                Plugin.Log.LogWarning("Runtime buildings: " + key + " was not checked: " + ex.Message);
             }
-            checks.Set(val);
+            checks.Set(check);
             done++;
-            BuildingSources81.Split(item, out var source, out var name);
-            string text = (LocationNotes.TryGetValue(name, out var value) ? (" (location: " + value + ")") : "");
-            Plugin.Log.LogInfo("Runtime buildings (P-VAMP-98): " + val.LogLine() + text + ".");
-            if (val.Collapses)
+            BuildingSources81.Split(key, out var source, out var name);
+            string locationNote = (LocationNotes.TryGetValue(name, out var note) ? (" (location: " + note + ")") : "");
+            Plugin.Log.LogInfo("Runtime buildings (P-VAMP-98): " + check.LogLine() + locationNote + ".");
+            if (check.Collapses)
             {
-                HealthHooks.Report("catalogue", "Runtime building " + val.Line() + ".");
+                HealthHooks.Report("catalogue", "Runtime building " + check.Line() + ".");
             }
             yield return null;
         }
@@ -407,8 +407,8 @@ internal static class RuntimeBuildings96Game
         {
             yield break;
         }
-        string text2 = checks.Summary(null);
-        Plugin.Log.LogInfo(text2 + " (" + done + " now, " + (Time.realtimeSinceStartup - started).ToString("0.0") + " s; " + RuntimeRows96.Count + " piece types the model learned from the game; materials: " + CollapseMaterials93.Current.Source + ")");
-        HealthHooks.Report("catalogue", text2);
+        string summary = checks.Summary(null);
+        Plugin.Log.LogInfo(summary + " (" + done + " now, " + (Time.realtimeSinceStartup - started).ToString("0.0") + " s; " + RuntimeRows96.Count + " piece types the model learned from the game; materials: " + CollapseMaterials93.Current.Source + ")");
+        HealthHooks.Report("catalogue", summary);
     }
 }

@@ -102,14 +102,14 @@ public static class RoundTrip47
         {
             return LayoutCommand47.Usage;
         }
-        string text = a[1].ToLowerInvariant();
+        string subcommand = a[1].ToLowerInvariant();
         // "list" and "reload" also start with "layout" but are reported as NotMine rather than
         // Usage.
-        if (Array.IndexOf(Part1Words, text) >= 0)
+        if (Array.IndexOf(Part1Words, subcommand) >= 0)
         {
             return LayoutCommand47.NotMine;
         }
-        switch (text)
+        switch (subcommand)
         {
             case "place":
             {
@@ -144,11 +144,11 @@ public static class RoundTrip47
                 }
                 // NaN is rejected on its own because every comparison with NaN is false. Infinity
                 // fails the upper bound.
-                if (!float.TryParse(a[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var result) || float.IsNaN(result) || result < 1f || result > 100f)
+                if (!float.TryParse(a[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var radius) || float.IsNaN(radius) || radius < 1f || radius > 100f)
                 {
                     return LayoutCommand47.BadRadius;
                 }
-                args.Radius = result;
+                args.Radius = radius;
                 if (a.Length == 5)
                 {
                     args.Kind = KindOf(a[4]);
@@ -211,17 +211,17 @@ public static class RoundTrip47
         {
             return null;
         }
-        string text = raw.Trim().ToLowerInvariant();
+        string name = raw.Trim().ToLowerInvariant();
         // Lowercasing first lets ".JSON" be stripped too. Only one suffix is removed.
-        if (text.EndsWith(".json", StringComparison.Ordinal))
+        if (name.EndsWith(".json", StringComparison.Ordinal))
         {
-            text = text.Substring(0, text.Length - 5);
+            name = name.Substring(0, name.Length - 5);
         }
-        if (text.Length == 0 || text.Length > 64)
+        if (name.Length == 0 || name.Length > 64)
         {
             return null;
         }
-        string text2 = text;
+        string text2 = name;
         for (int i = 0; i < text2.Length; i++)
         {
             char c = text2[i];
@@ -232,11 +232,11 @@ public static class RoundTrip47
         }
         // Rejects names starting with '-' or '_'. The loop has already limited the characters to
         // ASCII.
-        if (!char.IsLetterOrDigit(text[0]))
+        if (!char.IsLetterOrDigit(name[0]))
         {
             return null;
         }
-        return text;
+        return name;
     }
 
     /// <summary>
@@ -249,12 +249,12 @@ public static class RoundTrip47
         {
             return null;
         }
-        string text = raw.Trim();
-        if (text.Length == 0 || text.Length > 100 || text.Contains("..") || text[0] == '.')
+        string name = raw.Trim();
+        if (name.Length == 0 || name.Length > 100 || name.Contains("..") || name[0] == '.')
         {
             return null;
         }
-        string text2 = text;
+        string text2 = name;
         for (int i = 0; i < text2.Length; i++)
         {
             char c = text2[i];
@@ -263,7 +263,7 @@ public static class RoundTrip47
                 return null;
             }
         }
-        return text;
+        return name;
     }
 
     /// <summary>
@@ -276,8 +276,8 @@ public static class RoundTrip47
         {
             return new string[0];
         }
-        string text = sanitized.ToLowerInvariant();
-        if (text.EndsWith(".blueprint", StringComparison.Ordinal) || text.EndsWith(".vbuild", StringComparison.Ordinal))
+        string lower = sanitized.ToLowerInvariant();
+        if (lower.EndsWith(".blueprint", StringComparison.Ordinal) || lower.EndsWith(".vbuild", StringComparison.Ordinal))
         {
             return new string[1] { sanitized };
         }
@@ -302,16 +302,16 @@ public static class RoundTrip47
         }
         try
         {
-            string fullPath = Path.GetFullPath(root);
-            string text = fullPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            string fullPath2 = Path.GetFullPath(Path.Combine(text, file));
+            string fullRoot = Path.GetFullPath(root);
+            string trimmedRoot = fullRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            string fullPath = Path.GetFullPath(Path.Combine(trimmedRoot, file));
             // The parent must equal root exactly, with case ignored, so subfolders are refused as
             // well as anything outside.
-            if (!string.Equals(Path.GetDirectoryName(fullPath2)?.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), text, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Path.GetDirectoryName(fullPath)?.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), trimmedRoot, StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
-            return fullPath2;
+            return fullPath;
         }
         catch
         {
@@ -360,15 +360,15 @@ public static class RoundTrip47
                 }
             }
             // Writing to ".tmp" first means a failed write leaves the existing file untouched.
-            string text2 = fullPath + ".tmp";
+            string tempPath = fullPath + ".tmp";
             // UTF-8 without a byte-order mark. Null text writes an empty file.
-            File.WriteAllText(text2, text ?? "", new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+            File.WriteAllText(tempPath, text ?? "", new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
             // File.Move fails when the target exists, so the old file is deleted first.
             if (File.Exists(fullPath))
             {
                 File.Delete(fullPath);
             }
-            File.Move(text2, fullPath);
+            File.Move(tempPath, fullPath);
             return null;
         }
         catch (Exception ex)
@@ -384,12 +384,12 @@ public static class RoundTrip47
     /// </summary>
     public static void ToWorld(float lx, float ly, float lz, Frame47 f, out float x, out float y, out float z)
     {
-        double num = (double)f.Yaw * Math.PI / 180.0;
-        float num2 = (float)Math.Cos(num);
-        float num3 = (float)Math.Sin(num);
-        x = f.X + lx * num2 + lz * num3;
+        double radians = (double)f.Yaw * Math.PI / 180.0;
+        float cos = (float)Math.Cos(radians);
+        float sin = (float)Math.Sin(radians);
+        x = f.X + lx * cos + lz * sin;
         y = f.Y + (ly - f.Lift);
-        z = f.Z - lx * num3 + lz * num2;
+        z = f.Z - lx * sin + lz * cos;
     }
 
     /// <summary>
@@ -397,14 +397,14 @@ public static class RoundTrip47
     /// </summary>
     public static void ToLocal(float wx, float wy, float wz, Frame47 f, out float x, out float y, out float z)
     {
-        double num = (double)f.Yaw * Math.PI / 180.0;
-        float num2 = (float)Math.Cos(num);
-        float num3 = (float)Math.Sin(num);
-        float num4 = wx - f.X;
-        float num5 = wz - f.Z;
-        x = num4 * num2 - num5 * num3;
+        double radians = (double)f.Yaw * Math.PI / 180.0;
+        float cos = (float)Math.Cos(radians);
+        float sin = (float)Math.Sin(radians);
+        float dx = wx - f.X;
+        float dz = wz - f.Z;
+        x = dx * cos - dz * sin;
         y = wy - f.Y + f.Lift;
-        z = num4 * num3 + num5 * num2;
+        z = dx * sin + dz * cos;
     }
 
     public static Q47 RotToWorld(float[] localEuler, float yaw)
@@ -434,9 +434,9 @@ public static class RoundTrip47
 
     public static float Round(float v, int decimals)
     {
-        double num = Math.Round(v, decimals, MidpointRounding.AwayFromZero);
+        double rounded = Math.Round(v, decimals, MidpointRounding.AwayFromZero);
         // Folds a -0 result to 0 so it is never written as "-0".
-        return (num == 0.0) ? 0f : ((float)num);
+        return (rounded == 0.0) ? 0f : ((float)rounded);
     }
 
     /// <summary>
@@ -445,22 +445,22 @@ public static class RoundTrip47
     /// </summary>
     public static float[] RoundEuler(float[] e)
     {
-        float[] array = new float[3];
+        float[] angles = new float[3];
         for (int i = 0; i < 3; i++)
         {
-            double num = Math.Round(e[i], 2, MidpointRounding.AwayFromZero) % 360.0;
-            if (num < 0.0)
+            double angle = Math.Round(e[i], 2, MidpointRounding.AwayFromZero) % 360.0;
+            if (angle < 0.0)
             {
-                num += 360.0;
+                angle += 360.0;
             }
             // Keeps 360 out of the output, so the same angle always serialises the same way.
-            if (num >= 359.995)
+            if (angle >= 359.995)
             {
-                num = 0.0;
+                angle = 0.0;
             }
-            array[i] = ((num == 0.0) ? 0f : ((float)num));
+            angles[i] = ((angle == 0.0) ? 0f : ((float)angle));
         }
-        return array;
+        return angles;
     }
 
     public static float[] RoundPos(float x, float y, float z)
@@ -484,12 +484,12 @@ public static class RoundTrip47
         {
             return 0f;
         }
-        double num = Math.Atan2(x, z) * 180.0 / Math.PI;
-        if (num < 0.0)
+        double degrees = Math.Atan2(x, z) * 180.0 / Math.PI;
+        if (degrees < 0.0)
         {
-            num += 360.0;
+            degrees += 360.0;
         }
-        return (float)num;
+        return (float)degrees;
     }
 
     public static bool IsFloating(LayoutFile47 l)
@@ -503,31 +503,31 @@ public static class RoundTrip47
     /// </summary>
     public static float LiftFor(LayoutFile47 l)
     {
-        double num = float.MaxValue;
+        double lowest = float.MaxValue;
         foreach (LayoutPiece47 piece in l.Pieces)
         {
-            num = Math.Min(num, E(piece.Pos, 1));
+            lowest = Math.Min(lowest, E(piece.Pos, 1));
         }
         foreach (LayoutMarker47 marker in l.Markers)
         {
-            num = Math.Min(num, E(marker.Pos, 1));
+            lowest = Math.Min(lowest, E(marker.Pos, 1));
         }
         // Nothing was scanned, so an empty layout gets Lift 0.
-        if (num == 3.4028234663852886E+38)
+        if (lowest == 3.4028234663852886E+38)
         {
             return 0f;
         }
         if (IsFloating(l))
         {
-            return Round((float)num, 3);
+            return Round((float)lowest, 3);
         }
         // Grounded layouts never lift by a negative amount, so parts below 0 stay below the
         // anchor. Floating ("air") layouts keep a negative minimum.
-        if (num <= 0.0)
+        if (lowest <= 0.0)
         {
             return 0f;
         }
-        return Round((float)num, 3);
+        return Round((float)lowest, 3);
     }
 
     public static string MarkerText(LayoutMarker47 m)
@@ -568,43 +568,43 @@ public static class RoundTrip47
         {
             return standIn;
         }
-        string text2 = text.Trim();
-        if (!text2.StartsWith("VG:", StringComparison.OrdinalIgnoreCase))
+        string body = text.Trim();
+        if (!body.StartsWith("VG:", StringComparison.OrdinalIgnoreCase))
         {
             return standIn;
         }
-        text2 = text2.Substring("VG:".Length);
-        int num = text2.IndexOf(' ');
-        string text3 = ((num < 0) ? text2 : text2.Substring(0, num));
-        string text4 = ((num < 0) ? "" : text2.Substring(num + 1).Trim());
-        if (string.Equals(text3, "origin", StringComparison.OrdinalIgnoreCase))
+        body = body.Substring("VG:".Length);
+        int space = body.IndexOf(' ');
+        string head = ((space < 0) ? body : body.Substring(0, space));
+        string rest = ((space < 0) ? "" : body.Substring(space + 1).Trim());
+        if (string.Equals(head, "origin", StringComparison.OrdinalIgnoreCase))
         {
             standIn.Kind = StandInKind47.Origin;
             // An origin with a missing or unparsable lift keeps Lift 0.
-            if (text4.Length > 0 && float.TryParse(text4, NumberStyles.Float, CultureInfo.InvariantCulture, out var result) && !float.IsNaN(result) && !float.IsInfinity(result))
+            if (rest.Length > 0 && float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out var lift) && !float.IsNaN(lift) && !float.IsInfinity(lift))
             {
-                standIn.Lift = result;
+                standIn.Lift = lift;
             }
             return standIn;
         }
-        int num2 = text3.IndexOf('@');
-        string text5 = ((num2 < 0) ? text3 : text3.Substring(0, num2));
-        int result2 = -1;
+        int at = head.IndexOf('@');
+        string typeName = ((at < 0) ? head : head.Substring(0, at));
+        int floor = -1;
         // A non-integer after '@' makes the whole text unrecognised.
-        if (num2 >= 0 && !int.TryParse(text3.Substring(num2 + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out result2))
+        if (at >= 0 && !int.TryParse(head.Substring(at + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out floor))
         {
             return standIn;
         }
-        string text6 = System.Linq.Enumerable.FirstOrDefault(MarkerTypes47.All, (string x) => string.Equals(x, text5, StringComparison.OrdinalIgnoreCase));
-        if (text6 == null)
+        string markerType = System.Linq.Enumerable.FirstOrDefault(MarkerTypes47.All, (string x) => string.Equals(x, typeName, StringComparison.OrdinalIgnoreCase));
+        if (markerType == null)
         {
             return standIn;
         }
         standIn.Kind = StandInKind47.Marker;
-        standIn.Type = text6;
+        standIn.Type = markerType;
         // Floors below -1 are folded to -1, the "no floor" value.
-        standIn.Floor = ((result2 < -1) ? (-1) : result2);
-        standIn.Data = Unescape(text4);
+        standIn.Floor = ((floor < -1) ? (-1) : floor);
+        standIn.Data = Unescape(rest);
         return standIn;
     }
 
@@ -658,9 +658,9 @@ public static class RoundTrip47
         StringBuilder stringBuilder = new StringBuilder();
         for (int i = 0; i < s.Length; i++)
         {
-            if (s[i] == '%' && i + 2 < s.Length && int.TryParse(s.Substring(i + 1, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var result))
+            if (s[i] == '%' && i + 2 < s.Length && int.TryParse(s.Substring(i + 1, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var code))
             {
-                stringBuilder.Append((char)result);
+                stringBuilder.Append((char)code);
                 i += 2;
             }
             else
@@ -752,7 +752,7 @@ public static class RoundTrip47
             Yaw = Round(yaw, 2),
             Lift = LiftFor(l)
         };
-        List<PlaceOp47> list = new List<PlaceOp47>(l.Pieces.Count + l.Markers.Count + 1)
+        List<PlaceOp47> ops = new List<PlaceOp47>(l.Pieces.Count + l.Markers.Count + 1)
         {
             new PlaceOp47
             {
@@ -771,7 +771,7 @@ public static class RoundTrip47
         foreach (LayoutPiece47 piece in l.Pieces)
         {
             ToWorld(E(piece.Pos, 0), E(piece.Pos, 1), E(piece.Pos, 2), frame, out var x, out var y, out var z);
-            list.Add(new PlaceOp47
+            ops.Add(new PlaceOp47
             {
                 Prefab = piece.Prefab,
                 X = x,
@@ -787,7 +787,7 @@ public static class RoundTrip47
         foreach (LayoutMarker47 marker in l.Markers)
         {
             ToWorld(E(marker.Pos, 0), E(marker.Pos, 1), E(marker.Pos, 2), frame, out var x2, out var y2, out var z2);
-            list.Add(new PlaceOp47
+            ops.Add(new PlaceOp47
             {
                 Prefab = "sign",
                 X = x2,
@@ -800,7 +800,7 @@ public static class RoundTrip47
                 Floor = marker.Floor
             });
         }
-        return list;
+        return ops;
     }
 
     /// <summary>
@@ -809,33 +809,33 @@ public static class RoundTrip47
     public static CaptureResult47 Capture(string name, IList<CapturedObject47> objects, float ax, float ay, float az, float adminYaw, float radius, LayoutFile47 template, string kind)
     {
         CaptureResult47 captureResult = new CaptureResult47();
-        float num = radius * radius;
+        float radiusSq = radius * radius;
         List<CapturedObject47> source = (from o in objects
-        where o != null && ((o.X - ax) * (o.X - ax) + (o.Z - az) * (o.Z - az) <= num)
+        where o != null && ((o.X - ax) * (o.X - ax) + (o.Z - az) * (o.Z - az) <= radiusSq)
         select o).ToList();
         // The origin sign nearest the aim point defines the frame. Without one, the aim point and
         // the admin yaw are used with Lift 0.
-        CapturedObject47 capturedObject = null;
-        float num2 = float.MaxValue;
-        foreach (CapturedObject47 item in source)
+        CapturedObject47 origin = null;
+        float bestDistSq = float.MaxValue;
+        foreach (CapturedObject47 candidate in source)
         {
-            if (ReadText(item.Text).Kind == StandInKind47.Origin)
+            if (ReadText(candidate.Text).Kind == StandInKind47.Origin)
             {
-                float num3 = (item.X - ax) * (item.X - ax) + (item.Z - az) * (item.Z - az);
-                if (num3 < num2)
+                float distSq = (candidate.X - ax) * (candidate.X - ax) + (candidate.Z - az) * (candidate.Z - az);
+                if (distSq < bestDistSq)
                 {
-                    num2 = num3;
-                    capturedObject = item;
+                    bestDistSq = distSq;
+                    origin = candidate;
                 }
             }
         }
-        Frame47 frame = ((capturedObject != null) ? new Frame47
+        Frame47 frame = ((origin != null) ? new Frame47
         {
-            X = capturedObject.X,
-            Y = capturedObject.Y,
-            Z = capturedObject.Z,
-            Yaw = Round(YawOf(capturedObject.Rot), 2),
-            Lift = ReadText(capturedObject.Text).Lift
+            X = origin.X,
+            Y = origin.Y,
+            Z = origin.Z,
+            Yaw = Round(YawOf(origin.Rot), 2),
+            Lift = ReadText(origin.Text).Lift
         } : new Frame47
         {
             X = ax,
@@ -845,7 +845,7 @@ public static class RoundTrip47
             Lift = 0f
         });
         captureResult.Frame = frame;
-        captureResult.FromOriginSign = capturedObject != null;
+        captureResult.FromOriginSign = origin != null;
         LayoutFile47 layoutFile = new LayoutFile47
         {
             Name = (name ?? "")
@@ -853,27 +853,27 @@ public static class RoundTrip47
         List<CapturedObject47> tagged = (from o in source
         where o.Tagged && ReadText(o.Text).Kind == StandInKind47.None && MarkerForPrefab(o.Prefab) == null
         select o).ToList();
-        float num4 = 0f;
-        foreach (CapturedObject47 item2 in source)
+        float farthest = 0f;
+        foreach (CapturedObject47 captured in source)
         {
             // The chosen origin sign is not stored, because Placement always recreates it.
-            if (item2 == capturedObject)
+            if (captured == origin)
             {
                 continue;
             }
-            StandIn47 standIn = ReadText(item2.Text);
+            StandIn47 standIn = ReadText(captured.Text);
             if (standIn.Kind == StandInKind47.Origin)
             {
                 // Any further origin signs are counted and left out of the layout.
                 captureResult.ExtraOriginSigns++;
                 continue;
             }
-            ToLocal(item2.X, item2.Y, item2.Z, frame, out var x, out var y, out var z);
+            ToLocal(captured.X, captured.Y, captured.Z, frame, out var x, out var y, out var z);
             // The widest horizontal extent, used below to grow the stored radius.
-            num4 = Math.Max(num4, (float)Math.Sqrt(x * x + z * z));
+            farthest = Math.Max(farthest, (float)Math.Sqrt(x * x + z * z));
             float[] pos = RoundPos(x, y, z);
-            float[] rot = RotToLocal(item2.Rot, frame.Yaw);
-            string text = MarkerForPrefab(item2.Prefab);
+            float[] rot = RotToLocal(captured.Rot, frame.Yaw);
+            string markerType = MarkerForPrefab(captured.Prefab);
             if (standIn.Kind == StandInKind47.Marker)
             {
                 layoutFile.Markers.Add(new LayoutMarker47
@@ -885,36 +885,36 @@ public static class RoundTrip47
                     Floor = standIn.Floor
                 });
             }
-            else if (text != null)
+            else if (markerType != null)
             {
                 layoutFile.Markers.Add(new LayoutMarker47
                 {
-                    Type = text,
+                    Type = markerType,
                     Pos = pos,
                     Rot = rot,
-                    Data = item2.Prefab,
-                    Floor = (item2.Tagged ? item2.Floor : (-1))
+                    Data = captured.Prefab,
+                    Floor = (captured.Tagged ? captured.Floor : (-1))
                 });
             }
             else
             {
                 LayoutPiece47 layoutPiece = new LayoutPiece47
                 {
-                    Prefab = item2.Prefab,
+                    Prefab = captured.Prefab,
                     Pos = pos,
                     Rot = rot,
-                    Scale = ((item2.Scale <= 0f) ? 1f : Round(item2.Scale, 3))
+                    Scale = ((captured.Scale <= 0f) ? 1f : Round(captured.Scale, 3))
                 };
                 // An untagged piece takes the values of the nearest tagged piece, measured in 3D.
                 // Inherited counts these.
-                CapturedObject47 capturedObject2 = (item2.Tagged ? item2 : Nearest(tagged, item2));
-                if (capturedObject2 != null)
+                CapturedObject47 donor = (captured.Tagged ? captured : Nearest(tagged, captured));
+                if (donor != null)
                 {
-                    layoutPiece.Indestructible = (capturedObject2.Flags & 1) != 0;
-                    layoutPiece.NoCollapse = (capturedObject2.Flags & 2) != 0;
-                    layoutPiece.Part = (capturedObject2.Part ?? "");
-                    layoutPiece.Floor = capturedObject2.Floor;
-                    if (!item2.Tagged)
+                    layoutPiece.Indestructible = (donor.Flags & 1) != 0;
+                    layoutPiece.NoCollapse = (donor.Flags & 2) != 0;
+                    layoutPiece.Part = (donor.Part ?? "");
+                    layoutPiece.Floor = donor.Floor;
+                    if (!captured.Tagged)
                     {
                         captureResult.Inherited++;
                     }
@@ -924,29 +924,29 @@ public static class RoundTrip47
         }
         // Sorting makes the output order independent of scan order, so the same build always saves
         // the same file.
-        List<LayoutPiece47> list = layoutFile.Pieces
+        List<LayoutPiece47> pieces = layoutFile.Pieces
             .OrderBy((LayoutPiece47 p) => p.Part, StringComparer.Ordinal)
             .ThenBy((LayoutPiece47 p) => p.Pos[1])
             .ThenBy((LayoutPiece47 p) => p.Pos[0])
             .ThenBy((LayoutPiece47 p) => p.Pos[2])
             .ThenBy((LayoutPiece47 p) => p.Prefab, StringComparer.Ordinal)
             .ToList();
-        List<LayoutMarker47> list2 = layoutFile.Markers
+        List<LayoutMarker47> markers = layoutFile.Markers
             .OrderBy((LayoutMarker47 m) => m.Type, StringComparer.Ordinal)
             .ThenBy((LayoutMarker47 m) => m.Pos[1])
             .ThenBy((LayoutMarker47 m) => m.Pos[0])
             .ThenBy((LayoutMarker47 m) => m.Pos[2])
             .ToList();
         layoutFile.Pieces.Clear();
-        layoutFile.Pieces.AddRange(list);
+        layoutFile.Pieces.AddRange(pieces);
         layoutFile.Markers.Clear();
-        layoutFile.Markers.AddRange(list2);
+        layoutFile.Markers.AddRange(markers);
         // CopyMeta overwrites Kind, so it has to run before Kind is chosen.
         CopyMeta(template, layoutFile);
         // Precedence: the explicit kind, then the template's kind, then "addition".
         layoutFile.Kind = kind ?? (string.IsNullOrEmpty(template?.Kind) ? "addition" : template.Kind);
         // Example: radius 10 with the farthest piece at 12.3 stores 13.
-        layoutFile.Radius = (float)Math.Ceiling(Math.Max(radius, num4));
+        layoutFile.Radius = (float)Math.Ceiling(Math.Max(radius, farthest));
         captureResult.Layout = layoutFile;
         return captureResult;
     }
@@ -988,17 +988,17 @@ public static class RoundTrip47
     private static CapturedObject47 Nearest(List<CapturedObject47> tagged, CapturedObject47 o)
     {
         CapturedObject47 result = null;
-        float num = float.MaxValue;
-        foreach (CapturedObject47 item in tagged)
+        float bestDistSq = float.MaxValue;
+        foreach (CapturedObject47 candidate in tagged)
         {
-            float num2 = item.X - o.X;
-            float num3 = item.Y - o.Y;
-            float num4 = item.Z - o.Z;
-            float num5 = num2 * num2 + num3 * num3 + num4 * num4;
-            if (num5 < num)
+            float dx = candidate.X - o.X;
+            float dy = candidate.Y - o.Y;
+            float dz = candidate.Z - o.Z;
+            float distSq = dx * dx + dy * dy + dz * dz;
+            if (distSq < bestDistSq)
             {
-                num = num5;
-                result = item;
+                bestDistSq = distSq;
+                result = candidate;
             }
         }
         return result;
