@@ -210,12 +210,11 @@ namespace ZaltaVel.Game
                             {
                                 holderText = _register.HolderText(seat);
                             }
-                            string holderLine = holderText;
                             lines.Add(ZaltaVel.Logic.VgLang.T("$vg_cmd_server_list_line", new object[]
                             {
                                 seat.Generation,
                                 seat.Id,
-                                holderLine
+                                holderText
                             }));
                         }
                         return ZaltaVel.Logic.LangParts.Concat(lines.ToArray());

@@ -40,8 +40,7 @@ internal static class RaceReport
     {
         Due.Clear();
         double now = Time.realtimeSinceStartupAsDouble;
-        double[] reportDelays = ReportDelays;
-        foreach (double delay in reportDelays)
+        foreach (double delay in ReportDelays)
         {
             Due.Add(now + delay);
         }
@@ -52,7 +51,7 @@ internal static class RaceReport
     /// </summary>
     internal static void ClientUpdate(Player p)
     {
-        if (Due.Count != 0 && !((UnityEngine.Object)p == (UnityEngine.Object)null) && !(Time.realtimeSinceStartupAsDouble < Due[0]))
+        if (Due.Count != 0 && !(p == null) && !(Time.realtimeSinceStartupAsDouble < Due[0]))
         {
             Due.RemoveAt(0);
             SendNow();
@@ -64,7 +63,7 @@ internal static class RaceReport
         try
         {
             Player localPlayer = Player.m_localPlayer;
-            if ((UnityEngine.Object)localPlayer == (UnityEngine.Object)null || !RovInterop.Installed || (UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null)
+            if (localPlayer == null || !RovInterop.Installed || ZNet.instance == null)
             {
                 return;
             }

@@ -31,11 +31,11 @@ internal static class RuntimeBuildings96Game
     internal static void Install()
     {
         Plugin instance = Plugin.Instance;
-        if (!((UnityEngine.Object)instance == (UnityEngine.Object)null))
+        if (!(instance == null))
         {
-            if ((UnityEngine.Object)((Component)instance).gameObject.GetComponent<RuntimeBuildings96Runner>() == (UnityEngine.Object)null)
+            if (instance.gameObject.GetComponent<RuntimeBuildings96Runner>() == null)
             {
-                ((Component)instance).gameObject.AddComponent<RuntimeBuildings96Runner>();
+                instance.gameObject.AddComponent<RuntimeBuildings96Runner>();
             }
         }
     }
@@ -108,15 +108,14 @@ internal static class RuntimeBuildings96Game
             zoneLocation = instance?.m_locations?.FirstOrDefault((ZoneSystem.ZoneLocation l) => l != null && string.Equals(LocNames101.Of(l), name, StringComparison.OrdinalIgnoreCase));
         }
 
-        ZoneSystem.ZoneLocation zoneLocation2 = zoneLocation;
-        if (zoneLocation2 != null && ZNetScene.instance != null)
+        if (zoneLocation != null && ZNetScene.instance != null)
         {
             try
             {
                 // Every Load is paired with the Release in the finally block, even when reading
                 // the asset throws.
-                zoneLocation2.m_prefab.Load();
-                GameObject asset = zoneLocation2.m_prefab.Asset;
+                zoneLocation.m_prefab.Load();
+                GameObject asset = zoneLocation.m_prefab.Asset;
                 if (asset != null)
                 {
                     LocationStrip96 locationStrip = new LocationStrip96();
@@ -148,7 +147,7 @@ internal static class RuntimeBuildings96Game
             {
                 try
                 {
-                    zoneLocation2.m_prefab.Release();
+                    zoneLocation.m_prefab.Release();
                 }
                 catch
                 {
@@ -174,26 +173,25 @@ internal static class RuntimeBuildings96Game
         Quaternion toRootRot = Quaternion.Inverse(transform.rotation);
         float rootScale = ((Mathf.Abs(transform.lossyScale.x) > 1E-05f) ? transform.lossyScale.x : 1f);
         List<LocationObject96> objects = new List<LocationObject96>();
-        ZNetView[] componentsInChildren = root.GetComponentsInChildren<ZNetView>(includeInactive: true);
-        foreach (ZNetView view in componentsInChildren)
+        foreach (ZNetView view in root.GetComponentsInChildren<ZNetView>(includeInactive: true))
         {
-            if ((UnityEngine.Object)view == (UnityEngine.Object)null || (UnityEngine.Object)((Component)view).gameObject == (UnityEngine.Object)root)
+            if (view == null || view.gameObject == root)
             {
                 continue;
             }
-            GameObject gameObject = ((Component)view).gameObject;
+            GameObject gameObject = view.gameObject;
             Transform childTransform = gameObject.transform;
             bool nested = false;
             bool active = gameObject.activeSelf;
             // Walks up to the root: any inactive ancestor makes the object inactive, and any
             // networked ancestor marks it nested.
-            for (Transform parent = childTransform.parent; ((UnityEngine.Object)parent != (UnityEngine.Object)null) && ((UnityEngine.Object)parent != (UnityEngine.Object)transform); parent = parent.parent)
+            for (Transform parent = childTransform.parent; (parent != null) && (parent != transform); parent = parent.parent)
             {
-                if (!((Component)parent).gameObject.activeSelf)
+                if (!parent.gameObject.activeSelf)
                 {
                     active = false;
                 }
-                if ((UnityEngine.Object)((Component)parent).GetComponent<ZNetView>() != (UnityEngine.Object)null)
+                if (parent.GetComponent<ZNetView>() != null)
                 {
                     nested = true;
                 }
@@ -203,7 +201,7 @@ internal static class RuntimeBuildings96Game
             string prefabName = Utils.GetPrefabName(gameObject);
             objects.Add(new LocationObject96
             {
-                Name = ((UnityEngine.Object)gameObject).name,
+                Name = gameObject.name,
                 X = localPos.x,
                 Y = localPos.y,
                 Z = localPos.z,
@@ -212,10 +210,10 @@ internal static class RuntimeBuildings96Game
                 Networked = true,
                 Nested = nested,
                 Active = active,
-                Creature = (UnityEngine.Object)gameObject.GetComponent<Character>() != (UnityEngine.Object)null,
-                Spawner = (UnityEngine.Object)gameObject.GetComponentInChildren<CreatureSpawner>(includeInactive: true) != (UnityEngine.Object)null || (UnityEngine.Object)gameObject.GetComponentInChildren<SpawnArea>(includeInactive: true) != (UnityEngine.Object)null || (UnityEngine.Object)gameObject.GetComponentInChildren<LootSpawner>(includeInactive: true) != (UnityEngine.Object)null,
-                GroundChanger = (UnityEngine.Object)gameObject.GetComponentInChildren<TerrainModifier>(includeInactive: true) != (UnityEngine.Object)null || (UnityEngine.Object)gameObject.GetComponentInChildren<TerrainOp>(includeInactive: true) != (UnityEngine.Object)null,
-                Known = ((UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null) && (UnityEngine.Object)ZNetScene.instance.GetPrefab(prefabName) != (UnityEngine.Object)null
+                Creature = gameObject.GetComponent<Character>() != null,
+                Spawner = gameObject.GetComponentInChildren<CreatureSpawner>(includeInactive: true) != null || gameObject.GetComponentInChildren<SpawnArea>(includeInactive: true) != null || gameObject.GetComponentInChildren<LootSpawner>(includeInactive: true) != null,
+                GroundChanger = gameObject.GetComponentInChildren<TerrainModifier>(includeInactive: true) != null || gameObject.GetComponentInChildren<TerrainOp>(includeInactive: true) != null,
+                Known = (ZNetScene.instance != null) && ZNetScene.instance.GetPrefab(prefabName) != null
             });
         }
         return objects;
@@ -227,7 +225,7 @@ internal static class RuntimeBuildings96Game
     /// </summary>
     internal static bool AddRow(GameObject prefab)
     {
-        if ((UnityEngine.Object)prefab == (UnityEngine.Object)null || Logic.Build.Collapse93.Known(((UnityEngine.Object)prefab).name))
+        if (prefab == null || Logic.Build.Collapse93.Known(prefab.name))
         {
             return false;
         }
@@ -235,10 +233,9 @@ internal static class RuntimeBuildings96Game
         bool found = false;
         Vector3 min = Vector3.zero;
         Vector3 max = Vector3.zero;
-        Collider[] componentsInChildren = prefab.GetComponentsInChildren<Collider>(includeInactive: true);
-        foreach (Collider collider in componentsInChildren)
+        foreach (Collider collider in prefab.GetComponentsInChildren<Collider>(includeInactive: true))
         {
-            if ((UnityEngine.Object)collider != (UnityEngine.Object)null && !collider.isTrigger && !((UnityEngine.Object)((Component)collider).GetComponentInParent<Rigidbody>() != (UnityEngine.Object)null) && LocalBounds(collider, out var b))
+            if (collider != null && !collider.isTrigger && !(collider.GetComponentInParent<Rigidbody>() != null) && LocalBounds(collider, out var b))
             {
                 // The eight box corners: bit 0 picks x, bit 1 y, bit 2 z, e.g. j = 5 gives (max.x,
                 // min.y, max.z). Moving them into prefab space makes rotated colliders still fit
@@ -246,7 +243,7 @@ internal static class RuntimeBuildings96Game
                 for (int j = 0; j < 8; j++)
                 {
                     Vector3 localCorner = new Vector3(((j & 1) == 0) ? b.min.x : b.max.x, ((j & 2) == 0) ? b.min.y : b.max.y, ((j & 4) == 0) ? b.min.z : b.max.z);
-                    Vector3 corner = transform.InverseTransformPoint(((Component)collider).transform.TransformPoint(localCorner));
+                    Vector3 corner = transform.InverseTransformPoint(collider.transform.TransformPoint(localCorner));
                     if (!found)
                     {
                         min = (max = corner);
@@ -264,11 +261,11 @@ internal static class RuntimeBuildings96Game
         }
         // A prefab without WearNTear is recorded as a creature with no material.
         WearNTear wearNTear = prefab.GetComponent<WearNTear>();
-        if ((UnityEngine.Object)wearNTear == (UnityEngine.Object)null)
+        if (wearNTear == null)
         {
-            return RuntimeRows96.Add(((UnityEngine.Object)prefab).name, null, needs: false, gives: false, isStatic: true, min.x, min.y, min.z, max.x, max.y, max.z);
+            return RuntimeRows96.Add(prefab.name, null, needs: false, gives: false, isStatic: true, min.x, min.y, min.z, max.x, max.y, max.z);
         }
-        return RuntimeRows96.Add(((UnityEngine.Object)prefab).name, wearNTear.m_materialType.ToString(), wearNTear.m_noSupportWear, wearNTear.m_supports, isStatic: false, min.x, min.y, min.z, max.x, max.y, max.z);
+        return RuntimeRows96.Add(prefab.name, wearNTear.m_materialType.ToString(), wearNTear.m_noSupportWear, wearNTear.m_supports, isStatic: false, min.x, min.y, min.z, max.x, max.y, max.z);
     }
 
     /// <summary>
@@ -296,7 +293,7 @@ internal static class RuntimeBuildings96Game
             b = new Bounds(capsuleCollider.center, size);
             return true;
         case MeshCollider meshCollider:
-            if ((UnityEngine.Object)meshCollider.sharedMesh != (UnityEngine.Object)null)
+            if (meshCollider.sharedMesh != null)
             {
                 b = meshCollider.sharedMesh.bounds;
                 return true;
@@ -308,7 +305,7 @@ internal static class RuntimeBuildings96Game
 
     private static void AddRows(BlueprintFile47 bp)
     {
-        if (bp == null || (UnityEngine.Object)ZNetScene.instance == (UnityEngine.Object)null)
+        if (bp == null || ZNetScene.instance == null)
         {
             return;
         }
@@ -331,7 +328,7 @@ internal static class RuntimeBuildings96Game
     internal static bool Ready()
     {
         ZNet instance = ZNet.instance;
-        if ((UnityEngine.Object)instance != (UnityEngine.Object)null && instance.IsServer() && (UnityEngine.Object)ZNetScene.instance != (UnityEngine.Object)null && (UnityEngine.Object)ZoneSystem.instance != (UnityEngine.Object)null && ZoneSystem.instance.m_locations != null)
+        if (instance != null && instance.IsServer() && ZNetScene.instance != null && ZoneSystem.instance != null && ZoneSystem.instance.m_locations != null)
         {
             return ZoneSystem.instance.m_locations.Count > 0;
         }
@@ -344,7 +341,7 @@ internal static class RuntimeBuildings96Game
     /// </summary>
     internal static void Start(bool onlyNew)
     {
-        if (!_running && !((UnityEngine.Object)Plugin.Instance == (UnityEngine.Object)null))
+        if (!_running && !(Plugin.Instance == null))
         {
             _running = true;
             _listsChanged = false;

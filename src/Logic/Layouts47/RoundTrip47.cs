@@ -221,10 +221,9 @@ public static class RoundTrip47
         {
             return null;
         }
-        string text2 = name;
-        for (int i = 0; i < text2.Length; i++)
+        for (int i = 0; i < name.Length; i++)
         {
-            char c = text2[i];
+            char c = name[i];
             if ((c < 'a' || c > 'z') && (c < '0' || c > '9') && c != '-' && c != '_')
             {
                 return null;
@@ -254,10 +253,9 @@ public static class RoundTrip47
         {
             return null;
         }
-        string text2 = name;
-        for (int i = 0; i < text2.Length; i++)
+        for (int i = 0; i < name.Length; i++)
         {
-            char c = text2[i];
+            char c = name[i];
             if (!char.IsLetterOrDigit(c) && c != '-' && c != '_' && c != '.')
             {
                 return null;
@@ -384,7 +382,7 @@ public static class RoundTrip47
     /// </summary>
     public static void ToWorld(float lx, float ly, float lz, Frame47 f, out float x, out float y, out float z)
     {
-        double radians = (double)f.Yaw * Math.PI / 180.0;
+        double radians = f.Yaw * Math.PI / 180.0;
         float cos = (float)Math.Cos(radians);
         float sin = (float)Math.Sin(radians);
         x = f.X + lx * cos + lz * sin;
@@ -397,7 +395,7 @@ public static class RoundTrip47
     /// </summary>
     public static void ToLocal(float wx, float wy, float wz, Frame47 f, out float x, out float y, out float z)
     {
-        double radians = (double)f.Yaw * Math.PI / 180.0;
+        double radians = f.Yaw * Math.PI / 180.0;
         float cos = (float)Math.Cos(radians);
         float sin = (float)Math.Sin(radians);
         float dx = wx - f.X;
@@ -618,8 +616,7 @@ public static class RoundTrip47
             return "";
         }
         StringBuilder stringBuilder = new StringBuilder();
-        string text = s;
-        foreach (char c in text)
+        foreach (char c in s)
         {
             switch (c)
             {

@@ -486,8 +486,7 @@ namespace ZaltaVel.Logic.Nidavellir100
         private static RoomOpening Doorway(Side side, float at, float bottom = 0f, bool rock = false)
         {
             // The centre is left NaN. FreeHall fills it from At.
-            var o = new RoomOpening { Side = side, At = at, Opening = WallOpening.Doorway(float.NaN, rock ? 4f : 5f, 4f, bottom) };
-            return o;
+            return new RoomOpening { Side = side, At = at, Opening = WallOpening.Doorway(float.NaN, rock ? 4f : 5f, 4f, bottom) };
         }
 
         /// <summary>A hall with its four walls free-standing (no shared room walls in the city, N5 A).</summary>
