@@ -85,7 +85,7 @@ public static class RoundTrip47
     /// A null PieceCap gives 20000, and any result below 1 becomes 1, so a cap of 0 or less still
     /// allows one piece.
     /// </summary>
-    public static int Cap => Math.Max(1, PieceCap?.Invoke() ?? 20000);
+    public static int Cap => Math.Max(1, PieceCap?.Invoke() ?? DefaultPieceCap);
 
     /// <summary>
     /// args is never null on return. NotMine means the words are not claimed by this parser, so
@@ -144,7 +144,7 @@ public static class RoundTrip47
                 }
                 // NaN is rejected on its own because every comparison with NaN is false. Infinity
                 // fails the upper bound.
-                if (!float.TryParse(a[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var radius) || float.IsNaN(radius) || radius < 1f || radius > 100f)
+                if (!float.TryParse(a[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var radius) || float.IsNaN(radius) || radius < MinCaptureRadius || radius > MaxCaptureRadius)
                 {
                     return LayoutCommand47.BadRadius;
                 }
@@ -217,7 +217,7 @@ public static class RoundTrip47
         {
             name = name.Substring(0, name.Length - 5);
         }
-        if (name.Length == 0 || name.Length > 64)
+        if (name.Length == 0 || name.Length > MaxNameLength)
         {
             return null;
         }
@@ -249,7 +249,7 @@ public static class RoundTrip47
             return null;
         }
         string name = raw.Trim();
-        if (name.Length == 0 || name.Length > 100 || name.Contains("..") || name[0] == '.')
+        if (name.Length == 0 || name.Length > MaxBlueprintNameLength || name.Contains("..") || name[0] == '.')
         {
             return null;
         }
@@ -511,7 +511,7 @@ public static class RoundTrip47
             lowest = Math.Min(lowest, E(marker.Pos, 1));
         }
         // Nothing was scanned, so an empty layout gets Lift 0.
-        if (lowest == 3.4028234663852886E+38)
+        if (lowest == float.MaxValue)
         {
             return 0f;
         }
@@ -776,7 +776,7 @@ public static class RoundTrip47
                 Z = z,
                 Rot = RotToWorld(piece.Rot, frame.Yaw),
                 Scale = ((piece.Scale <= 0f) ? 1f : piece.Scale),
-                Flags = ((piece.Indestructible ? 1 : 0) | (piece.NoCollapse ? 2 : 0)),
+                Flags = ((piece.Indestructible ? FlagIndestructible : 0) | (piece.NoCollapse ? FlagNoCollapse : 0)),
                 Part = (piece.Part ?? ""),
                 Floor = piece.Floor
             });
@@ -907,8 +907,8 @@ public static class RoundTrip47
                 CapturedObject47 donor = (captured.Tagged ? captured : Nearest(tagged, captured));
                 if (donor != null)
                 {
-                    layoutPiece.Indestructible = (donor.Flags & 1) != 0;
-                    layoutPiece.NoCollapse = (donor.Flags & 2) != 0;
+                    layoutPiece.Indestructible = (donor.Flags & FlagIndestructible) != 0;
+                    layoutPiece.NoCollapse = (donor.Flags & FlagNoCollapse) != 0;
                     layoutPiece.Part = (donor.Part ?? "");
                     layoutPiece.Floor = donor.Floor;
                     if (!captured.Tagged)
@@ -1019,7 +1019,7 @@ public static class RoundTrip47
         {
             return AimVerdict47.NotAdmin;
         }
-        if (ageSeconds > 30.0 || ageSeconds < 0.0)
+        if (ageSeconds > AimTimeoutSeconds || ageSeconds < 0.0)
         {
             return AimVerdict47.Expired;
         }
@@ -1027,7 +1027,7 @@ public static class RoundTrip47
         {
             return AimVerdict47.NoHit;
         }
-        if (float.IsNaN(distance) || distance > 60f)
+        if (float.IsNaN(distance) || distance > MaxAimDistance)
         {
             return AimVerdict47.TooFar;
         }
