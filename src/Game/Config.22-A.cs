@@ -3,7 +3,7 @@ using BepInEx.Configuration;
 
 namespace ZaltaVel.Game
 {
-    // P-VAMP-22 meta review Server S3: which routed messages the server verifies the sender of (SenderScopeMemo keeps
+    // P-VAMP-22: which routed messages the server verifies the sender of (SenderScopeMemo keeps
     // the parse), and whether the server believes the gear effects of what a player visibly wears only while that
     // gear is really worn (VerifyGear: the hunter cape ward, the bite drain reduction).
     internal static class VgConfig22A

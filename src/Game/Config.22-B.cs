@@ -3,7 +3,7 @@ using BepInEx.Configuration;
 
 namespace ZaltaVel.Game
 {
-    // P-VAMP-22 meta review Server S15: how many backups of the world's generation register the server keeps.
+    // P-VAMP-22: how many backups of the world's generation register the server keeps.
     internal static class VgConfig22B
     {
         internal static ConfigEntry<int> Keep;

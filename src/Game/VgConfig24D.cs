@@ -5,7 +5,7 @@ using ZaltaVel.Logic;
 namespace ZaltaVel.Game
 {
     /// <summary>
-    /// PLAN-0.55.5 P-VAMP-24 D: the vampires' Races of Valheim races, and ClanWars "race
+    /// P-VAMP-24 D: the vampires' Races of Valheim races, and ClanWars "race
     /// clans". The race of a mortal lives in who else of his race is around; since D4 the
     /// server additionally keeps one ClanWars clan per race — Humans, Dvergar, Trenta,
     /// Alfar, created when missing and licensed to enter the war — and moves freshly seen

@@ -3,7 +3,7 @@ using BepInEx.Configuration;
 namespace ZaltaVel.Game
 {
     /// <summary>
-    /// PLAN-0.55.5 sub-step 7b (review point 11): the Mist Escape grave-impossible refund —
+    /// The Mist Escape grave-impossible refund —
     /// when Mist Base is not transportable (or a grave cannot be made) and the items are
     /// lost, the vampire gets the escape cooldown back; the server accepts the refund only
     /// within this window after it granted the escape. Plus the TESTPLAN toggle that forces

@@ -5,7 +5,7 @@ using ZaltaVel.Logic;
 namespace ZaltaVel.Game
 {
     /// <summary>
-    /// PLAN-0.55.5 sub-step 7a (review point 8): the sea boss and Hildir, config-driven.
+    /// The sea boss and Hildir, config-driven.
     /// The sea boss is the vanilla serpent plus Stars (a target level) and a HP/damage
     /// factor, summoned by offering a trophy at a lair's altar with one Njord seat. Hildir
     /// sells admin-configured wares (coffin parts, vials). All entries are server settings

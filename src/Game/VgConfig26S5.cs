@@ -4,7 +4,7 @@ using ZaltaVel.Logic;
 namespace ZaltaVel.Game
 {
     /// <summary>
-    /// PLAN-0.55.13 P-VAMP-26 S5: <c>vg testkit vampire|hunter</c>. Lists are
+    /// P-VAMP-26 S5: <c>vg testkit vampire|hunter</c>. Lists are
     /// "Prefab:Amount" entries separated by commas (a prefab alone = 1).
     /// </summary>
     internal static class VgConfig26S5

@@ -1,10 +1,10 @@
 namespace ZaltaVel.Game
 {
     /// <summary>
-    /// PLAN-0.55.13 stage S7 — the sea altar (sub-step 3.2), the hunter lose-check
-    /// (P-VAMP-26 2.5) and the three-mark progression sketch (5.1) are config-free:
+    /// The sea altar, the hunter lose-check
+    /// and the three-mark progression sketch are config-free:
     /// no BepInEx entries of their own. <see cref="VgConfig24S"/> holds the sea-boss
-    /// spawn/torpor numbers. Empty class kept as the stage's config home (so a later
+    /// spawn/torpor numbers. Empty class kept as their config home (so a later
     /// option does not have to re-create the file wiring).
     /// </summary>
     internal static class VgConfig26S7

@@ -1,8 +1,8 @@
 namespace ZaltaVel.Game
 {
     /// <summary>
-    /// PLAN-0.55.13 stage S8 — binds no options of its own. Empty class kept as the
-    /// stage's config home so a later option does not re-create the file wiring.
+    /// Binds no options of its own. Empty class kept as the
+    /// config home so a later option does not re-create the file wiring.
     /// </summary>
     internal static class VgConfig26S8
     {

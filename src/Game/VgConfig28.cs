@@ -4,7 +4,7 @@ using ZaltaVel.Logic;
 namespace ZaltaVel.Game
 {
     /// <summary>
-    /// PLAN-0.55.15 (P-VAMP-28). Torpor wake and blood frenzy: how long a vampire lies in
+    /// P-VAMP-28. Torpor wake and blood frenzy: how long a vampire lies in
     /// torpor before waking by themselves, the blood after waking, and the low-blood frenzy.
     ///
     /// Server-synced (admin only, live): the wake table, the seat-holder and 2nd-generation

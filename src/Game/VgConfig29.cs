@@ -4,7 +4,7 @@ using UnityEngine;
 namespace ZaltaVel.Game
 {
     /// <summary>
-    /// PLAN-0.55.16 (P-VAMP-29): the admin vampire panel — a key that opens the same board
+    /// P-VAMP-29: the admin vampire panel — a key that opens the same board
     /// as the console command <c>vg panel</c>. A client setting, not synced.
     /// </summary>
     internal static class VgConfig29

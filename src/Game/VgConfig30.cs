@@ -1,7 +1,7 @@
 namespace ZaltaVel.Game
 {
     /// <summary>
-    /// PLAN-0.55.17 (P-VAMP-30): the emptied final-death remains — ash, dust, and the crumbling
+    /// P-VAMP-30: the emptied final-death remains — ash, dust, and the crumbling
     /// body — disappear after a while when their inventory ends up empty.
     /// </summary>
     internal static class VgConfig30

@@ -227,8 +227,8 @@ namespace ZaltaVel.Game {
         // configured. Forlorn Village settlers and Viking Chieftain Town townsfolk are ignored.
         internal static void OnVictimKilledForReputation(Game.Feed.FeedEvent e) {
             if (e == null || _register == null) return;
-            if (e.VictimKind == Game.Feed.FeedVictimKind.Settler) return; // Forlorn Village, Stage 54.2.
-            if (e.VictimKind == Game.Feed.FeedVictimKind.Townsfolk) return; // Viking Chieftain Town, Stage 51.B
+            if (e.VictimKind == Game.Feed.FeedVictimKind.Settler) return; // Forlorn Village.
+            if (e.VictimKind == Game.Feed.FeedVictimKind.Townsfolk) return; // Viking Chieftain Town
             int loss = VillageRules.ReputationLoss(VillageRules.FeedEventKind.Killed,
                 (int)e.VictimKind,
                 VgConfig15D.ReputationLossOnVillagerDeath != null ? VgConfig15D.ReputationLossOnVillagerDeath.Value : 0);
@@ -304,7 +304,7 @@ namespace ZaltaVel.Game {
             VgNet.ToPeer(o.Uid, "VG_Revealed", VgNet.Pkg(csv));
         }
 
-        // Console status: how many villages a vampire has revealed (Stage 43b.2).
+        // Console status: how many villages a vampire has revealed.
 
         internal static string StatusVillages(PlayerRecord me) {
             if (me == null || !me.IsVampire || me.RevealedVillages == null || me.RevealedVillages.Count == 0) return "";
@@ -347,7 +347,7 @@ namespace ZaltaVel.Game {
                     }
                     Set(k, count, min, sp);
                 }
-                // Stage 41 village sites: the configured count and both distances.
+                // Village sites: the configured count and both distances.
                 foreach (VillageSiteDef site in VillageSites41.Sites)
                     Set(WorldCheck44.KindOf(site.Location), VgConfig41.CountFor(site), VgConfig41.CentreMin?.Value, VgConfig41.BetweenMin?.Value);
                 if (ZaltaVel.Settlements.Part43b1.BiomeSettlements43b.GuardDistance != null)

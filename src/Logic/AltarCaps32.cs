@@ -5,7 +5,7 @@ using System.Text;
 
 namespace ZaltaVel.Logic
 {
-    /// <summary>Issue #32: each altar grants a share of one stat cap instead of the whole cap. The default table is 25% (worst) to 100% (strongest).</summary>
+    /// <summary>Each altar grants a share of one stat cap instead of the whole cap. The default table is 25% (worst) to 100% (strongest).</summary>
     public static class AltarCaps32
     {
         /// <summary>

@@ -131,7 +131,7 @@ namespace ZaltaVel.Logic
             return !lastUtc.HasValue || (nowUtc - lastUtc.Value).TotalHours >= DailyHours;
         }
 
-        /// <summary>Issue 105: a migration only runs when the file on disk is STRICTLY older than the code. Equal versions are an ordinary load; 0 or below is corrupt, not a snapshot.</summary>
+        /// <summary>A migration only runs when the file on disk is STRICTLY older than the code. Equal versions are an ordinary load; 0 or below is corrupt, not a snapshot.</summary>
         public static bool MigrationAhead(int versionOnDisk, int currentVersion)
         {
             // Disk 3 with code 4 migrates; disk 4 with code 4 loads as is; disk 0 never migrates.

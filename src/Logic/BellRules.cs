@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ZaltaVel.Logic
 {
-    /// <summary>Pure rules of the warning bell (issue #33): what it may be built from, who counts as inside its radius, and the cooldown between rings.</summary>
+    /// <summary>Pure rules of the warning bell: what it may be built from, who counts as inside its radius, and the cooldown between rings.</summary>
     public static class BellRules
     {
         /// <summary>The bell piece. One fixed internal id for every language and every recipe.</summary>
@@ -109,7 +109,7 @@ namespace ZaltaVel.Logic
             return ownerUid == 0L || ownerUid == serverUid || !ownerOnline;
         }
 
-        /// <summary>Issue #99: with a creator recorded and online the ring is theirs; otherwise the nearest player rings. 0 means "no creator".</summary>
+        /// <summary>With a creator recorded and online the ring is theirs; otherwise the nearest player rings. 0 means "no creator".</summary>
         public static long ChooseRinger(long ownerUid, bool ownerOnline, long nearestPlayerUid)
         {
             // The nearest player's uid is returned as given, including when a creator is recorded
@@ -117,7 +117,7 @@ namespace ZaltaVel.Logic
             return ownerUid != 0L && ownerOnline ? ownerUid : nearestPlayerUid;
         }
 
-        /// <summary>Who gets the issue #99 ping: the creator while online, otherwise nobody.</summary>
+        /// <summary>Who gets the bell's ping: the creator while online, otherwise nobody.</summary>
         public static long PingTarget(long creatorPlayerId, IEnumerable<long> onlinePlayerIds)
         {
             // 0 means no ping. A creator who is offline or absent from the list gets none.

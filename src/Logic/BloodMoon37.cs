@@ -4,7 +4,7 @@ using ZaltaVel.Logic.Settlements43;
 
 namespace ZaltaVel.Logic
 {
-    /// <summary>Issue #37 blood moon: a rhythm night, or a manual override; every rule a small static method, testable without the game.</summary>
+    /// <summary>Blood moon: a rhythm night, or a manual override; every rule a small static method, testable without the game.</summary>
     public static class BloodMoon37
     {
         public enum Override { None, On, Off }

@@ -19,7 +19,7 @@ namespace ZaltaVel.Logic
         public static bool IsDead(Seat seat) { return seat != null && !seat.HeldByElder; }
     }
 
-    /// <summary>Issue #23: when a boss falls into torpor instead of dying.</summary>
+    /// <summary>When a boss falls into torpor instead of dying.</summary>
     public static class BossTorporRules
     {
         /// <summary>Torpor is stored as its UTC end tick; 0 means none has ever begun and never reads as torpid.</summary>

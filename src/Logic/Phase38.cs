@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace ZaltaVel.Logic
 {
-    // Issue #38: lair feel. Pure rules only; the patches that call them
+    // Lair feel. Pure rules only; the patches that call them
     // live elsewhere.
 
     /// <summary>Pure rules of the lair creatures (P-VAMP-38). No Valheim

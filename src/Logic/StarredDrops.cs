@@ -13,7 +13,7 @@ namespace ZaltaVel.Logic
         public int Amount = 1;
     }
 
-    /// <summary>Issue #103: bonus drops from killing a starred creature; nothing for an unstarred one.</summary>
+    /// <summary>Bonus drops from killing a starred creature; nothing for an unstarred one.</summary>
     public static class StarredDrops
     {
         /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ZaltaVel.Logic
 {
-    /// <summary>The vampire bosses: clones of the vanilla bosses under a "VG_" prefix (issue #23) plus extra clones such as the Sea Serpent (issue #41), and the seat each one holds.</summary>
+    /// <summary>The vampire bosses: clones of the vanilla bosses under a "VG_" prefix plus extra clones such as the Sea Serpent, and the seat each one holds.</summary>
     public static class VampireBosses
     {
         /// <summary>The vampire bosses copy their vanilla counterpart under a "VG_" prefix.</summary>

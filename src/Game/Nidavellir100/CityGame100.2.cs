@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace ZaltaVel.Game.Nidavellir100
 {
-    // P-VAMP-100: Nidavellir underground - Server and Client, the cave side (N24 A).
+    // P-VAMP-100: Nidavellir underground - Server and Client, the cave side.
     internal static class CityRulesClient100
     {
         private static bool _weatherLogged;
@@ -62,7 +62,7 @@ namespace ZaltaVel.Game.Nidavellir100
         internal static float PriceFactor(Vector3 traderAt) =>
             Prices100.Factor(CityClient100.InCity(traderAt), CityClient100.LocalIsDvergar, Config100.DvergarPrice, Config100.OutsiderPrice);
 
-        // The N25 A bonus: a status effect in Jotunn, kept while the player is a Dvergar inside the city.
+        // The bonus: a status effect in Jotunn, kept while the player is a Dvergar inside the city.
         internal static void Install()
         {
             _bonus = ScriptableObject.CreateInstance<SE_Stats>();
@@ -113,7 +113,7 @@ namespace ZaltaVel.Game.Nidavellir100
         {
             if (p == null) return;
 
-            // N26 A: the bonus for a Dvergar (mortal or vampire) inside the city, a status effect with an icon.
+            // The bonus for a Dvergar (mortal or vampire) inside the city, a status effect with an icon.
             int pick = Config100.Pickaxes;
             int craft = Config100.Crafting;
             bool want = Bonus100.Wants(level != CityLevel100.Outside, CityClient100.LocalIsDvergar, p.IsDead(), pick, craft);
@@ -168,7 +168,7 @@ namespace ZaltaVel.Game.Nidavellir100
                 EnvSetup mild = env.GetEnv(CityGame100.MildEnv);
                 Plugin.Log.LogInfo("P-VAMP-100: city weather: cold levels " + Line(CityGame100.ColdEnv, cold)
                     + "; mild and warm levels " + Line(CityGame100.MildEnv, mild) + ".");
-                // N6 A: the database's own categories are the rule; these say where it is off.
+                // The database's own categories are the rule; these say where it is off.
                 bool coldOk = cold != null && (cold.m_isCold || cold.m_isFreezing);
                 // The mild weather must be free of every cold flag, night ones included, while the
                 // cold weather needs only day cold or freezing.
@@ -180,7 +180,7 @@ namespace ZaltaVel.Game.Nidavellir100
         }
     }
 
-    // --- Building (N15 A): rule outside, the cave runs it inside - the building stick always works
+    // --- Building: rule outside, the cave runs it inside - the building stick always works
     // ---                  in the living halls, the no-build circle counts outside,
     // ---                  a ward's reach never crosses the city's side.
     [HarmonyPatch(typeof(Player), "TryPlacePiece")]
@@ -224,7 +224,7 @@ namespace ZaltaVel.Game.Nidavellir100
         }
     }
 
-    // An underground level (N18 A) is indoors in valheim's model, where EnvMan blocks building.
+    // An underground level is indoors in valheim's model, where EnvMan blocks building.
     // The block is lifted where the city's build rules allow it.
     [HarmonyPatch(typeof(EnvMan), "CheckInteriorBuildingOverride")]
     internal static class CityInteriorBuildPatch100

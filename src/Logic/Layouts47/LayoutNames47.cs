@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace ZaltaVel.Logic.Layouts47
 {
     /// <summary>
-    /// P-VAMP-47 - the names authored layouts are known by: the built-in sky names (issue 16) and the
-    /// bundled built-in interiors (issue 44).
+    /// P-VAMP-47 - the names authored layouts are known by: the built-in sky names and the
+    /// bundled built-in interiors.
     /// </summary>
     public static class LayoutNames47
     {

@@ -152,7 +152,7 @@ namespace ZaltaVel.Logic.Layouts47
 
         /// <summary>
         /// \u00a7 7.2 - the tower raised so its interior top sits at the given height.
-        /// NaN = 6000, a height = that height clamped to 3500..9000 (issue 50).
+        /// NaN = 6000, a height = that height clamped to 3500..9000.
         /// </summary>
         public static LayoutFile47 ZillahAt(LayoutFile47 l, float interiorHeight)
         {

@@ -7,12 +7,12 @@ using ZaltaVel.Logic.Layouts47;
 namespace ZaltaVel.Logic.Nidavellir100
 {
     /// <summary>
-    /// P-VAMP-100 stage 2: the layouts of Nidavellir. City frame: x, z from the footprint's centre
+    /// P-VAMP-100: the layouts of Nidavellir. City frame: x, z from the footprint's centre
     /// (the zone's corner nearest the Great Gate, City100.Origin), y = height - 4,000 m; every piece
     /// is scenery at 4,000 m + y on every machine (no network object, no wear; the spots the NPC
     /// logic needs are markers in the layouts).
     ///
-    /// The levels (N5 A, S66; CityPlan100): the upper city (gate hall, market, Hall of Ancestors)
+    /// The levels (CityPlan100): the upper city (gate hall, market, Hall of Ancestors)
     /// with the passages to the cave ramp, the lower city (the living halls: the ring hall with
     /// the well, six house halls and the feast hall round it; the forge-deep: the lake stair with
     /// the quay, the pier, the lake bed and the cavern round the water) with its passages, the cave
@@ -37,7 +37,7 @@ namespace ZaltaVel.Logic.Nidavellir100
         public const string Stair = "blackmarble_stair";
         /// <summary>Black marble floor tile.</summary>
         public const string CeilingTile = "blackmarble_floor";
-        /// <summary>The floor and ceiling of Dark Lake and its cavern: rock (N19 A).</summary>
+        /// <summary>The floor and ceiling of Dark Lake and its cavern: rock.</summary>
         public const string RockCeilingTile = "Piece_grausten_floor_4x4";
         public const string Column = "blackmarble_column_2";
         public static string Shows(string name)
@@ -57,7 +57,7 @@ namespace ZaltaVel.Logic.Nidavellir100
             }
         }
 
-        // Garlic (N15 A): the two wreaths beside the gate hall's inside door.
+        // Garlic: the two wreaths beside the gate hall's inside door.
         public const float GarlicX = 4.5f;
         /// <summary>The wreath's height over the floor.</summary>
         public const float WreathHeight = 2.5f;
@@ -172,7 +172,7 @@ namespace ZaltaVel.Logic.Nidavellir100
             // in Shows) by hand. x -40 is the middle column pair of the Hall of Ancestors.
             kit.Marker("gateway", new PieceVec(-40f, 78f, 0f), 90f, "ancestors-spawn");
             Decos(kit, y, new[] { new Mark100(8.5f, -12f, 0f, "dvergrprops_crate"), new Mark100(-8.5f, 12f, 0f, "dvergrprops_barrel") });
-            // The six kings (N23 A): a 3 m black marble column at each statue spot, the
+            // The six kings: a 3 m black marble column at each statue spot, the
             // head on it (deco:<Head>), the name plate on the column's face (the game writes it).
             foreach (var king in People100.Kings)
             {
@@ -312,7 +312,7 @@ namespace ZaltaVel.Logic.Nidavellir100
             // stay equal to the forge-deep doorway at -16 and to the quay wall's doorway.
             kit.WideStair50IR(new PieceVec(-16f, quayY, lp.Z1), new PieceVec(-16f, y, lp.Z0), 2, 2f, Stair);
 
-            // The Dark Lake (N19 A): quay level under the rock, wide stair down from the forge-deep,
+            // The Dark Lake: quay level under the rock, wide stair down from the forge-deep,
             // the pier railing-free.
             var quay = CityPlan100.Quay;
             var water = CityPlan100.Water;
@@ -351,7 +351,7 @@ namespace ZaltaVel.Logic.Nidavellir100
                 "Stage 4 (S67, S71, N16 A): the two mine mouths are 4 m doorways in the south wall at x -10 and x 10; the tunnels and the show forge along this hall's west wall are in nidavellir-mines. The one real player forge is a network object the server keeps at forge:station. The game puts a warm area round each brazier of the forge-deep (Warmth100).");
         }
 
-        /// <summary>The spiral stair of black marble from the forge-deep to the gate hall (N5 A, S66).</summary>
+        /// <summary>The spiral stair of black marble from the forge-deep to the gate hall.</summary>
         public static StairResult Spiral(Kit kit)
         {
             // Shaft and Arrival both use this one call, so the stair and the railing gaps cannot
@@ -388,18 +388,18 @@ namespace ZaltaVel.Logic.Nidavellir100
             // tall.
             var floors = new[] { new[] { CityPlan100.ForgeY + 18f + 1f, CityPlan100.LivingY - 1f },   // every level closed the
                                   new[] { CityPlan100.LivingY + 8f + 1f, CityPlan100.MarketY - 1f },   // way the halls are
-                                  new[] { CityPlan100.MarketY + 12f + 1f, CityPlan100.GateY - 1f } };  // (S66): black marble, like the halls
+                                  new[] { CityPlan100.MarketY + 12f + 1f, CityPlan100.GateY - 1f } };  // black marble, like the halls
             for (int i = 0; i < levels.Length; i++)
             {
                 kit.Part = "anchor#shaft-" + levels[i];
-                kit.Room(core, floors[i][0], floors[i][1] - floors[i][0], BM, null, false, null, null, null);     // no doors: the spiral and the well are the way (N5 A, S66, S67)
+                kit.Room(core, floors[i][0], floors[i][1] - floors[i][0], BM, null, false, null, null, null);     // no doors: the spiral and the well are the way
             }
             return Finish(kit, "nidavellir-shaft",
                 "P-VAMP-100 stage 2: the stair shaft (S66): one square spiral stair of black marble (radius 5 m: flights of four stairs, 1 m up per 2 m along, a landing at each corner) from the forge-deep's floor (4,030 m) through the well in every floor up to the gate hall (4,100 m), 70 m; the shaft walls (16 x 16 m) close the rock between the levels. In each hall the well has a railing with a gap where the stair arrives (in the level's own layout). City frame as nidavellir-city. Plain scenery.",
                 "The forge glow at the shaft's foot (a light the game makes) is seen up the well (N18 A). Settlers walk the cave ramp (nidavellir-ramp); the spiral is for players (to check in game).");
         }
 
-        /// <summary>The cave ramp (S66): the second way between the levels, the one settlers walk.</summary>
+        /// <summary>The cave ramp: the second way between the levels, the one settlers walk.</summary>
         public static LayoutFile47 Ramp(Catalogue cat)
         {
             var kit = new Kit(cat);
@@ -471,7 +471,7 @@ namespace ZaltaVel.Logic.Nidavellir100
 
             // 8 m matches the lake passage's walls in ForgeLevel.
             Ceiling(kit, "lake-passage", CityPlan100.LakePassage, CityPlan100.QuayY + 8f, well: false);
-            kit.Part = "anchor#roof-lake"; // Dark Lake's cavern: the rock ceiling (N19 A)
+            kit.Part = "anchor#roof-lake"; // Dark Lake's cavern: the rock ceiling
             var lake = City100.LakeBox;
             // Unlike Ceiling's fixed 1 m, this height comes from the rock tile's own bounds, so a
             // different tile moves the lake's roof.
@@ -489,7 +489,7 @@ namespace ZaltaVel.Logic.Nidavellir100
             return new RoomOpening { Side = side, At = at, Opening = WallOpening.Doorway(float.NaN, rock ? 4f : 5f, 4f, bottom) };
         }
 
-        /// <summary>A hall with its four walls free-standing (no shared room walls in the city, N5 A).</summary>
+        /// <summary>A hall with its four walls free-standing (no shared room walls in the city).</summary>
         private static void FreeHall(Kit kit, KitRect r, float y, float h, IList<RoomOpening> openings, IList<KitRect> holes = null)
         {
             kit.Floor(r, y, BM, holes);
@@ -528,7 +528,7 @@ namespace ZaltaVel.Logic.Nidavellir100
             kit.Floor(rect, wallTop + 1f, BM, well ? new[] { CityPlan100.Well } : null);
         }
 
-        /// <summary>A 50 IR passage and its walls (the halls' east extensions, N5 A).</summary>
+        /// <summary>A 50 IR passage and its walls (the halls' east extensions).</summary>
         private static void Passage(Kit kit, Passage100 p)
         {
             var r = p.Rect;
@@ -587,7 +587,7 @@ namespace ZaltaVel.Logic.Nidavellir100
             }
         }
 
-        /// <summary>The N13 A marker spots of a level.</summary>
+        /// <summary>The marker spots of a level.</summary>
         private static void Spots(Kit kit, float y, IEnumerable<Mark100> marks)
         {
             // Every spot sits at the level's floor height y.
@@ -602,7 +602,7 @@ namespace ZaltaVel.Logic.Nidavellir100
         }
 
         /// <summary>
-        /// Lights about every 10 m a hall's floor (the N5 A rule), each moved the least way to a
+        /// Lights about every 10 m a hall's floor, each moved the least way to a
         /// clear spot (no light within 2.5 m of another or of an avoided spot, none within the
         /// well's footprint). `avoid` = the spots to keep off.
         /// </summary>
@@ -698,7 +698,7 @@ namespace ZaltaVel.Logic.Nidavellir100
             return file;
         }
 
-        // ---------------------------------------------------- the marks (N13 A)
+        // ---------------------------------------------------- the marks
 
         /// <summary>The show forge's props: the game places them by name as scenery.</summary>
         public static readonly Mark100[] ShowForge =

@@ -7,7 +7,7 @@ using System.Text;
 namespace ZaltaVel.Logic.Nidavellir100
 {
     /// <summary>
-    /// P-VAMP-100 (S67, N16 A): the show forge's goods, made as data: iron, black metal
+    /// P-VAMP-100: the show forge's goods, made as data: iron, black metal
     /// and iron tools per in-game day, with each item's remainder carried in
     /// ForgeState100.
     /// </summary>

@@ -6,7 +6,7 @@ using ZaltaVel.Logic.Layouts47;
 namespace ZaltaVel.Logic.Nidavellir100
 {
     /// <summary>
-    /// P-VAMP-100, stage four (S71, N20 A). The two mines of Nidavellir stand under the
+    /// P-VAMP-100. The two mines of Nidavellir stand under the
     /// mountain, next to the forge-deep. Walking out of the mouth and into the gallery,
     /// the tunnel is: the mouth, the shaft (a stair down to the drift floor), the drift,
     /// the drift's stair down to the adit floor, the adit, and the gallery where the ore

@@ -68,7 +68,7 @@ namespace ZaltaVel.Logic.Nidavellir100
     }
 
     /// <summary>
-    /// P-VAMP-100, stage four (S71, N20 A). The plan of the two mines under the
+    /// P-VAMP-100. The plan of the two mines under the
     /// mountain, out of the forge-deep's south wall: the iron mine to the west (sign -1),
     /// the marble mine to the east (sign +1). U is the distance from the centre line
     /// towards the mine, +Z north, Y up from the level's datum: the mouth at the forge
@@ -257,7 +257,7 @@ namespace ZaltaVel.Logic.Nidavellir100
             return lx < 0 ? "$vg_p100_place_iron_mine" : "$vg_p100_place_marble_mine";
         }
 
-        /// <summary>Where the game's own lights go in the mines (N18 A): along the mouth,
+        /// <summary>Where the game's own lights go in the mines: along the mouth,
         /// shaft, drift, drift stair and adit, and one brighter light in each gallery.</summary>
         public static List<Glow100> Glows()
         {

@@ -6,7 +6,7 @@ using System.Linq;
 namespace ZaltaVel.Logic.Nidavellir100
 {
     /// <summary>
-    /// P-VAMP-100, stage four (S71, N20 A, N21 A): the ore of the mines. Each spot is a
+    /// P-VAMP-100: the ore of the mines. Each spot is a
     /// network object the server makes:
     ///   iron      ore:iron-n      mudpile
     ///   marble    ore:marble-n    VG_MarblePile100
@@ -42,7 +42,7 @@ namespace ZaltaVel.Logic.Nidavellir100
         }
     }
 
-    /// <summary>The break-ins at the mines' breaches (N23 B).</summary>
+    /// <summary>The break-ins at the mines' breaches.</summary>
     public static class BreakIn100
     {
         /// <summary>How often a break-in happens, on average, in in-game days.</summary>
@@ -85,7 +85,7 @@ namespace ZaltaVel.Logic.Nidavellir100
     }
 
     /// <summary>
-    /// P-VAMP-100 (S71, N20 A): the mines' jobs for the board's supporters: bringing ore
+    /// P-VAMP-100: the mines' jobs for the board's supporters: bringing ore
     /// from each mine and clearing Bloodreavers at each breach.
     /// </summary>
     public static class Missions100
