@@ -7,7 +7,7 @@ using ZaltaVel.Logic.Settlements43;
 
 namespace ZaltaVel.Tests
 {
-    // The settlement houses engine as VgServer.22 drives it: plan, step, post, deliver, start.
+    // The settlement houses engine as VgServer.HousesAndUpgrades drives it: plan, step, post, deliver, start.
     public class HousesTests
     {
         // A site of one layout piece (a fence) and one wooden house at plot 0 with a bed.
