@@ -113,7 +113,7 @@ namespace ZaltaVel.Logic
         // ---- 2. blinding healing ----
 
         /// <summary>
-        /// The health fraction to restore when Sameining ends; an unreadable value counts as full.
+        /// The health, in points, that Sameining ends on: one point, whatever the hit left.
         /// </summary>
         public static float SameiningEndHealth(float health)
         {

@@ -347,7 +347,7 @@ namespace ZaltaVel.Game.RaceClans
                 Clan target = key != null && clans.TryGetValue(key, out Clan t) ? t : null;
                 // A known race with no race clan on this server never gets a clan:
                 // settleable once the flag has had its turn.
-                bool noRaceClan = active && (target != null || !RaceClans24.IsKnown(rec.Race));
+                bool canBePlaced = active && (target != null || !RaceClans24.IsKnown(rec.Race));
 
                 Clan own = db.ByPlayer(playerId);
                 string ownKey = own != null ? RaceClanKeyOf(own.id) : null;
@@ -384,7 +384,7 @@ namespace ZaltaVel.Game.RaceClans
                 else RelicWaiting.Remove(relicSeen);
 
                 bool nowInClan = db.ByPlayer(playerId) != null;
-                if (RaceClans24.CureSettled(nowInClan, noRaceClan, todo))
+                if (RaceClans24.CureSettled(nowInClan, canBePlaced, todo))
                 {
                     rec.PeacefulLifeId = rec.LastLifeId;
                     if (nowInClan || joined) rec.RaceClanPlacedFor = RaceClans24.GroupOf(rec.Race);
