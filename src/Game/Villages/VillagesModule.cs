@@ -6,7 +6,7 @@ namespace ZaltaVel.Game.Villages
 {
     /// <summary>
     /// The village reveal and reputation job: the client forms reports (VillageClient), the
-    /// server judges them and keeps the revealed lists (VgServer, VgServer_41_VillageReveal),
+    /// server judges them and keeps the revealed lists (VgServer, VgServer.VillageReveal),
     /// and a villager drained to death costs Vikings Village reputation.
     /// </summary>
     internal static class VillagesModule
