@@ -21,110 +21,110 @@ namespace ZaltaVel.Game
         {
             // With no arguments the word is empty, matches no handler or case, and ends at the
             // usage line.
-            string b = (a.Length != 0) ? a[0].ToLowerInvariant() : "";
-            if (b == "panel")
+            string sub = (a.Length != 0) ? a[0].ToLowerInvariant() : "";
+            if (sub == "panel")
             {
                 return Panel29(self);
             }
-            string reply = RunCommand28(self, me, b, a);
+            string reply = RunCommand28(self, me, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand31(b, a);
+            reply = RunCommand31(sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand40(b, a);
+            reply = RunCommand40(sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand41(self, b, a);
+            reply = RunCommand41(self, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand47(self, b, a);
+            reply = RunCommand47(self, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand45(self, b, a);
+            reply = RunCommand45(self, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand43b(self, b, a);
+            reply = RunCommand43b(self, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand43(self, b, a);
+            reply = RunCommand43(self, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand44World(self, b, a);
+            reply = RunCommand44World(self, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand60(self, b, a);
+            reply = RunCommand60(self, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand61(self, b, a);
+            reply = RunCommand61(self, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand67Seasons(self, b, a);
+            reply = RunCommand67Seasons(self, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand67Quests(self, b, a);
+            reply = RunCommand67Quests(self, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand67Ranks(self, b, a);
+            reply = RunCommand67Ranks(self, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand60Towns(self, b, a);
+            reply = RunCommand60Towns(self, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommand67Codex(self, b, a);
+            reply = RunCommand67Codex(self, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            if (b == "catalogue")
+            if (sub == "catalogue")
             {
                 return ZaltaVel.Game.Catalogue92.Catalogue92Server.Command(a);
             }
-            if (b == "photo")
+            if (sub == "photo")
             {
                 return ZaltaVel.Game.Photo94.PhotoBooth94.Command(self.Uid, a);
             }
-            reply = RunCommand26S5(self, me, b, a);
+            reply = RunCommand26S5(self, me, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            reply = RunCommandP5(self, me, b, a);
+            reply = RunCommandP5(self, me, sub, a);
             if (reply != null)
             {
                 return reply;
             }
-            switch (b)
+            switch (sub)
             {
                 case "status":
                     {
@@ -534,7 +534,7 @@ namespace ZaltaVel.Game
                 case "backup":
                 case "debug":
                 case "restore":
-                    return ZaltaVel.Game.Backup.BackupCommands.Run(self.PlayerId, b, a);
+                    return ZaltaVel.Game.Backup.BackupCommands.Run(self.PlayerId, sub, a);
                 default:
                     return ZaltaVel.Logic.VgLang.T("$vg_cmd_cmd_usage_line", new object[]
                     {
