@@ -48,9 +48,9 @@ namespace ZaltaVel.Logic
             return DownedOutcome.None;
         }
 
-        /// <summary>Whether a revive may go ahead, as decided by ReviveRules.Check.</summary>
+        /// <summary>Whether a revive may go ahead: refused while the reviver is holy-exposed, else as decided by ReviveRules.Check.</summary>
         public static ReviveCheck CanRevive(bool samePlayer, bool reviverVampire, bool targetVampire, bool targetDowned,
             float reviverBlood, float cost, bool holyExposed)
-            => ReviveRules.Check(samePlayer, reviverVampire, targetVampire, targetDowned, reviverBlood, cost);
+            => holyExposed ? ReviveCheck.HolyExposed : ReviveRules.Check(samePlayer, reviverVampire, targetVampire, targetDowned, reviverBlood, cost);
     }
 }

@@ -48,6 +48,7 @@ namespace ZaltaVel.Logic
         TargetNotVampire,
         NotEnoughBlood,
         TargetNotDown,
-        SamePlayer
+        SamePlayer,
+        HolyExposed
     }
 }

@@ -64,6 +64,15 @@ namespace ZaltaVel.Tests
             Assert.Equal(0L, StakeRules.ResumeAfterRestart(false, 80L, 50L));
         }
 
+        [Fact]
+        public void ReviveIsRefusedWhileTheReviverIsHolyExposedEvenWithEnoughBlood()
+        {
+            // As the client's revive hold asks: 50 blood against a cost of 30.
+            Assert.Equal(ReviveCheck.Ok, DownedRules.CanRevive(false, true, true, true, 50f, 30f, false));
+            Assert.Equal(ReviveCheck.HolyExposed, DownedRules.CanRevive(false, true, true, true, 50f, 30f, true));
+            Assert.Equal(ReviveCheck.NotEnoughBlood, DownedRules.CanRevive(false, true, true, true, 20f, 30f, false));
+        }
+
         // ---------- the embrace, diablerie, feeding and frenzy ----------
 
         [Fact]

@@ -299,13 +299,15 @@ namespace ZaltaVel.Game.Downed
             float cost = VgConfig9.ReviveBloodCost.Value;
             // Only blood and holy exposure are checked here; the other conditions are passed as
             // fixed values, and the server checks the real state again.
-            if (DownedRules.CanRevive(false, true, true, true, have, cost, VgHunt.HolyExposed(p)) != ReviveCheck.Ok)
+            var check = DownedRules.CanRevive(false, true, true, true, have, cost, VgHunt.HolyExposed(p));
+            if (check != ReviveCheck.Ok)
             {
                 // Refusal text is limited to once per 1.5 s across repeated holds.
                 if (Time.time - _reviveRefusedAt > 1.5f)
                 {
                     _reviveRefusedAt = Time.time;
-                    VgClient.Show(ZaltaVel.Logic.VgLang.T("$vg_msg_downed_need_blood", cost.ToString("0")));
+                    VgClient.Show(check == ReviveCheck.HolyExposed ? ZaltaVel.Logic.VgLang.T("$vg_msg_downed_cannot_now")
+                        : ZaltaVel.Logic.VgLang.T("$vg_msg_downed_need_blood", cost.ToString("0")));
                 }
                 return;
             }
