@@ -96,7 +96,7 @@ namespace ZaltaVel.Game
             Vampirizm.Core.VampireController c = Vampirizm.Core.VampireController.Local;
             // With no local controller, the blood counts as zero.
             float blood = c != null ? c.State.Blood : 0f;
-            if (ReviveRules.Check(false, true, true, true, blood, VgConfig9.ReviveBloodCost.Value) != ReviveCheck.Ok)
+            if (ReviveRules.Check(false, true, true, true, blood, VgConfig9.ReviveBloodCost.Value) == ReviveCheck.Ok)
                 return true;
 
             p.Message(MessageHud.MessageType.Center, VgLang.T("$vg_msg_revive_need_blood",
