@@ -35,8 +35,9 @@ namespace ZaltaVel.Tests
             string dir = HostTests.TempDir();
             try
             {
-                // The map is painted a few rows a frame: the blank lines give it the frames.
-                List<string> output = HostTests.RunHost(dir, "vg world check\n" + Blank(30), "--players", "Ana,Bo");
+                // The map is painted within 8 ms a frame, at least a row each: 2100 frames of 0.1 s
+                // cover its 2048 rows however slow the machine.
+                List<string> output = HostTests.RunHost(dir, "vg world check\nwait 210\n", "--players", "Ana,Bo");
 
                 List<string> reply = HostTests.ConsoleReply(output, "vg world check");
                 int places = int.Parse(Regex.Match(reply.First(l => l.StartsWith("World check:")), @": (\d+) places").Groups[1].Value);
